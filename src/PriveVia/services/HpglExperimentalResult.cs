@@ -1,0 +1,12 @@
+namespace PriveVia.Services;
+
+public enum HpglExperimentalPathRole
+{
+    Unknown,
+    Contour,
+    InternalLine,
+    Hole,
+    Notch,
+    Label,
+    Ignore
+}

@@ -1,0 +1,8 @@
+namespace PriveVia.Services.PolygonNesting;
+
+internal enum PolygonPairRelation
+{
+    Separated,
+    Touching,
+    Overlapping
+}

@@ -1,0 +1,9 @@
+namespace PriveVia.Services.PolygonNesting;
+
+internal enum PreparedContourKind
+{
+    Outer,
+    Hole,
+    InternalPath,
+    ExteriorAuxiliary
+}
