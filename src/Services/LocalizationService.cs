@@ -1,15 +1,49 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Xml.Linq;
 
 namespace PriveVia.Services;
 
 public static partial class LocalizationService
 {
+    public static string CurrentLanguageCode { get; private set; } = "it-IT";
+
+    public static IReadOnlyList<LanguageOption> SupportedLanguages { get; } = new[]
+    {
+        new LanguageOption("it-IT", "Italiano"),
+        new LanguageOption("en-US", "English"),
+        new LanguageOption("fr-FR", "Français"),
+        new LanguageOption("es-ES", "Español"),
+        new LanguageOption("de-DE", "Deutsch"),
+        new LanguageOption("zh-CN", "中文")
+    };
+
+    /// <summary>
+    /// Scrive le traduzioni della lingua attiva nel formato Android strings.xml
+    /// (una voce per testo italiano, nome ricavato dal testo stesso).
+    /// </summary>
+    public static void SaveAndroidStringsXml(string path)
+    {
+        var resources = new XElement("resources");
+        var names = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var key in _translations.Keys)
+        {
+            var name = "s_" + Regex.Replace(key.ToLowerInvariant(), "[^a-z0-9]+", "_").Trim('_');
+            if (names.Add(name))
+                resources.Add(new XElement("string", new XAttribute("name", name), T(key)));
+        }
+
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        new XDocument(new XDeclaration("1.0", "utf-8", null), resources).Save(path);
+    }
+
     private static readonly Dictionary<string, Dictionary<string, string>> _translations = new(StringComparer.OrdinalIgnoreCase)
     {
         // Finestra principale

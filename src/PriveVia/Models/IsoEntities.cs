@@ -8,7 +8,7 @@ namespace PriveVia.Models;
 
 public enum IsoEntityType { Rapid, Cut, Drill, Notch, InternalMark }
 public enum NotchType { V, T, Triangle, Slit, DrillMark }
-public enum IsoHoleType { Drill, AuxiliaryDrill }
+public enum IsoHoleType { Drill, AuxiliaryDrill, Round = Drill, Square = AuxiliaryDrill }
 
 public sealed class IsoPoint
 {
