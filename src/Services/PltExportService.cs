@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Windows;
-using PriveVia.Geometry;
 using PriveVia.Models;
 
 namespace PriveVia.Services;

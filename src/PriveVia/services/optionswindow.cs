@@ -921,6 +921,48 @@ namespace PriveVia
             }
         }
 
+        private bool TryReadPltSettings()
+        {
+            if (!TryReadDouble(PltUnitsPerMmBox.Text, out double unitsPerMm) || unitsPerMm <= 0 ||
+                !TryReadDouble(PltExportScaleBox.Text, out double exportScale) || exportScale <= 0)
+            {
+                MessageBox.Show(Services.LocalizationService.T("Scala export PLT non valida."));
+                return false;
+            }
+
+            if (!TryReadDouble(PltDrill1DiameterBox.Text, out double drill1Diameter) || drill1Diameter < 0 ||
+                !TryReadDouble(PltDrill2DiameterBox.Text, out double drill2Diameter) || drill2Diameter < 0 ||
+                !TryReadDouble(PltNotchLengthBox.Text, out double notchLength) || notchLength < 0 ||
+                !TryReadDouble(PltNotchWidthBox.Text, out double notchWidth) || notchWidth < 0)
+            {
+                MessageBox.Show(Services.LocalizationService.T("Parametri export PLT non validi."));
+                return false;
+            }
+
+            Settings.PltUnitsPerMm = unitsPerMm;
+            Settings.PltExportScale = exportScale;
+            Settings.PltIncludeComments = PltIncludeCommentsBox.IsChecked == true;
+            Settings.PltDestinationFolder = PltDestinationFolderBox.Text.Trim();
+            Settings.PltContourPen = ReadPltPen(PltContourPenBox);
+            Settings.PltInternalLinesPen = ReadPltPen(PltInternalLinesPenBox);
+            Settings.PltDrill1Pen = ReadPltPen(PltDrill1PenBox);
+            Settings.PltDrill2Pen = ReadPltPen(PltDrill2PenBox);
+            Settings.PltLabelsPen = ReadPltPen(PltLabelsPenBox);
+            Settings.PltNotchesPen = ReadPltPen(PltNotchesPenBox);
+            Settings.PltDrill1Symbol = Services.AppSettings.NormalizePltHoleSymbol((PltDrill1SymbolBox.SelectedItem as ComboBoxItem)?.Tag?.ToString());
+            Settings.PltDrill1DiameterMm = drill1Diameter;
+            Settings.PltDrill2Symbol = Services.AppSettings.NormalizePltHoleSymbol((PltDrill2SymbolBox.SelectedItem as ComboBoxItem)?.Tag?.ToString());
+            Settings.PltDrill2DiameterMm = drill2Diameter;
+            Settings.PltTextMode = Services.AppSettings.NormalizePltTextMode((PltTextModeBox.SelectedItem as ComboBoxItem)?.Tag?.ToString());
+            Settings.PltDrawingOrderMode = Services.AppSettings.NormalizePltDrawingOrderMode((PltDrawingOrderModeBox.SelectedItem as ComboBoxItem)?.Tag?.ToString());
+            Settings.PltNotchPlacement = Services.AppSettings.NormalizePltNotchPlacement((PltNotchPlacementBox.SelectedItem as ComboBoxItem)?.Tag?.ToString());
+            Settings.PltNotchLengthMm = notchLength;
+            Settings.PltNotchWidthMm = notchWidth;
+            Settings.PltCustomDrawingOrder = Services.AppSettings.NormalizePltCustomDrawingOrder(
+                string.Join(",", PltOrderBoxes.Select(box => (box.SelectedItem as ComboBoxItem)?.Tag?.ToString())));
+            return true;
+        }
+
         private bool TryReadHpglImportSettings()
         {
             string scaleMode = Services.AppSettings.NormalizeHpglImportScaleMode((HpglImportScaleModeBox.SelectedItem as ComboBoxItem)?.Tag?.ToString());
