@@ -7,7 +7,8 @@ using System.Windows;
 namespace PriveVia.Models;
 
 public enum IsoEntityType { Rapid, Cut, Drill, Notch, InternalMark }
-public enum NotchType { V, T, Triangle, Slit, DrillMark }
+// VNotch, Rectangular, VCornerOpening e Notch1 sono i nomi che disegno, selezione e anteprima danno alla tacca V.
+public enum NotchType { V, T, Triangle, Slit, DrillMark, VNotch = V, Rectangular = V, VCornerOpening = V, Notch1 = V }
 public enum IsoHoleType { Drill, AuxiliaryDrill, Round = Drill, Square = AuxiliaryDrill }
 
 public sealed class IsoPoint
