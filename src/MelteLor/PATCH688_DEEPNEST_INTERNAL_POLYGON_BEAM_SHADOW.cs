@@ -625,8 +625,8 @@ namespace PriveVia.Services
         {
             foreach (Point probe in BuildInteriorProbePoints(a))
             {
-                if (PolygonPreprocessor.PointInPolygon(probe, a, strict: false) &&
-                    PolygonPreprocessor.PointInPolygon(probe, b, strict: false))
+                if (PolygonPreprocessor.PointInPolygon(probe, a, false) &&
+                    PolygonPreprocessor.PointInPolygon(probe, b, false))
                 {
                     return true;
                 }
@@ -634,8 +634,8 @@ namespace PriveVia.Services
 
             foreach (Point probe in BuildInteriorProbePoints(b))
             {
-                if (PolygonPreprocessor.PointInPolygon(probe, b, strict: false) &&
-                    PolygonPreprocessor.PointInPolygon(probe, a, strict: false))
+                if (PolygonPreprocessor.PointInPolygon(probe, b, false) &&
+                    PolygonPreprocessor.PointInPolygon(probe, a, false))
                 {
                     return true;
                 }

@@ -489,4 +489,16 @@ namespace PriveVia.Services
         public bool IsValid { get; set; }
         public string InvalidReason { get; set; } = string.Empty;
     }
+
+    internal readonly struct DeepNestNfpPoint684
+    {
+        public DeepNestNfpPoint684(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public double X { get; }
+        public double Y { get; }
+    }
 }

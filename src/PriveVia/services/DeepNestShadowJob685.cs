@@ -72,3 +72,37 @@ internal sealed class DeepNestShadowCandidate685
     public double EnvelopeHeightMm { get; init; }
     public double Score { get; init; }
 }
+
+internal sealed class DeepNestShadowPlacement685
+{
+    public int Order { get; set; }
+    public string SolverId { get; set; } = string.Empty;
+    public string SourceName { get; set; } = string.Empty;
+    public double RotationDeg { get; set; }
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double WidthMm { get; set; }
+    public double HeightMm { get; set; }
+    public double AreaMm2 { get; set; }
+    public double Right => X + WidthMm;
+    public double Bottom => Y + HeightMm;
+}
+
+internal sealed class DeepNestShadowUnplaced685
+{
+    public string SolverId { get; set; } = string.Empty;
+    public string SourceName { get; set; } = string.Empty;
+    public string Reason { get; set; } = string.Empty;
+}
+
+internal readonly struct DeepNestShadowPoint685
+{
+    public DeepNestShadowPoint685(double x, double y)
+    {
+        X = x;
+        Y = y;
+    }
+
+    public double X { get; }
+    public double Y { get; }
+}
