@@ -497,5 +497,193 @@ namespace PriveVia.Services
             }
             catch { }
         }
+
+        // PATCH 835: il core DeepNest installato accanto al programma (cartella DeepNestCore)
+        // viene copiato in Documenti\PriveVia\DeepNestCore, dove il runner lo carica.
+        private static string TrySeedInstalledDeepNestCore835(string mydocs)
+        {
+            try
+            {
+                string source = Path.Combine(AppContext.BaseDirectory, "DeepNestCore");
+                string target = Path.Combine(mydocs, "PriveVia", "DeepNestCore");
+                if (!Directory.Exists(source))
+                    return "PATCH 835 DEEPNEST CORE SEED: seeded=no, reason=core-installato-assente:" + source;
+
+                int copied = 0, upToDate = 0;
+                foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+                {
+                    string dest = Path.Combine(target, Path.GetRelativePath(source, file));
+                    if (File.Exists(dest) && File.GetLastWriteTimeUtc(dest) >= File.GetLastWriteTimeUtc(file))
+                    {
+                        upToDate++;
+                        continue;
+                    }
+
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                    File.Copy(file, dest, true);
+                    copied++;
+                }
+
+                return "PATCH 835 DEEPNEST CORE SEED: seeded=si, copied=" + copied.ToString(CultureInfo.InvariantCulture) +
+                       ", up-to-date=" + upToDate.ToString(CultureInfo.InvariantCulture) + ", target=" + target;
+            }
+            catch (Exception ex)
+            {
+                return "PATCH 835 DEEPNEST CORE SEED: seeded=no, failed=" + ex.GetType().Name;
+            }
+        }
+
+        // PATCH 699: Node portabile nella cartella del core (copiato dalla cartella node del programma);
+        // senza runtime portabile si usa il node del PATH.
+        private static string TryEnsurePortableNodeRuntime699(string mydocs)
+        {
+            try
+            {
+                string exe = OperatingSystem.IsWindows() ? "node.exe" : "node";
+                string target = Path.Combine(mydocs, "PriveVia", "DeepNestCore", "node", exe);
+                if (File.Exists(target))
+                    return "PATCH 699 PORTABLE NODE: portable=si, node=" + target;
+
+                string installed = Path.Combine(AppContext.BaseDirectory, "node", exe);
+                if (!File.Exists(installed))
+                    return "PATCH 699 PORTABLE NODE: portable=no, node=PATH";
+
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.Copy(installed, target, true);
+                return "PATCH 699 PORTABLE NODE: portable=si, copied=si, node=" + target;
+            }
+            catch (Exception ex)
+            {
+                return "PATCH 699 PORTABLE NODE: portable=no, failed=" + ex.GetType().Name + ", node=PATH";
+            }
+        }
+
+        private static string ResolveRunnerPath(string mydocs, string benchmarkFolder, out string contract)
+        {
+            string coreFolder = Path.Combine(mydocs, "PriveVia", "DeepNestCore");
+            string core = Path.Combine(coreFolder, "deepnest-engine-headless.js");
+            contract = "node deepnest-core-runner.js <manifest> <output-svg> <budget-s> <run-id> <active-run-file>" +
+                       " -> deepnest-engine-headless.js run(job), core=" + (File.Exists(core) ? "si" : "no") +
+                       ", live-status=" + Path.Combine(benchmarkFolder, "DeepNest_QUALITY_LIVE_STATUS_PATCH785.json");
+            return Path.Combine(coreFolder, "deepnest-core-runner.js");
+        }
+
+        // PATCH 1227: il runner di default viene sempre riscritto, cosi' non resta una versione vecchia.
+        private static bool IsDefaultBootstrapRunnerPath696B(string runner, string mydocs)
+        {
+            if (string.IsNullOrWhiteSpace(runner) || string.IsNullOrWhiteSpace(mydocs)) return false;
+            try
+            {
+                string defaultRunner = Path.Combine(mydocs, "PriveVia", "DeepNestCore", "deepnest-core-runner.js");
+                return string.Equals(Path.GetFullPath(runner), Path.GetFullPath(defaultRunner), StringComparison.OrdinalIgnoreCase);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private static string WriteRunnerBootstrapFiles(
+            string mydocs,
+            string benchmarkFolder,
+            string manifest,
+            string solverClean,
+            string expectedOutput,
+            string contract,
+            bool overwrite)
+        {
+            try
+            {
+                string coreFolder = Path.Combine(mydocs, "PriveVia", "DeepNestCore");
+                Directory.CreateDirectory(coreFolder);
+                string runner = Path.Combine(coreFolder, "deepnest-core-runner.js");
+                if (!overwrite && File.Exists(runner))
+                    return runner;
+
+                // Il runner carica il core DeepNest accanto a se' e gli passa percorsi e budget del job;
+                // l'intestazione registra il job per cui e' stato scritto.
+                string js =
+                    "// PATCH 696 - runner DeepNest scritto da PriveVia (DeepNestCoreRunnerBridge696).\n" +
+                    "// Contratto: " + Safe(contract) + "\n" +
+                    "// Job: manifest=" + Safe(manifest) + ", input=" + Safe(solverClean) + ", output=" + Safe(expectedOutput) + "\n" +
+                    "'use strict';\n" +
+                    "const path = require('path');\n" +
+                    "const [manifest, output, budget, runId, activeRunFile] = process.argv.slice(2);\n" +
+                    "const core = require(path.join(__dirname, 'deepnest-engine-headless.js'));\n" +
+                    "Promise.resolve(core.run({ manifest, output, budgetSeconds: Number(budget) || 0, runId: runId || '', activeRunFile: activeRunFile || '',\n" +
+                    "    benchmarkFolder: " + JsonQuote884(benchmarkFolder) + ", statusFolder: __dirname }))\n" +
+                    "    .then(() => process.exit(0), e => { console.error(e && e.stack ? e.stack : String(e)); process.exit(1); });\n";
+                File.WriteAllText(runner, js, new UTF8Encoding(false));
+                return runner;
+            }
+            catch
+            {
+                return string.Empty;
+            }
+        }
+
+        private static ProcessStartInfo BuildStartInfo(
+            string runner,
+            string manifest,
+            string expectedOutput,
+            double remainingBudgetSeconds,
+            string runId1043,
+            string activeRunFile1043)
+        {
+            string runnerDir = Path.GetDirectoryName(runner) ?? AppContext.BaseDirectory;
+            string portableNode = Path.Combine(runnerDir, "node", OperatingSystem.IsWindows() ? "node.exe" : "node");
+            var psi = new ProcessStartInfo
+            {
+                FileName = File.Exists(portableNode) ? portableNode : "node",
+                WorkingDirectory = runnerDir,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8
+            };
+            psi.ArgumentList.Add(runner);
+            psi.ArgumentList.Add(manifest);
+            psi.ArgumentList.Add(expectedOutput);
+            psi.ArgumentList.Add(Math.Max(0, remainingBudgetSeconds).ToString("0.###", CultureInfo.InvariantCulture));
+            psi.ArgumentList.Add(runId1043 ?? string.Empty);
+            psi.ArgumentList.Add(activeRunFile1043 ?? string.Empty);
+            return psi;
+        }
+
+        private static string BuildDeepNestQualityTimeSummary784(double remainingBudgetSeconds)
+        {
+            return "PATCH 784 DEEPNEST QUALITY TIME: budget-s=" +
+                   Math.Max(0, remainingBudgetSeconds).ToString("0.#", CultureInfo.InvariantCulture) +
+                   ", timeout-ms=" + BuildTimeoutMs(remainingBudgetSeconds).ToString(CultureInfo.InvariantCulture);
+        }
+
+        private static string BuildDeepNestCandidatePreviewSummary884(string benchmarkFolder)
+        {
+            try
+            {
+                string statusPath = Path.Combine(benchmarkFolder, "DeepNest_PREVIEW_STATUS.json");
+                if (!File.Exists(statusPath))
+                    return "PATCH 884 DEEPNEST CANDIDATE PREVIEW: status=missing";
+
+                string json = File.ReadAllText(statusPath, Encoding.UTF8);
+                string currentSvg = ExtractJsonString(json, "currentSvg");
+                string bestSvg = ExtractJsonString(json, "bestSvg");
+                bool currentReady = File.Exists(currentSvg) && new FileInfo(currentSvg).Length > 0;
+                bool bestReady = File.Exists(bestSvg) && new FileInfo(bestSvg).Length > 0;
+                return "PATCH 884 DEEPNEST CANDIDATE PREVIEW: status=si, state=" + Safe(CleanJsonRaw711E(ExtractJsonValueRaw711E(json, "state"))) +
+                       ", solutions=" + Safe(CleanJsonRaw711E(ExtractJsonValueRaw711E(json, "solutions"))) +
+                       ", current=" + (currentReady ? "si" : "no") +
+                       ", current-L=" + Safe(CleanJsonRaw711E(ExtractJsonValueRaw711E(json, "currentLengthMm"))) + "mm" +
+                       ", best=" + (bestReady ? "si" : "no") +
+                       ", best-L=" + Safe(CleanJsonRaw711E(ExtractJsonValueRaw711E(json, "bestLengthMm"))) + "mm" +
+                       ", file=" + Safe(statusPath);
+            }
+            catch (Exception ex)
+            {
+                return "PATCH 884 DEEPNEST CANDIDATE PREVIEW: status=failed:" + Safe(ex.GetType().Name);
+            }
+        }
     }
 }

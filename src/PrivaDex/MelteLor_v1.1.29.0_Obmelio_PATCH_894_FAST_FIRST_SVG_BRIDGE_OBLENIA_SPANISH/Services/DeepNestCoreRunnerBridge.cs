@@ -1,12 +1,10 @@
-using PriveVia.Models;
-using PriveVia.Services;
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Xml.Linq;
 
 namespace PriveVia.Services
 {
@@ -117,6 +115,17 @@ namespace PriveVia.Services
         private static string Quote(string value)
         {
             return "\"" + (value ?? string.Empty).Replace("\"", "\\\"") + "\"";
+        }
+
+        // Testo JSON dentro le virgolette (\\, \", controlli); i percorsi Windows restano leggibili.
+        private static string JsonEscape785(string value)
+        {
+            return JsonEncodedText.Encode(value ?? string.Empty, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).Value;
+        }
+
+        private static string JsonQuote884(string value)
+        {
+            return "\"" + JsonEscape785(value) + "\"";
         }
 
         private static string Safe(string value)

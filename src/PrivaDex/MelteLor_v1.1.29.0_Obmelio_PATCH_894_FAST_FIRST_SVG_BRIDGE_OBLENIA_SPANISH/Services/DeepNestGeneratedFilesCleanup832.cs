@@ -1,4 +1,3 @@
-using PriveVia.Models;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,0 +1,122 @@
+using System.Globalization;
+using System.Reflection;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using PriveVia.Models;
+using PriveVia.Services;
+
+namespace PriveVia.Tests;
+
+public class DeepNestTests
+{
+    [Fact]
+    public void TryRunLatestJob_RunsTheCoreOnTheManifestJobAndReadsTheResultBack()
+    {
+        using var files = new TestFiles();
+        // A documents folder whose path needs JSON escaping, as Windows paths do.
+        string docs = Directory.CreateDirectory(Path.Combine(files.Folder, "Documenti \"q\" \\ x")).FullName;
+        using var documents = new DocumentsIn(docs);
+        string bench = Directory.CreateDirectory(Path.Combine(docs, "PriveVia", "NestingBenchmarks")).FullName;
+        string svg = files.Write("job_solver_clean.svg", SolverCleanSvg(("N1", 60, 80), ("N2", 50, 40), ("N3", 30, 50)));
+        string output = Path.Combine(bench, "ExternalResults", "deepnest_result_job.svg");
+        File.WriteAllText(Path.Combine(bench, "DeepNest_LAST_JOB.json"), JsonSerializer.Serialize(new
+        {
+            strip = new { heightMm = 100, bufferMm = 2 },
+            paths = new { solverCleanSvg = svg, suggestedResultSvg = output }
+        }));
+
+        string summary = RunLatestJob(30);
+
+        Assert.Contains("result-ready=si", summary);
+        var placed = XDocument.Load(output).Descendants().Where(e => e.Name.LocalName == "path")
+            .ToDictionary(p => (string)p.Attribute("data-piece-id")!, PlacedBounds);
+        Assert.Equal(new[] { "N1", "N2", "N3" }, placed.Keys.Order());
+        Assert.All(placed.Values, b => Assert.True(b.Top >= 0 && b.Bottom <= 100, $"{b} outside the strip"));
+        foreach (var a in placed)
+            foreach (var b in placed.Where(b => string.CompareOrdinal(a.Key, b.Key) < 0))
+                Assert.False(a.Value.Left < b.Value.Right && b.Value.Left < a.Value.Right &&
+                             a.Value.Top < b.Value.Bottom && b.Value.Top < a.Value.Bottom, $"{a.Key} overlaps {b.Key}");
+    }
+
+    [Fact]
+    public void TryRunLatestJob_WithoutAJobManifest_StartsNothing()
+    {
+        using var files = new TestFiles();
+        using var documents = new DocumentsIn(files.Folder);
+
+        string summary = RunLatestJob(30);
+
+        Assert.Contains("attempted=no", summary);
+        Assert.Contains("reason=manifest-non-esiste", summary);
+        Assert.False(File.Exists(Path.Combine(files.Folder, "PriveVia", "DeepNestCore", "deepnest-core-runner.js")));
+    }
+
+    [Fact]
+    public void ShadowPlacement685_LeavesOutThePieceTallerThanTheStrip()
+    {
+        using var files = new TestFiles();
+        using var documents = new DocumentsIn(files.Folder);
+        var pieces = new[] { Rectangle("A", 60, 80), Rectangle("B", 50, 40), Rectangle("C", 30, 150) };
+
+        string summary = DeepNestInternalShadowPlacementEngine685.BuildPatch685ShadowPlacement(
+            new IsoDocument(), pieces, new[] { 0d, 180d }, 1000, 100, 2);
+
+        Assert.Contains("placed=2/3, unplaced=1", summary);
+        string report = File.ReadAllText(Regex.Match(summary, @"report=(.+)\.$").Groups[1].Value);
+        Assert.Contains("N3 name=C reason=nessun-candidato-aabb-dentro-strip", report);
+    }
+
+    [Fact]
+    public void NfpDiagnostic684_GivesNoIfpToAVariantWiderThanTheStrip()
+    {
+        using var files = new TestFiles();
+        using var documents = new DocumentsIn(files.Folder);
+        var pieces = new[] { Rectangle("A", 50, 40), Rectangle("B", 150, 40) };
+
+        string summary = DeepNestInternalNfpDiagnosticEngine684.BuildPatch684Diagnostic(
+            new IsoDocument(), pieces, new[] { 0d }, 100, 100, 2);
+
+        Assert.Contains("ifp=1/2", summary);
+        Assert.Contains("next=geometry-or-strip-check-required", summary);
+    }
+
+    private static string RunLatestJob(double budgetSeconds) =>
+        (string)typeof(IsoDocument).Assembly.GetType("PriveVia.Services.DeepNestCoreRunnerBridge696")!
+            .GetMethod("TryRunLatestJob696", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object?[] { budgetSeconds, null })!;
+
+    private static IsoPiece Rectangle(string name, double width, double height)
+    {
+        var piece = new IsoPiece { Name = name };
+        foreach (var (x, y) in new[] { (0d, 0d), (width, 0d), (width, height), (0d, height), (0d, 0d) })
+            piece.Contour.Add(new IsoPoint(x, y));
+        return piece;
+    }
+
+    // The engine's solver-clean export: local contours, each in its own cell.
+    private static string SolverCleanSvg(params (string Id, double W, double H)[] parts) =>
+        "<svg xmlns=\"http://www.w3.org/2000/svg\" data-strip-height-mm=\"100\" data-buffer-mm=\"2\">\n" +
+        string.Concat(parts.Select((p, i) => FormattableString.Invariant(
+            $"<g data-role=\"piece\" data-piece-id=\"{p.Id}\" transform=\"translate({10 + 100 * i} 10)\"><path id=\"{p.Id}\" data-role=\"piece-contour\" data-piece-id=\"{p.Id}\" d=\"M0 0 L{p.W} 0 L{p.W} {p.H} L0 {p.H} Z\"/></g>\n"))) +
+        "</svg>\n";
+
+    private static (double Left, double Top, double Right, double Bottom) PlacedBounds(XElement path)
+    {
+        var move = Regex.Matches((string?)path.Parent!.Attribute("transform") ?? "", @"-?\d+(\.\d+)?").Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture)).ToList();
+        var d = Regex.Matches((string)path.Attribute("d")!, @"-?\d+(\.\d+)?").Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture)).ToList();
+        var xs = d.Where((_, i) => i % 2 == 0).Select(x => x + move[0]).ToList();
+        var ys = d.Where((_, i) => i % 2 == 1).Select(y => y + move[1]).ToList();
+        return (xs.Min(), ys.Min(), xs.Max(), ys.Max());
+    }
+
+    /// <summary>Points the documents folder (where the DeepNest files go) at a test folder, on Linux.</summary>
+    private sealed class DocumentsIn : IDisposable
+    {
+        private readonly string? _previous = Environment.GetEnvironmentVariable("XDG_DOCUMENTS_DIR");
+
+        public DocumentsIn(string folder) => Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", folder);
+
+        public void Dispose() => Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", _previous);
+    }
+}
