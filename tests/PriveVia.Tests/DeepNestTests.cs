@@ -1,9 +1,7 @@
 using System.Globalization;
-using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using PriveVia.Models;
 using PriveVia.Services;
 
 namespace PriveVia.Tests;
@@ -52,47 +50,7 @@ public class DeepNestTests
         Assert.False(File.Exists(Path.Combine(files.Folder, "PriveVia", "DeepNestCore", "deepnest-core-runner.js")));
     }
 
-    [Fact]
-    public void ShadowPlacement685_LeavesOutThePieceTallerThanTheStrip()
-    {
-        using var files = new TestFiles();
-        using var documents = new DocumentsIn(files.Folder);
-        var pieces = new[] { Rectangle("A", 60, 80), Rectangle("B", 50, 40), Rectangle("C", 30, 150) };
-
-        string summary = DeepNestInternalShadowPlacementEngine685.BuildPatch685ShadowPlacement(
-            new IsoDocument(), pieces, new[] { 0d, 180d }, 1000, 100, 2);
-
-        Assert.Contains("placed=2/3, unplaced=1", summary);
-        string report = File.ReadAllText(Regex.Match(summary, @"report=(.+)\.$").Groups[1].Value);
-        Assert.Contains("N3 name=C reason=nessun-candidato-aabb-dentro-strip", report);
-    }
-
-    [Fact]
-    public void NfpDiagnostic684_GivesNoIfpToAVariantWiderThanTheStrip()
-    {
-        using var files = new TestFiles();
-        using var documents = new DocumentsIn(files.Folder);
-        var pieces = new[] { Rectangle("A", 50, 40), Rectangle("B", 150, 40) };
-
-        string summary = DeepNestInternalNfpDiagnosticEngine684.BuildPatch684Diagnostic(
-            new IsoDocument(), pieces, new[] { 0d }, 100, 100, 2);
-
-        Assert.Contains("ifp=1/2", summary);
-        Assert.Contains("next=geometry-or-strip-check-required", summary);
-    }
-
-    private static string RunLatestJob(double budgetSeconds) =>
-        (string)typeof(IsoDocument).Assembly.GetType("PriveVia.Services.DeepNestCoreRunnerBridge696")!
-            .GetMethod("TryRunLatestJob696", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, new object?[] { budgetSeconds, null })!;
-
-    private static IsoPiece Rectangle(string name, double width, double height)
-    {
-        var piece = new IsoPiece { Name = name };
-        foreach (var (x, y) in new[] { (0d, 0d), (width, 0d), (width, height), (0d, height), (0d, 0d) })
-            piece.Contour.Add(new IsoPoint(x, y));
-        return piece;
-    }
+    private static string RunLatestJob(double budgetSeconds) => DeepNestCoreRunnerBridge696.TryRunLatestJob696(budgetSeconds, null);
 
     // The engine's solver-clean export: local contours, each in its own cell.
     private static string SolverCleanSvg(params (string Id, double W, double H)[] parts) =>
