@@ -98,6 +98,7 @@ public sealed class ExperimentalKernelPlacement
     public double OffsetX { get; init; }
     public double OffsetY { get; init; }
     public double RotationDeg { get; init; }
+    internal PolygonNesting.PreparedPolygon? Polygon { get; init; }
 }
 
 public sealed class ExperimentalNestingResult

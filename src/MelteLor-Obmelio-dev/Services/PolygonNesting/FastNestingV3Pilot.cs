@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows;
 using PriveVia.Models;
 using PriveVia.Services;
@@ -11,9 +10,6 @@ namespace PriveVia.Services.PolygonNesting
 {
     internal static partial class FastNestingV3Pilot
     {
-        private const double CoordinateQuantumMm = 0.1;
-        private const double Epsilon = 1e-6;
-
         private static List<PieceGroup> BuildMutatedOrder(IReadOnlyList<PieceGroup> groups, int baseKind, int mutation, int randomSeed)
         {
             var order = (baseKind switch

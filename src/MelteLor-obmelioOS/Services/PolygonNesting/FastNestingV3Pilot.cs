@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
-using PriveVia.Models;
 
 namespace PriveVia.Services.PolygonNesting;
 
@@ -69,6 +68,11 @@ internal static partial class FastNestingV3Pilot
             var groupByPiece = groups.ToDictionary(g => g.Piece);
             var cache = new Dictionary<string, NfpLiteCacheEntry>(StringComparer.Ordinal);
             var hidden = new Summary();
+            var closure = new xl { groupByPiece = groupByPiece, baseline = baseline, sourceKnownHardValid = sourceKnownHardValid };
+            var locals = new xk { externalStop = externalStop, areaHeight = areaHeight, gapMm = gapMm, boundsProvider = boundsProvider, summary = summary };
+            bool IsComplete(AdaptiveBeamState s) => closure.ihd(s);
+            AdaptiveBeamState TryNfpLiteReverseChildStateRepair(AdaptiveBeamState start) => closure.ihb(start, ref locals);
+            void RollbackToFixedOrder(string reason) => closure.ihc(reason, ref locals);
             var currentBeam = new List<AdaptiveBeamState>
             {
                 new()
@@ -149,8 +153,8 @@ internal static partial class FastNestingV3Pilot
                             state,
                             option,
                             option.Backbone,
-                            usedNfpLite: false,
-                            usedFallback: false);
+                            fromNfp: false,
+                            fromFallback: false);
                         if (nextSeen.Add(backboneChild.PathSignature))
                         {
                             nextStates.Add(backboneChild);
@@ -197,8 +201,8 @@ internal static partial class FastNestingV3Pilot
                                     state,
                                     option,
                                     nfpProbe,
-                                    usedNfpLite: true,
-                                    usedFallback: false);
+                                    fromNfp: true,
+                                    fromFallback: false);
                                 if (nextSeen.Add(nfpChild.PathSignature))
                                 {
                                     nextStates.Add(nfpChild);
@@ -262,21 +266,7 @@ internal static partial class FastNestingV3Pilot
                 var repairedCandidates = new List<AdaptiveBeamState>(currentBeam.Count);
                 foreach (var beamCandidate in currentBeam.OrderBy(s => s, AdaptiveBeamStateComparer.Instance))
                 {
-                    var repaired = TryNfpLiteReverseChildStateRepair(
-                        baseline,
-                        beamCandidate,
-                        groupByPiece,
-                        cache,
-                        hidden,
-                        areaHeight,
-                        gapMm,
-                        boundsProvider,
-                        kernelValidator,
-                        totalSw,
-                        geometryDeadlineMs,
-                        maximumAnchorsPerState,
-                        maximumKernelChecks,
-                        ref summary);
+                    var repaired = TryNfpLiteReverseChildStateRepair(beamCandidate);
                     if (repaired != null &&
                         repaired.Remaining.Count == 0 &&
                         repaired.Placed.Count == baseline.Count)
@@ -314,7 +304,7 @@ internal static partial class FastNestingV3Pilot
 
                 // A materialized partial best prefix is not a production candidate; the validated
                 // fixed-order seed stands.
-                RollbackToFixedOrder(baseline, kernelValidator, summary, "fallback al candidato fixed-order hard-valid");
+                RollbackToFixedOrder("fallback al candidato fixed-order hard-valid");
                 return;
             }
 
@@ -337,9 +327,6 @@ internal static partial class FastNestingV3Pilot
             if (timedOutDuringValidation || !hardValid)
             {
                 RollbackToFixedOrder(
-                    baseline,
-                    kernelValidator,
-                    summary,
                     timedOutDuringValidation
                         ? "validazione adaptive fuori budget; mantenuto fixed-order hard-valid"
                         : "validazione adaptive fallita; mantenuto fixed-order hard-valid");

@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 using PriveVia.Models;
 
 namespace PriveVia.Services.PolygonNesting;
@@ -166,7 +165,7 @@ internal static partial class FastNestingV3Pilot
         {
             foreach (var item in items.Take(Math.Max(0, count)))
             {
-                if (seen.Add(item.Piece))
+                if (seen.Add(item.Placement.Piece))
                     result.Add(item);
             }
         }
@@ -316,7 +315,8 @@ internal static partial class FastNestingV3Pilot
             Piece = source.Piece,
             OffsetX = source.OffsetX + dx,
             OffsetY = source.OffsetY + dy,
-            RotationDeg = source.RotationDeg
+            RotationDeg = source.RotationDeg,
+            Polygon = source.Polygon
         };
 
     internal sealed class PolicyStats

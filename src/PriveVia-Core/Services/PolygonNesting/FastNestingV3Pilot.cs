@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using PriveVia.Models;
-using PriveVia.Services.Flatten;
-using PriveVia.Services.IsoParse;
 
 namespace PriveVia.Services.PolygonNesting
 {

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using PriveVia.Models;
 
 namespace PriveVia.Services.PolygonNesting;
@@ -205,7 +204,7 @@ internal static partial class FastNestingV3Pilot
 
     private static void UpdateEliteArchive(List<EliteGenome> archive, IReadOnlyList<PieceGroup> order, CandidateSolution decoded, int maximumArchiveSize)
     {
-        var signature = string.Join(">", order.Select(g => g.Display));
+        var signature = string.Join(">", order.Select(g => g.Piece.Name ?? "-"));
         var genome = new EliteGenome
         {
             SeedName = decoded.SeedName,

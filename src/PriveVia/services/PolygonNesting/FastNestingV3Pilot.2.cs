@@ -34,7 +34,7 @@ internal static partial class FastNestingV3Pilot
         };
     }
 
-    private static (double AverageRightMm, double RightSpreadMm) ComputeShadowBeamSkyline(IReadOnlyList<FastNestingV3Pilot.RectPlacement> placed)
+    private static (double Envelope, double BottleneckDrop) ComputeShadowBeamSkyline(IReadOnlyList<FastNestingV3Pilot.RectPlacement> placed)
     {
         if (placed.Count == 0)
             return (0, 0);

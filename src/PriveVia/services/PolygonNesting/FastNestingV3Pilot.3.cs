@@ -128,7 +128,8 @@ internal static partial class FastNestingV3Pilot
             Piece = group.Piece,
             OffsetX = offsetX,
             OffsetY = offsetY,
-            RotationDeg = variant.Polygon.RotationDeg
+            RotationDeg = variant.Polygon.RotationDeg,
+            Polygon = variant.Polygon
         };
         var key =
             $"{System.Math.Round(bounds.Left / CoordinateQuantumMm)}:" +

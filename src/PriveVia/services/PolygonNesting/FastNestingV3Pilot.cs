@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using PriveVia.Services.Svg;
 using MColor = System.Windows.Media.Color;
 using WinPoint = System.Windows.Point;
 using WinRect = System.Windows.Rect;
@@ -50,7 +49,7 @@ internal static partial class FastNestingV3Pilot
                 500,
                 maximumMilliseconds - Math.Min(1700, maximumMilliseconds * 0.28));
             var baseline = summary.BestHardValidPlacements
-                .Select(p => ClonePlacement(p, xOffset: 0, yOffset: 0))
+                .Select(p => ClonePlacement(p, 0, 0))
                 .ToList();
             summary.NfpLiteBeamLengthBaselineMm = ComputePlacementEnvelopeMm(baseline, boundsProvider);
             summary.NfpLiteBeamLengthGreedyMm = summary.NfpLiteShadowLengthAfterMm;
@@ -111,7 +110,7 @@ internal static partial class FastNestingV3Pilot
                     CandidateProbe? backboneProbe;
                     if (state.IsPureBackbone)
                     {
-                        var elitePlacement = ClonePlacement(elite, xOffset: 0, yOffset: 0);
+                        var elitePlacement = ClonePlacement(elite, 0, 0);
                         var eliteBounds = boundsProvider(elitePlacement);
                         backboneProbe = IsShadowBoundsInside(eliteBounds, areaHeight)
                             ? CreateShadowProbe(
@@ -139,7 +138,7 @@ internal static partial class FastNestingV3Pilot
 
                     if (backboneProbe is not null)
                     {
-                        var child = CreateShadowBeamChild(state, backboneProbe, variant, useNfp: false);
+                        var child = CreateShadowBeamChild(state, backboneProbe, variant, fromNfp: false);
                         if (childSignatures.Add(child.PathSignature))
                         {
                             children.Add(child);
@@ -169,7 +168,7 @@ internal static partial class FastNestingV3Pilot
 
                             foreach (var nfpProbe in nfpProbes)
                             {
-                                var nfpChild = CreateShadowBeamChild(state, nfpProbe, variant, useNfp: true);
+                                var nfpChild = CreateShadowBeamChild(state, nfpProbe, variant, fromNfp: true);
                                 if (childSignatures.Add(nfpChild.PathSignature))
                                 {
                                     children.Add(nfpChild);
@@ -249,7 +248,7 @@ internal static partial class FastNestingV3Pilot
             summary.NfpLiteBeamBestNfpSelections = bestFinal.NfpSelections;
 
             var candidate = bestFinal.Placed
-                .Select(p => ClonePlacement(p.Placement, xOffset: 0, yOffset: 0))
+                .Select(p => ClonePlacement(p.Placement, 0, 0))
                 .ToList();
             var hardValid = HardValidatePlacements(
                 candidate,

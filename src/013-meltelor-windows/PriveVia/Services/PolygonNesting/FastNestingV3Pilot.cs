@@ -1,20 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Shapes;
-using System.Windows.Threading;
 
 namespace PriveVia.Services.PolygonNesting
 {
@@ -300,7 +289,7 @@ namespace PriveVia.Services.PolygonNesting
             }
 
             var lengthBest = solutions
-                .Where(s => s.RequiredPlaced)
+                .Where(s => s.Policy == PlacementPolicy.Length && string.Equals(s.SeedName, preferredSeed, StringComparison.Ordinal))
                 .OrderBy(s => s.LengthMm)
                 .ThenBy(s => s.SecondaryScore)
                 .FirstOrDefault();

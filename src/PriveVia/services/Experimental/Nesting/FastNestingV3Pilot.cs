@@ -56,6 +56,10 @@ internal static partial class FastNestingV3Pilot
 
     private sealed partial class xl
     {
+        public Dictionary<IsoPiece, PieceGroup> groupByPiece = null!;
+        public List<ExperimentalKernelPlacement> baseline = null!;
+        public bool sourceKnownHardValid;
+
         internal AdaptiveBeamState ihb(AdaptiveBeamState start, ref xk a)
         {
             var state = start;

@@ -2,7 +2,6 @@ namespace PriveVia.Services.PolygonNesting
 {
     using System.Windows;
     using PriveVia.Models;
-    using Clipper2Lib;
 
     internal static partial class FastNestingV3Pilot
     {
