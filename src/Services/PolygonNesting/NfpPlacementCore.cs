@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
-using PriveVia.Algorithms;
 using PriveVia.Core;
 using PriveVia.Models;
 

@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using PriveVia.Models;
-using PolygonNestingEngine.Algorithms;
-using ProductionNestEngine = PolygonNestingEngine.Algorithms.ProductionNestEngine;
-using PolygonPieceVariant = PolygonNestingEngine.Algorithms.ProductionNestEngine.PolygonPieceVariant;
 namespace PriveVia.Services.PolygonNesting;
 
 internal sealed class NfpPairPrototypeResult

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.Json.Serialization;
 using PriveVia.Models;
-using PriveVia.Services.Geometry;
 
 namespace PriveVia.Services.PolygonNesting;
 

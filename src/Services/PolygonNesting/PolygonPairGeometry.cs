@@ -149,7 +149,7 @@ internal static class PolygonPairGeometry
     {
         for (var i = 0; i + 1 < source.Count; i++)
         {
-            if (PolygonPreprocessor.PointInPolygon(source[i], target, boundaryCountsAsInside: false))
+            if (PolygonPreprocessor.PointInPolygon(source[i], target, includeBoundary: false))
             {
                 return true;
             }

@@ -41,7 +41,7 @@ internal static class PolygonPlacementValidator
             }
             var contours = variant.CollisionContours
                 .Select(c => PolygonPreprocessor.Translate(c, piece.OffsetX, piece.OffsetY))
-                .ToList();
+                .ToList<IReadOnlyList<Point>>();
             var bounds = ComputeUnionBounds(contours);
             items.Add((piece, contours, bounds));
             if (bounds.IsEmpty)
@@ -158,7 +158,7 @@ internal static class PolygonPlacementValidator
     {
         for (var i = 0; i + 1 < source.Count; i++)
         {
-            if (PolygonPreprocessor.PointInPolygon(source[i], target, boundaryCountsAsInside: false))
+            if (PolygonPreprocessor.PointInPolygon(source[i], target, includeBoundary: false))
             {
                 return true;
             }

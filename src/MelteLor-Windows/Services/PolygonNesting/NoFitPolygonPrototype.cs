@@ -185,7 +185,7 @@ internal static class NoFitPolygonPrototype
             result.OrderedBoundaryClockwise = SignedArea(ring) < 0;
             result.OrderedBoundarySelfIntersections = CountSelfIntersections(ring);
             result.ForbiddenAnchorInsideOrderedBoundary = ring.Count >= 4 &&
-                PolygonPreprocessor.PointInPolygon(center, ring, strict: true);
+                PolygonPreprocessor.PointInPolygon(center, ring, includeBoundary: false);
             result.OrderedBoundarySeparatedChords = CountSeparatedChords(a, b, ring);
             result.OrderedBoundaryAngularCoverageDeg = ComputeAngularCoverage(ring, center);
 
@@ -195,7 +195,7 @@ internal static class NoFitPolygonPrototype
             result.TracedBoundaryArea = Math.Abs(SignedArea(traced));
             result.TracedBoundarySelfIntersections = CountSelfIntersections(traced);
             result.ForbiddenAnchorInsideTracedBoundary = traced.Count >= 4 &&
-                PolygonPreprocessor.PointInPolygon(center, traced, strict: true);
+                PolygonPreprocessor.PointInPolygon(center, traced, includeBoundary: false);
             result.TracedBoundarySeparatedChords = CountSeparatedChords(a, b, traced);
             result.TracedBoundaryInsertedContacts = inserted;
 
@@ -206,7 +206,7 @@ internal static class NoFitPolygonPrototype
             result.GraphBoundaryArea = Math.Abs(SignedArea(graphTraced));
             result.GraphBoundarySelfIntersections = CountSelfIntersections(graphTraced);
             result.ForbiddenAnchorInsideGraphBoundary = graphTraced.Count >= 4 &&
-                PolygonPreprocessor.PointInPolygon(center, graphTraced, strict: true);
+                PolygonPreprocessor.PointInPolygon(center, graphTraced, includeBoundary: false);
             result.GraphBoundarySeparatedChords = CountSeparatedChords(a, b, graphTraced);
             result.GraphBoundaryInsertedContacts = graphInserted;
             result.GraphBoundaryRepairedChords = repairedChords;
@@ -231,7 +231,7 @@ internal static class NoFitPolygonPrototype
                 result.GraphBoundaryArea = Math.Abs(SignedArea(denseGraph));
                 result.GraphBoundarySelfIntersections = CountSelfIntersections(denseGraph);
                 result.ForbiddenAnchorInsideGraphBoundary = denseGraph.Count >= 4 &&
-                    PolygonPreprocessor.PointInPolygon(center, denseGraph, strict: true);
+                    PolygonPreprocessor.PointInPolygon(center, denseGraph, includeBoundary: false);
                 result.GraphBoundarySeparatedChords = CountSeparatedChords(a, b, denseGraph);
                 result.GraphBoundaryInsertedContacts = denseInserted;
                 result.GraphBoundaryRepairedChords = denseRepairs;
@@ -613,7 +613,7 @@ internal static class NoFitPolygonPrototype
         {
             var midpoint = new Point(from.X + (to.X - from.X) * t, from.Y + (to.Y - from.Y) * t);
             var translated = PolygonPreprocessor.Translate(b.OuterContour, midpoint.X, midpoint.Y);
-            if (PolygonPairGeometry.Classify(a.OuterContour, translated) == PolygonPairRelation.SeparateSpace)
+            if (PolygonPairGeometry.Classify(a.OuterContour, translated) == PolygonPairRelation.Separated)
             {
                 return true;
             }
@@ -714,7 +714,7 @@ internal static class NoFitPolygonPrototype
         {
             var midpoint = new Point((ring[i].X + ring[i + 1].X) * 0.5, (ring[i].Y + ring[i + 1].Y) * 0.5);
             var translated = PolygonPreprocessor.Translate(b.OuterContour, midpoint.X, midpoint.Y);
-            if (PolygonPairGeometry.Classify(a.OuterContour, translated) == PolygonPairRelation.SeparateSpace)
+            if (PolygonPairGeometry.Classify(a.OuterContour, translated) == PolygonPairRelation.Separated)
             {
                 count++;
             }

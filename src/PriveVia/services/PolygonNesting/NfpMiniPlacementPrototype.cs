@@ -115,7 +115,7 @@ internal static class NfpMiniPlacementPrototype
         // pool: each piece can try all its unplaced variants, and the winner is
         // chosen by the best feasible insertion score. This is still a bounded
         // prototype, but it removes the brittleness of the fixed sorted order.
-        var variantsForPiece = validVariantGroups.ToDictionary(g => g.Piece, g => g.Variants);
+        var variantsForPiece = validVariantGroups.ToDictionary(g => g.Piece, g => (IReadOnlyList<PreparedPolygon>)g.Variants);
         var pool = validVariantGroups.ToList();
         List<string> dynamicSelectionNames = new();
 

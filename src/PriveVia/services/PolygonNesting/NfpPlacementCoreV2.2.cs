@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Collections.Concurrent;
 using PriveVia.Models;
-using PriveVia.Services.Nesting;
 
 namespace PriveVia.Services.PolygonNesting;
 
