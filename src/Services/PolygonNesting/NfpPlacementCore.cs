@@ -149,8 +149,8 @@ internal static partial class NfpPlacementCoreV2
                 PreparedPolygon? frontierPrepared = run.PreparedProvider(frontierRef.Placement);
                 if (frontierPrepared != null)
                 {
-                    IReadOnlyList<Point> a = GetReferenceContour(frontierPrepared.OuterContour, 3);
-                    IReadOnlyList<Point> c = GetReferenceContour(variant.OuterContour, 3);
+                    IReadOnlyList<Point> a = Downsample(frontierPrepared.OuterContour, 3);
+                    IReadOnlyList<Point> c = Downsample(variant.OuterContour, 3);
                     foreach (Point pa in a)
                     {
                         Point fixedPoint = new Point(pa.X + frontierRef.Placement.OffsetX, pa.Y + frontierRef.Placement.OffsetY);
@@ -208,7 +208,7 @@ internal static partial class NfpPlacementCoreV2
     }
 
     private static double GetGroupMaxContourArea(IReadOnlyList<PreparedPolygon> variants)
-        => variants.Max(v => ComputeContourArea(v.OuterContour));
+        => variants.Max(v => Math.Abs(PolygonPreprocessor.SignedArea(v.OuterContour)));
 
     private static string BuildValidationCacheKey(
         ExperimentalKernelPlacement placement,

@@ -9,7 +9,7 @@ namespace PriveVia.Services.PolygonNesting;
 
 internal static partial class NfpPlacementCoreV2
 {
-    private sealed partial class NfpClusterReflowEvaluation
+    private sealed partial class ControlledPlacementContext
     {
         internal bool WithinClusterBudget(ref ClusterReflowState state)
         {
@@ -62,7 +62,7 @@ internal static partial class NfpPlacementCoreV2
 
             bool IsInvalid(ExperimentalKernelPlacement placement, Rect bounds, ref ClusterReflowState s)
             {
-                var key = DirectionalExactKey(placement, bounds);
+                var key = BoundsKey(placement, bounds);
                 if (exactValidityCache.TryGetValue(key, out var cachedValid))
                 {
                     summary.ClusterDuplicateChecksSkipped++;
@@ -110,7 +110,7 @@ internal static partial class NfpPlacementCoreV2
                 }
 
                 var neighbourCount = selectedPlacements.Count;
-                var globalKey = ClusterGlobalExactKey(placement, bounds, selectedPlacements);
+                var globalKey = BuildPlacementCacheKey(placement, bounds, selectedPlacements);
                 if (s.clusterGlobalExactCache.TryGetValue(globalKey, out var globalValid))
                 {
                     summary.ClusterGlobalExactCacheHits++;

@@ -8,7 +8,7 @@ namespace PriveVia.Services.PolygonNesting;
 
 internal static partial class NfpPlacementCoreV2
 {
-    private sealed partial class ReflowContext
+    private sealed partial class ControlledPlacementScope
     {
         internal List<(ExperimentalKernelPlacement Placement, Rect Bounds)> CollectShiftCandidates(
             ExperimentalKernelPlacement original,
@@ -22,11 +22,11 @@ internal static partial class NfpPlacementCoreV2
             var seen = new HashSet<(long, long, long)>();
             var placedBounds = result.Placements.Select(boundsProvider).Where(b => !b.IsEmpty).ToList();
 
-            foreach (var rotation in EnumerateRotations(original.Piece, original.RotationDeg))
+            foreach (var rotation in GetRotationCandidates(original.Piece, original.RotationDeg))
             {
                 if (frontierPairReflowTests >= 1440 || frontierPairReflowTests - startTests >= localTestLimit)
                     break;
-                if (ShouldStop())
+                if (CheckTailDeadline())
                     break;
 
                 var zeroBounds = boundsProvider(new ExperimentalKernelPlacement
@@ -77,7 +77,7 @@ internal static partial class NfpPlacementCoreV2
                 {
                     if (frontierPairReflowTests >= 1440 || frontierPairReflowTests - startTests >= localTestLimit)
                         break;
-                    if (ShouldStop())
+                    if (CheckTailDeadline())
                         break;
 
                     var bottom = top + zeroBounds.Height;
@@ -110,7 +110,7 @@ internal static partial class NfpPlacementCoreV2
                     {
                         if (frontierPairReflowTests >= 1440 || frontierPairReflowTests - startTests >= localTestLimit)
                             break;
-                        if (ShouldStop())
+                        if (CheckTailDeadline())
                             break;
 
                         var left = xKey / 10d;

@@ -26,7 +26,6 @@ internal static partial class NfpPlacementCoreV2
     {
         var overall = Stopwatch.StartNew();
         var basePlacementWatch = Stopwatch.StartNew();
-        long cacheBuildElapsedMs = 0;
         long expansionElapsedMs = 0;
         searchOptions ??= NfpCoreV2SearchOptions.Default;
         var startupOrderOverride = forcedInitialSeedName?.Trim() ?? string.Empty;
@@ -86,7 +85,7 @@ internal static partial class NfpPlacementCoreV2
         // i pezzi entrano per area decrescente.
         var groups = variants.Where(v => v.IsValid)
             .GroupBy(v => v.Piece)
-            .Select(g => new
+            .Select(g => new NfpPieceVariantGroup
             {
                 Piece = g.Key,
                 Area = g.Max(v => Math.Abs(v.SignedArea)),
@@ -142,24 +141,51 @@ internal static partial class NfpPlacementCoreV2
         summary.NfpSampleCacheVariants = variantSamples.Count;
 
         var placedVariants = new List<PreparedPolygon>();
-        var pending = Enumerable.Range(0, groups.Count).ToList();
         var effectiveOrder = new List<string>();
         var attemptOrder = new List<string>();
         var constraintSelected = new List<string>();
         var poseCounts = new List<string>();
         var choiceStack = new Stack<CoreV2ChoiceFrame>();
         var basePieceProfile = new Dictionary<string, (long Ms, int Calls, int Fast, int Checks, int Misses, int Options)>();
-        var baseCandidateGenerationElapsedMs = 0L;
-        var baseCandidateEvaluationElapsedMs = 0L;
-        var baseKernelValidationElapsedMs = 0L;
         var cacheBuildProfile = new Dictionary<string, (long Ms, int Calls, int Contacts, int Vertices)>();
-        var baseKernelOriginalPlacementRefs = 0;
-        var baseKernelFilteredPlacementRefs = 0;
-        var baseKernelNoNeighbourSkips = 0;
-        var baseKernelNeighbourBufferReuses = 0;
-        var baseTouchOriginalRefs = 0;
-        var baseTouchFilteredRefs = 0;
         var baseGlobalExactCache = new Dictionary<string, bool>(StringComparer.Ordinal);
+        // Stato condiviso con le funzioni di posa, espansione, backtracking e cluster:
+        // pending e i contatori restano variabili del metodo, ma vivono nel contesto.
+        var context = new ControlledPlacementContext
+        {
+            summary = summary,
+            groups = groups,
+            searchOptions = searchOptions,
+            areaWidth = areaWidth,
+            areaHeight = areaHeight,
+            shouldStop = shouldStop,
+            kernelValidator = kernelValidator,
+            boundsProvider = boundsProvider,
+            cache = cache,
+            variantSamples = variantSamples,
+            cacheBuildProfile = cacheBuildProfile,
+            placedVariants = placedVariants,
+            pending = Enumerable.Range(0, groups.Count).ToList(),
+            effectiveOrder = effectiveOrder,
+            attemptOrder = attemptOrder,
+            choiceStack = choiceStack,
+            basePieceProfile = basePieceProfile,
+            baseGlobalExactCache = baseGlobalExactCache,
+            maximumRollbacks = maximumRollbacks,
+            maximumBacktrackDepth = maximumBacktrackDepth,
+            forcedAnchorName = forcedAnchorName
+        };
+        ref var pending = ref context.pending;
+        ref var cacheBuildElapsedMs = ref context.cacheBuildElapsedMs;
+        ref var baseCandidateGenerationElapsedMs = ref context.baseCandidateGenerationElapsedMs;
+        ref var baseCandidateEvaluationElapsedMs = ref context.baseCandidateEvaluationElapsedMs;
+        ref var baseKernelValidationElapsedMs = ref context.baseKernelValidationElapsedMs;
+        ref var baseKernelOriginalPlacementRefs = ref context.baseKernelOriginalPlacementRefs;
+        ref var baseKernelFilteredPlacementRefs = ref context.baseKernelFilteredPlacementRefs;
+        ref var baseKernelNoNeighbourSkips = ref context.baseKernelNoNeighbourSkips;
+        ref var baseKernelNeighbourBufferReuses = ref context.baseKernelNeighbourBufferReuses;
+        ref var baseTouchOriginalRefs = ref context.baseTouchOriginalRefs;
+        ref var baseTouchFilteredRefs = ref context.baseTouchFilteredRefs;
         List<int>? structuralOrder = null;
         Dictionary<int, int>? structuralOrderRank = null;
         if (!string.IsNullOrWhiteSpace(structuralOrderName))
@@ -212,18 +238,18 @@ internal static partial class NfpPlacementCoreV2
                 {
                     "AREA" => Enumerable.Range(0, groups.Count).OrderByDescending(i => groups[i].Area),
                     "WIDTH" => Enumerable.Range(0, groups.Count)
-                        .OrderByDescending(i => groups[i].Piece.OffsetBounds.Width)
-                        .ThenByDescending(i => groups[i].Piece.OffsetBounds.Height),
+                        .OrderByDescending(i => groups[i].Piece.Bounds.Width)
+                        .ThenByDescending(i => groups[i].Piece.Bounds.Height),
                     "HEIGHT" => Enumerable.Range(0, groups.Count)
-                        .OrderByDescending(i => groups[i].Piece.OffsetBounds.Height)
-                        .ThenByDescending(i => groups[i].Piece.OffsetBounds.Width),
+                        .OrderByDescending(i => groups[i].Piece.Bounds.Height)
+                        .ThenByDescending(i => groups[i].Piece.Bounds.Width),
                     "PERIMETER" => Enumerable.Range(0, groups.Count)
-                        .OrderByDescending(i => groups[i].Piece.OuterPerimeter)
+                        .OrderByDescending(i => PolylineLength(groups[i].Variants[0].OuterContour))
                         .ThenByDescending(i => groups[i].Area),
                     "MIXED" => Enumerable.Range(0, groups.Count)
                         .OrderByDescending(i => groups[i].Area * (double)groups[i].Variants.Count)
                         .ThenBy(i => groups[i].Piece.Name, StringComparer.OrdinalIgnoreCase),
-                    "ALTERNATE" => AlternateStructuralPermutation(),
+                    "ALTERNATE" => context.BuildAlternatingOrder(),
                     _ => Enumerable.Empty<int>()
                 };
             }
@@ -231,7 +257,7 @@ internal static partial class NfpPlacementCoreV2
             structuralOrder = orderEnumerable.ToList();
             if (structuralOrder.Count == groups.Count)
             {
-                ApplyOrderDirectives(structuralOrder, orderDirectives);
+                ApplyMutation(structuralOrder, orderDirectives);
                 structuralOrderRank = structuralOrder
                     .Select((groupIndex, rank) => (groupIndex, rank))
                     .ToDictionary(x => x.groupIndex, x => x.rank);
@@ -239,7 +265,7 @@ internal static partial class NfpPlacementCoreV2
                     ? structuralOrderName
                     : structuralOrderName + "|" + orderDirectives;
                 summary.StructuralOrderTrace = string.Join(">", structuralOrder.Select(i =>
-                    $"{groups[i].Piece.Name}:a={groups[i].Area:0.#};w={groups[i].Piece.OffsetBounds.Width:0.#};h={groups[i].Piece.OffsetBounds.Height:0.#};p={groups[i].Piece.OuterPerimeter:0.#};n={groups[i].Variants.Count}"));
+                    $"{groups[i].Piece.Name}:a={groups[i].Area:0.#};w={groups[i].Piece.Bounds.Width:0.#};h={groups[i].Piece.Bounds.Height:0.#};p={PolylineLength(groups[i].Variants[0].OuterContour):0.#};n={groups[i].Variants.Count}"));
                 if (orderKeepsFiniteSoftWindow)
                 {
                     summary.SoftOrderWindowSize = Math.Min(softOrderWindowSize, groups.Count);
@@ -253,6 +279,7 @@ internal static partial class NfpPlacementCoreV2
             }
         }
 
+        context.structuralOrderRank = structuralOrderRank;
         while (pending.Count > 0 && !summary.TimedOut)
         {
             summary.ConstraintScans++;
@@ -274,16 +301,16 @@ internal static partial class NfpPlacementCoreV2
                 summary.PoolPasses++;
                 var poolSize = Math.Max(4, searchOptions.LargeLayoutActivePoolSize);
                 evaluationPending = pending
-                    .OrderByDescending(IsoGroupDifficulty)
-                    .ThenBy(EstimatedInstances)
+                    .OrderByDescending(context.GetPlacementPriority)
+                    .ThenBy(context.EstimatedInstances)
                     .Take(poolSize)
                     .ToList();
             }
 
             foreach (var candidateIndex in evaluationPending)
             {
-                var poseLimit = NextAdaptivePoseLimit();
-                var poses = BuildFreePositionsWithConstraints(candidateIndex, poseLimit, false);
+                var poseLimit = ResolveBaselineBeamWidth(searchOptions, summary);
+                var poses = context.CollectPoseOptions(candidateIndex, poseLimit, false);
                 candidates.Add((candidateIndex, poses));
                 poseCounts.Add($"{groups[candidateIndex].Piece.Name}:{poses.Count}");
                 if (summary.TimedOut)
@@ -311,8 +338,8 @@ internal static partial class NfpPlacementCoreV2
                 summary.SoftOrderFallbackPiecesEvaluated += fallbackPending.Count;
                 foreach (var fallbackIndex in fallbackPending)
                 {
-                    var poseLimit = NextAdaptivePoseLimit();
-                    var poses = BuildFreePositionsWithConstraints(fallbackIndex, poseLimit, false);
+                    var poseLimit = ResolveBaselineBeamWidth(searchOptions, summary);
+                    var poses = context.CollectPoseOptions(fallbackIndex, poseLimit, false);
                     candidates.Add((fallbackIndex, poses));
                     poseCounts.Add($"{groups[fallbackIndex].Piece.Name}:{poses.Count}");
                     if (summary.TimedOut)
@@ -344,7 +371,7 @@ internal static partial class NfpPlacementCoreV2
                 int expansionGroupIndex = -1;
                 CoreV2PoseOption? expansionPose = null;
                 var allowExpansion = searchOptions.AllowExpansionRescue &&
-                                     TryExpand(
+                                     context.TryPlaceRightExpansion(
                                          out expansionGroupIndex,
                                          out expansionPose,
                                          allowExpansionForThisState);
@@ -417,7 +444,7 @@ internal static partial class NfpPlacementCoreV2
                     }
                 }
 
-                if (TryBacktrack())
+                if (context.TryBacktrack())
                 {
                     continue;
                 }
@@ -461,7 +488,7 @@ internal static partial class NfpPlacementCoreV2
             else if (summary.Placements.Count == 0)
             {
                 var ranked = playable
-                    .OrderByDescending(IsoGroupScarcity)
+                    .OrderByDescending(context.IsoGroupScarcity)
                     .ThenBy(item => item.Poses.Count)
                     .ThenBy(item => item.Poses[0].Score)
                     .ToList();
@@ -481,13 +508,13 @@ internal static partial class NfpPlacementCoreV2
 
                 summary.InitialFastChoice = groups[selected.GroupIndex].Piece.Name;
                 var allRanked = playable
-                    .OrderByDescending(IsoGroupScarcity)
+                    .OrderByDescending(context.IsoGroupScarcity)
                     .ThenBy(item => item.Poses.Count)
                     .ThenBy(item => item.Poses[0].Score)
                     .ToList();
                 summary.InitialDifficulty = string.Join("|",
                     allRanked.Select(item =>
-                        $"{groups[item.GroupIndex].Piece.Name}:poses={item.Poses.Count};scarcity={IsoGroupScarcity(item):0.000};inst={EstimatedInstances(item)};area={IsoGroupArea(item):0.#};w={IsoGroupWidth(item):0.#};h={IsoGroupHeight(item):0.#};score={item.Poses[0].Score:0.#}"));
+                        $"{groups[item.GroupIndex].Piece.Name}:poses={item.Poses.Count};scarcity={context.IsoGroupScarcity(item):0.000};inst={context.EstimatedInstances(item)};area={context.AreaKey(item.GroupIndex):0.#};w={context.WidthKey(item.GroupIndex):0.#};h={context.HeightKey(item.GroupIndex):0.#};score={item.Poses[0].Score:0.#}"));
 
                 var initialSeeds = allRanked.ToList();
                 var allSeeds = initialSeeds.Take(8).ToList();
@@ -496,7 +523,7 @@ internal static partial class NfpPlacementCoreV2
                 summary.MultiSeedCandidates = allSeeds.Count == 0
                     ? "-"
                     : string.Join("|", allSeeds.Select((item, rank) =>
-                        $"#{rank + 1}:{groups[item.GroupIndex].Piece.Name}:poses={item.Poses.Count};difficulty={IsoGroupDifficulty(item.GroupIndex):0.###};score={item.Poses[0].Score:0.#}"));
+                        $"#{rank + 1}:{groups[item.GroupIndex].Piece.Name}:poses={item.Poses.Count};difficulty={context.GetPlacementPriority(item.GroupIndex):0.###};score={item.Poses[0].Score:0.#}"));
                 summary.MultiSeedOrderedSeeds.Clear();
                 summary.MultiSeedOrderedSeeds.AddRange(initialSeeds
                     .Where(item => item.Poses.Count > 0)
@@ -505,16 +532,16 @@ internal static partial class NfpPlacementCoreV2
                     .Distinct(StringComparer.Ordinal));
                 if (allSeeds.Count > 1)
                 {
-                    var baselineDifficulty = Math.Max(1, IsoGroupDifficulty(selected.GroupIndex));
+                    var baselineDifficulty = Math.Max(1, context.GetPlacementPriority(selected.GroupIndex));
                     var bestInitialScore = Math.Max(1, selected.Poses[0].Score);
                     var realistic = allSeeds
                         .Select((item, index) => new
                         {
                             Item = item,
                             Rank = index + 1,
-                            Difficulty = IsoGroupDifficulty(item.GroupIndex),
+                            Difficulty = context.GetPlacementPriority(item.GroupIndex),
                             Best = item.Poses[0].Score,
-                            Ratio = IsoGroupDifficulty(item.GroupIndex) / baselineDifficulty
+                            Ratio = context.GetPlacementPriority(item.GroupIndex) / baselineDifficulty
                         })
                         .Where(x => x.Ratio <= 1.35 && x.Best < selected.Poses[0].Score)
                         .OrderBy(x => x.Best)
@@ -533,9 +560,9 @@ internal static partial class NfpPlacementCoreV2
                             {
                                 Item = item,
                                 Rank = index + 1,
-                                Difficulty = IsoGroupDifficulty(item.GroupIndex),
+                                Difficulty = context.GetPlacementPriority(item.GroupIndex),
                                 Best = item.Poses[0].Score,
-                                Ratio = IsoGroupDifficulty(item.GroupIndex) / baselineDifficulty
+                                Ratio = context.GetPlacementPriority(item.GroupIndex) / baselineDifficulty
                             })
                             .Where(x => x.Item.GroupIndex != realistic.Item.GroupIndex &&
                                         x.Ratio <= 1.35 && x.Best < selected.Poses[0].Score)
@@ -570,7 +597,7 @@ internal static partial class NfpPlacementCoreV2
                 // Conserva un ordinamento locale e un budget di poses ridotto sui layout grandi.
                 selected = playable
                     .OrderBy(item => item.Poses.Count)
-                    .ThenByDescending(IsoGroupArea)
+                    .ThenByDescending(item => context.AreaKey(item.GroupIndex))
                     .ThenBy(item => item.Poses[0].Score)
                     .First();
             }
@@ -587,7 +614,7 @@ internal static partial class NfpPlacementCoreV2
                 var lookaheadLimit = summary.LookaheadCheckLimit;
                 var lookaheadCandidates = playable
                     .OrderBy(item => item.Poses.Count)
-                    .ThenByDescending(IsoGroupScarcity)
+                    .ThenByDescending(context.IsoGroupScarcity)
                     .ThenBy(item => item.Poses[0].Score)
                     .Take(gap)
                     .ToList();
@@ -613,7 +640,7 @@ internal static partial class NfpPlacementCoreV2
                     var futureCandidates = candidates
                         .Where(other => other.GroupIndex != item.GroupIndex)
                         .OrderBy(other => other.Poses.Count == 0 ? int.MaxValue : other.Poses.Count)
-                        .ThenByDescending(IsoGroupScarcity)
+                        .ThenByDescending(context.IsoGroupScarcity)
                         .Take(beam)
                         .Select(other => other.GroupIndex)
                         .ToList();
@@ -627,7 +654,7 @@ internal static partial class NfpPlacementCoreV2
                             break;
                         }
 
-                        var futurePoses = BuildFreePositionsWithConstraints(
+                        var futurePoses = context.CollectPoseOptions(
                             futureGroup,
                             1,
                             true
@@ -672,7 +699,7 @@ internal static partial class NfpPlacementCoreV2
                         .OrderBy(r => r.Zero)
                         .ThenByDescending(r => r.Poses)
                         .ThenBy(r => r.Cand.Poses.Count)
-                        .ThenByDescending(r => IsoGroupScarcity(r.Cand))
+                        .ThenByDescending(r => context.IsoGroupScarcity(r.Cand))
                         .ThenBy(r => r.Score)
                         .First();
                     selected = best.Cand;
@@ -685,7 +712,7 @@ internal static partial class NfpPlacementCoreV2
                     summary.LookaheadTruncated = true;
                     selected = playable
                         .OrderBy(item => item.Poses.Count)
-                        .ThenByDescending(IsoGroupScarcity)
+                        .ThenByDescending(context.IsoGroupScarcity)
                         .ThenBy(item => item.Poses[0].Score)
                         .First();
                     summary.LookaheadSelected +=
@@ -696,7 +723,7 @@ internal static partial class NfpPlacementCoreV2
             {
                 selected = playable
                     .OrderBy(item => item.Poses.Count)
-                    .ThenByDescending(IsoGroupScarcity)
+                    .ThenByDescending(context.IsoGroupScarcity)
                     .ThenBy(item => item.Poses[0].Score)
                     .First();
             }
@@ -803,8 +830,8 @@ internal static partial class NfpPlacementCoreV2
                 // Prima prova a stringere verso sinistra i pezzi piu' a destra: una posa cambia
                 // solo se il kernel la convalida contro tutti gli altri pezzi.
                 foreach (var index in Enumerable.Range(0, summary.Placements.Count)
-                             .OrderByDescending(i => IsoBoundsRightWithoutPlacement(i))
-                             .ThenByDescending(i => IsoBoundsHeightWithoutPlacement(i))
+                             .OrderByDescending(i => context.PlacedRight(i))
+                             .ThenByDescending(i => context.PlacementEntry(i).Bounds.Height)
                              .ToList())
                 {
                     summary.PostCompactPieces++;
@@ -865,8 +892,8 @@ internal static partial class NfpPlacementCoreV2
                 // La scansione non usa una griglia densa: ogni quota verticale deriva dai
                 // margini dell'area o dai bordi di un pezzo gia' presente.
                 foreach (var index in Enumerable.Range(0, summary.Placements.Count)
-                             .OrderByDescending(i => IsoHeightWithoutPlacement(i))
-                             .ThenByDescending(i => IsoBoundsRightWithoutPlacement(i))
+                             .OrderByDescending(i => context.PlacementEntry(i).Bounds.Height)
+                             .ThenByDescending(i => context.PlacedRight(i))
                              .Take(12)
                              .ToList())
                 {
@@ -940,7 +967,7 @@ internal static partial class NfpPlacementCoreV2
                             continue;
                         }
 
-                        var laneKey = CreateIsoPlacementDuplicateKey(yAligned);
+                        var laneKey = PlacementKey(yAligned);
                         if (!testedLanePlacements.Add(laneKey))
                         {
                             summary.LaneReflowDuplicateChecksSkipped++;
@@ -970,7 +997,7 @@ internal static partial class NfpPlacementCoreV2
                                 {
                                     break;
                                 }
-                                var testLaneKey = CreateIsoPlacementDuplicateKey(test);
+                                var testLaneKey = PlacementKey(test);
                                 if (!testedLanePlacements.Add(testLaneKey))
                                 {
                                     summary.LaneReflowDuplicateChecksSkipped++;
@@ -1053,8 +1080,8 @@ internal static partial class NfpPlacementCoreV2
                 // Il piano di rotazione non segue l'ordine per indice: privilegia i pezzi
                 // piu' alti e piu' sporgenti a destra.
                 var rotationPlan = Enumerable.Range(0, summary.Placements.Count)
-                    .OrderByDescending(i => IsoHeightWithoutPlacement(i))
-                    .ThenByDescending(i => IsoBoundsRightWithoutPlacement(i))
+                    .OrderByDescending(i => context.PlacementEntry(i).Bounds.Height)
+                    .ThenByDescending(i => context.PlacedRight(i))
                     .Take(Math.Min(maximumRotationPieces, summary.Placements.Count))
                     .ToList();
                 foreach (var index in rotationPlan)
@@ -1168,7 +1195,7 @@ internal static partial class NfpPlacementCoreV2
                                         continue;
                                     }
 
-                                    var rotationKey = CreateIsoPlacementDuplicateKey(yAligned);
+                                    var rotationKey = PlacementKey(yAligned);
                                     if (!testedRotationPlacements.Add(rotationKey))
                                     {
                                         summary.RotationReflowDuplicateChecksSkipped++;
@@ -1198,7 +1225,7 @@ internal static partial class NfpPlacementCoreV2
                                             {
                                                 break;
                                             }
-                                            var testRotationKey = CreateIsoPlacementDuplicateKey(test);
+                                            var testRotationKey = PlacementKey(test);
                                             if (!testedRotationPlacements.Add(testRotationKey))
                                             {
                                                 summary.RotationReflowDuplicateChecksSkipped++;
@@ -1260,8 +1287,13 @@ internal static partial class NfpPlacementCoreV2
             summary.RotationReflowElapsedMs = rotationWatch.ElapsedMilliseconds;
 
             summary.ClusterReflowBeforeMm = EnvelopeLength(summary.Placements, boundsProvider);
-            var maximumClusterTests = Math.Max(0, searchOptions.ClusterMaximumTests);
-            var maximumClusterMilliseconds = Math.Max(0, searchOptions.ClusterMaximumMilliseconds);
+            // I limiti e i tempi del cluster vivono in ClusterReflowState, passato per riferimento alla ricerca.
+            var clusterState = new ClusterReflowState
+            {
+                maximumClusterTests = Math.Max(0, searchOptions.ClusterMaximumTests),
+                maximumClusterMilliseconds = Math.Max(0, searchOptions.ClusterMaximumMilliseconds)
+            };
+            ref var maximumClusterTests = ref clusterState.maximumClusterTests;
             var maximumClusterRounds = Math.Max(0, searchOptions.ClusterMaximumRounds);
             var initialMaximumSeeds = searchOptions.ClusterInitialMaximumSeeds;
             var initialMaximumPartnersPerSeed = searchOptions.ClusterInitialMaximumPartnersPerSeed;
@@ -1270,9 +1302,11 @@ internal static partial class NfpPlacementCoreV2
             var initialSecondStageBudget = searchOptions.ClusterInitialSecondStageBudget;
             var initialFirstBeam = searchOptions.ClusterInitialFirstBeam;
             var initialSecondBeam = searchOptions.ClusterInitialSecondBeam;
-            var activeMaximumRankedCandidates = searchOptions.ClusterInitialRankedCandidates;
-            var clusterSlideSteps = new[] { 10.0, 2.0, 0.5 };
-            var clusterStartedUtc = DateTime.UtcNow;
+            ref var activeMaximumRankedCandidates = ref clusterState.activeMaximumRankedCandidates;
+            activeMaximumRankedCandidates = searchOptions.ClusterInitialRankedCandidates;
+            clusterState.clusterSlideSteps = new[] { 10.0, 2.0, 0.5 };
+            ref var clusterStartedUtc = ref clusterState.clusterStartedUtc;
+            clusterStartedUtc = DateTime.UtcNow;
             var clusterBestEnvelope = summary.ClusterReflowBeforeMm;
             var clusterBestPlacements = summary.Placements
                 .Select(p => new ExperimentalKernelPlacement
@@ -1285,13 +1319,13 @@ internal static partial class NfpPlacementCoreV2
                 .ToList();
             var roundBridgeApplied = false;
             var roundTrace = new List<string>();
-            var clusterGenerationTicks = 0L;
-            var clusterRankingTicks = 0L;
-            var clusterKernelTicks = 0L;
-            var clusterGlobalExactCache = new Dictionary<string, bool>(StringComparer.Ordinal);
+            ref var clusterGenerationTicks = ref clusterState.clusterGenerationTicks;
+            ref var clusterRankingTicks = ref clusterState.clusterRankingTicks;
+            ref var clusterKernelTicks = ref clusterState.clusterKernelTicks;
+            clusterState.clusterGlobalExactCache = new Dictionary<string, bool>(StringComparer.Ordinal);
             for (var clusterRound = 0; clusterRound < maximumClusterRounds; clusterRound++)
             {
-                if (!TimeClusterBudget())
+                if (!context.WithinClusterBudget(ref clusterState))
                 {
                     break;
                 }
@@ -1345,8 +1379,8 @@ internal static partial class NfpPlacementCoreV2
                 // Le coppie di pezzi gia' provate nel round non vengono ripetute.
                 var testedClusterPieceNamePairs = new HashSet<string>(StringComparer.Ordinal);
                 var seedCandidates = Enumerable.Range(0, summary.Placements.Count)
-                    .OrderByDescending(i => IsoWidthWithoutPlacement(i))
-                    .ThenByDescending(i => IsoHeightWithoutPlacement(i))
+                    .OrderByDescending(i => context.PlacedWidth(i))
+                    .ThenByDescending(i => context.PlacementEntry(i).Bounds.Height)
                     .Take(Math.Min(initialMaximumSeeds, summary.Placements.Count))
                     .ToList();
                 summary.ClusterReflowSeeds += seedCandidates.Count;
@@ -1354,7 +1388,7 @@ internal static partial class NfpPlacementCoreV2
                 // la regione e' gia' congestionata e restano i vicini piu' prossimi.
                 foreach (var seedIndex in seedCandidates)
                 {
-                    if (!TimeClusterBudget())
+                    if (!context.WithinClusterBudget(ref clusterState))
                     {
                         break;
                     }
@@ -1373,7 +1407,7 @@ internal static partial class NfpPlacementCoreV2
                                  .Select(x => x.Index)
                                  .ToList())
                     {
-                        if (!TimeClusterBudget())
+                        if (!context.WithinClusterBudget(ref clusterState))
                         {
                             break;
                         }
@@ -1428,7 +1462,7 @@ internal static partial class NfpPlacementCoreV2
                             new[] { seedClusterPartner, seedClusterSeed }
                         })
                         {
-                            if (!TimeClusterBudget())
+                            if (!context.WithinClusterBudget(ref clusterState))
                             {
                                 break;
                             }
@@ -1448,13 +1482,13 @@ internal static partial class NfpPlacementCoreV2
                             // contro gli ostacoli aggiornati; conta solo un inviluppo migliore.
                             var firstPieceRotationSearchEnabled =
                                 searchOptions.ClusterStageFirstPieceRotation && clusterRound <= 1;
-                            var firstStageCandidates = BeamSearchClusterCombinations(
+                            var firstStageCandidates = context.FindReflowCandidates(
                                 pair[0], others, initialFirstBeam, initialFirstStageBudget,
-                                firstStageEnd, false, firstPieceRotationSearchEnabled, pairStartEnvelope);
+                                firstStageEnd, false, firstPieceRotationSearchEnabled, pairStartEnvelope, ref clusterState);
                             summary.ClusterBeamFirstCandidates += firstStageCandidates.Count;
                             foreach (var firstStage in firstStageCandidates)
                             {
-                                if (!TimeClusterBudget())
+                                if (!context.WithinClusterBudget(ref clusterState))
                                 {
                                     break;
                                 }
@@ -1470,9 +1504,9 @@ internal static partial class NfpPlacementCoreV2
                                 }
                                 summary.ClusterBeamSecondCalls++;
                                 var secondEnd = Math.Min(pairTestEnd, summary.ClusterReflowTests + initialSecondStageBudget);
-                                var secondCandidates = BeamSearchClusterCombinations(
+                                var secondCandidates = context.FindReflowCandidates(
                                     pair[1], firstStageObstacles, initialSecondBeam, initialSecondStageBudget,
-                                    secondEnd, true, false, pairStartEnvelope);
+                                    secondEnd, true, false, pairStartEnvelope, ref clusterState);
                                 summary.ClusterBeamSecondCandidates += secondCandidates.Count;
                                 foreach (var second in secondCandidates)
                                 {
@@ -1547,7 +1581,7 @@ internal static partial class NfpPlacementCoreV2
                             summary.Placements[partnerIndex] = promotedPartner;
                             summary.ClusterReflowPromoted++;
                             summary.ClusterReflowBest = roundSeedBestTrace;
-                            RecordClusterTransition();
+                            context.ResetClusterGlobalExactCache(clusterState.clusterGlobalExactCache);
                             movedInPass = true;
                         }
                         else if (roundSeedBestPlacements is not null && !roundBridgeApplied &&
@@ -1590,7 +1624,7 @@ internal static partial class NfpPlacementCoreV2
                     bridgedInPass = true;
                     summary.ClusterBridgeMoves++;
                     summary.ClusterReflowBest = roundBridgeTrace;
-                    RecordClusterTransition();
+                    context.ResetClusterGlobalExactCache(clusterState.clusterGlobalExactCache);
                     roundAfter = roundBridgeScore;
                 }
 
@@ -1816,12 +1850,12 @@ internal static partial class NfpPlacementCoreV2
             if (summary.PlacedPieces == summary.RequestedPieces &&
                 kernelValidator is not null &&
                 boundsProvider is not null &&
-                TimeExpandedCompletionBudget())
+                context.CanContinue())
             {
                 var lengthBeforeFinalProgressiveCompaction =
                     summary.Placements.Select(ClonePlacement).ToList();
                 summary.LargeLayoutProgressiveCompactionBeforeMm =
-                    EnvelopeLengthProtective();
+                    context.CurrentWidth();
                 var finalProgressivePasses = Math.Max(
                     0,
                     searchOptions.LargeLayoutProgressiveCompactionMaximumPasses);
@@ -1840,19 +1874,19 @@ internal static partial class NfpPlacementCoreV2
 
                 for (var progressivePass = 0;
                      progressivePass < finalProgressivePasses &&
-                     TimeExpandedCompletionBudget() &&
+                     context.CanContinue() &&
                      summary.LargeLayoutProgressiveCompactionTests < finalProgressiveMaximumTests;
                      progressivePass++)
                 {
                     var movesAtPassStart = summary.LargeLayoutProgressiveCompactionMoves;
                     summary.LargeLayoutProgressiveCompactionPasses++;
                     foreach (var index in Enumerable.Range(0, summary.Placements.Count)
-                                 .OrderByDescending(i => IsoBoundsRightWithoutPlacement(i))
-                                 .ThenByDescending(i => IsoBoundsHeightWithoutPlacement(i))
+                                 .OrderByDescending(i => context.PlacedRight(i))
+                                 .ThenByDescending(i => context.PlacementEntry(i).Bounds.Height)
                                  .Take(finalProgressiveMaximumPieces)
                                  .ToList())
                     {
-                        if (!TimeExpandedCompletionBudget())
+                        if (!context.CanContinue())
                         {
                             break;
                         }
@@ -1887,7 +1921,7 @@ internal static partial class NfpPlacementCoreV2
                         var bestRight = originalBounds.Right;
                         foreach (var edge in safeLeftEdges.Take(finalProgressiveCandidateLimit))
                         {
-                            if (!TimeExpandedCompletionBudget())
+                            if (!context.CanContinue())
                             {
                                 break;
                             }
@@ -1961,7 +1995,7 @@ internal static partial class NfpPlacementCoreV2
                     summary.LargeLayoutProgressiveCompactionMoves = 0;
                 }
                 summary.LargeLayoutProgressiveCompactionAfterMm =
-                    EnvelopeLengthProtective();
+                    context.CurrentWidth();
             }
         }
 

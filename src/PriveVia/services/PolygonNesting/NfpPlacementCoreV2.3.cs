@@ -10,7 +10,7 @@ namespace PriveVia.Services.PolygonNesting;
 
 internal static partial class NfpPlacementCoreV2
 {
-    private sealed partial class ControlledPlacementPassState
+    private sealed partial class ControlledPlacementContext
     {
         // Frontier-relative continuation. It searches just beyond the current right-most
         // placed edge in finite steps, validates each candidate with the whole-layout exact
@@ -63,7 +63,7 @@ internal static partial class NfpPlacementCoreV2
                         .Select(v => v.KernelBounds.IsEmpty ? v.Bounds.Width : v.KernelBounds.Width)
                         .DefaultIfEmpty(double.PositiveInfinity)
                         .Min())
-                    .ThenByDescending(PieceDifficultyRank)
+                    .ThenByDescending(GetPlacementPriority)
                     .ToList();
 
                 foreach (int groupIndex in safeTailGroups)
@@ -158,7 +158,7 @@ internal static partial class NfpPlacementCoreV2
             // the current gap (highest difficulty, then largest area) and try the
             // finite level/grid set.
             List<int> pieceOrder = pending
-                .OrderByDescending(PieceDifficultyRank)
+                .OrderByDescending(GetPlacementPriority)
                 .ThenByDescending(i => groups[i].Area)
                 .Take(maxPieceCandidates)
                 .ToList();
@@ -355,7 +355,7 @@ internal static partial class NfpPlacementCoreV2
                 var dedup = new HashSet<(long, long)>();
                 int movingCount = movingContour.Count;
                 int movingStride = Math.Max(1, movingCount / 48);
-                var movingEdges = SelectContourEdges(movingContour, 16);
+                var movingEdges = LongestEdges(movingContour, 16);
 
                 for (int placedIndex = 0; placedIndex < summary.Placements.Count; placedIndex++)
                 {
@@ -371,7 +371,7 @@ internal static partial class NfpPlacementCoreV2
                     int placedStride = Math.Max(1, placedCount / 48);
 
                     // Edge-to-edge alignment of similar, parallel edges.
-                    foreach (var placedEdge in SelectContourEdges(placedContour, 16))
+                    foreach (var placedEdge in LongestEdges(placedContour, 16))
                     {
                         if (localExpansionTests - testsAtEntry >= maxTests)
                             break;
@@ -574,12 +574,12 @@ internal static partial class NfpPlacementCoreV2
 
         internal double CandidateDifficulty((int, List<CoreV2PoseOption>) item)
         {
-            return PieceDifficultyRank(item.Item1);
+            return GetPlacementPriority(item.Item1);
         }
 
         internal double CandidateDifficulty(((int, List<CoreV2PoseOption>), int, int, double) ranked)
         {
-            return PieceDifficultyRank(ranked.Item1.Item1);
+            return GetPlacementPriority(ranked.Item1.Item1);
         }
 
         internal double PlacementRight(ExperimentalKernelPlacement placement)
@@ -594,7 +594,7 @@ internal static partial class NfpPlacementCoreV2
 
         internal string CandidateLabel((int, List<CoreV2PoseOption>) item)
         {
-            return $"{groups[item.Item1].Piece.Name}:{PieceDifficultyRank(item.Item1):0}";
+            return $"{groups[item.Item1].Piece.Name}:{GetPlacementPriority(item.Item1):0}";
         }
 
         internal string DescribeCandidate((int, List<CoreV2PoseOption>) item, int rank)
@@ -603,7 +603,7 @@ internal static partial class NfpPlacementCoreV2
                 .Select(option => NormalizeRotation(option.Placement.RotationDeg).ToString("0.###"))
                 .Distinct(StringComparer.Ordinal)
                 .Take(4));
-            return $"S{rank + 1}:{groups[item.Item1].Piece.Name}(difficulty={PieceDifficultyRank(item.Item1):0},"
+            return $"S{rank + 1}:{groups[item.Item1].Piece.Name}(difficulty={GetPlacementPriority(item.Item1):0},"
                 + $"poses={item.Item2.Count},best={item.Item2[0].Score:0.###},rot={rotations})";
         }
 

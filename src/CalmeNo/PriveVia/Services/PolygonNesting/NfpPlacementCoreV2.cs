@@ -363,7 +363,7 @@ namespace PriveVia.Services.PolygonNesting
                         }
                         else
                         {
-                        var kernelInputSignature = ComputeExactKernelInputSignature(placement, candidateBounds, neighbourPlacements);
+                        var kernelInputSignature = BuildPlacementCacheKey(placement, candidateBounds, neighbourPlacements);
                         if (this.baseGlobalExactCache.TryGetValue(kernelInputSignature, out var globallyExactValid))
                         {
                             summary.BaseGlobalExactCacheHits++;
@@ -528,7 +528,7 @@ namespace PriveVia.Services.PolygonNesting
         }
             internal double WidthKey(int i)
         {
-            return GetBounds(i).Width;
+            return GetGroupBaseBounds(groups[i].Variants).Width;
         }
             internal double AreaKeyForWidthOrder(int i)
         {
@@ -536,7 +536,7 @@ namespace PriveVia.Services.PolygonNesting
         }
             internal double HeightKey(int i)
         {
-            return GetBounds(i).Height;
+            return GetGroupBaseBounds(groups[i].Variants).Height;
         }
             internal double AreaKeyForHeightOrder(int i)
         {

@@ -8,7 +8,7 @@ namespace PriveVia.Services.PolygonNesting;
 
 internal static partial class NfpPlacementCoreV2
 {
-    private sealed partial class ControlledPlacementState
+    private sealed partial class ControlledPlacementScope
     {
         internal (bool Fit, double Width, int LaneCount, int SamePieceVerticalGroups, double HeightMetric, int UsedMissingDepth) TryPlaceFirst(ExperimentalKernelPlacement firstCandidate, Rect firstBounds, bool firstUsesExistingLane, int firstLaneIndex, int requestedDepth)
         {
@@ -80,7 +80,7 @@ internal static partial class NfpPlacementCoreV2
                                 OffsetY = movingMinY - movingBounds.Top,
                                 RotationDeg = movingVariant.RotationDeg
                             };
-                            if (!TryValidateCandidate(candidate, nextPlacements, out Rect fitBounds)) continue;
+                            if (!TryPlaceCandidate(candidate, nextPlacements, out Rect fitBounds)) continue;
                             double rightMetric = Math.Max(bestNfpFrontier, fitBounds.Right);
                             if (rightMetric < bestNfpRight - 0.000001 || (Math.Abs(rightMetric - bestNfpRight) <= 0.000001 && fitBounds.Top < bestNfpTop - 0.000001))
                             {
@@ -112,7 +112,7 @@ internal static partial class NfpPlacementCoreV2
                                     OffsetY = minY - movingBounds.Top,
                                     RotationDeg = movingVariant.RotationDeg
                                 };
-                                if (!TryValidateCandidate(candidate, nextPlacements, out Rect fitBounds)) continue;
+                                if (!TryPlaceCandidate(candidate, nextPlacements, out Rect fitBounds)) continue;
                                 bestNfp = candidate;
                                 bestNfpBounds = fitBounds;
                                 bestNfpLane = -1;
@@ -163,7 +163,7 @@ internal static partial class NfpPlacementCoreV2
 
         internal ((IsoPiece? Piece, List<PreparedPolygon> Variants) Group, int Index, int Area) CreateOrderKey((IsoPiece? Piece, List<PreparedPolygon> Variants) g, int index)
         {
-            return (g, index, GetPolygonArea(g.Piece));
+            return (g, index, (int)GetGroupMaxContourArea(g.Variants));
         }
 
         internal double GetRightOrNegativeInfinity(ExperimentalKernelPlacement p)
@@ -202,7 +202,7 @@ internal static partial class NfpPlacementCoreV2
                 OffsetY = offsetY,
                 RotationDeg = movingVariant.RotationDeg
             };
-            if (!TryFitCandidate(candidate, movingVariant.KernelBounds.IsEmpty ? movingVariant.Bounds : movingVariant.KernelBounds, out ExperimentalKernelPlacement fitted, out Rect fitBounds))
+            if (!TryAcceptAligned(candidate, movingVariant.KernelBounds.IsEmpty ? movingVariant.Bounds : movingVariant.KernelBounds, out ExperimentalKernelPlacement fitted, out Rect fitBounds))
                 return;
 
             candidate = fitted;
