@@ -10,8 +10,6 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using PriveVia.Models;
 using PriveVia.Services;
-using GeoNotch = PriveVia.Geometry.IsoNotchGeometry;
-using GeoPieceGeometry = PriveVia.Geometry.IsoPieceGeometry;
 using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
 using WpfSize = System.Windows.Size;
@@ -406,7 +404,7 @@ namespace PriveVia
             var perpB = new IsoPoint(axis.Y, -axis.X);
             var candidateA = Add(mid, Mul(perpA, depth));
             var candidateB = Add(mid, Mul(perpB, depth));
-            bool candidateAInside = IsPointInsideContour(candidateA, joinedContour);
+            bool candidateAInside = PointInsidePolygon(candidateA, joinedContour);
             var v = notch.IsInternal
                 ? (candidateAInside ? candidateA : candidateB)
                 : (!candidateAInside ? candidateA : candidateB);
@@ -537,7 +535,7 @@ namespace PriveVia
                 return piece.Notches.Remove(notch);
             }
 
-            var singleResult = VNotchRecognitionService.FlattenSingleMarker(piece, notch, avoidOtherMarkers: false);
+            var singleResult = VNotchRecognitionService.FlattenSingleMarker(piece, notch, convertToSlit: false);
             return singleResult.FlattenedCount == 1 && singleResult.FailedCount == 0;
         }
 

@@ -71,14 +71,14 @@ public partial class MainWindow
         WriteAscii("<< /Type /Pages /Kids [3 0 R] /Count 1 >>");
         EndObject();
         BeginObject(3);
-        WriteAscii($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {Fmt(pageWidthPt)} {Fmt(pageHeightPt)}] /Resources << /XObject << /Im0 4 0 R >> >> /Contents 5 0 R >>");
+        WriteAscii($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {FormatInvariantNumber(pageWidthPt)} {FormatInvariantNumber(pageHeightPt)}] /Resources << /XObject << /Im0 4 0 R >> >> /Contents 5 0 R >>");
         EndObject();
         BeginObject(4);
         WriteAscii($"<< /Type /XObject /Subtype /Image /Width {imageWidth} /Height {imageHeight} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {jpegBytes.Length} >>\nstream\n");
         fs.Write(jpegBytes, 0, jpegBytes.Length);
         WriteAscii("\nendstream");
         EndObject();
-        var content = $"q\n{Fmt(pageWidthPt)} 0 0 {Fmt(pageHeightPt)} 0 0 cm\n/Im0 Do\nQ\n";
+        var content = $"q\n{FormatInvariantNumber(pageWidthPt)} 0 0 {FormatInvariantNumber(pageHeightPt)} 0 0 cm\n/Im0 Do\nQ\n";
         var contentBytes = System.Text.Encoding.ASCII.GetBytes(content);
         BeginObject(5);
         WriteAscii($"<< /Length {contentBytes.Length} >>\nstream\n");
@@ -92,7 +92,7 @@ public partial class MainWindow
         WriteAscii("trailer\n<< /Size 6 /Root 1 0 R >>\nstartxref\n" + xrefPos.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n%%EOF\n");
     }
 
-    private static bool IsPrintablePoint(IsoPoint p)
+    private static bool IsValidPoint(IsoPoint p)
     {
         return !double.IsNaN(p.X) && !double.IsNaN(p.Y)
             && !double.IsInfinity(p.X) && !double.IsInfinity(p.Y);
@@ -216,7 +216,7 @@ public partial class MainWindow
         {
             IsoPoint a = piece.Contour[i - 1];
             IsoPoint b = piece.Contour[i];
-            if (!IsPrintablePoint(a) || !IsPrintablePoint(b))
+            if (!IsValidPoint(a) || !IsValidPoint(b))
             {
                 continue;
             }
@@ -249,13 +249,13 @@ public partial class MainWindow
 
     private void DrawPrintNotch(DrawingContext dc, IsoPiece piece, IsoNotch notch, Func<double, double, Point> map, Pen pen)
     {
-        if (notch.Position == null || !IsPrintablePoint(notch.Position))
+        if (notch.Position == null || !IsValidPoint(notch.Position))
         {
             return;
         }
 
         var p = map(notch.Position.X + piece.OffsetX, notch.Position.Y + piece.OffsetY);
-        if (notch.EndPosition != null && IsPrintablePoint(notch.EndPosition))
+        if (notch.EndPosition != null && IsValidPoint(notch.EndPosition))
         {
             var p2 = map(notch.EndPosition.X + piece.OffsetX, notch.EndPosition.Y + piece.OffsetY);
             dc.DrawLine(pen, p, p2);

@@ -16,6 +16,255 @@ namespace PriveVia
 {
     public partial class MainWindow : Window
     {
+        private const double DuplicatePieceOffsetMm = 20.0;
+        private const double KeyboardSlideMaxMm = 2000.0;
+        private const int MaxUndoStates = 50;
+        private const int MaxCollisionDebugOverlayItems = 40;
+        private const int DebugCollisionMaxLogsTotal = 200;
+
+        // Documento, impostazioni, parser/exporter.
+        private IsoDocument? _doc;
+        private AppSettings _settings;
+        private MelteLorParser _parser;
+        private MelteLorExporter _exporter;
+        private double _importScale;
+        private double _exportScale;
+
+        // Vista: zoom, pan, ridisegno.
+        private double _scale;
+        private double _targetScale;
+        private double _panX;
+        private double _panY;
+        private bool _pan;
+        private Point _lastMouse;
+        private DispatcherTimer _zoomAnimTimer;
+        private DispatcherTimer _interactiveRedrawTimer;
+        private bool _interactiveRedrawPending;
+        private bool _interactiveRedrawNeedsRulers;
+        private bool _zoomWindowMode;
+        private Point _zoomWindowStart;
+        private Point _zoomWindowEnd;
+        private System.Windows.Shapes.Rectangle? _zoomWindowVisual;
+        private DispatcherTimer _logScrollTimer;
+        private bool _logScrollPending;
+        private BrushConverter _renderBrushConverter;
+        private Dictionary<string, Brush> _renderBrushCache;
+        private Dictionary<IsoPiece, Rect> _pieceRenderBoundsFrameCache;
+        private List<TextBlock> _pieceNameVisualPool;
+        private int _pieceNameVisualPoolIndex;
+        private List<TextBlock> _m31LabelVisualPool;
+        private int _m31LabelVisualPoolIndex;
+        private SolidColorBrush _placementFillBrush;
+        private SolidColorBrush _placementStrokeBrush;
+        private System.Windows.Shapes.Rectangle? _placementAreaVisual;
+        private TextBlock? _placementAreaLabelVisual;
+        private double _placementAreaLabelWidth;
+        private double _placementAreaLabelHeight;
+        private TextBlock? _demoWatermarkVisual;
+        private bool _rulerVisualCacheValid;
+        private double _rulerVisualCacheScale;
+        private double _rulerVisualCachePanX;
+        private double _rulerVisualCachePanY;
+        private double _rulerVisualCacheTopWidth;
+        private double _rulerVisualCacheLeftHeight;
+        private bool _documentSizeStatusCacheValid;
+        private bool _documentSizeStatusHasBounds;
+        private Rect _documentSizeStatusBounds;
+        private double _documentSizeStatusScale;
+        private string _documentSizeStatusLanguage;
+        private bool _syncingLayerCheckBoxes;
+        private bool _syncingSnapPanel;
+        private string _activeInterfaceLayout;
+        private bool _interfaceLeftPanelOpen;
+        private bool _interfaceRightPanelOpen;
+
+        // Selezione, undo/redo.
+        private IsoPiece? _selectedPiece;
+        private HashSet<IsoPiece> _selectedPieces;
+        private object? _selectedEntity;
+        private IsoNotch? _selectedNotch;
+        private Stack<IsoDocument> _undoStack;
+        private Stack<IsoDocument> _redoStack;
+
+        // Modalita' di modifica attivate dai comandi e completate dai click sul canvas.
+        private EditorMode _currentMode;
+        private bool _addNotchMode;
+        private bool _markExistingVVertexMode;
+        private bool _measureMode;
+        private Point? _measureStart;
+        private Point? _measureEnd;
+        private System.Windows.Shapes.Line? _measureLineVisual;
+        private System.Windows.Shapes.Ellipse? _measureStartDotVisual;
+        private System.Windows.Shapes.Ellipse? _measureEndDotVisual;
+        private TextBlock? _measureLabelVisual;
+        private bool _splitPieceMode;
+        private int? _splitStartIndex;
+        private bool _disableSegmentMode;
+        private bool _enableSegmentMode;
+        private bool _disableSegmentRangeMode;
+        private int? _rangeStartIndex;
+        private bool _disableSegmentGuidedMode;
+        private int? _guidedStartIndex;
+        private int? _guidedEndIndex;
+        private bool _reverseSegmentGuidedMode;
+        private int? _reverseStartIndex;
+        private int? _reverseEndIndex;
+        private int _pendingReverseStartSeg;
+        private int _pendingReverseEndSeg;
+        private bool _waitingStartPoint;
+        private bool _waitingHoleBasePoint;
+        private Point? _holeBasePoint;
+        private bool _loadingNotchPanel;
+        private bool _hasPendingNotchValues;
+        private NotchType _pendingNotchType;
+        private double _pendingNotchSize;
+        private double _pendingNotchWidth;
+        private double _pendingNotchAngle;
+        private bool _pendingNotchInternal;
+        private bool _hpglSmartDisableInternalLineMode1016D;
+        private bool _hpglMarkGrainlineMode1016D;
+        private bool _hpglUnmarkGrainlineMode1016D;
+        private bool _hpglExportIsoSimilarInternalLineMode1016E;
+        private bool _hpglInternalLineToolsUiInstalled1016H;
+
+        // Trascinamento, lancio col tasto destro, tastiera.
+        private bool _dragPiece;
+        private bool _pieceWasDragged;
+        private bool _dragStartedInvalid;
+        private double _dragStartOffsetX;
+        private double _dragStartOffsetY;
+        private double _dragLastGoodOffsetX;
+        private double _dragLastGoodOffsetY;
+        private bool _isRightMouseThrowing;
+        private IsoPiece? _throwPiece;
+        private Point _throwStartScreen;
+        private Point _throwCurrentScreen;
+        private bool _throwWillCollideSoon;
+        private System.Windows.Shapes.Line? _throwDirectionLineVisual;
+        private System.Windows.Shapes.Polygon? _throwDirectionArrowVisual;
+        private bool _keyboardSlideInProgress;
+        private int _manualMoveCandidateScopeDepth852;
+        private HashSet<IsoPiece>? _manualMoveCandidateSet852;
+
+        // Collisioni: overlay, cache dei bounds, diagnostica.
+        private HashSet<IsoPiece> _collisionVisualAuthorityPieces855;
+        private List<(IsoPiece A, IsoPiece B)> _collisionVisualAuthorityPairs859;
+        private Dictionary<string, string> _collisionVisualAuthorityPairReasons873;
+        private Dictionary<IsoPiece, (int Version, Rect Bounds)>? _collisionBoundsOperationCache893;
+        private int _collisionBoundsOperationCacheDepth893;
+        private Dictionary<IsoPiece, (int, Rect)> _collisionBoundsPersistentCache898;
+        private object? _collisionBoundsPersistentDocument898;
+        private long _collisionBoundsCacheHits897;
+        private long _collisionBoundsCacheMisses897;
+        private int _collisionPerformanceDiagnosticDepth897;
+        private int _collisionProbeDiagnosticsSuppressDepth850;
+        private object _collisionDebugLock;
+        private List<CollisionDebugInfo> _collisionDebugInfos;
+        private Dictionary<string, int> _collisionDiagCounts;
+        private int _collisionDiagTotal;
+
+        // Appoggio materasso (pezzi non piazzati).
+        private List<IsoPiece> _parkingShelfPieces;
+        private Dictionary<IsoPiece, Rect> _parkingShelfHitRects;
+        private HashSet<IsoPiece> _parkingShelfFrameIndex;
+
+        // Nesting automatico.
+        private bool _isAutoNesting;
+        private bool _autoNestStopRequested;
+        private bool _autoNestStoppedBecauseNoMoves;
+        private bool _autoNestUiCallbacksEnabled;
+        private bool _autoNestUiRefreshQueued;
+        private bool _autoNestProgressRefreshQueued;
+        private bool _autoNestUsePreseedPlacedPieces;
+        private bool _autoNestExploreRandomVariants;
+        private bool _finalMicroCompactDone;
+        private bool _showNestingDebugPoints;
+        private List<IsoPiece> _autoNestPlacedPieces;
+        private List<IsoPiece> _autoNestUnplacedPieces;
+        private List<IsoPiece> _autoNestPreseedPlacedPieces;
+        private Dictionary<IsoPiece, PieceNestSnapshot>? _autoNestBaseSnapshot;
+        private Dictionary<IsoPiece, PieceNestSnapshot>? _autoNestBestSnapshot;
+        private int _autoNestBasePieceCount;
+        private int _autoNestBestPieceCount;
+        private double _autoNestBasePlacementWidth;
+        private double _autoNestBasePlacementHeight;
+        private double _autoNestBestUsedLength;
+        private int _autoNestProgressAttempt;
+        private double _autoNestProgressConsumption;
+        private DateTime _autoNestEndTime;
+        private DateTime _autoNestAttemptEndTime;
+        private DateTime _lastAutoNestUiRefresh;
+        private DateTime _lastAutoNestProgressRefresh;
+        private int _lastAutoNestPlaced;
+        private int _lastAutoNestUnplaced;
+        private double _originalPlacementWidth;
+        private double _originalPlacementHeight;
+        private int _deterministicNestSeed;
+        private int _nestingAttemptMode;
+        private int _nestingAttemptSerial;
+        private List<NestingDebugPoint> _nestingDebugPoints;
+        private NestingProgressWindow? _nestingProgressWindow;
+
+        // Nesting con pezzi bloccati (patch 909-943): fasi, tempi e log emessi una volta.
+        private int _lockedOccupiedGateGenerated909;
+        private int _lockedOccupiedGateInsidePruned909;
+        private int _lockedOccupiedGateHardTested909;
+        private int _lockedOccupiedGateChosen909;
+        private bool _lockedLocalRepackNoCompactLogged910;
+        private bool _lockedSkipHeavyRepairLogged912;
+        private bool _lockedSuppressTrialUiRefresh912;
+        private DateTime _lockedPostBestPhaseStart914;
+        private bool _lockedPostBestTimeboxLogged914;
+        private bool _lockedLargeFirstCompletionLogged915;
+        private bool _lockedScalableFirstCompletionLogged916;
+        private bool _lockedLargeTailCompletionLogged917;
+        private bool _lockedLargeTailFullScanLogged918;
+        private bool _lockedLargeDirectBuilderLogged919;
+        private bool _lockedFirstCompleteOvertimeActive920;
+        private bool _lockedFirstCompleteOvertimeLogged920;
+        private bool _lockedFirstCompleteNoRestartLogged920;
+        private bool _lockedSafetySeedFirstLogged921;
+        private Dictionary<IsoPiece, PieceNestSnapshot> _lockedOriginalSeedSnapshots922;
+        private bool _lockedOriginalSeedLogged922;
+        private bool _lockedOriginalSeedFailedLogged922;
+        private bool _lockedLargeAppendCompleteLogged923;
+        private bool _lockedLargeAppendSuppressedLogged924;
+        private bool _lockedLargeQualityContinuationLogged924;
+        private bool _lockedLargeFreeSpaceContinuationLogged925;
+        private bool _lockedLargeFreeSpaceNoSlotLogged925;
+        private bool _lockedLargePassStallLogged926;
+        private bool _lockedLargeWatchdogLogged926;
+        private bool _lockedLargeColumnCompleteLogged927;
+        private bool _lockedLargeColumnCompleteFailedLogged927;
+        private bool _lockedLargeFastColumnFlushLogged928;
+        private bool _lockedLargeFastColumnFlushFailedLogged928;
+        private bool _lockedLargeApplyFirstCompleteLogged929;
+        private bool _lockedLargeStopBestLogged929;
+        private bool _lockedLargeContinueUntilTimeLogged930;
+        private bool _lockedLargeTimeExpiredBestLogged930;
+        private double _lockedLargeBestLengthForHardAbort931;
+        private bool _lockedLargePostBestHardAbortActive931;
+        private bool _lockedLargePostBestHardAbortLogged931;
+        private bool _lockedTimingTraceActive932;
+        private int _lockedTimingTraceAttempt932;
+        private bool _lockedLargeNoLateAttemptLogged933;
+        private bool _lockedLargeUseGlobalTimeLogged933;
+        private bool _lockedLargeFinalReserveLogged934;
+        private bool _lockedLargeSafeCloseLogged935;
+        private bool _lockedLargeInvalidPlateauLogged936;
+        private bool _lockedSuppressLatePostBestLogs938;
+        private bool _lockedCloseReasonLogged939;
+        private int _lockedLargeInvalidPostBestStreak940;
+        private int _lockedLargePlateauRecoveryGeneration940;
+        private bool _lockedLargePlateauRecoveryLogged940;
+        private bool _lockedLargePlateauRecoveryWindowLogged940;
+        private bool _lockedSmallResidualCompletionLogged941;
+        private bool _lockedSmallResidualCompletionSuccessLogged941;
+        private bool _lockedResidualRelaxedFinishLogged942;
+        private bool _lockedResidualRelaxedFinishSuccessLogged942;
+        private bool _lockedUniversalFirstCompleteLogged943;
+        private bool _lockedUniversalAppendFallbackLogged943;
+
         public MainWindow()
         {
             _collisionDiagCounts = new Dictionary<string, int>();

@@ -40,6 +40,20 @@ namespace PriveVia
         private static readonly DoubleCollection Dash6By4 = CreateFrozenDashArray(6, 4);
         private static readonly DoubleCollection Dash8By5 = CreateFrozenDashArray(8, 5);
 
+        private static SolidColorBrush CreateFrozenRenderingBrush(Color color)
+        {
+            var brush = new SolidColorBrush(color);
+            brush.Freeze();
+            return brush;
+        }
+
+        private static DoubleCollection CreateFrozenDashArray(double dash, double gap)
+        {
+            var dashes = new DoubleCollection { dash, gap };
+            dashes.Freeze();
+            return dashes;
+        }
+
         internal static string FormatInvariantNumber(double value)
         {
             return value.ToString("0.###", CultureInfo.InvariantCulture);
@@ -49,6 +63,13 @@ namespace PriveVia
         {
             return _selectedPieces.Contains(piece);
         }
+        // Stato condiviso per riferimento dai due passi sotto: pezzi marcati e pezzi per nome.
+        private struct CollisionMarkState
+        {
+            public int markedHard;
+            public Dictionary<string, IsoPiece> byName;
+        }
+
         private static void MarkHardCollision(IsoPiece piece, ref CollisionMarkState state)
         {
             if (piece == null)

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using PriveVia.Models;
-using PriveVia.Renderers;
 using PriveVia.Services;
 using WpfMediaBrush = System.Windows.Media.Brush;
 using WpfColor = System.Windows.Media.Color;
@@ -206,11 +205,11 @@ namespace PriveVia
             }
             finally
             {
-                grainlineContext?.Dispose();
-                generalInternalContext?.Dispose();
-                stitchContext?.Dispose();
-                referenceContext?.Dispose();
-                exportIsoContext?.Dispose();
+                grainlineContext?.Close();
+                generalInternalContext?.Close();
+                stitchContext?.Close();
+                referenceContext?.Close();
+                exportIsoContext?.Close();
             }
 
             if (generalInternalCount > 0 && generalInternalGeometry is not null)
@@ -426,7 +425,7 @@ namespace PriveVia
                 }
                 finally
                 {
-                    disabledCtx?.Dispose();
+                    disabledCtx?.Close();
                 }
             }
 

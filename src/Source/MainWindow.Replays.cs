@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Input;
 using PriveVia.Models;
 using PriveVia.Services;
-using PriveVia.IO;
 using IsoPoint = PriveVia.Models.IsoPoint;
 using IsoSegment = PriveVia.Models.IsoSegment;
 using IsoPiece = PriveVia.Models.IsoPiece;
@@ -81,7 +80,7 @@ public partial class MainWindow : Window
         {
             if (IsValidPoint(piece.Contour[candidate]))
             {
-                return SamePoint(piece.Contour[currentIndex], piece.Contour[candidate], 0.05)
+                return SameIsoPoint(piece.Contour[currentIndex], piece.Contour[candidate], 0.05)
                     ? candidate
                     : -1;
             }

@@ -15,10 +15,8 @@ using System.Windows.Shapes;
 using DrawPoint = System.Windows.Point;
 using DrawVector = System.Windows.Vector;
 using DrawPolygon = System.Windows.Shapes.Polygon;
-using PriveVia.IO;
 using PriveVia.Models;
 using PriveVia.Services;
-using PriveVia.Views;
 using Application = System.Windows.Application;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using FlowDirection = System.Windows.FlowDirection;
@@ -32,7 +30,6 @@ using Size = System.Windows.Size;
 using TextDataFormat = System.Windows.TextDataFormat;
 using UserControl = System.Windows.Controls.UserControl;
 using Vector = System.Windows.Vector;
-using PlacementPrintMode = PriveVia.Services.AppSettings.PlacementPrintMode;
 using Window = System.Windows.Window;
 
 namespace PriveVia
@@ -612,7 +609,7 @@ namespace PriveVia
 
         private static void RemapSegmentIndexesAfterPointDelete(IsoPiece piece, int removedIndex)
         {
-            HashSet<int> Remap(IEnumerable<int> indexes)
+            List<int> Remap(IEnumerable<int> indexes)
             {
                 HashSet<int> output = new HashSet<int>();
                 foreach (int index in indexes)
@@ -625,7 +622,7 @@ namespace PriveVia
                     output.Add(index > removedIndex ? index - 1 : index);
                 }
 
-                return output;
+                return output.ToList();
             }
 
             piece.DisabledSegmentIndexes = Remap(piece.DisabledSegmentIndexes);
@@ -634,7 +631,7 @@ namespace PriveVia
 
         private static void RemapSegmentIndexesAfterClosureStartDelete(IsoPiece piece, int runStart, int oldRunEnd)
         {
-            HashSet<int> Remap(IEnumerable<int> indexes)
+            List<int> Remap(IEnumerable<int> indexes)
             {
                 HashSet<int> output = new HashSet<int>();
                 foreach (int index in indexes)
@@ -645,7 +642,7 @@ namespace PriveVia
                     }
                 }
 
-                return output;
+                return output.ToList();
             }
 
             piece.DisabledSegmentIndexes = Remap(piece.DisabledSegmentIndexes);
