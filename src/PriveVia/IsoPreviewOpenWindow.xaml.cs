@@ -6,6 +6,7 @@ using System.Windows.Shapes;
 using PriveVia.Core;
 using PriveVia.Models;
 using PriveVia.Services;
+using Path = System.IO.Path;
 
 namespace PriveVia;
 
@@ -345,7 +346,7 @@ public partial class IsoPreviewOpenWindow : Window
         SetPreviewScale(result.MillimetersPerUnit, result.UnitsDeclared, result.UnitDescription);
         DrawPreview();
 
-        var unsupported = result.UnsupportedEntities.Count == 0
+        var unsupported = result.UnsupportedEntities.Length == 0
             ? LocalizationService.T("nessuna")
             : string.Join(",", result.UnsupportedEntities);
 

@@ -699,7 +699,7 @@ namespace PriveVia.Services
             return true;
         }
 
-        private static int PruneQuasavelImportedNotches1025F(
+        private static int PruneAlgotexImportedNotches1025F(
             IsoDocument doc,
             HpglExperimentalDocumentBuildResult result)
         {

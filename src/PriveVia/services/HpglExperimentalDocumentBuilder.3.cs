@@ -108,7 +108,7 @@ namespace PriveVia.Services
                     Point b0 = points[j];
                     Point b1 = points[j + 1];
                     if (Distance(b0, b1) <= 0.000001) continue;
-                    if (SegmentsProperlyIntersect1004(a0, a1, b0, b1)) count++;
+                    if (SegmentsProperlyIntersect1002(a0, a1, b0, b1)) count++;
                 }
             }
             return count;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
-using PriveVia.Helpers;
 using PriveVia.Models;
 using MediaPoint = System.Windows.Point;
 

@@ -207,7 +207,7 @@ public sealed partial class HpglExperimentalDocumentBuilder
                     continue;
                 }
 
-                if (SegmentsProperlyIntersect1004(pts[i], pts[i + 1], pts[j], pts[j + 1]))
+                if (SegmentsProperlyIntersect1002(pts[i], pts[i + 1], pts[j], pts[j + 1]))
                 {
                     crossings.Add(Tuple.Create(i, j));
                 }

@@ -132,7 +132,7 @@ public sealed partial class HpglExperimentalDocumentBuilder
             "AFTER_CANDIDATE_FILTER",
             ordered,
             candidates,
-            accepted: null,
+            acceptedContours: null,
             document: null,
             result);
         CaptureSquareCandidateOverview1007("AFTER_POINT_FILTER", ordered, candidates, result);
@@ -487,11 +487,11 @@ public sealed partial class HpglExperimentalDocumentBuilder
         CaptureDocumentPieceSnapshot1006("FINAL_PRE_NORMALIZE", document, result);
         CaptureDocumentPieceOrderTrace1007("FINAL_PRE_NORMALIZE", document, result);
 
-        var isoBounds = GetIsoDocumentBounds960(document);
+        var isoBounds = GeometryTransformEngine.GetRealDocumentBounds(document);
         if (result.OuterFrameDetected && !result.OuterFrameBounds.IsEmpty && !isoBounds.IsEmpty)
             result.OuterFrameNormalizedBounds = new Rect(result.OuterFrameBounds.Left - isoBounds.Left, result.OuterFrameBounds.Top - isoBounds.Top, Math.Max(0, result.OuterFrameBounds.Width), Math.Max(0, result.OuterFrameBounds.Height));
         NormalizeDocumentToZero(document);
-        UpdateDocumentBounds(document);
+        GeometryTransformEngine.UpdateDocumentBoundsFromRealGeometry(document);
         if (result.OuterFrameDetected && !result.OuterFrameNormalizedBounds.IsEmpty && result.OuterFrameNormalizedBounds.Width > 0 && result.OuterFrameNormalizedBounds.Height > 0)
         {
             document.PlacementArea.OriginX = result.OuterFrameNormalizedBounds.Left;

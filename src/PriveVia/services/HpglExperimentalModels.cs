@@ -2,14 +2,6 @@ using System.Windows;
 
 namespace PriveVia.Services;
 
-public enum HpglExperimentalPathRole
-{
-    Outer,
-    Inner,
-    Scribe,
-    Unknown
-}
-
 public sealed class HpglExperimentalParseResult
 {
     public string SourceName { get; set; } = string.Empty;

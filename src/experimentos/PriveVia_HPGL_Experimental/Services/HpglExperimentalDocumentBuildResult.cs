@@ -130,6 +130,9 @@ namespace PriveVia.Services
         public int BridgeFoldbackRejected1015C { get; set; }
         public List<string> BridgeFoldbackDiagnostics1015C { get; } = new List<string>();
         public int OpenRectangleNotchesCaptured1015I { get; set; }
+        public int OpenRectangleComponentSidesProcessed1015I { get; set; }
+        public int OpenRectangleNotchesScanned1015I { get; set; }
+        public int OpenRectangleNotchesCandidate1015I { get; set; }
         public int OpenRectangleSegmentNotchesCaptured1015K { get; set; }
         public int OpenRectangleNotchesApplied1015I { get; set; }
         public int OpenRectangleNotchesDuplicate1015I { get; set; }
