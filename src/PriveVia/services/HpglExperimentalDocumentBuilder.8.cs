@@ -528,11 +528,12 @@ public sealed partial class HpglExperimentalDocumentBuilder
                     Math.Min(da, db) >= best)
                     continue;
 
+                // la radice puo' staccarsi dal contorno fino a nearTolerance, la punta deve restarne fuori
                 bool fromA = da <= db;
                 best = Math.Min(da, db);
                 owner = piece;
-                aNear = da <= nearTolerance;
-                bNear = db <= nearTolerance;
+                aNear = fromA ? da <= nearTolerance : da <= touchTolerance;
+                bNear = fromA ? db <= touchTolerance : db <= nearTolerance;
                 root = fromA ? ca : cb;
                 tip = fromA ? path.Points[^1] : path.Points[0];
                 edgeA = fromA ? a0 : b0;
