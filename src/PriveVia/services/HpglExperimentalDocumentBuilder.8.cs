@@ -150,8 +150,8 @@ public sealed partial class HpglExperimentalDocumentBuilder
     private static double GetOuterFrameTolerance960(HpglExperimentalImportOptions? options) =>
         Math.Max(1.0, Math.Max(options?.JoinToleranceMm ?? 0.0, options?.CloseToleranceMm ?? 0.0) * 4.0);
 
-    // Il frame esterno (materasso) e' il rettangolo piu' grande che racchiude contorni di pezzi:
-    // viene tolto insieme a tutto cio' che sta fuori; il resto prosegue.
+    // Il frame esterno (materasso) è il rettangolo più grande che racchiude contorni di pezzi:
+    // viene tolto insieme a tutto ciò che sta fuori; il resto prosegue.
     private static void ApplyOuterFrameClip960(
         ref List<HpglExperimentalRawPath> paths,
         HpglExperimentalImportOptions options,
@@ -166,19 +166,21 @@ public sealed partial class HpglExperimentalDocumentBuilder
 
         double tolerance = GetOuterFrameTolerance960(options);
         double minSide = Math.Max(10.0, Math.Sqrt(Math.Max(0.0, options.MinimumPieceAreaMm2)));
+        var bounds = paths.ToDictionary(p => p, p => GetBounds(p.Points));
+        var outlines = paths.Where(p => IsPieceOutline960(p, bounds[p], minSide)).ToList();
         HpglExperimentalRawPath? frame = null;
         Rect frameBounds = Rect.Empty;
-        foreach (var path in paths.OrderByDescending(p => GetBounds(p.Points) is var b && !b.IsEmpty ? b.Width * b.Height : 0))
+        foreach (var path in paths.OrderByDescending(p => bounds[p].IsEmpty ? 0 : bounds[p].Width * bounds[p].Height))
         {
-            Rect bounds = GetBounds(path.Points);
-            if (bounds.IsEmpty || bounds.Width < minSide || bounds.Height < minSide || !IsAxisAlignedRectanglePath974(path, bounds, tolerance))
+            Rect candidate = bounds[path];
+            if (candidate.IsEmpty || candidate.Width < minSide || candidate.Height < minSide || !IsAxisAlignedRectanglePath974(path, candidate, tolerance))
                 continue;
 
-            if (!paths.Any(other => !ReferenceEquals(other, path) && IsFramedPieceOutline960(other, bounds, tolerance, minSide)))
+            if (!outlines.Any(o => IsBoundsInsideFrame960(bounds[o], candidate, tolerance) && !RectanglesNearlySame974(bounds[o], candidate, tolerance)))
                 continue;
 
             frame = path;
-            frameBounds = bounds;
+            frameBounds = candidate;
             break;
         }
 
@@ -193,15 +195,15 @@ public sealed partial class HpglExperimentalDocumentBuilder
         var kept = new List<HpglExperimentalRawPath>();
         foreach (var path in paths)
         {
-            Rect bounds = GetBounds(path.Points);
+            Rect pathBounds = bounds[path];
             if (ReferenceEquals(path, frame) ||
-                (RectanglesNearlySame974(bounds, frameBounds, tolerance) && IsAxisAlignedRectanglePath974(path, bounds, tolerance)))
+                (RectanglesNearlySame974(pathBounds, frameBounds, tolerance) && IsAxisAlignedRectanglePath974(path, pathBounds, tolerance)))
             {
                 result.OuterFramePathCount++;
                 continue;
             }
 
-            if (bounds.IsEmpty || !reach.IntersectsWith(bounds))
+            if (pathBounds.IsEmpty || !reach.IntersectsWith(pathBounds))
             {
                 result.OuterFrameOutsidePathCount++;
                 if (path.IsClosed(options.CloseToleranceMm) && Math.Abs(SignedArea(path.Points)) >= options.MinimumPieceAreaMm2)
@@ -219,16 +221,12 @@ public sealed partial class HpglExperimentalDocumentBuilder
         paths = kept;
     }
 
-    // Un contorno di pezzo gira attorno a un'area: non e' un foro piccolo ne' una linea dritta.
-    private static bool IsFramedPieceOutline960(HpglExperimentalRawPath path, Rect frame, double tolerance, double minSide)
-    {
-        Rect bounds = GetBounds(path.Points);
-        return !bounds.IsEmpty &&
-               bounds.Width >= minSide &&
-               bounds.Height >= minSide &&
-               IsBoundsInsideFrame960(bounds, frame, tolerance) &&
-               PathLength(path.Points) >= (bounds.Width + bounds.Height) * 1.1;
-    }
+    // Un contorno di pezzo gira attorno a un'area: non è un foro piccolo né una linea dritta.
+    private static bool IsPieceOutline960(HpglExperimentalRawPath path, Rect bounds, double minSide) =>
+        !bounds.IsEmpty &&
+        bounds.Width >= minSide &&
+        bounds.Height >= minSide &&
+        PathLength(path.Points) >= (bounds.Width + bounds.Height) * 1.1;
 
     #endregion
 
@@ -312,7 +310,7 @@ public sealed partial class HpglExperimentalDocumentBuilder
     private static bool IsOpenStitchablePath962(HpglExperimentalRawPath path, double tolerance) =>
         path != null && path.Points.Count >= 2 && !path.IsGeneratedFromCircle && !path.IsClosed(tolerance);
 
-    // Unisce source a target sulla coppia di estremi piu' vicina (entro tolerance), girando source se serve.
+    // Unisce source a target sulla coppia di estremi più vicina (entro tolerance), girando source se serve.
     private static bool TryMergeOpenPaths962(HpglExperimentalRawPath target, HpglExperimentalRawPath source, double tolerance)
     {
         if (target == null || source == null || ReferenceEquals(target, source) || target.Points.Count == 0 || source.Points.Count == 0)
@@ -503,6 +501,13 @@ public sealed partial class HpglExperimentalDocumentBuilder
         double maxNotch = GetRelaxedMaxNotchLength1023(options);
         double touchTolerance = Math.Max(0.75, Math.Max(options.JoinToleranceMm * 3.0, options.CloseToleranceMm * 2.0));
         double nearTolerance = Math.Max(touchTolerance, Math.Min(3.0, maxNotch * 0.3));
+        var reach = doc.Pieces.ToDictionary(p => p, p =>
+        {
+            Rect b = GetPieceBounds977(p);
+            if (!b.IsEmpty)
+                b.Inflate(nearTolerance, nearTolerance);
+            return b;
+        });
         int scanned = 0, applied = 0, duplicates = 0, rejected = 0;
         foreach (HpglExperimentalRawPath path in paths)
         {
@@ -520,15 +525,16 @@ public sealed partial class HpglExperimentalDocumentBuilder
             Point root = default, tip = default, edgeA = default, edgeB = default;
             double best = double.PositiveInfinity;
             bool aNear = false, bNear = false;
+            Rect pathBounds = GetBounds(path.Points);
             foreach (IsoPiece piece in doc.Pieces)
             {
-                if (piece?.Contour == null || piece.Contour.Count < 3 ||
+                if (piece?.Contour == null || piece.Contour.Count < 3 || !reach[piece].IntersectsWith(pathBounds) ||
                     !TryClosestPointOnIsoContour988(path.Points[0], piece.Contour, out Point ca, out Point a0, out Point a1, out double da) ||
                     !TryClosestPointOnIsoContour988(path.Points[^1], piece.Contour, out Point cb, out Point b0, out Point b1, out double db) ||
                     Math.Min(da, db) >= best)
                     continue;
 
-                // la radice puo' staccarsi dal contorno fino a nearTolerance, la punta deve restarne fuori
+                // la radice può staccarsi dal contorno fino a nearTolerance, la punta deve restarne fuori
                 bool fromA = da <= db;
                 best = Math.Min(da, db);
                 owner = piece;
@@ -603,7 +609,7 @@ public sealed partial class HpglExperimentalDocumentBuilder
         return !double.IsInfinity(distance);
     }
 
-    // Radice della tacca staccata: proiezione sul contorno dell'estremo piu' vicino; rootDistance = distanza del punto medio.
+    // Radice della tacca staccata: proiezione sul contorno dell'estremo più vicino; rootDistance = distanza del punto medio.
     private static bool TryFindBestDetachedNotchProjection1015F(
         IReadOnlyList<Point> polygon,
         Point a,
@@ -631,7 +637,7 @@ public sealed partial class HpglExperimentalDocumentBuilder
         return true;
     }
 
-    // Fori da testo vettoriale nei pezzi del frame: un foro circondato da molti tratti corti e' una lettera, non un foro.
+    // Fori da testo vettoriale nei pezzi del frame: un foro circondato da molti tratti corti è una lettera, non un foro.
     private static void PruneFrameContainerVectorTextHoles1015L(
         IsoDocument doc,
         IReadOnlyList<HpglExperimentalRawPath> paths,
@@ -668,7 +674,7 @@ public sealed partial class HpglExperimentalDocumentBuilder
             ",removed=" + result.FrameHoleTextPruneRemoved1015L.ToString(CultureInfo.InvariantCulture));
     }
 
-    // Pannelli grandi: la tacca interna vicina alle linee interne e' il foro mancante (1015S); poi la pulizia 1015Y.
+    // Pannelli grandi: la tacca interna vicina alle linee interne è il foro mancante (1015S); poi la pulizia 1015Y.
     private static void PromoteInternalHoleLikeNotches1015S(
         IsoDocument doc,
         HpglExperimentalImportOptions options,
@@ -829,7 +835,7 @@ public sealed partial class HpglExperimentalDocumentBuilder
 
     #region 1015Q LB LABEL
 
-    // Posizione dell'etichetta del pezzo: media dei punti LB, o il punto LB piu' vicino se la media cade fuori dal pezzo.
+    // Posizione dell'etichetta del pezzo: media dei punti LB, o il punto LB più vicino se la media cade fuori dal pezzo.
     private static Point ComputeHpglLabelPosition1015Q(IsoPiece owner, IReadOnlyList<HpglExperimentalLabelRecord> labels)
     {
         var average = new Point(labels.Average(l => l.Position.X), labels.Average(l => l.Position.Y));
