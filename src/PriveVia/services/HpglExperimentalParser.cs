@@ -15,7 +15,6 @@ public sealed class HpglExperimentalParser
 
     public HpglExperimentalParseResult ParseFile(string path, HpglExperimentalImportOptions options, AppSettings? settings)
     {
-        if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Percorso HPGL non valido.", nameof(path));
         if (options == null) options = new HpglExperimentalImportOptions();
 
         var commands = ReadCommands(File.ReadAllText(path));
