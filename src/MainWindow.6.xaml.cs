@@ -568,7 +568,7 @@ public partial class MainWindow
         RedrawCore(redrawRulers: true);
     }
 
-    private void RequestInteractiveRedraw(bool redrawRulers)
+    private void RequestInteractiveRedraw(bool redrawRulers = false)
     {
         _interactiveRedrawPending = true;
         _interactiveRedrawNeedsRulers |= redrawRulers;

@@ -49,7 +49,7 @@ namespace PriveVia
                 _panX += currentScreen.X - _lastMouse.X;
                 _panY += currentScreen.Y - _lastMouse.Y;
                 _lastMouse = currentScreen;
-                RequestInteractiveRedraw(keepGeometry: true);
+                RequestInteractiveRedraw(redrawRulers: true);
             }
         }
         private void Canvas_RightDown(object sender, System.Windows.Input.MouseButtonEventArgs e)

@@ -317,7 +317,7 @@ namespace PriveVia
             {
                 var a = pts[i - 1];
                 var b = pts[i];
-                double d = DistancePointToSegment(p, a, b);
+                double d = PointLineDistance(p, a, b);
                 if (d < minDist) minDist = d;
             }
 

@@ -8,10 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using PriveVia.Models;
-using PriveVia.Parsers;
-using PriveVia.Parsers.CFC;
-using PriveVia.Parsers.Iso;
-using PriveVia.Postprocessors;
 using PriveVia.Services;
 
 namespace PriveVia;

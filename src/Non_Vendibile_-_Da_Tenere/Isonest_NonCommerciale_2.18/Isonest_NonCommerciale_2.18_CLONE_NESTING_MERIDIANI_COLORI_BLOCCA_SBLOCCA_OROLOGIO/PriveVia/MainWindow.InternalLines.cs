@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using PriveVia.Models;
-using PriveVia.Workflows.Hpgl;
 
 namespace PriveVia
 {
