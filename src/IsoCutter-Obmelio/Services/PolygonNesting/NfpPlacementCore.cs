@@ -130,12 +130,12 @@ namespace PriveVia.Services.PolygonNesting
         {
             public Func<bool> shouldStop;
             public bool tailDeadlineReached;
-            public Action<ExperimentalKernelPlacement, int, int> livePlacementApplied;
+            public Action<ExperimentalKernelPlacement, int, int>? livePlacementApplied;
             public NfpCoreV2ControlledPlacementSummary result;
             public Func<ExperimentalKernelPlacement, System.Windows.Rect> boundsProvider;
             public Dictionary<IsoPiece, int> preferredRanks;
             public HashSet<IsoPiece> placedPieces;
-            public HashSet<IsoPiece> restrictedSet;
+            public HashSet<IsoPiece>? restrictedSet;
             public HashSet<IsoPiece> strictSeedEjectedPieces;
             public List<(IsoPiece Piece, List<PreparedPolygon> Variants)> groups;
             public List<double> laneX;
