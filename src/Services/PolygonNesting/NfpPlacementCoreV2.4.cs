@@ -691,12 +691,15 @@ internal static partial class NfpPlacementCoreV2
                     var maximumRight = frontierRight - 0.1;
                     foreach (var firstCandidate in scope.CollectShiftCandidates(first.Placement, maximumRight, 240, 4))
                     {
+                        if (firstCandidate.Bounds.Right >= frontierRight - 0.05)
+                            continue;
                         result.Placements.Add(firstCandidate.Placement);
                         var secondCandidates = scope.CollectShiftCandidates(second.Placement, maximumRight, 240, 4);
                         result.Placements.RemoveAt(result.Placements.Count - 1);
                         foreach (var secondCandidate in secondCandidates)
                         {
-                            if (!scope.ValidatePair(firstCandidate.Placement, secondCandidate.Placement))
+                            if (secondCandidate.Bounds.Right >= frontierRight - 0.05 ||
+                                !scope.ValidatePair(firstCandidate.Placement, secondCandidate.Placement))
                                 continue;
                             var score = scope.ScoreLayout([.. result.Placements, firstCandidate.Placement, secondCandidate.Placement]);
                             if (best is null || score < best.Value.Score - 1e-6)
