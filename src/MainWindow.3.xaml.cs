@@ -657,6 +657,9 @@ public partial class MainWindow : Window
             });
         }
 
+        foreach (var label in source.Labels)
+            copy.Labels.Add(new IsoLabel { Position = new IsoPoint(label.Position.X, label.Position.Y), Text = label.Text, MirrorText = label.MirrorText, AngleDeg = label.AngleDeg });
+
         copy.DisabledSegmentIndexes = source.DisabledSegmentIndexes.ToList();
         copy.CommonLineDisabledSegmentIndexes = source.CommonLineDisabledSegmentIndexes.ToList();
         copy.ReversedSegmentIndexes = source.ReversedSegmentIndexes.ToList();

@@ -23,8 +23,8 @@ public partial class MainWindow
         var placedPieces = _doc.Pieces
             .Where(p =>
                 p != null &&
-                p.IsPlacementArea &&
-                !p.IsOutOfBoundAreaNest &&
+                !_parkingShelfPieces.Contains(p) &&
+                !PieceOutsidePlacementArea(p) &&
                 !p.Bounds.IsEmpty)
             .ToList();
 

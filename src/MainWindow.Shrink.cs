@@ -192,7 +192,7 @@ private void ApplyShrink_Click(object sender, RoutedEventArgs e)
     }
 
     List<IsoPiece> selectedPieces = selectedOnly
-        ? _doc.Pieces.Where(IsManualSelectionPiece).ToList()
+        ? _doc.Pieces.Where(IsPieceSelected).ToList()
         : _doc.Pieces.ToList();
 
     if (selectedOnly && selectedPieces.Count == 0)

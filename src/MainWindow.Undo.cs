@@ -240,7 +240,7 @@ namespace PriveVia
                 }
 
                 foreach (var hole in p.Holes)
-                    np.Holes.Add(new IsoHole { Center = new IsoPoint(hole.Center.X, hole.Center.Y), Diameter = hole.Diameter });
+                    np.Holes.Add(new IsoHole { Center = new IsoPoint(hole.Center.X, hole.Center.Y), Diameter = hole.Diameter, Type = hole.Type });
 
                 foreach (var label in p.Labels)
                     np.Labels.Add(new IsoLabel { Position = new IsoPoint(label.Position.X, label.Position.Y), Text = label.Text, MirrorText = label.MirrorText, AngleDeg = label.AngleDeg });

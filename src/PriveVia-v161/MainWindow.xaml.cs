@@ -17,7 +17,6 @@ using System.Globalization;
 using PriveVia.Core;
 using PriveVia.Models;
 using PriveVia.Services;
-using PriveVia.Dialogs;
 
 namespace PriveVia
 {
@@ -406,24 +405,16 @@ private void MergeFile_Click(object sender, RoutedEventArgs e)
 
             string mergeFile = mergePreview.SelectedFileName;
 
-            bool horizontal =
-                MessageBox.Show(
-                    "Vuoi aggiungere il file ORIZZONTALMENTE?\n\nSI = destra\nNO = sotto",
-                    "Direzione unione",
-                    MessageBoxButton.YesNo,
-                    MessageBoxImage.Question) == MessageBoxResult.Yes;
+            var mergeOptions = new MergeFileOptionsWindow
+            {
+                Owner = this
+            };
 
-            string bufferText =
-                Microsoft.VisualBasic.Interaction.InputBox(
-                    "Buffer tra i due file (mm)",
-                    "Buffer",
-                    "0");
+            if (mergeOptions.ShowDialog() != true)
+                return;
 
-            double.TryParse(
-                bufferText.Replace(",", "."),
-                NumberStyles.Any,
-                CultureInfo.InvariantCulture,
-                out double buffer);
+            bool horizontal = mergeOptions.AppendHorizontal;
+            double buffer = mergeOptions.BufferMm;
 
             try
             {
@@ -461,6 +452,8 @@ else
                     return;
                 }
 
+                // GeometryTransformEngine non sposta le etichette M31: seguono i pezzi qui.
+                MoveMergeLabelsWithPieces(other, -otherBoundsBefore.Left, -otherBoundsBefore.Top);
                 GeometryTransformEngine.NormalizeDocumentGeometry(other);
                 Rect otherBounds = GeometryTransformEngine.GetRealDocumentBounds(other);
 
@@ -477,6 +470,7 @@ else
                     dy = currentBounds.Bottom + buffer - otherBounds.Top;
                 }
 
+                MoveMergeLabelsWithPieces(other, dx, dy);
                 GeometryTransformEngine.TransformDocumentGeometry(other, dx, dy, true);
 
                 int nextN = GetNextPieceNumber(_doc);
@@ -605,6 +599,12 @@ else
                         p.OriginalContour[i] = new IsoPoint(pt.X * scale, pt.Y * scale);
                 }
 
+                foreach (IsoLabel l in p.Labels)
+                {
+                    if (IsValidPoint(l.Position))
+                        l.Position = new IsoPoint(l.Position.X * scale, l.Position.Y * scale);
+                }
+
                 if (p.ButterflyAxisStart != null && IsValidPoint(p.ButterflyAxisStart))
                     p.ButterflyAxisStart = new IsoPoint(p.ButterflyAxisStart.X * scale, p.ButterflyAxisStart.Y * scale);
 
@@ -617,6 +617,16 @@ else
 
             doc.Width *= scale;
             doc.Height *= scale;
+        }
+
+        // Etichette in coordinate del pezzo: la trasformazione seguente le cuoce con l'offset e azzera l'offset.
+        private static void MoveMergeLabelsWithPieces(IsoDocument doc, double dx, double dy)
+        {
+            foreach (IsoPiece p in doc.Pieces)
+            {
+                foreach (IsoLabel l in p.Labels)
+                    l.Position = new IsoPoint(l.Position.X + p.OffsetX + dx, l.Position.Y + p.OffsetY + dy);
+            }
         }
 
         private void BakeMoveDocumentGeometry(IsoDocument doc, double dx, double dy)
