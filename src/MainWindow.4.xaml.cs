@@ -63,6 +63,7 @@ public partial class MainWindow : Window
             ScaleInfoText.Text = "HPGL/PLT: scala " + _importScale.ToString("0.########", CultureInfo.InvariantCulture) + " mm/unità-file (" + scaleSource + ")";
             PiecesList.ItemsSource = _doc.Pieces;
             FileText.Text = fileName;
+            _doc.SourcePath = fileName;
 
             if (buildResult.OuterFrameDetected && !buildResult.OuterFrameNormalizedBounds.IsEmpty
                 && buildResult.OuterFrameNormalizedBounds.Width > 0 && buildResult.OuterFrameNormalizedBounds.Height > 0)

@@ -104,6 +104,7 @@ namespace PriveVia
 
                 PiecesList.ItemsSource = _doc.Pieces;
                 FileText.Text = file;
+                _doc.SourcePath = file;
                 FitPlacementAreaToPieces();
                 UpdatePlacementAreaBoxes();
 
