@@ -173,7 +173,7 @@ namespace PriveVia
                 foreach (WindowsPoint sample in BuildLockedCandidateSamplePoints910(candidate))
                 {
                     checkedSamples++;
-                    if (!PointInPolygon(sample, lockedContour))
+                    if (!IsPointInsidePolygon(sample, lockedContour))
                     {
                         continue;
                     }
@@ -203,7 +203,7 @@ namespace PriveVia
                     locked.Bounds.Left + locked.Bounds.Width * 0.5,
                     locked.Bounds.Top + locked.Bounds.Height * 0.5);
                 List<WindowsPoint> candidateContour = GetValidContourPoints(candidate);
-                if (PointInPolygon(candidateCenter, candidateContour) && DistanceToPieceContour(locked, candidateCenter) > inflate && overlapRatio > 0.04)
+                if (IsPointInsidePolygon(candidateCenter, candidateContour) && DistanceToPieceContour(locked, candidateCenter) > inflate && overlapRatio > 0.04)
                 {
                     return true;
                 }

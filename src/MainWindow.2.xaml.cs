@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             return true;
 
         double tol = GetCollisionTolerance(0.05, 0.8);
-        if (MaterialAreaOverlap(a, b, tol))
+        if (HasManualVisualMaterialAreaOverlap858(a, b, tol))
             return true;
 
         if (HasStrictVisibleContourInteriorCross858(a, b, tol))
@@ -304,8 +304,8 @@ public partial class MainWindow : Window
             {
                 foreach (var sb in bSpans)
                 {
-                    double left = Math.Max(Math.Max(sa.left, sb.left), inter.Left);
-                    double ox = Math.Min(Math.Min(sa.right, sb.right), inter.Right) - left;
+                    double left = Math.Max(Math.Max(sa.Start, sb.Start), inter.Left);
+                    double ox = Math.Min(Math.Min(sa.End, sb.End), inter.Right) - left;
                     if (ox >= minOverlapX) return true;
                 }
             }
@@ -369,7 +369,7 @@ public partial class MainWindow : Window
         var spans = GetCollisionHorizontalSpans872(blocks, pt.Y, mergeTol, minSpan);
         foreach (var s in spans)
         {
-            if (pt.X >= s.left - mergeTol && pt.X <= s.right + mergeTol) return true;
+            if (pt.X >= s.Start - mergeTol && pt.X <= s.End + mergeTol) return true;
         }
         return false;
     }
@@ -448,7 +448,7 @@ public partial class MainWindow : Window
         int broadPhasePassedPairs = 0;
         var groupSet = new HashSet<IsoPiece>(group);
 
-        ResetCollisionDiagnostics(clearSegmentCaches: true, clearBoundaryCaches: true);
+        ResetCollisionDiagnostics(true, true);
 
         int cleared = RemoveCollisionVisualAuthorityPairsForPieces859(group);
 
@@ -547,8 +547,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            var aGeometry = BuildPieceCollisionGeometry(a, tol);
-            var bGeometry = BuildPieceCollisionGeometry(b, tol);
+            var aGeometry = BuildPieceFillGeometry(a);
+            var bGeometry = BuildPieceFillGeometry(b);
             if (aGeometry == null || bGeometry == null || aGeometry.IsEmpty() || bGeometry.IsEmpty()) return false;
 
             var overlap = Geometry.Combine(aGeometry, bGeometry, GeometryCombineMode.Intersect, null, 0.02, ToleranceType.Absolute);
@@ -601,7 +601,7 @@ public partial class MainWindow : Window
                 double bLen = Dist(sb.A, sb.B);
                 if (bLen <= ignoreIntersectionFromVertexMm * 2.0) continue;
 
-                double ang = CollisionDiagAngleDeg(sa.A, sa.B, sb.A, sb.B);
+                double ang = SegmentAngleDifferenceDeg(sa.A, sa.B, sb.A, sb.B);
                 if (ang < 8.0 || Math.Abs(180.0 - ang) < 8.0) continue;
 
                 if (!TryGetSegmentIntersectionParameters(sa.A, sa.B, sb.A, sb.B, out double t, out double u)) continue;
@@ -695,12 +695,12 @@ public partial class MainWindow : Window
         {
             if (!IsPointInsidePolygon(p, outerBlock)) continue;
             insideCount++;
-            if (DistanceToContourBlock(outerBlock, p) > inside)
+            if (DistancePointToContourBlock(p, outerBlock) > inside)
                 insideInteriorCount++;
         }
 
         bool centerInside = IsPointInsidePolygon(centerPoint, outerBlock) &&
-                            DistanceToContourBlock(outerBlock, centerPoint) > inside;
+                            DistancePointToContourBlock(centerPoint, outerBlock) > inside;
 
         int neededInterior = Math.Max(4, (int)Math.Ceiling(samples.Count * 0.50));
         int neededInside = Math.Max(2, (int)Math.Ceiling(samples.Count * 0.22));

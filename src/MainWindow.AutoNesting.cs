@@ -63,7 +63,7 @@ namespace PriveVia
 
         private bool PiecesOverlapWithBuffer(IsoPiece a, IsoPiece b, double bufferMm)
         {
-            return IsInvalidNestingPlacement(a, b, bufferMm, allowConcaveNesting: false);
+            return IsInvalidNestingPlacement(a, b, bufferMm, false);
         }
 
 
@@ -210,7 +210,7 @@ namespace PriveVia
                 if (PieceOutsidePlacementArea(other))
                     continue;
 
-                if (IsInvalidNestingPlacement(piece, other, 0.0, allowConcaveNesting: false))
+                if (IsInvalidNestingPlacement(piece, other, 0.0, false))
                     return true;
             }
 

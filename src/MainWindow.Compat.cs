@@ -332,13 +332,15 @@ public partial class MainWindow
         return list;
     }
 
-    private List<Segment2D> GetPieceSegments(IsoPiece? piece)
+    private List<Segment2D> GetPieceSegments(IsoPiece? piece) =>
+        GetContourBoundarySegmentsForCollision(piece, GetCollisionTolerance(0.05, 0.5));
+
+    private List<Segment2D> GetContourBoundarySegmentsForCollision(IsoPiece? piece, double collisionTol)
     {
         var list = new List<Segment2D>();
         if (piece is null) return list;
 
         // Per il rilevamento collisione non devono pesare i tagli ausiliari/interni.
-        double collisionTol = GetCollisionTolerance(0.05, 0.5);
         var materialBlocks = GetCollisionContourBlocks(piece, collisionTol);
         foreach (var block in materialBlocks)
         {

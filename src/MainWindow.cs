@@ -81,7 +81,7 @@ namespace PriveVia
 
                 insideOrBoundaryCount++;
 
-                double distToOuterBoundary = DistanceToContourBlock(outerBlock, p);
+                double distToOuterBoundary = DistancePointToContourBlock(p, outerBlock);
                 if (distToOuterBoundary > boundaryGuard)
                     deepOutsideCount++;
             }
@@ -221,7 +221,7 @@ namespace PriveVia
             int collisionPairsScanned = 0;
             int collisionPairsCandidate = 0;
 
-            ResetCollisionStateForRefresh("manual-check-825", recalculateInsideOuter: true);
+            ResetCollisionStateForRefresh("manual-check-825", true);
             ClearCollisionVisualAuthority855();
 
             foreach (var piece in _doc.Pieces)
@@ -343,10 +343,10 @@ namespace PriveVia
                     }
                 }
 
-                if (AnyPointReallyInside(a, b, tol))
+                if (HasHardInteriorSample(a, b, tol))
                     return "punti di " + a.Name + " dentro " + b.Name;
 
-                if (AnyPointReallyInside(b, a, tol))
+                if (HasHardInteriorSample(b, a, tol))
                     return "punti di " + b.Name + " dentro " + a.Name;
 
                 return "motivo non riprodotto nella diagnostica";
@@ -569,7 +569,7 @@ namespace PriveVia
                             continue;
                         }
 
-                        double signedParallelDistance = CollisionDiagAngleDeg(sa.A, sa.B, sb.A, sb.B);
+                        double signedParallelDistance = SegmentAngleDifferenceDeg(sa.A, sa.B, sb.A, sb.B);
 
                         if (signedParallelDistance <= 5.0 &&
                             bestSegDist <= strictCrossTol &&
@@ -747,7 +747,7 @@ namespace PriveVia
                     Math.Min(Distance(a2, b1), Distance(a2, b2)));
 
                 double minSegDist = SegmentToSegmentDistanceNoIntersect(a1, a2, b1, b2);
-                double angle = CollisionDiagAngleDeg(a1, a2, b1, b2);
+                double angle = SegmentAngleDifferenceDeg(a1, a2, b1, b2);
                 bool collinear = AreSegmentsCollinear(a1, a2, b1, b2, Math.Max(0.0001, Math.Min(0.01, segTol * 0.02)));
 
                 string ta = "n/a";

@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         {
             for (int j = i + 1; j < pieces.Count; j++)
             {
-                if (IsInvalidNestingPlacement(pieces[i], pieces[j], buffer, includeAngleScore: false))
+                if (IsInvalidNestingPlacement(pieces[i], pieces[j], buffer, false))
                     return false;
             }
         }

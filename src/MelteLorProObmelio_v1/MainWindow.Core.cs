@@ -138,7 +138,7 @@ namespace PriveVia
                         double endB = hasParams ? Math.Min(Math.Abs(tb) * lenB, Math.Abs(1.0 - tb) * lenB) : double.NaN;
 
                         double minSeg = SegmentToSegmentDistanceNoIntersect(segA.A, segA.B, segB.A, segB.B);
-                        double angle = CollisionDiagAngleDeg(segA.A, segA.B, segB.A, segB.B);
+                        double angle = SegmentAngleDifferenceDeg(segA.A, segA.B, segB.A, segB.B);
 
                         return string.Format(CultureInfo.InvariantCulture,
                             "STRICT-CROSS ia={0},ib={1}, ta={2:0.####},tb={3:0.####}, end=({4:0.###},{5:0.###}), minSeg={6:0.###}, angle={7:0.###}, worldBBox=({8:0.###},{9:0.###}), A=({10:0.###},{11:0.###})->({12:0.###},{13:0.###}), B=({14:0.###},{15:0.###})->({16:0.###},{17:0.###})",
@@ -776,7 +776,7 @@ namespace PriveVia
             {
                 evaluated++;
 
-                if (!PointInPolygon(p, poly)) continue;
+                if (!IsPointInsidePolygon(p, poly)) continue;
                 if (DistanceToPieceContour(outer, p) <= tol) continue;
 
                 insideStrong++;

@@ -85,7 +85,7 @@ namespace PriveVia
                         continue;
                     }
 
-                    if (IsInvalidNestingPlacement(a, b, tolerance: 0.0, trueZeroNestingBuffer: trueZeroNestingBuffer))
+                    if (IsInvalidNestingPlacement(a, b, bufferMm: 0.0, trueZeroNestingBuffer: trueZeroNestingBuffer))
                     {
                         a.HasCollision = true;
                         b.HasCollision = true;
@@ -104,7 +104,7 @@ namespace PriveVia
                         result.CollisionTraces.Add(BuildFinalNestingCollisionTrace(
                             a,
                             b,
-                            tolerance: 0.0,
+                            bufferMm: 0.0,
                             trueZeroNestingBuffer: trueZeroNestingBuffer));
                     }
                 }
@@ -248,7 +248,7 @@ namespace PriveVia
             foreach (IsoPiece piece in placedPieces)
             {
                 Rect pieceBounds = ComputePieceBoundsWorld(piece);
-                foreach (IsoPiece candidate in spatialGrid.Query(pieceBounds, tolerance: 0.0))
+                foreach (IsoPiece candidate in spatialGrid.Query(pieceBounds, 0.0))
                 {
                     if (AreSameButterflyPair(piece, candidate))
                     {

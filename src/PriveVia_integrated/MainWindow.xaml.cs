@@ -19,7 +19,7 @@ namespace PriveVia;
 
 public partial class MainWindow : Window
 {
-    private System.ValueTuple<double, string> GetManualContactGapInfo(IsoPiece selected)
+    private (double gap, string target) GetManualContactGapInfo(IsoPiece selected)
     {
         double best = double.MaxValue;
         string source = "none";
@@ -356,10 +356,10 @@ public partial class MainWindow : Window
 
         foreach (var info in infos)
         {
-            var a1 = WorldToScreen(info.SegA.A);
-            var a2 = WorldToScreen(info.SegA.B);
-            var b1 = WorldToScreen(info.SegB.A);
-            var b2 = WorldToScreen(info.SegB.B);
+            var a1 = WorldToScreen(info.SegA.Value.A);
+            var a2 = WorldToScreen(info.SegA.Value.B);
+            var b1 = WorldToScreen(info.SegB.Value.A);
+            var b2 = WorldToScreen(info.SegB.Value.B);
             var pa = WorldToScreen(info.ClosestA);
             var pb = WorldToScreen(info.ClosestB);
 

@@ -17,7 +17,7 @@ namespace PriveVia
             if (d > geometryTolerance)
                 return false;
 
-            if (CollisionDiagAngleDeg(a1, a2, b1, b2) > DuplicatePieceOffsetMm)
+            if (SegmentAngleDifferenceDeg(a1, a2, b1, b2) > DuplicatePieceOffsetMm)
                 return false;
 
             if (!TryGetSegmentIntersectionParameters(a1, a2, b1, b2, out double rawT, out double rawU))
@@ -630,7 +630,7 @@ namespace PriveVia
             {
                 int inside = 0;
                 foreach (var p in pts)
-                    if (IsPointInsidePolygon(p, contour) && DistanceToContourBlock(contour, p) > tol) inside++;
+                    if (IsPointInsidePolygon(p, contour) && DistancePointToContourBlock(p, contour) > tol) inside++;
                 if (inside >= Math.Max(3, (int)Math.Ceiling(pts.Count * 0.70))) return true;
             }
             return false;

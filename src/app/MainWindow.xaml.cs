@@ -245,7 +245,7 @@ namespace PriveVia
             return result;
         }
 
-        private List<(double, double)> GetCollisionHorizontalSpans872(
+        private List<(double Start, double End)> GetCollisionHorizontalSpans872(
             List<List<Point>> blocks,
             double y,
             double mergeTol,
@@ -418,8 +418,8 @@ namespace PriveVia
                     if (!inside)
                     {
                         double snap = Math.Max(0.10, Math.Min(1.15, minWorldStep * 0.35));
-                        bool aNear = DistanceToContourBlock(aBlock, pt) <= snap;
-                        bool bNear = DistanceToContourBlock(bBlock, pt) <= snap;
+                        bool aNear = DistancePointToContourBlock(pt, aBlock) <= snap;
+                        bool bNear = DistancePointToContourBlock(pt, bBlock) <= snap;
                         if (aNear && bNear)
                             inside = true;
                     }

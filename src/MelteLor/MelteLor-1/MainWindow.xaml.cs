@@ -388,7 +388,7 @@ private bool IsCollisionPointInsideMaterialBlocks876(List<List<Point>> blocks, P
 
         if (IsPointInsidePolygon(sample, block))
             return true;
-        if (edgeTol > 0.0001 && DistanceToContourBlock(block, sample) <= edgeTol)
+        if (edgeTol > 0.0001 && DistancePointToContourBlock(sample, block) <= edgeTol)
             return true;
     }
 

@@ -578,7 +578,7 @@ public partial class MainWindow
                             deepNestPostDocumentValidation.OutsideCount,
                             "unsafe-debug-bypass");
 
-                        ResetManualDragStateKeepingCollisionOverlay825(applyCollisionOverlay: false);
+                        ResetManualDragStateKeepingCollisionOverlay825(clearAdvisoryOverlay829: true);
                         return;
                     }
 
@@ -665,7 +665,7 @@ public partial class MainWindow
                             deepNestPostDocumentValidation.OutsideCount,
                             "advisory-safety-problems-visible");
 
-                        ResetManualDragStateKeepingCollisionOverlay825(applyCollisionOverlay: true);
+                        ResetManualDragStateKeepingCollisionOverlay825(clearAdvisoryOverlay829: false);
                         return;
                     }
 
@@ -752,7 +752,7 @@ public partial class MainWindow
                         deepNestPostDocumentValidation.OutsideCount,
                         "advisory-forced-with-errors");
 
-                    ResetManualDragStateKeepingCollisionOverlay825(applyCollisionOverlay: false);
+                    ResetManualDragStateKeepingCollisionOverlay825(clearAdvisoryOverlay829: true);
                     return;
                 }
 
@@ -878,7 +878,7 @@ public partial class MainWindow
 
             var finalValidation = UpdateFinalNestingProblemFlags(
                 requestedZeroBufferValidation,
-                log: true);
+                strictPlacementBoundary: true);
 
             if (finalValidation.CollisionPairs.Count + finalValidation.OutsidePieces.Count > 0)
             {

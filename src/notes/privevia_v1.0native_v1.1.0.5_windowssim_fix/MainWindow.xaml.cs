@@ -285,7 +285,7 @@ public partial class MainWindow : Window
                     foreach (var other in _doc.Pieces)
                     {
                         if (ReferenceEquals(other, piece)) continue;
-                        if (IsInvalidNestingPlacement(piece, other, bufferMm, allowInPlacementArea: false))
+                        if (IsInvalidNestingPlacement(piece, other, bufferMm, false))
                         {
                             invalid = true;
                             break;
@@ -340,7 +340,7 @@ public partial class MainWindow : Window
                 foreach (var other in _doc.Pieces)
                 {
                     if (ReferenceEquals(other, piece)) continue;
-                    if (IsInvalidNestingPlacement(piece, other, bufferMm, allowInPlacementArea: false))
+                    if (IsInvalidNestingPlacement(piece, other, bufferMm, false))
                     {
                         invalid = true;
                         break;
@@ -376,7 +376,7 @@ public partial class MainWindow : Window
                 foreach (var other in _doc.Pieces)
                 {
                     if (ReferenceEquals(other, piece)) continue;
-                    if (IsInvalidNestingPlacement(piece, other, bufferMm, allowInPlacementArea: false))
+                    if (IsInvalidNestingPlacement(piece, other, bufferMm, false))
                     {
                         invalid = true;
                         break;
