@@ -751,7 +751,7 @@ namespace PriveVia
             if (IsNestingDiagnosticLoggingEnabled831())
             {
                 Application.Current.Dispatcher.BeginInvoke(new Action(() => AppendAutoNestDebugNote(
-                    $"[PLACE-FOUND] obj={piece.Index} mat={piece.Material.Name} score={bestScore:0.#} selected={DescribeNestingPose(piece)}")));
+                    $"[PLACE-FOUND] obj={_doc?.Pieces.IndexOf(piece)} mat={piece.Name} score={bestScore:0.#} selected={DescribeNestingPose(piece)}")));
             }
 
             RequestAutoNestUiRefresh(false);

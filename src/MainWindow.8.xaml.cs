@@ -17,7 +17,6 @@ using Microsoft.Win32;
 using Microsoft.VisualBasic;
 using PriveVia.Models;
 using PriveVia.Services;
-using PriveVia.ViewModels;
 
 namespace PriveVia
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
-using PriveVia.Dxf;
 using PriveVia.Models;
-using PriveVia.Rendering;
 using PriveVia.Services;
 
 namespace PriveVia

@@ -201,7 +201,7 @@ public partial class MainWindow : Window
                         }
                     }
 
-                    RequestAutoNestUiRefresh();
+                    RequestAutoNestUiRefresh(false);
                 }
             }
 

@@ -17,7 +17,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Resources;
 using System.Windows.Automation.Peers;
-using ClipperLib;
 using PriveVia.Models;
 using PriveVia.Services;
 using Microsoft.VisualBasic;

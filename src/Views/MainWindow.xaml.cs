@@ -370,6 +370,48 @@ public partial class MainWindow : Window
         var bestPartialSummary782 = string.Empty;
         var solvedSummary782 = string.Empty;
 
+        // PATCH 796: esito della posizione di prova del pezzo mosso. Piazzato valido (e, con la
+        // guardia dei bloccati, entro la lunghezza massima di recupero): risolto. Altrimenti, senza
+        // pezzi fuori e con meno collisioni della migliore finora, resta come migliore parziale.
+        bool TrySolveLockedFreeBufferCandidate796(
+            DeepNestPostDocumentValidationResult681 validation,
+            Rect candidateBounds,
+            string modeLabel,
+            int testedLocal,
+            int testedRightCount)
+        {
+            var widthMm = _doc!.PlacementArea.WidthMm;
+            if (validation == null || (lockedObstacleQualityGuard796 && widthMm > maxRescueWidth796))
+                return false;
+
+            var text = "piece=" + (moving.Name ?? "-") +
+                       ", mode=" + modeLabel +
+                       ", x=" + candidateBounds.Left.ToString("0.###", CultureInfo.InvariantCulture) +
+                       ", y=" + candidateBounds.Top.ToString("0.###", CultureInfo.InvariantCulture) +
+                       ", L=" + widthMm.ToString("0.###", CultureInfo.InvariantCulture) +
+                       ", tested-local=" + testedLocal.ToString(CultureInfo.InvariantCulture) +
+                       ", tested-right=" + testedRightCount.ToString(CultureInfo.InvariantCulture);
+            if (validation.IsOk)
+            {
+                solvedSummary782 = text;
+                return true;
+            }
+
+            if (validation.OutsideCount == 0 && validation.CollisionCount < bestCollisionCount782)
+            {
+                hasBestPartial782 = true;
+                bestOffsetX782 = moving.OffsetX;
+                bestOffsetY782 = moving.OffsetY;
+                bestWidth782 = widthMm;
+                bestCollisionCount782 = validation.CollisionCount;
+                bestPartialSummary782 = text +
+                                        ", partial-collisions=" + validation.CollisionCount.ToString(CultureInfo.InvariantCulture) +
+                                        ", baseline-collisions=" + baselineCollisionCount782.ToString(CultureInfo.InvariantCulture);
+            }
+
+            return false;
+        }
+
         try
         {
             var localDeltas781 = new List<Tuple<double, double>>();

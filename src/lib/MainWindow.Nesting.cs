@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using PriveVia.Models;
 using PriveVia.Services;
-using PriveVia.Views;
 using System.Windows.Media.Effects;
 using Microsoft.Win32;
 

@@ -76,6 +76,7 @@ public sealed class ExperimentalNestingOptions
 public sealed class ExperimentalKernelValidationResult
 {
     public static ExperimentalKernelValidationResult Valid() => new();
+    public static ExperimentalKernelValidationResult ExactOverlap { get; } = new() { IsInvalid = true, Kind = "exact-overlap", Reason = "EXACT-OVERLAP" };
     public bool IsInvalid { get; init; }
     public string Kind { get; init; } = "valid";
     public string Pair { get; init; } = "-";

@@ -1,6 +1,5 @@
 using PriveVia.Models;
 using PriveVia.Services;
-using PriveVia.UI;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
