@@ -96,16 +96,12 @@ namespace PriveVia
                 piece.HasCollision = false;
                 _parkingShelfPieces.Add(piece);
             }
-
-            _autoNestPlacedPieces = _doc.Pieces.Where(p => p != null && p.Locked && !PieceOutsidePlacementArea(p)).ToList();
-            _autoNestUnplacedPieces = _parkingShelfPieces.ToList();
         }
 
         // Ogni alternativa riparte dalla posa iniziale con l'appoggio preparato come all'avvio.
         private void ResetParkingShelfForNestingAttempt()
         {
             PrepareParkingShelfForNesting();
-            _autoNestStoppedBecauseNoMoves = false;
         }
 
         private void MarkPieceAsPlacedFromParkingShelf(IsoPiece piece)
@@ -122,9 +118,10 @@ namespace PriveVia
                 return;
             }
 
+            // Non piazzati: quelli rimasti al nesting e i non bloccati finiti fuori dal materasso.
             List<IsoPiece> unplaced = _autoNestUnplacedPieces
-                .Concat(_doc.Pieces.Where(p => !p.Locked && !_parkingShelfPieces.Contains(p) && PieceOutsidePlacementArea(p)))
                 .Where(p => p != null && _doc.Pieces.Contains(p))
+                .Concat(_doc.Pieces.Where(p => p != null && !p.Locked && PieceOutsidePlacementArea(p)))
                 .Distinct()
                 .ToList();
 

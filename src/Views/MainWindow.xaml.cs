@@ -14,8 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using PriveVia.Hardware;
-using PriveVia.Imports;
 using PriveVia.Models;
 using PriveVia.Services;
 using MediaColor = System.Windows.Media.Color;
