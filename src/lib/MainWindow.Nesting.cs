@@ -364,7 +364,7 @@ private void RunTimedAlternativeNestingSearch(NestingOptions options, Dictionary
             }
         }
 
-        if (remainingGlobalSeconds < minUsefulAttemptSeconds)
+        if (remainingGlobalSeconds < minUsefulAttemptSeconds && (best != null || attempt > 0))
         {
             if (!(lockedLargeFirstComplete920 && best == null))
             {
