@@ -10,7 +10,7 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class ControlledSearchContext
+        private sealed partial class NestingRunContext
         {
             internal bool TryBuildCreaLikeGlobal(double budgetSeconds, out List<ExperimentalKernelPlacement> candidatePlacements, out double candidateLengthMm, out string candidateSummary)
             {

@@ -14,7 +14,7 @@ namespace PriveVia.Services
             internal bool TryCompactLeftGravity(ref List<ExperimentalKernelPlacement> source, double startRight, out double acceptedRight, out double acceptedBottom, out string summary634)
             {
                 acceptedRight = startRight;
-                acceptedBottom = source == null ? 0.0 : Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, new Func<ExperimentalKernelPlacement, Rect>(this.gev)), (Rect r) => !r.IsEmpty), (Rect r) => r.Right), 0.0));
+                acceptedBottom = source == null ? 0.0 : Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, new Func<ExperimentalKernelPlacement, Rect>(this.GetBounds)), (Rect r) => !r.IsEmpty), (Rect r) => r.Right), 0.0));
                 summary634 = "PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: attempted=no.";
                 bool guardFailed = source == null || source.Count != this.gen.gec.pieces.Count || this.gen.gec.options.KernelCandidateValidator == null || this.gen.gec.options.KernelPlacementBoundsProvider == null;
                 bool result;
@@ -25,7 +25,7 @@ namespace PriveVia.Services
                 }
                 else
                 {
-                    double referenceRight = (startRight > 0.0) ? startRight : this.gex(source);
+                    double referenceRight = (startRight > 0.0) ? startRight : this.GetMaxRight(source);
                     List<ExperimentalKernelPlacement> original = Enumerable.ToList<ExperimentalKernelPlacement>(Enumerable.Select<ExperimentalKernelPlacement, ExperimentalKernelPlacement>(source, (ExperimentalKernelPlacement p) => p));
                     ExperimentalOpenSourceNestingEngine.po budget = default;
                     budget.watch634 = Stopwatch.StartNew();
@@ -43,7 +43,7 @@ namespace PriveVia.Services
                     {
                         passes++;
                         int passMoves = 0;
-                        List<int> order = Enumerable.ToList<int>(Enumerable.Select<ad<int, Rect>, int>(Enumerable.ThenBy<ad<int, Rect>, double>(Enumerable.OrderBy<ad<int, Rect>, double>(Enumerable.Where<ad<int, Rect>>(Enumerable.Select<ExperimentalKernelPlacement, ad<int, Rect>>(source, this.geq ?? (this.geq = new Func<ExperimentalKernelPlacement, int, ad<int, Rect>>(this.ToIndexedBounds))), (ad<int, Rect> t) => !t.geo.IsEmpty && t.geo.Left > 0.100001), new Func<ad<int, Rect>, double>(passState.ggd)), new Func<ad<int, Rect>, double>(ExperimentalOpenSourceNestingEngine.nz.dqv.fel)), new Func<ad<int, Rect>, int>(ExperimentalOpenSourceNestingEngine.nz.dqv.fem)));
+                        List<int> order = Enumerable.ToList<int>(Enumerable.Select<ad<int, Rect>, int>(Enumerable.ThenBy<ad<int, Rect>, double>(Enumerable.OrderBy<ad<int, Rect>, double>(Enumerable.Where<ad<int, Rect>>(Enumerable.Select<ExperimentalKernelPlacement, ad<int, Rect>>(source, this.geq ?? (this.geq = new Func<ExperimentalKernelPlacement, int, ad<int, Rect>>(this.ToIndexedBounds))), (ad<int, Rect> t) => !t.Bounds.IsEmpty && t.Bounds.Left > 0.100001), new Func<ad<int, Rect>, double>(passState.ggd)), new Func<ad<int, Rect>, double>(ExperimentalOpenSourceNestingEngine.nz.dqv.fel)), new Func<ad<int, Rect>, int>(ExperimentalOpenSourceNestingEngine.nz.dqv.fem)));
                         foreach (int candidateIndex in order)
                         {
                             if (ExperimentalOpenSourceNestingEngine.aoh(ref budget) || candidateIndex < 0)
@@ -55,7 +55,7 @@ namespace PriveVia.Services
                                 break;
                             }
                             ExperimentalKernelPlacement placement = source[candidateIndex];
-                            Rect bounds = this.gev(placement);
+                            Rect bounds = this.GetBounds(placement);
                             if (!bounds.IsEmpty && !(bounds.Left <= 0.100001))
                             {
                                 foreach (double step in steps)
@@ -67,11 +67,11 @@ namespace PriveVia.Services
                                         ExperimentalKernelPlacement moved = new ExperimentalKernelPlacement
                                         {
                                             Piece = placement.Piece,
-                                            OffsetX = ExperimentalOpenSourceNestingEngine.aob(placement.OffsetX - step),
+                                            OffsetX = SnapToTenthMm654(placement.OffsetX - step),
                                             OffsetY = placement.OffsetY,
                                             RotationDeg = placement.RotationDeg
                                         };
-                                        Rect movedBounds = this.gev(moved);
+                                        Rect movedBounds = this.GetBounds(moved);
                                         if (movedBounds.IsEmpty || movedBounds.Left < -0.250001 || movedBounds.Bottom > this.gen.gec.height + 0.250001)
                                         {
                                             blocked++;
@@ -80,7 +80,7 @@ namespace PriveVia.Services
                                         List<ExperimentalKernelPlacement> others = Enumerable.ToList<ExperimentalKernelPlacement>(Enumerable.Where<ExperimentalKernelPlacement>(source, (ExperimentalKernelPlacement pp, int ii) => ii != candidateIndex));
                                         budget.tests634++;
                                         Rect validatedBounds;
-                                        if (!this.gew(moved, others, out validatedBounds))
+                                        if (!this.IsCandidateValid(moved, others, out validatedBounds))
                                         {
                                             blocked++;
                                             break;
@@ -109,8 +109,8 @@ namespace PriveVia.Services
                         }
                         passState.pass++;
                     }
-                    double compactedRight = this.gex(source);
-                    double compactedBottom = Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, new Func<ExperimentalKernelPlacement, Rect>(this.gev)), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
+                    double compactedRight = this.GetMaxRight(source);
+                    double compactedBottom = Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, new Func<ExperimentalKernelPlacement, Rect>(this.GetBounds)), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
                     double gain = referenceRight - compactedRight;
                     double requiredGain = Math.Max(5.0, Math.Min(35.0, referenceRight * 0.0012));
                     bool improved = moves > 0 && gain >= requiredGain && compactedRight + 0.001 < referenceRight;
@@ -125,7 +125,7 @@ namespace PriveVia.Services
                     {
                         source = original;
                         acceptedRight = referenceRight;
-                        acceptedBottom = Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(original, new Func<ExperimentalKernelPlacement, Rect>(this.gev)), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
+                        acceptedBottom = Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(original, new Func<ExperimentalKernelPlacement, Rect>(this.GetBounds)), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
                         summary634 = $"PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: attempted=si, applied=no, mode=all-pieces-transacted-left-slide, budget={budget.localBudgetSeconds634:0.#}s, passes={passes}, moves={moves}, tests={budget.tests634}/{budget.testLimit634}, blocked={blocked}, best-L={compactedRight:0.###}, required-gain={requiredGain:0.###} mm, time={budget.watch634.Elapsed.TotalSeconds:0.###}s, rollback=si, trace={((trace.Count == 0) ? "-" : string.Join(">", trace))}.";
                         result = false;
                     }
@@ -135,7 +135,7 @@ namespace PriveVia.Services
 
             internal ad<int, Rect> ToIndexedBounds(ExperimentalKernelPlacement placement, int index)
             {
-                return new ad<int, Rect>(index, this.gev(placement));
+                return new ad<int, Rect>(index, this.GetBounds(placement));
             }
 
             internal bool ValidateCandidateSet(IReadOnlyList<ExperimentalKernelPlacement> candidateSet, out double right, out double bottom, out string problem)
@@ -153,7 +153,7 @@ namespace PriveVia.Services
                 {
                     foreach (ExperimentalKernelPlacement placement in candidateSet)
                     {
-                        Rect rect = this.gev(placement);
+                        Rect rect = this.GetBounds(placement);
                         bool outside = rect.IsEmpty || rect.Top < -0.250001 || rect.Bottom > this.gen.gec.height + 0.250001;
                         if (outside)
                         {

@@ -71,7 +71,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine : INestingEngine
                 {
                     var bb = KernelBoundsAt(p);
                     if (bb.IsEmpty) continue;
-                    double overlap = IntersectionWidth(bb, new Rect(left, 0, right - left, height));
+                    double overlap = ComputeHorizontalOverlap654(bb, new Rect(left, 0, right - left, height));
                     if (overlap <= 0.25) continue;
                     double top = Math.Max(0, bb.Top);
                     double bottom = Math.Min(height, bb.Bottom);

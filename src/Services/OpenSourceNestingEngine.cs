@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.Windows;
 using PriveVia.Models;
@@ -503,5 +504,254 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             string names = _names.Count == 0 ? "-" : _names.Count <= 7 ? string.Join(",", _names) : string.Join(",", _names.Take(7)) + "+" + (_names.Count - 7).ToString(CultureInfo.InvariantCulture);
             return $"B{Index}:x-span={Span},w={Width:0.#},fillY={FillY * 100.0:0.#}%,dens={Density * 100.0:0.#}%,pieces={PieceCount},L/M/S={LargeCount}/{MediumCount}/{SmallCount},top={TopAnchors},bottom={BottomAnchors},internal={InternalPieces},cross={CrossBlockPieces},maxW={MaxPieceWidth:0.#},members={names}";
         }
+    }
+
+    // Classi di appoggio del compilatore recuperate dall'output compilato: nz.dqv tiene le lambda
+    // senza cattura, at/au/av/ac/ad/ah/ak sono i tipi anonimi, le struct sono le chiusure locali.
+    private sealed class nz
+    {
+        public static readonly nz dqv = new();
+
+        internal double ezr(ah<IsoPiece, double, double, double> x) => x.MaxHeight;
+        internal double ezs(ah<IsoPiece, double, double, double> x) => x.MinWidth;
+        internal double ezt(ah<IsoPiece, double, double, double> x) => x.MaxArea;
+        internal IsoPiece ezu(ah<IsoPiece, double, double, double> x) => x.Piece;
+        internal double ezv(PreparedPolygon v) => GetCoreGeometryBounds651(v).Width;
+        internal double ezw(PreparedPolygon v) => Math.Abs(v.RotationDeg);
+        internal double ezx(PreparedPolygon v) => GetCoreGeometryBounds651(v).Width;
+        internal double ezy(PreparedPolygon v) => Math.Abs(v.RotationDeg);
+        internal double fel(ad<int, Rect> t) => t.Bounds.Top;
+        internal int fem(ad<int, Rect> t) => t.Index;
+        internal ac<PreparedPolygon, Rect> fwt(PreparedPolygon v) => new(v, GetPositiveKernelBounds(v));
+        internal bool fwu(ac<PreparedPolygon, Rect> x) => !x.Bounds.IsEmpty && x.Bounds.Width > 0.0 && x.Bounds.Height > 0.0;
+        internal double fwv(ac<PreparedPolygon, Rect> x) => x.Bounds.Width;
+        internal double fww(ac<PreparedPolygon, Rect> x) => Math.Abs(NormalizeAngleForShadow(x.Variant.RotationDeg));
+        internal double fwx(ac<PreparedPolygon, Rect> x) => x.Bounds.Height;
+    }
+
+    private sealed class ac<TVariant, TBounds>
+    {
+        public ac(TVariant variant, TBounds bounds) { Variant = variant; Bounds = bounds; }
+        public TVariant Variant { get; }
+        public TBounds Bounds { get; }
+    }
+
+    private sealed class ad<TIndex, TBounds>
+    {
+        public ad(TIndex index, TBounds bounds) { Index = index; Bounds = bounds; }
+        public TIndex Index { get; }
+        public TBounds Bounds { get; }
+    }
+
+    private sealed class ah<TPiece, TMaxHeight, TMinWidth, TMaxArea>
+    {
+        public ah(TPiece piece, TMaxHeight maxHeight, TMinWidth minWidth, TMaxArea maxArea)
+        {
+            Piece = piece;
+            MaxHeight = maxHeight;
+            MinWidth = minWidth;
+            MaxArea = maxArea;
+        }
+        public TPiece Piece { get; }
+        public TMaxHeight MaxHeight { get; }
+        public TMinWidth MinWidth { get; }
+        public TMaxArea MaxArea { get; }
+    }
+
+    private sealed class ak<TPlacement, TIndex, TBounds, TRight>
+    {
+        public ak(TPlacement placement, TIndex index, TBounds bounds, TRight right)
+        {
+            Placement = placement;
+            Index = index;
+            Bounds = bounds;
+            Right = right;
+        }
+        public TPlacement Placement { get; }
+        public TIndex Index { get; }
+        public TBounds Bounds { get; }
+        public TRight Right { get; }
+    }
+
+    private sealed class at<TPiece, TBounds, TWidth, THeight, TArea, TBoundsArea, TIsSmall, TIsWide, TExceedsFootprint, TIsLong, TRequiredBlocks>
+    {
+        public at(TPiece piece, TBounds bounds, TWidth width, THeight height, TArea area, TBoundsArea boundsArea,
+            TIsSmall isSmall, TIsWide isWide, TExceedsFootprint exceedsFootprint, TIsLong isLong, TRequiredBlocks requiredBlocks)
+        {
+            Piece = piece;
+            Bounds = bounds;
+            Width = width;
+            Height = height;
+            Area = area;
+            BoundsArea = boundsArea;
+            IsSmall = isSmall;
+            IsWide = isWide;
+            ExceedsFootprint = exceedsFootprint;
+            IsLong = isLong;
+            RequiredBlocks = requiredBlocks;
+        }
+        public TPiece Piece { get; }
+        public TBounds Bounds { get; }
+        public TWidth Width { get; }
+        public THeight Height { get; }
+        public TArea Area { get; }
+        public TBoundsArea BoundsArea { get; }
+        public TIsSmall IsSmall { get; }
+        public TIsWide IsWide { get; }
+        public TExceedsFootprint ExceedsFootprint { get; }
+        public TIsLong IsLong { get; }
+        public TRequiredBlocks RequiredBlocks { get; }
+    }
+
+    private sealed class au<TRecord, TItem, TBounds>
+    {
+        public au(TRecord record, TItem item, TBounds bounds) { Record = record; Item = item; Bounds = bounds; }
+        public TRecord Record { get; }
+        public TItem Item { get; }
+        public TBounds Bounds { get; }
+    }
+
+    private sealed class av<TItem, TBounds, TOverlap>
+    {
+        public av(TItem item, TBounds bounds, TOverlap overlap) { Item = item; Bounds = bounds; Overlap = overlap; }
+        public TItem Item { get; }
+        public TBounds Bounds { get; }
+        public TOverlap Overlap { get; }
+    }
+
+    private struct pe
+    {
+        public double targetWidth;
+        public List<IsoPiece> order;
+        public HashSet<IsoPiece> remaining;
+        public double estimatedColumnWidth;
+        public double softOverflowLimit;
+        public double x;
+    }
+
+    private struct od
+    {
+        public List<(ExperimentalKernelPlacement p, IsoPiece piece, Rect bounds, string kind, double penalty)> orderedRaw;
+        public HashSet<string> testedKeys;
+        public ExperimentalKernelPlacement bestPlacement;
+        public Rect bestBounds;
+        public string bestKind;
+        public double bestScore;
+        public IsoPiece bestPiece;
+    }
+
+    private struct oe
+    {
+        public List<(ExperimentalKernelPlacement, IsoPiece, Rect, string, double)> result;
+        public HashSet<string> seen;
+    }
+
+    private struct og
+    {
+        public Stopwatch shakeWatch;
+        public double shakeBudgetSeconds;
+    }
+
+    private struct ot
+    {
+        public SortedSet<long> xCandidates;
+        public SortedSet<long> yCandidates;
+        public double minWorldLeft;
+        public double maxWorldLeft;
+        public double minWorldTop;
+        public double maxWorldTop;
+    }
+
+    private struct po
+    {
+        public Stopwatch watch634;
+        public double localBudgetSeconds634;
+        public int testLimit634;
+        public int tests634;
+    }
+
+    private sealed class pq
+    {
+        public int pass;
+
+        // Passate alterne: da sinistra verso destra, poi a ritroso.
+        internal double ggd(ad<int, Rect> t) => pass % 2 == 0 ? t.Bounds.Left : -t.Bounds.Left;
+    }
+
+    private struct rt
+    {
+        public ReferenceRecipe656Slot slot;
+        public int maxBlock;
+        public List<int> blockSequence;
+    }
+
+    private struct ShiftYPieceScope { public Rect local; }
+    private struct ShiftYCandidateScope { public SortedSet<long> yCandidates; }
+    private struct FirstCompactionShiftYScope { public Rect local; public SortedSet<long> yCandidates; }
+    private struct FinalYShiftPieceScope { public Rect local; }
+    private struct FinalYShiftCandidateScope { public SortedSet<long> yCandidates; }
+    private struct EnvelopeShiftPieceScope { public Rect local; }
+    private struct EnvelopeShiftCandidateScope { public SortedSet<long> yCandidates; }
+    private struct SafeAnchoredCompactionScope { public Rect local; public SortedSet<long> yCandidates; }
+    private struct SidecarShiftPieceScope { public Rect local; }
+    private struct SidecarShiftCandidateScope { public SortedSet<long> yCandidates; }
+    private struct TailUniversalShiftYScope { public Rect local; public SortedSet<long> yCandidates; }
+
+    private struct RepairMoveContext
+    {
+        public List<ExperimentalKernelPlacement> placements;
+        public Func<ExperimentalKernelPlacement, Rect> boundsProvider;
+        public double stripHeightMm;
+        public double externalEnvelopeW;
+        public double externalEnvelopeH;
+        public List<ExternalRelaxRepairMove660I> candidates;
+        public string firstReject;
+    }
+
+    private struct DirectionCollector { public List<Point> result; }
+
+    private sealed partial class px
+    {
+        public os ggk = null!;
+        public int tests629;
+        public int testLimit629;
+        public double minimumGlobalGain;
+        public double originalRight;
+
+        internal bool ggl() => ggk.gen.gee();
+    }
+
+    private static void aod(double worldLeft, ref ot candidates)
+    {
+        if (!double.IsFinite(worldLeft)) return;
+        if (worldLeft < candidates.minWorldLeft - 0.250001 || worldLeft > candidates.maxWorldLeft + 0.250001) return;
+        candidates.xCandidates.Add((long)Math.Round(worldLeft / 0.1));
+    }
+
+    private static void aoe(double worldTop, ref ot candidates)
+    {
+        if (!double.IsFinite(worldTop)) return;
+        if (worldTop < candidates.minWorldTop - 0.250001 || worldTop > candidates.maxWorldTop + 0.250001) return;
+        candidates.yCandidates.Add((long)Math.Round(worldTop / 0.1));
+    }
+
+    private static bool aoh(ref po budget)
+    {
+        return budget.watch634.Elapsed.TotalSeconds >= budget.localBudgetSeconds634 || budget.tests634 >= budget.testLimit634;
+    }
+
+    private static void aos(int block, ref rt search)
+    {
+        if (block < 0 || block > search.maxBlock || search.blockSequence.Contains(block)) return;
+        search.blockSequence.Add(block);
+    }
+
+    private static void any((ExperimentalKernelPlacement, IsoPiece, Rect, string, double) entry, ref oe collector)
+    {
+        string key = entry.Item2.Name + "|" + entry.Item1.RotationDeg.ToString("0.###", CultureInfo.InvariantCulture)
+            + "|" + entry.Item1.OffsetX.ToString("0.###", CultureInfo.InvariantCulture)
+            + "|" + entry.Item1.OffsetY.ToString("0.###", CultureInfo.InvariantCulture);
+        if (collector.seen.Add(key))
+            collector.result.Add(entry);
     }
 }

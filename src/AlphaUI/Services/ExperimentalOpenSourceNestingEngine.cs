@@ -14,7 +14,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             {
                 return false;
             }
-            ExperimentalKernelPlacement placement = ExperimentalOpenSourceNestingEngine.aoq(variant, x, y);
+            ExperimentalKernelPlacement placement = PlaceFastPhysicalVariant656(variant, x, y);
             Rect rect = boundsProvider(placement);
             localGenerated++;
             if (rect.IsEmpty || rect.Left < -borderTol || rect.Top < -borderTol || rect.Bottom > areaHeight + borderTol)
@@ -227,8 +227,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                             yCandidates.Add(near.Bottom - variant.Height * 0.5);
                         }
 
-                        List<double> xs = aoz(xCandidates, broad ? 60 : 42, xAnchor);
-                        List<double> ys = aoz(yCandidates.Where(yValue => yValue + variant.Height <= areaHeight + borderTol), broad ? 52 : 38, areaHeight * 0.5);
+                        List<double> xs = BuildFocusedProjectionValues656(xCandidates, broad ? 60 : 42, xAnchor);
+                        List<double> ys = BuildFocusedProjectionValues656(yCandidates.Where(yValue => yValue + variant.Height <= areaHeight + borderTol), broad ? 52 : 38, areaHeight * 0.5);
                         List<(double X, double Y, double Score)> positions = new List<(double, double, double)>();
                         foreach (double x in xs)
                         {
@@ -270,7 +270,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     break;
                 }
 
-                ExperimentalKernelPlacement placement = ExperimentalOpenSourceNestingEngine.aoy(candidate.Variant, candidate.X, candidate.Y);
+                ExperimentalKernelPlacement placement = PlaceFastPhysicalVariant656(candidate.Variant, candidate.X, candidate.Y);
                 Rect placed = boundsProvider(placement);
                 localGeneratedCandidates++;
                 if (placed.IsEmpty || placed.Left < -borderTol || placed.Top < -borderTol || placed.Bottom > areaHeight + borderTol || placed.Right > softRightLimit + borderTol)

@@ -16,7 +16,7 @@ namespace PriveVia.Services
             {
                 if (placed.Count >= ghv.pieces.Count)
                     return true;
-                if (placed.Count < ghv.gci())
+                if (placed.Count < ghv.MinPlacedForResidualTarget())
                     return false;
                 if (ghv.options.KernelCandidateValidator == null || ghv.options.KernelPlacementBoundsProvider == null)
                     return false;
@@ -30,7 +30,7 @@ namespace PriveVia.Services
                 bool AppendTimeUp() =>
                     appendWatch.Elapsed.TotalSeconds >= residualSweepSeconds
                     || localWatch.Elapsed.TotalSeconds >= budgetSeconds
-                    || ghv.gbl();
+                    || ghv.IsNormalSearchTimeUp();
 
                 if (residualSweepSeconds <= 0.05)
                 {
@@ -49,7 +49,7 @@ namespace PriveVia.Services
                 var columns = new List<(double Left, double Right, double Bottom, int Count)>();
                 double right = GetCurrentRight();
                 partialAppendStartRight = right;
-                double fastCap = ghv.gcj();
+                double fastCap = ghv.FastIncumbentTargetCap();
                 if (right > fastCap + 0.250001)
                 {
                     partialAppendRightLimit = fastCap;
@@ -88,20 +88,20 @@ namespace PriveVia.Services
                             if (AppendTimeUp())
                                 break;
 
-                            Rect local = anu(variant);
+                            Rect local = GetCoreGeometryBounds651(variant);
                             if (local.IsEmpty || local.Height > ghv.height + 0.250001)
                                 continue;
 
-                            foreach (var (x, y, kind) in gjf(variant).Take(96))
+                            foreach (var (x, y, kind) in GenerateAnchors(variant).Take(96))
                             {
                                 if (AppendTimeUp())
                                     break;
                                 if (kind.StartsWith("new", StringComparison.Ordinal) || kind.StartsWith("skeleton", StringComparison.Ordinal))
                                     continue;
 
-                                var candidate = new ExperimentalKernelPlacement { Piece = variant.Piece, OffsetX = anz(x), OffsetY = anz(y), RotationDeg = variant.RotationDeg };
+                                var candidate = new ExperimentalKernelPlacement { Piece = variant.Piece, OffsetX = SnapToTenthMm654(x), OffsetY = SnapToTenthMm654(y), RotationDeg = variant.RotationDeg };
                                 partialAppendTests++;
-                                if (!gip(candidate, out Rect bounds) || bounds.Right > partialAppendRightLimit + 0.250001)
+                                if (!TryCreateCandidateBounds(candidate, out Rect bounds) || bounds.Right > partialAppendRightLimit + 0.250001)
                                     continue;
 
                                 double kindBonus = kind == "cavity" ? 12000.0 : kind == "frontier" ? 4500.0 : kind.StartsWith("edge", StringComparison.Ordinal) ? 2200.0 : 0.0;
@@ -157,8 +157,8 @@ namespace PriveVia.Services
                             if (AppendTimeUp())
                                 break;
 
-                            oi localScope = default;
-                            localScope.local = anu(variant);
+                            ShiftYPieceScope localScope = default;
+                            localScope.local = GetCoreGeometryBounds651(variant);
                             if (localScope.local.IsEmpty || localScope.local.Height > ghv.height + 0.250001)
                                 continue;
 
@@ -166,17 +166,17 @@ namespace PriveVia.Services
                             {
                                 bool newColumn = column == columnCount;
                                 double left = newColumn ? right + gap : columns[column].Left;
-                                oj yScope = default;
+                                ShiftYCandidateScope yScope = default;
                                 yScope.yCandidates = new SortedSet<long>();
-                                ghv.gcs(-localScope.local.Top, ref localScope, ref yScope);
-                                ghv.gcs(ghv.height - localScope.local.Bottom, ref localScope, ref yScope);
-                                ghv.gcs((ghv.height - localScope.local.Height) * 0.5 - localScope.local.Top, ref localScope, ref yScope);
-                                ghv.gcs(ghv.height * 0.25 - localScope.local.Height * 0.5 - localScope.local.Top, ref localScope, ref yScope);
-                                ghv.gcs(ghv.height * 0.75 - localScope.local.Height * 0.5 - localScope.local.Top, ref localScope, ref yScope);
+                                ghv.AddShiftEdgeCandidate(-localScope.local.Top, ref localScope, ref yScope);
+                                ghv.AddShiftEdgeCandidate(ghv.height - localScope.local.Bottom, ref localScope, ref yScope);
+                                ghv.AddShiftEdgeCandidate((ghv.height - localScope.local.Height) * 0.5 - localScope.local.Top, ref localScope, ref yScope);
+                                ghv.AddShiftEdgeCandidate(ghv.height * 0.25 - localScope.local.Height * 0.5 - localScope.local.Top, ref localScope, ref yScope);
+                                ghv.AddShiftEdgeCandidate(ghv.height * 0.75 - localScope.local.Height * 0.5 - localScope.local.Top, ref localScope, ref yScope);
                                 if (!newColumn)
                                 {
-                                    ghv.gcs(columns[column].Bottom - localScope.local.Top, ref localScope, ref yScope);
-                                    ghv.gcs(columns[column].Bottom + gap - localScope.local.Top, ref localScope, ref yScope);
+                                    ghv.AddShiftEdgeCandidate(columns[column].Bottom - localScope.local.Top, ref localScope, ref yScope);
+                                    ghv.AddShiftEdgeCandidate(columns[column].Bottom + gap - localScope.local.Top, ref localScope, ref yScope);
                                 }
 
                                 foreach (long yKey in yScope.yCandidates)
@@ -184,9 +184,9 @@ namespace PriveVia.Services
                                     if (AppendTimeUp())
                                         break;
 
-                                    var candidate = new ExperimentalKernelPlacement { Piece = variant.Piece, OffsetX = anz(left - localScope.local.Left), OffsetY = anz(yKey * 0.1), RotationDeg = variant.RotationDeg };
+                                    var candidate = new ExperimentalKernelPlacement { Piece = variant.Piece, OffsetX = SnapToTenthMm654(left - localScope.local.Left), OffsetY = SnapToTenthMm654(yKey * 0.1), RotationDeg = variant.RotationDeg };
                                     partialAppendTests++;
-                                    if (!gip(candidate, out Rect bounds) || bounds.Right > partialAppendRightLimit + 0.250001)
+                                    if (!TryCreateCandidateBounds(candidate, out Rect bounds) || bounds.Right > partialAppendRightLimit + 0.250001)
                                         continue;
 
                                     double reach = Math.Max(right, bounds.Right);
@@ -207,31 +207,31 @@ namespace PriveVia.Services
                         if (best == null)
                         {
                             double step = Math.Max(20.0, gap * 8.0);
-                            ol fallbackScope = default;
+                            FirstCompactionShiftYScope fallbackScope = default;
                             foreach (var variant in variants)
                             {
                                 if (AppendTimeUp())
                                     break;
 
-                                fallbackScope.local = anu(variant);
+                                fallbackScope.local = GetCoreGeometryBounds651(variant);
                                 if (fallbackScope.local.IsEmpty || fallbackScope.local.Height > ghv.height + 0.250001)
                                     continue;
 
                                 double left = right + step;
                                 fallbackScope.yCandidates = new SortedSet<long>();
-                                ghv.gct(-fallbackScope.local.Top, ref fallbackScope);
-                                ghv.gct(ghv.height - fallbackScope.local.Bottom, ref fallbackScope);
-                                ghv.gct((ghv.height - fallbackScope.local.Height) * 0.5 - fallbackScope.local.Top, ref fallbackScope);
-                                ghv.gct(ghv.height * 0.25 - fallbackScope.local.Height * 0.5 - fallbackScope.local.Top, ref fallbackScope);
-                                ghv.gct(ghv.height * 0.75 - fallbackScope.local.Height * 0.5 - fallbackScope.local.Top, ref fallbackScope);
+                                ghv.AddFirstCompactionShiftEdgeCandidate(-fallbackScope.local.Top, ref fallbackScope);
+                                ghv.AddFirstCompactionShiftEdgeCandidate(ghv.height - fallbackScope.local.Bottom, ref fallbackScope);
+                                ghv.AddFirstCompactionShiftEdgeCandidate((ghv.height - fallbackScope.local.Height) * 0.5 - fallbackScope.local.Top, ref fallbackScope);
+                                ghv.AddFirstCompactionShiftEdgeCandidate(ghv.height * 0.25 - fallbackScope.local.Height * 0.5 - fallbackScope.local.Top, ref fallbackScope);
+                                ghv.AddFirstCompactionShiftEdgeCandidate(ghv.height * 0.75 - fallbackScope.local.Height * 0.5 - fallbackScope.local.Top, ref fallbackScope);
                                 foreach (long yKey in fallbackScope.yCandidates)
                                 {
                                     if (AppendTimeUp())
                                         break;
 
-                                    var candidate = new ExperimentalKernelPlacement { Piece = variant.Piece, OffsetX = anz(left - fallbackScope.local.Left), OffsetY = anz(yKey * 0.1), RotationDeg = variant.RotationDeg };
+                                    var candidate = new ExperimentalKernelPlacement { Piece = variant.Piece, OffsetX = SnapToTenthMm654(left - fallbackScope.local.Left), OffsetY = SnapToTenthMm654(yKey * 0.1), RotationDeg = variant.RotationDeg };
                                     partialAppendTests++;
-                                    if (gip(candidate, out Rect bounds) && !(bounds.Right > partialAppendRightLimit + 0.250001))
+                                    if (TryCreateCandidateBounds(candidate, out Rect bounds) && !(bounds.Right > partialAppendRightLimit + 0.250001))
                                     {
                                         best = candidate;
                                         bestBounds = bounds;
@@ -291,7 +291,7 @@ namespace PriveVia.Services
                 if (placed.Count == 0)
                     return 0.0;
                 return placed
-                    .Select(ghv.gcq)
+                    .Select(ghv.PlacementBounds)
                     .Where(b => !b.IsEmpty)
                     .Select(b => b.Right)
                     .DefaultIfEmpty(0.0)
@@ -337,7 +337,7 @@ namespace PriveVia.Services
             internal double ScoreRight(Rect bounds)
             {
                 return macroBlockPhase
-                    ? anw(bounds, new Rect(macroStart, 0.0, macroEnd - macroStart, owner.ghv.height))
+                    ? ComputeHorizontalOverlap654(bounds, new Rect(macroStart, 0.0, macroEnd - macroStart, owner.ghv.height))
                     : bounds.Right;
             }
         }

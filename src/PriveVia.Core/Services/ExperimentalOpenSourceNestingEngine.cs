@@ -163,8 +163,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         internal bool TryBuildScaffoldFirstSurface(double budgetSeconds, out List<ExperimentalKernelPlacement> candidatePlacements, out double candidateLengthMm, out string candidateSummary)
         {
-            ScaffoldSurfaceContext context = new ScaffoldSurfaceContext();
-            context.owner = this;
+            ob context = new ob();
+            context.gdl = this;
             context.budgetSeconds = budgetSeconds;
             candidatePlacements = new List<ExperimentalKernelPlacement>();
             candidateLengthMm = double.PositiveInfinity;
@@ -185,7 +185,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             {
                 return g.ToList();
             });
-            List<string> missingNames = pieces.Where(context.HasNoVariants).Select(delegate (IsoPiece piece)
+            List<string> missingNames = pieces.Where(context.NeedsVariants).Select(delegate (IsoPiece piece)
             {
                 return piece.Name ?? "?";
             }).ToList();
@@ -194,7 +194,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 candidateSummary = "PATCH 598 SCAFFOLD FIRST SURFACE BUILDER: attempted=si, complete=no, motivo=varianti mancanti " + string.Join(",", missingNames.Take(12));
                 return false;
             }
-            context.pieceMetrics = pieces.ToDictionary((IsoPiece piece) => piece, context.BuildPieceMetrics);
+            context.pieceMetrics = pieces.ToDictionary((IsoPiece piece) => piece, context.ComputeMetrics);
             double areaLowerBound = context.pieceMetrics.Values.Sum(m => Math.Max(1.0, m.Area)) / Math.Max(1.0, height);
             context.widestPiece = context.pieceMetrics.Values.Select(m => m.MaxWidth).DefaultIfEmpty(0.0).Max();
             double originalTarget = ((originalWidth > context.widestPiece + 2.0) ? originalWidth : 0.0);
@@ -217,19 +217,19 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             List<ExperimentalKernelPlacement> bestPlacements = new List<ExperimentalKernelPlacement>();
             foreach (double factor in widthFactors)
             {
-                if (context.ShouldStop())
+                if (context.IsTimeLimitReached())
                 {
                     break;
                 }
                 targetCount++;
                 double targetWidth = Math.Max(context.widestPiece + 2.0, targetBase * factor);
-                if (!context.TryBuildScaffold(targetWidth, out List<ExperimentalKernelPlacement> scaffoldPlacements, out int columns, out double scaffoldRight))
+                if (!context.gdt(targetWidth, out List<ExperimentalKernelPlacement> scaffoldPlacements, out int columns, out double scaffoldRight))
                 {
                     continue;
                 }
                 scaffoldCompleteCount++;
                 double replayWidth = Math.Max(targetWidth, scaffoldRight + 0.250001);
-                if (context.TryReplayScaffoldBlocks(scaffoldPlacements, replayWidth, out List<ExperimentalKernelPlacement> replayPlacements))
+                if (context.gdw(scaffoldPlacements, replayWidth, out List<ExperimentalKernelPlacement> replayPlacements))
                 {
                     double length = GetLayoutLength(replayPlacements);
                     if (length + 0.05 < bestLength)
@@ -270,6 +270,12 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 bounds = (variant.KernelBounds.IsEmpty ? variant.Bounds : variant.KernelBounds);
             }
             return bounds;
+        }
+
+        internal double GetMinimumRotatedDimension(PreparedPolygon variant)
+        {
+            Rect bounds = GetVariantBounds(variant);
+            return bounds.IsEmpty ? 0.0 : Math.Min(bounds.Width, bounds.Height);
         }
 
         internal double GetVariantArea(PreparedPolygon variant)

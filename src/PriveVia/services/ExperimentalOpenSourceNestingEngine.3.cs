@@ -303,17 +303,17 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 var chosen = g
                     .Where(v =>
                     {
-                        Rect r = PolygonBounds(v);
+                        Rect r = GetCoreGeometryBounds651(v);
                         return !r.IsEmpty && r.Width > 0.0 && r.Height > 0.0 && r.Height <= areaHeight + 0.25;
                     })
                     .OrderBy(v =>
                     {
-                        Rect r = PolygonBounds(v);
+                        Rect r = GetCoreGeometryBounds651(v);
                         return Math.Abs(areaHeight * 0.58 - r.Height) + r.Width * 0.08;
                     })
                     .ThenByDescending(v => Math.Abs(v.SignedArea))
                     .FirstOrDefault() ?? g.First();
-                Rect rect = PolygonBounds(chosen);
+                Rect rect = GetCoreGeometryBounds651(chosen);
                 return new ColumnBlock652Record
                 {
                     Piece = chosen.Piece,

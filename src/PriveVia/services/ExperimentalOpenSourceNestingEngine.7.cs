@@ -11,17 +11,18 @@ namespace PriveVia.Services;
 
 public sealed partial class ExperimentalOpenSourceNestingEngine
 {
-    private sealed partial class ScaffoldWidthSearch
+    private sealed partial class ob
     {
         public Stopwatch scaffoldWatch = null!;
         public double budgetSeconds;
         public Dictionary<IsoPiece, List<PreparedPolygon>> variantsByPiece = null!;
         public Dictionary<IsoPiece, (
             double MinimumDimension,
-            double WidestDimension,
+            double MaxWidth,
             double TallestDimension,
             double Proportionality,
-            double Score)> pieceMetrics = null!;
+            double Difficulty,
+            double Area)> pieceMetrics = null!;
         public double widestPiece;
         public double gap;
         public int generated;
@@ -32,24 +33,25 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public int replayKernelTests;
         public int replayKernelValid;
         public int replayPlacedBest;
-        public NestingRunScope outer = null!;
+        public NestingRunContext gdl = null!;
         public bool IsTimeLimitReached()
-            => scaffoldWatch.Elapsed.TotalSeconds >= budgetSeconds || outer.IsTimeLimitReached();
+            => scaffoldWatch.Elapsed.TotalSeconds >= budgetSeconds || gdl.IsTimeUp();
         public bool NeedsVariants(IsoPiece piece)
             => !variantsByPiece.ContainsKey(piece);
         public (
             double MinimumDimension,
-            double WidestDimension,
+            double MaxWidth,
             double TallestDimension,
             double Proportionality,
-            double Score) ComputeMetrics(IsoPiece piece)
+            double Difficulty,
+            double Area) ComputeMetrics(IsoPiece piece)
         {
             List<Rect> bounds = variantsByPiece[piece]
-                .Select(outer.GetUnitBounds)
+                .Select(gdl.GetVariantBounds)
                 .Where(rect => !rect.IsEmpty)
                 .ToList();
             double pieceMinimumDimension = variantsByPiece[piece]
-                .Select(outer.GetMinimumRotatedDimension)
+                .Select(gdl.GetMinimumRotatedDimension)
                 .DefaultIfEmpty(1)
                 .Min();
             double pieceWidestDimension = bounds.Select(rect => rect.Width).DefaultIfEmpty(0).Max();
@@ -65,7 +67,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 pieceHeightDimension,
                 proportionality,
                 pieceMinimumDimension + (Math.Max(pieceWidestDimension, pieceHeightDimension) * 360.0)
-                    + (proportionality * 2600.0));
+                    + (proportionality * 2600.0),
+                variantsByPiece[piece].Select(gdl.GetVariantArea).DefaultIfEmpty(1).Max());
         }
         public PreparedPolygon GetWideBottomLeftRepresentative(IsoPiece piece, double targetWidth)
         {
@@ -73,10 +76,10 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 .Select(variant => new
                 {
                     Variant = variant,
-                    Bounds = outer.GetUnitBounds(variant)
+                    Bounds = gdl.GetVariantBounds(variant)
                 })
                 .Where(x => !x.Bounds.IsEmpty && x.Bounds.Width <= targetWidth + 0.001)
-                .OrderByDescending(x => outer.GetMinimumRotatedDimension(x.Variant))
+                .OrderByDescending(x => gdl.GetMinimumRotatedDimension(x.Variant))
                 .ThenBy(x => x.Bounds.Height)
                 .ThenBy(x => x.Bounds.Width)
                 .Select(x => x.Variant)
@@ -84,7 +87,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         }
     }
 
-    private sealed partial class NestingRunScope
+    private sealed partial class NestingRunContext
     {
         internal void AddShiftEdgeCandidate(
             double worldTop,
@@ -152,6 +155,14 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             double b = -a.local.Top, c = height - a.local.Bottom;
             if (worldTop < b - 0.250001 || worldTop > c + 0.250001) return;
             a.yCandidates.Add((long)Math.Round(worldTop / 0.1));
+        }
+
+        internal void AddOrderYCandidate(double worldTop, ref Rect local, ref SortedSet<long> yCandidates)
+        {
+            if (!double.IsFinite(worldTop)) return;
+            double b = -local.Top, c = height - local.Bottom;
+            if (worldTop < b - 0.250001 || worldTop > c + 0.250001) return;
+            yCandidates.Add((long)Math.Round(worldTop / 0.1));
         }
 
         internal double GetRemainingBudgetSeconds()
@@ -291,8 +302,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             out string failure,
             bool allowDeterministicTailRepair = false)
         {
-            StrictFinalizationScope scope = new StrictFinalizationScope();
-            scope.owner = this;
+            PlacementNormalizer scope = new PlacementNormalizer();
+            scope.engine = this;
             usedLength = 0;
             usedHeight = 0;
             failure = string.Empty;
@@ -344,7 +355,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 : 0.2;
             scope.shiftY = double.IsFinite(originY) ? (-originY) : 0.0;
             scope.normalized = scope.normalized
-                .Select(scope.ShiftPlacement)
+                .Select(scope.Shift)
                 .ToList();
 
             for (int boundaryRepairPass = 0; boundaryRepairPass < 2; boundaryRepairPass++)
@@ -425,7 +436,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                         continue;
                     string microRepairTrace = string.Empty;
                     if (microRepairsApplied < maximumMicroRepairs &&
-                        scope.TryRepairSameOrientationDfCandidate(
+                        scope.TryPairMicroRepair(
                             i,
                             validation,
                             out microRepairTrace))

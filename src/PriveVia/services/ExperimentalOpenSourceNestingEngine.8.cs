@@ -62,7 +62,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 a.targetWidth + (widestPiece * Math.Max(3.0, Math.Sqrt(Math.Max(1.0, gdl.pieces.Count)) * 0.65)));
             a.x = 0;
 
-            while (a.remaining.Count > 0 && !gdm())
+            while (a.remaining.Count > 0 && !IsTimeLimitReached())
             {
                 double bottomY = 0;
                 double topY = gdl.height;
@@ -70,7 +70,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 var placedInColumn = false;
                 var localColumnWidth = a.estimatedColumnWidth;
 
-                while (a.remaining.Count > 0 && !gdm())
+                while (a.remaining.Count > 0 && !IsTimeLimitReached())
                 {
                     double columnHeight = Math.Max(0, topY - bottomY);
                     if (columnHeight <= 0.25) break;
@@ -115,7 +115,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             scaffoldPlacedBest = Math.Max(scaffoldPlacedBest, strip.Count);
             scaffoldColumns = columnCount;
             scaffoldColumnsBest = Math.Max(scaffoldColumnsBest, scaffoldColumns);
-            scaffoldRight = gdl.gbr(strip);
+            scaffoldRight = gdl.GetLayoutLength(strip);
             scaffoldRightBest = Math.Max(scaffoldRightBest, scaffoldRight);
             if (strip.Count == gdl.pieces.Count && scaffoldRight > a.targetWidth + 0.250001)
                 scaffoldSoftOverflowTargets++;
@@ -140,8 +140,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             {
                 if (!a.remaining.Contains(candidate)) continue;
 
-                var variant = gdp(candidate, a.targetWidth);
-                var local = gdl.gbp(variant);
+                var variant = GetWideBottomLeftRepresentative(candidate, a.targetWidth);
+                var local = gdl.GetVariantBounds(variant);
                 if (local.IsEmpty || local.Height <= 0 || local.Width <= 0 || local.Height > availableHeight + 0.0001 ||
                     local.Height > gdl.height + 0.250001)
                     continue;
@@ -209,14 +209,14 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             hardPlacements = new List<ExperimentalKernelPlacement>();
             foreach (var candidate in scaffold)
             {
-                if (gdm()) break;
+                if (IsTimeLimitReached()) break;
 
-                var targetBounds = gdl.gbo(candidate);
+                var targetBounds = gdl.GetPlacementBounds(candidate);
                 (ExperimentalKernelPlacement Placement, WpfRect Bounds, double Score)? best = null;
-                foreach (var xOffset in ExperimentalOpenSourceNestingEngine.ans(3.0))
-                foreach (var yOffset in ExperimentalOpenSourceNestingEngine.ans(3.0))
+                foreach (var xOffset in EnumerateCenteredSearchSteps653(3.0))
+                foreach (var yOffset in EnumerateCenteredSearchSteps653(3.0))
                 {
-                    if (gdm()) break;
+                    if (IsTimeLimitReached()) break;
 
                     var moved = new ExperimentalKernelPlacement
                     {
@@ -225,7 +225,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                         OffsetY = candidate.OffsetY + yOffset,
                         RotationDeg = candidate.RotationDeg
                     };
-                    var bounds = gdl.gbo(moved);
+                    var bounds = gdl.GetPlacementBounds(moved);
                     if (bounds.IsEmpty || bounds.Left < -0.250001 || bounds.Top < -0.250001 || bounds.Bottom > gdl.height + 0.250001 ||
                         bounds.Right > targetWidth + 0.250001)
                         continue;
@@ -302,7 +302,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         public double patch618DeadlineAppendTotalSeconds;
 
-        public ExperimentalOpenSourceNestingEngine.oa gec = default!;
+        public ExperimentalOpenSourceNestingEngine.NestingRunContext gec = default!;
 
         internal void ged()
         {
@@ -315,7 +315,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         }
         internal bool gee()
         {
-            if (gec.gbf()) return true;
+            if (gec.IsStopRequested()) return true;
             if (gec.maxSeconds <= 0) return false;
             var elapsed = gec.stopwatch.Elapsed.TotalSeconds;
             if (elapsed < gec.normalSearchDeadlineSeconds) return false;

@@ -9,7 +9,7 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class GenerationContext
+        private sealed partial class os
         {
             internal bool TrySimulateOrder(IReadOnlyList<IsoPiece> order, int maxTests, out double resultRight, out int resultPlaced, out int resultColumns, out int resultTests, out string resultTrace)
             {
@@ -34,7 +34,7 @@ namespace PriveVia.Services
 
                 var usedLocal = new HashSet<IsoPiece>(placementsLocal.Select(p => p.Piece));
                 var columnsLocal = new List<(double Left, double Right, double Bottom, int Count)>();
-                double rightLocal = MeasureRight(placementsLocal);
+                double rightLocal = GetMaxRight(placementsLocal);
                 var traceLocal = new List<string>();
 
                 foreach (var piece in order)
@@ -53,7 +53,7 @@ namespace PriveVia.Services
                     {
                         if (resultTests >= maxTests) break;
                         var local = variant.KernelBounds.IsEmpty ? variant.Bounds : variant.KernelBounds;
-                        if (local.IsEmpty || local.Height > this.gen.kernel.height + 0.250001) continue;
+                        if (local.IsEmpty || local.Height > this.gen.gec.height + 0.250001) continue;
 
                         int targetCount = columnsLocal.Count;
                         for (int targetColumn = 0; targetColumn <= targetCount; targetColumn++)
@@ -64,12 +64,12 @@ namespace PriveVia.Services
                                 ? rightLocal + this.safeGap
                                 : columnsLocal[targetColumn].Left;
                             var yCandidates = new SortedSet<long>();
-                            this.gen.kernel.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
-                            this.gen.kernel.AddOrderYCandidate(this.gen.kernel.height - local.Bottom, ref local, ref yCandidates);
-                            this.gen.kernel.AddOrderYCandidate((this.gen.kernel.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate(this.gen.gec.height - local.Bottom, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
                             if (!newColumn)
                             {
-                                this.gen.kernel.AddOrderYCandidate(columnsLocal[targetColumn].Bottom - local.Top, ref local, ref yCandidates);
+                                this.gen.gec.AddOrderYCandidate(columnsLocal[targetColumn].Bottom - local.Top, ref local, ref yCandidates);
                             }
 
                             foreach (long targetYKey in yCandidates)
@@ -78,12 +78,12 @@ namespace PriveVia.Services
                                 var placement = new ExperimentalKernelPlacement
                                 {
                                     Piece = variant.Piece,
-                                    OffsetX = ExperimentalOpenSourceNestingEngine.RoundCoordinate(targetLeft - local.Left),
-                                    OffsetY = ExperimentalOpenSourceNestingEngine.RoundCoordinate(targetYKey * 0.1),
+                                    OffsetX = SnapToTenthMm654(targetLeft - local.Left),
+                                    OffsetY = SnapToTenthMm654(targetYKey * 0.1),
                                     RotationDeg = variant.RotationDeg
                                 };
                                 resultTests++;
-                                if (!TryMeasurePlacement(placement, placementsLocal, out var bounds)) continue;
+                                if (!IsCandidateValid(placement, placementsLocal, out var bounds)) continue;
                                 double candidateRight = Math.Max(rightLocal, bounds.Right);
                                 double columnPenalty = newColumn ? 250.0 : 0.0;
                                 double score = candidateRight * 1000000.0 + columnPenalty + bounds.Bottom;
@@ -130,7 +130,7 @@ namespace PriveVia.Services
                 resultPlaced = placementsLocal.Count;
                 resultColumns = columnsLocal.Count;
                 resultTrace = string.Join(">", traceLocal);
-                return placementsLocal.Count >= this.gen.kernel.pieces.Count;
+                return placementsLocal.Count >= this.gen.gec.pieces.Count;
             }
             internal string BuildOrderRepairShadowDiagnostic(double baselineRight)
             {
@@ -182,7 +182,7 @@ namespace PriveVia.Services
 
                     attempted += t;
                     double delta = r - baselineRight;
-                    lines.Add($"{item.Name}:{(ok ? "complete" : "partial")}={placed}/{this.gen.kernel.pieces.Count},L={r:0.#},d={delta:+0.#;-0.#;0},cols={cols},normal={normal},repair={repair},tests={t},trace={trace}");
+                    lines.Add($"{item.Name}:{(ok ? "complete" : "partial")}={placed}/{this.gen.gec.pieces.Count},L={r:0.#},d={delta:+0.#;-0.#;0},cols={cols},normal={normal},repair={repair},tests={t},trace={trace}");
 
                     if (ok && r < bestRight)
                     {
@@ -202,12 +202,12 @@ namespace PriveVia.Services
                 }
 
                 string best = double.IsFinite(bestRight)
-                    ? $"{bestName}:L={bestRight:0.#},delta={bestRight - baselineRight:+0.#;-0.#;0},columns={bestColumns},placed={bestPlaced}/{this.gen.kernel.pieces.Count}"
+                    ? $"{bestName}:L={bestRight:0.#},delta={bestRight - baselineRight:+0.#;-0.#;0},columns={bestColumns},placed={bestPlaced}/{this.gen.gec.pieces.Count}"
                     : "-";
 
                 string decision = double.IsFinite(bestRight)
                     && bestRight + 0.000001 < baselineRight
-                    && bestPlaced >= this.gen.kernel.pieces.Count
+                    && bestPlaced >= this.gen.gec.pieces.Count
                         ? "PATCH610-promote-repaired-order-guarded"
                         : "no-promotion-repaired-orders-not-better";
 
@@ -273,7 +273,7 @@ namespace PriveVia.Services
 
                 var usedLocal = new HashSet<IsoPiece>(placementsLocal.Select(p => p.Piece));
                 var columnsLocal = new List<(double Left, double Right, double Bottom, int Count)>();
-                double rightLocal = MeasureRight(placementsLocal);
+                double rightLocal = GetMaxRight(placementsLocal);
                 var traceLocal = new List<string>();
 
                 foreach (var piece in order)
@@ -299,7 +299,7 @@ namespace PriveVia.Services
                     {
                         if (attempted >= maxTests) break;
                         var local = variant.KernelBounds.IsEmpty ? variant.Bounds : variant.KernelBounds;
-                        if (local.IsEmpty || local.Height > this.gen.kernel.height + 0.250001) continue;
+                        if (local.IsEmpty || local.Height > this.gen.gec.height + 0.250001) continue;
 
                         int targetCount = columnsLocal.Count;
                         for (int targetColumn = 0; targetColumn <= targetCount; targetColumn++)
@@ -311,12 +311,12 @@ namespace PriveVia.Services
                                 : columnsLocal[targetColumn].Left;
 
                             var yCandidates = new SortedSet<long>();
-                            this.gen.kernel.AddRepairOrderYCandidate(-local.Top, ref local, ref yCandidates);
-                            this.gen.kernel.AddRepairOrderYCandidate(this.gen.kernel.height - local.Bottom, ref local, ref yCandidates);
-                            this.gen.kernel.AddRepairOrderYCandidate((this.gen.kernel.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate(this.gen.gec.height - local.Bottom, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
                             if (!newColumn)
                             {
-                                this.gen.kernel.AddRepairOrderYCandidate(columnsLocal[targetColumn].Bottom - local.Top, ref local, ref yCandidates);
+                                this.gen.gec.AddOrderYCandidate(columnsLocal[targetColumn].Bottom - local.Top, ref local, ref yCandidates);
                             }
 
                             foreach (long targetYKey in yCandidates)
@@ -326,13 +326,13 @@ namespace PriveVia.Services
                                 var placement = new ExperimentalKernelPlacement
                                 {
                                     Piece = variant.Piece,
-                                    OffsetX = ExperimentalOpenSourceNestingEngine.RoundCoordinate(targetLeft - local.Left),
-                                    OffsetY = ExperimentalOpenSourceNestingEngine.RoundCoordinate(targetYKey * 0.1),
+                                    OffsetX = SnapToTenthMm654(targetLeft - local.Left),
+                                    OffsetY = SnapToTenthMm654(targetYKey * 0.1),
                                     RotationDeg = variant.RotationDeg
                                 };
 
                                 attempted++;
-                                if (!TryMeasurePlacement(placement, placementsLocal, out var bounds)) continue;
+                                if (!IsCandidateValid(placement, placementsLocal, out var bounds)) continue;
 
                                 double candidateRight = Math.Max(rightLocal, bounds.Right);
                                 double columnPenalty = newColumn ? 250.0 : 0.0;
@@ -358,15 +358,15 @@ namespace PriveVia.Services
                         {
                             if (attempted >= maxTests) break;
                             var local = variant.KernelBounds.IsEmpty ? variant.Bounds : variant.KernelBounds;
-                            if (local.IsEmpty || local.Height > this.gen.kernel.height + 0.250001) continue;
+                            if (local.IsEmpty || local.Height > this.gen.gec.height + 0.250001) continue;
 
                             double targetLeft = rightLocal + this.safeGap;
                             var yCandidates = new SortedSet<long>();
-                            this.gen.kernel.AddRepairFallbackYCandidate(-local.Top, ref local, ref yCandidates);
-                            this.gen.kernel.AddRepairFallbackYCandidate(this.gen.kernel.height - local.Bottom, ref local, ref yCandidates);
-                            this.gen.kernel.AddRepairFallbackYCandidate((this.gen.kernel.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
-                            this.gen.kernel.AddRepairFallbackYCandidate((this.gen.kernel.height * 0.25 - local.Height * 0.5) - local.Top, ref local, ref yCandidates);
-                            this.gen.kernel.AddRepairFallbackYCandidate((this.gen.kernel.height * 0.75 - local.Height * 0.5) - local.Top, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate(this.gen.gec.height - local.Bottom, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height * 0.25 - local.Height * 0.5) - local.Top, ref local, ref yCandidates);
+                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height * 0.75 - local.Height * 0.5) - local.Top, ref local, ref yCandidates);
 
                             foreach (long targetYKey in yCandidates)
                             {
@@ -375,13 +375,13 @@ namespace PriveVia.Services
                                 var placement = new ExperimentalKernelPlacement
                                 {
                                     Piece = variant.Piece,
-                                    OffsetX = ExperimentalOpenSourceNestingEngine.RoundCoordinate(targetLeft - local.Left),
-                                    OffsetY = ExperimentalOpenSourceNestingEngine.RoundCoordinate(targetYKey * 0.1),
+                                    OffsetX = SnapToTenthMm654(targetLeft - local.Left),
+                                    OffsetY = SnapToTenthMm654(targetYKey * 0.1),
                                     RotationDeg = variant.RotationDeg
                                 };
 
                                 attempted++;
-                                if (!TryMeasurePlacement(placement, placementsLocal, out var bounds)) continue;
+                                if (!IsCandidateValid(placement, placementsLocal, out var bounds)) continue;
 
                                 bestPlacement = placement;
                                 bestBounds = bounds;
@@ -440,7 +440,7 @@ namespace PriveVia.Services
                 resultRepair = repairInserted;
                 resultTrace = traceLocal.Count == 0 ? "-" : string.Join(">", traceLocal);
 
-                return placementsLocal.Count >= this.gen.kernel.pieces.Count;
+                return placementsLocal.Count >= this.gen.gec.pieces.Count;
             }
         }
     }

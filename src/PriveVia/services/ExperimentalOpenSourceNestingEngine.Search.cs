@@ -9,11 +9,11 @@ namespace PriveVia.Services;
 
 public sealed partial class ExperimentalOpenSourceNestingEngine
 {
-    private sealed partial class SearchContext
+    private sealed partial class qo
     {
         internal bool UseCavityFill(int stepIndex)
         {
-            return UseMacroBlocks(stepIndex) && MacroBlockFillRatio() < 0.72;
+            return UseMacroBlocks(stepIndex) && MeasureCurrentMacroBlockFill() < 0.72;
         }
 
         internal bool IncludeSmallPatchWindow(IsoPiece piece)
@@ -27,7 +27,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             ExperimentalKernelPlacement candidate,
             out Rect candidateBounds)
         {
-            candidateBounds = ghv.ExpandedBounds(candidate);
+            candidateBounds = ghv.PlacementBounds(candidate);
             if (candidateBounds.IsEmpty ||
                 candidateBounds.Top < -0.250001 ||
                 candidateBounds.Bottom > ghv.height + 0.250001)
@@ -40,7 +40,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         internal IEnumerable<IsoPiece> OrderRemainingPieces()
         {
             var unplaced = ghv.pieces.Where(piece => !placedPieces.Contains(piece)).ToList();
-            bool earlyPhase = ghv.UsesEarlyStage(placed.Count);
+            bool earlyPhase = ghv.IsEarlyStep(placed.Count);
             bool macroBlockPhase = UseMacroBlocks(placed.Count);
             bool cavityMode = UseCavityFill(placed.Count);
 
@@ -133,11 +133,11 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         internal List<(double X, double Y, string Kind)> GenerateAnchors(
             PolygonNesting.PreparedPolygon variant)
         {
-            double gap = ghv.FixedGapMm();
-            var local = NormalizedPreparedPolygon(variant);
-            double frontier = FrontierX();
+            double gap = ghv.MinimumRealNormRequirement();
+            var local = GetCoreGeometryBounds651(variant);
+            double frontier = GetPlacedRight();
             double localHeight = local.Height;
-            bool useSkeletonFrontier = ghv.UsesEarlyStage(placed.Count);
+            bool useSkeletonFrontier = ghv.IsEarlyStep(placed.Count);
             var anchors = new List<(double X, double Y, string Kind)>();
             double y = 0;
             double bottom = Math.Max(0, ghv.height - localHeight);
@@ -169,7 +169,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 }
 
                 var frontierPlacements = placed
-                    .Select(ghv.ExpandedBounds)
+                    .Select(ghv.PlacementBounds)
                     .Where(b => !b.IsEmpty)
                     .OrderByDescending(b => b.Right)
                     .Take(4)
@@ -189,7 +189,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 if (placed.Count >= minimumPlacedForCavity)
                 {
                     var cavityPlacements = placed
-                        .Select(ghv.ExpandedBounds)
+                        .Select(ghv.PlacementBounds)
                         .Where(b => !b.IsEmpty)
                         .OrderByDescending(b => b.Right)
                         .Take(8)
@@ -229,8 +229,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
             bool macroBlockPhase = UseMacroBlocks(placed.Count);
             bool cavityMode = UseCavityFill(placed.Count);
-            double macroStart = MacroStartX();
-            double macroEnd = MacroEndX();
+            double macroStart = GetMacroBlockStart();
+            double macroEnd = GetMacroBlockEnd();
 
             if (macroBlockPhase)
             {
@@ -274,7 +274,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 AddAnchor(x, bottom, x > frontier ? "new-bottom" : "edge-bottom");
             }
 
-            var boundsList = placed.Select(ghv.ExpandedBounds)
+            var boundsList = placed.Select(ghv.PlacementBounds)
                 .Where(b => !b.IsEmpty).ToList();
             foreach (var bounds in boundsList
                 .OrderByDescending(MacroUsedArea)
@@ -321,11 +321,11 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             overlapPotential = 0;
             foreach (var anotherPlacement in placed)
             {
-                var fixedBounds = ghv.ExpandedBounds(anotherPlacement);
+                var fixedBounds = ghv.PlacementBounds(anotherPlacement);
                 if (fixedBounds.IsEmpty) continue;
 
-                double overlapY = VerticalOverlap(candidateBounds, fixedBounds);
-                double overlapX = HorizontalOverlap(candidateBounds, fixedBounds);
+                double overlapY = ComputeVerticalOverlap654(candidateBounds, fixedBounds);
+                double overlapX = ComputeHorizontalOverlap654(candidateBounds, fixedBounds);
                 if (overlapY > 8 &&
                     (Math.Abs(candidateBounds.Left - fixedBounds.Right) <= 1.2 ||
                      Math.Abs(candidateBounds.Right - fixedBounds.Left) <= 1.2))
@@ -349,18 +349,18 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             string anchorKind,
             int stepIndex)
         {
-            double frontier = FrontierX();
+            double frontier = GetPlacedRight();
             double usedRight = Math.Max(frontier, candidateBounds.Right);
             double frontierWaste = Math.Max(0, candidateBounds.Right - frontier);
             double artificialGap = Math.Max(0, candidateBounds.Left - frontier);
             bool top = candidateBounds.Top <= 0.75;
             bool bottom = candidateBounds.Bottom >= ghv.height - 0.75;
             bool withinFrontier = candidateBounds.Right <= frontier + 1;
-            bool earlyPhase = ghv.UsesEarlyStage(stepIndex);
+            bool earlyPhase = ghv.IsEarlyStep(stepIndex);
             bool macroBlockPhase = UseMacroBlocks(stepIndex);
-            double macroStart = MacroStartX();
-            double macroEnd = MacroEndX();
-            double macroFillRatio = macroBlockPhase ? MacroBlockFillRatio() : 1;
+            double macroStart = GetMacroBlockStart();
+            double macroEnd = GetMacroBlockEnd();
+            double macroFillRatio = macroBlockPhase ? MeasureCurrentMacroBlockFill() : 1;
             bool cavityPhase = macroBlockPhase && macroFillRatio < 0.72;
             bool inMacroBlock = !macroBlockPhase ||
                 candidateBounds.Right <= macroEnd + 0.5;
@@ -466,7 +466,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             {
                 var macroWindow = new Rect(
                     macroStart, 0, macroEnd - macroStart, ghv.height);
-                double overWidth = HorizontalOverlap(candidateBounds, macroWindow);
+                double overWidth = ComputeHorizontalOverlap654(candidateBounds, macroWindow);
                 double macroContainedRatio = candidateBounds.Width <= 0.001
                     ? 0
                     : overWidth / candidateBounds.Width;

@@ -9,45 +9,46 @@ namespace PriveVia.Services
 {
 public sealed partial class ExperimentalOpenSourceNestingEngine
 {
-private sealed partial class op
+private sealed partial class os
 {
 internal bool TryCompleteSafeDeadlineAppend(PolygonNesting.NfpCoreV2ControlledPlacementSummary @partial, out PolygonNesting.NfpCoreV2ControlledPlacementSummary completed, out string appendSummary)
 {
 completed = new PolygonNesting.NfpCoreV2ControlledPlacementSummary
 {
-RequestedPieces=context.pieces.Count,
+RequestedPieces=gen.gec.pieces.Count,
 StructuralOrderMode="resume-best-partial+safe-safe-deadline-append-completion",
 DeterministicTailOrderMode="safe-deadline-append-548",
 TimedOut=false,
 Problem="deadline append non eseguito"
 };
 appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=no.";
-if(@partial.Placements.Count>=context.pieces.Count)
+this.@partial=@partial;
+if(@partial.Placements.Count>=gen.gec.pieces.Count)
 {
 appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=no, motivo=parziale gia completo.";
 return false;
 }
-if(context.options.KernelCandidateValidator==null || context.options.KernelPlacementBoundsProvider==null)
+if(gen.gec.options.KernelCandidateValidator==null || gen.gec.options.KernelPlacementBoundsProvider==null)
 {
 appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=no, motivo=kernel non disponibile.";
 return false;
 }
 var totalSw=Stopwatch.StartNew();
 var buildSw=Stopwatch.StartNew();
-var placed=@partial.Placements
+placed=@partial.Placements
 .Where(p=>p?.Piece!=null)
 .GroupBy(p=>p.Piece)
 .Select(g=>g.First())
 .Select(p=>new ExperimentalKernelPlacement{Piece=p.Piece,OffsetX=p.OffsetX,OffsetY=p.OffsetY,RotationDeg=p.RotationDeg})
 .ToList();
-var placedPieces=new HashSet<IsoPiece>(placed.Select(p=>p.Piece));
-var missing=context.pieces.Where(piece=>placedPieces.Contains(piece)==false).ToList();
+placedPieces=new HashSet<IsoPiece>(placed.Select(p=>p.Piece));
+missing=gen.gec.pieces.Where(piece=>placedPieces.Contains(piece)==false).ToList();
 if(missing.Count==0)
 {
 appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=no, motivo=nessun residuo.";
 return false;
 }
-var variantsByPiece=context.preparation.Variants
+variantsByPiece=gen.gec.preparation.Variants
 .Where(v=>v.IsValid)
 .GroupBy(v=>v.Piece)
 .ToDictionary(g=>g.Key,g=>g.ToList());
@@ -58,16 +59,16 @@ appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=si, complete
 return false;
 }
 const double appendWorkingSafetyFloorMm=0.5;
-double safeGap=Math.Max(appendWorkingSafetyFloorMm,context.options.MinimumRealDistanceMm);
-double patch620BroadInflateMm=Math.Max(1.0,safeGap+1.0);
-int patch620ValidationCalls=0;
-int patch620BroadPairsBefore=0;
-int patch620BroadPairsAfter=0;
-int patch620NoNeighborAccepts=0;
-int patch620BoundsRejects=0;
-var patch620BoundsCache=new Dictionary<ExperimentalKernelPlacement,Rect>();
-var columns=new List<(double Left,double Right,double Top,int Count)>();
-double appendRight=layoutRight(placed);
+safeGap=Math.Max(appendWorkingSafetyFloorMm,gen.gec.options.MinimumRealDistanceMm);
+patch620BroadInflateMm=Math.Max(1.0,safeGap+1.0);
+patch620ValidationCalls=0;
+patch620BroadPairsBefore=0;
+patch620BroadPairsAfter=0;
+patch620NoNeighborAccepts=0;
+patch620BoundsRejects=0;
+patch620BoundsCache=new Dictionary<ExperimentalKernelPlacement,Rect>();
+columns=new List<(double Left,double Right,double Top,int Count)>();
+appendRight=GetMaxRight(placed);
 int tests=0;
 int appended=0;
 var trace=new List<string>();
@@ -82,11 +83,11 @@ var patch638GapFirstTrace=new List<string>();
 patch637LiveFinalPreseed=0;
 patch637LiveFinalAppended=0;
 patch637LiveFinalErrors=0;
-patch637LiveFinalEnabled=context.options.LivePlacementApplied!=null;
+patch637LiveFinalEnabled=gen.gec.options.LivePlacementApplied!=null;
 if(patch637LiveFinalEnabled)
 {
 foreach(var placement in placed.ToList())
-publishLivePlacement(placement,false);
+ReportLivePlacement(placement,false);
 }
 int polishMoves=0;
 int polishTests=0;
@@ -135,7 +136,7 @@ Cross=variantsByPiece[piece].Min(v=>v.KernelBounds.IsEmpty||v.KernelBounds.Width
 .ToList();
 for(int internalFillIteration=0;internalFillIteration<internalFillIterationLimit
 &&internalMissing.Count>0
-&&deadlineReached()==false
+&&gen.gee()==false
 &&internalFillTests<internalFillTestLimit;internalFillIteration++)
 {
 IsoPiece bestPiece=null;
@@ -145,11 +146,11 @@ double bestInternalScore=double.PositiveInfinity;
 double bestInternalGap=0;
 foreach(var pieceForFill in internalMissing.ToList())
 {
-if(deadlineReached())
+if(gen.gee())
 break;
 if(internalFillTests>=internalFillTestLimit)
 break;
-if(tryBestHardInternalFillForPiece(pieceForFill,out var candidateInternal,out var candidateInternalRect,out var candidateInternalScore,out var candidateInternalGap)==false||candidateInternal==null)
+if(TryInternalFill(pieceForFill,out var candidateInternal,out var candidateInternalRect,out var candidateInternalScore,out var candidateInternalGap)==false||candidateInternal==null)
 continue;
 double candidateCompositeScore=candidateInternalScore-candidateInternalGap*0.004;
 if(candidateCompositeScore<bestInternalScore)
@@ -184,7 +185,7 @@ int bestInternalColumn=-1;
 bool bestNewColumn=false;
 bool bestInternalFill=false;
 double bestScore=double.PositiveInfinity;
-if(tryGapFirstFillForPiece(piece,out var candidateInternal,out var candidateInternalRect,out var candidateScore)&&candidateInternal!=null)
+if(TryGapFirst(piece,out var candidateInternal,out var candidateInternalRect,out var candidateScore)&&candidateInternal!=null)
 {
 bestInternal=candidateInternal;
 bestInternalRect=candidateInternalRect;
@@ -198,7 +199,7 @@ var candidates=variantsByPiece[piece]
 foreach(var variant in candidates)
 {
 var localBounds=variant.KernelBounds.IsEmpty?variant.Bounds:variant.KernelBounds;
-if(localBounds.IsEmpty||localBounds.Height>context.height+0.000001+0.25)
+if(localBounds.IsEmpty||localBounds.Height>gen.gec.height+0.000001+0.25)
 continue;
 // Prima prova le colonne aperte, poi una nuova colonna vicino alla
 // frontiera.
@@ -208,22 +209,22 @@ for(int columnIndex=0;columnIndex<=columnCount;columnIndex++)
 bool newColumn=columnIndex==columnCount;
 double gap=newColumn?appendRight+safeGap:columns[columnIndex].Left;
 var yCandidates=new SortedSet<long>();
-addYCandidate(-localBounds.Top);
-addYCandidate(context.height-localBounds.Bottom);
-addYCandidate((context.height-localBounds.Height)/2.0-localBounds.Top);
+gen.gec.AddOrderYCandidate(-localBounds.Top,ref localBounds,ref yCandidates);
+gen.gec.AddOrderYCandidate(gen.gec.height-localBounds.Bottom,ref localBounds,ref yCandidates);
+gen.gec.AddOrderYCandidate((gen.gec.height-localBounds.Height)/2.0-localBounds.Top,ref localBounds,ref yCandidates);
 if(newColumn==false)
-addYCandidate(columns[columnIndex].Top-localBounds.Top);
+gen.gec.AddOrderYCandidate(columns[columnIndex].Top-localBounds.Top,ref localBounds,ref yCandidates);
 foreach(var keyY in yCandidates)
 {
 var test=new ExperimentalKernelPlacement
 {
 Piece=variant.Piece,
-OffsetX=roundNfp(gap-localBounds.Left),
-OffsetY=roundNfp(keyY*0.1),
+OffsetX=SnapToTenthMm654(gap-localBounds.Left),
+OffsetY=SnapToTenthMm654(keyY*0.1),
 RotationDeg=variant.RotationDeg
 };
 tests++;
-if(candidateValidBounds(test,placed,out var internalRect)==false)
+if(IsCandidateValid(test,placed,out var internalRect)==false)
 continue;
 // Si minimizza prima la frontiera envelope globale, poi si
 // preferiscono le colonne esistenti e il fondo.
@@ -247,26 +248,26 @@ double hardGapCap=Math.Max(20.0,safeGap*8.0);
 foreach(var variant in candidates)
 {
 var localBounds=variant.KernelBounds.IsEmpty?variant.Bounds:variant.KernelBounds;
-if(localBounds.IsEmpty||localBounds.Height>context.height+0.000001+0.25)
+if(localBounds.IsEmpty||localBounds.Height>gen.gec.height+0.000001+0.25)
 continue;
 double gap=appendRight+hardGapCap;
 var yCandidates=new SortedSet<long>();
-addYCandidate(-localBounds.Top);
-addYCandidate(context.height-localBounds.Bottom);
-addYCandidate((context.height-localBounds.Height)/2.0-localBounds.Top);
-addYCandidate(context.height*0.25-localBounds.Height*0.5-localBounds.Top);
-addYCandidate(context.height*0.75-localBounds.Height*0.5-localBounds.Top);
+gen.gec.AddOrderYCandidate(-localBounds.Top,ref localBounds,ref yCandidates);
+gen.gec.AddOrderYCandidate(gen.gec.height-localBounds.Bottom,ref localBounds,ref yCandidates);
+gen.gec.AddOrderYCandidate((gen.gec.height-localBounds.Height)/2.0-localBounds.Top,ref localBounds,ref yCandidates);
+gen.gec.AddOrderYCandidate(gen.gec.height*0.25-localBounds.Height*0.5-localBounds.Top,ref localBounds,ref yCandidates);
+gen.gec.AddOrderYCandidate(gen.gec.height*0.75-localBounds.Height*0.5-localBounds.Top,ref localBounds,ref yCandidates);
 foreach(var keyY in yCandidates)
 {
 var test=new ExperimentalKernelPlacement
 {
 Piece=variant.Piece,
-OffsetX=roundNfp(gap-localBounds.Left),
-OffsetY=roundNfp(keyY*0.1),
+OffsetX=SnapToTenthMm654(gap-localBounds.Left),
+OffsetY=SnapToTenthMm654(keyY*0.1),
 RotationDeg=variant.RotationDeg
 };
 tests++;
-if(candidateValidBounds(test,placed,out var hardRect))
+if(IsCandidateValid(test,placed,out var hardRect))
 {
 bestInternal=test;
 bestInternalRect=hardRect;
@@ -296,7 +297,7 @@ appendRight=Math.Max(appendRight,bestInternalRect.Right);
 appended++;
 if(bestInternalFill)
 patch638GapFirstCommitted++;
-publishLivePlacement(bestInternal,true);
+ReportLivePlacement(bestInternal,true);
 tailImpactRecords.Add((bestInternal.Piece.Name,appendColumnIndex+1,appendNewColumn,bestInternalRect.Left,bestInternalRect.Right,Math.Max(0,bestInternalRect.Width),Math.Max(0,bestInternalRect.Height),appendXGap,bestInternalRect.Bottom));
 if(bestInternalFill==false)
 {
@@ -316,36 +317,36 @@ patch638GapFirstTrace.Add($"{bestInternal.Piece.Name}@{bestInternalRect.Left:0.#
 
 // Tail polish: prova a spostare a sinistra i pezzi accodati; ogni mossa e
 // validata e, se non valida, il pezzo resta al suo posto.
-polishLBefore=layoutRight(placed);
-if(orderPlacementIndices.Count>0&&context.options.KernelCandidateValidator!=null)
+polishLBefore=GetMaxRight(placed);
+if(orderPlacementIndices.Count>0&&gen.gec.options.KernelCandidateValidator!=null)
 {
 double[] polishStepCandidates={64.0,32.0,16.0,8.0,4.0,2.0,1.0,0.5,0.2,0.1};
 const int maxPolishRounds=3;
-for(int round=0;round<maxPolishRounds&&deadlineReached()==false;round++)
+for(int round=0;round<maxPolishRounds&&gen.gee()==false;round++)
 {
 bool polishedAny=false;
 var polishOrder=orderPlacementIndices
 .Where(i=>i>=0&&i<placed.Count)
-.OrderByDescending(i=>placementRect(placed[i]).Right)
+.OrderByDescending(i=>GetBounds(placed[i]).Right)
 .ToList();
 foreach(int placementIndex in polishOrder)
 {
-if(deadlineReached())
+if(gen.gee())
 break;
 // Greedy per singolo pezzo: se un passo riesce, riprova dalla nuova posizione.
 bool improvedThisPiece=true;
-while(improvedThisPiece&&deadlineReached()==false)
+while(improvedThisPiece&&gen.gee()==false)
 {
 improvedThisPiece=false;
 var current=placed[placementIndex];
-var currentRect=placementRect(current);
+var currentRect=GetBounds(current);
 if(currentRect.IsEmpty)
 break;
 foreach(double step in polishStepCandidates)
 {
-if(deadlineReached())
+if(gen.gee())
 break;
-double newOffsetX=roundNfp(current.OffsetX-step);
+double newOffsetX=SnapToTenthMm654(current.OffsetX-step);
 if(newOffsetX>=current.OffsetX-1e-6)
 continue;
 var moved=new ExperimentalKernelPlacement
@@ -357,7 +358,7 @@ RotationDeg=current.RotationDeg
 };
 polishTests++;
 var others=placed.Where((p,i)=>i!=placementIndex).ToList();
-if(candidateValidBounds(moved,others,out var movedRect)==false)
+if(IsCandidateValid(moved,others,out var movedRect)==false)
 continue;
 if(movedRect.Left<-0.25-1e-6)
 continue;
@@ -377,8 +378,8 @@ if(polishedAny==false)
 break;
 }
 }
-polishLAfter=layoutRight(placed);
-patch618DeadlineAppendBuildSeconds=buildSw.Elapsed.TotalSeconds;
+polishLAfter=GetMaxRight(placed);
+gen.patch618DeadlineAppendBuildSeconds=buildSw.Elapsed.TotalSeconds;
 buildSw.Restart();
 int invalid=0;
 string firstProblem="-";
@@ -388,8 +389,8 @@ bool baselineBoundsOk=true;
 string patch625BaselineDeferredText="PATCH 625 DEFER BASELINE VALIDATION: attempted=si, mode=bounds-before-promotion.";
 foreach(var placement in placed)
 {
-var rect=placementRect(placement);
-if(rect.IsEmpty||rect.Top<-0.25-1e-6||rect.Bottom>context.height+0.25+1e-6)
+var rect=GetBounds(placement);
+if(rect.IsEmpty||rect.Top<-0.25-1e-6||rect.Bottom>gen.gec.height+0.25+1e-6)
 {
 invalid++;
 firstProblem=placement.Piece.Name+":outside";
@@ -399,14 +400,14 @@ break;
 usedL=Math.Max(usedL,rect.Right);
 usedH=Math.Max(usedH,rect.Bottom);
 }
-patch618DeadlineAppendBaselineValidationSeconds=buildSw.Elapsed.TotalSeconds;
+gen.patch618DeadlineAppendBaselineValidationSeconds=buildSw.Elapsed.TotalSeconds;
 
 void validateFinalLayout()
 {
 foreach(var placement in placed)
 {
-var rect=placementRect(placement);
-if(rect.IsEmpty||rect.Top<-0.25-1e-6||rect.Bottom>context.height+0.25+1e-6)
+var rect=GetBounds(placement);
+if(rect.IsEmpty||rect.Top<-0.25-1e-6||rect.Bottom>gen.gec.height+0.25+1e-6)
 {
 invalid++;
 firstProblem=placement.Piece.Name+":outside";
@@ -415,7 +416,7 @@ return;
 usedL=Math.Max(usedL,rect.Right);
 usedH=Math.Max(usedH,rect.Bottom);
 var others=placed.Where(p=>ReferenceEquals(p,placement)==false).ToList();
-var validation=context.options.KernelCandidateValidator(placement,others);
+var validation=gen.gec.options.KernelCandidateValidator(placement,others);
 if(validation.IsInvalid)
 {
 invalid++;
@@ -444,7 +445,7 @@ bool appendPromotionEnabled=false;
 var placedBeforePromotion=placed.Select(p=>new ExperimentalKernelPlacement{Piece=p.Piece,OffsetX=p.OffsetX,OffsetY=p.OffsetY,RotationDeg=p.RotationDeg}).ToList();
 var columnsBeforePromotion=columns.ToList();
 var traceBeforePromotion=trace.ToList();
-if(invalid==0&&placed.Count==context.pieces.Count&&tryPromotion610(usedL,out var promotedPlaced,out var promotedColumns,out var promotedTrace,out var promotedRight,out promotionText,out promotionAdaptiveText))
+if(invalid==0&&placed.Count==gen.gec.pieces.Count&&TryTryGreedyPromotion610FromTailImpactDiagnostics(usedL,out var promotedPlaced,out var promotedColumns,out var promotedTrace,out var promotedRight,out promotionText,out promotionAdaptiveText))
 {
 placed=promotedPlaced;
 columns=promotedColumns;
@@ -454,16 +455,16 @@ appendPromotionEnabled=true;
 var promotionValidationSw=Stopwatch.StartNew();
 resetFinalValidation();
 validateFinalLayout();
-patch618Promotion610FinalValidationSeconds=promotionValidationSw.Elapsed.TotalSeconds;
-if(invalid!=0||placed.Count!=context.pieces.Count)
+gen.patch618Promotion610FinalValidationSeconds=promotionValidationSw.Elapsed.TotalSeconds;
+if(invalid!=0||placed.Count!=gen.gec.pieces.Count)
 {
-var rollbackReason=invalid==0&&placed.Count!=context.pieces.Count
-? $"incomplete={placed.Count}/{context.pieces.Count}"
+var rollbackReason=invalid==0&&placed.Count!=gen.gec.pieces.Count
+? $"incomplete={placed.Count}/{gen.gec.pieces.Count}"
 : firstProblem;
 placed=placedBeforePromotion;
 columns=columnsBeforePromotion;
 trace=traceBeforePromotion;
-appendRight=layoutRight(placed);
+appendRight=GetMaxRight(placed);
 appendPromotionEnabled=false;
 promotionText=promotionText.TrimEnd('.')+", final-validation=failed, rollback=si, reason="+rollbackReason+".";
 resetFinalValidation();
@@ -472,17 +473,17 @@ validateFinalLayout();
 else
 promotionText=promotionText.TrimEnd('.')+", final-validation=OK, rollback=no.";
 }
-else if(invalid!=0||placed.Count!=context.pieces.Count)
+else if(invalid!=0||placed.Count!=gen.gec.pieces.Count)
 {
-promotionText=$"PATCH 610 CORE ORDER PROMOTION GUARD: attempted=no, motivo=baseline-non-valida, invalid={invalid}, placed={placed.Count}/{context.pieces.Count}.";
-promotionAdaptiveText=$"PATCH 624 PROMOTION610 ADAPTIVE PLAN SELECTOR: attempted=no, motivo=baseline-non-valida, invalid={invalid}, placed={placed.Count}/{context.pieces.Count}.";
+promotionText=$"PATCH 610 CORE ORDER PROMOTION GUARD: attempted=no, motivo=baseline-non-valida, invalid={invalid}, placed={placed.Count}/{gen.gec.pieces.Count}.";
+promotionAdaptiveText=$"PATCH 624 PROMOTION610 ADAPTIVE PLAN SELECTOR: attempted=no, motivo=baseline-non-valida, invalid={invalid}, placed={placed.Count}/{gen.gec.pieces.Count}.";
 }
-if(appendPromotionEnabled==false&&baselineBoundsOk&&invalid==0&&placed.Count==context.pieces.Count)
+if(appendPromotionEnabled==false&&baselineBoundsOk&&invalid==0&&placed.Count==gen.gec.pieces.Count)
 {
 var baselineValidationSw=Stopwatch.StartNew();
 validateFinalLayout();
 baselineValidationSw.Stop();
-patch618Promotion610FinalValidationSeconds+=baselineValidationSw.Elapsed.TotalSeconds;
+gen.patch618Promotion610FinalValidationSeconds+=baselineValidationSw.Elapsed.TotalSeconds;
 patch625BaselineDeferredText+=$", baseline-final-validation={(invalid==0?"OK":"KO")}, baseline-final-time={baselineValidationSw.Elapsed.TotalSeconds:0.###}s.";
 }
 else if(appendPromotionEnabled&&baselineBoundsOk)
@@ -491,25 +492,25 @@ else if(baselineBoundsOk==false)
 patch625BaselineDeferredText=patch625BaselineDeferredText+", baseline-kernel=not-deferred, reason="+firstProblem+".";
 patch634LeftGravityText="PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: skipped=PATCH635; motivo=mosse interne senza gain envelope; priorita=anteprima costruzione live.";
 var totalElapsed=totalSw.Elapsed;
-patch618DeadlineAppendTotalSeconds=totalElapsed.TotalSeconds;
-var deadlineElapsedApprox=patch618DeadlineAppendBuildSeconds
-+patch618DeadlineAppendBaselineValidationSeconds
-+patch618Promotion610SearchSeconds
-+patch618Promotion610FinalValidationSeconds;
-var patch618ResidualSeconds=Math.Max(0,patch618DeadlineAppendTotalSeconds-deadlineElapsedApprox);
+gen.patch618DeadlineAppendTotalSeconds=totalElapsed.TotalSeconds;
+var deadlineElapsedApprox=gen.patch618DeadlineAppendBuildSeconds
++gen.patch618DeadlineAppendBaselineValidationSeconds
++gen.patch618Promotion610SearchSeconds
++gen.patch618Promotion610FinalValidationSeconds;
+var patch618ResidualSeconds=Math.Max(0,gen.patch618DeadlineAppendTotalSeconds-deadlineElapsedApprox);
 var patch618Dominant = "build";
-var patch618DominantSeconds = patch618DeadlineAppendBuildSeconds;
-if(patch618DeadlineAppendBaselineValidationSeconds>patch618DominantSeconds) {
+var patch618DominantSeconds = gen.patch618DeadlineAppendBuildSeconds;
+if(gen.patch618DeadlineAppendBaselineValidationSeconds>patch618DominantSeconds) {
 patch618Dominant = "baseline-validation";
-patch618DominantSeconds = patch618DeadlineAppendBaselineValidationSeconds;
+patch618DominantSeconds = gen.patch618DeadlineAppendBaselineValidationSeconds;
 }
-if(patch618Promotion610SearchSeconds>patch618DominantSeconds) {
+if(gen.patch618Promotion610SearchSeconds>patch618DominantSeconds) {
 patch618Dominant = "promotion610-search";
-patch618DominantSeconds = patch618Promotion610SearchSeconds;
+patch618DominantSeconds = gen.patch618Promotion610SearchSeconds;
 }
-if(patch618Promotion610FinalValidationSeconds>patch618DominantSeconds) {
+if(gen.patch618Promotion610FinalValidationSeconds>patch618DominantSeconds) {
 patch618Dominant = "promotion610-final-validation";
-patch618DominantSeconds = patch618Promotion610FinalValidationSeconds;
+patch618DominantSeconds = gen.patch618Promotion610FinalValidationSeconds;
 }
 if(patch618ResidualSeconds>patch618DominantSeconds) {
 patch618Dominant = "residual-summary-or-wait";
@@ -521,10 +522,10 @@ var patch618NextOptimization = patch618Dominant=="promotion610-search"
 ? "optimize-safe-append-build"
 : "inspect-dominant-phase-before-speedup";
 var patch618Diag=$"PATCH 618 DEADLINE APPEND INTERNAL TIMING DIAG: attempted=si, "+
-$"total={patch618DeadlineAppendTotalSeconds:0.###}s, build={patch618DeadlineAppendBuildSeconds:0.###}s, "+
-$"baseline-validation={patch618DeadlineAppendBaselineValidationSeconds:0.###}s, "+
-$"promotion610-search={patch618Promotion610SearchSeconds:0.###}s, "+
-$"promotion610-final-validation={patch618Promotion610FinalValidationSeconds:0.###}s, "+
+$"total={gen.patch618DeadlineAppendTotalSeconds:0.###}s, build={gen.patch618DeadlineAppendBuildSeconds:0.###}s, "+
+$"baseline-validation={gen.patch618DeadlineAppendBaselineValidationSeconds:0.###}s, "+
+$"promotion610-search={gen.patch618Promotion610SearchSeconds:0.###}s, "+
+$"promotion610-final-validation={gen.patch618Promotion610FinalValidationSeconds:0.###}s, "+
 $"residual={patch618ResidualSeconds:0.###}s, dominant={patch618Dominant}, next={patch618NextOptimization}.";
 var patch638TraceText = patch638GapFirstTrace.Count==0 ? "-" : string.Join(">",patch638GapFirstTrace);
 var patch638Diag = patch638GapFirstEnabled
@@ -535,7 +536,7 @@ $"trace={patch638TraceText}."
 : "PATCH 638 SAFE APPEND GAP-FIRST: attempted=no, skipped=PATCH639; motivo=0 commit e build troppo alto nel collaudo 638.";
 var summary=new PolygonNesting.NfpCoreV2ControlledPlacementSummary
 {
-RequestedPieces=context.pieces.Count,
+RequestedPieces=gen.gec.pieces.Count,
 PlacedPieces=placed.Count,
 InvalidPairs=invalid,
 UsedLengthMm=usedL,
@@ -559,7 +560,7 @@ $"validation-625={patch625BaselineDeferredText.Replace("PATCH 625 DEFER BASELINE
 $"manual-like-630={patch630StagedText.Replace("PATCH 630 STAGED RIGHT-SUFFIX BLOCK REBUILD: ",string.Empty).Replace("PATCH 629 RIGHT-SUFFIX BLOCK REBUILD: ",string.Empty).Replace("PATCH 628 MANUAL-LIKE RIGHT TAIL REINSERT: ",string.Empty)};"+
 $"left-gravity-634={patch634LeftGravityText.Replace("PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: ",string.Empty)};"+
 $"final-live-637=enabled={(patch637LiveFinalEnabled?"si":"no")},preseed={patch637LiveFinalPreseed},append={patch637LiveFinalAppended},errors={patch637LiveFinalErrors};"+
-$"legacy-tail-live-639=updates={patch639LegacyTailLiveUpdates},errors={patch639LegacyTailLiveErrors};"+
+$"legacy-tail-live-639=updates={gen.patch639LegacyTailLiveUpdates},errors={gen.patch639LegacyTailLiveErrors};"+
 $"gap-first-638={patch638Diag.Replace("PATCH 638 SAFE APPEND GAP-FIRST: ",string.Empty)}",
 DeterministicTailOrderMode="safe-deadline-append-548+tail-polish-572",
 DeterministicTailAcceptedPieces=appended,
@@ -574,7 +575,7 @@ completed=summary;
 completed.Placements.AddRange(placed);
 completed.RemainingPieces="-";
 completed.PlacementOrder=string.Join(">",placed.Select(p=>p.Piece.Name));
-bool patch583Complete=placed.Count==context.pieces.Count&&invalid==0;
+bool patch583Complete=placed.Count==gen.gec.pieces.Count&&invalid==0;
 double patch620ReductionPercent=patch620BroadPairsBefore>0
 ? Math.Max(0,100.0*(1.0-(double)patch620BroadPairsAfter/(double)patch620BroadPairsBefore))
 : 0;
@@ -584,7 +585,7 @@ $"pairs={patch620BroadPairsBefore}->{patch620BroadPairsAfter}, reduction={patch6
 $"no-neighbor={patch620NoNeighborAccepts}, inflate={patch620BroadInflateMm:0.###}mm, "+
 $"final-validation={(invalid==0?"OK":"KO")}, next=check-timing-and-quality.";
 appendSummary=$"PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=si, "+
-$"from={@partial.PlacedPieces}/{context.pieces.Count}, missing={missing.Count}, "+
+$"from={@partial.PlacedPieces}/{gen.gec.pieces.Count}, missing={missing.Count}, "+
 $"internal-mode={internalFillMode}, internal-fill={internalFilled}/{internalFillTests}, appended={appended}, columns={columns.Count}, tests={tests}, "+
 $"tail-polish={polishMoves}/{polishTests}, polish-L={polishLBefore:0.#}->{polishLAfter:0.#}, "+
 $"complete={(patch583Complete?"si":"no")}, hard-valid={(invalid==0?"si":"no")}, "+

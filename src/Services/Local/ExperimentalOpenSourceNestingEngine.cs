@@ -5,7 +5,7 @@ using PriveVia.Services.PolygonNesting;
 
 namespace PriveVia.Services
 {
-    public sealed class ExperimentalOpenSourceNestingEngine
+    public sealed partial class ExperimentalOpenSourceNestingEngine
     {
         private static void ValidateFastBeamCandidatePromotion(
             FastNestingV3Pilot.Summary summary,

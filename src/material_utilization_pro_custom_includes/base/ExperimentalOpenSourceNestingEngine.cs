@@ -14,7 +14,7 @@ namespace PriveVia.Services
             internal Patch648BlockShadowBin gll(Patch648BlockShadowItem item)
             {
                 int span = Math.Max(1, (int)Math.Ceiling(Math.Max(item.Width, 1f) / Math.Max(1.0f, blockWidth)));
-                Patch648BlockShadowBin b = new Patch648BlockShadowBin(blocks.Count + 1, span, blockWidth, glk.materialHeight);
+                Patch648BlockShadowBin b = new Patch648BlockShadowBin(blocks.Count + 1, span, blockWidth, shadowScope.materialHeight);
                 blocks.Add(b);
                 openedBlocks++;
                 return b;
@@ -492,8 +492,8 @@ namespace PriveVia.Services
                             yValues.Add(built.Top - v.Height - 1f);
                         }
 
-                        List<double> xs = ExperimentalOpenSourceNestingEngine.aor(xValues.Select(x => Math.Max(0f, x)), fallbackMode ? 28 : 18);
-                        List<double> ys = ExperimentalOpenSourceNestingEngine.aor(yValues.Where(y => (y >= -borderTol) && (y <= maxY + borderTol)).Select(y => Math.Max(0f, Math.Min(maxY, y))), fallbackMode ? 28 : 18);
+                        List<double> xs = BuildProjectionValueList655(xValues.Select(x => Math.Max(0f, x)), fallbackMode ? 28 : 18);
+                        List<double> ys = BuildProjectionValueList655(yValues.Where(y => (y >= -borderTol) && (y <= maxY + borderTol)).Select(y => Math.Max(0f, Math.Min(maxY, y))), fallbackMode ? 28 : 18);
                         foreach (double x in xs)
                         {
                             foreach (double y in ys)

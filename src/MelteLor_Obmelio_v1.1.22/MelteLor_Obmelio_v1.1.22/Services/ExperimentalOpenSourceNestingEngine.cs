@@ -13,11 +13,11 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
     private sealed class FallbackTimeout
     {
         public Stopwatch fallbackStopwatch = null!;
-        public ExperimentalOpenSourceNestingEngine.oa engine = null!;
+        public ExperimentalOpenSourceNestingEngine.NestingRunContext engine = null!;
 
         public bool IsExpired()
         {
-            if (engine.gbf()) return true;
+            if (engine.IsStopRequested()) return true;
             return engine.maxSeconds > 0 && fallbackStopwatch.Elapsed.TotalSeconds >= engine.maxSeconds;
         }
     }
@@ -29,7 +29,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public System.Collections.Generic.List<ExperimentalKernelPlacement> normalized = null!;
         public bool allowLocalPairMicroRepair;
         public double strictEnvelopeRight;
-        public ExperimentalOpenSourceNestingEngine.oa engine = null!;
+        public ExperimentalOpenSourceNestingEngine.NestingRunContext engine = null!;
 
         public ExperimentalKernelPlacement Shift(ExperimentalKernelPlacement p) => new()
         {
@@ -61,7 +61,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         {
             repairFailure = string.Empty;
             if (!allowLocalPairMicroRepair ||
-                !ExperimentalOpenSourceNestingEngine.aol(validation, out double depth, out string classification))
+                !IsActionableMicroTrueZeroResidual656(validation, out double depth, out string classification))
             {
                 return false;
             }
@@ -171,13 +171,13 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
     private sealed partial class qo
     {
         public Stopwatch localWatch = null!;
-        public ExperimentalOpenSourceNestingEngine.oa engine = null!;
+        public ExperimentalOpenSourceNestingEngine.NestingRunContext ghv = null!;
         public double budgetSeconds;
         public Dictionary<IsoPiece, List<PreparedPolygon>> variantsByPiece = null!;
         public Func<IsoPiece, double> firstPieceScore = null!;
         public Func<IsoPiece, double> secondPieceScore = null!;
         public Dictionary<string, int> creaReferenceRank = null!;
-        public bool IsBudgetExpired() => localWatch.Elapsed.TotalSeconds >= budgetSeconds || engine.gbl();
+        public bool IsBudgetExpired() => localWatch.Elapsed.TotalSeconds >= budgetSeconds || ghv.IsNormalSearchTimeUp();
         public bool LacksVariants(IsoPiece piece) => !variantsByPiece.ContainsKey(piece);
         public bool HasCreaReferenceRank(IsoPiece piece) => piece?.Name != null && creaReferenceRank.ContainsKey(piece.Name);
 
@@ -187,9 +187,9 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             return rank;
         }
 
-        public (double W, double H, double A, double Aspect, int Rank, double Key) GetPieceMetrics(IsoPiece piece)
+        public (double Width, double Height, double Area, double Slender, int ReferenceRank, double Difficulty) GetPieceMetrics(IsoPiece piece)
         {
-            List<Rect> bs = variantsByPiece[piece].Select(ExperimentalOpenSourceNestingEngine.anu).Where(b => !b.IsEmpty).ToList();
+            List<Rect> bs = variantsByPiece[piece].Select(GetCoreGeometryBounds651).Where(b => !b.IsEmpty).ToList();
             double maxW = bs.Select(b => b.Width).DefaultIfEmpty(0).Max();
             double maxH = bs.Select(b => b.Height).DefaultIfEmpty(0).Max();
             double maxA = bs.Select(b => b.Width * b.Height).DefaultIfEmpty(0).Max();
@@ -204,17 +204,17 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public List<ExperimentalKernelPlacement> placed = null!;
         public void PublishLivePreview(ExperimentalKernelPlacement? placement)
         {
-            if (!patch635LivePreviewEnabled || placement is null || engine.options.LivePlacementApplied is null) return;
+            if (!patch635LivePreviewEnabled || placement is null || ghv.options.LivePlacementApplied is null) return;
             try
             {
-                engine.options.LivePlacementApplied(new ExperimentalLivePlacementUpdate
+                ghv.options.LivePlacementApplied(new ExperimentalLivePlacementUpdate
                 {
                     Piece = placement.Piece,
                     OffsetX = placement.OffsetX,
                     OffsetY = placement.OffsetY,
                     RotationDeg = placement.RotationDeg,
                     PlacedCount = placed.Count,
-                    TotalCount = engine.pieces.Count
+                    TotalCount = ghv.pieces.Count
                 });
                 patch635LivePreviewUpdates++;
             }
@@ -229,21 +229,21 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public int patch636EarlySmallWindowPieces;
         public double GetFinishReserveSeconds()
         {
-            if (engine.pieces.Count <= 0 || placed.Count < engine.gcl()) return 0;
-            double ratio = (double)placed.Count / engine.pieces.Count;
+            if (ghv.pieces.Count <= 0 || placed.Count < ghv.MinPlacedForRatioShaker()) return 0;
+            double ratio = (double)placed.Count / ghv.pieces.Count;
             double budgetRatio = ratio >= 0.70 ? 0.16 : 0.10;
             return System.Math.Max(0.35, System.Math.Min(2.75, budgetSeconds * budgetRatio));
         }
         public double GetPlacementBudgetSeconds()
         {
             double reserve = GetFinishReserveSeconds();
-            if (placed.Count >= engine.gci() && engine.pieces.Count - placed.Count <= engine.gcg()) reserve += 2.5;
+            if (placed.Count >= ghv.MinPlacedForResidualTarget() && ghv.pieces.Count - placed.Count <= ghv.ResidualGreedyResearchLimit()) reserve += 2.5;
             if (reserve <= 0 || budgetSeconds <= reserve + 0.5) return budgetSeconds;
             return System.Math.Max(0.25, budgetSeconds - reserve);
         }
-        public bool IsPlacementBudgetExpired() => localWatch.Elapsed.TotalSeconds >= GetPlacementBudgetSeconds() || engine.gbl();
-        public double GetPlacedRight() => placed.Count == 0 ? 0 : placed.Select(engine.gcq).Where(b => !b.IsEmpty).Select(b => b.Right).DefaultIfEmpty(0).Max();
-        public double GetPlacedLeft() => placed.Count == 0 ? 0 : placed.Select(engine.gcq).Where(b => !b.IsEmpty).Select(b => b.Left).DefaultIfEmpty(0).Min();
+        public bool IsPlacementBudgetExpired() => localWatch.Elapsed.TotalSeconds >= GetPlacementBudgetSeconds() || ghv.IsNormalSearchTimeUp();
+        public double GetPlacedRight() => placed.Count == 0 ? 0 : placed.Select(ghv.PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Right).DefaultIfEmpty(0).Max();
+        public double GetPlacedLeft() => placed.Count == 0 ? 0 : placed.Select(ghv.PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Left).DefaultIfEmpty(0).Min();
         public double GetMacroBlockStart()
         {
             double r = GetPlacedRight();
@@ -257,13 +257,13 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             var intervals = new List<(double A, double B)>();
             foreach (var p in placed)
             {
-                var b = engine.gcq(p);
+                var b = ghv.PlacementBounds(p);
                 if (b.IsEmpty) continue;
-                var intersection = new Rect(bandLeft, 0, bandRight - bandLeft, engine.height);
-                double overlap = ExperimentalOpenSourceNestingEngine.anw(b, intersection);
+                var intersection = new Rect(bandLeft, 0, bandRight - bandLeft, ghv.height);
+                double overlap = ComputeHorizontalOverlap654(b, intersection);
                 if (overlap < System.Math.Min(80.0, System.Math.Max(20.0, b.Width * 0.18))) continue;
                 double a = System.Math.Max(0, b.Top);
-                double z = System.Math.Min(engine.height, b.Bottom);
+                double z = System.Math.Min(ghv.height, b.Bottom);
                 if (z <= a + 0.1) continue;
                 intervals.Add((a, z));
             }
@@ -285,7 +285,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 curB = i.B;
             }
             occupied += System.Math.Max(0, curB - curA);
-            return engine.height > 0 ? System.Math.Max(0, System.Math.Min(1, occupied / engine.height)) : 0;
+            return ghv.height > 0 ? System.Math.Max(0, System.Math.Min(1, occupied / ghv.height)) : 0;
         }
         public double MeasureCurrentMacroBlockFill()
         {
@@ -299,7 +299,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         public double macroBlockLastStart;
         public double macroBlockLastFill;
-        public Dictionary<IsoPiece, (double W, double H, double A, double Aspect, int Rank, double Key)> metrics = null!;
+        public Dictionary<IsoPiece, (double Width, double Height, double Area, double Slender, int ReferenceRank, double Difficulty)> metrics = null!;
 
         public int kernelTests;
         public int contactRichRawCandidates;
@@ -382,7 +382,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             bestBounds = Rect.Empty;
             if (original is null || original.Piece is null || originalBounds.IsEmpty) return false;
             if (!ggk.variantsByPiece.TryGetValue(original.Piece, out List<PreparedPolygon>? vars) || vars.Count == 0) return false;
-            var obs = existing.Select(ggk.gev).Where(b => !b.IsEmpty).ToList();
+            var obs = existing.Select(ggk.GetBounds).Where(b => !b.IsEmpty).ToList();
             double bestScore = double.PositiveInfinity;
             int startTests = tests629;
             int localLimit = ggk.gen.gec.pieces.Count >= 160 ? 520 : 420;
@@ -456,9 +456,9 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     {
                         if (ggl() || tests629 >= testLimit629) break;
                         if (tests629 - startTests >= localLimit) break;
-                        var cand = new ExperimentalKernelPlacement { Piece = pv.Piece, OffsetX = ExperimentalOpenSourceNestingEngine.aob(x), OffsetY = ExperimentalOpenSourceNestingEngine.aob(y), RotationDeg = pv.RotationDeg };
+                        var cand = new ExperimentalKernelPlacement { Piece = pv.Piece, OffsetX = SnapToTenthMm654(x), OffsetY = SnapToTenthMm654(y), RotationDeg = pv.RotationDeg };
                         tests629++;
-                        if (!ggk.gew(cand, existing, out Rect nb)) continue;
+                        if (!ggk.IsCandidateValid(cand, existing, out Rect nb)) continue;
                         if (nb.Left < -0.250001 || nb.Right > maxAllowedRight + 0.250001) continue;
                         double clearance = obs.Count == 0 ? 9999 : obs.Select(b => System.Math.Min(System.Math.Abs(nb.Left - b.Right), System.Math.Abs(nb.Right - b.Left)) + 0.35 * System.Math.Min(System.Math.Abs(nb.Top - b.Bottom), System.Math.Abs(nb.Bottom - b.Top))).Min();
                         double score = nb.Right * 1000 + System.Math.Max(0, nb.Right - targetRight) * 120 + clearance * 4 + nb.Top * 0.02;

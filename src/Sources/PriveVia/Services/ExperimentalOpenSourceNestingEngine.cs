@@ -23,7 +23,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         }
     }
 
-    private sealed partial class FinalPlacementScope
+    private sealed partial class os
     {
         public HashSet<IsoPiece> placedPieces;
 
@@ -77,23 +77,25 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         public int patch638GapFirstNoSlot;
 
-        public List<(string Phase, int PieceIndex, bool UsedPatch639, double Right, double Width, double Height, double Area, (double X, double Y) Offset)> tailImpactRecords;
+        public List<(string name, int col, bool frontier, double previousRight, double anticipatedRight, double pieceWidth, double pieceHeight, double deltaRight, double usedTopY)> tailImpactRecords;
 
         public double tailImpactInitialRight;
 
-        public List<(double X, double Y, double Step, int Samples)> columns;
+        public List<(double Left, double Right, double Top, int Count)> columns;
 
         public NfpCoreV2ControlledPlacementSummary @partial;
 
         public List<IsoPiece> orderedMissing;
 
-        public ExperimentalOpenSourceNestingEngine.op run;
+        public ExperimentalOpenSourceNestingEngine.op gen;
 
         public Func<int, bool> placedIndexFilter;
 
         public Func<int, double> placedRightSelector;
 
         public Func<ExperimentalKernelPlacement, int, (int, Rect)> placementEvaluator;
+
+        public Func<ExperimentalKernelPlacement, int, ad<int, Rect>> geq;
 
         internal bool IsNotPlaced(IsoPiece piece)
         {
@@ -121,7 +123,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             {
                 return value;
             }
-            Rect result = this.run.gec.options.KernelPlacementBoundsProvider(placement);
+            Rect result = this.gen.gec.options.KernelPlacementBoundsProvider(placement);
             this.patch620BoundsCache[placement] = result;
             return result;
         }
@@ -130,7 +132,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         {
             this.patch620ValidationCalls++;
             candidateBounds = this.GetBounds(candidate);
-            if (candidateBounds.IsEmpty || candidateBounds.Top < -0.250001 || candidateBounds.Bottom > this.run.gec.height + 0.250001)
+            if (candidateBounds.IsEmpty || candidateBounds.Top < -0.250001 || candidateBounds.Bottom > this.gen.gec.height + 0.250001)
             {
                 this.patch620BoundsRejects++;
                 return false;
@@ -161,7 +163,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 this.patch620NoNeighborAccepts++;
                 return true;
             }
-            return !this.run.gec.options.KernelCandidateValidator(candidate, list).IsInvalid;
+            return !this.gen.gec.options.KernelCandidateValidator(candidate, list).IsInvalid;
         }
 
         internal double GetMaxRight(IReadOnlyList<ExperimentalKernelPlacement> source)
@@ -177,20 +179,20 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         internal void ReportLivePlacement(ExperimentalKernelPlacement placement, bool appendedPiece)
         {
-            if (!this.patch637LiveFinalEnabled || placement == null || this.run.gec.options.LivePlacementApplied == null)
+            if (!this.patch637LiveFinalEnabled || placement == null || this.gen.gec.options.LivePlacementApplied == null)
             {
                 return;
             }
             try
             {
-                this.run.gec.options.LivePlacementApplied(new ExperimentalLivePlacementUpdate
+                this.gen.gec.options.LivePlacementApplied(new ExperimentalLivePlacementUpdate
                 {
                     Piece = placement.Piece,
                     OffsetX = placement.OffsetX,
                     OffsetY = placement.OffsetY,
                     RotationDeg = placement.RotationDeg,
                     PlacedCount = this.placed.Count,
-                    TotalCount = this.run.gec.pieces.Count
+                    TotalCount = this.gen.gec.pieces.Count
                 });
                 if (appendedPiece)
                 {
@@ -230,12 +232,12 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             acceptedArea = 0.0;
             double num = double.PositiveInfinity;
             int num2 = this.internalFillTests;
-            int num3 = Math.Max(60, Math.Min(220, this.run.gec.pieces.Count * 2));
+            int num3 = Math.Max(60, Math.Min(220, this.gen.gec.pieces.Count * 2));
             foreach (PreparedPolygon item in from v in this.variantsByPiece[piece]
                                              orderby (v.KernelBounds.IsEmpty ? v.Bounds : v.KernelBounds).Width * (v.KernelBounds.IsEmpty ? v.Bounds : v.KernelBounds).Height, (v.KernelBounds.IsEmpty ? v.Bounds : v.KernelBounds).Width, Math.Abs(v.RotationDeg)
                                              select v)
             {
-                if (this.run.gee() || this.internalFillTests >= this.internalFillTestLimit)
+                if (this.gen.gee() || this.internalFillTests >= this.internalFillTestLimit)
                 {
                     break;
                 }
@@ -244,7 +246,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     break;
                 }
                 Rect rect = item.KernelBounds.IsEmpty ? item.Bounds : item.KernelBounds;
-                if (rect.IsEmpty || rect.Height > this.run.gec.height + 0.250001 || rect.Width > this.internalFillEnvelopeRight + 0.250001)
+                if (rect.IsEmpty || rect.Height > this.gen.gec.height + 0.250001 || rect.Width > this.internalFillEnvelopeRight + 0.250001)
                 {
                     continue;
                 }
@@ -255,13 +257,13 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 candidates.minWorldLeft = 0.0 - rect.Left;
                 candidates.maxWorldLeft = this.internalFillEnvelopeRight - rect.Right;
                 candidates.minWorldTop = 0.0 - rect.Top;
-                candidates.maxWorldTop = this.run.gec.height - rect.Bottom;
+                candidates.maxWorldTop = this.gen.gec.height - rect.Bottom;
                 ExperimentalOpenSourceNestingEngine.aod(0.0 - rect.Left, ref candidates);
                 ExperimentalOpenSourceNestingEngine.aod(this.internalFillEnvelopeRight - rect.Right, ref candidates);
                 ExperimentalOpenSourceNestingEngine.aod((this.internalFillEnvelopeRight - rect.Width) * 0.5 - rect.Left, ref candidates);
                 ExperimentalOpenSourceNestingEngine.aoe(0.0 - rect.Top, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aoe(this.run.gec.height - rect.Bottom, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aoe((this.run.gec.height - rect.Height) * 0.5 - rect.Top, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aoe(this.gen.gec.height - rect.Bottom, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aoe((this.gen.gec.height - rect.Height) * 0.5 - rect.Top, ref candidates);
                 foreach (Rect item2 in list)
                 {
                     ExperimentalOpenSourceNestingEngine.aod(item2.Right + this.safeGap - rect.Left, ref candidates);
@@ -275,7 +277,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 }
                 foreach (long item3 in candidates.xCandidates)
                 {
-                    if (this.run.gee() || this.internalFillTests >= this.internalFillTestLimit)
+                    if (this.gen.gee() || this.internalFillTests >= this.internalFillTestLimit)
                     {
                         break;
                     }
@@ -285,7 +287,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     }
                     foreach (long item4 in candidates.yCandidates)
                     {
-                        if (this.run.gee() || this.internalFillTests >= this.internalFillTestLimit)
+                        if (this.gen.gee() || this.internalFillTests >= this.internalFillTestLimit)
                         {
                             break;
                         }
@@ -296,8 +298,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                         ExperimentalKernelPlacement experimentalKernelPlacement = new ExperimentalKernelPlacement
                         {
                             Piece = item.Piece,
-                            OffsetX = ExperimentalOpenSourceNestingEngine.aob((double)item3 * 0.1),
-                            OffsetY = ExperimentalOpenSourceNestingEngine.aob((double)item4 * 0.1),
+                            OffsetX = SnapToTenthMm654((double)item3 * 0.1),
+                            OffsetY = SnapToTenthMm654((double)item4 * 0.1),
                             RotationDeg = item.RotationDeg
                         };
                         this.internalFillTests++;
@@ -375,7 +377,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                                                                       Rect rect2 = ((!v.KernelBounds.IsEmpty) ? v.KernelBounds : v.Bounds);
                                                                       return (Variant: v, Bounds: rect2);
                                                                   })
-                                                                  where !x.Bounds.IsEmpty && x.Bounds.Height <= this.run.gec.height + 0.250001
+                                                                  where !x.Bounds.IsEmpty && x.Bounds.Height <= this.gen.gec.height + 0.250001
                                                                   orderby x.Bounds.Width * x.Bounds.Height, x.Bounds.Width, Math.Abs(x.Variant.RotationDeg)
                                                                   select x).ToList();
             if (list2.Count == 0)
@@ -390,7 +392,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             int num3 = this.patch638GapFirstTests;
             int num4 = Math.Max(90, Math.Min(420, 90 + this.placed.Count * 4));
             double num5 = double.PositiveInfinity;
-            ExperimentalOpenSourceNestingEngine.ov candidates = default;
+            ExperimentalOpenSourceNestingEngine.ot candidates = default;
             foreach (var item in list2)
             {
                 if (this.patch638GapFirstTests - num3 >= num4)
@@ -406,33 +408,33 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 candidates.minWorldLeft = 0.0 - bounds.Left;
                 candidates.maxWorldLeft = num - bounds.Right;
                 candidates.minWorldTop = 0.0 - bounds.Top;
-                candidates.maxWorldTop = this.run.gec.height - bounds.Bottom;
+                candidates.maxWorldTop = this.gen.gec.height - bounds.Bottom;
                 if (candidates.maxWorldLeft < candidates.minWorldLeft - 0.250001 || candidates.maxWorldTop < candidates.minWorldTop - 0.250001)
                 {
                     continue;
                 }
                 candidates.xCandidates = new SortedSet<long>();
                 candidates.yCandidates = new SortedSet<long>();
-                ExperimentalOpenSourceNestingEngine.aof(0.0 - bounds.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aof(num - bounds.Right, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aof((num - bounds.Width) * 0.25 - bounds.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aof((num - bounds.Width) * 0.5 - bounds.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aof((num - bounds.Width) * 0.75 - bounds.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aog(0.0 - bounds.Top, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aog(this.run.gec.height - bounds.Bottom, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aog((this.run.gec.height - bounds.Height) * 0.5 - bounds.Top, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aod(0.0 - bounds.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aod(num - bounds.Right, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aod((num - bounds.Width) * 0.25 - bounds.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aod((num - bounds.Width) * 0.5 - bounds.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aod((num - bounds.Width) * 0.75 - bounds.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aoe(0.0 - bounds.Top, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aoe(this.gen.gec.height - bounds.Bottom, ref candidates);
+                ExperimentalOpenSourceNestingEngine.aoe((this.gen.gec.height - bounds.Height) * 0.5 - bounds.Top, ref candidates);
                 foreach (Rect item2 in list)
                 {
-                    ExperimentalOpenSourceNestingEngine.aof(item2.Right + this.safeGap - bounds.Left, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aof(item2.Left - this.safeGap - bounds.Right, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aof(item2.Left - bounds.Left, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aof(item2.Right - bounds.Right, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aof((item2.Left + item2.Right - bounds.Width) * 0.5 - bounds.Left, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aog(item2.Bottom + this.safeGap - bounds.Top, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aog(item2.Top - this.safeGap - bounds.Bottom, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aog(item2.Top - bounds.Top, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aog(item2.Bottom - bounds.Bottom, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aog((item2.Top + item2.Bottom - bounds.Height) * 0.5 - bounds.Top, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aod(item2.Right + this.safeGap - bounds.Left, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aod(item2.Left - this.safeGap - bounds.Right, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aod(item2.Left - bounds.Left, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aod(item2.Right - bounds.Right, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aod((item2.Left + item2.Right - bounds.Width) * 0.5 - bounds.Left, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aoe(item2.Bottom + this.safeGap - bounds.Top, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aoe(item2.Top - this.safeGap - bounds.Bottom, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aoe(item2.Top - bounds.Top, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aoe(item2.Bottom - bounds.Bottom, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.aoe((item2.Top + item2.Bottom - bounds.Height) * 0.5 - bounds.Top, ref candidates);
                 }
                 foreach (long item3 in candidates.xCandidates)
                 {
@@ -449,8 +451,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                         ExperimentalKernelPlacement experimentalKernelPlacement = new ExperimentalKernelPlacement
                         {
                             Piece = variant.Piece,
-                            OffsetX = ExperimentalOpenSourceNestingEngine.aob((double)item3 * 0.1),
-                            OffsetY = ExperimentalOpenSourceNestingEngine.aob((double)item4 * 0.1),
+                            OffsetX = SnapToTenthMm654((double)item3 * 0.1),
+                            OffsetY = SnapToTenthMm654((double)item4 * 0.1),
                             RotationDeg = variant.RotationDeg
                         };
                         this.patch638GapFirstTests++;

@@ -10,7 +10,7 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class TailPromotionScope
+        private sealed partial class os
         {
             /// <summary>
             /// Rigioca l'ordine Core-Order dei residui sopra il piazzamento parziale
@@ -61,15 +61,15 @@ namespace PriveVia.Services
                     .Take(14)
                     .ToList();
 
-                var missingShare = this.gen.normalized.pieces.Count <= 0
+                var missingShare = this.gen.gec.pieces.Count <= 0
                     ? 1.0
-                    : (double)this.missing.Count / this.gen.normalized.pieces.Count;
+                    : (double)this.missing.Count / this.gen.gec.pieces.Count;
 
                 // Ordine adattivo per coda: con una quota di residui alta si parte da impact-first,
                 // altrimenti da impact-reverse.
                 var preferImpactReverse = missingShare < 0.47;
                 var preferredDescription = preferImpactReverse ? "impact-reverse" : "impact-first";
-                var preferenceReason = $"missing-share={this.missing.Count}/{this.gen.normalized.pieces.Count} ({missingShare:P1})";
+                var preferenceReason = $"missing-share={this.missing.Count}/{this.gen.gec.pieces.Count} ({missingShare:P1})";
 
                 var highImpactOrder = this.GetOrderedMissingForPromotionNames(highImpactFirst);
                 var reverseHighImpactOrder = this.GetOrderedMissingForPromotionNames(highImpactFirst.AsEnumerable().Reverse().ToList());
@@ -127,9 +127,9 @@ namespace PriveVia.Services
                     totalTests += candidateTests;
                     var delta = candidateRight - baselineRight;
 
-                    allResults.Add($"{attemptName}:{(ok ? "complete" : "partial")}={candidatePlaced}/{this.gen.normalized.pieces.Count},L={candidateRight:0.#},d={delta:+0.#;-0.#;0},cols={candidateColumns.Count},tests={candidateTests}");
+                    allResults.Add($"{attemptName}:{(ok ? "complete" : "partial")}={candidatePlaced}/{this.gen.gec.pieces.Count},L={candidateRight:0.#},d={delta:+0.#;-0.#;0},cols={candidateColumns.Count},tests={candidateTests}");
 
-                    if (ok && candidatePlaced >= this.gen.normalized.pieces.Count && candidateRight < bestRight)
+                    if (ok && candidatePlaced >= this.gen.gec.pieces.Count && candidateRight < bestRight)
                     {
                         bestRight = candidateRight;
                         bestName = attemptName;
@@ -144,7 +144,7 @@ namespace PriveVia.Services
 
                     // Il primo piano, se completo e migliore della baseline di almeno 1,
                     // viene accettato subito senza provare gli altri ordini.
-                    if (attemptsSucceeded == 1 && ok && candidatePlaced >= this.gen.normalized.pieces.Count && (baselineRight - candidateRight) >= 1.0)
+                    if (attemptsSucceeded == 1 && ok && candidatePlaced >= this.gen.gec.pieces.Count && (baselineRight - candidateRight) >= 1.0)
                     {
                         earlyAccepted = true;
                         earlyAcceptedName = attemptName;
@@ -251,7 +251,7 @@ namespace PriveVia.Services
                 candidateColumns = new List<(double Left, double Right, double Bottom, int Count)>();
                 candidateTrace = new List<string>();
 
-                resultRight = ComputeRight(candidatePlacements);
+                resultRight = GetMaxRight(candidatePlacements);
                 resultPlaced = candidatePlacements.Count;
                 resultTests = 0;
                 resultNormal = 0;
@@ -259,9 +259,9 @@ namespace PriveVia.Services
 
                 var placedPieces = new HashSet<IsoPiece>(candidatePlacements.Select(p => p.Piece));
 
-                BoundsScope bounds = default;
-                YCandidateScope candidates = default;
-                RepairCandidateScope repair = default;
+                ShiftYPieceScope bounds = default;
+                ShiftYCandidateScope candidates = default;
+                FirstCompactionShiftYScope repair = default;
 
                 foreach (var piece in order)
                 {
@@ -289,7 +289,7 @@ namespace PriveVia.Services
                         var kb0 = variant.KernelBounds;
                         var localBounds = kb0.IsEmpty ? variant.Bounds : variant.KernelBounds;
                         bounds.local = localBounds;
-                        if (localBounds.IsEmpty || localBounds.Height > this.gen.normalized.height + 0.250001) continue;
+                        if (localBounds.IsEmpty || localBounds.Height > this.gen.gec.height + 0.250001) continue;
 
                         for (var ci = 0; ci <= candidateColumns.Count; ci++)
                         {
@@ -297,11 +297,11 @@ namespace PriveVia.Services
                             var openCol = ci == candidateColumns.Count;
                             var colLeft = openCol ? resultRight + this.safeGap : candidateColumns[ci].Left;
                             candidates.yCandidates = new SortedSet<long>();
-                            this.gen.normalized.AddYCandidate(-localBounds.Top, ref bounds, ref candidates);
-                            this.gen.normalized.AddYCandidate(this.gen.normalized.height - localBounds.Bottom, ref bounds, ref candidates);
-                            this.gen.normalized.AddYCandidate((this.gen.normalized.height - localBounds.Height) * 0.5 - localBounds.Top, ref bounds, ref candidates);
+                            this.gen.gec.AddShiftEdgeCandidate(-localBounds.Top, ref bounds, ref candidates);
+                            this.gen.gec.AddShiftEdgeCandidate(this.gen.gec.height - localBounds.Bottom, ref bounds, ref candidates);
+                            this.gen.gec.AddShiftEdgeCandidate((this.gen.gec.height - localBounds.Height) * 0.5 - localBounds.Top, ref bounds, ref candidates);
                             if (!openCol)
-                                this.gen.normalized.AddYCandidate(candidateColumns[ci].Bottom - localBounds.Top, ref bounds, ref candidates);
+                                this.gen.gec.AddShiftEdgeCandidate(candidateColumns[ci].Bottom - localBounds.Top, ref bounds, ref candidates);
 
                             foreach (var yk in candidates.yCandidates)
                             {
@@ -309,12 +309,12 @@ namespace PriveVia.Services
                                 var p = new ExperimentalKernelPlacement
                                 {
                                     Piece = variant.Piece,
-                                    OffsetX = Grid(colLeft - localBounds.Left),
-                                    OffsetY = Grid(yk * 0.1),
+                                    OffsetX = SnapToTenthMm654(colLeft - localBounds.Left),
+                                    OffsetY = SnapToTenthMm654(yk * 0.1),
                                     RotationDeg = variant.RotationDeg
                                 };
                                 resultTests++;
-                                if (!KeepsPlacements(p, candidatePlacements, out var b)) continue;
+                                if (!IsCandidateValid(p, candidatePlacements, out var b)) continue;
                                 var newRight = Math.Max(resultRight, b.Right);
                                 var overflow = openCol ? 250.0 : 0.0;
                                 var score = newRight * 1000000.0 + overflow + b.Bottom;
@@ -341,15 +341,15 @@ namespace PriveVia.Services
                             var kb0 = variant.KernelBounds;
                             var localBounds = kb0.IsEmpty ? variant.Bounds : variant.KernelBounds;
                             repair.local = localBounds;
-                            if (localBounds.IsEmpty || localBounds.Height > this.gen.normalized.height + 0.250001) continue;
+                            if (localBounds.IsEmpty || localBounds.Height > this.gen.gec.height + 0.250001) continue;
 
                             var colLeft = resultRight + this.safeGap;
                             repair.yCandidates = new SortedSet<long>();
-                            this.gen.normalized.AddRepairYCandidate(-localBounds.Top, ref repair);
-                            this.gen.normalized.AddRepairYCandidate(this.gen.normalized.height - localBounds.Bottom, ref repair);
-                            this.gen.normalized.AddRepairYCandidate((this.gen.normalized.height - localBounds.Height) * 0.5 - localBounds.Top, ref repair);
-                            this.gen.normalized.AddRepairYCandidate(this.gen.normalized.height * 0.25 - localBounds.Height * 0.5 - localBounds.Top, ref repair);
-                            this.gen.normalized.AddRepairYCandidate(this.gen.normalized.height * 0.75 - localBounds.Height * 0.5 - localBounds.Top, ref repair);
+                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate(-localBounds.Top, ref repair);
+                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate(this.gen.gec.height - localBounds.Bottom, ref repair);
+                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate((this.gen.gec.height - localBounds.Height) * 0.5 - localBounds.Top, ref repair);
+                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate(this.gen.gec.height * 0.25 - localBounds.Height * 0.5 - localBounds.Top, ref repair);
+                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate(this.gen.gec.height * 0.75 - localBounds.Height * 0.5 - localBounds.Top, ref repair);
 
                             foreach (var yk in repair.yCandidates)
                             {
@@ -357,12 +357,12 @@ namespace PriveVia.Services
                                 var p = new ExperimentalKernelPlacement
                                 {
                                     Piece = variant.Piece,
-                                    OffsetX = Grid(colLeft - localBounds.Left),
-                                    OffsetY = Grid(yk * 0.1),
+                                    OffsetX = SnapToTenthMm654(colLeft - localBounds.Left),
+                                    OffsetY = SnapToTenthMm654(yk * 0.1),
                                     RotationDeg = variant.RotationDeg
                                 };
                                 resultTests++;
-                                if (!KeepsPlacements(p, candidatePlacements, out var b)) continue;
+                                if (!IsCandidateValid(p, candidatePlacements, out var b)) continue;
                                 bestP = p;
                                 bestBounds = b;
                                 bestKey = candidateColumns.Count;
@@ -376,7 +376,7 @@ namespace PriveVia.Services
 
                     if (bestP == null)
                     {
-                        resultRight = ComputeRight(candidatePlacements);
+                        resultRight = GetMaxRight(candidatePlacements);
                         resultPlaced = candidatePlacements.Count;
                         return false;
                     }
@@ -400,9 +400,9 @@ namespace PriveVia.Services
                         candidateTrace.Add($"{bestP.Piece.Name}{(bestRepair ? "*" : string.Empty)}@{resultRight:0.#}");
                 }
 
-                resultRight = ComputeRight(candidatePlacements);
+                resultRight = GetMaxRight(candidatePlacements);
                 resultPlaced = candidatePlacements.Count;
-                return candidatePlacements.Count >= this.gen.normalized.pieces.Count;
+                return candidatePlacements.Count >= this.gen.gec.pieces.Count;
             }
         }
     }

@@ -51,7 +51,7 @@ namespace PriveVia.Services
                 int kernelThisRound = 0;
                 foreach (var entry in shortlist)
                 {
-                    if (gig())
+                    if (IsPlacementBudgetExpired())
                     {
                         break;
                     }
@@ -71,7 +71,7 @@ namespace PriveVia.Services
                         int h = shortlistKernelTests;
                         shortlistKernelTests = h + 1;
                         kernelThisRound++;
-                        if (gip(placement, out candidateBounds))
+                        if (TryCreateCandidateBounds(placement, out candidateBounds))
                         {
                             h = validCandidates;
                             validCandidates = h + 1;
@@ -89,7 +89,7 @@ namespace PriveVia.Services
 
             internal ValueTuple<double, double> gjk()
             {
-                double right = gih();
+                double right = GetPlacedRight();
                 if (right <= 1d || ghv.height <= 1d || placed.Count == 0)
                 {
                     return new ValueTuple<double, double>(0d, 0d);
@@ -110,12 +110,12 @@ namespace PriveVia.Services
                     double area = 0d;
                     foreach (var placement in placed)
                     {
-                        Rect bounds = ghv.gcq(placement);
+                        Rect bounds = ghv.PlacementBounds(placement);
                         if (bounds.IsEmpty)
                         {
                             continue;
                         }
-                        double xOverlap = anw(bounds, new Rect(x0, 0d, x1 - x0, ghv.height));
+                        double xOverlap = ComputeHorizontalOverlap654(bounds, new Rect(x0, 0d, x1 - x0, ghv.height));
                         if (xOverlap <= 0.25)
                         {
                             continue;
@@ -157,7 +157,7 @@ namespace PriveVia.Services
 
             internal bool gjl(ExperimentalKernelPlacement candidate, int replaceIndex, out Rect candidateBounds)
             {
-                candidateBounds = ghv.gcq(candidate);
+                candidateBounds = ghv.PlacementBounds(candidate);
                 if (candidateBounds.IsEmpty
                     || candidateBounds.Top < -0.250001
                     || candidateBounds.Bottom > ghv.height + 0.250001
@@ -219,7 +219,7 @@ namespace PriveVia.Services
                 var xSteps = new[] { unitStep, Math.Max(4.0, unitStep * 0.5), Math.Max(2.0, unitStep * 0.25), 1.0, 0.5 };
                 var ySteps = new[] { Math.Max(5.0, Math.Min(80.0, ghv.height * 0.06)), Math.Max(2.0, Math.Min(40.0, ghv.height * 0.03)), 1.0 };
 
-                double rightBefore = gih();
+                double rightBefore = GetPlacedRight();
                 var squeezeBefore = gjk();
                 shakeRightBefore = rightBefore;
                 shakeFillBefore = squeezeBefore.Item1;
@@ -234,7 +234,7 @@ namespace PriveVia.Services
                     int movedThisPass = 0;
                     // Rightmost placements first.
                     var ordered = placed
-                        .Select((pl, i) => new { Placement = pl, Index = i, Bounds = ghv.gcq(pl) })
+                        .Select((pl, i) => new { Placement = pl, Index = i, Bounds = ghv.PlacementBounds(pl) })
                         .Where(x => x.Bounds.IsEmpty == false)
                         .OrderByDescending(x => x.Bounds.Left)
                         .ThenByDescending(x => x.Bounds.Right)
@@ -252,7 +252,7 @@ namespace PriveVia.Services
                             continue;
                         }
                         var placement = placed[idx];
-                        Rect beforeBounds = ghv.gcq(placement);
+                        Rect beforeBounds = ghv.PlacementBounds(placement);
                         if (beforeBounds.IsEmpty)
                         {
                             continue;
@@ -298,7 +298,7 @@ namespace PriveVia.Services
 
                         // Y-only shake toward the nearer sheet edge.
                         placement = placed[idx];
-                        beforeBounds = ghv.gcq(placement);
+                        beforeBounds = ghv.PlacementBounds(placement);
                         double topGap = Math.Max(0d, beforeBounds.Top);
                         double bottomGap = Math.Max(0d, ghv.height - beforeBounds.Bottom);
                         int yDirection = topGap <= bottomGap ? -1 : 1;
@@ -321,7 +321,7 @@ namespace PriveVia.Services
                             {
                                 continue;
                             }
-                            if (candidateBounds.Right > gih() + 0.250001)
+                            if (candidateBounds.Right > GetPlacedRight() + 0.250001)
                             {
                                 continue;
                             }
@@ -345,7 +345,7 @@ namespace PriveVia.Services
                     }
                 }
 
-                shakeRightAfter = gih();
+                shakeRightAfter = GetPlacedRight();
                 var squeezeAfter = gjk();
                 shakeFillAfter = squeezeAfter.Item1;
                 shakeDensityAfter = squeezeAfter.Item2;
@@ -356,7 +356,7 @@ namespace PriveVia.Services
             {
                 return shake.shakeWatch.Elapsed.TotalSeconds >= shake.shakeBudgetSeconds
                     || localWatch.Elapsed.TotalSeconds >= budgetSeconds
-                    || ghv.gbl();
+                    || ghv.IsNormalSearchTimeUp();
             }
         }
     }
