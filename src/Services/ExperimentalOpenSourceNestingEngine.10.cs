@@ -10,26 +10,27 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class NestingRunContext
+        private sealed partial class qo
         {
             internal bool TryBuildCreaLikeGlobal(double budgetSeconds, out List<ExperimentalKernelPlacement> candidatePlacements, out double candidateLengthMm, out string candidateSummary)
             {
                 candidatePlacements = new List<ExperimentalKernelPlacement>();
                 candidateLengthMm = double.PositiveInfinity;
                 candidateSummary = "PATCH 589 CREA-LIKE GLOBAL BUILDER: attempted=no.";
-                if (budgetSeconds <= 0d || options.KernelCandidateValidator == null || options.KernelPlacementBoundsProvider == null)
+                if (budgetSeconds <= 0d || ghv.options.KernelCandidateValidator == null || ghv.options.KernelPlacementBoundsProvider == null)
                 {
                     candidateSummary = "PATCH 589 CREA-LIKE GLOBAL BUILDER: attempted=no, motivo=budget/kernel non disponibile.";
                     return false;
                 }
 
-                var localWatch = Stopwatch.StartNew();
-                var variantsByPiece = preparation.Variants
+                localWatch = Stopwatch.StartNew();
+                this.budgetSeconds = budgetSeconds;
+                variantsByPiece = ghv.preparation.Variants
                     .Where(v => v.IsValid)
                     .GroupBy(v => v.Piece)
                     .ToDictionary(g => g.Key, g => g.ToList());
 
-                var missing = pieces
+                var missing = ghv.pieces
                     .Where(piece => !variantsByPiece.ContainsKey(piece))
                     .Select(piece => piece.Name)
                     .ToList();
@@ -41,55 +42,37 @@ namespace PriveVia.Services
 
                 const string creaReferenceOrder = "N5,N20,N4,N1,N6,N7,N3,N8,N9,N12,N10,N13,N2,N11,N14,N16,N17,N18,N26,N19,N21,N22,N24,N25,N23,N15,N27,N29,N28,N30,N31,N32,N33,N34,N35,N36,N38,N37,N39,N40,N41,N42,N43,N44,N46,N45,N47,N48,N50,N49,N52,N51,N54,N53,N56,N55,N57,N58,N59,N60,N61,N62,N65,N64,N63,N66,N67,N68,N69,N70,N71,N73,N72,N74,N76,N75,N77,N79,N78,N80,N81,N83,N84,N87,N85,N86,N82,N89,N88,N90";
                 string[] creaReferenceNames = creaReferenceOrder.Split(',');
-                var creaReferenceRank = creaReferenceNames
+                creaReferenceRank = creaReferenceNames
                     .Select((name, index) => new { name = name, index = index })
                     .ToDictionary(x => x.name, x => x.index, StringComparer.OrdinalIgnoreCase);
 
-                bool referenceProfile = pieces.Count == 90
-                    && pieces.Count(p => creaReferenceRank.ContainsKey(p.Name)) >= 85;
+                bool referenceProfile = ghv.pieces.Count == 90
+                    && ghv.pieces.Count(p => creaReferenceRank.ContainsKey(p.Name)) >= 85;
                 // PATCH 590: la mappa A-CLAN resta diagnostica per la cavita', non comanda piu' l'ordine.
-                bool useCreaReferenceOrder = false;
-                var metrics = pieces.ToDictionary(piece => piece, piece =>
-                {
-                    var bbox = piece.OuterContour.Bounds;
-                    double area = piece.Area > 1e-9 ? piece.Area : 1d;
-                    double border = piece.Perimeter > 1e-9 ? piece.Perimeter : 1d;
-                    double compactness = 4d * Math.PI * area / (border * border);
-                    double sideIrregularity = Math.Abs(bbox.Width - bbox.Height) + bbox.Width * 0.035 + bbox.Height * 0.025;
-                    creaReferenceRank.TryGetValue(piece.Name, out int referenceRank);
-                    return new
-                    {
-                        Area = area,
-                        Perimeter = border,
-                        Compactness = compactness,
-                        Width = bbox.Width,
-                        Height = bbox.Height,
-                        SideIrregularity = sideIrregularity,
-                        ReferenceRank = referenceRank > 0 ? referenceRank : int.MaxValue
-                    };
-                });
+                useCreaReferenceOrder = false;
+                metrics = ghv.pieces.ToDictionary(piece => piece, GetPieceMetrics);
 
-                var placed = new List<ExperimentalKernelPlacement>();
-                var placedPieces = new HashSet<IsoPiece>();
-                var boundsByPlacement = new Dictionary<ExperimentalKernelPlacement, Rect>();
+                placed = new List<ExperimentalKernelPlacement>();
+                placedPieces = new HashSet<IsoPiece>();
+                boundsByPlacement = new Dictionary<ExperimentalKernelPlacement, Rect>();
                 var trace = new List<string>();
 
                 int candidateCount = 0;
-                int kernelTests = 0;
-                int validCandidates = 0;
-                int cavitySelected = 0;
-                int edgeTopSelected = 0;
-                int edgeBottomSelected = 0;
+                kernelTests = 0;
+                validCandidates = 0;
+                cavitySelected = 0;
+                edgeTopSelected = 0;
+                edgeBottomSelected = 0;
                 int contactRichCount = 0;
                 int edgeOnlyCount = 0;
                 int newFrontierCount = 0;
                 int skeletonFrontierCount = 0;
-                int cavityShortlistReserved = 0;
-                int contactRichRawCandidates = 0;
-                int edgeOnlyRawPenalized = 0;
-                int earlyCavityCandidates = 0;
+                cavityShortlistReserved = 0;
+                contactRichRawCandidates = 0;
+                edgeOnlyRawPenalized = 0;
+                earlyCavityCandidates = 0;
                 int failedSteps = 0;
-                int shortlistKernelTests = 0;
+                shortlistKernelTests = 0;
                 int preRawPruned = 0;
                 int repeatedFailures = 0;
                 int skippedPieces = 0;
@@ -98,12 +81,12 @@ namespace PriveVia.Services
                 int shortlistHits128 = 0;
                 int shortlistHitsWide = 0;
                 int frontierFallbackUsed = 0;
-                int patch636EarlySmallWindowPieces = 0;
+                patch636EarlySmallWindowPieces = 0;
                 int patch636EarlySmallSelected = 0;
-                int patch636SmallNewPenalized = 0;
-                int patch635LivePreviewUpdates = 0;
-                int patch635LivePreviewErrors = 0;
-                bool patch635LivePreviewEnabled = false;
+                patch636SmallNewPenalized = 0;
+                patch635LivePreviewUpdates = 0;
+                patch635LivePreviewErrors = 0;
+                patch635LivePreviewEnabled = false;
                 int emptyConsecutiveSteps = 0;
                 int macroBlockCandidates = 0;
                 int macroBlockPruned = 0;
@@ -111,50 +94,48 @@ namespace PriveVia.Services
                 int macroBlockFillSelected = 0;
                 int macroBlockNewSelected = 0;
                 int macroBlockLowFillRounds = 0;
-                double macroBlockLastFill = 0d;
-                double macroBlockLastStart = 0d;
+                macroBlockLastFill = 0d;
+                macroBlockLastStart = 0d;
                 int targetPruned = 0;
                 int targetPenalized = 0;
                 double targetMaxSelectedArea = 0d;
 
-                while (placed.Count < pieces.Count && !ControlledTimedOut())
+                while (placed.Count < ghv.pieces.Count && !ghv.ControlledTimedOut())
                 {
-                    ExperimentalKernelPlacement bestPlacement = null;
-                    Rect bestBounds = Rect.Empty;
-                    string bestKind = "-";
-                    double bestScore = double.PositiveInfinity;
-                    IsoPiece bestPiece = null;
-                    bool earlyStep = IsEarlyStep(placed.Count);
+                    od search = default;
+                    search.bestKind = "-";
+                    search.bestScore = double.PositiveInfinity;
+                    bool earlyStep = ghv.IsEarlyStep(placed.Count);
                     int shortlistGrowFactor = Math.Min(4, 1 + emptyConsecutiveSteps);
                     var ranked = new List<(ExperimentalKernelPlacement p, IsoPiece piece, Rect bounds, string kind, double penalty)>();
 
                     // Prima tentativi ampi; se il passo e' vuoto allarga AUTOMATICAMENTE la shortlist.
                     // Niente rotazioni aggiuntive: solo piu' candidati gia' generati.
                     int variantTake = earlyStep ? 10 + shortlistGrowFactor * 3 : 18 + shortlistGrowFactor * 4;
-                    foreach (var piece in TargetCandidatePieces().Take(variantTake))
+                    foreach (var piece in OrderRemainingPieces().Take(variantTake))
                     {
-                        if (ControlledTimedOut()) break;
-                        foreach (var v in variantsByPiece[piece].OrderBy(v => Math.Abs(v.RotationDeg)).ThenBy(v => ReverseBounds(v).Width))
+                        if (ghv.ControlledTimedOut()) break;
+                        foreach (var v in variantsByPiece[piece].OrderBy(v => Math.Abs(v.RotationDeg)).ThenBy(v => GetCoreGeometryBounds651(v).Width))
                         {
-                            Rect reverseBounds = ReverseBounds(v);
-                            if (reverseBounds.IsEmpty || reverseBounds.Height > height + 0.250001) continue;
+                            Rect reverseBounds = GetCoreGeometryBounds651(v);
+                            if (reverseBounds.IsEmpty || reverseBounds.Height > ghv.height + 0.250001) continue;
 
                             int offsetsPerPoint = earlyStep ? 24 + shortlistGrowFactor * 12 : 36 + shortlistGrowFactor * 16;
-                            foreach (var candidate in ReverseCandidateOffsets(v).Take(offsetsPerPoint))
+                            foreach (var candidate in GenerateAnchors(v).Take(offsetsPerPoint))
                             {
                                 double x = candidate.Item1;
                                 double y = candidate.Item2;
                                 string kind = candidate.Item3;
                                 candidateCount++;
                                 var cp = new ExperimentalKernelPlacement { Piece = piece, OffsetX = x, OffsetY = y, RotationDeg = v.RotationDeg };
-                                Rect cb = PlacementBounds(cp);
-                                if (cb.IsEmpty || cb.Top < -0.250001 || cb.Bottom > height + 0.250001)
+                                Rect cb = ghv.PlacementBounds(cp);
+                                if (cb.IsEmpty || cb.Top < -0.250001 || cb.Bottom > ghv.height + 0.250001)
                                 {
                                     preRawPruned++;
                                     continue;
                                 }
 
-                                double targetEnvelope = TargetEnvelopeForStep(placed.Count + 1);
+                                double targetEnvelope = ghv.TargetEnvelopeForStep(placed.Count + 1);
                                 if (double.IsFinite(targetEnvelope))
                                 {
                                     targetMaxSelectedArea = Math.Max(targetMaxSelectedArea, targetEnvelope);
@@ -167,18 +148,18 @@ namespace PriveVia.Services
                                 }
 
                                 // PATCH 565: apertura 650mm adattiva in livello corsie, senza rigidita' per pezzo.
-                                if (IatroxGridAdaptiveMacroOpeningRuns(placed.Count))
+                                if (UseMacroBlocks(placed.Count))
                                 {
                                     macroBlockCandidates++;
-                                    AdvanceIatroxGridAdaptiveMacroOpening();
-                                    double adaptiveTarget = IatroxGridAdaptiveMacroOpeningTarget();
-                                    if (MacroLaneFill() < 0.72 && cb.Right > adaptiveTarget + 0.5)
+                                    MeasureCurrentMacroBlockFill();
+                                    double adaptiveTarget = GetMacroBlockEnd();
+                                    if (MeasureCurrentMacroBlockFill() < 0.72 && cb.Right > adaptiveTarget + 0.5)
                                     {
                                         macroBlockOpenPenalized++;
                                     }
                                 }
 
-                                double localTieBreak = LocalCompactnessTieBreak(piece, cb, kind, placed.Count);
+                                double localTieBreak = Score(piece, cb, kind, placed.Count);
                                 if (double.IsFinite(targetEnvelope) && cb.Right > targetEnvelope)
                                 {
                                     targetPenalized++;
@@ -210,54 +191,54 @@ namespace PriveVia.Services
                         continue;
                     }
 
-                    var orderedRaw = ranked
+                    search.orderedRaw = ranked
                         .OrderBy(c => c.penalty)
                         .ToList();
-                    var testedKeys = new HashSet<string>(StringComparer.Ordinal);
-                    bool rescueMode = IatroxGridAdaptiveMacroOpeningRuns(placed.Count);
+                    search.testedKeys = new HashSet<string>(StringComparer.Ordinal);
+                    bool rescueMode = UseMacroBlocks(placed.Count);
                     int baseLimit = earlyStep ? 36 : (rescueMode ? 72 : 48);
 
-                    if (!TryValidateShortlist(ShortlistWithPreferredKinds(24), baseLimit))
+                    if (!gjj(gji(24, ref search), baseLimit, ref search))
                     {
                         repeatedFailures++;
                         shortlistHits24++;
-                        if (!TryValidateShortlist(ShortlistWithPreferredKinds(64), baseLimit + 28))
+                        if (!gjj(gji(64, ref search), baseLimit + 28, ref search))
                         {
                             repeatedFailures++;
                             shortlistHits64++;
-                            if (!TryValidateShortlist(ShortlistWithPreferredKinds(128), baseLimit + 56))
+                            if (!gjj(gji(128, ref search), baseLimit + 56, ref search))
                             {
                                 repeatedFailures++;
                                 shortlistHits128++;
-                                int wideCount = Math.Min(384, Math.Max(160, orderedRaw.Count));
-                                if (!TryValidateShortlist(ShortlistWithPreferredKinds(wideCount), baseLimit + 96))
+                                int wideCount = Math.Min(384, Math.Max(160, search.orderedRaw.Count));
+                                if (!gjj(gji(wideCount, ref search), baseLimit + 96, ref search))
                                 {
                                     shortlistHitsWide++;
 
                                     if (rescueMode)
                                     {
-                                        var cavityAndFrontier = orderedRaw
+                                        var cavityAndFrontier = search.orderedRaw
                                             .Where(c => c.kind.StartsWith("macro", StringComparison.Ordinal) || c.kind == "cavity" || c.kind == "frontier")
                                             .Take(160)
                                             .ToList();
-                                        TryValidateShortlist(cavityAndFrontier, baseLimit + 120);
+                                        gjj(cavityAndFrontier, baseLimit + 120, ref search);
                                     }
 
-                                    if (bestPlacement == null)
+                                    if (search.bestPlacement == null)
                                     {
-                                        var frontierFirst = orderedRaw
+                                        var frontierFirst = search.orderedRaw
                                             .Where(c => c.kind.StartsWith("new", StringComparison.Ordinal) || c.kind.StartsWith("skeleton-frontier", StringComparison.Ordinal))
                                             .Take(96)
                                             .ToList();
                                         if (frontierFirst.Count > 0) frontierFallbackUsed++;
-                                        TryValidateShortlist(frontierFirst, baseLimit + 96);
+                                        gjj(frontierFirst, baseLimit + 96, ref search);
                                     }
                                 }
                             }
                         }
                     }
 
-                    if (bestPlacement == null || bestPiece == null)
+                    if (search.bestPlacement == null || search.bestPiece == null)
                     {
                         failedSteps++;
                         skippedPieces++;
@@ -268,85 +249,85 @@ namespace PriveVia.Services
 
                     emptyConsecutiveSteps = 0;
 
-                    placed.Add(bestPlacement);
-                    placedPieces.Add(bestPiece);
-                    boundsByPlacement[bestPlacement] = bestBounds;
-                    if (bestKind.IndexOf("cavity", StringComparison.OrdinalIgnoreCase) >= 0) cavitySelected++;
+                    placed.Add(search.bestPlacement);
+                    placedPieces.Add(search.bestPiece);
+                    boundsByPlacement[search.bestPlacement] = search.bestBounds;
+                    if (search.bestKind.IndexOf("cavity", StringComparison.OrdinalIgnoreCase) >= 0) cavitySelected++;
 
                     double selectedFillY;
-                    double selectedClusterArea = ContactFillYForPlacement(bestBounds, out selectedFillY);
-                    if (selectedClusterArea >= Math.Max(45d, Math.Min(140d, bestBounds.Height * 0.22)))
+                    double selectedClusterArea = MeasureBounds(search.bestBounds, out selectedFillY);
+                    if (selectedClusterArea >= Math.Max(45d, Math.Min(140d, search.bestBounds.Height * 0.22)))
                     {
                         contactRichCount++;
                     }
-                    if (placed.Count <= EarlyMacroSelectionLimit() && IsSmallNewPiece(bestPiece))
+                    if (placed.Count <= ghv.EarlyMacroSelectionLimit() && IncludeSmallPatchWindow(search.bestPiece))
                     {
-                        if (bestKind.IndexOf("cavity", StringComparison.OrdinalIgnoreCase) >= 0
+                        if (search.bestKind.IndexOf("cavity", StringComparison.OrdinalIgnoreCase) >= 0
                             || selectedClusterArea >= 35d
-                            || bestBounds.Right <= Math.Min(2800d, height * 1.95))
+                            || search.bestBounds.Right <= Math.Min(2800d, ghv.height * 1.95))
                         {
                             patch636EarlySmallSelected++;
                         }
                     }
-                    if ((bestKind.Contains("top", StringComparison.Ordinal) || bestKind.Contains("bottom", StringComparison.Ordinal))
-                        && bestKind.IndexOf("cavity", StringComparison.OrdinalIgnoreCase) < 0
+                    if ((search.bestKind.Contains("top", StringComparison.Ordinal) || search.bestKind.Contains("bottom", StringComparison.Ordinal))
+                        && search.bestKind.IndexOf("cavity", StringComparison.OrdinalIgnoreCase) < 0
                         && selectedClusterArea < 45d)
                     {
                         edgeOnlyCount++;
                     }
-                    if (bestKind.StartsWith("macro", StringComparison.Ordinal)) macroBlockFillSelected++;
-                    if (IatroxGridAdaptiveMacroOpeningRuns(placed.Count) && bestKind.StartsWith("new", StringComparison.Ordinal)) macroBlockNewSelected++;
-                    if (IatroxGridAdaptiveMacroOpeningRuns(placed.Count) && MacroLaneFill() < 0.72) macroBlockLowFillRounds++;
-                    if (bestKind.StartsWith("skeleton", StringComparison.Ordinal)) skeletonFrontierCount++;
-                    if (bestKind.Contains("top", StringComparison.Ordinal)) edgeTopSelected++;
-                    if (bestKind.Contains("bottom", StringComparison.Ordinal)) edgeBottomSelected++;
-                    if (bestKind == "new" || bestKind.StartsWith("new-", StringComparison.Ordinal)) newFrontierCount++;
-                    if (trace.Count < 30) trace.Add($"{bestPiece.Name}@{bestBounds.Right:0.#}/{bestKind}");
-                    PublishLiveConstructionPreview(bestPlacement);
+                    if (search.bestKind.StartsWith("macro", StringComparison.Ordinal)) macroBlockFillSelected++;
+                    if (UseMacroBlocks(placed.Count) && search.bestKind.StartsWith("new", StringComparison.Ordinal)) macroBlockNewSelected++;
+                    if (UseMacroBlocks(placed.Count) && MeasureCurrentMacroBlockFill() < 0.72) macroBlockLowFillRounds++;
+                    if (search.bestKind.StartsWith("skeleton", StringComparison.Ordinal)) skeletonFrontierCount++;
+                    if (search.bestKind.Contains("top", StringComparison.Ordinal)) edgeTopSelected++;
+                    if (search.bestKind.Contains("bottom", StringComparison.Ordinal)) edgeBottomSelected++;
+                    if (search.bestKind == "new" || search.bestKind.StartsWith("new-", StringComparison.Ordinal)) newFrontierCount++;
+                    if (trace.Count < 30) trace.Add($"{search.bestPiece.Name}@{search.bestBounds.Right:0.#}/{search.bestKind}");
+                    PublishLivePreview(search.bestPlacement);
                 }
 
-                bool partialAppendAttempted = false;
-                bool partialAppendComplete = false;
-                int partialAppendMissing = 0;
-                int partialAppendAppended = 0;
-                int partialAppendColumns = 0;
-                int partialAppendTests = 0;
-                int partialAppendPasses = 0;
-                int partialAppendSkipped = 0;
-                string partialAppendTrace = "-";
-                double partialAppendStartRight = 0d;
-                double partialAppendFinalRight = 0d;
-                double partialAppendRightLimit = 0d;
-                int shakeTests = 0;
-                int shakeMoves = 0;
-                int shakeVerticalMoves = 0;
-                int shakePasses = 0;
-                double shakeRightBefore = 0d;
-                double shakeRightAfter = 0d;
-                double shakeGain = 0d;
-                double shakeFillBefore = 0d;
-                double shakeFillAfter = 0d;
-                double shakeDensityBefore = 0d;
-                double shakeDensityAfter = 0d;
+                partialAppendAttempted = false;
+                partialAppendComplete = false;
+                partialAppendMissing = 0;
+                partialAppendAppended = 0;
+                partialAppendColumns = 0;
+                partialAppendTests = 0;
+                partialAppendPasses = 0;
+                partialAppendSkipped = 0;
+                partialAppendTrace = "-";
+                partialAppendStartRight = 0d;
+                partialAppendFinalRight = 0d;
+                partialAppendRightLimit = 0d;
+                shakeTests = 0;
+                shakeMoves = 0;
+                shakeVerticalMoves = 0;
+                shakePasses = 0;
+                shakeRightBefore = 0d;
+                shakeRightAfter = 0d;
+                shakeGain = 0d;
+                shakeFillBefore = 0d;
+                shakeFillAfter = 0d;
+                shakeDensityBefore = 0d;
+                shakeDensityAfter = 0d;
 
-                TryIatroxGridShakeExclusive();
+                gjn();
 
-                if (placed.Count < pieces.Count && pieces.Count - placed.Count <= ResidualGreedyResearchLimit())
+                if (placed.Count < ghv.pieces.Count && ghv.pieces.Count - placed.Count <= ghv.ResidualGreedyResearchLimit())
                 {
-                    TryPartialAppendAfterControlledExit();
+                    TryAppendRemainingFrontier();
                 }
 
                 int invalidPairs = 0;
                 string firstProblem = "-";
                 double finalL = 0d;
                 double finalHe = 0d;
-                bool complete = placed.Count == pieces.Count;
+                bool complete = placed.Count == ghv.pieces.Count;
                 if (complete)
                 {
                     foreach (var placement in placed)
                     {
-                        Rect hb = PlacementBounds(placement);
-                        if (hb.IsEmpty || hb.Top < -0.250001 || hb.Bottom > height + 0.250001)
+                        Rect hb = ghv.PlacementBounds(placement);
+                        if (hb.IsEmpty || hb.Top < -0.250001 || hb.Bottom > ghv.height + 0.250001)
                         {
                             invalidPairs++;
                             firstProblem = placement.Piece.Name + ":outside";
@@ -357,7 +338,7 @@ namespace PriveVia.Services
                         finalHe = Math.Max(finalHe, hb.Bottom);
 
                         var others = placed.Where(p => !ReferenceEquals(p, placement)).ToList();
-                        var hardCheck = options.KernelCandidateValidator(placement, others);
+                        var hardCheck = ghv.options.KernelCandidateValidator(placement, others);
                         if (hardCheck.IsInvalid)
                         {
                             invalidPairs++;
@@ -369,20 +350,20 @@ namespace PriveVia.Services
                 else
                 {
                     // Stato di diagnostica dopo budget controllato. Le coppie non verificate non sono fallimenti hard-nesting.
-                    finalL = FinalEnvelope();
-                    finalHe = placed.Select(PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Bottom).DefaultIfEmpty(0d).Max();
+                    finalL = GetPlacedRight();
+                    finalHe = placed.Select(ghv.PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Bottom).DefaultIfEmpty(0d).Max();
                 }
 
-                bool success = placed.Count == pieces.Count && invalidPairs == 0;
+                bool success = placed.Count == ghv.pieces.Count && invalidPairs == 0;
 
                 candidateSummary =
                     $"PATCH 589 CREA-LIKE GLOBAL BUILDER: attempted=si, mode=macro-block-packer-reference-column-diagnostic-shadow, " +
-                    $"reference-profile={(referenceProfile ? "si" : "no")}, reference-order=disabled, best-valid=disabled, bounds-scan=24, target-envelope=fast-incumbent-cap, budget-mode=active-reserve-ratio-shaker-589, residual-target=guarded, residual-fill=restore-566-greedy, residual-limit={ResidualGreedyResearchLimit()}, residual-min-placed={MinPlacedForResidualTarget()}, shaker-min-placed={MinPlacedForRatioShaker()}, shaker-reserve={PatchReserveRatio():0.###}s, " +
+                    $"reference-profile={(referenceProfile ? "si" : "no")}, reference-order=disabled, best-valid=disabled, bounds-scan=24, target-envelope=fast-incumbent-cap, budget-mode=active-reserve-ratio-shaker-589, residual-target=guarded, residual-fill=restore-566-greedy, residual-limit={ghv.ResidualGreedyResearchLimit()}, residual-min-placed={ghv.MinPlacedForResidualTarget()}, shaker-min-placed={ghv.MinPlacedForRatioShaker()}, shaker-reserve={GetFinishReserveSeconds():0.###}s, " +
                     $"macro-block-width={650d:0.#}, macro-fill-target={72d:0.#}%, macro-last-start={macroBlockLastStart:0.#}, macro-last-fill={macroBlockLastFill * 100d:0.#}%, macro-candidates={macroBlockCandidates}, macro-pruned={macroBlockPruned}, macro-open-penalized={macroBlockOpenPenalized}, macro-fill-selected={macroBlockFillSelected}, macro-new-selected={macroBlockNewSelected}, macro-lowfill-rounds={macroBlockLowFillRounds}, " +
                     $"target-pruned={targetPruned}, target-penalized={targetPenalized}, target-max-cap={targetMaxSelectedArea:0.#}, " +
                     $"shake-tests={shakeTests}, shake-moves={shakeMoves}, shake-vertical={shakeVerticalMoves}, shake-passes={shakePasses}, shake-gain={shakeGain:0.###}, shake-right={shakeRightBefore:0.#}->{shakeRightAfter:0.#}, shake-fillY={shakeFillBefore * 100d:0.#}%->{shakeFillAfter * 100d:0.#}%, shake-density={shakeDensityBefore * 100d:0.#}%->{shakeDensityAfter * 100d:0.#}%, " +
                     $"budget={budgetSeconds:0.###}s, tempo={localWatch.Elapsed.TotalSeconds:0.###}s, " +
-                    $"placed={placed.Count}/{pieces.Count}, complete={(success ? "si" : "no")}, " +
+                    $"placed={placed.Count}/{ghv.pieces.Count}, complete={(success ? "si" : "no")}, " +
                     $"hard-valid={(invalidPairs == 0 ? "si" : "no")}, L={(success ? finalL.ToString("0.###") : "-")} mm, " +
                     $"candidates={candidateCount}, kernel={kernelTests}, valid={validCandidates}, " +
                     $"patch635=construction-preview-disabled-PATCH637, live-preview={(patch635LivePreviewEnabled ? "si" : "no")}, live-updates={patch635LivePreviewUpdates}, live-errors={patch635LivePreviewErrors}, " +
@@ -400,7 +381,10 @@ namespace PriveVia.Services
                 candidateLengthMm = finalL;
                 return true;
             }
+        }
 
+        private sealed partial class NestingRunContext
+        {
             internal int ResidualGreedyResearchLimit()
             {
                 return Math.Max(1, (int)Math.Ceiling(pieces.Count * ResidualGreedyResearchShare()));
@@ -473,7 +457,7 @@ namespace PriveVia.Services
 
             internal bool ControlledTimedOut()
             {
-                return controlledStopwatch.Elapsed.TotalSeconds >= controlledMaxSeconds || SearchModeHardStopRequested();
+                return controlledStopwatch.Elapsed.TotalSeconds >= controlledMaxSeconds || IsStopRequested();
             }
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PriveVia.Interfaces;
 using PriveVia.Models;
 
 namespace PriveVia.Services

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
-using PriveVia.ViewModels;
 
 namespace PriveVia.Services;
 

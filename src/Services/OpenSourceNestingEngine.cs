@@ -50,6 +50,32 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         context.candidates.Add(new ExternalRelaxRepairMove660I{ Placements=moved, PieceName=label, Dx=totalDx, Dy=totalDy, Step=step, MoveLengthMm=distance, Priority=context.candidates.Count });
     }
 
+    private static void AddPairCandidate660M(
+        IReadOnlyList<ExperimentalKernelPlacement> placements,
+        Func<ExperimentalKernelPlacement, Rect> boundsProvider,
+        double stripHeightMm,
+        double externalEnvelopeW,
+        double externalEnvelopeH,
+        List<ExternalRelaxRepairMove660I> candidates,
+        ref string firstReject,
+        string label,
+        double step,
+        (int Index, double Dx, double Dy)[] edits)
+    {
+        var context = new RepairMoveContext
+        {
+            placements = placements,
+            boundsProvider = boundsProvider,
+            stripHeightMm = stripHeightMm,
+            externalEnvelopeW = externalEnvelopeW,
+            externalEnvelopeH = externalEnvelopeH,
+            candidates = candidates,
+            firstReject = firstReject
+        };
+        TryAddRelaxRepairMove(label, step, edits, ref context);
+        firstReject = context.firstReject;
+    }
+
     private static void AddUniqueDirection(Point p, ref DirectionCollector context)
     {
         double length = Math.Sqrt(p.X * p.X + p.Y * p.Y);
@@ -100,7 +126,10 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public required double YBand { get; init; }
         public required string Anchor { get; init; }
         public required double Area { get; init; }
+        public double RotationDeg { get; init; }
     }
+
+    private readonly record struct ReferenceRecipe656Key(IsoPiece Piece, double RotationDeg);
 
     private sealed class ReferenceRecipe656Plan
     {
@@ -476,6 +505,14 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             return !(Width > 0.0) || !(MaterialHeight > 0.0) ? 0.0 : (UsedArea + area) / (Width * MaterialHeight);
         }
 
+        // Apre un nuovo blocco (largo quanto serve al pezzo) con il primo pezzo dentro.
+        public static Patch648BlockShadowBin Start(int index, Patch648BlockShadowItem item, double blockWidth, double materialHeight)
+        {
+            var bin = new Patch648BlockShadowBin(index, (int)Math.Ceiling(Math.Max(1.0, item.Width) / Math.Max(1.0, blockWidth)), blockWidth, materialHeight);
+            bin.Add(item);
+            return bin;
+        }
+
         public void Add(Patch648BlockShadowItem item)
         {
             _names.Add(item.Name);
@@ -699,7 +736,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
     private struct RepairMoveContext
     {
-        public List<ExperimentalKernelPlacement> placements;
+        public IReadOnlyList<ExperimentalKernelPlacement> placements;
         public Func<ExperimentalKernelPlacement, Rect> boundsProvider;
         public double stripHeightMm;
         public double externalEnvelopeW;

@@ -75,6 +75,36 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             .OrderBy(p => p.EstimatedLengthMm)
             .ThenByDescending(p => p.AverageFillY)
             .ToList();
+
+        // Impacchetta l'ordine in colonne alte quanto il materasso (first-fit sull'altezza residua):
+        // l'ordine finale del piano e' colonna per colonna.
+        ColumnBlock652Plan BuildColumnBlock652PackPlan(string name, List<ColumnBlock652Record> order)
+        {
+            var columns = new List<(double Width, double UsedHeight, List<ColumnBlock652Record> Members)>();
+            foreach (ColumnBlock652Record record in order)
+            {
+                int target = columns.FindIndex(c => c.UsedHeight + record.Height <= areaHeight + 0.25);
+                if (target < 0)
+                {
+                    columns.Add((record.Width, record.Height, new List<ColumnBlock652Record> { record }));
+                    continue;
+                }
+                var column = columns[target];
+                column.Members.Add(record);
+                columns[target] = (Math.Max(column.Width, record.Width), column.UsedHeight + record.Height, column.Members);
+            }
+
+            double fill = columns.Count == 0 ? 0d : columns.Average(c => Math.Min(1d, c.UsedHeight / Math.Max(1d, areaHeight)));
+            return new ColumnBlock652Plan
+            {
+                Name = name,
+                Order = columns.SelectMany(c => c.Members.OrderByDescending(r => r.Height)).Select(r => r.Piece).ToList(),
+                Columns = columns.Count,
+                AverageFillY = fill,
+                EstimatedLengthMm = columns.Sum(c => c.Width),
+                Trace = string.Join(">", columns.Take(6).Select((c, i) => $"C{i + 1}:w={c.Width:0.#},n={c.Members.Count}"))
+            };
+        }
     }
 
     private static string BuildSurfaceBlockShadowBuilderSummary(

@@ -300,7 +300,7 @@ namespace PriveVia.Services
 
             internal ah<IsoPiece, double, double, double> DescribeFootprint(IsoPiece piece)
             {
-                var footprints = variantsByPiece[piece].Select(anu).Where(b => !b.IsEmpty).ToList();
+                var footprints = variantsByPiece[piece].Select(GetCoreGeometryBounds651).Where(b => !b.IsEmpty).ToList();
                 double maxHeight = footprints.Select(b => b.Height).DefaultIfEmpty(0.0).Max();
                 double minWidth = footprints.Select(b => b.Width).DefaultIfEmpty(0.0).Min();
                 double maxArea = footprints.Select(b => b.Width * b.Height).DefaultIfEmpty(0.0).Max();

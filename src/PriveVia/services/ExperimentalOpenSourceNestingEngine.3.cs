@@ -33,11 +33,29 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         var rank = plan.Order.Select((piece, index) => new { piece, index }).ToDictionary(x => x.piece, x => x.index);
         double usedRight = 0.0;
         double usedBottom = 0.0;
-        int localKernelTests = 0, localKernelRejects = 0, noFitCount = 0, localGeneratedCandidates = 0, cavityRounds = 0, selected = 0;
-        int insideCurrent = 0;
+        int noFitCount = 0, cavityRounds = 0, selected = 0;
         double borderTol = 0.25;
         double preferRightLimit = Math.Max(areaWidth + 1800.0, areaWidth * 1.23);
         double softRightLimit = Math.Max(areaWidth + 4200.0, areaWidth * 1.60);
+        var scope = new sj
+        {
+            bounds = bounds,
+            borderTol = borderTol,
+            areaHeight = areaHeight,
+            remaining = remaining,
+            rank = rank,
+            recordsByPiece = recordsByPiece,
+            isExpired = isExpired,
+            softRightLimit = softRightLimit,
+            preferRightLimit = preferRightLimit,
+            builtPlacements = builtPlacements,
+            boundsProvider = boundsProvider,
+            kernelValidator = kernelValidator
+        };
+        bool TryPlaceBest(bool broad, out IsoPiece piece, out ExperimentalKernelPlacement placement, out Rect candidate) =>
+            scope.gpo(broad, out piece, out placement, out candidate);
+        int Columns(Rect b) => scope.gpq(b);
+        double ColumnFillHeight(Rect b) => scope.gpr(b);
 
         while (remaining.Count > 0 && !isExpired())
         {
@@ -70,14 +88,14 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         }
         int columnsCount = bounds.Count == 0 ? 0 : bounds.Select(b => Columns(b)).Distinct().Count();
         double fillY = columnsCount <= 0 ? 0.0 : Math.Min(1.8, bounds.Sum(b => ColumnFillHeight(b)) / (Math.Max(1.0, areaHeight) * columnsCount));
-        trace = $"cols~{columnsCount},fill~{fillY * 100.0:0.#}%,inside={insideCurrent},cavity-rounds={cavityRounds},selected={selected},remaining={remaining.Count}";
+        trace = $"cols~{columnsCount},fill~{fillY * 100.0:0.#}%,inside={scope.insideCurrent},cavity-rounds={cavityRounds},selected={selected},remaining={remaining.Count}";
         placements = builtPlacements;
         usedLength = usedRight;
         usedHeight = usedBottom;
-        kernelTests = localKernelTests;
-        kernelRejects = localKernelRejects;
+        kernelTests = scope.localKernelTests;
+        kernelRejects = scope.localKernelRejects;
         noFit = noFitCount;
-        generatedCandidates = localGeneratedCandidates;
+        generatedCandidates = scope.localGeneratedCandidates;
         return builtPlacements.Count == plan.Order.Count;
     }
 

@@ -277,5 +277,122 @@ namespace PriveVia.Services
             }
             sb.Append("  </g>\n");
         }
+
+        private static List<DeepNestLockedObstacleRecord790> BuildDeepNestLockedObstacleRecords790(IReadOnlyList<IsoPiece> lockedObstacles)
+        {
+            var records = new List<DeepNestLockedObstacleRecord790>();
+            if (lockedObstacles == null) return records;
+            for (int i = 0; i < lockedObstacles.Count; i++)
+            {
+                var piece = lockedObstacles[i];
+                if (piece == null || !piece.Locked) continue;
+                Rect bounds = piece.Bounds;
+                if (bounds.IsEmpty || !IsFinite658(bounds.Width) || !IsFinite658(bounds.Height)) continue;
+                records.Add(new DeepNestLockedObstacleRecord790 { Id = piece.Name ?? $"Locked{i + 1}", Bounds = bounds });
+            }
+            return records;
+        }
+
+        // Limiti superiori consigliati per la lunghezza della striscia: larghezza dichiarata,
+        // larghezza espandibile grezza e il loro punto medio.
+        private static IReadOnlyList<double> BuildBenchmarkUpperBounds658(double declaredMattressWidthMm, double rawExpandableWidthMm)
+        {
+            var values = new List<double> { declaredMattressWidthMm, rawExpandableWidthMm };
+            if (IsFinite658(declaredMattressWidthMm) && IsFinite658(rawExpandableWidthMm) && rawExpandableWidthMm > declaredMattressWidthMm && declaredMattressWidthMm > 0)
+                values.Add((declaredMattressWidthMm + rawExpandableWidthMm) * 0.5);
+            return values
+                .Where(v => IsFinite658(v) && v > 0)
+                .Select(v => Math.Round(v, 3))
+                .Distinct()
+                .OrderBy(v => v)
+                .ToList();
+        }
+
+        private static bool IsFinite658(double value) => double.IsFinite(value);
+
+        private static string JsonNumber658(double value)
+        {
+            if (!double.IsFinite(value)) value = 0.0;
+            return Math.Round(value, 3).ToString("0.###", CultureInfo.InvariantCulture);
+        }
+
+        private static string JsonString658(string value)
+        {
+            var sb = new StringBuilder((value?.Length ?? 0) + 2);
+            sb.Append('"');
+            foreach (char c in value ?? string.Empty)
+            {
+                switch (c)
+                {
+                    case '"': sb.Append("\\\""); break;
+                    case '\\': sb.Append("\\\\"); break;
+                    case '\n': sb.Append("\\n"); break;
+                    case '\r': sb.Append("\\r"); break;
+                    case '\t': sb.Append("\\t"); break;
+                    default:
+                        if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
+                        else sb.Append(c);
+                        break;
+                }
+            }
+            return sb.Append('"').ToString();
+        }
+
+        private static string XmlNumber658(double value) => JsonNumber658(value);
+
+        private static string XmlEscape658(string value)
+        {
+            if (string.IsNullOrEmpty(value)) return string.Empty;
+            return value.Replace("&", "&amp;").Replace("\"", "&quot;").Replace("'", "&apos;").Replace("<", "&lt;").Replace(">", "&gt;");
+        }
+
+        private static string ToSvgSafeId658(string raw, int fallbackIndex)
+        {
+            string safe = System.Text.RegularExpressions.Regex.Replace(raw ?? string.Empty, "[^A-Za-z0-9_\\-:.]", "_");
+            if (string.IsNullOrWhiteSpace(safe)) safe = "N" + Math.Max(1, fallbackIndex).ToString(CultureInfo.InvariantCulture);
+            if (!char.IsLetter(safe[0]) && safe[0] != '_') safe = "N_" + safe;
+            return safe;
+        }
+
+        private static string FormatRotationList658(IReadOnlyList<double> values)
+        {
+            if (values == null || values.Count == 0) return "-";
+            return string.Join(",", values.Where(double.IsFinite).Select(v => v.ToString("0.###", CultureInfo.InvariantCulture)));
+        }
+
+        // Testo su una riga sola per i riepiloghi diagnostici.
+        private static string SanitizeDiagnosticText658(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value)) return "-";
+            string text = System.Text.RegularExpressions.Regex.Replace(value, "\\s+", " ").Trim();
+            return text.Length <= 240 ? text : text.Substring(0, 240) + "...";
+        }
+
+        private static Rect BoundsOfPoints658(IReadOnlyList<IsoPoint> points)
+        {
+            return BoundsOfPoints658((points ?? Array.Empty<IsoPoint>()).Where(p => p != null).Select(p => new Point(p.X, p.Y)).ToList());
+        }
+
+        private static Rect BoundsOfPoints658(IReadOnlyList<Point> points)
+        {
+            Rect bounds = Rect.Empty;
+            foreach (Point p in points ?? Array.Empty<Point>())
+            {
+                if (!double.IsFinite(p.X) || !double.IsFinite(p.Y)) continue;
+                bounds.Union(p);
+            }
+            return bounds;
+        }
+
+        private static string BuildSvgPath658(IReadOnlyList<Point> points)
+        {
+            if (points == null || points.Count == 0) return string.Empty;
+            var sb = new StringBuilder(points.Count * 16);
+            for (int i = 0; i < points.Count; i++)
+            {
+                sb.Append(i == 0 ? "M " : " L ").Append(XmlNumber658(points[i].X)).Append(' ').Append(XmlNumber658(points[i].Y));
+            }
+            return sb.Append(" Z").ToString();
+        }
     }
 }

@@ -11,6 +11,18 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 {
     private sealed partial class qo
     {
+        // Blocchi macro da 650 mm nella fase intermedia: dopo lo scheletro iniziale e prima della coda residua.
+        internal bool UseMacroBlocks(int stepIndex)
+        {
+            return !ghv.IsEarlyStep(stepIndex) && ghv.pieces.Count - stepIndex > ghv.ResidualGreedyResearchLimit();
+        }
+
+        internal double MacroUsedArea(Rect bounds)
+        {
+            double start = GetMacroBlockStart();
+            return ComputeHorizontalOverlap654(bounds, new Rect(start, 0, GetMacroBlockEnd() - start, ghv.height)) * Math.Max(0, bounds.Height);
+        }
+
         internal bool UseCavityFill(int stepIndex)
         {
             return UseMacroBlocks(stepIndex) && MeasureCurrentMacroBlockFill() < 0.72;

@@ -29,12 +29,24 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         var built = new List<ExperimentalKernelPlacement>();
         var builtBounds = new List<Rect>();
         var placedPieces = new HashSet<IsoPiece>();
-        int localKernelTests = 0;
-        int localKernelRejects = 0;
-        int localGenerated = 0;
-        int localFallbackMoves = 0;
         double blockWidth = Math.Max(360d, plan.TargetBlockWidth);
         double borderTol = 0.25;
+        var scope = new rs
+        {
+            areaHeight = areaHeight,
+            builtBounds = builtBounds,
+            recordsByPiece = recordsByPiece,
+            plan = plan,
+            blockWidth = blockWidth,
+            borderTol = borderTol,
+            isExpired = isExpired,
+            boundsProvider = boundsProvider,
+            kernelValidator = kernelValidator,
+            built = built,
+            placedPieces = placedPieces
+        };
+        bool GenerateForSlotMulti(ReferenceRecipe656Slot slot, int extraBlockSpan, bool fallbackMode) =>
+            scope.gna(slot, extraBlockSpan, fallbackMode);
 
         foreach (var slot in plan.Slots)
         {
@@ -62,12 +74,12 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         placements = built;
         usedLength = builtBounds.Count == 0 ? 0d : builtBounds.Max(b => b.Right) - Math.Min(0d, builtBounds.Min(b => b.Left));
         usedHeight = builtBounds.Count == 0 ? 0d : builtBounds.Max(b => b.Bottom) - Math.Min(0d, builtBounds.Min(b => b.Top));
-        kernelTests = localKernelTests;
-        kernelRejects = localKernelRejects;
-        generated = localGenerated;
-        fallbackMoves = localFallbackMoves;
+        kernelTests = scope.localKernelTests;
+        kernelRejects = scope.localKernelRejects;
+        generated = scope.localGenerated;
+        fallbackMoves = scope.localFallbackMoves;
         int usedBlocks = builtBounds.Count == 0 ? 0 : (int)Math.Ceiling(usedLength / Math.Max(1d, blockWidth));
-        planTrace = $"blocks-target={plan.BlockCount},blocks-used~={usedBlocks},block-width={blockWidth:0.#},placed={built.Count},fallback={localFallbackMoves}";
+        planTrace = $"blocks-target={plan.BlockCount},blocks-used~={usedBlocks},block-width={blockWidth:0.#},placed={built.Count},fallback={scope.localFallbackMoves}";
         return built.Count == plan.Slots.Count;
     }
 

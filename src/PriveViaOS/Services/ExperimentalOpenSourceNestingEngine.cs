@@ -301,5 +301,58 @@ namespace PriveVia.Services
                 return list.OrderBy(s=>s.Anchor=="bottom"?0:s.Anchor=="top"?1:2).ThenByDescending(s=>s.Area).Where(s=>seen.Add(new ReferenceRecipe656Key(s.Piece,s.RotationDeg))).ToList();
             }
         }
+
+        // Confini naturali tra i blocchi: a meta' tra i centri dei pezzi che cadono ai quantili del blocco.
+        private static Dictionary<int, double> ReferenceRecipe656SmoothEdges(List<CreaReferencePieceRecord> records, int blockCount)
+        {
+            var edges = new Dictionary<int, double>();
+            var ordered = records.OrderBy(r => r.CenterX).ToList();
+            if (ordered.Count < 2 || blockCount < 2) return edges;
+            for (int i = 1; i < blockCount; i++)
+            {
+                int k = Math.Max(1, Math.Min(ordered.Count - 1, (int)Math.Round(i * ordered.Count / (double)blockCount)));
+                edges[i] = (ordered[k - 1].CenterX + ordered[k].CenterX) * 0.5;
+            }
+            return edges;
+        }
+
+        private static void Monotonic(List<double> edges, double left, double right)
+        {
+            for (int i = 0; i < edges.Count; i++)
+            {
+                edges[i] = Math.Max(left, Math.Min(right, edges[i]));
+                if (i > 0 && edges[i] < edges[i - 1]) edges[i] = edges[i - 1];
+            }
+        }
+
+        // Limiti di ancoraggio del layout di riferimento: sotto Top il pezzo tocca il bordo alto, oltre Bottom quello basso.
+        private static (double Top, double Bottom) RoughBottom(List<CreaReferencePieceRecord> records, double bottomReference, double topTolerance, double bottomTolerance)
+        {
+            double top = records.Min(r => r.Bounds.Top) + topTolerance;
+            double bottom = Math.Min(bottomReference, records.Max(r => r.Bounds.Bottom)) - bottomTolerance;
+            return (top, Math.Max(top, bottom));
+        }
+
+        private static List<ReferenceRecipe656Slot> ReferenceRecipe656Blocks(List<CreaReferencePieceRecord> records, int blockNumber, double blockLeft, double blockRight, (double Top, double Bottom) anchors)
+        {
+            var slots = new List<ReferenceRecipe656Slot>();
+            double span = Math.Max(1.0, anchors.Bottom - anchors.Top);
+            foreach (var record in records.Where(r => r.CenterX >= blockLeft && r.CenterX < blockRight))
+            {
+                double xBand = (record.Bounds.Left - blockLeft) / Math.Max(1.0, blockRight - blockLeft - record.Bounds.Width);
+                string anchor = record.Bounds.Top <= anchors.Top ? "top" : record.Bounds.Bottom >= anchors.Bottom ? "bottom" : "internal";
+                double yCenter = (record.Bounds.Top + record.Bounds.Height * 0.5 - anchors.Top) / span;
+                slots.Add(new ReferenceRecipe656Slot
+                {
+                    Piece = record.Piece,
+                    BlockIndex = blockNumber - 1,
+                    XBand = xBand < 0.33 ? 0.0 : xBand > 0.66 ? 1.0 : 0.5,
+                    YBand = anchor == "top" ? 0.0 : anchor == "bottom" ? 1.0 : Math.Max(0.15, Math.Min(0.85, yCenter)),
+                    Anchor = anchor,
+                    Area = record.Area
+                });
+            }
+            return slots;
+        }
     }
 }

@@ -44,21 +44,23 @@ namespace PriveVia.Services
                 var blocks = new List<Patch648BlockShadowBin>();
                 var placedPieces = new HashSet<IsoPiece>();
                 int heightRejects = 0, overflowNewBlocks = 0, reusedBlocks = 0, openedBlocks = 0;
+                Patch648BlockShadowItem? Patch648MakeRow(IGrouping<IsoPiece, PreparedPolygon> group) =>
+                    new rh { materialHeight = materialHeight }.CreateShadowItem(group);
                 bool TryAdd(Patch648BlockShadowItem item, bool overflowPass)
                 {
                     if (item == null) return false;
-                    if (!item.FitsMaterialHeight(materialHeight)) { heightRejects++; return false; }
+                    if (!item.FitsHeight) { heightRejects++; return false; }
                     Patch648BlockShadowBin? best = null; double bestScore = double.MaxValue;
                     foreach (var b in blocks)
                     {
-                        if (!b.Fits(item, blockWidth, materialHeight)) continue;
-                        double after = (b.UsedWidth + item.Width + (b.Items.Count == 0 ? 0 : InternalZeroDecisionEngine.ExecutorPieceGapMm)) / Math.Max(1, blockWidth);
+                        if (!b.CanAccept(item, false)) continue;
+                        double after = (b.MaxPieceWidth + item.Width + (b.PieceCount == 0 ? 0 : InternalZeroDecisionEngine.ExecutorPieceGapMm)) / Math.Max(1, blockWidth);
                         bool risky = b.FillY < lowFillRisk || b.Density < lowDensityRisk;
-                        double score = after - (b.Items.Count >= 2 ? 0.06 : 0) - (item.IsLarge || item.IsTall ? 0.05 : 0) + (risky ? 0.45 : 0);
+                        double score = after - (b.PieceCount >= 2 ? 0.06 : 0) - (item.IsLarge || item.IsTall ? 0.05 : 0) + (risky ? 0.45 : 0);
                         if (score < bestScore) { best = b; bestScore = score; }
                     }
-                    if (best != null) { best.Add(item, InternalZeroDecisionEngine.ExecutorPieceGapMm); placedPieces.Add(item.Piece); reusedBlocks++; return true; }
-                    blocks.Add(Patch648BlockShadowBin.Start(item, blockWidth, InternalZeroDecisionEngine.ExecutorPieceGapMm));
+                    if (best != null) { best.Add(item); placedPieces.Add(item.Piece); reusedBlocks++; return true; }
+                    blocks.Add(Patch648BlockShadowBin.Start(blocks.Count + 1, item, blockWidth, materialHeight));
                     placedPieces.Add(item.Piece);
                     openedBlocks++; if (overflowPass) overflowNewBlocks++;
                     return true;
@@ -80,7 +82,7 @@ namespace PriveVia.Services
                 int lowFill = blocks.Count(b => b.FillY < lowFillRisk);
                 int lowDensity = blocks.Count(b => b.Density < lowDensityRisk);
                 int overfill = blocks.Count(b => b.FillY > 1.04 || b.Density > 0.96);
-                int structural = blocks.Count(b => b.LargeCount > 0 || b.TopAnchors > 0 || b.BottomAnchors > 0 || b.InternalPieces > 0 || blocks.Count(x => !ReferenceEquals(x, b) && Math.Min(x.UsedWidth, b.UsedWidth) / Math.Max(1, Math.Max(x.UsedWidth, b.UsedWidth)) < 0.68) >= 3);
+                int structural = blocks.Count(b => b.LargeCount > 0 || b.TopAnchors > 0 || b.BottomAnchors > 0 || b.InternalPieces > 0 || blocks.Count(x => !ReferenceEquals(x, b) && Math.Min(x.MaxPieceWidth, b.MaxPieceWidth) / Math.Max(1, Math.Max(x.MaxPieceWidth, b.MaxPieceWidth)) < 0.68) >= 3);
                 int smallCount = blocks.Sum(b => b.SmallCount), mediumCount = blocks.Sum(b => b.MediumCount), largeCount = blocks.Sum(b => b.LargeCount);
                 int topAnchors = blocks.Sum(b => b.TopAnchors), bottomAnchors = blocks.Sum(b => b.BottomAnchors), internals = blocks.Sum(b => b.InternalPieces), crossBlock = blocks.Sum(b => b.CrossBlockPieces);
                 int openedLowFill = blocks.Count(b => b.FillY < lowFillRisk || b.Density < lowDensityRisk);
