@@ -7,14 +7,16 @@ namespace PriveVia.Services;
 
 public sealed partial class ExperimentalOpenSourceNestingEngine : INestingEngine
 {
-    private bool TryCompactCompleteKernelPlacements(
+    private sealed partial class NestingRunContext
+    {
+    internal bool TryCompactCompleteKernelPlacements(
         IReadOnlyList<ExperimentalKernelPlacement> source,
         double compactBudgetSeconds,
         string sourceName,
         out List<ExperimentalKernelPlacement> compactedPlacements,
         out string compactSummary)
     {
-        var workingPlacements = ClonePlacements(source);
+        var workingPlacements = ClonePlacements660E(source);
         compactedPlacements = workingPlacements;
         compactSummary = "PATCH 592 ANYTIME COMPLETE COMPACTION: attempted=no.";
 
@@ -107,7 +109,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine : INestingEngine
         }
         bool HasTime()
         {
-            return compactWatch.Elapsed.TotalSeconds < compactBudgetSeconds && !IsCancellationRequested();
+            return compactWatch.Elapsed.TotalSeconds < compactBudgetSeconds && !IsCancelled();
         }
         bool IsValidMovedPlacement(ExperimentalKernelPlacement candidate, int replaceIndex, out Rect candidateBounds)
         {
@@ -135,7 +137,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine : INestingEngine
         {
             if (groupIndexes.Count == 0 || step <= 0.05 || !HasTime()) return false;
 
-            var proposed = ClonePlacements(workingPlacements);
+            var proposed = ClonePlacements660E(workingPlacements);
             foreach (int idx in groupIndexes)
             {
                 if (idx < 0 || idx >= proposed.Count) return false;
@@ -324,5 +326,355 @@ public sealed partial class ExperimentalOpenSourceNestingEngine : INestingEngine
 
         return compactResultIsValid;
     }
+    }
+}
 
+public sealed partial class ExperimentalOpenSourceNestingEngine
+{
+    /// <summary>
+    /// Nesting avanzato su striscia ad altezza fissa: minimizza la lunghezza usata.
+    /// Con DeepNest attivo prova prima il percorso esterno (export job, runner, import SVG) e quello interno
+    /// (anteprima 692/690 promossa dal 691); altrimenti, o se DeepNest non consegna un candidato, cerca con il motore
+    /// interno (Fast V3, Core V2 con coda, costruttori 589/598/652-656), compatta il migliore e lo finalizza sul kernel.
+    /// </summary>
+    public ExperimentalNestingResult Nest(IsoDocument document, ExperimentalNestingOptions options)
+    {
+        var result = new ExperimentalNestingResult { MinimumRealDistanceMm = Math.Max(0.0, options?.MinimumRealDistanceMm ?? 0.0) };
+        if (document == null || options == null)
+        {
+            result.Message = LocalizationService.T("Nesting avanzato: nessun documento da piazzare.");
+            return result;
+        }
+
+        var pieces = document.Pieces.Where(p => p != null && !p.Locked).ToList();
+        var lockedPieces = document.Pieces.Where(p => p != null && p.Locked).ToList();
+        double height = document.PlacementArea?.HeightMm > 0 ? document.PlacementArea.HeightMm : document.Height;
+        double originalWidth = document.PlacementArea?.WidthMm > 0 ? document.PlacementArea.WidthMm : document.Width;
+        double searchWidth = Math.Max(originalWidth, options.ExpandableAreaWidthMm);
+        double gap = Math.Max(0.0, options.MinimumRealDistanceMm);
+        string route = options.ForceMelteLorInternalRoute824
+            ? $"PATCH 824 NESTING ROUTE: deepnest-skipped=si, reason=locked-constraints, locked-count={options.LockedConstraintCount824}, special-count={options.SpecialConstraintCount824}, engine=MelteLor-internal. "
+            : string.Empty;
+
+        void Log(string message)
+        {
+            try { options.DiagnosticMessage?.Invoke(message); } catch { }
+        }
+
+        if (pieces.Count == 0 || height <= 1.0)
+        {
+            result.Message = route + LocalizationService.T("Nesting avanzato: nessun pezzo libero da piazzare o altezza materasso non valida.");
+            return result;
+        }
+        if (options.KernelCandidateValidator == null || options.KernelPlacementBoundsProvider == null)
+        {
+            result.Message = route + LocalizationService.T("Nesting avanzato: kernel di validazione non disponibile.");
+            return result;
+        }
+        var validator = options.KernelCandidateValidator;
+        var boundsProvider = options.KernelPlacementBoundsProvider;
+
+        var ctx = new NestingRunContext
+        {
+            options = options,
+            maxSeconds = Math.Max(0.0, options.MaxSeconds),
+            stopwatch = Stopwatch.StartNew(),
+            pieces = pieces,
+            height = height,
+            originalWidth = originalWidth,
+            fastIncumbentLengthMm = double.PositiveInfinity,
+            fastIncumbentPlacements = new List<ExperimentalKernelPlacement>(),
+            fastIncumbentSource = "-",
+            largeLayoutMode = options.LargeLayoutPieceThreshold > 0 && pieces.Count >= options.LargeLayoutPieceThreshold,
+            rightEdgePiecesTrace = "-",
+            rightEdgeMutationTrace = "-",
+            lastPairMicroRepairTrace = "-",
+            controlledStopwatch = Stopwatch.StartNew(),
+            result = result
+        };
+        ctx.totalBudgetSeconds = ctx.maxSeconds;
+        ctx.schedulerReserveSeconds = Math.Min(ctx.maxSeconds * 0.25, Math.Max(1.0, ctx.maxSeconds * 0.1));
+        ctx.normalSearchDeadlineSeconds = Math.Max(0.0, ctx.maxSeconds - ctx.schedulerReserveSeconds);
+        var run = new op
+        {
+            gec = ctx,
+            mayUseCompletionOvertime = options.AllowCompletionOvertime,
+            overtimeLimitSeconds = Math.Max(0, options.CompletionOvertimeMaximumSeconds),
+            completionWatch = Stopwatch.StartNew(),
+            branchWatch = Stopwatch.StartNew(),
+            patch639LiveSink = options.LivePlacementApplied
+        };
+        if (run.patch639LiveSink != null) run.patch639LegacyTailLiveCallback = run.gei;
+        double Budget(double share) => ctx.maxSeconds > 0.0 ? Math.Max(0.0, run.gef() * share) : double.PositiveInfinity;
+
+        var rotations = BuildAllowedRotations(options);
+        ctx.preparation = PolygonPreprocessor.Prepare(pieces, rotations, ctx.IsTimeUp);
+        var variants = ctx.preparation.Variants.Where(v => v.IsValid).ToList();
+        var missingVariants = pieces.Where(p => !variants.Any(v => ReferenceEquals(v.Piece, p))).Select(p => p.Name ?? "?").ToList();
+        if (missingVariants.Count > 0)
+        {
+            result.Message = route + LocalizationService.T("Nesting avanzato: geometria non preparabile per alcuni pezzi.")
+                + " PATCH 590 PREPARATION: missing=" + string.Join(",", missingVariants.Take(12)) + ", problems=" + string.Join(" | ", ctx.preparation.Problems.Take(4)) + ".";
+            result.Unplaced.AddRange(missingVariants);
+            return result;
+        }
+
+        if (options.ExperimentalNestingLabEnabled)
+        {
+            Log(BuildSurfaceBlockShadowBuilderSummary(pieces, variants, height, gap));
+            Log(BuildFullSurfaceAnchorShadow612Summary(pieces, variants, height, gap));
+            Log(BuildFullSurfaceHybridRepair614Summary(pieces, variants, height, gap));
+            Log(BuildBlockCorridorBuilderShadowSummary(pieces, variants, originalWidth, height));
+        }
+
+        // DeepNest: percorso esterno (job esportato, runner, import dello SVG risultato), poi quello interno 692/690.
+        bool deepNestPending = false;
+        if (options.DeepNestExternalImportEnabled && !options.ForceMelteLorInternalRoute824)
+        {
+            Log(BuildNestingBenchmarkExport658(document, pieces, rotations, originalWidth, height, searchWidth, gap,
+                options.DeepNestExternalResultsFolder, options.DeepNestExternalResultFileFilter, options.DeepNestBorderToleranceMm, lockedPieces));
+            string bridgeSummary = DeepNestCoreRunnerBridge696.TryRunLatestJob696(
+                Math.Max(0.0, ctx.maxSeconds - ctx.stopwatch.Elapsed.TotalSeconds), options.ShouldStopRequested);
+            Log(bridgeSummary);
+            bool stopCheckpoint = IsDeepNestStopCheckpointReady889(bridgeSummary);
+            IReadOnlyList<ExperimentalKernelPlacement> externalPlacements = null;
+            string externalCandidate = "-";
+            string externalSource = string.Empty;
+            if (IsDeepNestCompletedResultReady1044(bridgeSummary) || stopCheckpoint)
+            {
+                Log(BuildDeepNestResultImportPreview660(pieces, rotations, originalWidth, height, validator, boundsProvider,
+                    out externalPlacements, out externalCandidate, out externalSource,
+                    externalResultsFolderOverride669: options.DeepNestExternalResultsFolder,
+                    deepNestBorderToleranceMm669: options.DeepNestBorderToleranceMm,
+                    externalResultFileFilter670: stopCheckpoint ? ResolveDeepNestStopFastApplyFilter889(bridgeSummary) : options.DeepNestExternalResultFileFilter,
+                    lockedObstacleBufferMm792: gap,
+                    lockedObstaclePieces792: lockedPieces,
+                    stopFastApply889: stopCheckpoint));
+            }
+            else
+            {
+                Log(BuildExternalSolverResultAnalyzer659(pieces, rotations, originalWidth, height, options.DeepNestExternalResultsFolder, options.DeepNestExternalResultFileFilter));
+            }
+
+            if (externalPlacements != null && externalPlacements.Count == pieces.Count)
+            {
+                bool unsafeVisual = externalCandidate.IndexOf("unsafe-visual=si", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool strict = ctx.TryFinalizeStrictPlacements(externalPlacements, out double externalLength, out double externalHeight, out string strictFailure);
+                if (!strict)
+                {
+                    result.Placements.Clear();
+                    foreach (var p in externalPlacements)
+                        result.Placements[p.Piece] = new ExperimentalPiecePlacement { OffsetX = p.OffsetX, OffsetY = p.OffsetY, RotationDeg = p.RotationDeg };
+                    externalLength = ctx.GetLayoutLength(externalPlacements);
+                    externalHeight = externalPlacements.Select(ctx.GetPlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Bottom).DefaultIfEmpty(0.0).Max();
+                }
+                result.Success = true;
+                result.UsedLengthMm = externalLength;
+                result.UsedHeightMm = externalHeight;
+                result.DeepNestExternalSourceFilePath = externalSource;
+                result.StrategyName = unsafeVisual || !strict ? "PolygonDeepNestExternalUnsafeVisualImport744" : "PolygonDeepNestExternalPostDocumentGate778";
+                result.Message = $"PATCH 779 DEEPNEST EXTERNAL CANDIDATE: strategy={result.StrategyName}, strict-finalizer={(strict ? "OK" : strictFailure)}, " +
+                    $"L={externalLength:0.###} mm, file={FormatDeepNestExternalSourceFileForLog671(externalSource)}, candidate={externalCandidate}.";
+                if (options.DeepNestDisableInternalWhenExternalCandidate)
+                    return result;
+            }
+
+            if (!result.Success && !ctx.IsStopRequested())
+            {
+                string internalSummary = DeepNestInternalDocumentKernelValidationEngine692.BuildPatch692DocumentKernelPreview(document, pieces, variants, searchWidth, height, gap);
+                Log(internalSummary);
+                if (!TryBuildDeepNestInternalTransactionalCandidate691(internalSummary, pieces, variants, out var internalPlacements, out double envelopeWidth, out double envelopeHeight, out string placementsJson, out string internalProblem)
+                    && !ctx.IsTimeUp())
+                {
+                    internalSummary = DeepNestInternalShadowValidationEngine690.BuildPatch690PromotionPreview(document, pieces, variants, searchWidth, height, gap);
+                    Log(internalSummary);
+                    TryBuildDeepNestInternalTransactionalCandidate691(internalSummary, pieces, variants, out internalPlacements, out envelopeWidth, out envelopeHeight, out placementsJson, out internalProblem);
+                }
+                Log($"PATCH 691 DEEPNEST INTERNAL TRANSACTIONAL CANDIDATE: complete={(internalPlacements.Count == pieces.Count ? "si" : "no")}, problem={internalProblem}, json={placementsJson}.");
+                if (internalPlacements.Count == pieces.Count)
+                {
+                    foreach (var placement in internalPlacements)
+                        result.Placements[placement.Key] = placement.Value;
+                    result.Success = true;
+                    result.UsedLengthMm = envelopeWidth;
+                    result.UsedHeightMm = envelopeHeight;
+                    result.StrategyName = "PolygonDeepNestInternalPostDocumentPreview691";
+                    result.Message = $"PATCH 691 DEEPNEST INTERNAL CANDIDATE: strategy={result.StrategyName}, L={envelopeWidth:0.###} mm, json={placementsJson}.";
+                    return result;
+                }
+            }
+            if (result.Success)
+                return result;
+            deepNestPending = true;
+        }
+
+        // Motore interno: ogni candidato completo e valido sul kernel aggiorna l'incumbent (il piu' corto vince).
+        var trace = new List<string>();
+        void Offer(string source, IReadOnlyList<ExperimentalKernelPlacement> placements)
+        {
+            if (placements == null || placements.Count != pieces.Count) return;
+            if (!ValidateFastPhysical653Final(placements, validator, out string problem))
+            {
+                trace.Add(source + ":invalid(" + problem + ")");
+                return;
+            }
+            double length = ctx.GetLayoutLength(placements);
+            trace.Add($"{source}:L={length:0.#}");
+            ctx.UpdateFastIncumbent(placements, length, source);
+        }
+
+        if (options.FastV3PilotEnabled && !run.gee())
+        {
+            run.fastGuidedBudgetSeconds = Math.Min(options.FastV3PilotMaximumSeconds, Budget(0.3));
+            var fastScope = new FastGuidedBudgetScope { fastGuidedWatch = Stopwatch.StartNew(), run = run };
+            ctx.fastV3Pilot = FastNestingV3Pilot.Run(variants, height, gap, options.FastV3PilotMaximumSolutions, options.FastV3PilotHardValidationCount,
+                run.fastGuidedBudgetSeconds, options.RandomSeed, boundsProvider, validator, fastScope.ShouldStop, Log);
+            Log(FastNestingV3Pilot.BuildSummary(ctx.fastV3Pilot));
+            Offer("fast-v3", ctx.fastV3Pilot.BestHardValidPlacements);
+            ValidateFastBeamCandidatePromotion(ctx.fastV3Pilot, pieces, 0.0, height, boundsProvider, validator);
+            if (ctx.fastV3Pilot.NfpLitePromotionCandidateAdded)
+                Offer("fast-beam", ctx.fastV3Pilot.NfpLiteBeamCandidatePlacements);
+        }
+
+        bool coreComplete = false;
+        double coreLength = double.PositiveInfinity;
+        if (!run.gee())
+        {
+            run.accurateBudgetSeconds = Math.Min(options.CoreV2ControlledPlacementMaximumSeconds, Budget(0.35));
+            run.completionWatch.Restart();
+            int coreLimit = options.CoreV2ControlledPlacementPieceLimit > 0 ? Math.Min(options.CoreV2ControlledPlacementPieceLimit, pieces.Count) : pieces.Count;
+            var core = NfpPlacementCoreV2.RunControlledPlacement(variants, searchWidth, height, coreLimit, run.geg, validator, boundsProvider, ctx.BuildNfpCoreV2SearchOptions());
+            coreComplete = IsCompleteControlledCandidate654(core, pieces.Count);
+            if (coreComplete)
+            {
+                Offer("core-v2", core.Placements);
+                coreLength = core.UsedLengthMm;
+                // Mutazioni del bordo destro: riordini e rotazioni dei pezzi che fissano la lunghezza.
+                var fallback = new FallbackTimeout { fallbackStopwatch = Stopwatch.StartNew(), engine = ctx };
+                bool fallbackComplete = false;
+                double fallbackLength = double.PositiveInfinity;
+                foreach (string seed in ctx.BuildRightEdgeMutationSeeds(core))
+                {
+                    if (run.gee()) break;
+                    run.completionWatch.Restart();
+                    run.accurateBudgetSeconds = Math.Min(options.CoreV2ControlledPlacementMaximumSeconds, Budget(0.15));
+                    var mutated = NfpPlacementCoreV2.RunControlledPlacement(variants, searchWidth, height, pieces.Count,
+                        () => fallback.IsExpired() || run.geg(), validator, boundsProvider, ctx.BuildNfpCoreV2SearchOptions(), seed);
+                    if (!IsCompleteControlledCandidate654(mutated, pieces.Count)) continue;
+                    fallbackComplete = true;
+                    fallbackLength = Math.Min(fallbackLength, mutated.UsedLengthMm);
+                    Offer("core-v2-mutation", mutated.Placements);
+                }
+                Log($"PATCH 506 RIGHT EDGE MUTATIONS: pieces={ctx.rightEdgePiecesTrace}, seeds={ctx.rightEdgeMutationTrace}.");
+                if (ctx.fastV3Pilot != null)
+                    Log(BuildFastBeamSelectorComparison(ctx.fastV3Pilot, true, true, coreLength, !double.IsInfinity(fallbackLength) || fallbackComplete, fallbackComplete, fallbackComplete, fallbackLength));
+            }
+            else if (core.Placements.Count > 0 && !run.gee())
+            {
+                // Parziale del Core V2: coda deterministica, poi accodamento sicuro a scadenza.
+                run.bestPartial = core;
+                run.branchWatch.Restart();
+                run.branchCompactBudgetSeconds = Budget(0.4);
+                var tail = run.gej(pieces.Count);
+                if (IsCompleteControlledCandidate654(tail, pieces.Count))
+                    Offer("core-v2+tail", tail.Placements);
+                var partialForAppend = IsReliableBestPartialStructuralMode654(tail) && tail.Placements.Count > core.Placements.Count ? tail : core;
+                if (new os { gen = run }.TryCompleteSafeDeadlineAppend(partialForAppend, out var appended, out string appendSummary))
+                    Offer("core-v2+safe-append", appended.Placements);
+                Log(appendSummary);
+            }
+        }
+
+        // Costruttori alternativi, ciascuno con una quota del tempo rimasto.
+        if (!run.gee())
+        {
+            ctx.controlledStopwatch.Restart();
+            ctx.controlledMaxSeconds = Budget(1.0 / 7.0);
+            if (new qo { ghv = ctx }.TryBuildCreaLikeGlobal(ctx.controlledMaxSeconds, out var crea, out _, out string creaSummary))
+                Offer("crea-like-589", crea);
+            Log(creaSummary);
+        }
+        if (!run.gee())
+        {
+            if (ctx.TryBuildScaffoldFirstSurface(Budget(1.0 / 6.0), out var scaffold, out _, out string scaffoldSummary))
+                Offer("scaffold-598", scaffold);
+            Log(scaffoldSummary);
+        }
+        if (!run.gee())
+        {
+            if (TryRunColumnBlockBuilder652(variants, pieces, searchWidth, height, Budget(1.0 / 5.0), validator, boundsProvider, out var column652, out string summary652))
+                Offer("column-block-652", column652.Placements);
+            Log(summary652);
+        }
+        if (!run.gee())
+        {
+            if (TryRunFastPhysicalColumnBuilder653(variants, pieces, searchWidth, height, Budget(1.0 / 4.0), validator, boundsProvider, out var physical653, out string summary653))
+                Offer("fast-physical-653", physical653.Placements);
+            Log(summary653);
+        }
+        if (!run.gee())
+        {
+            if (TryRunSurfaceCavityBuilder654(variants, pieces, searchWidth, height, Budget(1.0 / 3.0), validator, boundsProvider, out var cavity654, out string summary654))
+                Offer("surface-cavity-654", cavity654.Placements);
+            Log(summary654);
+        }
+        if (!run.gee())
+        {
+            if (TryRunPairClusterBlockBuilder655(variants, pieces, searchWidth, height, Budget(0.5), validator, boundsProvider, out var cluster655, out string summary655))
+                Offer("pair-cluster-655", cluster655.Placements);
+            Log(summary655);
+        }
+        if (!run.gee())
+        {
+            if (TryRunReferenceBlockRecipeBuilder656(variants, pieces, searchWidth, height, Budget(1.0), validator, boundsProvider, out var recipe656, out string summary656))
+                Offer("reference-recipe-656", recipe656.Placements);
+            Log(summary656);
+        }
+
+        string searchTrace = trace.Count == 0 ? "-" : string.Join(" | ", trace);
+        if (ctx.fastIncumbentPlacements.Count != pieces.Count)
+        {
+            result.StrategyName = deepNestPending ? "PolygonDeepNestExternalOnlyPending681" : string.Empty;
+            result.Message = route + LocalizationService.T("Nesting avanzato: nessun candidato valido generato.")
+                + $" PATCH 592 SELECTOR: candidates={searchTrace}, deepnest-pending={(deepNestPending ? "si" : "no")}, tempo={ctx.stopwatch.Elapsed.TotalSeconds:0.###}s.";
+            return result;
+        }
+
+        // Compattazione anytime del migliore, poi finalizzazione strict sul kernel condiviso.
+        var best = ClonePlacements660E(ctx.fastIncumbentPlacements);
+        string bestSource = ctx.fastIncumbentSource;
+        double compactBudget = ctx.maxSeconds > 0.0 ? ctx.GetRemainingBudgetSeconds() * 0.6 : double.PositiveInfinity;
+        bool compacted = ctx.TryCompactCompleteKernelPlacements(best, compactBudget, bestSource, out var compactedPlacements, out string compactSummary);
+        Log(compactSummary);
+        string failure = "-";
+        double usedLength = 0.0, usedHeight = 0.0;
+        bool finalized = compacted && ctx.TryFinalizeStrictPlacements(compactedPlacements, out usedLength, out usedHeight, out failure, true);
+        if (!finalized)
+        {
+            compacted = false;
+            finalized = ctx.TryFinalizeStrictPlacements(best, out usedLength, out usedHeight, out failure, true);
+        }
+        if (!finalized)
+        {
+            result.Placements.Clear();
+            result.Message = route + LocalizationService.T("Nesting avanzato: il candidato migliore non supera la finalizzazione.")
+                + $" PATCH 503 STRICT FINALIZER: source={bestSource}, failure={failure}, candidates={searchTrace}.";
+            return result;
+        }
+
+        result.Success = true;
+        result.UsedLengthMm = usedLength;
+        result.UsedHeightMm = usedHeight;
+        result.HasIntegratedPolygonCompaction = compacted;
+        result.StrategyName = "PolygonOpenSource:" + bestSource + (compacted ? "+compact-592" : string.Empty);
+        result.Message = route + $"PATCH 592 SELECTOR: strategy={result.StrategyName}, L={usedLength:0.###} mm, H={usedHeight:0.###} mm, " +
+            $"pieces={pieces.Count}, boundary-repair={ctx.lastBoundaryRepairCount}, micro-repair={ctx.lastPairMicroRepairCount}, " +
+            $"overtime={(ctx.completionOvertimeUsed ? "si" : "no")}, candidates={searchTrace}, tempo={ctx.stopwatch.Elapsed.TotalSeconds:0.###}s.";
+        return result;
+    }
+}
+
+public interface INestingEngine
+{
+    ExperimentalNestingResult Nest(IsoDocument document, ExperimentalNestingOptions options);
 }

@@ -28,6 +28,63 @@ private static int RequiredSpanForShadow(
     return (int)Math.Ceiling(width / Math.Max(1.0, columnWidth));
 }
 
+// Classe del bounding box per scegliere la variante: prima quelle in piedi (piu' alte che larghe),
+// poi quasi quadrate, infine quelle coricate.
+private static int OpenSourceMip28BBoxClass(Rect bounds)
+{
+    double ratio = bounds.Width / Math.Max(1e-9, bounds.Height);
+    return ratio <= 0.9 ? 0 : ratio <= 1.1 ? 1 : 2;
+}
+
+// Riempie pannelli larghi quanto il pannello nominale fino alla lunghezza obiettivo: in ogni pannello
+// il primo pezzo va sul bordo basso (B), il secondo sul bordo alto (T), gli altri all'interno (I).
+private static (int Placed, double Length, double Density, int PanelCount, int TCount, int BCount, int ICount, int Span2Count, string Trace, string MissingAnchors) EvaluateSurfaceShadowColumns(
+    List<SurfaceBlockShadowRecord> records,
+    List<SurfaceBlockShadowRecord> order,
+    double mattressHeight,
+    double safeGap,
+    double target,
+    double panelWidth = 0.0)
+{
+    if (panelWidth <= 1.0) panelWidth = Math.Max(520.0, Math.Min(700.0, mattressHeight * 0.44));
+    int panelLimit = Math.Max(1, (int)Math.Ceiling(target / panelWidth));
+    var used = new List<double>();
+    var counts = new List<int>();
+    var placedPieces = new HashSet<IsoPiece>();
+    int placed = 0, tCount = 0, bCount = 0, iCount = 0, span2 = 0;
+    double placedArea = 0.0;
+    foreach (SurfaceBlockShadowRecord record in order)
+    {
+        int span = RequiredSpanForShadow(record, panelWidth);
+        int start = -1;
+        for (int i = 0; i + span <= panelLimit && start < 0; i++)
+        {
+            double top = 0.0;
+            for (int k = i; k < i + span; k++) top = Math.Max(top, k < used.Count ? used[k] : 0.0);
+            if (top + record.Height <= mattressHeight + 0.250001) start = i;
+        }
+        if (start < 0) continue;
+        while (used.Count < start + span) { used.Add(0.0); counts.Add(0); }
+        double level = 0.0;
+        for (int k = start; k < start + span; k++) level = Math.Max(level, used[k]);
+        int already = counts[start];
+        if (already == 0) bCount++;
+        else if (already == 1) tCount++;
+        else iCount++;
+        if (span >= 2) span2++;
+        for (int k = start; k < start + span; k++) { used[k] = level + record.Height + safeGap; counts[k]++; }
+        placed++;
+        placedPieces.Add(record.Piece);
+        placedArea += Math.Max(1.0, record.Area);
+    }
+    double length = used.Count * panelWidth;
+    double density = length > 0.0 ? placedArea / (length * Math.Max(1.0, mattressHeight)) : 0.0;
+    string trace = used.Count == 0 ? "-" : string.Join(">", used.Take(8).Select((u, i) => $"P{i + 1}:n={counts[i]},fillY={Math.Min(100.0, u / Math.Max(1.0, mattressHeight) * 100.0):0.#}%"));
+    var missing = records.Where(r => !placedPieces.Contains(r.Piece)).Select(r => r.Piece.Name ?? "?").ToList();
+    string missingText = missing.Count == 0 ? "-" : string.Join(",", missing.Take(8)) + (missing.Count > 8 ? "+" + (missing.Count - 8) : string.Empty);
+    return (placed, length, density, used.Count, tCount, bCount, iCount, span2, trace, missingText);
+}
+
 private static string BuildFullSurfaceAnchorShadow612Summary(
             IReadOnlyList<IsoPiece> pieces,
             IReadOnlyList<PreparedPolygon> variants,

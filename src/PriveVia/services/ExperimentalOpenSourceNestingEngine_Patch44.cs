@@ -171,6 +171,14 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         bool complete = plannedCount == records.Count;
         double delta = bestMetric - 14611.3;
+
+        // Superficie = pezzi appoggiati ai bordi alto/basso dei pannelli, riparazione = pezzi interni.
+        (int surfaceCount, int repairCount, double metric, int panelCount, string order, string missing, string trace) PackTargetWidthForShadow(
+            string name, List<SurfaceBlockShadowRecord> order, double target, double panelWidth, double gap)
+        {
+            var eval = EvaluateSurfaceShadowColumns(records, order, mattressHeight, gap, target, panelWidth);
+            return (eval.BCount + eval.TCount, eval.ICount, eval.Length, eval.PanelCount, name, eval.MissingAnchors, eval.Trace);
+        }
         string next =
             complete && bestMetric < 14610.3
                 ? "PATCH615-hard-replay-shadow-guarded"
@@ -184,6 +192,33 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                $"complete={(complete ? "si" : "no")}, surface={bestSurfaceCount}, repair={bestRepairCount}, panels={bestPanels}, " +
                $"L={bestMetric:0.###}, delta={delta:+0.###;-0.###;0}, tests={tested}, variants-missing={missingVariants}, " +
                $"hard-replay=not-executed, next={next}, candidates={candidates}, missing={bestMissing}, trace={bestTrace}.";
+    }
+
+    // Mescola le tre fasce in gruppi: nLarge grandi, nMedium medi, nSmall piccoli, finche' restano pezzi.
+    private static List<SurfaceBlockShadowRecord> BuildTargetWidths(
+        List<SurfaceBlockShadowRecord> large,
+        List<SurfaceBlockShadowRecord> medium,
+        List<SurfaceBlockShadowRecord> small,
+        int nLarge,
+        int nMedium,
+        int nSmall)
+    {
+        var result = new List<SurfaceBlockShadowRecord>();
+        int l = 0, m = 0, s = 0;
+        while (l < large.Count || m < medium.Count || s < small.Count)
+        {
+            for (int k = 0; k < nLarge && l < large.Count; k++) result.Add(large[l++]);
+            for (int k = 0; k < nMedium && m < medium.Count; k++) result.Add(medium[m++]);
+            for (int k = 0; k < nSmall && s < small.Count; k++) result.Add(small[s++]);
+        }
+        return result;
+    }
+
+    // Un ordine unico viene diviso in terzi (testa, centro, coda) e mescolato uno a uno.
+    private static List<SurfaceBlockShadowRecord> BuildTargetWidths(List<SurfaceBlockShadowRecord> order)
+    {
+        int third = (order.Count + 2) / 3;
+        return BuildTargetWidths(order.Take(third).ToList(), order.Skip(third).Take(third).ToList(), order.Skip(third * 2).ToList(), 1, 1, 1);
     }
 
     private static double NormalizeAngleForShadow(double angle)
