@@ -173,7 +173,7 @@ namespace PriveVia
                 foreach (WindowsPoint sample in BuildLockedCandidateSamplePoints910(candidate))
                 {
                     checkedSamples++;
-                    if (!PointInPolygon(sample, lockedContour))
+                    if (!IsPointInsidePolygon(sample, lockedContour))
                     {
                         continue;
                     }
@@ -203,7 +203,7 @@ namespace PriveVia
                     locked.Bounds.Left + locked.Bounds.Width * 0.5,
                     locked.Bounds.Top + locked.Bounds.Height * 0.5);
                 List<WindowsPoint> candidateContour = GetValidContourPoints(candidate);
-                if (PointInPolygon(candidateCenter, candidateContour) && DistanceToPieceContour(locked, candidateCenter) > inflate && overlapRatio > 0.04)
+                if (IsPointInsidePolygon(candidateCenter, candidateContour) && DistanceToPieceContour(locked, candidateCenter) > inflate && overlapRatio > 0.04)
                 {
                     return true;
                 }
@@ -751,7 +751,7 @@ namespace PriveVia
             if (IsNestingDiagnosticLoggingEnabled831())
             {
                 Application.Current.Dispatcher.BeginInvoke(new Action(() => AppendAutoNestDebugNote(
-                    $"[PLACE-FOUND] obj={piece.Index} mat={piece.Material.Name} score={bestScore:0.#} selected={DescribeNestingPose(piece)}")));
+                    $"[PLACE-FOUND] obj={_doc?.Pieces.IndexOf(piece)} mat={piece.Name} score={bestScore:0.#} selected={DescribeNestingPose(piece)}")));
             }
 
             RequestAutoNestUiRefresh(false);

@@ -76,6 +76,7 @@ public sealed class ExperimentalNestingOptions
 public sealed class ExperimentalKernelValidationResult
 {
     public static ExperimentalKernelValidationResult Valid() => new();
+    public static ExperimentalKernelValidationResult ExactOverlap { get; } = new() { IsInvalid = true, Kind = "exact-overlap", Reason = "EXACT-OVERLAP" };
     public bool IsInvalid { get; init; }
     public string Kind { get; init; } = "valid";
     public string Pair { get; init; } = "-";
@@ -98,6 +99,7 @@ public sealed class ExperimentalKernelPlacement
     public double OffsetX { get; init; }
     public double OffsetY { get; init; }
     public double RotationDeg { get; init; }
+    internal PolygonNesting.PreparedPolygon? Polygon { get; init; }
 }
 
 public sealed class ExperimentalNestingResult

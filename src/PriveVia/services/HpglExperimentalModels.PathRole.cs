@@ -1,0 +1,9 @@
+namespace PriveVia.Services;
+
+public enum HpglExperimentalPathRole
+{
+    Outer,
+    Inner,
+    Scribe,
+    Unknown
+}
