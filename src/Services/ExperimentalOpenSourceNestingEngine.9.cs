@@ -405,7 +405,10 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             patch639LiveSink = options.LivePlacementApplied
         };
         if (run.patch639LiveSink != null) run.patch639LegacyTailLiveCallback = run.gei;
-        double Budget(double share) => ctx.maxSeconds > 0.0 ? Math.Max(0.0, run.gef() * share) : double.PositiveInfinity;
+        // Le fasi di ricerca dividono il tempo fino alla scadenza normale; lo straordinario serve solo a completare.
+        double Budget(double share) => ctx.maxSeconds > 0.0
+            ? Math.Max(0.0, (ctx.normalSearchDeadlineSeconds - ctx.stopwatch.Elapsed.TotalSeconds) * share)
+            : double.PositiveInfinity;
 
         var rotations = BuildAllowedRotations(options);
         ctx.preparation = PolygonPreprocessor.Prepare(pieces, rotations, ctx.IsTimeUp);
@@ -427,8 +430,27 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             Log(BuildBlockCorridorBuilderShadowSummary(pieces, variants, originalWidth, height));
         }
 
-        // DeepNest: percorso esterno (job esportato, runner, import dello SVG risultato), poi quello interno 692/690.
+        // DeepNest: percorso esterno (job esportato, runner, import dello SVG risultato); senza candidato esterno
+        // il percorso interno 692/690 promosso dal 691. Il motore interno MelteLor resta escluso solo se l'opzione lo chiede.
         bool deepNestPending = false;
+        Dictionary<IsoPiece, ExperimentalPiecePlacement> externalFinal = null;
+        bool externalStrict = false;
+        double externalLength = 0.0, externalHeight = 0.0;
+        string externalStrategy = string.Empty, externalMessage = string.Empty, externalSource = string.Empty;
+        ExperimentalNestingResult ApplyExternal()
+        {
+            result.Placements.Clear();
+            foreach (var placement in externalFinal)
+                result.Placements[placement.Key] = placement.Value;
+            result.Success = true;
+            result.UsedLengthMm = externalLength;
+            result.UsedHeightMm = externalHeight;
+            result.DeepNestExternalSourceFilePath = externalSource;
+            result.StrategyName = externalStrategy;
+            result.Message = externalMessage;
+            return result;
+        }
+
         if (options.DeepNestExternalImportEnabled && !options.ForceMelteLorInternalRoute824)
         {
             Log(BuildNestingBenchmarkExport658(document, pieces, rotations, originalWidth, height, searchWidth, gap,
@@ -439,7 +461,6 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             bool stopCheckpoint = IsDeepNestStopCheckpointReady889(bridgeSummary);
             IReadOnlyList<ExperimentalKernelPlacement> externalPlacements = null;
             string externalCandidate = "-";
-            string externalSource = string.Empty;
             if (IsDeepNestCompletedResultReady1044(bridgeSummary) || stopCheckpoint)
             {
                 Log(BuildDeepNestResultImportPreview660(pieces, rotations, originalWidth, height, validator, boundsProvider,
@@ -458,9 +479,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
             if (externalPlacements != null && externalPlacements.Count == pieces.Count)
             {
-                bool unsafeVisual = externalCandidate.IndexOf("unsafe-visual=si", StringComparison.OrdinalIgnoreCase) >= 0;
-                bool strict = ctx.TryFinalizeStrictPlacements(externalPlacements, out double externalLength, out double externalHeight, out string strictFailure);
-                if (!strict)
+                externalStrict = ctx.TryFinalizeStrictPlacements(externalPlacements, out externalLength, out externalHeight, out string strictFailure);
+                if (!externalStrict)
                 {
                     result.Placements.Clear();
                     foreach (var p in externalPlacements)
@@ -468,18 +488,17 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     externalLength = ctx.GetLayoutLength(externalPlacements);
                     externalHeight = externalPlacements.Select(ctx.GetPlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Bottom).DefaultIfEmpty(0.0).Max();
                 }
-                result.Success = true;
-                result.UsedLengthMm = externalLength;
-                result.UsedHeightMm = externalHeight;
-                result.DeepNestExternalSourceFilePath = externalSource;
-                result.StrategyName = unsafeVisual || !strict ? "PolygonDeepNestExternalUnsafeVisualImport744" : "PolygonDeepNestExternalPostDocumentGate778";
-                result.Message = $"PATCH 779 DEEPNEST EXTERNAL CANDIDATE: strategy={result.StrategyName}, strict-finalizer={(strict ? "OK" : strictFailure)}, " +
+                externalFinal = new Dictionary<IsoPiece, ExperimentalPiecePlacement>(result.Placements);
+                result.Placements.Clear();
+                externalStrategy = !externalStrict || externalCandidate.IndexOf("unsafe-visual=si", StringComparison.OrdinalIgnoreCase) >= 0
+                    ? "PolygonDeepNestExternalUnsafeVisualImport744"
+                    : "PolygonDeepNestExternalPostDocumentGate778";
+                externalMessage = $"PATCH 779 DEEPNEST EXTERNAL CANDIDATE: strategy={externalStrategy}, strict-finalizer={(externalStrict ? "OK" : strictFailure)}, " +
                     $"L={externalLength:0.###} mm, file={FormatDeepNestExternalSourceFileForLog671(externalSource)}, candidate={externalCandidate}.";
                 if (options.DeepNestDisableInternalWhenExternalCandidate)
-                    return result;
+                    return ApplyExternal();
             }
-
-            if (!result.Success && !ctx.IsStopRequested())
+            else if (!ctx.IsStopRequested())
             {
                 string internalSummary = DeepNestInternalDocumentKernelValidationEngine692.BuildPatch692DocumentKernelPreview(document, pieces, variants, searchWidth, height, gap);
                 Log(internalSummary);
@@ -503,9 +522,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     return result;
                 }
             }
-            if (result.Success)
-                return result;
-            deepNestPending = true;
+            deepNestPending = externalFinal == null;
         }
 
         // Motore interno: ogni candidato completo e valido sul kernel aggiorna l'incumbent (il piu' corto vince).
@@ -523,7 +540,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             ctx.UpdateFastIncumbent(placements, length, source);
         }
 
-        if (options.FastV3PilotEnabled && !run.gee())
+        if (options.FastV3PilotEnabled && !ctx.IsNormalSearchTimeUp())
         {
             run.fastGuidedBudgetSeconds = Math.Min(options.FastV3PilotMaximumSeconds, Budget(0.3));
             var fastScope = new FastGuidedBudgetScope { fastGuidedWatch = Stopwatch.StartNew(), run = run };
@@ -538,7 +555,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         bool coreComplete = false;
         double coreLength = double.PositiveInfinity;
-        if (!run.gee())
+        if (!ctx.IsNormalSearchTimeUp())
         {
             run.accurateBudgetSeconds = Math.Min(options.CoreV2ControlledPlacementMaximumSeconds, Budget(0.35));
             run.completionWatch.Restart();
@@ -551,11 +568,13 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 coreLength = core.UsedLengthMm;
                 // Mutazioni del bordo destro: riordini e rotazioni dei pezzi che fissano la lunghezza.
                 var fallback = new FallbackTimeout { fallbackStopwatch = Stopwatch.StartNew(), engine = ctx };
+                int mutationRuns = 0;
                 bool fallbackComplete = false;
                 double fallbackLength = double.PositiveInfinity;
                 foreach (string seed in ctx.BuildRightEdgeMutationSeeds(core))
                 {
-                    if (run.gee()) break;
+                    if (ctx.IsNormalSearchTimeUp()) break;
+                    mutationRuns++;
                     run.completionWatch.Restart();
                     run.accurateBudgetSeconds = Math.Min(options.CoreV2ControlledPlacementMaximumSeconds, Budget(0.15));
                     var mutated = NfpPlacementCoreV2.RunControlledPlacement(variants, searchWidth, height, pieces.Count,
@@ -567,14 +586,14 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 }
                 Log($"PATCH 506 RIGHT EDGE MUTATIONS: pieces={ctx.rightEdgePiecesTrace}, seeds={ctx.rightEdgeMutationTrace}.");
                 if (ctx.fastV3Pilot != null)
-                    Log(BuildFastBeamSelectorComparison(ctx.fastV3Pilot, true, true, coreLength, !double.IsInfinity(fallbackLength) || fallbackComplete, fallbackComplete, fallbackComplete, fallbackLength));
+                    Log(BuildFastBeamSelectorComparison(ctx.fastV3Pilot, true, true, coreLength, mutationRuns > 0, fallbackComplete, fallbackComplete, fallbackLength));
             }
             else if (core.Placements.Count > 0 && !run.gee())
             {
                 // Parziale del Core V2: coda deterministica, poi accodamento sicuro a scadenza.
                 run.bestPartial = core;
                 run.branchWatch.Restart();
-                run.branchCompactBudgetSeconds = Budget(0.4);
+                run.branchCompactBudgetSeconds = ctx.IsNormalSearchTimeUp() ? run.gef() : Budget(0.4);
                 var tail = run.gej(pieces.Count);
                 if (IsCompleteControlledCandidate654(tail, pieces.Count))
                     Offer("core-v2+tail", tail.Placements);
@@ -586,7 +605,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         }
 
         // Costruttori alternativi, ciascuno con una quota del tempo rimasto.
-        if (!run.gee())
+        if (!ctx.IsNormalSearchTimeUp())
         {
             ctx.controlledStopwatch.Restart();
             ctx.controlledMaxSeconds = Budget(1.0 / 7.0);
@@ -594,37 +613,37 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 Offer("crea-like-589", crea);
             Log(creaSummary);
         }
-        if (!run.gee())
+        if (!ctx.IsNormalSearchTimeUp())
         {
             if (ctx.TryBuildScaffoldFirstSurface(Budget(1.0 / 6.0), out var scaffold, out _, out string scaffoldSummary))
                 Offer("scaffold-598", scaffold);
             Log(scaffoldSummary);
         }
-        if (!run.gee())
+        if (!ctx.IsNormalSearchTimeUp())
         {
             if (TryRunColumnBlockBuilder652(variants, pieces, searchWidth, height, Budget(1.0 / 5.0), validator, boundsProvider, out var column652, out string summary652))
                 Offer("column-block-652", column652.Placements);
             Log(summary652);
         }
-        if (!run.gee())
+        if (!ctx.IsNormalSearchTimeUp())
         {
             if (TryRunFastPhysicalColumnBuilder653(variants, pieces, searchWidth, height, Budget(1.0 / 4.0), validator, boundsProvider, out var physical653, out string summary653))
                 Offer("fast-physical-653", physical653.Placements);
             Log(summary653);
         }
-        if (!run.gee())
+        if (!ctx.IsNormalSearchTimeUp())
         {
             if (TryRunSurfaceCavityBuilder654(variants, pieces, searchWidth, height, Budget(1.0 / 3.0), validator, boundsProvider, out var cavity654, out string summary654))
                 Offer("surface-cavity-654", cavity654.Placements);
             Log(summary654);
         }
-        if (!run.gee())
+        if (!ctx.IsNormalSearchTimeUp())
         {
             if (TryRunPairClusterBlockBuilder655(variants, pieces, searchWidth, height, Budget(0.5), validator, boundsProvider, out var cluster655, out string summary655))
                 Offer("pair-cluster-655", cluster655.Placements);
             Log(summary655);
         }
-        if (!run.gee())
+        if (!ctx.IsNormalSearchTimeUp())
         {
             if (TryRunReferenceBlockRecipeBuilder656(variants, pieces, searchWidth, height, Budget(1.0), validator, boundsProvider, out var recipe656, out string summary656))
                 Offer("reference-recipe-656", recipe656.Placements);
@@ -634,6 +653,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         string searchTrace = trace.Count == 0 ? "-" : string.Join(" | ", trace);
         if (ctx.fastIncumbentPlacements.Count != pieces.Count)
         {
+            if (externalFinal != null)
+                return ApplyExternal();
             result.StrategyName = deepNestPending ? "PolygonDeepNestExternalOnlyPending681" : string.Empty;
             result.Message = route + LocalizationService.T("Nesting avanzato: nessun candidato valido generato.")
                 + $" PATCH 592 SELECTOR: candidates={searchTrace}, deepnest-pending={(deepNestPending ? "si" : "no")}, tempo={ctx.stopwatch.Elapsed.TotalSeconds:0.###}s.";
@@ -654,6 +675,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             compacted = false;
             finalized = ctx.TryFinalizeStrictPlacements(best, out usedLength, out usedHeight, out failure, true);
         }
+        if (externalFinal != null && (!finalized || externalStrict && externalLength <= usedLength + 0.05))
+            return ApplyExternal();
         if (!finalized)
         {
             result.Placements.Clear();

@@ -151,6 +151,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             double localHeight = local.Height;
             bool useSkeletonFrontier = ghv.IsEarlyStep(placed.Count);
             var anchors = new List<(double X, double Y, string Kind)>();
+            var anchorScope = new qp { localHeight = localHeight, local = local, anchors = anchors, owner = this };
             double y = 0;
             double bottom = Math.Max(0, ghv.height - localHeight);
 
@@ -324,7 +325,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
             return anchors;
 
-            void AddAnchor(double x, double yy, string kind) => anchors.Add((x, yy, kind));
+            // L'ancora e' l'angolo in alto a sinistra del pezzo: qp la porta nel materasso e la rende offset.
+            void AddAnchor(double x, double yy, string kind) => anchorScope.AddAnchor(x, yy, kind);
         }
 
         internal double MeasureBounds(Rect candidateBounds, out double overlapPotential)
