@@ -498,7 +498,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 if (options.DeepNestDisableInternalWhenExternalCandidate)
                     return ApplyExternal();
             }
-            else if (!ctx.IsStopRequested())
+            else if (!ctx.IsTimeUp())
             {
                 string internalSummary = DeepNestInternalDocumentKernelValidationEngine692.BuildPatch692DocumentKernelPreview(document, pieces, variants, searchWidth, height, gap);
                 Log(internalSummary);
