@@ -153,7 +153,7 @@ namespace PriveVia.Services
                                     macroBlockCandidates++;
                                     MeasureCurrentMacroBlockFill();
                                     double adaptiveTarget = GetMacroBlockEnd();
-                                    if (MeasureCurrentMacroBlockFill() < 0.72 && cb.Right > adaptiveTarget + 0.5)
+                                    if (macroBlockLastFill < 0.72 && cb.Right > adaptiveTarget + 0.5)
                                     {
                                         macroBlockOpenPenalized++;
                                     }

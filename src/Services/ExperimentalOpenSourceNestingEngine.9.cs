@@ -530,13 +530,14 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         void Offer(string source, IReadOnlyList<ExperimentalKernelPlacement> placements)
         {
             if (placements == null || placements.Count != pieces.Count) return;
+            double length = ctx.GetLayoutLength(placements);
+            trace.Add($"{source}:L={length:0.#}");
+            if (length >= ctx.fastIncumbentLengthMm - 0.001) return;
             if (!ValidateFastPhysical653Final(placements, validator, out string problem))
             {
                 trace.Add(source + ":invalid(" + problem + ")");
                 return;
             }
-            double length = ctx.GetLayoutLength(placements);
-            trace.Add($"{source}:L={length:0.#}");
             ctx.UpdateFastIncumbent(placements, length, source);
         }
 
