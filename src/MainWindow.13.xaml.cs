@@ -44,7 +44,7 @@ namespace PriveVia
                 .GroupBy(p => p.Name.Trim(), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
-            int markedHard826 = 0;
+            var markState826 = new CollisionMarkState { byName = piecesByName };
             int advisoryOverlayPairs825 = 0;
             int unresolved = 0;
 
@@ -56,8 +56,8 @@ namespace PriveVia
                     continue;
                 }
 
-                if (!TryGetDriftPiece816(firstName, out IsoPiece? firstPiece, ref piecesByName) ||
-                    !TryGetDriftPiece816(secondName, out IsoPiece? secondPiece, ref piecesByName) ||
+                if (!TryFindPieceByName(firstName, out IsoPiece? firstPiece, ref markState826) ||
+                    !TryFindPieceByName(secondName, out IsoPiece? secondPiece, ref markState826) ||
                     firstPiece == null || secondPiece == null)
                 {
                     unresolved++;
@@ -67,8 +67,8 @@ namespace PriveVia
                 if (HasManualHardPairProblem825(firstPiece, secondPiece))
                 {
                     // PATCH 827/828: Deepnest advisory-safety overlaps must not be promoted to visible hard problems.
-                    MarkDriftSmulatedCollisionOnly816(firstPiece, ref markedHard826);
-                    MarkDriftSmulatedCollisionOnly816(secondPiece, ref markedHard826);
+                    MarkHardCollision(firstPiece, ref markState826);
+                    MarkHardCollision(secondPiece, ref markState826);
                 }
                 else
                 {
@@ -92,9 +92,9 @@ namespace PriveVia
                         name = name.Substring(0, firstSpace).Trim();
                 }
 
-                if (TryGetDriftPiece816(name, out IsoPiece? pieceOutside, ref piecesByName) && pieceOutside != null)
+                if (TryFindPieceByName(name, out IsoPiece? pieceOutside, ref markState826) && pieceOutside != null)
                 {
-                    MarkDriftSmulatedCollisionOnly816(pieceOutside, ref markedHard826);
+                    MarkHardCollision(pieceOutside, ref markState826);
                 }
                 else
                 {
@@ -105,7 +105,7 @@ namespace PriveVia
             LogNestingDiagnostic(
                 "PATCH 828 DEEPNEST ADVISORY OVERLAY: source=" + sourceLabel +
                 ", cleared-stale-safety-overlay=si" +
-                ", marked-hard-pieces=" + markedHard826.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                ", marked-hard-pieces=" + markState826.markedHard.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                 ", advisory-safety-pairs=" + advisoryOverlayPairs825.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                 ", unresolved=" + unresolved.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                 ", collisioniDocumento=" + validation.CollisionCount.ToString(System.Globalization.CultureInfo.InvariantCulture) +

@@ -303,11 +303,11 @@ public partial class MainWindow : Window
                 _doc,
                 postBuffer,
                 new[] { piece },
-                MainWindow.ComputePieceBoundsWorld,
+                ComputePieceBoundsWorld,
                 NormalizeAngle,
                 _ => GetPlacementAreaRect(),
                 (a, b, c) => IsInvalidNestingPlacement(a, b, c, false),
-                (a, b) => IsValidCopiedPair(a, piece, b, piece) || AreSameButterflyPair(a, piece),
+                (a, b) => AreSameButterflyPair(a, b),
                 () => { });
             if (!worker.TryApplyWorldMove(piece, deltaX, deltaY, true, out var reason))
                 return false;

@@ -12,7 +12,7 @@ namespace PriveVia;
 
 public partial class MainWindow
 {
-    private async void ExperimentalNest_Click(object sender, RoutedEventArgs e)
+    private async Task RunExperimentalNestPatch508AsyncExperimental(object sender, RoutedEventArgs e)
     {
         if (_doc == null)
             return;
@@ -168,7 +168,7 @@ public partial class MainWindow
                 ExperimentalNestingLabEnabled = _settings.ExperimentalNestingLabEnabled,
                 KernelCandidateValidator = CreateExperimentalKernelCandidateValidator(Math.Max(0.0, firstPass.BufferMm), expandableSearchWidthMm),
                 KernelPlacementBoundsProvider = CreateExperimentalKernelPlacementBoundsProvider(),
-                LivePlacementApplied = CreateExperimentalLivePlacementCallback(progressWindow, visualPieceDelayMs: 150),
+                LivePlacementApplied = CreateExperimentalLivePlacementCallback(progressWindow, liveRightMarginMm: 150),
                 DeepNestExternalImportEnabled = !forceInternalRoute824 && _settings.DeepNestExternalImportEnabled,
                 DeepNestDisableInternalWhenExternalCandidate = !forceInternalRoute824 && _settings.DeepNestDisableInternalWhenExternalCandidate,
                 DeepNestExternalResultsFolder = _settings.DeepNestExternalResultsFolder ?? string.Empty,
