@@ -72,6 +72,8 @@ namespace PriveVia
 
         private void MergeIso_Click(object sender, RoutedEventArgs e)
         {
+            // Stessa unione di MergeFile_Click (anteprima, opzioni, unione ISO/GBR).
+            MergeFile_Click(sender, e);
         }
 
         private void LogNestingDiagnostic(string message)
