@@ -58,7 +58,7 @@ internal static class DeepNestInternalShadowValidationEngine690
 
             double width = document.PlacementArea?.WidthMm > 0 ? document.PlacementArea.WidthMm : document.Width;
             double height = Math.Max(document.Height, document.PlacementArea?.HeightMm > 0 ? document.PlacementArea.HeightMm : 0.0);
-            var job = new DeepNestPolygonShadowJob690
+            var job = new DeepNestPolygonShadowJob689
             {
                 CreatedAt = DateTime.Now,
                 SourcePath = document.SourcePath ?? string.Empty,
@@ -107,13 +107,13 @@ internal static class DeepNestInternalShadowValidationEngine690
         }
     }
 
-    private static DeepNestPolygonShadowResult690 BuildPolygonShadowPlacement(
-        DeepNestPolygonShadowJob690 job,
+    private static DeepNestPolygonShadowResult689 BuildPolygonShadowPlacement(
+        DeepNestPolygonShadowJob689 job,
         IReadOnlyList<IsoPiece> pieces,
         IReadOnlyList<PreparedPolygon> variants,
         Stopwatch watch)
     {
-        var result = new DeepNestPolygonShadowResult690();
+        var result = new DeepNestPolygonShadowResult689();
         var variantsByPiece = variants
             .GroupBy(v => v.Piece)
             .ToDictionary(
@@ -132,7 +132,7 @@ internal static class DeepNestInternalShadowValidationEngine690
 
         foreach (var piece in orderedPieces)
         {
-            DeepNestPolygonShadowCandidate690? best = null;
+            DeepNestPolygonShadowCandidate689? best = null;
             foreach (var variant in variantsByPiece[piece])
             {
                 foreach (var p in BuildCandidatePositions(result.Placements, variant, job.BufferMm))
@@ -188,7 +188,7 @@ internal static class DeepNestInternalShadowValidationEngine690
                     double penalty = Math.Abs(variant.RotationDeg - 180.0) <= Epsilon ? Epsilon : 0.0;
                     double score = envelopeWidth * 1_000_000.0 + envelopeHeight * 1000.0 + gravity + x * 0.01 + penalty;
 
-                    var candidate = new DeepNestPolygonShadowCandidate690
+                    var candidate = new DeepNestPolygonShadowCandidate689
                     {
                         Piece = piece,
                         Variant = variant,
@@ -209,7 +209,7 @@ internal static class DeepNestInternalShadowValidationEngine690
 
             if (best == null)
             {
-                result.Unplaced.Add(new DeepNestPolygonShadowUnplaced690
+                result.Unplaced.Add(new DeepNestPolygonShadowUnplaced689
                 {
                     SolverId = PieceLabel(piece),
                     SourceName = piece.Name ?? string.Empty,
@@ -218,7 +218,7 @@ internal static class DeepNestInternalShadowValidationEngine690
                 continue;
             }
 
-            var placement = new DeepNestPolygonShadowPlacement690
+            var placement = new DeepNestPolygonShadowPlacement689
             {
                 Order = result.Placements.Count + 1,
                 Piece = piece,
@@ -243,7 +243,7 @@ internal static class DeepNestInternalShadowValidationEngine690
                 {
                     if (!result.Placements.Any(p => p.Piece == remaining) && !result.Unplaced.Any(u => u.SourceName == (remaining.Name ?? string.Empty)))
                     {
-                        result.Unplaced.Add(new DeepNestPolygonShadowUnplaced690
+                        result.Unplaced.Add(new DeepNestPolygonShadowUnplaced689
                         {
                             SolverId = PieceLabel(remaining),
                             SourceName = remaining.Name ?? string.Empty,
@@ -266,7 +266,7 @@ internal static class DeepNestInternalShadowValidationEngine690
     }
 
     private static IEnumerable<Point> BuildCandidatePositions(
-        IReadOnlyList<DeepNestPolygonShadowPlacement690> placed,
+        IReadOnlyList<DeepNestPolygonShadowPlacement689> placed,
         PreparedPolygon variant,
         double bufferMm)
     {
@@ -400,14 +400,14 @@ internal static class DeepNestInternalShadowValidationEngine690
         return selected;
     }
 
-    private static DeepNestPolygonShadowCollision690 ValidateAgainstPlaced(
+    private static DeepNestPolygonShadowCollision689 ValidateAgainstPlaced(
         IReadOnlyList<IReadOnlyList<Point>> material,
         Rect bounds,
-        IReadOnlyList<DeepNestPolygonShadowPlacement690> placed,
+        IReadOnlyList<DeepNestPolygonShadowPlacement689> placed,
         double bufferMm,
-        DeepNestPolygonShadowResult690 result)
+        DeepNestPolygonShadowResult689 result)
     {
-        var collision = new DeepNestPolygonShadowCollision690
+        var collision = new DeepNestPolygonShadowCollision689
         {
             MinimumGapMm = placed.Count == 0 ? double.PositiveInfinity : double.MaxValue
         };
@@ -453,8 +453,8 @@ internal static class DeepNestInternalShadowValidationEngine690
     }
 
     private static void ValidateFinalLayout(
-        DeepNestPolygonShadowJob690 job,
-        DeepNestPolygonShadowResult690 result,
+        DeepNestPolygonShadowJob689 job,
+        DeepNestPolygonShadowResult689 result,
         Stopwatch watch)
     {
         result.FinalInvalidPairs = 0;
@@ -504,25 +504,25 @@ internal static class DeepNestInternalShadowValidationEngine690
     }
 
 
-    private static DeepNestPolygonPairCheck690 ValidateMaterialPair(
+    private static DeepNestPolygonPairCheck689 ValidateMaterialPair(
         IReadOnlyList<IReadOnlyList<Point>> aContours,
         IReadOnlyList<IReadOnlyList<Point>> bContours,
         double bufferMm)
     {
-        var check = new DeepNestPolygonPairCheck690 { MinimumGapMm = double.MaxValue };
+        var check = new DeepNestPolygonPairCheck689 { MinimumGapMm = double.MaxValue };
 
         foreach (var a in aContours)
         {
             foreach (var b in bContours)
             {
                 if (HasProperCrossing(a, b))
-                    return new DeepNestPolygonPairCheck690 { HasHardOverlap = true, MinimumGapMm = 0.0, Reason = "proper-crossing" };
+                    return new DeepNestPolygonPairCheck689 { HasHardOverlap = true, MinimumGapMm = 0.0, Reason = "proper-crossing" };
 
                 if (HasStrictInteriorVertex(a, b))
-                    return new DeepNestPolygonPairCheck690 { HasHardOverlap = true, MinimumGapMm = 0.0, Reason = "a-inside-b" };
+                    return new DeepNestPolygonPairCheck689 { HasHardOverlap = true, MinimumGapMm = 0.0, Reason = "a-inside-b" };
 
                 if (HasStrictInteriorVertex(b, a))
-                    return new DeepNestPolygonPairCheck690 { HasHardOverlap = true, MinimumGapMm = 0.0, Reason = "b-inside-a" };
+                    return new DeepNestPolygonPairCheck689 { HasHardOverlap = true, MinimumGapMm = 0.0, Reason = "b-inside-a" };
 
                 // PATCH 695 continuity repair:
                 // PolygonPreprocessor.SegmentsProperlyIntersect deliberately ignores collinear
@@ -532,7 +532,7 @@ internal static class DeepNestInternalShadowValidationEngine690
                 // interior overlap between two same-size pieces. Test a few interior/area probes
                 // on both directions before falling back to a boundary distance measurement.
                 if (HasInteriorAreaOverlap(a, b))
-                    return new DeepNestPolygonPairCheck690 { HasHardOverlap = true, MinimumGapMm = 0.0, Reason = "area-overlap" };
+                    return new DeepNestPolygonPairCheck689 { HasHardOverlap = true, MinimumGapMm = 0.0, Reason = "area-overlap" };
 
                 double gap = MinimumSegmentDistance(a, b);
                 check.MinimumGapMm = Math.Min(check.MinimumGapMm, gap);
@@ -831,7 +831,7 @@ internal static class DeepNestInternalShadowValidationEngine690
         return string.IsNullOrWhiteSpace(name) ? "piece" : name.Replace('\r', ' ').Replace('\n', ' ');
     }
 
-    private static string WriteReport(DeepNestPolygonShadowJob690 job, DeepNestPolygonShadowResult690 result, TimeSpan elapsed)
+    private static string WriteReport(DeepNestPolygonShadowJob689 job, DeepNestPolygonShadowResult689 result, TimeSpan elapsed)
     {
         var folder = ResolveBenchmarkFolder();
         Directory.CreateDirectory(folder);
@@ -927,7 +927,7 @@ internal static class DeepNestInternalShadowValidationEngine690
         return path;
     }
 
-    private static string WritePreviewSvg(DeepNestPolygonShadowJob690 job, DeepNestPolygonShadowResult690 result, string timestamp, string folder)
+    private static string WritePreviewSvg(DeepNestPolygonShadowJob689 job, DeepNestPolygonShadowResult689 result, string timestamp, string folder)
     {
         var path = Path.Combine(folder, "DeepNestInternalPreview_PATCH690_" + timestamp + ".svg");
         double width = Math.Max(job.StripUpperBoundMm, result.EnvelopeWidthMm);
@@ -953,7 +953,7 @@ internal static class DeepNestInternalShadowValidationEngine690
         return path;
     }
 
-    private static string WritePlacementsJson(DeepNestPolygonShadowJob690 job, DeepNestPolygonShadowResult690 result, string timestamp, string folder)
+    private static string WritePlacementsJson(DeepNestPolygonShadowJob689 job, DeepNestPolygonShadowResult689 result, string timestamp, string folder)
     {
         var path = Path.Combine(folder, "DeepNestInternalPlacements_PATCH690_" + timestamp + ".json");
         var sb = new StringBuilder();
@@ -1024,96 +1024,4 @@ internal static class DeepNestInternalShadowValidationEngine690
         if (string.IsNullOrWhiteSpace(documents)) documents = AppContext.BaseDirectory;
         return Path.Combine(documents, "PriveVia", "NestingBenchmarks");
     }
-}
-
-internal sealed class DeepNestPolygonShadowJob690
-{
-    public DateTime CreatedAt { get; set; }
-    public string SourcePath { get; set; } = string.Empty;
-    public double StripUpperBoundMm { get; set; }
-    public double StripHeightMm { get; set; }
-    public double BufferMm { get; set; }
-    public int PieceCount { get; set; }
-    public int VariantCount { get; set; }
-}
-
-internal sealed class DeepNestPolygonShadowResult690
-{
-    public List<DeepNestPolygonShadowPlacement690> Placements { get; } = new();
-    public List<DeepNestPolygonShadowUnplaced690> Unplaced { get; } = new();
-    public List<string> Problems { get; } = new();
-    public int ValidPieceCount { get; set; }
-    public int PlacedCount { get; set; }
-    public int Rotation180Count { get; set; }
-    public int CandidatesTested { get; set; }
-    public int RejectedByHeight { get; set; }
-    public int RejectedByBoundary { get; set; }
-    public int RejectedByPolygon { get; set; }
-    public int RejectedByBuffer { get; set; }
-    public int PairBroadphaseTests { get; set; }
-    public int PairExactTests { get; set; }
-    public int FinalInvalidPairs { get; set; }
-    public int FinalBufferViolations { get; set; }
-    public bool FinalTimedOut { get; set; }
-    public double FinalMinimumGapMm { get; set; }
-    public double MaximumBoundaryExcursionMm { get; set; }
-    public double EnvelopeWidthMm { get; set; }
-    public double EnvelopeHeightMm { get; set; }
-    public double TotalPlacedAreaMm2 { get; set; }
-    public double StripUtilizationPercent { get; set; }
-    public double EnvelopeUtilizationPercent { get; set; }
-    public string PreviewSvgPath { get; set; } = string.Empty;
-    public string PlacementsJsonPath { get; set; } = string.Empty;
-}
-
-internal sealed class DeepNestPolygonShadowPlacement690
-{
-    public int Order { get; set; }
-    public required IsoPiece Piece { get; init; }
-    public string SolverId { get; set; } = string.Empty;
-    public string SourceName { get; set; } = string.Empty;
-    public double RotationDeg { get; set; }
-    public double X { get; set; }
-    public double Y { get; set; }
-    public Rect Bounds { get; set; }
-    public double AreaMm2 { get; set; }
-    public IReadOnlyList<IReadOnlyList<Point>> MaterialContours { get; set; } = Array.Empty<IReadOnlyList<Point>>();
-}
-
-internal sealed class DeepNestPolygonShadowUnplaced690
-{
-    public string SolverId { get; set; } = string.Empty;
-    public string SourceName { get; set; } = string.Empty;
-    public string Reason { get; set; } = string.Empty;
-}
-
-internal sealed class DeepNestPolygonShadowCandidate690
-{
-    public required IsoPiece Piece { get; init; }
-    public required PreparedPolygon Variant { get; init; }
-    public double X { get; init; }
-    public double Y { get; init; }
-    public required IReadOnlyList<IReadOnlyList<Point>> MaterialContours { get; init; }
-    public Rect Bounds { get; init; }
-    public double EnvelopeWidthMm { get; init; }
-    public double EnvelopeHeightMm { get; init; }
-    public double MinimumGapMm { get; init; }
-    public double Score { get; init; }
-}
-
-internal sealed class DeepNestPolygonShadowCollision690
-{
-    public bool HasHardOverlap { get; set; }
-    public bool BufferViolation { get; set; }
-    public double MinimumGapMm { get; set; }
-    public string PairLabel { get; set; } = "-";
-    public string Reason { get; set; } = string.Empty;
-}
-
-internal sealed class DeepNestPolygonPairCheck690
-{
-    public bool HasHardOverlap { get; set; }
-    public bool BufferViolation { get; set; }
-    public double MinimumGapMm { get; set; }
-    public string Reason { get; set; } = string.Empty;
 }

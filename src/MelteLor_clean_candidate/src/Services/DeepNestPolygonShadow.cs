@@ -40,6 +40,9 @@ internal sealed class DeepNestPolygonShadowResult689
     public double TotalPlacedAreaMm2 { get; set; }
     public double StripUtilizationPercent { get; set; }
     public double EnvelopeUtilizationPercent { get; set; }
+    // 690: anteprima SVG e JSON dei piazzamenti scritti dal motore di validazione.
+    public string PreviewSvgPath { get; set; } = string.Empty;
+    public string PlacementsJsonPath { get; set; } = string.Empty;
 }
 
 internal sealed class DeepNestPolygonShadowPlacement689
