@@ -226,9 +226,8 @@ namespace PriveVia
             return points.Count > 0 && points.All(p => IsWorldPointInsidePiece(outer, p));
         }
 
-        // Penetrazione con segno: un punto campione di un pezzo sta dentro l'altro piu' a fondo
-        // di epsilonMm (distanza dal contorno contata verso l'interno).
-        private bool HasSignedPenetrationOverlap(IsoPiece a, IsoPiece b, double epsilonMm)
+        // Coppia da esaminare: due pezzi distinti, non la stessa farfalla, con gli ingombri che si toccano.
+        private bool CanManualPairOverlap(IsoPiece a, IsoPiece b)
         {
             if (a == null || b == null || ReferenceEquals(a, b) || AreSameButterflyPair(a, b))
             {
@@ -237,7 +236,14 @@ namespace PriveVia
 
             Rect aBounds = ComputePieceBoundsWorld(a);
             Rect bBounds = ComputePieceBoundsWorld(b);
-            if (aBounds.IsEmpty || bBounds.IsEmpty || !aBounds.IntersectsWith(bBounds))
+            return !aBounds.IsEmpty && !bBounds.IsEmpty && aBounds.IntersectsWith(bBounds);
+        }
+
+        // Penetrazione con segno: un punto campione di un pezzo sta dentro l'altro piu' a fondo
+        // di epsilonMm (distanza dal contorno contata verso l'interno).
+        private bool HasSignedPenetrationOverlap(IsoPiece a, IsoPiece b, double epsilonMm)
+        {
+            if (!CanManualPairOverlap(a, b))
             {
                 return false;
             }
@@ -249,14 +255,7 @@ namespace PriveVia
         // d'incrocio lontano dagli estremi di entrambi (non un tocco di vertice).
         private bool HasManualStrictEdgePenetrationOverlap(IsoPiece a, IsoPiece b)
         {
-            if (a == null || b == null || ReferenceEquals(a, b) || AreSameButterflyPair(a, b))
-            {
-                return false;
-            }
-
-            Rect aBounds = ComputePieceBoundsWorld(a);
-            Rect bBounds = ComputePieceBoundsWorld(b);
-            if (aBounds.IsEmpty || bBounds.IsEmpty || !aBounds.IntersectsWith(bBounds))
+            if (!CanManualPairOverlap(a, b))
             {
                 return false;
             }
@@ -371,14 +370,7 @@ namespace PriveVia
         // un punto lungo il segmento sta nella fill geometry e lontano dal suo bordo.
         private bool HasManualSegmentInsideFillPenetration842(IsoPiece a, IsoPiece b)
         {
-            if (a == null || b == null || ReferenceEquals(a, b) || AreSameButterflyPair(a, b))
-            {
-                return false;
-            }
-
-            Rect aBounds = ComputePieceBoundsWorld(a);
-            Rect bBounds = ComputePieceBoundsWorld(b);
-            if (aBounds.IsEmpty || bBounds.IsEmpty || !aBounds.IntersectsWith(bBounds))
+            if (!CanManualPairOverlap(a, b))
             {
                 return false;
             }
