@@ -7,6 +7,8 @@ using System.Linq;
 using System.Text;
 using PriveVia.Models;
 
+using DeepNestNfpPoint684 = PriveVia.Services.DeepNestInternalPoint683;
+
 namespace PriveVia.Services
 {
     /// <summary>
@@ -488,17 +490,5 @@ namespace PriveVia.Services
         public double AreaMm2 { get; set; }
         public bool IsValid { get; set; }
         public string InvalidReason { get; set; } = string.Empty;
-    }
-
-    internal readonly struct DeepNestNfpPoint684
-    {
-        public DeepNestNfpPoint684(double x, double y)
-        {
-            X = x;
-            Y = y;
-        }
-
-        public double X { get; }
-        public double Y { get; }
     }
 }

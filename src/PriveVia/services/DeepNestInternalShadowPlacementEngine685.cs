@@ -7,6 +7,8 @@ using System.Linq;
 using System.Text;
 using PriveVia.Models;
 
+using DeepNestShadowPoint685 = PriveVia.Services.DeepNestInternalPoint683;
+
 namespace PriveVia.Services
 {
     /// <summary>

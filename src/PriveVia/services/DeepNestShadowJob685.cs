@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+using DeepNestShadowPoint685 = PriveVia.Services.DeepNestInternalPoint683;
+
 namespace PriveVia.Services;
 
 internal sealed class DeepNestShadowJob685
@@ -93,16 +95,4 @@ internal sealed class DeepNestShadowUnplaced685
     public string SolverId { get; set; } = string.Empty;
     public string SourceName { get; set; } = string.Empty;
     public string Reason { get; set; } = string.Empty;
-}
-
-internal readonly struct DeepNestShadowPoint685
-{
-    public DeepNestShadowPoint685(double x, double y)
-    {
-        X = x;
-        Y = y;
-    }
-
-    public double X { get; }
-    public double Y { get; }
 }
