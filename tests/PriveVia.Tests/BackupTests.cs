@@ -3,6 +3,8 @@ using PriveVia.Services;
 
 namespace PriveVia.Tests;
 
+// Both write in the machine-wide settings folder (Support is inside it): never at the same time.
+[Collection("Settings folder")]
 public class BackupTests
 {
     [Fact]

@@ -2,6 +2,8 @@ using PriveVia.Services;
 
 namespace PriveVia.Tests;
 
+// Both write in the machine-wide settings folder (Support is inside it): never at the same time.
+[Collection("Settings folder")]
 public class SupportFilesCleanupTests
 {
     // The reports live in the machine-wide support folder: each test writes its own uniquely named ones.
