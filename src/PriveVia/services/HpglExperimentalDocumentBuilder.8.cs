@@ -471,6 +471,29 @@ public sealed partial class HpglExperimentalDocumentBuilder
         return true;
     }
 
+    // Tacca lineare aperta da radice a punta, se il pezzo non ne ha già una uguale (false = duplicato).
+    private static bool TryAddOpenLinearNotch(IsoPiece owner, Point root, Point tip, double touchTolerance, HpglExperimentalDocumentBuildResult result)
+    {
+        if (HasDuplicateNotch953(owner, root, tip, Math.Max(0.5, touchTolerance)))
+            return false;
+
+        AddLinearNotch989(owner, root, tip);
+        result.NotchCount++;
+        result.NotchSlitCount++;
+        result.NotchLinearCount++;
+        result.NotchOpenLinearCount++;
+        return true;
+    }
+
+    private static void AppendNotchScanValidation(HpglExperimentalDocumentBuildResult result, string stage, int scanned, int applied, int duplicates, int rejected)
+    {
+        AppendFrameValidation1015Q(result,
+            stage + ":scan=" + scanned.ToString(CultureInfo.InvariantCulture) +
+            ",applied=" + applied.ToString(CultureInfo.InvariantCulture) +
+            ",dup=" + duplicates.ToString(CultureInfo.InvariantCulture) +
+            ",rejected=" + rejected.ToString(CultureInfo.InvariantCulture));
+    }
+
     private static void AddLinearNotch989(IsoPiece owner, Point root, Point tip)
     {
         owner.Notches.Add(new IsoNotch
@@ -559,25 +582,13 @@ public sealed partial class HpglExperimentalDocumentBuilder
             }
 
             consumedByNotch.Add(path);
-            if (HasDuplicateNotch953(owner, root, tip, Math.Max(0.5, touchTolerance)))
-            {
+            if (TryAddOpenLinearNotch(owner, root, tip, touchTolerance, result))
+                applied++;
+            else
                 duplicates++;
-                continue;
-            }
-
-            AddLinearNotch989(owner, root, tip);
-            result.NotchCount++;
-            result.NotchSlitCount++;
-            result.NotchLinearCount++;
-            result.NotchOpenLinearCount++;
-            applied++;
         }
 
-        AppendFrameValidation1015Q(result,
-            "frameNearNotch989:scan=" + scanned.ToString(CultureInfo.InvariantCulture) +
-            ",applied=" + applied.ToString(CultureInfo.InvariantCulture) +
-            ",dup=" + duplicates.ToString(CultureInfo.InvariantCulture) +
-            ",rejected=" + rejected.ToString(CultureInfo.InvariantCulture));
+        AppendNotchScanValidation(result, "frameNearNotch989", scanned, applied, duplicates, rejected);
     }
 
     private static bool TryClosestContourSample989(
@@ -759,25 +770,13 @@ public sealed partial class HpglExperimentalDocumentBuilder
             }
 
             consumedByNotch.Add(path);
-            if (HasDuplicateNotch953(owner, root, tip, Math.Max(0.5, touchTolerance)))
-            {
+            if (TryAddOpenLinearNotch(owner, root, tip, touchTolerance, result))
+                applied++;
+            else
                 duplicates++;
-                continue;
-            }
-
-            AddLinearNotch989(owner, root, tip);
-            result.NotchCount++;
-            result.NotchSlitCount++;
-            result.NotchLinearCount++;
-            result.NotchOpenLinearCount++;
-            applied++;
         }
 
-        AppendFrameValidation1015Q(result,
-            "algotexRawTick1025F:scan=" + scanned.ToString(CultureInfo.InvariantCulture) +
-            ",applied=" + applied.ToString(CultureInfo.InvariantCulture) +
-            ",dup=" + duplicates.ToString(CultureInfo.InvariantCulture) +
-            ",rejected=" + rejected.ToString(CultureInfo.InvariantCulture));
+        AppendNotchScanValidation(result, "algotexRawTick1025F", scanned, applied, duplicates, rejected);
     }
 
     // Tick integrati nel contorno (andata e ritorno), quasi perpendicolari al lato che interrompono.
