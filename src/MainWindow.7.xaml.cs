@@ -165,7 +165,6 @@ namespace PriveVia
 
         // Appoggio materasso (pezzi non piazzati).
         private List<IsoPiece> _parkingShelfPieces;
-        private Dictionary<IsoPiece, Rect> _parkingShelfHitRects;
         private HashSet<IsoPiece> _parkingShelfFrameIndex;
 
         // Nesting automatico.
@@ -306,7 +305,6 @@ namespace PriveVia
             _autoNestPlacedPieces = new List<IsoPiece>();
             _autoNestUnplacedPieces = new List<IsoPiece>();
             _parkingShelfPieces = new List<IsoPiece>();
-            _parkingShelfHitRects = new Dictionary<IsoPiece, Rect>();
             _parkingShelfFrameIndex = new HashSet<IsoPiece>();
             _pieceRenderBoundsFrameCache = new Dictionary<IsoPiece, Rect>();
             _autoNestBestUsedLength = double.MaxValue;
@@ -682,6 +680,12 @@ namespace PriveVia
             double factor = e.Delta > 0 ? 1.12 : 1.0 / 1.12;
             ZoomAroundScreenPoint(relativeToCanvas, factor);
             e.Handled = true;
+        }
+
+        // Finestra ridimensionata o pannello mostrato/nascosto: la striscia nuova va disegnata, righelli compresi.
+        private void Canvas_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            RequestInteractiveRedraw(true);
         }
 
         private void ZoomIn_Click(object sender, RoutedEventArgs e)

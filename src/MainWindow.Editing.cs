@@ -211,7 +211,7 @@ namespace PriveVia
         }
 
         // Taglio pezzo: il contorno chiuso si divide lungo la corda tra i due punti;
-        // contorni interni, tacche, fori ed etichette vanno al pezzo che li contiene.
+        // contorni interni, tacche, fori, linee interne ed etichette vanno al pezzo che li contiene.
         private void SplitSelectedPiece(IsoPiece piece, int firstIndex, int secondIndex)
         {
             if (_doc == null || piece == null)
@@ -305,6 +305,11 @@ namespace PriveVia
             foreach (IsoHole hole in piece.Holes)
             {
                 Owner(hole.Center).Holes.Add(CloneHole(hole));
+            }
+
+            foreach (IsoSegment segment in piece.Segments)
+            {
+                Owner(new IsoPoint((segment.A.X + segment.B.X) / 2, (segment.A.Y + segment.B.Y) / 2)).Segments.Add(CloneNestSegment(segment));
             }
 
             foreach (IsoLabel label in piece.Labels)

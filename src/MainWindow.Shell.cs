@@ -234,6 +234,46 @@ namespace PriveVia
             }
         }
 
+        private void DeletePoint_Click(object sender, RoutedEventArgs e)
+        {
+            if (BeginSelectedPieceMode("Elimina punto: clicca il punto del profilo da eliminare."))
+            {
+                _currentMode = EditorMode.DeletePoint;
+            }
+        }
+
+        private void EnableSegmentMode_Click(object sender, RoutedEventArgs e)
+        {
+            if (BeginSelectedPieceMode("Riattiva segmento: clicca il segmento da riattivare al taglio."))
+            {
+                _enableSegmentMode = true;
+            }
+        }
+
+        private void DisableSegmentRangeMode_Click(object sender, RoutedEventArgs e)
+        {
+            if (BeginSelectedPieceMode("Disattiva tratto: clicca il punto iniziale del tratto, poi il punto finale (senso orario)."))
+            {
+                _disableSegmentRangeMode = true;
+            }
+        }
+
+        private void DisableSegmentGuidedMode_Click(object sender, RoutedEventArgs e)
+        {
+            if (BeginSelectedPieceMode("Tratto guidato: clicca il punto iniziale, il punto finale, poi dal lato del tratto da disattivare."))
+            {
+                _disableSegmentGuidedMode = true;
+            }
+        }
+
+        private void ReverseSegmentGuidedMode_Click(object sender, RoutedEventArgs e)
+        {
+            if (BeginSelectedPieceMode("Tratto da invertire: clicca il segmento iniziale, poi il segmento finale."))
+            {
+                _reverseSegmentGuidedMode = true;
+            }
+        }
+
         private void LockSelectedPiece_Click(object sender, RoutedEventArgs e)
         {
             SetSelectedPieceLocked(true);

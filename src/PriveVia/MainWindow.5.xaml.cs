@@ -398,6 +398,18 @@ public partial class MainWindow : Window
 
         foreach (var h in piece.Holes)
             h.Center = RotatePoint(h.Center);
+
+        foreach (var segment in piece.Segments)
+        {
+            segment.A = RotatePoint(segment.A);
+            segment.B = RotatePoint(segment.B);
+        }
+
+        foreach (var label in piece.Labels)
+        {
+            label.Position = RotatePoint(label.Position);
+            label.AngleDeg += angleDeg;
+        }
     }
 
     private void RotatePlacement90_Click(object sender, RoutedEventArgs e) => RotatePlacementLayout(90.0, true);
