@@ -410,18 +410,14 @@ namespace PriveVia
             Log("Nesting DEBUG " + note);
         }
 
-        // Geometria di una posa del motore sperimentale: copia del contorno ruotata attorno
-        // all'origine locale e traslata. Un pezzo gia' applicato dal live (fuori appoggio e nella
-        // stessa posa) ha gia' la rotazione nel documento e non va ruotato di nuovo.
-        private IsoPiece BuildExperimental936PlacementPiece(ExperimentalKernelPlacement placement)
+        // Geometria di una posa del motore sperimentale: copia del contorno fotografato alla
+        // creazione del validatore (sourceGeometry), ruotata attorno all'origine locale e traslata.
+        // Mai dal pezzo vivo: l'anteprima live lo ruota e lo sposta durante la ricerca.
+        private IsoPiece BuildExperimental936PlacementPiece(ExperimentalKernelPlacement placement, IReadOnlyDictionary<IsoPiece, IsoPiece> sourceGeometry)
         {
-            IsoPiece piece = placement.Piece;
-            IsoPiece result = CloneExperimentalKernelSourcePiece(piece);
-            bool alreadyApplied = !_parkingShelfPieces.Contains(piece)
-                && Math.Abs(piece.OffsetX - placement.OffsetX) < 1e-6
-                && Math.Abs(piece.OffsetY - placement.OffsetY) < 1e-6;
+            IsoPiece result = CloneExperimentalKernelSourcePiece(sourceGeometry.TryGetValue(placement.Piece, out IsoPiece? source) ? source : placement.Piece);
             double angle = NormalizeAngle(placement.RotationDeg);
-            if (!alreadyApplied && Math.Abs(angle) > 0.0001)
+            if (Math.Abs(angle) > 0.0001)
             {
                 RotatePieceAroundLocalOriginForExperimental(result, angle);
             }
@@ -437,9 +433,10 @@ namespace PriveVia
             ExperimentalKernelPlacement candidate,
             IReadOnlyList<ExperimentalKernelPlacement> placements,
             double bufferMm,
-            double expandableWidthMm)
+            double expandableWidthMm,
+            IReadOnlyDictionary<IsoPiece, IsoPiece> sourceGeometry)
         {
-            IsoPiece moving = BuildExperimental936PlacementPiece(candidate);
+            IsoPiece moving = BuildExperimental936PlacementPiece(candidate, sourceGeometry);
             Rect b = ComputePieceBoundsWorld(moving);
             if (b.IsEmpty || moving.Contour.Count(IsValidPoint) < 3)
             {
@@ -466,9 +463,10 @@ namespace PriveVia
             ExperimentalKernelPlacement candidate,
             IReadOnlyList<ExperimentalKernelPlacement> placements,
             double bufferMm,
-            double expandableWidthMm)
+            double expandableWidthMm,
+            IReadOnlyDictionary<IsoPiece, IsoPiece> sourceGeometry)
         {
-            ExperimentalKernelValidationResult? shape = ValidateShapeTheoryCandidateAgainstPlacements(candidate, placements, bufferMm, expandableWidthMm);
+            ExperimentalKernelValidationResult? shape = ValidateShapeTheoryCandidateAgainstPlacements(candidate, placements, bufferMm, expandableWidthMm, sourceGeometry);
             if (shape != null)
             {
                 return shape;
@@ -477,7 +475,7 @@ namespace PriveVia
             List<ExperimentalKernelPlacement> others = placements
                 .Where(p => p?.Piece != null && !ReferenceEquals(p.Piece, candidate.Piece))
                 .ToList();
-            ExperimentalKernelValidationResult exact = EvaluateExperimental936TranslatedCandidatePlacement(BuildExperimental936PlacementPiece(candidate), others, bufferMm);
+            ExperimentalKernelValidationResult exact = EvaluateExperimental936TranslatedCandidatePlacement(BuildExperimental936PlacementPiece(candidate, sourceGeometry), others, bufferMm, sourceGeometry);
             return exact.IsInvalid ? exact : null;
         }
 
@@ -487,7 +485,8 @@ namespace PriveVia
         private ExperimentalKernelValidationResult EvaluateExperimental936TranslatedCandidatePlacement(
             IsoPiece candidate,
             IReadOnlyList<ExperimentalKernelPlacement> placements,
-            double bufferMm)
+            double bufferMm,
+            IReadOnlyDictionary<IsoPiece, IsoPiece> sourceGeometry)
         {
             Rect reach = ComputePieceBoundsWorld(candidate);
             if (reach.IsEmpty)
@@ -504,7 +503,7 @@ namespace PriveVia
                 }
 
                 double radius = 0.0;
-                foreach (IsoPoint p in placement.Piece.Contour)
+                foreach (IsoPoint p in (sourceGeometry.TryGetValue(placement.Piece, out IsoPiece? source) ? source : placement.Piece).Contour)
                 {
                     if (IsValidPoint(p))
                     {
@@ -517,7 +516,7 @@ namespace PriveVia
                     continue;
                 }
 
-                IsoPiece other = BuildExperimental936PlacementPiece(placement);
+                IsoPiece other = BuildExperimental936PlacementPiece(placement, sourceGeometry);
                 if (IsInvalidNestingPlacement(candidate, other, bufferMm, false))
                 {
                     return new ExperimentalKernelValidationResult

@@ -386,7 +386,8 @@ private int CountLockedAutomaticNestingConstraints900()
                         candidate,
                         lockedObstaclePlacements824,
                         bufferMm,
-                        expandableWidthMm);
+                        expandableWidthMm,
+                        sourceGeometry);
 
                     if (lockedOverlapReason != null)
                         return ExperimentalKernelValidationResult.ExactOverlap;
@@ -396,41 +397,17 @@ private int CountLockedAutomaticNestingConstraints900()
                     candidate,
                     placedAndLocked,
                     bufferMm,
-                    expandableWidthMm);
+                    expandableWidthMm,
+                    sourceGeometry);
 
                 if (validationReason != null)
                     return validationReason;
 
-                IsoPiece src;
-
-                IsoPiece source =
-                    sourceGeometry.TryGetValue(candidate.Piece, out src)
-                        ? src
-                        : CloneExperimentalKernelSourcePiece(candidate.Piece);
-
-                IsoPiece transformed =
-                    CloneExperimentalKernelSourcePiece(source);
-
-                double candidateAngle =
-                    NormalizeAngle(candidate.RotationDeg);
-
-                if (Math.Abs(candidateAngle) > 0.0001)
-                {
-                    RotatePieceAroundLocalOriginForExperimental(
-                        transformed,
-                        candidateAngle);
-                }
-
-                transformed.OffsetX =
-                    candidate.OffsetX;
-
-                transformed.OffsetY =
-                    candidate.OffsetY;
-
                 return EvaluateExperimental936TranslatedCandidatePlacement(
-                    transformed,
+                    BuildExperimental936PlacementPiece(candidate, sourceGeometry),
                     placedAndLocked,
-                    bufferMm);
+                    bufferMm,
+                    sourceGeometry);
             };
         }
         private Func<ExperimentalKernelPlacement, Rect> CreateExperimentalKernelPlacementBoundsProvider()
@@ -456,34 +433,8 @@ private int CountLockedAutomaticNestingConstraints900()
                 if (cache.TryGetValue(key, out var cachedBounds))
                     return cachedBounds;
 
-                IsoPiece src;
-
-                IsoPiece source =
-                    sourceGeometry.TryGetValue(placement.Piece, out src)
-                        ? src
-                        : CloneExperimentalKernelSourcePiece(placement.Piece);
-
-                IsoPiece transformed =
-                    CloneExperimentalKernelSourcePiece(source);
-
-                double candidateAngle =
-                    NormalizeAngle(placement.RotationDeg);
-
-                if (Math.Abs(candidateAngle) > 0.0001)
-                {
-                    RotatePieceAroundLocalOriginForExperimental(
-                        transformed,
-                        candidateAngle);
-                }
-
-                transformed.OffsetX =
-                    placement.OffsetX;
-
-                transformed.OffsetY =
-                    placement.OffsetY;
-
                 var bounds =
-                    ComputePieceBoundsWorld(transformed);
+                    ComputePieceBoundsWorld(BuildExperimental936PlacementPiece(placement, sourceGeometry));
 
                 cache[key] = bounds;
                 return bounds;
