@@ -762,6 +762,7 @@ public partial class MainWindow : Window
                 return;
 
             var docToExport = CloneDocument(_doc);
+            RemoveParkingShelfPiecesFromExport(docToExport);
             NormalizeDocumentToZeroOrigin(docToExport);
             int hpglManualIsoLines1016K = PrepareHpglManualIsoExportLines1016K(docToExport);
 

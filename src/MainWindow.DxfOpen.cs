@@ -52,16 +52,15 @@ namespace PriveVia
                 _parser.ImportLabelsM31 = _settings.ImportLabelsM31;
 
                 DxfImportResult? dxfResult = null;
-                _doc = dialog.TakeSelectedPreviewDocument(file);
-                if (_doc == null && isDxfFile)
+                IsoDocument? loadedDoc = dialog.TakeSelectedPreviewDocument(file);
+                if (loadedDoc == null && isDxfFile)
                 {
                     var dxfService = new DxfImportService(_settings);
                     dxfResult = dxfService.Load(file);
-                    _doc = dxfResult.Document;
+                    loadedDoc = dxfResult.Document;
                 }
 
-                if (_doc == null)
-                    _doc = _parser.LoadIso(file);
+                _doc = loadedDoc ?? _parser.LoadIso(file);
                 ClearUndoRedoHistory();
 
                 // 1029: ogni apertura e un documento nuovo. Per questo si ripulisce sempre

@@ -404,6 +404,13 @@ private void MergeFile_Click(object sender, RoutedEventArgs e)
                 return;
 
             string mergeFile = mergePreview.SelectedFileName;
+            bool hpglMerge = IsHpglExperimentalPath948(mergeFile);
+            if (hpglMerge && !_settings.HpglImportExperimentalEnabled)
+            {
+                MessageBox.Show("Import HPGL/PLT non abilitato.\n\nApri Opzioni > Importazione HPGL/PLT e abilita la funzione prima di importare file .plt/.hpgl.",
+                    "Import HPGL/PLT", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
 
             var mergeOptions = new MergeFileOptionsWindow
             {
@@ -422,16 +429,14 @@ private void MergeFile_Click(object sender, RoutedEventArgs e)
 
                 _parser.ImportPenD1D2 = _settings.ImportPenD1D2;
                 _parser.ImportLabelsM31 = _settings.ImportLabelsM31;
-                IsoDocument? other;
-
-if (IsHpglExperimentalPath948(mergeFile))
-{
-    other = _parser.LoadIso(mergeFile);
-}
-else
-{
-    other = mergePreview.TakeSelectedPreviewDocument(mergeFile) ?? _parser.LoadIso(mergeFile);
-}
+                // HPGL/PLT: come all'apertura, il documento dell'anteprima o parser + builder HPGL (già in mm).
+                IsoDocument? other = mergePreview.TakeSelectedPreviewDocument(mergeFile);
+                if (other == null && hpglMerge)
+                {
+                    var hpglOptions = HpglExperimentalImportOptions.FromSettings(_settings);
+                    other = new HpglExperimentalDocumentBuilder().Build(new HpglExperimentalParser().ParseFile(mergeFile, hpglOptions, _settings), hpglOptions).Document;
+                }
+                other ??= _parser.LoadIso(mergeFile);
 
                 if (other == null || other.Pieces.Count == 0)
                 {
@@ -439,7 +444,7 @@ else
                     return;
                 }
 
-                double mergeScale = mergePreview.HasSelectedImportScale ? mergePreview.SelectedImportScale : _importScale;
+                double mergeScale = hpglMerge ? 1.0 : mergePreview.HasSelectedImportScale ? mergePreview.SelectedImportScale : _importScale;
                 if (mergeScale <= 0) mergeScale = 1.0;
                 ScaleImportedDocumentForMerge(other, mergeScale);
 

@@ -36,6 +36,14 @@ public partial class ActivationWindow : Window
 
         try
         {
+            // Si installa solo una licenza valida: una non valida non sostituisce quella in uso.
+            var candidate = LicenseService.ValidateLicense(dialog.FileName);
+            if (candidate.IsDemo)
+            {
+                MessageBox.Show(this, LocalizationService.T(candidate.Message), LocalizationService.T("Attivazione licenza"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
             File.Copy(dialog.FileName, LicenseService.LicensePath, true);
             var license = LicenseService.Load();
             ShowLicenseStatus();

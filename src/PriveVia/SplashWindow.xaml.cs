@@ -38,7 +38,10 @@ public partial class SplashWindow : Window
             LicenseText.Text = $"{LocalizationService.T("Licenza attiva")}: {lic.Customer} - {LicenseService.GetLicenseStatusText()}";
 
         await Task.Delay(1200);
-        new MainWindow().Show();
+        // La finestra principale dell'applicazione è MainWindow, non lo splash che si chiude (Stampa A4, PDF).
+        var mainWindow = new MainWindow();
+        Application.Current.MainWindow = mainWindow;
+        mainWindow.Show();
         Close();
     }
 }

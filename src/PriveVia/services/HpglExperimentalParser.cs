@@ -137,6 +137,7 @@ public sealed class HpglExperimentalParser
     {
         var circle = new HpglExperimentalRawPath { Pen = pen, Role = options.GetRoleFromPen(pen), LineType1016M = lineType, IsGeneratedFromCircle = true };
         int steps = Math.Max(8, (int)Math.Ceiling(2.0 * Math.PI * radiusMm / Math.Max(0.001, options.CurveStepMm)));
+        steps = (steps + 3) / 4 * 4; // multiplo di 4 da 0°: i quattro punti estremi stanno sul cerchio, il foro misura il diametro giusto
         for (int i = 0; i < steps; i++)
         {
             double a = 2.0 * Math.PI * i / steps;
