@@ -7,36 +7,38 @@ namespace PriveVia.Tests;
 // the matching AppSettings.Normalize*: an item that Normalize does not keep as it is would be saved as another value.
 public class OptionsWindowListsTests
 {
-    public static TheoryData<string, Func<string?, string>> Lists => new()
+    private static readonly (string Box, Func<string?, string> Normalize)[] Lists =
     {
-        { "InterfaceLayoutBox", AppSettings.NormalizeInterfaceLayout },
-        { "IsoImportScaleModeBox", AppSettings.NormalizeIsoImportScaleMode },
-        { "CutOrderStartCornerBox", AppSettings.NormalizeCutOrderStartCorner },
-        { "PltDrill1SymbolBox", AppSettings.NormalizePltHoleSymbol },
-        { "PltDrill2SymbolBox", AppSettings.NormalizePltHoleSymbol },
-        { "PltTextModeBox", AppSettings.NormalizePltTextMode },
-        { "PltDrawingOrderModeBox", AppSettings.NormalizePltDrawingOrderMode },
-        { "PltNotchPlacementBox", AppSettings.NormalizePltNotchPlacement },
-        { "HpglImportScaleModeBox", AppSettings.NormalizeHpglImportScaleMode },
-        { "DefaultNotchTypeBox", AppSettings.NormalizeNotchType },
-        { "ButterflyCutAllAxisModeBox", AppSettings.NormalizeButterflyCutAllAxisMode },
-        { "DeepNestNextPlacementStrategyBox", AppSettings.NormalizeDeepNestNextPlacementStrategy },
+        ("InterfaceLayoutBox", AppSettings.NormalizeInterfaceLayout),
+        ("IsoImportScaleModeBox", AppSettings.NormalizeIsoImportScaleMode),
+        ("CutOrderStartCornerBox", AppSettings.NormalizeCutOrderStartCorner),
+        ("PltDrill1SymbolBox", AppSettings.NormalizePltHoleSymbol),
+        ("PltDrill2SymbolBox", AppSettings.NormalizePltHoleSymbol),
+        ("PltTextModeBox", AppSettings.NormalizePltTextMode),
+        ("PltDrawingOrderModeBox", AppSettings.NormalizePltDrawingOrderMode),
+        ("PltNotchPlacementBox", AppSettings.NormalizePltNotchPlacement),
+        ("HpglImportScaleModeBox", AppSettings.NormalizeHpglImportScaleMode),
+        ("DefaultNotchTypeBox", AppSettings.NormalizeNotchType),
+        ("ButterflyCutAllAxisModeBox", AppSettings.NormalizeButterflyCutAllAxisMode),
+        ("DeepNestNextPlacementStrategyBox", AppSettings.NormalizeDeepNestNextPlacementStrategy),
     };
 
-    [Theory]
-    [MemberData(nameof(Lists))]
-    public void EachListOffersTheValuesItsNormalizeKeeps(string boxName, Func<string?, string> normalize)
+    [Fact]
+    public void EachListOffersTheValuesItsNormalizeKeeps()
     {
-        string xaml = Path.Combine(FindRepositoryRoot(), "src", "PriveVia", "services", "optionswindow.xaml");
+        XDocument xaml = XDocument.Load(Path.Combine(FindRepositoryRoot(), "src", "PriveVia", "services", "optionswindow.xaml"));
         XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
-        XElement box = XDocument.Load(xaml).Descendants().Single(e => (string?)e.Attribute(x + "Name") == boxName);
-        var values = box.Elements().Where(e => e.Name.LocalName == "ComboBoxItem")
-            .Select(e => (string?)e.Attribute(boxName == "DefaultNotchTypeBox" ? "Content" : "Tag")).ToList();
+        foreach (var (boxName, normalize) in Lists)
+        {
+            XElement box = xaml.Descendants().Single(e => (string?)e.Attribute(x + "Name") == boxName);
+            var values = box.Elements().Where(e => e.Name.LocalName == "ComboBoxItem")
+                .Select(e => (string?)e.Attribute(boxName == "DefaultNotchTypeBox" ? "Content" : "Tag")).ToList();
 
-        Assert.NotEmpty(values);
-        Assert.Equal(values.Count, values.Distinct(StringComparer.OrdinalIgnoreCase).Count());
-        Assert.All(values, value => Assert.Equal(value, normalize(value)));
-        Assert.Contains(normalize(null), values);
+            Assert.NotEmpty(values);
+            Assert.Equal(values.Count, values.Distinct(StringComparer.OrdinalIgnoreCase).Count());
+            Assert.All(values, value => Assert.Equal(value, normalize(value)));
+            Assert.Contains(normalize(null), values);
+        }
     }
 
     private static string FindRepositoryRoot()
