@@ -1,0 +1,33 @@
+using PriveVia.Services;
+
+namespace PriveVia.Tests;
+
+public class HpglImportTests
+{
+    [Fact]
+    public void Import_BuildsOnePiecePerClosedShapeOfAMappedPen_InMmAtTheFileScale() =>
+        WindowsBaseContext.Run<HpglImportTests>(nameof(ImportTwoRectanglesAndAnIgnoredOne));
+
+    // As TryOpenHpglExperimental948: options from the settings, parser, builder.
+    private static void ImportTwoRectanglesAndAnIgnoredOne()
+    {
+        using var files = new TestFiles();
+        string path = files.Write("three.plt",
+            "IN;CO\"PriveVia SCALE_MM_PER_UNIT=0.05\";SP1;PU0,0;PD2000,0,2000,1000,0,1000,0,0;" +
+            "PU3000,0;PD4000,0,4000,2000,3000,2000,3000,0;SP9;PU5000,0;PD6000,0,6000,1000,5000,1000,5000,0;PU;");
+        var settings = new AppSettings { HpglImportScaleMode = "Auto", HpglImportUsePenMapping = true, HpglImportIgnorePen = 9 };
+
+        var options = HpglExperimentalImportOptions.FromSettings(settings);
+        var parse = new HpglExperimentalParser().ParseFile(path, options, settings);
+        var document = new HpglExperimentalDocumentBuilder().Build(parse, options).Document;
+
+        Assert.Equal((0.05, "header-meltelor"), (parse.ScaleMmPerUnit, parse.ScaleSource));
+        Assert.Equal(
+            new[]
+            {
+                new[] { (0d, 0d), (100d, 0d), (100d, 50d), (0d, 50d), (0d, 0d) },
+                new[] { (150d, 0d), (200d, 0d), (200d, 100d), (150d, 100d), (150d, 0d) }
+            },
+            document.Pieces.Select(p => p.Contour.Select(c => (c.X + p.OffsetX, c.Y + p.OffsetY)).ToArray()));
+    }
+}
