@@ -5,15 +5,15 @@ namespace PriveVia.Tests;
 public class HpglImportTests
 {
     [Fact]
-    public void Import_BuildsOnePiecePerClosedShapeOfAMappedPen_InMmAtTheFileScale() =>
-        WindowsBaseContext.Run<HpglImportTests>(nameof(ImportTwoRectanglesAndAnIgnoredOne));
+    public void Import_BuildsOnePiecePerClosedShapeOfAMappedPen_AndItsCircleHole_InMmAtTheFileScale() =>
+        WindowsBaseContext.Run<HpglImportTests>(nameof(ImportTwoRectanglesAHoleAndAnIgnoredOne));
 
     // As TryOpenHpglExperimental948: options from the settings, parser, builder.
-    private static void ImportTwoRectanglesAndAnIgnoredOne()
+    private static void ImportTwoRectanglesAHoleAndAnIgnoredOne()
     {
         using var files = new TestFiles();
         string path = files.Write("three.plt",
-            "IN;CO\"PriveVia SCALE_MM_PER_UNIT=0.05\";SP1;PU0,0;PD2000,0,2000,1000,0,1000,0,0;" +
+            "IN;CO\"PriveVia SCALE_MM_PER_UNIT=0.05\";SP1;PU0,0;PD2000,0,2000,1000,0,1000,0,0;SP3;PU1000,500;CI30;SP1;" +
             "PU3000,0;PD4000,0,4000,2000,3000,2000,3000,0;SP9;PU5000,0;PD6000,0,6000,1000,5000,1000,5000,0;PU;");
         var settings = new AppSettings { HpglImportScaleMode = "Auto", HpglImportUsePenMapping = true, HpglImportIgnorePen = 9 };
 
@@ -29,5 +29,8 @@ public class HpglImportTests
                 new[] { (150d, 0d), (200d, 0d), (200d, 100d), (150d, 100d), (150d, 0d) }
             },
             document.Pieces.Select(p => p.Contour.Select(c => (c.X + p.OffsetX, c.Y + p.OffsetY)).ToArray()));
+        // The circle inside the first piece is its hole, measured from the sampled points.
+        var hole = Assert.Single(document.Pieces[0].Holes);
+        Assert.Equal((50, 25, 3), (Math.Round(hole.Center.X + document.Pieces[0].OffsetX, 6), Math.Round(hole.Center.Y + document.Pieces[0].OffsetY, 6), Math.Round(hole.Diameter, 6)));
     }
 }
