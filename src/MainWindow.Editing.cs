@@ -314,13 +314,7 @@ namespace PriveVia
 
             foreach (IsoLabel label in piece.Labels)
             {
-                Owner(label.Position).Labels.Add(new IsoLabel
-                {
-                    Position = ClonePoint(label.Position),
-                    AngleDeg = label.AngleDeg,
-                    Text = label.Text,
-                    MirrorText = label.MirrorText
-                });
+                Owner(label.Position).Labels.Add(CloneNestLabel(label));
             }
 
             int index = _doc.Pieces.IndexOf(piece);
