@@ -492,7 +492,7 @@ namespace PriveVia
                 return;
             }
 
-            if (_autoNestBaseSnapshot != null && _autoNestBasePieceCount == _doc.Pieces.Count)
+            if (_autoNestBaseSnapshot != null && _autoNestBasePieceCount == _doc.Pieces.Count && _doc.Pieces.All(_autoNestBaseSnapshot.ContainsKey))
             {
                 return;
             }

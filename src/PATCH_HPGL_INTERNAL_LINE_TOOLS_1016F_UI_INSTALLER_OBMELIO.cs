@@ -242,6 +242,8 @@ namespace PriveVia
                     {
                         s.OriginalLine = RemoveHpglMarker1016D(s.OriginalLine, "HPGL_GRAINLINE");
                         s.OriginalLine = RemoveHpglMarker1016D(s.OriginalLine, "HPGL_INTERNAL_EXPORT_ISO_1016E");
+                        if (s.OriginalLine.IndexOf("HPGL", StringComparison.OrdinalIgnoreCase) < 0)
+                            s.OriginalLine = ("HPGL " + s.OriginalLine).Trim();
                     }
                     else if (_hpglExportIsoSimilarInternalLineMode1016E)
                     {
@@ -365,8 +367,8 @@ namespace PriveVia
                 || double.IsNaN(maxX) || double.IsInfinity(maxX) || double.IsNaN(maxY) || double.IsInfinity(maxY)) return result;
 
             Rect bounds = piece.Bounds;
-            double relCenterX = bounds.Width > 0.0001 ? (((minX + maxX) * 0.5) - bounds.Left) / bounds.Width : 0.5;
-            double relCenterY = bounds.Height > 0.0001 ? (((minY + maxY) * 0.5) - bounds.Top) / bounds.Height : 0.5;
+            double relCenterX = bounds.Width > 0.0001 ? (((minX + maxX) * 0.5) + piece.OffsetX - bounds.Left) / bounds.Width : 0.5;
+            double relCenterY = bounds.Height > 0.0001 ? (((minY + maxY) * 0.5) + piece.OffsetY - bounds.Top) / bounds.Height : 0.5;
 
             return new HpglLineGroupFeature1016D
             {

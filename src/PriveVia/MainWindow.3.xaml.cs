@@ -467,9 +467,13 @@ public partial class MainWindow : Window
     {
         if (NotchTypeBox is null) return;
 
+        string type = AppSettings.NormalizeNotchType(_settings.DefaultNotchType);
+        if (!NotchTypeBox.Items.OfType<ComboBoxItem>().Any(i => string.Equals(i.Content?.ToString(), type, StringComparison.OrdinalIgnoreCase)))
+            type = "I";
+
         foreach (ComboBoxItem item in NotchTypeBox.Items)
         {
-            if (string.Equals(item.Content?.ToString(), "I", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(item.Content?.ToString(), type, StringComparison.OrdinalIgnoreCase))
             {
                 NotchTypeBox.SelectedItem = item;
                 break;

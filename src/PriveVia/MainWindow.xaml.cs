@@ -643,7 +643,7 @@ public partial class MainWindow : Window
 
             if (n.Type == NotchType.Slit)
             {
-                RebuildSlitNotchGeometry(n);
+                OrientSlitNotchToPiece(_selectedPiece, n);
             }
             else
             {

@@ -258,7 +258,8 @@ public partial class MainWindow : Window
         }
 
         Log("Pezzi distanziati per evitare sovrapposizioni grossolane.");
-        Redraw();
+        UpdateAllCollisions();
+        OnPiecePlacementChanged();
     }
 
     private IsoPoint Add(IsoPoint a, IsoPoint b)
@@ -667,8 +668,8 @@ public partial class MainWindow : Window
             ["OpenFile"] = () => OpenIso_Click(this, new RoutedEventArgs()),
             ["ExportFile"] = () => ExportIso_Click(this, new RoutedEventArgs()),
             ["Options"] = () => Options_Click(this, new RoutedEventArgs()),
-            ["Undo"] = UndoLastOperation,
-            ["Redo"] = RedoLastOperation,
+            ["Undo"] = () => Undo_Click(this, new RoutedEventArgs()),
+            ["Redo"] = () => Redo_Click(this, new RoutedEventArgs()),
             ["CancelMode"] = () =>
             {
                 CancelActiveModes();

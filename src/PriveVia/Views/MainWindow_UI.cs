@@ -416,6 +416,7 @@ namespace PriveVia
                 _doc.PlacementArea.HeightMm = Math.Max(1, h);
             }
 
+            _autoNestBaseSnapshot = null;
             Log($"Materasso modificato: {_doc.PlacementArea.WidthMm:0} x {_doc.PlacementArea.HeightMm:0} mm");
             Redraw();
         }
