@@ -59,6 +59,16 @@ private void ApplyScaleToDocument(IsoDocument doc, double scale)
             label.Position.Y *= scale;
         }
 
+        foreach (var p in piece.ButterflyFoldLine.Append(piece.ButterflyAxisStart).Append(piece.ButterflyAxisEnd))
+        {
+            if (p == null) continue;
+            if (!double.IsNaN(p.X)) p.X *= scale;
+            if (!double.IsNaN(p.Y)) p.Y *= scale;
+        }
+
+        piece.SymmetryAxisX *= scale;
+        piece.SymmetryAxisY *= scale;
+
         piece.OffsetX *= scale;
         piece.OffsetY *= scale;
         piece.InvalidateCollisionGeometry();
@@ -94,8 +104,10 @@ private void ApplyImportScale_Click(object sender, RoutedEventArgs e)
 
     double factor = newScale / _importScale;
     ApplyScaleToDocument(_doc, factor);
+    _autoNestBaseSnapshot = null;
 
     _importScale = newScale;
+    ExportScaleBox.Text = GetSameAsImportExportText945();
     _settings.DefaultImportScale = _importScale;
     _settings.Save();
 

@@ -273,6 +273,7 @@ private void ApplyShrink_Click(object sender, RoutedEventArgs e)
         ApplyShrinkScaleToSelectedPieces(shrinkOperations);
     else
         ApplyShrinkScaleToDocument(_doc, sx, sy);
+    _autoNestBaseSnapshot = null;
 
     if (!millimeters)
     {
