@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         var grid = new CollisionSpatialGrid(cellSize);
         foreach (var piece in _doc.Pieces)
         {
-            if (piece == null || groupSet.Contains(piece)) continue;
+            if (piece == null || groupSet.Contains(piece) || _parkingShelfPieces.Contains(piece)) continue;
             grid.Insert(piece, ComputePieceBoundsWorld(piece));
         }
 
@@ -460,7 +460,7 @@ public partial class MainWindow : Window
         var farSnapshot = new List<(IsoPiece piece, Rect bounds)>();
         foreach (var other in _doc.Pieces)
         {
-            if (other == null || groupSet.Contains(other)) continue;
+            if (other == null || groupSet.Contains(other) || _parkingShelfPieces.Contains(other)) continue;
             var bounds = ComputePieceBoundsWorld(other);
             if (bounds.IsEmpty) continue;
             bounds.Inflate(margin, margin);

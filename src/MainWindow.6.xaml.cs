@@ -149,9 +149,9 @@ public partial class MainWindow
 
             DrawPrintPlacementArea(dc, Map, scale);
 
-            foreach (var piece in _doc.Pieces)
+            foreach (var piece in _doc.Pieces.Where(p => !_parkingShelfPieces.Contains(p)))
             {
-                DrawPrintPiece(dc, piece, Map);
+                DrawPrintPiece(dc, piece, Map, scale);
             }
 
             DrawPrintInfo(dc, drawingArea, bounds, scale);
@@ -168,7 +168,7 @@ public partial class MainWindow
         }
 
         Rect bounds = Rect.Empty;
-        foreach (var piece in _doc.Pieces)
+        foreach (var piece in _doc.Pieces.Where(p => !_parkingShelfPieces.Contains(p)))
         {
             var pieceBounds = piece.Bounds;
             if (pieceBounds.IsEmpty)
@@ -205,7 +205,7 @@ public partial class MainWindow
         return bounds;
     }
 
-    private void DrawPrintPiece(DrawingContext dc, IsoPiece piece, Func<double, double, Point> map)
+    private void DrawPrintPiece(DrawingContext dc, IsoPiece piece, Func<double, double, Point> map, double scale)
     {
         var lines = new Pen(Brushes.Black, 0.8);
         var disabled = new Pen(Brushes.Gray, 0.8) { DashStyle = DashStyles.Dash };
@@ -235,7 +235,7 @@ public partial class MainWindow
         foreach (var item in piece.Holes)
         {
             var p = map(item.Center.X + piece.OffsetX, item.Center.Y + piece.OffsetY);
-            double r = Math.Max(2, item.Diameter * 0.5);
+            double r = Math.Max(2, item.Diameter * 0.5 * scale);
             dc.DrawEllipse(null, hole, p, r, r);
         }
 

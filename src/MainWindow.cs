@@ -237,7 +237,7 @@ namespace PriveVia
             double gridCellMm = Math.Max(tol, manualBufferMm);
             var grid = new CollisionSpatialGrid(gridCellMm);
 
-            foreach (IsoPiece piece in _doc.Pieces)
+            foreach (IsoPiece piece in _doc.Pieces.Where(p => !_parkingShelfPieces.Contains(p)))
             {
                 Rect bounds = ComputePieceBoundsWorld(piece);
 

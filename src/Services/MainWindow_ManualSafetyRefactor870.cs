@@ -479,7 +479,7 @@ namespace PriveVia
                 double updateCandidateTol = GetCollisionTolerance(0.5, 0.5);
                 CollisionSpatialGrid updateGrid = new CollisionSpatialGrid(updateCandidateTol);
 
-                foreach (IsoPiece a in _doc.Pieces)
+                foreach (IsoPiece a in _doc.Pieces.Where(p => !_parkingShelfPieces.Contains(p)))
                 {
                     Rect aBounds = ComputePieceBoundsWorld(a);
 

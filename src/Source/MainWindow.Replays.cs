@@ -316,7 +316,7 @@ public partial class MainWindow : Window
 
         double pieceHitTolerance = GetPieceGeometryHitTolerance830();
 
-        foreach (IsoPiece piece in _doc.Pieces.AsEnumerable().Reverse())
+        foreach (IsoPiece piece in _doc.Pieces.AsEnumerable().Reverse().Where(p => !_parkingShelfPieces.Contains(p)))
         {
             foreach (IsoNotch notch in piece.Notches)
             {
