@@ -52,6 +52,12 @@ public partial class MainWindow : Window
             }
 
             _doc = buildResult.Document;
+            if (_settings.LockPiecesOnOpen)
+            {
+                foreach (var piece in _doc.Pieces)
+                    piece.Locked = true;
+                Log("Tutti i pezzi sono stati bloccati automaticamente all'apertura.");
+            }
             ClearUndoRedoHistory();
             ResetTransientStateForNewDocument1029("open-hpgl");
             ClearNestingAdvisoryBanner1050();

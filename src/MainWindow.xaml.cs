@@ -60,7 +60,7 @@ namespace PriveVia
             {
                 // Scegliamo il pezzo prima del drag.
                 var hitPiece = HitTest(worldPt).Item1;
-                if (hitPiece != null)
+                if (hitPiece != null && !hitPiece.Locked)
                 {
                     SaveUndoState();
                     _pan = false;

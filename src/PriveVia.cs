@@ -261,6 +261,16 @@ namespace PriveVia
                 }
             }
 
+            // LINEE INTERNE E TESTI ORIGINALI: al lato che contiene il loro punto medio
+            foreach (var segment in original.Segments)
+            {
+                var middle = new IsoPoint((segment.A.X + segment.B.X) / 2, (segment.A.Y + segment.B.Y) / 2);
+                (Math.Sign(GetPointSide(middle, vertical, axis)) == Math.Sign(sideA) ? pieceA : pieceB).Segments.Add(CloneNestSegment(segment));
+            }
+
+            foreach (var label in original.Labels)
+                (Math.Sign(GetPointSide(label.Position, vertical, axis)) == Math.Sign(sideA) ? pieceA : pieceB).Labels.Add(CloneNestLabel(label));
+
             // TACCHE ORIGINALI
             // ═══════════════════════════════════════════════════════════════════════════════
             // ASSEGNAZIONE TACCHE - REGOLA DEFINITIVA:
@@ -542,7 +552,7 @@ private void RemoveAxisClosureSegment(List<IsoPoint> path, bool vertical, double
             LogButterflyDiagnostic($"Farfalla mirror check: bestError = {bestError:0.###}");
 
             double minTol = _settings?.ButterflyMirrorToleranceMin ?? 22.0;
-            double pct = _settings?.ButterflyMirrorTolerancePercent ?? 0.025;
+            double pct = (_settings?.ButterflyMirrorTolerancePercent ?? 2.5) / 100.0;
             double tooth = Math.Max(minTol, Math.Max(lenA, lenB) * pct);
 
             if (bestError <= tooth)

@@ -323,10 +323,10 @@ public partial class MainWindow : Window
 
     private void Activation_Click(object sender, RoutedEventArgs e)
     {
-        ActivationButton.Visibility = LicenseService.Current.IsDemo ? Visibility.Visible : Visibility.Collapsed;
         var w = new ActivationWindow { Owner = this };
         w.ShowDialog();
         var license = LicenseService.Current;
+        ActivationButton.Visibility = license.IsDemo ? Visibility.Visible : Visibility.Collapsed;
         if (license.IsDemo)
         {
             Title = "PriveVia - DEMO";
@@ -337,6 +337,7 @@ public partial class MainWindow : Window
             if (license.Expires.HasValue)
                 Title += $" - {LocalizationService.T("Scade il")} {license.Expires.Value:dd/MM/yyyy}";
         }
+        Redraw();
     }
 
     private void RotateSelectedPiece_Click(object sender, RoutedEventArgs e)

@@ -444,7 +444,8 @@ public sealed class PltExporter
                 _report.InternalLines++;
         }
 
-        foreach (var s in piece.Segments.Where(s => s.Type == IsoEntityType.InternalMark))
+        foreach (var s in piece.Segments.Where(s => s.Type == IsoEntityType.InternalMark
+            && (s.OriginalLine ?? string.Empty).IndexOf("HPGL_INTERNAL_DISABLED_1016D", StringComparison.OrdinalIgnoreCase) < 0))
         {
             if (!Valid(s.A) || !Valid(s.B)) continue;
             PenUp(World(piece, s.A)); PenDown(World(piece, s.B)); _sb.Append("PU;"); _report.InternalLines++;

@@ -19,7 +19,7 @@ public class ExportTests
         WindowsBaseContext.Run<ExportTests>(nameof(ExportIsoAndReadItBack));
 
     [Fact]
-    public void ExportPlt_DrawsContourNotchAndHoleCrossAtTheUnitsPerMm() =>
+    public void ExportPlt_DrawsContourNotchHoleCrossAndEnabledInternalLinesAtTheUnitsPerMm() =>
         WindowsBaseContext.Run<ExportTests>(nameof(ExportPltAndReadTheStrokes));
 
     private static void ExportIsoAndReadItBack()
@@ -58,6 +58,9 @@ public class ExportTests
         IsoDocument doc = new MelteLorParser().LoadIso(files.Write("two.iso", TwoPieces));
         var settings = new AppSettings { PltUnitsPerMm = 10 };
         string plt = Path.Combine(files.Folder, "out.plt");
+        // Two HPGL internal lines on the second piece: the one the user disabled is not plotted.
+        foreach (var (y, line) in new[] { (20d, "HPGL SP2"), (30d, "HPGL SP2 HPGL_INTERNAL_DISABLED_1016D") })
+            doc.Pieces[1].Segments.Add(new IsoSegment { A = new IsoPoint(210, y), B = new IsoPoint(250, y), Type = IsoEntityType.InternalMark, OriginalLine = line });
 
         new PltExporter(settings).Save(doc, plt);
 
@@ -73,7 +76,7 @@ public class ExportTests
             {
                 new[] { (0d, 0d), (100d, 0d), (100d, 50d), (0d, 50d), (0d, 10d), (3d, 10d), (0d, 10d), (0d, 0d) },
                 new[] { (47.5, 25d), (52.5, 25d) }, new[] { (50d, 22.5), (50d, 27.5) },
-                new[] { (200d, 0d), (260d, 0d), (260d, 40d), (200d, 40d), (200d, 0d) }
+                new[] { (200d, 0d), (260d, 0d), (260d, 40d), (200d, 40d), (200d, 0d) }, new[] { (210d, 20d), (250d, 20d) }
             },
             strokes.Where(s => s.Count > 1).Select(s => s.ToArray()));
     }

@@ -134,7 +134,7 @@ public partial class MainWindow
                 ShouldStopRequested = () => _autoNestStopRequested,
                 OvertimeStarted = secondsLeft =>
                 {
-                    _autoNestStopRequested = true;
+                    progressWindow?.BeginOvertime(secondsLeft);
                 },
                 DiagnosticMessage = IsNestingDiagnosticLoggingEnabled831()
                     ? message => LogNestingDiagnostic(message)
