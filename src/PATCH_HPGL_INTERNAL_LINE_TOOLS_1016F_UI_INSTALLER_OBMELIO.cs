@@ -240,6 +240,7 @@ namespace PriveVia
                     }
                     else if (_hpglUnmarkGrainlineMode1016D)
                     {
+                        s.OriginalLine = RemoveHpglMarker1016D(s.OriginalLine, "HPGL_INTERNAL_DISABLED_1016D");
                         s.OriginalLine = RemoveHpglMarker1016D(s.OriginalLine, "HPGL_GRAINLINE");
                         s.OriginalLine = RemoveHpglMarker1016D(s.OriginalLine, "HPGL_INTERNAL_EXPORT_ISO_1016E");
                         if (s.OriginalLine.IndexOf("HPGL", StringComparison.OrdinalIgnoreCase) < 0)

@@ -36,6 +36,7 @@ public partial class MainWindow : Window
     private void BeginAddNotch(NotchType type, double size, double width, double angle, bool isInternal)
     {
         if (_selectedPiece is null) return;
+        CancelActiveModes();
         _pendingNotchType = type;
         _pendingNotchSize = size;
         _pendingNotchWidth = width;

@@ -5,7 +5,7 @@ namespace PriveVia.Tests;
 public class HpglImportTests
 {
     [Fact]
-    public void Import_BuildsOnePiecePerClosedShapeOfAMappedPen_AndItsCircleHole_InMmAtTheFileScale() =>
+    public void Import_BuildsOnePiecePerClosedShapeOfAMappedPen_WithItsCircleHoleAndNotchesPenNotch_InMmAtTheFileScale() =>
         WindowsBaseContext.Run<HpglImportTests>(nameof(ImportTwoRectanglesAHoleAndAnIgnoredOne));
 
     // As TryOpenHpglExperimental948: options from the settings, parser, builder.
@@ -14,7 +14,7 @@ public class HpglImportTests
         using var files = new TestFiles();
         string path = files.Write("three.plt",
             "IN;CO\"PriveVia SCALE_MM_PER_UNIT=0.05\";SP1;PU0,0;PD2000,0,2000,1000,0,1000,0,0;SP3;PU1000,500;CI30;SP1;" +
-            "PU3000,0;PD4000,0,4000,2000,3000,2000,3000,0;SP9;PU5000,0;PD6000,0,6000,1000,5000,1000,5000,0;PU;");
+            "PU3000,0;PD4000,0,4000,2000,3000,2000,3000,0;SP4;PU3500,0;PD3500,25,3500,50,3500,75,3500,100;SP9;PU5000,0;PD6000,0,6000,1000,5000,1000,5000,0;PU;");
         var settings = new AppSettings { HpglImportScaleMode = "Auto", HpglImportUsePenMapping = true, HpglImportIgnorePen = 9 };
 
         var options = HpglExperimentalImportOptions.FromSettings(settings);
@@ -30,6 +30,9 @@ public class HpglImportTests
             },
             document.Pieces.Select(p => p.Contour.Select(c => (c.X + p.OffsetX, c.Y + p.OffsetY)).ToArray()));
         // The circle inside the first piece is its hole, measured from the sampled points.
+        // The five-point stroke on the notches pen, from the second piece's edge inward, is its notch.
+        var notch = Assert.Single(document.Pieces[1].Notches);
+        Assert.Equal(((175d, 0d), (175d, 5d)), ((notch.Position.X + document.Pieces[1].OffsetX, notch.Position.Y + document.Pieces[1].OffsetY), (notch.EndPosition!.X + document.Pieces[1].OffsetX, notch.EndPosition.Y + document.Pieces[1].OffsetY)));
         var hole = Assert.Single(document.Pieces[0].Holes);
         Assert.Equal((50, 25, 3), (Math.Round(hole.Center.X + document.Pieces[0].OffsetX, 6), Math.Round(hole.Center.Y + document.Pieces[0].OffsetY, 6), Math.Round(hole.Diameter, 6)));
     }

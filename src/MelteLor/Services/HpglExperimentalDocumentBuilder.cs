@@ -197,6 +197,7 @@ namespace PriveVia.Services
                 case HpglExperimentalPathRole.Contour:
                 case HpglExperimentalPathRole.InternalLine:
                 case HpglExperimentalPathRole.Hole:
+                case HpglExperimentalPathRole.Notch:
                     return true;
                 case HpglExperimentalPathRole.Label:
                     return options.LabelsAsInternalSegments;
