@@ -98,9 +98,12 @@ namespace PriveVia
 
             _finalMicroCompactDone = false;
 
+            var autoNestBaseSnapshot = _autoNestBaseSnapshot;
             SaveUndoState();
+            _autoNestBaseSnapshot = autoNestBaseSnapshot;
             EnsureAutoNestBaseSnapshot();
             RestoreAutoNestBaseSnapshot();
+            ClearCommonLineCuts();
             _deterministicNestSeed = BuildDeterministicNestSeed();
             _nestingDebugPoints.Clear();
             lock (_collisionDebugLock)

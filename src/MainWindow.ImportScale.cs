@@ -104,7 +104,6 @@ private void ApplyImportScale_Click(object sender, RoutedEventArgs e)
 
     double factor = newScale / _importScale;
     ApplyScaleToDocument(_doc, factor);
-    _autoNestBaseSnapshot = null;
 
     _importScale = newScale;
     ExportScaleBox.Text = GetSameAsImportExportText945();

@@ -273,7 +273,6 @@ private void ApplyShrink_Click(object sender, RoutedEventArgs e)
         ApplyShrinkScaleToSelectedPieces(shrinkOperations);
     else
         ApplyShrinkScaleToDocument(_doc, sx, sy);
-    _autoNestBaseSnapshot = null;
 
     if (!millimeters)
     {

@@ -28,6 +28,8 @@ namespace PriveVia
             TrimUndoStack(_undoStack, MaxUndoStates);
             _redoStack.Clear();
             UpdateUndoRedoUi();
+            // Il documento sta per cambiare: il prossimo nesting riparte da qui, non dalla base precedente.
+            _autoNestBaseSnapshot = null;
         }
 
         private void ClearUndoRedoHistory()
@@ -182,6 +184,7 @@ namespace PriveVia
             RedrawParkingShelf();
             Redraw();
             UpdateSelectionText();
+            UpdatePlacementAreaBoxes();
         }
 
         private IsoDocument CloneDocument(IsoDocument source)

@@ -65,7 +65,11 @@ namespace PriveVia
                     SaveUndoState();
                     _pan = false;
                     _throwPiece = hitPiece;
+                    PiecesList.UnselectAll();
                     _selectedPiece = hitPiece;
+                    PiecesList.SelectedItem = hitPiece;
+                    _selectedEntity = hitPiece;
+                    _selectedNotch = null;
                     _isRightMouseThrowing = true;
                     _throwStartScreen = screenPos;
                     _throwCurrentScreen = screenPos;

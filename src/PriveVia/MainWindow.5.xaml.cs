@@ -354,7 +354,8 @@ public partial class MainWindow : Window
         SaveUndoState();
         RotatePiece(_selectedPiece, angle);
         Log($"Pezzo {_selectedPiece.Name} ruotato di {angle:0.###}°.");
-        Redraw();
+        UpdateAllCollisions();
+        OnPiecePlacementChanged();
     }
 
     private void RotatePiece(IsoPiece piece, double angleDeg)
@@ -411,6 +412,15 @@ public partial class MainWindow : Window
             label.Position = RotatePoint(label.Position);
             label.AngleDeg += angleDeg;
         }
+
+        for (int i = 0; i < piece.ButterflyFoldLine.Count; i++)
+            piece.ButterflyFoldLine[i] = RotatePoint(piece.ButterflyFoldLine[i]);
+
+        if (piece.ButterflyAxisStart != null)
+            piece.ButterflyAxisStart = RotatePoint(piece.ButterflyAxisStart);
+
+        if (piece.ButterflyAxisEnd != null)
+            piece.ButterflyAxisEnd = RotatePoint(piece.ButterflyAxisEnd);
     }
 
     private void RotatePlacement90_Click(object sender, RoutedEventArgs e) => RotatePlacementLayout(90.0, true);

@@ -283,6 +283,7 @@ public partial class MainWindow
             }
 
             _parkingShelfPieces.Clear();
+            ClearCommonLineCuts();
 
             if (nestResult.UsedLengthMm > 0)
             {
