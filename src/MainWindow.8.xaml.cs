@@ -98,9 +98,7 @@ namespace PriveVia
 
             _finalMicroCompactDone = false;
 
-            var autoNestBaseSnapshot = _autoNestBaseSnapshot;
-            SaveUndoState();
-            _autoNestBaseSnapshot = autoNestBaseSnapshot;
+            SaveUndoState(keepAutoNestBase: true);
             EnsureAutoNestBaseSnapshot();
             RestoreAutoNestBaseSnapshot();
             ClearCommonLineCuts();

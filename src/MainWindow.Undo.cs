@@ -19,7 +19,7 @@ namespace PriveVia
                 RedoButton.IsEnabled = _redoStack.Count > 0;
         }
 
-        private void SaveUndoState()
+        private void SaveUndoState(bool keepAutoNestBase = false)
         {
             if (_doc == null)
                 return;
@@ -29,7 +29,9 @@ namespace PriveVia
             _redoStack.Clear();
             UpdateUndoRedoUi();
             // Il documento sta per cambiare: il prossimo nesting riparte da qui, non dalla base precedente.
-            _autoNestBaseSnapshot = null;
+            // Spostare un pezzo libero non cambia la base: il nesting lo ripiazza comunque.
+            if (!keepAutoNestBase)
+                _autoNestBaseSnapshot = null;
         }
 
         private void ClearUndoRedoHistory()

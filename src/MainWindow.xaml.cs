@@ -62,7 +62,7 @@ namespace PriveVia
                 var hitPiece = HitTest(worldPt).Item1;
                 if (hitPiece != null && !hitPiece.Locked)
                 {
-                    SaveUndoState();
+                    SaveUndoState(keepAutoNestBase: true);
                     _pan = false;
                     _throwPiece = hitPiece;
                     PiecesList.UnselectAll();
@@ -475,7 +475,7 @@ namespace PriveVia
 
             foreach (var piece in _doc.Pieces)
             {
-                if (piece == null)
+                if (piece == null || _parkingShelfPieces.Contains(piece))
                     continue;
 
                 if (!PieceOutsidePlacementAreaManualStrict(piece))

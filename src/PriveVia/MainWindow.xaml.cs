@@ -1124,7 +1124,7 @@ public partial class MainWindow : Window
 
             if (_dragPiece)
             {
-                SaveUndoState();
+                SaveUndoState(keepAutoNestBase: true);
             }
 
             CutCanvas.CaptureMouse();

@@ -205,7 +205,7 @@ namespace PriveVia
 
             foreach (IsoPiece other in _doc.Pieces)
             {
-                if (other == null || groupSet.Contains(other)) continue;
+                if (other == null || groupSet.Contains(other) || _parkingShelfPieces.Contains(other)) continue;
                 Rect otherBounds = ComputePieceBoundsWorld(other);
                 if (otherBounds.IsEmpty) continue;
                 Rect otherQuery = otherBounds;
@@ -256,7 +256,7 @@ namespace PriveVia
 
                 foreach (IsoPiece b in _doc.Pieces)
                 {
-                    if (b == null || movingSet.Contains(b) || AreSameButterflyPair(a, b)) continue;
+                    if (b == null || movingSet.Contains(b) || _parkingShelfPieces.Contains(b) || AreSameButterflyPair(a, b)) continue;
                     Rect br = ComputePieceBoundsWorld(b);
                     if (br.IsEmpty) continue;
                     Rect q2 = br;
@@ -285,7 +285,7 @@ namespace PriveVia
             {
                 foreach (IsoPiece other in _doc.Pieces)
                 {
-                    if (other == null || groupSet.Contains(other) || AreSameButterflyPair(gp, other)) continue;
+                    if (other == null || groupSet.Contains(other) || _parkingShelfPieces.Contains(other) || AreSameButterflyPair(gp, other)) continue;
                     if (HasFinalHardAreaOverlap(gp, other, 0.01)) return true;
                 }
             }
@@ -317,7 +317,7 @@ namespace PriveVia
             CollisionSpatialGrid bufferGrid = new CollisionSpatialGrid(buffer);
             foreach (IsoPiece p in _doc.Pieces)
             {
-                if (groupSet.Contains(p)) continue;
+                if (groupSet.Contains(p) || _parkingShelfPieces.Contains(p)) continue;
                 bufferGrid.Insert(p, ComputePieceBoundsWorld(p));
             }
 
@@ -347,7 +347,7 @@ namespace PriveVia
             CollisionSpatialGrid grid = new CollisionSpatialGrid(buffer + 0.5);
             foreach (IsoPiece p in _doc.Pieces)
             {
-                if (p == null || groupSet.Contains(p)) continue;
+                if (p == null || groupSet.Contains(p) || _parkingShelfPieces.Contains(p)) continue;
                 grid.Insert(p, ComputePieceBoundsWorld(p));
             }
 
@@ -403,7 +403,7 @@ namespace PriveVia
 
                 foreach (IsoPiece b in _doc.Pieces)
                 {
-                    if (b == null || movedSetForLocalVisual.Contains(b)) continue;
+                    if (b == null || movedSetForLocalVisual.Contains(b) || _parkingShelfPieces.Contains(b)) continue;
                     localCandidateGrid.Insert(b, ComputePieceBoundsWorld(b));
                 }
 
@@ -526,7 +526,7 @@ namespace PriveVia
             CollisionSpatialGrid grid = new CollisionSpatialGrid(tol);
             foreach (IsoPiece p in _doc.Pieces)
             {
-                if (movedSet.Contains(p)) continue;
+                if (movedSet.Contains(p) || _parkingShelfPieces.Contains(p)) continue;
                 grid.Insert(p, ComputePieceBoundsWorld(p));
             }
             foreach (IsoPiece a in movedGroup)
@@ -567,7 +567,7 @@ namespace PriveVia
             CollisionSpatialGrid bufferGrid = new CollisionSpatialGrid(buffer);
             foreach (IsoPiece p in _doc.Pieces)
             {
-                if (groupSet.Contains(p)) continue;
+                if (groupSet.Contains(p) || _parkingShelfPieces.Contains(p)) continue;
                 bufferGrid.Insert(p, ComputePieceBoundsWorld(p));
             }
 

@@ -388,7 +388,7 @@ namespace PriveVia
                     return;
                 }
 
-                SaveUndoState();
+                SaveUndoState(keepAutoNestBase: true);
 
                 double originalOffsetX = _selectedPiece.OffsetX;
                 double originalOffsetY = _selectedPiece.OffsetY;
@@ -532,7 +532,7 @@ namespace PriveVia
     // Passo intenzionalmente piccolo (al massimo 1 mm): serve a sbloccare la situazione iniziale.
     double recoveryStep = Math.Min(1.0, step);
 
-    SaveUndoState();
+    SaveUndoState(keepAutoNestBase: true);
     MovePieceWithButterflyPair(piece, dirX * recoveryStep, dirY * recoveryStep);
 
     UpdateCollisionsAfterManualMove(piece);

@@ -283,7 +283,6 @@ public partial class MainWindow
             }
 
             _parkingShelfPieces.Clear();
-            ClearCommonLineCuts();
 
             if (nestResult.UsedLengthMm > 0)
             {
@@ -579,6 +578,7 @@ public partial class MainWindow
                             deepNestPostDocumentValidation.OutsideCount,
                             "unsafe-debug-bypass");
 
+                        ClearCommonLineCuts();
                         ResetManualDragStateKeepingCollisionOverlay825(clearAdvisoryOverlay829: true);
                         return;
                     }
@@ -753,6 +753,7 @@ public partial class MainWindow
                         deepNestPostDocumentValidation.OutsideCount,
                         "advisory-forced-with-errors");
 
+                    ClearCommonLineCuts();
                     ResetManualDragStateKeepingCollisionOverlay825(clearAdvisoryOverlay829: true);
                     return;
                 }
@@ -848,6 +849,7 @@ public partial class MainWindow
                     deepNestPostDocumentValidation.CollisionCount,
                     deepNestPostDocumentValidation.OutsideCount,
                     "post-document-OK");
+                ClearCommonLineCuts();
                 ResetManualCollisionStateAfterAutomaticNesting();
                 return;
             }
@@ -928,6 +930,7 @@ public partial class MainWindow
             LogFinalNestingGapDiagnostics("experimental-final");
 
             ClearNestingAdvisoryBanner1050();
+            ClearCommonLineCuts();
 
             ResetManualCollisionStateAfterAutomaticNesting();
         }
