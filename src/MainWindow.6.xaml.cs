@@ -144,7 +144,7 @@ public partial class MainWindow
             {
                 return new Point(
                     offsetX + ((x - bounds.Left) * scale),
-                    offsetY + ((y - bounds.Top) * scale));
+                    offsetY + ((bounds.Bottom - y) * scale));
             }
 
             DrawPrintPlacementArea(dc, Map, scale);
@@ -242,7 +242,7 @@ public partial class MainWindow
         var bounds = piece.Bounds;
         if (!bounds.IsEmpty)
         {
-            var label = map(bounds.Left, bounds.Top);
+            var label = map(bounds.Left, bounds.Bottom);
             DrawPrintText(dc, piece.Name, label.X, label.Y - 14, 8, Brushes.Black, FontWeights.Normal);
         }
     }

@@ -87,6 +87,15 @@ public partial class MainWindow
 
         SaveUndoState();
 
+        // Motore, validatore, callback live e ripristino lavorano sul materasso [0,W] x [0,H]:
+        // il documento passa nello stesso riferimento (Undo riporta l'origine precedente).
+        double originX = _doc.PlacementArea.OriginX;
+        double originY = _doc.PlacementArea.OriginY;
+        foreach (var piece in _doc.Pieces.Concat(_parkingShelfPieces).Distinct())
+            piece.Move(-originX, -originY);
+        _doc.PlacementArea.OriginX = 0;
+        _doc.PlacementArea.OriginY = 0;
+
         var originalPieces = new HashSet<IsoPiece>(_doc.Pieces);
         var originalParkedPieces = _parkingShelfPieces.ToList();
         var documentAreaWidthMm = _doc.PlacementArea?.WidthMm > 0
