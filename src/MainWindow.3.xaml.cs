@@ -621,44 +621,16 @@ public partial class MainWindow : Window
             copy.Contour.Add(new IsoPoint(point.X, point.Y));
 
         foreach (var segment in source.Segments)
-        {
-            copy.Segments.Add(new IsoSegment
-            {
-                A = new IsoPoint(segment.A.X, segment.A.Y),
-                B = new IsoPoint(segment.B.X, segment.B.Y),
-                Type = segment.Type,
-                OriginalLine = segment.OriginalLine
-            });
-        }
+            copy.Segments.Add(CloneNestSegment(segment));
 
         foreach (var notch in source.Notches)
-        {
-            copy.Notches.Add(new IsoNotch
-            {
-                Position = new IsoPoint(notch.Position.X, notch.Position.Y),
-                EndPosition = notch.EndPosition is null
-                    ? null
-                    : new IsoPoint(notch.EndPosition.X, notch.EndPosition.Y),
-                Type = notch.Type,
-                Size = notch.Size,
-                Width = notch.Width,
-                AngleDeg = notch.AngleDeg,
-                IsInternal = notch.IsInternal
-            });
-        }
+            copy.Notches.Add(CloneNotch(notch));
 
         foreach (var hole in source.Holes)
-        {
-            copy.Holes.Add(new IsoHole
-            {
-                Center = new IsoPoint(hole.Center.X, hole.Center.Y),
-                Diameter = hole.Diameter,
-                Type = hole.Type
-            });
-        }
+            copy.Holes.Add(CloneHole(hole));
 
         foreach (var label in source.Labels)
-            copy.Labels.Add(new IsoLabel { Position = new IsoPoint(label.Position.X, label.Position.Y), Text = label.Text, MirrorText = label.MirrorText, AngleDeg = label.AngleDeg });
+            copy.Labels.Add(CloneNestLabel(label));
 
         copy.DisabledSegmentIndexes = source.DisabledSegmentIndexes.ToList();
         copy.CommonLineDisabledSegmentIndexes = source.CommonLineDisabledSegmentIndexes.ToList();
