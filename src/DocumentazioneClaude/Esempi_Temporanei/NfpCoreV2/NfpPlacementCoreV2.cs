@@ -56,8 +56,8 @@ internal static partial class NfpPlacementCoreV2
         var structuralOrderName = structuralOrderMode.StartsWith("ORDER:", StringComparison.OrdinalIgnoreCase)
             ? structuralOrderMode[6..].Trim().ToUpperInvariant()
             : null;
-        var forcedAnchorName = structuralOrderName is null && startupOrderOverride.Length > 0
-            ? startupOrderOverride
+        var forcedAnchorName = structuralOrderName is null && structuralOrderMode.Length > 0
+            ? structuralOrderMode
             : null;
         var orderKeepsFiniteSoftWindow = false;
         var softOrderWindowSize = 0;
