@@ -273,11 +273,12 @@ namespace PriveVia
             if (_doc == null || piecesToTry == null || piecesToTry.Count == 0) return 0;
 
             int placed = 0;
+            var reinserted = new List<IsoPiece>();
             foreach (var piece in piecesToTry.Where(p => p != null).OrderByDescending(PieceArea).ToList())
             {
                 var original = CapturePieceNestSnapshot(piece);
                 var fixedPieces = _doc.Pieces
-                    .Where(p => !ReferenceEquals(p, piece) && !piecesToTry.Contains(p) && !PieceOutsidePlacementArea(p))
+                    .Where(p => !ReferenceEquals(p, piece) && (!piecesToTry.Contains(p) || reinserted.Contains(p)) && !PieceOutsidePlacementArea(p))
                     .ToList();
 
                 var leftPocket = new Rect(
@@ -300,6 +301,7 @@ namespace PriveVia
 
                 // I pezzi reinseriti escono davvero dal parcheggio.
                 if (_parkingShelfPieces.Contains(piece)) _parkingShelfPieces.Remove(piece);
+                reinserted.Add(piece);
                 placed++;
             }
 
@@ -316,7 +318,7 @@ namespace PriveVia
             if (_doc == null) return;
             double localBuffer = Math.Max(0, options.BufferMm);
             var small = _doc.Pieces
-                .Where(p => !PieceOutsidePlacementArea(p))
+                .Where(p => !p.Locked && !PieceOutsidePlacementArea(p))
                 .Where(p => p.Bounds.Width * p.Bounds.Height < 45000)
                 .OrderByDescending(p => p.Bounds.Width * p.Bounds.Height)
                 .ToList();
@@ -324,7 +326,7 @@ namespace PriveVia
             foreach (var piece in small)
             {
                 var original = CapturePieceNestSnapshot(piece);
-                double oldRight = piece.Bounds.Right;
+                double oldUsedRight = GetCurrentNestUsedRight();
                 double oldTop = piece.Bounds.Top;
                 double oldBottom = piece.Bounds.Bottom;
 
@@ -345,7 +347,7 @@ namespace PriveVia
                 }
 
                 double newUsedRight = GetCurrentNestUsedRight();
-                bool widensRight = newUsedRight > oldRight + 1.0;
+                bool widensRight = newUsedRight > oldUsedRight + 1.0;
                 bool duplicateVertical = piece.Bounds.Top < oldTop - DuplicatePieceOffsetMm ||
                                          piece.Bounds.Bottom < oldBottom - DuplicatePieceOffsetMm;
 
