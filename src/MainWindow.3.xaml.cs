@@ -221,9 +221,30 @@ public partial class MainWindow : Window
                 shifted.Add(disabled);
             else
                 shifted.Add(disabled + 1);
+
+            if (disabled == insertedAfterSegment)
+                shifted.Add(disabled + 1);
         }
 
         piece.DisabledSegmentIndexes = shifted;
+
+        var shiftedReversed = new List<int>();
+
+        foreach (int reversed in piece.ReversedSegmentIndexes)
+        {
+            if (reversed <= insertedAfterSegment)
+                shiftedReversed.Add(reversed);
+            else
+                shiftedReversed.Add(reversed + 1);
+
+            if (reversed == insertedAfterSegment)
+                shiftedReversed.Add(reversed + 1);
+        }
+
+        piece.ReversedSegmentIndexes = shiftedReversed;
+
+        if (piece.StartPointIndex > insertedAfterSegment)
+            piece.StartPointIndex++;
     }
 
     private void ApplyCommonLineCut_Click(object sender, RoutedEventArgs e)

@@ -47,14 +47,20 @@ namespace PriveVia
             if (piece == null) return;
             List<int> newDisabled = new();
             foreach (int idx in piece.DisabledSegmentIndexes)
+            {
                 newDisabled.Add(idx >= insertedIndex ? idx + 1 : idx);
+                if (idx == insertedIndex - 1) newDisabled.Add(insertedIndex);
+            }
             piece.DisabledSegmentIndexes = newDisabled;
 
             if (piece.ReversedSegmentIndexes != null)
             {
                 List<int> newRev = new();
                 foreach (int idx in piece.ReversedSegmentIndexes)
+                {
                     newRev.Add(idx >= insertedIndex ? idx + 1 : idx);
+                    if (idx == insertedIndex - 1) newRev.Add(insertedIndex);
+                }
                 piece.ReversedSegmentIndexes = newRev;
             }
         }

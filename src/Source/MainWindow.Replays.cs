@@ -155,6 +155,11 @@ public partial class MainWindow : Window
                 indexes[i] += 1;
             }
         }
+
+        if (indexes.Contains(insertedPointIndex - 1))
+        {
+            indexes.Add(insertedPointIndex);
+        }
     }
 
     private void PiecesList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
