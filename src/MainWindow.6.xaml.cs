@@ -422,7 +422,7 @@ public partial class MainWindow
             bounds.Width,
             bounds.Height,
             LocalizationService.T("Scala stampa"),
-            scale <= 0 ? 1 : 1 / scale);
+            scale <= 0 ? 1 : (96.0 / 25.4) / scale);
         DrawPrintText(
             dc,
             info,
