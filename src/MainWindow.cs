@@ -604,7 +604,7 @@ namespace PriveVia
                                 }
 
                                 if (IsIndustrialTouchSkipEnabled() && edgeSkipTolerance <= GetEffectiveIndustrialEdgeSkipToleranceMm())
-                                    return false;
+                                    continue;
 
                                 return true;
                             }
