@@ -389,7 +389,7 @@ namespace PriveVia.Services
                 check.MinimumGapMm = Math.Min(check.MinimumGapMm, bboxGap);
 
                 result.PairBroadphaseTests++;
-                if (bboxGap >= bufferMm - Epsilon)
+                if (bboxGap >= bufferMm - Epsilon && bboxGap > Epsilon)
                     continue;
 
                 result.PairExactTests++;
@@ -448,7 +448,7 @@ namespace PriveVia.Services
                     double bboxGap = BoundsGap(a.Bounds, b.Bounds);
                     result.FinalMinimumGapMm = Math.Min(result.FinalMinimumGapMm, bboxGap);
 
-                    if (bboxGap >= job.BufferMm - Epsilon)
+                    if (bboxGap >= job.BufferMm - Epsilon && bboxGap > Epsilon)
                         continue;
 
                     var pair = ValidateMaterialPair(a.MaterialContours, b.MaterialContours, job.BufferMm);
