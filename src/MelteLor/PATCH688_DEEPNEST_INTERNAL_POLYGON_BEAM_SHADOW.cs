@@ -79,7 +79,7 @@ namespace PriveVia.Services
                 ValidateFinalLayout(job, result, clock);
 
                 string reportPath = WriteReport(job, result, clock.Elapsed);
-                string next = result.PlacedCount == result.ValidPieceCount && result.FinalInvalidPairs == 0
+                string next = result.PlacedCount == result.ValidPieceCount && result.FinalInvalidPairs == 0 && !result.FinalTimedOut
                     ? "ready-for-nfp-lite-beam-promotion"
                     : result.PlacedCount > 0
                         ? "needs-beam-candidate-expansion"

@@ -80,7 +80,7 @@ namespace PriveVia.Services
               string report = WriteReport(job, result, watch.Elapsed);
 
               string nextStep =
-                  result.PlacedCount == result.ValidPieceCount && result.FinalInvalidPairs == 0
+                  result.PlacedCount == result.ValidPieceCount && result.FinalInvalidPairs == 0 && !result.FinalTimedOut
                       ? "ready-for-nfp-lite-candidate-promotion"
                       : result.PlacedCount > 0
                           ? "needs-better-candidates-or-beam"
