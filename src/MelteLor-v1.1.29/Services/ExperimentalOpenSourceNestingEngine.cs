@@ -169,7 +169,11 @@ namespace PriveVia.Services
                     }
 
                     var variant = variants
-                        .OrderBy(v => Math.Abs(NormalizeRotation(v.RotationDeg) - NormalizeRotation(rotation)))
+                        .Select(v => new { v, d = Math.Abs(NormalizeRotation(v.RotationDeg) - NormalizeRotation(rotation)) })
+                        .Select(t => new { t.v, d = Math.Min(t.d, 360.0 - t.d) })
+                        .Where(t => t.d <= 0.01)
+                        .OrderBy(t => t.d)
+                        .Select(t => t.v)
                         .FirstOrDefault();
                     if (variant == null)
                     {
