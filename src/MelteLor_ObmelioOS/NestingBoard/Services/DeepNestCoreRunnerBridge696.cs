@@ -419,7 +419,8 @@ namespace PriveVia.Services
 
                 // Marker esplicito nel preview seed, così evitiamo confusione se in debug compare come esterno.
                 clean = Regex.Replace(clean, "<svg\\b", "<svg data-meltelor-preview-only=\"PATCH891-early-seed-no-import\"", RegexOptions.IgnoreCase);
-                int openEnd = clean.IndexOf('>');
+                int svgStart = clean.IndexOf("<svg", StringComparison.OrdinalIgnoreCase);
+                int openEnd = svgStart >= 0 ? clean.IndexOf('>', svgStart) : -1;
                 if (openEnd >= 0)
                 {
                     string watermark = "\n<text x=\"8\" y=\"18\" font-family=\"Segoe UI, Arial\" font-size=\"14\" fill=\"#444\">PATCH 891 early seed preview - read only, non importabile</text>\n";
