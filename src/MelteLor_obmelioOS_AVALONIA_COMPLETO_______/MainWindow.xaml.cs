@@ -313,7 +313,7 @@ public partial class MainWindow : Window
         {
             foreach (double angle in angles)
             {
-                if (DateTime.Now >= _autoNestEndTime || DateTime.Now >= _autoNestAttemptEndTime)
+                if ((!_lockedFirstCompleteOvertimeActive920 && DateTime.Now >= _autoNestEndTime) || DateTime.Now >= _autoNestAttemptEndTime)
                 {
                     RestorePieceNestSnapshot(piece, pieceSnap917);
                     failReason = $"timeout-tail-piece(tested={internalCandidateCount917})";
