@@ -228,7 +228,7 @@ namespace PriveVia.Services
             try
             {
                 if (string.IsNullOrWhiteSpace(tag) || string.IsNullOrWhiteSpace(name)) return string.Empty;
-                Match m = Regex.Match(tag, "\\b" + Regex.Escape(name) + "\\s*=\\s*(\"([^\"]*)\"|'([^']*)')", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                Match m = Regex.Match(tag, "(?<![\\w:.-])" + Regex.Escape(name) + "\\s*=\\s*(\"([^\"]*)\"|'([^']*)')", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 if (!m.Success) return string.Empty;
                 return m.Groups[2].Success ? DecodeXmlAttribute894(m.Groups[2].Value) : DecodeXmlAttribute894(m.Groups[3].Value);
             }
