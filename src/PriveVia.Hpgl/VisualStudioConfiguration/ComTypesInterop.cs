@@ -94,7 +94,7 @@ namespace VisualStudioConfiguration
         [return: MarshalAs(UnmanagedType.VariantBool)]
         bool IsComplete();
 
-        [return: MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_UNKNOWN)]
+        [return: MarshalAs(UnmanagedType.Interface)]
         ISetupPropertyStore GetProperties();
 
         [return: MarshalAs(UnmanagedType.BStr)]
