@@ -173,7 +173,7 @@ public class MelteLorParser
                 {
                     prevX = cx;
                     prevY = cy;
-                    isDeadMove = true;
+                    isDeadMove = !isDrawing;
                 }
 
                 if (hasX)
