@@ -421,10 +421,15 @@ public partial class IsoPreviewOpenWindow : Window
                 ", holes=" + buildResult.HoleCount.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                 ", notches=" + buildResult.NotchCount.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
+            if (!string.Equals(_currentPreviewPath, path, StringComparison.OrdinalIgnoreCase))
+                return;
+
             _previewDoc = buildResult.Document;
             SetPreviewScale(1.0d, true, "HPGL " + parseResult.ScaleMmPerUnit.ToString("0.########", System.Globalization.CultureInfo.InvariantCulture) + " mm/unità");
 
             ShowHpglPreviewStage1018("Calcolo ingombro anteprima…", profilerPath, "BOUNDS START", total);
+            if (!string.Equals(_currentPreviewPath, path, StringComparison.OrdinalIgnoreCase))
+                return;
             var boundsStarted = total.ElapsedMilliseconds;
             var previewBounds = GetDocumentBounds(_previewDoc, _previewScale);
             WriteHpglPreviewProfiler1018(profilerPath, "BOUNDS END stageMs=" + (total.ElapsedMilliseconds - boundsStarted).ToString(System.Globalization.CultureInfo.InvariantCulture) +
@@ -434,6 +439,8 @@ public partial class IsoPreviewOpenWindow : Window
                 ", height=" + (previewBounds.IsEmpty ? 0d : previewBounds.Height).ToString("0.###", System.Globalization.CultureInfo.InvariantCulture));
 
             ShowHpglPreviewStage1018("Disegno anteprima HPGL…", profilerPath, "DRAW START", total);
+            if (!string.Equals(_currentPreviewPath, path, StringComparison.OrdinalIgnoreCase))
+                return;
             var drawStarted = total.ElapsedMilliseconds;
             DrawPreview();
             WriteHpglPreviewProfiler1018(profilerPath, "DRAW END stageMs=" + (total.ElapsedMilliseconds - drawStarted).ToString(System.Globalization.CultureInfo.InvariantCulture) +
