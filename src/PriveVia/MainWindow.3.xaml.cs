@@ -367,10 +367,16 @@ public partial class MainWindow : Window
         {
             double width = _selectedNotch.Width > 0 ? _selectedNotch.Width : 6.0;
             double size = _selectedNotch.Size > 0 ? _selectedNotch.Size : 4.0;
-            TryParseDouble(NotchWidthBox.Text, out width);
-            TryParseDouble(NotchSizeBox.Text, out size);
+            if (TryParseDouble(NotchWidthBox.Text, out double parsedWidth)) width = parsedWidth;
+            if (TryParseDouble(NotchSizeBox.Text, out double parsedSize)) size = parsedSize;
 
-            InsertVNotchIntoContour(_selectedPiece, _selectedNotch, width, size);
+            if (!InsertVNotchIntoContour(_selectedPiece, _selectedNotch, width, size))
+            {
+                Log(LocalizationService.T("Impossibile incidere la tacca V nel profilo selezionato."));
+                LoadSelectedNotchToPanel();
+                Redraw();
+                return;
+            }
             _selectedPiece.Notches.Remove(_selectedNotch);
             _selectedNotch = null;
             _selectedEntity = _selectedPiece;
