@@ -337,14 +337,16 @@ public partial class MainWindow : Window
                 }
             }
             bool invalid = false;
+            var shelfSetR = new HashSet<IsoPiece>(_parkingShelfPieces ?? new System.Collections.Generic.List<IsoPiece>());
             for (int i = 0; i < _doc.Pieces.Count && !invalid; i++)
             {
                 IsoPiece pa = _doc.Pieces[i];
+                if (pa != null && shelfSetR.Contains(pa)) continue;
                 if (pa == null || PieceOutsidePlacementAreaManualStrict(pa)) { invalid = true; break; }
                 for (int j = i + 1; j < _doc.Pieces.Count; j++)
                 {
                     IsoPiece pb = _doc.Pieces[j];
-                    if (pb == null || AreSameButterflyPair(pa, pb)) continue;
+                    if (pb == null || shelfSetR.Contains(pb) || AreSameButterflyPair(pa, pb)) continue;
                     if (IsInvalidNestingPlacement(pa, pb, 0.0, false) || PiecesOverlapWithBuffer(pa, pb, GetFinalHardValidationBufferMm()))
                     {
                         invalid = true;
