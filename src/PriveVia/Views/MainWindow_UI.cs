@@ -637,9 +637,13 @@ namespace PriveVia
                 HashSet<int> output = new HashSet<int>();
                 foreach (int index in indexes)
                 {
-                    if (index < runStart || index > oldRunEnd - 1)
+                    if (index < runStart)
                     {
                         output.Add(index);
+                    }
+                    else if (index > oldRunEnd - 1)
+                    {
+                        output.Add(index - 1);
                     }
                 }
 
@@ -648,6 +652,7 @@ namespace PriveVia
 
             piece.DisabledSegmentIndexes = Remap(piece.DisabledSegmentIndexes);
             piece.ReversedSegmentIndexes = Remap(piece.ReversedSegmentIndexes);
+            piece.CommonLineDisabledSegmentIndexes = Remap(piece.CommonLineDisabledSegmentIndexes);
         }
 
 
