@@ -358,9 +358,9 @@ namespace PriveVia.Services
                 ys.Add(Snap(Math.Max(0.0, p.Y)));
             }
 
-            foreach (var x in xs.Take(MaxCandidateAxisValues))
+            foreach (var x in xs)
             {
-                foreach (var y in ys.Take(MaxCandidateAxisValues))
+                foreach (var y in ys)
                 {
                     yield return new DeepNestShadowPoint685(x, y);
                 }
