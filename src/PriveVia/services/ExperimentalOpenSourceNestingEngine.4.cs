@@ -288,6 +288,7 @@ namespace PriveVia.Services
                             if (string.Equals(microEnvelopeStatus, "ok", StringComparison.OrdinalIgnoreCase))
                             {
                                 placements = microPlacements;
+                                preview.CandidatePlacements = ClonePlacements660E(placements);
                                 preview.MicroRepairCount += microRepairCount;
                                 preview.EnvelopeWidthMm = mWidth;
                                 preview.EnvelopeHeightMm = mHeight;
@@ -328,7 +329,7 @@ namespace PriveVia.Services
                     }
 
                     preview.Problem = preview.HardValid ? "-" : problem;
-                    if (!string.Equals(preview.EnvelopeStatus, "ok", StringComparison.OrdinalIgnoreCase))
+                    if (!IsDeepNestPreviewEnvelopeAccepted793(preview.EnvelopeStatus))
                     {
                         preview.Importable = false;
                         preview.HardValid = false;
@@ -338,7 +339,7 @@ namespace PriveVia.Services
                         && preview.MatchedCount == expected.Count
                         && preview.MissingCount == 0
                         && preview.EnvelopeHeightMm <= stripHeightMm + 1.0
-                        && string.Equals(preview.EnvelopeStatus, "ok", StringComparison.OrdinalIgnoreCase)
+                        && IsDeepNestPreviewEnvelopeAccepted793(preview.EnvelopeStatus)
                         && maxShape <= 30.0;
                     if (!preview.Importable && preview.HardValid && maxShape > 30.0)
                     {
