@@ -144,7 +144,7 @@ namespace PriveVia.Services
                     double delta = shadowRight - baselineRight;
                     results.Add($"{label}:{(complete ? "complete" : "partial")}={shadowPlaced}/{gen.gec.pieces.Count},L={shadowRight:0.#},d={delta:+0.#;-0.#;0},cols={shadowColumns},tests={tests},trace={trace}");
 
-                    bool better = complete && shadowRight < bestRight;
+                    bool better = complete && (shadowRight < bestRight || !bestComplete);
                     bool progressBetter = !bestComplete && shadowPlaced > bestPlaced;
                     if (better)
                     {

@@ -184,7 +184,7 @@ namespace PriveVia.Services
                     double delta = r - baselineRight;
                     lines.Add($"{item.Name}:{(ok ? "complete" : "partial")}={placed}/{this.gen.gec.pieces.Count},L={r:0.#},d={delta:+0.#;-0.#;0},cols={cols},normal={normal},repair={repair},tests={t},trace={trace}");
 
-                    if (ok && r < bestRight)
+                    if (ok && (r < bestRight || bestPlaced < this.gen.gec.pieces.Count))
                     {
                         bestRight = r;
                         bestColumns = cols;
