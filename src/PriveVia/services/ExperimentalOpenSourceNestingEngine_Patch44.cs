@@ -88,6 +88,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             .ToList();
 
         var small = records
+            .Except(large)
             .Where(r => r.Area <= medianArea * 0.82 && r.Height <= nominalPanelWidth * 0.72)
             .OrderByDescending(r => r.Height)
             .ThenByDescending(r => r.Area)
