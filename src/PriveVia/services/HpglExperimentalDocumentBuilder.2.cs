@@ -432,7 +432,8 @@ result.BridgeMergeCandidateCount1011B++;
 
 bool uniqueBridge = bridgeUsageCount.TryGetValue(combo.bridge, out int usage) && usage == 1;
 bool bridgeAvailable = paths.Contains(combo.bridge) && !consumedBridges.Contains(combo.bridge);
-bool targetAvailable = paths.Contains(combo.target);
+bool targetAvailable = paths.Contains(combo.target) &&
+Distance(combo.target.Points[0], combo.target.Points[combo.target.Points.Count - 1]) > closeTol;
 
 if (!uniqueBridge || !bridgeAvailable || !targetAvailable)
 {
