@@ -604,7 +604,7 @@ namespace PriveVia.Services
                 && bounds.Right <= ownerBounds.Right + tol
                 && bounds.Top >= ownerBounds.Top - tol
                 && bounds.Bottom <= ownerBounds.Bottom + tol;
-            if (fullyInside)
+            if (!fullyInside)
             {
                 return true;
             }
