@@ -44,7 +44,7 @@ public static class ImportScaleDetector
             if (text.Contains("G70", StringComparison.OrdinalIgnoreCase))
                 return (25.4, true, "G70 pollici");
 
-            if (text.Contains("MM", StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(text, @"\bMM\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                 return (1.0, true, "MM");
 
             if (text.Contains("INCH", StringComparison.OrdinalIgnoreCase) ||
