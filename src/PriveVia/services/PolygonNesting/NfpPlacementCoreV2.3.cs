@@ -168,6 +168,7 @@ internal static partial class NfpPlacementCoreV2
                 summary.ExpansionPiecesTested++;
                 foreach (PreparedPolygon variant in groups[idx].Variants)
                 {
+                    localValidCandidates = 0;
                     Rect vb = variant.KernelBounds.IsEmpty ? variant.Bounds : variant.KernelBounds;
                     double minY = -vb.Top;
                     double maxY = areaHeight - vb.Bottom;
@@ -204,6 +205,7 @@ internal static partial class NfpPlacementCoreV2
                     foreach (double levelStep in levels)
                     {
                         summary.ExpansionLevelsTested++;
+                        localExpansionTests = 0;
                         double desiredLeft = frontierRight + levelStep;
                         foreach (long yCell in yList)
                         {
@@ -237,6 +239,8 @@ internal static partial class NfpPlacementCoreV2
                             if (!TestGuidedCandidate(placement, out Rect candidateBounds))
                                 continue;
 
+                            int testsBeforeContact = localExpansionTests;
+                            int validBeforeContact = localValidCandidates;
                             ExperimentalKernelPlacement exactStart = placement;
                             Rect exactBounds = candidateBounds;
                             if (TryImproveContourContactPlacement(variant, exactStart, exactBounds, out ExperimentalKernelPlacement nudgedPlacement, out Rect nudgedBounds))
@@ -244,6 +248,9 @@ internal static partial class NfpPlacementCoreV2
                                 exactStart = nudgedPlacement;
                                 exactBounds = nudgedBounds;
                             }
+
+                            localExpansionTests = testsBeforeContact;
+                            localValidCandidates = validBeforeContact;
 
                             // Left slide-back to reduce avoidable spaces while
                             // retaining exact validity. This is bounded and deterministic.
