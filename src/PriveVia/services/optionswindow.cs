@@ -535,9 +535,9 @@ namespace PriveVia
                 if(LicenseHolderNameBox.Text is var _lic0) Settings.LicenseHolderName = _lic0.Trim();
                 if(CompanyLogoPathBox.Text is var _lic1) Settings.CompanyLogoPath = _lic1.Trim();
                 Settings.EnableCommonLineCut = EnableCommonLineCutCheck.IsChecked ?? false;
-                if(!double.TryParse(CommonLineMinLengthBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double commonLineMinLength) || commonLineMinLength < 0) commonLineMinLength = 3.0;
+                if(!TryReadDouble(CommonLineMinLengthBox.Text, out double commonLineMinLength) || commonLineMinLength < 0) commonLineMinLength = 3.0;
                 Settings.CommonLineMinLengthCm = commonLineMinLength;
-                if(!double.TryParse(CommonLineToleranceBox.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double commonLineTolerance) || commonLineTolerance < 0) commonLineTolerance = 1.0;
+                if(!TryReadDouble(CommonLineToleranceBox.Text, out double commonLineTolerance) || commonLineTolerance < 0) commonLineTolerance = 1.0;
                 Settings.CommonLineToleranceMm = commonLineTolerance;
 
             SaveShortcutsFromEditor();
@@ -1137,7 +1137,7 @@ namespace PriveVia
                int.TryParse(text, NumberStyles.Integer, CultureInfo.CurrentCulture, out value);
 
         private static bool TryReadDouble(string text, out double value)
-            => double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value) ||
+            => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ||
                double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value);
 
         internal static bool TryReadInt(TextBox box, string label, int min, int max, out int value)
