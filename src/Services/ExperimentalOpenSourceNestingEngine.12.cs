@@ -14,7 +14,7 @@ namespace PriveVia.Services
             internal bool TryCompactLeftGravity(ref List<ExperimentalKernelPlacement> source, double startRight, out double acceptedRight, out double acceptedBottom, out string summary634)
             {
                 acceptedRight = startRight;
-                acceptedBottom = source == null ? 0.0 : Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, new Func<ExperimentalKernelPlacement, Rect>(this.GetBounds)), (Rect r) => !r.IsEmpty), (Rect r) => r.Right), 0.0));
+                acceptedBottom = source == null ? 0.0 : Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, new Func<ExperimentalKernelPlacement, Rect>(this.GetBounds)), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
                 summary634 = "PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: attempted=no.";
                 bool guardFailed = source == null || source.Count != this.gen.gec.pieces.Count || this.gen.gec.options.KernelCandidateValidator == null || this.gen.gec.options.KernelPlacementBoundsProvider == null;
                 bool result;
