@@ -89,13 +89,41 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
     private static List<Point> ParseSvgPathPoints659(string d)
     {
-        var nums = Regex.Matches(d, @"[-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?")
-            .Cast<Match>()
-            .Select(m => double.TryParse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : double.NaN)
-            .Where(IsFinite658)
-            .ToList();
-        var pts = new List<Point>(nums.Count / 2);
-        for (var i = 0; i + 1 < nums.Count; i += 2) pts.Add(new Point(nums[i], nums[i + 1]));
+        var tokens = Regex.Matches(d, @"[-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?|[A-Za-z]");
+        var pts = new List<Point>();
+        var cmd = 'L';
+        double cx = 0, cy = 0, sx = 0, sy = 0;
+        var args = new List<double>();
+        foreach (Match m in tokens)
+        {
+            var tok = m.Value;
+            if (tok.Length == 1 && char.IsLetter(tok[0]))
+            {
+                cmd = tok[0];
+                args.Clear();
+                if (cmd == 'Z' || cmd == 'z') { cx = sx; cy = sy; }
+                continue;
+            }
+            if (!double.TryParse(tok, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) || !IsFinite658(v)) continue;
+            var upper = char.ToUpperInvariant(cmd);
+            var need = upper switch { 'M' or 'L' or 'T' => 2, 'H' or 'V' => 1, 'C' => 6, 'S' or 'Q' => 4, 'A' => 7, _ => 0 };
+            if (need == 0) continue;
+            args.Add(v);
+            if (args.Count < need) continue;
+            var rel = char.IsLower(cmd);
+            if (upper == 'H') cx = rel ? cx + args[0] : args[0];
+            else if (upper == 'V') cy = rel ? cy + args[0] : args[0];
+            else
+            {
+                var nx = args[need - 2] + (rel ? cx : 0d);
+                var ny = args[need - 1] + (rel ? cy : 0d);
+                cx = nx;
+                cy = ny;
+            }
+            pts.Add(new Point(cx, cy));
+            if (upper == 'M') { sx = cx; sy = cy; cmd = rel ? 'l' : 'L'; }
+            args.Clear();
+        }
         return pts;
     }
 
