@@ -316,7 +316,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine : INestingEngine
 
         compactedPlacements = workingPlacements;
         compactSummary = $"PATCH 592 ANYTIME COMPLETE COMPACTION: attempted=si, source={sourceName}, " +
-                         $"complete-candidates=1, first-complete-ms={fastV3Pilot.FirstCompleteMilliseconds:0.###}, " +
+                         $"complete-candidates=1, first-complete-ms={fastV3Pilot?.FirstCompleteMilliseconds:0.###}, " +
                          $"budget={compactBudgetSeconds:0.###}s, tempo={compactWatch.Elapsed.TotalSeconds:0.###}s, " +
                          $"compact-cycles={compactCycles}, compact-tests={compactTests}, compact-moves={compactMoves}, " +
                          $"compact-corridor-tests={totalCorridorTests}, compact-corridor-moves={totalCorridorMoves}, compact-corridor-groups={totalCorridorGroups}, compact-vertical={verticalMoves}, compact-gain={safeSavings:0.###}, " +
