@@ -463,15 +463,16 @@ namespace PriveVia.Services
                     .OrderBy(a => a)
                     .ToList();
                 int orthogonalAxisCount = 0;
-                foreach (double angle in axisAngles)
+                for (int angleIndex = 0; angleIndex < axisAngles.Count; angleIndex++)
                 {
+                    double angle = axisAngles[angleIndex];
                     if (orthogonalAxisCount == 0)
                     {
                         orthogonalAxisCount = 1;
                     }
                     else
                     {
-                        bool newAxis = !axisAngles.Take(axisAngles.IndexOf(angle)).Any(existing =>
+                        bool newAxis = !axisAngles.Take(angleIndex).Any(existing =>
                         {
                             double d = Math.Abs(existing - angle);
                             d = Math.Min(d, Math.PI - d);
