@@ -367,6 +367,10 @@ public static partial class LocalizationService
                 headered.Header = T(headerText);
                 break;
 
+            case HeaderedItemsControl headeredItems when headeredItems.Header is string itemsHeaderText:
+                headeredItems.Header = T(itemsHeaderText);
+                break;
+
             case ContentControl content when content.Content is string contentText:
                 content.Content = T(contentText);
                 break;
