@@ -34,7 +34,7 @@ namespace PriveVia
 
             // Do not protect touching/corner matches in the middle of one of the two
             // segments. Example: a row-end touching a previous row in the middle.
-            if (t > 0.08 && t < 0.92 && u > 0.08 && u < 0.92)
+            if ((t > 0.08 && t < 0.92) || (u > 0.08 && u < 0.92))
                 return false;
 
             // PATCH 837: contacts right at the segment endpoints are plain touches,
