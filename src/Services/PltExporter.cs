@@ -1118,7 +1118,7 @@ public sealed class PltExporter
         Point Transform(Point source)
         {
             var localX = (source.X - glyphBounds.Left) * scale - centeredWidth * 0.5;
-            var localY = (source.Y - glyphBounds.Top) * scale - centeredHeight * 0.5;
+            var localY = (glyphBounds.Bottom - source.Y) * scale - centeredHeight * 0.5;
             return new Point(
                 position.X + localX * rotationCos - localY * rotationSin,
                 position.Y + localX * rotationSin + localY * rotationCos);
