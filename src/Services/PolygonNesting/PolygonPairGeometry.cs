@@ -44,12 +44,42 @@ internal static class PolygonPairGeometry
 
         // Un vertice strettamente interno all'altra forma è overlap, anche
         // senza incrocio di bordi.
-        if (HasStrictInteriorVertex(a, b) || HasStrictInteriorVertex(b, a))
+        if (HasStrictInteriorVertex(a, b) || HasStrictInteriorVertex(b, a) || HasSharedInterior(a, b) || HasSharedInterior(b, a))
         {
             return PolygonPairRelation.Overlapping;
         }
 
         return hasBoundaryContact ? PolygonPairRelation.Touching : PolygonPairRelation.Separated;
+    }
+
+    /// <summary>
+    /// Vero se un punto accanto a un bordo di <paramref name="source"/> cade
+    /// strettamente all'interno di entrambe le forme.
+    /// </summary>
+    private static bool HasSharedInterior(IReadOnlyList<Point> source, IReadOnlyList<Point> target)
+    {
+        for (var i = 0; i + 1 < source.Count; i++)
+        {
+            var vx = source[i + 1].X - source[i].X;
+            var vy = source[i + 1].Y - source[i].Y;
+            var len = Math.Sqrt(vx * vx + vy * vy);
+            if (len <= 1e-9)
+            {
+                continue;
+            }
+            var mx = (source[i].X + source[i + 1].X) / 2;
+            var my = (source[i].Y + source[i + 1].Y) / 2;
+            foreach (var s in new[] { 1d, -1d })
+            {
+                var pt = new Point(mx - s * TouchTolerance * vy / len, my + s * TouchTolerance * vx / len);
+                if (PolygonPreprocessor.PointInPolygon(pt, source, includeBoundary: false)
+                    && PolygonPreprocessor.PointInPolygon(pt, target, includeBoundary: false))
+                {
+                    return true;
+                }
+            }
+        }
+        return false;
     }
 
     /// <summary>
@@ -105,7 +135,7 @@ internal static class PolygonPairGeometry
         {
             foreach (var mb in materialB)
             {
-                if (HasStrictInteriorVertex(ma, mb) || HasStrictInteriorVertex(mb, ma))
+                if (HasStrictInteriorVertex(ma, mb) || HasStrictInteriorVertex(mb, ma) || HasSharedInterior(ma, mb) || HasSharedInterior(mb, ma))
                 {
                     return PolygonPairRelation.Overlapping;
                 }
