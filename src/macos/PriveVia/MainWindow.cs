@@ -107,7 +107,7 @@ public partial class MainWindow : Window
         double step = 0.5;
         double maxShift = 3.0; // piccolo, sicuro.
 
-        foreach (IsoPiece p in _doc.Pieces.OrderByDescending(p => p.OffsetX).ToList())
+        foreach (IsoPiece p in _doc.Pieces.Where(p => !p.Locked).OrderByDescending(p => p.OffsetX).ToList())
         {
             double originalX = p.OffsetX;
             double originalY = p.OffsetY;
