@@ -8,6 +8,7 @@ namespace PriveVia
     public partial class NestingProgressWindow : Window
     {
         private DateTime _phaseStartTime;
+        private readonly DateTime _runStartTime1043;
         private DateTime _phaseEndTime;
         private bool _overtimeActive = false;
         private bool _overtimeUnlimited = false;
@@ -26,6 +27,7 @@ namespace PriveVia
         {
             InitializeComponent();
             _phaseStartTime = startTime;
+            _runStartTime1043 = startTime;
             _phaseEndTime = endTime;
             var baseFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
             if (string.IsNullOrWhiteSpace(baseFolder))
@@ -432,7 +434,7 @@ namespace PriveVia
                     return;
                 }
                 var lastWrite = System.IO.File.GetLastWriteTime(_deepNestLiveStatus785Path);
-                if (lastWrite < _phaseStartTime.AddSeconds(-5.0))
+                if (lastWrite < _runStartTime1043.AddSeconds(-5.0))
                 {
                     return;
                 }
@@ -508,7 +510,7 @@ namespace PriveVia
                 {
                     return false;
                 }
-                if (System.IO.File.GetLastWriteTime(_deepNestActiveRun1043Path) < _phaseStartTime)
+                if (System.IO.File.GetLastWriteTime(_deepNestActiveRun1043Path) < _runStartTime1043)
                 {
                     return false;
                 }
@@ -546,7 +548,7 @@ namespace PriveVia
                 }
                 var statusWrite = hasStatus ? System.IO.File.GetLastWriteTime(_deepNestPreviewStatus884Path) : DateTime.MinValue;
                 var seedStatusWrite = hasSeed ? System.IO.File.GetLastWriteTime(_deepNestPreviewSeedStatus892Path) : DateTime.MinValue;
-                var freshnessLimit = _phaseStartTime.AddSeconds(-5.0);
+                var freshnessLimit = _runStartTime1043.AddSeconds(-5.0);
                 bool runStatusFresh = hasStatus && statusWrite >= freshnessLimit;
                 bool seedStatusFresh = hasSeed && seedStatusWrite >= freshnessLimit;
                 if (!runStatusFresh && !seedStatusFresh)
@@ -899,6 +901,8 @@ namespace PriveVia
                 var unlimitedElapsed = TimeSpan.FromSeconds(Math.Floor(elapsed));
                 RemainingText.Text = string.Format(PriveVia.Services.LocalizationService.T("Overtime senza limite: {0:hh\\:mm\\:ss} trascorso"), unlimitedElapsed);
                 TimeProgress.IsIndeterminate = true;
+                TryUpdateDeepNestLiveQuality785();
+                TryUpdateDeepNestCandidatePreview885(false);
                 return;
             }
 
