@@ -234,7 +234,7 @@ public partial class MainWindow : Window
             while (changed && guard++ < 40)
             {
                 changed = false;
-                foreach (var piece in _doc.Pieces.Where(p => !PieceOutsidePlacementArea(p)).OrderBy(p => p.Bounds.Left).ThenBy(p => p.Bounds.Top).ToList())
+                foreach (var piece in _doc.Pieces.Where(p => !p.Locked && !PieceOutsidePlacementArea(p)).OrderBy(p => p.Bounds.Left).ThenBy(p => p.Bounds.Top).ToList())
                 {
                     if (TryMicroSlide(piece, -stepMm, 0, bufferMm)) changed = true;
                     if (TryMicroSlide(piece, 0, -stepMm, bufferMm)) changed = true;
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
     {
         if (_doc == null) return;
 
-        foreach (var piece in _doc.Pieces.OrderBy(p => p.Bounds.Top).ToList())
+        foreach (var piece in _doc.Pieces.Where(p => !p.Locked).OrderBy(p => p.Bounds.Top).ToList())
         {
             var moved = true;
             while (moved)
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         {
             changed = false;
 
-            foreach (var piece in _doc.Pieces.OrderBy(p => p.Bounds.Left).ThenBy(p => p.Bounds.Top).ToList())
+            foreach (var piece in _doc.Pieces.Where(p => !p.Locked).OrderBy(p => p.Bounds.Left).ThenBy(p => p.Bounds.Top).ToList())
             {
                 if (SlidePieceLeft(piece, bufferMm)) changed = true;
                 if (SlidePieceDown(piece, bufferMm)) changed = true;
