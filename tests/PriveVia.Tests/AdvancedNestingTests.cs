@@ -2,6 +2,7 @@ using System.Reflection;
 using PriveVia.Core;
 using PriveVia.Models;
 using PriveVia.Services;
+using PriveVia.Services.PolygonNesting;
 
 namespace PriveVia.Tests;
 
@@ -13,9 +14,19 @@ public class AdvancedNestingTests
     public void Nest_PlacesEveryPieceInsideTheStrip_NoTwoCloserThanTheGap() =>
         WindowsBaseContext.Run<AdvancedNestingTests>(nameof(NestFiveRectangles));
 
+    // Without the Fast V3 pilot (as when the normal search time is up before it), the compaction of a
+    // complete candidate still runs: its summary reads no pilot.
+    [Fact]
+    public void Nest_WithoutTheFastPilot_StillPlacesEveryPiece() =>
+        WindowsBaseContext.Run<AdvancedNestingTests>(nameof(NestFiveRectanglesWithoutTheFastPilot));
+
+    private static void NestFiveRectangles() => NestFiveRectanglesInTheStrip(fastV3Pilot: true);
+
+    private static void NestFiveRectanglesWithoutTheFastPilot() => NestFiveRectanglesInTheStrip(fastV3Pilot: false);
+
     // As RunExperimentalNestPatch508AsyncExperimental's options, with the DeepNest routes off; the validator
     // and the bounds provider (MainWindow's need the window) are the strip and the gap on the pieces' boxes.
-    private static void NestFiveRectangles()
+    private static void NestFiveRectanglesInTheStrip(bool fastV3Pilot)
     {
         using var files = new TestFiles();
         var sizes = new[] { (60, 40), (50, 50), (80, 30), (40, 70), (30, 30) };
@@ -37,7 +48,8 @@ public class AdvancedNestingTests
             AllowCompletionOvertime = false,
             KernelCandidateValidator = (candidate, placed) => Fits(candidate, placed) ? ExperimentalKernelValidationResult.Valid() : ExperimentalKernelValidationResult.ExactOverlap,
             DeepNestExternalImportEnabled = false,
-            DeepNestDisableInternalWhenExternalCandidate = false
+            DeepNestDisableInternalWhenExternalCandidate = false,
+            FastV3PilotEnabled = fastV3Pilot
         };
 
         // The provider returns WPF's Rect, which these tests compile without (their WindowsBase is .NET's facade).
@@ -52,6 +64,31 @@ public class AdvancedNestingTests
         { Piece = p.Key, OffsetX = p.Value.OffsetX, OffsetY = p.Value.OffsetY, RotationDeg = p.Value.RotationDeg }).ToList();
         Assert.Equal(doc.Pieces.Select(p => p.Name).Order(), placed.Select(p => p.Piece.Name).Order());
         Assert.All(placed, p => Assert.True(Fits(p, placed), $"{p.Piece.Name} at {Bounds(p)}"));
+    }
+
+    // The polygon core's pair rule: shapes that share their inside overlap, even with no edge crossing and no
+    // vertex strictly inside the other; two halves of a square only touch along the diagonal.
+    [Fact]
+    public void PairGeometry_ShapesSharingTheirInsideOverlap_ShapesSharingAnEdgeTouch() =>
+        WindowsBaseContext.Run<AdvancedNestingTests>(nameof(ClassifyPairs));
+
+    private static void ClassifyPairs()
+    {
+        var classify = typeof(PolygonPairGeometry).GetMethod(nameof(PolygonPairGeometry.Classify))!;
+        Type point = classify.GetParameters()[0].ParameterType.GetGenericArguments()[0];
+        object Loop(params (double X, double Y)[] corners)
+        {
+            var loop = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(point))!;
+            foreach (var (x, y) in corners.Append(corners[0]))
+                loop.Add(Activator.CreateInstance(point, x, y));
+            return loop;
+        }
+        object Box(double left, double right, double height) => Loop((left, 0), (right, 0), (right, height), (left, height));
+        PolygonPairRelation Classify(object a, object b) => (PolygonPairRelation)classify.Invoke(null, new[] { a, b })!;
+
+        Assert.Equal(PolygonPairRelation.Overlapping, Classify(Box(0, 10, 10), Box(0, 10, 10)));
+        Assert.Equal(PolygonPairRelation.Overlapping, Classify(Box(0, 10, 1), Box(6, 9, 1)));
+        Assert.Equal(PolygonPairRelation.Touching, Classify(Loop((0, 0), (10, 0), (0, 10)), Loop((10, 0), (10, 10), (0, 10))));
     }
 
     private static Func<ExperimentalKernelPlacement, TRect> BoundsProvider<TRect>() => p =>

@@ -36,4 +36,27 @@ public class HpglImportTests
         var hole = Assert.Single(document.Pieces[0].Holes);
         Assert.Equal((50, 25, 3), (Math.Round(hole.Center.X + document.Pieces[0].OffsetX, 6), Math.Round(hole.Center.Y + document.Pieces[0].OffsetY, 6), Math.Round(hole.Diameter, 6)));
     }
+
+    [Fact]
+    public void Import_KeepsTheInternalLineOfARectangularPiece_AndParallelStrokesOnTheHolesPenAreNoHole() =>
+        WindowsBaseContext.Run<HpglImportTests>(nameof(ImportARectangleWithAnInternalLineAndThreeParallelStrokes));
+
+    private static void ImportARectangleWithAnInternalLineAndThreeParallelStrokes()
+    {
+        using var files = new TestFiles();
+        string path = files.Write("marks.plt",
+            "IN;CO\"PriveVia SCALE_MM_PER_UNIT=0.05\";SP1;PU0,0;PD2000,0,2000,1000,0,1000,0,0;SP2;PU500,300;PD1500,700;" +
+            "SP3;PU1560,200;PD1640,200;PU1550,204;PD1650,204;PU1540,208;PD1660,208;PU;");
+        var settings = new AppSettings { HpglImportScaleMode = "Auto", HpglImportUsePenMapping = true };
+
+        var options = HpglExperimentalImportOptions.FromSettings(settings);
+        var parse = new HpglExperimentalParser().ParseFile(path, options, settings);
+        var piece = Assert.Single(new HpglExperimentalDocumentBuilder().Build(parse, options).Document.Pieces);
+
+        var line = Assert.Single(piece.Segments);
+        Assert.Equal((PriveVia.Models.IsoEntityType.InternalMark, 25d, 15d, 75d, 35d),
+            (line.Type, Math.Round(line.A.X + piece.OffsetX, 6), Math.Round(line.A.Y + piece.OffsetY, 6),
+             Math.Round(line.B.X + piece.OffsetX, 6), Math.Round(line.B.Y + piece.OffsetY, 6)));
+        Assert.Empty(piece.Holes);
+    }
 }

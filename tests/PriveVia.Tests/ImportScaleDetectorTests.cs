@@ -12,6 +12,7 @@ public class ImportScaleDetectorTests
     [InlineData("H1*G71*M70*N1*X0Y0*", 0.1, true)]
     [InlineData("H1*G70*N1*X0Y0*", 25.4, true)]
     [InlineData("H1*M70*N1*X0Y0*", 1.0, false)]
+    [InlineData("H1*M31X0Y0*GOMMA*N1*X0Y0*", 1.0, false)]
     public void DetectText_ExplicitScaleFirst_ThenUnitToken_ElseUndeclaredOne(string text, double scale, bool declared)
     {
         var detected = ImportScaleDetector.DetectText(text);
