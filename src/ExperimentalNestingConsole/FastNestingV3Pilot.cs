@@ -64,15 +64,15 @@ internal static partial class FastNestingV3Pilot
             var groupByPiece = groups.ToDictionary(g => g.Piece);
             var cache = new Dictionary<string, NfpLiteCacheEntry>(StringComparer.Ordinal);
             var probeSummary = new Summary();
-            var closure = new xp { groupByPiece = groupByPiece, baseline = baseline, sourceKnownHardValid = sourceKnownHardValid,
+            var closure = new AdaptiveRotationBeamClosure { groupByPiece = groupByPiece, baseline = baseline, sourceKnownHardValid = sourceKnownHardValid,
                 adaptiveSourceAvailable = adaptiveSourceAvailable, geometryDeadlineMilliseconds = geometryDeadlineMilliseconds,
                 probeSummary = probeSummary, cache = cache };
-            var locals = new xo { externalStop = externalStop, areaHeight = areaHeight, gapMm = gapMm, boundsProvider = boundsProvider,
+            var locals = new AdaptiveRotationBeamLocals { externalStop = externalStop, areaHeight = areaHeight, gapMm = gapMm, boundsProvider = boundsProvider,
                 summary = summary, watch = watch, maximumKernelChecks = maximumKernelChecks, kernelValidator = kernelValidator,
                 maximumAnchorsPerState = maximumAnchorsPerState, maximumKernelChecksPerStatePiece = maximumKernelChecksPerStatePiece };
-            AdaptiveRotationBeamState CompleteAdaptiveRotationState(AdaptiveRotationBeamState start) => closure.ihh(start, ref locals);
-            void Fallback(string reason) => closure.ihi(reason, ref locals);
-            bool RotationStateCompleted(AdaptiveRotationBeamState s) => closure.ihj(s);
+            AdaptiveRotationBeamState CompleteAdaptiveRotationState(AdaptiveRotationBeamState start) => closure.CompleteAdaptiveRotationState(start, ref locals);
+            void Fallback(string reason) => closure.FallbackToPieceOnly(reason, ref locals);
+            bool RotationStateCompleted(AdaptiveRotationBeamState s) => closure.IsRotationStateComplete(s);
             static bool SameRotationSignature(AdaptiveRotationBeamState a, AdaptiveRotationBeamState b)
                 => string.Equals(a.PathSignature, b.PathSignature, StringComparison.Ordinal);
             var states = new List<AdaptiveRotationBeamState>
@@ -107,12 +107,12 @@ internal static partial class FastNestingV3Pilot
                 }
                 var children = new List<AdaptiveRotationBeamState>(32);
                 var childKeys = new HashSet<string>(StringComparer.Ordinal);
-                var stepClosure = new xq { childKeys = childKeys, children = children, ihl = closure };
+                var stepClosure = new AdaptiveRotationStepClosure { childKeys = childKeys, children = children, outerClosure = closure };
                 foreach (var state in states)
                 {
-                    var stateLocals = new xr { state = state };
+                    var stateLocals = new AdaptiveRotationStateLocals { state = state };
                     void AddAdaptiveRotationChild(AdaptiveRotationOption option, bool allowGeometry)
-                        => stepClosure.ihm(option, allowGeometry, ref locals, ref stateLocals);
+                        => stepClosure.AddAdaptiveRotationChild(option, allowGeometry, ref locals, ref stateLocals);
                     summary.NfpLiteAdaptiveRotationStatesExpanded++;
                     int window = Math.Min(summary.NfpLiteAdaptiveRotationPieceWindow, state.Remaining.Count);
                     var pieceOptions = new List<AdaptiveRotationOption>(window);

@@ -68,11 +68,11 @@ internal static partial class FastNestingV3Pilot
             var groupByPiece = groups.ToDictionary(g => g.Piece);
             var cache = new Dictionary<string, NfpLiteCacheEntry>(StringComparer.Ordinal);
             var hidden = new Summary();
-            var closure = new xl { groupByPiece = groupByPiece, baseline = baseline, sourceKnownHardValid = sourceKnownHardValid };
-            var locals = new xk { externalStop = externalStop, areaHeight = areaHeight, gapMm = gapMm, boundsProvider = boundsProvider, summary = summary };
-            bool IsComplete(AdaptiveBeamState s) => closure.ihd(s);
-            AdaptiveBeamState TryNfpLiteReverseChildStateRepair(AdaptiveBeamState start) => closure.ihb(start, ref locals);
-            void RollbackToFixedOrder(string reason) => closure.ihc(reason, ref locals);
+            var closure = new AdaptiveBeamClosure { groupByPiece = groupByPiece, baseline = baseline, sourceKnownHardValid = sourceKnownHardValid };
+            var locals = new AdaptiveBeamLocals { externalStop = externalStop, areaHeight = areaHeight, gapMm = gapMm, boundsProvider = boundsProvider, summary = summary };
+            bool IsComplete(AdaptiveBeamState s) => closure.IsComplete(s);
+            AdaptiveBeamState TryNfpLiteReverseChildStateRepair(AdaptiveBeamState start) => closure.CompleteAdaptiveState(start, ref locals);
+            void RollbackToFixedOrder(string reason) => closure.RollbackToFixedOrder(reason, ref locals);
             var currentBeam = new List<AdaptiveBeamState>
             {
                 new()

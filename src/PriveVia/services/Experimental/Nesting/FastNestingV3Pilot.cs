@@ -16,7 +16,7 @@ internal static partial class FastNestingV3Pilot
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct xb
+    private struct HardValidationQueueLocals
     {
         public List<CandidateSolution> result;
         public int maximumHardValidations;
@@ -24,7 +24,7 @@ internal static partial class FastNestingV3Pilot
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct xk
+    private struct AdaptiveBeamLocals
     {
         public Func<bool>? externalStop;
         public double areaHeight;
@@ -34,7 +34,7 @@ internal static partial class FastNestingV3Pilot
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct xo
+    private struct AdaptiveRotationBeamLocals
     {
         public Func<bool>? externalStop;
         public double areaHeight;
@@ -49,24 +49,24 @@ internal static partial class FastNestingV3Pilot
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct xr
+    private struct AdaptiveRotationStateLocals
     {
         public AdaptiveRotationBeamState state;
     }
 
-    private sealed partial class xl
+    private sealed partial class AdaptiveBeamClosure
     {
         public Dictionary<IsoPiece, PieceGroup> groupByPiece = null!;
         public List<ExperimentalKernelPlacement> baseline = null!;
         public bool sourceKnownHardValid;
 
-        internal AdaptiveBeamState ihb(AdaptiveBeamState start, ref xk a)
+        internal AdaptiveBeamState CompleteAdaptiveState(AdaptiveBeamState start, ref AdaptiveBeamLocals locals)
         {
             var state = start;
 
             while (state.Remaining.Count > 0)
             {
-                if (a.externalStop?.Invoke() == true)
+                if (locals.externalStop?.Invoke() == true)
                     return null!;
 
                 var source = state.Remaining[0];
@@ -74,7 +74,7 @@ internal static partial class FastNestingV3Pilot
                     return null!;
 
                 var variant = FindVariant(group, source.RotationDeg);
-                if (variant == null || variant.LocalBounds.Height > a.areaHeight + Epsilon)
+                if (variant == null || variant.LocalBounds.Height > locals.areaHeight + Epsilon)
                     return null!;
 
                 var backbone = BuildShadowBackboneProbe(
@@ -82,9 +82,9 @@ internal static partial class FastNestingV3Pilot
                     variant,
                     state.Placed,
                     state.CurrentRight,
-                    a.areaHeight,
-                    a.gapMm,
-                    a.boundsProvider);
+                    locals.areaHeight,
+                    locals.gapMm,
+                    locals.boundsProvider);
                 if (backbone == null)
                     return null!;
 
@@ -102,43 +102,43 @@ internal static partial class FastNestingV3Pilot
             return state;
         }
 
-        internal void ihc(string reason, ref xk a)
+        internal void RollbackToFixedOrder(string reason, ref AdaptiveBeamLocals locals)
         {
-            a.summary.NfpLiteAdaptiveLengthMm = a.summary.NfpLiteAdaptiveFixedOrderLengthMm;
-            a.summary.NfpLiteAdaptiveGainMm = 0;
-            a.summary.NfpLiteAdaptivePieces = baseline.Count;
-            a.summary.NfpLiteAdaptiveComplete = true;
-            a.summary.NfpLiteAdaptiveHardValid = sourceKnownHardValid;
-            a.summary.NfpLiteAdaptiveCandidateAvailable = sourceKnownHardValid;
-            a.summary.NfpLiteAdaptiveRolledBack = false;
-            a.summary.NfpLiteAdaptiveFallbackTailPieces = baseline.Count;
-            a.summary.NfpLiteAdaptiveFallbackCompleted = true;
-            a.summary.NfpLiteAdaptiveNfpSelections =
-                a.summary.NfpLiteBeamBestNfpSelections;
-            a.summary.NfpLiteAdaptiveBackboneSelections = Math.Max(
+            locals.summary.NfpLiteAdaptiveLengthMm = locals.summary.NfpLiteAdaptiveFixedOrderLengthMm;
+            locals.summary.NfpLiteAdaptiveGainMm = 0;
+            locals.summary.NfpLiteAdaptivePieces = baseline.Count;
+            locals.summary.NfpLiteAdaptiveComplete = true;
+            locals.summary.NfpLiteAdaptiveHardValid = sourceKnownHardValid;
+            locals.summary.NfpLiteAdaptiveCandidateAvailable = sourceKnownHardValid;
+            locals.summary.NfpLiteAdaptiveRolledBack = false;
+            locals.summary.NfpLiteAdaptiveFallbackTailPieces = baseline.Count;
+            locals.summary.NfpLiteAdaptiveFallbackCompleted = true;
+            locals.summary.NfpLiteAdaptiveNfpSelections =
+                locals.summary.NfpLiteBeamBestNfpSelections;
+            locals.summary.NfpLiteAdaptiveBackboneSelections = Math.Max(
                 0,
-                baseline.Count - a.summary.NfpLiteAdaptiveNfpSelections);
-            a.summary.NfpLiteAdaptiveCandidatePlacements.Clear();
+                baseline.Count - locals.summary.NfpLiteAdaptiveNfpSelections);
+            locals.summary.NfpLiteAdaptiveCandidatePlacements.Clear();
 
             foreach (var placement in baseline)
-                a.summary.NfpLiteAdaptiveCandidatePlacements.Add(
+                locals.summary.NfpLiteAdaptiveCandidatePlacements.Add(
                     ClonePlacement(placement, 0, 0));
 
             if (!string.IsNullOrWhiteSpace(reason) &&
-                string.IsNullOrWhiteSpace(a.summary.NfpLiteAdaptiveProblem))
+                string.IsNullOrWhiteSpace(locals.summary.NfpLiteAdaptiveProblem))
             {
-                a.summary.NfpLiteAdaptiveProblem = reason;
+                locals.summary.NfpLiteAdaptiveProblem = reason;
             }
         }
 
-        internal bool ihd(AdaptiveBeamState s) =>
+        internal bool IsComplete(AdaptiveBeamState s) =>
             s.Remaining.Count == 0 && s.Placed.Count == baseline.Count;
 
-        internal bool ihe(AdaptiveBeamState s) =>
+        internal bool IsCompleteAfterRepair(AdaptiveBeamState s) =>
             s.Remaining.Count == 0 && s.Placed.Count == baseline.Count;
     }
 
-    private sealed class xp
+    private sealed class AdaptiveRotationBeamClosure
     {
         public Dictionary<IsoPiece, PieceGroup> groupByPiece = null!;
         public List<ExperimentalKernelPlacement> baseline = null!;
@@ -148,13 +148,13 @@ internal static partial class FastNestingV3Pilot
         public Summary probeSummary = null!;
         public Dictionary<string, NfpLiteCacheEntry> cache = null!;
 
-        internal AdaptiveRotationBeamState ihh(AdaptiveRotationBeamState start, ref xo a)
+        internal AdaptiveRotationBeamState CompleteAdaptiveRotationState(AdaptiveRotationBeamState start, ref AdaptiveRotationBeamLocals locals)
         {
             var state = start;
 
             while (state.Remaining.Count > 0)
             {
-                if (a.externalStop?.Invoke() == true)
+                if (locals.externalStop?.Invoke() == true)
                     return null!;
 
                 var source = state.Remaining[0];
@@ -162,7 +162,7 @@ internal static partial class FastNestingV3Pilot
                     return null!;
 
                 var variant = FindVariant(group, source.RotationDeg);
-                if (variant == null || variant.LocalBounds.Height > a.areaHeight + Epsilon)
+                if (variant == null || variant.LocalBounds.Height > locals.areaHeight + Epsilon)
                     return null!;
 
                 var backbone = BuildShadowBackboneProbe(
@@ -170,9 +170,9 @@ internal static partial class FastNestingV3Pilot
                     variant,
                     state.Placed,
                     state.CurrentRight,
-                    a.areaHeight,
-                    a.gapMm,
-                    a.boundsProvider);
+                    locals.areaHeight,
+                    locals.gapMm,
+                    locals.boundsProvider);
                 if (backbone == null)
                     return null!;
 
@@ -196,71 +196,71 @@ internal static partial class FastNestingV3Pilot
             return state;
         }
 
-        internal void ihi(string reason, ref xo a)
+        internal void FallbackToPieceOnly(string reason, ref AdaptiveRotationBeamLocals locals)
         {
-            a.summary.NfpLiteAdaptiveRotationSelectedPieceOnly = true;
-            a.summary.NfpLiteAdaptiveRotationLengthMm =
-                a.summary.NfpLiteAdaptiveRotationPieceOnlyLengthMm;
-            a.summary.NfpLiteAdaptiveRotationGainMm = 0;
-            a.summary.NfpLiteAdaptiveRotationPieces = baseline.Count;
-            a.summary.NfpLiteAdaptiveRotationComplete = true;
-            a.summary.NfpLiteAdaptiveRotationHardValid = sourceKnownHardValid;
-            a.summary.NfpLiteAdaptiveRotationCandidateAvailable = sourceKnownHardValid;
-            a.summary.NfpLiteAdaptiveRotationRolledBack = false;
-            a.summary.NfpLiteAdaptiveRotationDeviations = 0;
-            a.summary.NfpLiteAdaptiveRotationOrderDeviations =
+            locals.summary.NfpLiteAdaptiveRotationSelectedPieceOnly = true;
+            locals.summary.NfpLiteAdaptiveRotationLengthMm =
+                locals.summary.NfpLiteAdaptiveRotationPieceOnlyLengthMm;
+            locals.summary.NfpLiteAdaptiveRotationGainMm = 0;
+            locals.summary.NfpLiteAdaptiveRotationPieces = baseline.Count;
+            locals.summary.NfpLiteAdaptiveRotationComplete = true;
+            locals.summary.NfpLiteAdaptiveRotationHardValid = sourceKnownHardValid;
+            locals.summary.NfpLiteAdaptiveRotationCandidateAvailable = sourceKnownHardValid;
+            locals.summary.NfpLiteAdaptiveRotationRolledBack = false;
+            locals.summary.NfpLiteAdaptiveRotationDeviations = 0;
+            locals.summary.NfpLiteAdaptiveRotationOrderDeviations =
                 adaptiveSourceAvailable
-                    ? a.summary.NfpLiteAdaptiveOrderDeviations
+                    ? locals.summary.NfpLiteAdaptiveOrderDeviations
                     : 0;
-            a.summary.NfpLiteAdaptiveRotationNfpSelections =
+            locals.summary.NfpLiteAdaptiveRotationNfpSelections =
                 adaptiveSourceAvailable
-                    ? a.summary.NfpLiteAdaptiveNfpSelections
-                    : a.summary.NfpLiteBeamBestNfpSelections;
-            a.summary.NfpLiteAdaptiveRotationBackboneSelections = Math.Max(
+                    ? locals.summary.NfpLiteAdaptiveNfpSelections
+                    : locals.summary.NfpLiteBeamBestNfpSelections;
+            locals.summary.NfpLiteAdaptiveRotationBackboneSelections = Math.Max(
                 0,
-                baseline.Count - a.summary.NfpLiteAdaptiveRotationNfpSelections);
+                baseline.Count - locals.summary.NfpLiteAdaptiveRotationNfpSelections);
             if (adaptiveSourceAvailable)
             {
-                a.summary.NfpLiteAdaptiveRotationFallbackTailPieces =
-                    a.summary.NfpLiteAdaptiveFallbackTailPieces;
-                a.summary.NfpLiteAdaptiveRotationFallbackCompleted =
-                    a.summary.NfpLiteAdaptiveFallbackCompleted;
+                locals.summary.NfpLiteAdaptiveRotationFallbackTailPieces =
+                    locals.summary.NfpLiteAdaptiveFallbackTailPieces;
+                locals.summary.NfpLiteAdaptiveRotationFallbackCompleted =
+                    locals.summary.NfpLiteAdaptiveFallbackCompleted;
             }
-            a.summary.NfpLiteAdaptiveRotationCandidatePlacements.Clear();
+            locals.summary.NfpLiteAdaptiveRotationCandidatePlacements.Clear();
 
             foreach (var placement in baseline)
-                a.summary.NfpLiteAdaptiveRotationCandidatePlacements.Add(
+                locals.summary.NfpLiteAdaptiveRotationCandidatePlacements.Add(
                     ClonePlacement(placement, 0, 0));
 
             if (!string.IsNullOrWhiteSpace(reason) &&
-                string.IsNullOrWhiteSpace(a.summary.NfpLiteAdaptiveRotationProblem))
+                string.IsNullOrWhiteSpace(locals.summary.NfpLiteAdaptiveRotationProblem))
             {
-                a.summary.NfpLiteAdaptiveRotationProblem = reason;
+                locals.summary.NfpLiteAdaptiveRotationProblem = reason;
             }
         }
 
-        internal bool ihj(AdaptiveRotationBeamState s) =>
+        internal bool IsRotationStateComplete(AdaptiveRotationBeamState s) =>
             s.Remaining.Count == 0 && s.Placed.Count == baseline.Count;
 
-        internal bool ihk(AdaptiveRotationBeamState s) =>
+        internal bool IsRotationStateCompleteAfterRepair(AdaptiveRotationBeamState s) =>
             s.Remaining.Count == 0 && s.Placed.Count == baseline.Count;
     }
 
-    private sealed class xq
+    private sealed class AdaptiveRotationStepClosure
     {
         public HashSet<string> childKeys = null!;
         public List<AdaptiveRotationBeamState> children = null!;
         public AdaptiveRotationBeamState rotated = null!;
-        public xp ihl = null!;
+        public AdaptiveRotationBeamClosure outerClosure = null!;
 
-        internal void ihm(
+        internal void AddAdaptiveRotationChild(
             AdaptiveRotationOption option,
             bool allowGeometry,
-            ref xo a,
-            ref xr b)
+            ref AdaptiveRotationBeamLocals locals,
+            ref AdaptiveRotationStateLocals stateLocals)
         {
             var backboneChild = CreateAdaptiveRotationBeamChild(
-                b.state,
+                stateLocals.state,
                 option,
                 option.Backbone,
                 false,
@@ -268,46 +268,46 @@ internal static partial class FastNestingV3Pilot
             if (childKeys.Add(backboneChild.PathSignature))
             {
                 children.Add(backboneChild);
-                a.summary.NfpLiteAdaptiveRotationBackboneBranches++;
+                locals.summary.NfpLiteAdaptiveRotationBackboneBranches++;
                 if (option.IsRotationAlternative)
-                    a.summary.NfpLiteAdaptiveRotationBranches++;
+                    locals.summary.NfpLiteAdaptiveRotationBranches++;
             }
 
             if (!allowGeometry ||
-                b.state.Placed.Count <= 0 ||
-                a.watch.Elapsed.TotalMilliseconds >= ihl.geometryDeadlineMilliseconds ||
-                ihl.probeSummary.NfpLiteBeamKernelChecks >= a.maximumKernelChecks)
+                stateLocals.state.Placed.Count <= 0 ||
+                locals.watch.Elapsed.TotalMilliseconds >= outerClosure.geometryDeadlineMilliseconds ||
+                outerClosure.probeSummary.NfpLiteBeamKernelChecks >= locals.maximumKernelChecks)
             {
                 return;
             }
 
             var typedState = new ShadowBeamState
             {
-                Placed = b.state.Placed,
-                CurrentRight = b.state.CurrentRight,
+                Placed = stateLocals.state.Placed,
+                CurrentRight = stateLocals.state.CurrentRight,
                 IsPureBackbone =
-                    b.state.OrderDeviations == 0 &&
-                    b.state.RotationDeviations == 0,
-                NfpSelections = b.state.NfpSelections,
-                TotalContacts = b.state.TotalContacts,
-                PathSignature = b.state.PathSignature
+                    stateLocals.state.OrderDeviations == 0 &&
+                    stateLocals.state.RotationDeviations == 0,
+                NfpSelections = stateLocals.state.NfpSelections,
+                TotalContacts = stateLocals.state.TotalContacts,
+                PathSignature = stateLocals.state.PathSignature
             };
             var nfpCandidate = BuildShadowBeamNfpProbes(
                     option.Group,
                     option.Variant,
                     typedState,
                     option.Backbone,
-                    ihl.cache,
-                    ihl.probeSummary,
-                    a.areaHeight,
-                    a.gapMm,
-                    a.boundsProvider,
-                    a.kernelValidator,
-                    a.watch,
-                    ihl.geometryDeadlineMilliseconds,
-                    a.maximumAnchorsPerState,
-                    a.maximumKernelChecks,
-                    a.maximumKernelChecksPerStatePiece)
+                    outerClosure.cache,
+                    outerClosure.probeSummary,
+                    locals.areaHeight,
+                    locals.gapMm,
+                    locals.boundsProvider,
+                    locals.kernelValidator,
+                    locals.watch,
+                    outerClosure.geometryDeadlineMilliseconds,
+                    locals.maximumAnchorsPerState,
+                    locals.maximumKernelChecks,
+                    locals.maximumKernelChecksPerStatePiece)
                 .OrderBy(p => p.EnvelopeMm)
                 .ThenBy(p => p.Bounds.Right)
                 .ThenByDescending(p => p.Contacts)
@@ -316,7 +316,7 @@ internal static partial class FastNestingV3Pilot
                 return;
 
             var nfpChild = CreateAdaptiveRotationBeamChild(
-                b.state,
+                stateLocals.state,
                 option,
                 nfpCandidate,
                 true,
@@ -324,27 +324,27 @@ internal static partial class FastNestingV3Pilot
             if (childKeys.Add(nfpChild.PathSignature))
             {
                 children.Add(nfpChild);
-                a.summary.NfpLiteAdaptiveRotationNfpBranches++;
+                locals.summary.NfpLiteAdaptiveRotationNfpBranches++;
                 if (option.IsRotationAlternative)
-                    a.summary.NfpLiteAdaptiveRotationBranches++;
+                    locals.summary.NfpLiteAdaptiveRotationBranches++;
             }
         }
 
-        internal bool ihn(AdaptiveRotationBeamState s) =>
+        internal bool MatchesRotatedSignature(AdaptiveRotationBeamState s) =>
             string.Equals(
                 s.PathSignature,
                 rotated.PathSignature,
                 StringComparison.Ordinal);
     }
 
-    private sealed class xv
+    private sealed class PortfolioSelectionClosure
     {
         public List<CandidateSolution> result = null!;
         public int maximumOrders;
         public HashSet<string> orderSignatures = null!;
         public string preferredSeed = null!;
 
-        internal void ihr(CandidateSolution? candidate)
+        internal void AddIfPossible(CandidateSolution? candidate)
         {
             if (candidate == null || result.Count >= maximumOrders)
                 return;
@@ -354,79 +354,79 @@ internal static partial class FastNestingV3Pilot
                 result.Add(candidate);
         }
 
-        internal bool ihs(CandidateSolution s) =>
+        internal bool IsPreferredLengthSolution(CandidateSolution s) =>
             s.Policy == PlacementPolicy.Length &&
             string.Equals(s.SeedName, preferredSeed, StringComparison.Ordinal);
     }
 
-    private sealed class xy
+    private sealed class ContactAnchorSelectionClosure
     {
         public HashSet<IsoPiece> seen = null!;
         public List<RectPlacement> result = null!;
         public double currentRight;
-        public Func<RectPlacement, double> ihw = null!;
+        public Func<RectPlacement, double> byDistanceToCurrentRight = null!;
 
-        internal void ihx(RectPlacement? item)
+        internal void AddIfNewPiece(RectPlacement? item)
         {
             if (item != null && seen.Add(item.Placement.Piece))
                 result.Add(item);
         }
 
-        internal double ihy(RectPlacement p) =>
+        internal double DistanceToCurrentRight(RectPlacement p) =>
             Math.Abs(p.Bounds.Right - currentRight);
     }
 
-    private sealed class yb
+    private sealed class EliteSignatureMatchClosure
     {
         public string orderSignature = null!;
 
-        internal bool iia(EliteGenome e) =>
+        internal bool HasSameOrderSignature(EliteGenome e) =>
             string.Equals(e.OrderSignature, orderSignature, StringComparison.Ordinal);
     }
 
-    private sealed class yc
+    private sealed class EliteBestDistanceClosure
     {
         public EliteGenome best = null!;
-        public Func<EliteGenome, double> iib = null!;
+        public Func<EliteGenome, double> byDistanceFromBest = null!;
 
-        internal double iic(EliteGenome c) =>
+        internal double DistanceFromBest(EliteGenome c) =>
             OrderDistance(best.Order, c.Order);
     }
 
-    private sealed class yd
+    private sealed class EliteCandidateDistanceClosure
     {
         public EliteGenome candidate = null!;
 
-        internal bool iid(EliteGenome e) =>
+        internal bool IsDistinctFromCandidate(EliteGenome e) =>
             OrderDistance(e.Order, candidate.Order) >= 0.08;
     }
 
-    private sealed class yk
+    private sealed class BackboneXCandidatesClosure
     {
         public HashSet<long> quantized = null!;
         public double currentRight;
-        public Func<double, double> iil = null!;
+        public Func<double, double> byDistanceToCurrentRight = null!;
 
-        internal void iim(double value)
+        internal void AddQuantized(double value)
         {
             if (!double.IsFinite(value) || value < -1e-6)
                 return;
             quantized.Add((long)Math.Round(value / CoordinateQuantumMm));
         }
 
-        internal double iin(double x) =>
+        internal double DistanceToCurrentRight(double x) =>
             Math.Abs(x - currentRight);
     }
 
-    private sealed class yl
+    private sealed class BackboneYCandidatesClosure
     {
         public double height;
         public double areaHeight;
         public HashSet<long> quantized = null!;
         public double middle;
-        public Func<double, double> iio = null!;
+        public Func<double, double> byDistanceToMiddle = null!;
 
-        internal void iip(double value)
+        internal void AddQuantizedIfFits(double value)
         {
             if (!double.IsFinite(value) ||
                 value < -1e-6 ||
@@ -437,16 +437,16 @@ internal static partial class FastNestingV3Pilot
             quantized.Add((long)Math.Round(value / CoordinateQuantumMm));
         }
 
-        internal double iiq(double y) =>
+        internal double DistanceToMiddle(double y) =>
             Math.Abs(y - middle);
     }
 
-    private sealed class yo
+    private sealed class DiverseShortlistClosure
     {
         public Dictionary<string, CandidateProbe> selected = null!;
         public PlacementPolicy policy;
 
-        internal void iit(IEnumerable<CandidateProbe> source, int count)
+        internal void TakeDistinct(IEnumerable<CandidateProbe> source, int count)
         {
             foreach (var probe in source.Take(count))
             {
@@ -460,45 +460,45 @@ internal static partial class FastNestingV3Pilot
             }
         }
 
-        internal double iiu(CandidateProbe p) =>
+        internal double SelectionScoreForTopPicks(CandidateProbe p) =>
             GetSelectionScore(p, policy);
 
-        internal double iiv(CandidateProbe p) =>
+        internal double SelectionScoreForFeatureContacts(CandidateProbe p) =>
             GetSelectionScore(p, policy);
 
-        internal double iiw(CandidateProbe p) =>
+        internal double SelectionScoreForFill(CandidateProbe p) =>
             GetSelectionScore(p, policy);
 
-        internal double iix(CandidateProbe p) =>
+        internal double SelectionScoreForFinalOrder(CandidateProbe p) =>
             GetSelectionScore(p, policy);
     }
 
-    private sealed class yp
+    private sealed class AlternateXCandidatesClosure
     {
         public HashSet<long> quantized = null!;
         public double currentRight;
-        public Func<double, double> iiy = null!;
+        public Func<double, double> byDistanceToCurrentRight = null!;
 
-        internal void iiz(double value)
+        internal void AddQuantized(double value)
         {
             if (!double.IsFinite(value) || value < -1e-6)
                 return;
             quantized.Add((long)Math.Round(value / CoordinateQuantumMm));
         }
 
-        internal double ija(double x) =>
+        internal double DistanceToCurrentRight(double x) =>
             Math.Abs(x - currentRight);
     }
 
-    private sealed class yq
+    private sealed class AlternateYCandidatesClosure
     {
         public double height;
         public double areaHeight;
         public HashSet<long> quantized = null!;
         public double middle;
-        public Func<double, double> ijb = null!;
+        public Func<double, double> byDistanceToMiddle = null!;
 
-        internal void ijc(double value)
+        internal void AddQuantizedIfFits(double value)
         {
             if (!double.IsFinite(value) ||
                 value < -1e-6 ||
@@ -509,7 +509,7 @@ internal static partial class FastNestingV3Pilot
             quantized.Add((long)Math.Round(value / CoordinateQuantumMm));
         }
 
-        internal double ijd(double y) =>
+        internal double DistanceToMiddle(double y) =>
             Math.Abs(y - middle);
     }
 }
