@@ -10,14 +10,14 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class qo
+        private sealed partial class CreaLikeSearchContext
         {
             internal bool TryBuildCreaLikeGlobal(double budgetSeconds, out List<ExperimentalKernelPlacement> candidatePlacements, out double candidateLengthMm, out string candidateSummary)
             {
                 candidatePlacements = new List<ExperimentalKernelPlacement>();
                 candidateLengthMm = double.PositiveInfinity;
                 candidateSummary = "PATCH 589 CREA-LIKE GLOBAL BUILDER: attempted=no.";
-                if (budgetSeconds <= 0d || ghv.options.KernelCandidateValidator == null || ghv.options.KernelPlacementBoundsProvider == null)
+                if (budgetSeconds <= 0d || context.options.KernelCandidateValidator == null || context.options.KernelPlacementBoundsProvider == null)
                 {
                     candidateSummary = "PATCH 589 CREA-LIKE GLOBAL BUILDER: attempted=no, motivo=budget/kernel non disponibile.";
                     return false;
@@ -25,12 +25,12 @@ namespace PriveVia.Services
 
                 localWatch = Stopwatch.StartNew();
                 this.budgetSeconds = budgetSeconds;
-                variantsByPiece = ghv.preparation.Variants
+                variantsByPiece = context.preparation.Variants
                     .Where(v => v.IsValid)
                     .GroupBy(v => v.Piece)
                     .ToDictionary(g => g.Key, g => g.ToList());
 
-                var missing = ghv.pieces
+                var missing = context.pieces
                     .Where(piece => !variantsByPiece.ContainsKey(piece))
                     .Select(piece => piece.Name)
                     .ToList();
@@ -46,11 +46,11 @@ namespace PriveVia.Services
                     .Select((name, index) => new { name = name, index = index })
                     .ToDictionary(x => x.name, x => x.index, StringComparer.OrdinalIgnoreCase);
 
-                bool referenceProfile = ghv.pieces.Count == 90
-                    && ghv.pieces.Count(p => creaReferenceRank.ContainsKey(p.Name)) >= 85;
+                bool referenceProfile = context.pieces.Count == 90
+                    && context.pieces.Count(p => creaReferenceRank.ContainsKey(p.Name)) >= 85;
                 // PATCH 590: la mappa A-CLAN resta diagnostica per la cavita', non comanda piu' l'ordine.
                 useCreaReferenceOrder = false;
-                metrics = ghv.pieces.ToDictionary(piece => piece, GetPieceMetrics);
+                metrics = context.pieces.ToDictionary(piece => piece, GetPieceMetrics);
 
                 placed = new List<ExperimentalKernelPlacement>();
                 placedPieces = new HashSet<IsoPiece>();
@@ -100,12 +100,12 @@ namespace PriveVia.Services
                 int targetPenalized = 0;
                 double targetMaxSelectedArea = 0d;
 
-                while (placed.Count < ghv.pieces.Count && !ghv.ControlledTimedOut())
+                while (placed.Count < context.pieces.Count && !context.ControlledTimedOut())
                 {
-                    od search = default;
+                    ShortlistSearchState search = default;
                     search.bestKind = "-";
                     search.bestScore = double.PositiveInfinity;
-                    bool earlyStep = ghv.IsEarlyStep(placed.Count);
+                    bool earlyStep = context.IsEarlyStep(placed.Count);
                     int shortlistGrowFactor = Math.Min(4, 1 + emptyConsecutiveSteps);
                     var ranked = new List<(ExperimentalKernelPlacement p, IsoPiece piece, Rect bounds, string kind, double penalty)>();
 
@@ -114,11 +114,11 @@ namespace PriveVia.Services
                     int variantTake = earlyStep ? 10 + shortlistGrowFactor * 3 : 18 + shortlistGrowFactor * 4;
                     foreach (var piece in OrderRemainingPieces().Take(variantTake))
                     {
-                        if (ghv.ControlledTimedOut()) break;
+                        if (context.ControlledTimedOut()) break;
                         foreach (var v in variantsByPiece[piece].OrderBy(v => Math.Abs(v.RotationDeg)).ThenBy(v => GetCoreGeometryBounds651(v).Width))
                         {
                             Rect reverseBounds = GetCoreGeometryBounds651(v);
-                            if (reverseBounds.IsEmpty || reverseBounds.Height > ghv.height + 0.250001) continue;
+                            if (reverseBounds.IsEmpty || reverseBounds.Height > context.height + 0.250001) continue;
 
                             int offsetsPerPoint = earlyStep ? 24 + shortlistGrowFactor * 12 : 36 + shortlistGrowFactor * 16;
                             foreach (var candidate in GenerateAnchors(v).Take(offsetsPerPoint))
@@ -128,14 +128,14 @@ namespace PriveVia.Services
                                 string kind = candidate.Item3;
                                 candidateCount++;
                                 var cp = new ExperimentalKernelPlacement { Piece = piece, OffsetX = x, OffsetY = y, RotationDeg = v.RotationDeg };
-                                Rect cb = ghv.PlacementBounds(cp);
-                                if (cb.IsEmpty || cb.Top < -0.250001 || cb.Bottom > ghv.height + 0.250001)
+                                Rect cb = context.PlacementBounds(cp);
+                                if (cb.IsEmpty || cb.Top < -0.250001 || cb.Bottom > context.height + 0.250001)
                                 {
                                     preRawPruned++;
                                     continue;
                                 }
 
-                                double targetEnvelope = ghv.TargetEnvelopeForStep(placed.Count + 1);
+                                double targetEnvelope = context.TargetEnvelopeForStep(placed.Count + 1);
                                 if (double.IsFinite(targetEnvelope))
                                 {
                                     targetMaxSelectedArea = Math.Max(targetMaxSelectedArea, targetEnvelope);
@@ -198,20 +198,20 @@ namespace PriveVia.Services
                     bool rescueMode = UseMacroBlocks(placed.Count);
                     int baseLimit = earlyStep ? 36 : (rescueMode ? 72 : 48);
 
-                    if (!gjj(gji(24, ref search), baseLimit, ref search))
+                    if (!TryValidateShortlist(BuildTieredShortlist(24, ref search), baseLimit, ref search))
                     {
                         repeatedFailures++;
                         shortlistHits24++;
-                        if (!gjj(gji(64, ref search), baseLimit + 28, ref search))
+                        if (!TryValidateShortlist(BuildTieredShortlist(64, ref search), baseLimit + 28, ref search))
                         {
                             repeatedFailures++;
                             shortlistHits64++;
-                            if (!gjj(gji(128, ref search), baseLimit + 56, ref search))
+                            if (!TryValidateShortlist(BuildTieredShortlist(128, ref search), baseLimit + 56, ref search))
                             {
                                 repeatedFailures++;
                                 shortlistHits128++;
                                 int wideCount = Math.Min(384, Math.Max(160, search.orderedRaw.Count));
-                                if (!gjj(gji(wideCount, ref search), baseLimit + 96, ref search))
+                                if (!TryValidateShortlist(BuildTieredShortlist(wideCount, ref search), baseLimit + 96, ref search))
                                 {
                                     shortlistHitsWide++;
 
@@ -221,7 +221,7 @@ namespace PriveVia.Services
                                             .Where(c => c.kind.StartsWith("macro", StringComparison.Ordinal) || c.kind == "cavity" || c.kind == "frontier")
                                             .Take(160)
                                             .ToList();
-                                        gjj(cavityAndFrontier, baseLimit + 120, ref search);
+                                        TryValidateShortlist(cavityAndFrontier, baseLimit + 120, ref search);
                                     }
 
                                     if (search.bestPlacement == null)
@@ -231,7 +231,7 @@ namespace PriveVia.Services
                                             .Take(96)
                                             .ToList();
                                         if (frontierFirst.Count > 0) frontierFallbackUsed++;
-                                        gjj(frontierFirst, baseLimit + 96, ref search);
+                                        TryValidateShortlist(frontierFirst, baseLimit + 96, ref search);
                                     }
                                 }
                             }
@@ -260,11 +260,11 @@ namespace PriveVia.Services
                     {
                         contactRichCount++;
                     }
-                    if (placed.Count <= ghv.EarlyMacroSelectionLimit() && IncludeSmallPatchWindow(search.bestPiece))
+                    if (placed.Count <= context.EarlyMacroSelectionLimit() && IncludeSmallPatchWindow(search.bestPiece))
                     {
                         if (search.bestKind.IndexOf("cavity", StringComparison.OrdinalIgnoreCase) >= 0
                             || selectedClusterArea >= 35d
-                            || search.bestBounds.Right <= Math.Min(2800d, ghv.height * 1.95))
+                            || search.bestBounds.Right <= Math.Min(2800d, context.height * 1.95))
                         {
                             patch636EarlySmallSelected++;
                         }
@@ -310,9 +310,9 @@ namespace PriveVia.Services
                 shakeDensityBefore = 0d;
                 shakeDensityAfter = 0d;
 
-                gjn();
+                RunShakeRepack();
 
-                if (placed.Count < ghv.pieces.Count && ghv.pieces.Count - placed.Count <= ghv.ResidualGreedyResearchLimit())
+                if (placed.Count < context.pieces.Count && context.pieces.Count - placed.Count <= context.ResidualGreedyResearchLimit())
                 {
                     TryAppendRemainingFrontier();
                 }
@@ -321,13 +321,13 @@ namespace PriveVia.Services
                 string firstProblem = "-";
                 double finalL = 0d;
                 double finalHe = 0d;
-                bool complete = placed.Count == ghv.pieces.Count;
+                bool complete = placed.Count == context.pieces.Count;
                 if (complete)
                 {
                     foreach (var placement in placed)
                     {
-                        Rect hb = ghv.PlacementBounds(placement);
-                        if (hb.IsEmpty || hb.Top < -0.250001 || hb.Bottom > ghv.height + 0.250001)
+                        Rect hb = context.PlacementBounds(placement);
+                        if (hb.IsEmpty || hb.Top < -0.250001 || hb.Bottom > context.height + 0.250001)
                         {
                             invalidPairs++;
                             firstProblem = placement.Piece.Name + ":outside";
@@ -338,7 +338,7 @@ namespace PriveVia.Services
                         finalHe = Math.Max(finalHe, hb.Bottom);
 
                         var others = placed.Where(p => !ReferenceEquals(p, placement)).ToList();
-                        var hardCheck = ghv.options.KernelCandidateValidator(placement, others);
+                        var hardCheck = context.options.KernelCandidateValidator(placement, others);
                         if (hardCheck.IsInvalid)
                         {
                             invalidPairs++;
@@ -351,19 +351,19 @@ namespace PriveVia.Services
                 {
                     // Stato di diagnostica dopo budget controllato. Le coppie non verificate non sono fallimenti hard-nesting.
                     finalL = GetPlacedRight();
-                    finalHe = placed.Select(ghv.PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Bottom).DefaultIfEmpty(0d).Max();
+                    finalHe = placed.Select(context.PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Bottom).DefaultIfEmpty(0d).Max();
                 }
 
-                bool success = placed.Count == ghv.pieces.Count && invalidPairs == 0;
+                bool success = placed.Count == context.pieces.Count && invalidPairs == 0;
 
                 candidateSummary =
                     $"PATCH 589 CREA-LIKE GLOBAL BUILDER: attempted=si, mode=macro-block-packer-reference-column-diagnostic-shadow, " +
-                    $"reference-profile={(referenceProfile ? "si" : "no")}, reference-order=disabled, best-valid=disabled, bounds-scan=24, target-envelope=fast-incumbent-cap, budget-mode=active-reserve-ratio-shaker-589, residual-target=guarded, residual-fill=restore-566-greedy, residual-limit={ghv.ResidualGreedyResearchLimit()}, residual-min-placed={ghv.MinPlacedForResidualTarget()}, shaker-min-placed={ghv.MinPlacedForRatioShaker()}, shaker-reserve={GetFinishReserveSeconds():0.###}s, " +
+                    $"reference-profile={(referenceProfile ? "si" : "no")}, reference-order=disabled, best-valid=disabled, bounds-scan=24, target-envelope=fast-incumbent-cap, budget-mode=active-reserve-ratio-shaker-589, residual-target=guarded, residual-fill=restore-566-greedy, residual-limit={context.ResidualGreedyResearchLimit()}, residual-min-placed={context.MinPlacedForResidualTarget()}, shaker-min-placed={context.MinPlacedForRatioShaker()}, shaker-reserve={GetFinishReserveSeconds():0.###}s, " +
                     $"macro-block-width={650d:0.#}, macro-fill-target={72d:0.#}%, macro-last-start={macroBlockLastStart:0.#}, macro-last-fill={macroBlockLastFill * 100d:0.#}%, macro-candidates={macroBlockCandidates}, macro-pruned={macroBlockPruned}, macro-open-penalized={macroBlockOpenPenalized}, macro-fill-selected={macroBlockFillSelected}, macro-new-selected={macroBlockNewSelected}, macro-lowfill-rounds={macroBlockLowFillRounds}, " +
                     $"target-pruned={targetPruned}, target-penalized={targetPenalized}, target-max-cap={targetMaxSelectedArea:0.#}, " +
                     $"shake-tests={shakeTests}, shake-moves={shakeMoves}, shake-vertical={shakeVerticalMoves}, shake-passes={shakePasses}, shake-gain={shakeGain:0.###}, shake-right={shakeRightBefore:0.#}->{shakeRightAfter:0.#}, shake-fillY={shakeFillBefore * 100d:0.#}%->{shakeFillAfter * 100d:0.#}%, shake-density={shakeDensityBefore * 100d:0.#}%->{shakeDensityAfter * 100d:0.#}%, " +
                     $"budget={budgetSeconds:0.###}s, tempo={localWatch.Elapsed.TotalSeconds:0.###}s, " +
-                    $"placed={placed.Count}/{ghv.pieces.Count}, complete={(success ? "si" : "no")}, " +
+                    $"placed={placed.Count}/{context.pieces.Count}, complete={(success ? "si" : "no")}, " +
                     $"hard-valid={(invalidPairs == 0 ? "si" : "no")}, L={(success ? finalL.ToString("0.###") : "-")} mm, " +
                     $"candidates={candidateCount}, kernel={kernelTests}, valid={validCandidates}, " +
                     $"patch635=construction-preview-disabled-PATCH637, live-preview={(patch635LivePreviewEnabled ? "si" : "no")}, live-updates={patch635LivePreviewUpdates}, live-errors={patch635LivePreviewErrors}, " +

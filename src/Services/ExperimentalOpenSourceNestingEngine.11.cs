@@ -8,7 +8,7 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class os
+        private sealed partial class SafeDeadlineAppendScope
         {
             internal string BuildPatch607ResidualImpactDiagnostic(double finalRight)
             {
@@ -67,7 +67,7 @@ namespace PriveVia.Services
                     {
                         double minX = g.Min(r => r.previousRight);
                         double maxX = g.Max(r => r.anticipatedRight);
-                        double maxFillY = g.Max(r => r.usedTopY) / Math.Max(1.0, gen.gec.height) * 100.0;
+                        double maxFillY = g.Max(r => r.usedTopY) / Math.Max(1.0, run.context.height) * 100.0;
                         string members = string.Join(",", g.Take(6).Select(r => r.name));
                         if (g.Count() > 6)
                         {
@@ -82,7 +82,7 @@ namespace PriveVia.Services
 
                 return
                     $"PATCH 607 CORE RESIDUAL IMPACT DIAG: attempted=si, mode=shadow-tail-impact, " +
-                    $"core-partial={partial.PlacedPieces}/{gen.gec.pieces.Count}, residual={missing.Count}, " +
+                    $"core-partial={partial.PlacedPieces}/{run.context.pieces.Count}, residual={missing.Count}, " +
                     $"tail-columns={tailColumnCount}, opened-columns={openedFrontier}, reused-placements={reused}, " +
                     $"frontier-cost={frontierCost:0.###} mm, initial-right={tailImpactInitialRight:0.###}, final-right={finalRight:0.###}, " +
                     $"openers={openers}, frontier-pieces={frontierPieces}, anticipate-hints={anticipate}, " +
@@ -142,7 +142,7 @@ namespace PriveVia.Services
 
                     shadowTests += tests;
                     double delta = shadowRight - baselineRight;
-                    results.Add($"{label}:{(complete ? "complete" : "partial")}={shadowPlaced}/{gen.gec.pieces.Count},L={shadowRight:0.#},d={delta:+0.#;-0.#;0},cols={shadowColumns},tests={tests},trace={trace}");
+                    results.Add($"{label}:{(complete ? "complete" : "partial")}={shadowPlaced}/{run.context.pieces.Count},L={shadowRight:0.#},d={delta:+0.#;-0.#;0},cols={shadowColumns},tests={tests},trace={trace}");
 
                     bool better = complete && (shadowRight < bestRight || !bestComplete);
                     bool progressBetter = !bestComplete && shadowPlaced > bestPlaced;
@@ -165,7 +165,7 @@ namespace PriveVia.Services
 
                 string best = bestComplete
                     ? $"{bestLabel}:L={bestRight:0.#},delta={bestRight - baselineRight:+0.#;-0.#;0},columns={bestColumns}"
-                    : $"{bestLabel}:partial={bestPlaced}/{gen.gec.pieces.Count},L={bestRight:0.#},columns={bestColumns}";
+                    : $"{bestLabel}:partial={bestPlaced}/{run.context.pieces.Count},L={bestRight:0.#},columns={bestColumns}";
 
                 string decision = bestComplete && bestRight + 0.000001 < baselineRight
                     ? "PATCH609-promote-guarded-order-if-hard-valid"

@@ -9,14 +9,14 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class os
+        private sealed partial class SafeDeadlineAppendScope
         {
             internal bool TryCompactLeftGravity(ref List<ExperimentalKernelPlacement> source, double startRight, out double acceptedRight, out double acceptedBottom, out string summary634)
             {
                 acceptedRight = startRight;
                 acceptedBottom = source == null ? 0.0 : Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, new Func<ExperimentalKernelPlacement, Rect>(this.GetBounds)), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
                 summary634 = "PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: attempted=no.";
-                bool guardFailed = source == null || source.Count != this.gen.gec.pieces.Count || this.gen.gec.options.KernelCandidateValidator == null || this.gen.gec.options.KernelPlacementBoundsProvider == null;
+                bool guardFailed = source == null || source.Count != this.run.context.pieces.Count || this.run.context.options.KernelCandidateValidator == null || this.run.context.options.KernelPlacementBoundsProvider == null;
                 bool result;
                 if (guardFailed)
                 {
@@ -27,26 +27,26 @@ namespace PriveVia.Services
                 {
                     double referenceRight = (startRight > 0.0) ? startRight : this.GetMaxRight(source);
                     List<ExperimentalKernelPlacement> original = Enumerable.ToList<ExperimentalKernelPlacement>(Enumerable.Select<ExperimentalKernelPlacement, ExperimentalKernelPlacement>(source, (ExperimentalKernelPlacement p) => p));
-                    ExperimentalOpenSourceNestingEngine.po budget = default;
+                    ExperimentalOpenSourceNestingEngine.LeftGravityBudget budget = default;
                     budget.watch634 = Stopwatch.StartNew();
-                    budget.localBudgetSeconds634 = Math.Max(2.5, Math.Min(7.0, (double)this.gen.gec.pieces.Count * 0.075));
-                    budget.testLimit634 = Math.Max(1200, Math.Min(14000, this.gen.gec.pieces.Count * 130));
+                    budget.localBudgetSeconds634 = Math.Max(2.5, Math.Min(7.0, (double)this.run.context.pieces.Count * 0.075));
+                    budget.testLimit634 = Math.Max(1200, Math.Min(14000, this.run.context.pieces.Count * 130));
                     budget.tests634 = 0;
                     int moves = 0;
                     int passes = 0;
                     int blocked = 0;
                     List<string> trace = new List<string>();
                     double[] steps = new double[] { 640.0, 320.0, 160.0, 80.0, 40.0, 20.0, 10.0, 5.0, 2.0, 1.0, 0.5, 0.2, 0.1 };
-                    ExperimentalOpenSourceNestingEngine.pq passState = new ExperimentalOpenSourceNestingEngine.pq();
+                    ExperimentalOpenSourceNestingEngine.LeftGravityPassState passState = new ExperimentalOpenSourceNestingEngine.LeftGravityPassState();
                     passState.pass = 0;
-                    while (passState.pass < 3 && !ExperimentalOpenSourceNestingEngine.aoh(ref budget))
+                    while (passState.pass < 3 && !ExperimentalOpenSourceNestingEngine.IsLeftGravityBudgetSpent(ref budget))
                     {
                         passes++;
                         int passMoves = 0;
-                        List<int> order = Enumerable.ToList<int>(Enumerable.Select<ad<int, Rect>, int>(Enumerable.ThenBy<ad<int, Rect>, double>(Enumerable.OrderBy<ad<int, Rect>, double>(Enumerable.Where<ad<int, Rect>>(Enumerable.Select<ExperimentalKernelPlacement, ad<int, Rect>>(source, this.geq ?? (this.geq = new Func<ExperimentalKernelPlacement, int, ad<int, Rect>>(this.ToIndexedBounds))), (ad<int, Rect> t) => !t.Bounds.IsEmpty && t.Bounds.Left > 0.100001), new Func<ad<int, Rect>, double>(passState.ggd)), new Func<ad<int, Rect>, double>(ExperimentalOpenSourceNestingEngine.nz.dqv.fel)), new Func<ad<int, Rect>, int>(ExperimentalOpenSourceNestingEngine.nz.dqv.fem)));
+                        List<int> order = Enumerable.ToList<int>(Enumerable.Select<IndexedBounds<int, Rect>, int>(Enumerable.ThenBy<IndexedBounds<int, Rect>, double>(Enumerable.OrderBy<IndexedBounds<int, Rect>, double>(Enumerable.Where<IndexedBounds<int, Rect>>(Enumerable.Select<ExperimentalKernelPlacement, IndexedBounds<int, Rect>>(source, this.indexedBoundsSelector ?? (this.indexedBoundsSelector = new Func<ExperimentalKernelPlacement, int, IndexedBounds<int, Rect>>(this.ToIndexedBounds))), (IndexedBounds<int, Rect> t) => !t.Bounds.IsEmpty && t.Bounds.Left > 0.100001), new Func<IndexedBounds<int, Rect>, double>(passState.GetPassOrderKey)), new Func<IndexedBounds<int, Rect>, double>(ExperimentalOpenSourceNestingEngine.StatelessLambdas.Instance.IndexedBoundsTop)), new Func<IndexedBounds<int, Rect>, int>(ExperimentalOpenSourceNestingEngine.StatelessLambdas.Instance.IndexedBoundsIndex)));
                         foreach (int candidateIndex in order)
                         {
-                            if (ExperimentalOpenSourceNestingEngine.aoh(ref budget) || candidateIndex < 0)
+                            if (ExperimentalOpenSourceNestingEngine.IsLeftGravityBudgetSpent(ref budget) || candidateIndex < 0)
                             {
                                 break;
                             }
@@ -61,7 +61,7 @@ namespace PriveVia.Services
                                 foreach (double step in steps)
                                 {
                                     bool slid = true;
-                                    while (slid && !ExperimentalOpenSourceNestingEngine.aoh(ref budget))
+                                    while (slid && !ExperimentalOpenSourceNestingEngine.IsLeftGravityBudgetSpent(ref budget))
                                     {
                                         slid = false;
                                         ExperimentalKernelPlacement moved = new ExperimentalKernelPlacement
@@ -72,7 +72,7 @@ namespace PriveVia.Services
                                             RotationDeg = placement.RotationDeg
                                         };
                                         Rect movedBounds = this.GetBounds(moved);
-                                        if (movedBounds.IsEmpty || movedBounds.Left < -0.250001 || movedBounds.Bottom > this.gen.gec.height + 0.250001)
+                                        if (movedBounds.IsEmpty || movedBounds.Left < -0.250001 || movedBounds.Bottom > this.run.context.height + 0.250001)
                                         {
                                             blocked++;
                                             break;
@@ -133,9 +133,9 @@ namespace PriveVia.Services
                 return result;
             }
 
-            internal ad<int, Rect> ToIndexedBounds(ExperimentalKernelPlacement placement, int index)
+            internal IndexedBounds<int, Rect> ToIndexedBounds(ExperimentalKernelPlacement placement, int index)
             {
-                return new ad<int, Rect>(index, this.GetBounds(placement));
+                return new IndexedBounds<int, Rect>(index, this.GetBounds(placement));
             }
 
             internal bool ValidateCandidateSet(IReadOnlyList<ExperimentalKernelPlacement> candidateSet, out double right, out double bottom, out string problem)
@@ -144,9 +144,9 @@ namespace PriveVia.Services
                 bottom = 0.0;
                 problem = "-";
                 bool result;
-                if (candidateSet.Count != this.gen.gec.pieces.Count)
+                if (candidateSet.Count != this.run.context.pieces.Count)
                 {
-                    problem = $"incomplete={candidateSet.Count}/{this.gen.gec.pieces.Count}";
+                    problem = $"incomplete={candidateSet.Count}/{this.run.context.pieces.Count}";
                     result = false;
                 }
                 else
@@ -154,7 +154,7 @@ namespace PriveVia.Services
                     foreach (ExperimentalKernelPlacement placement in candidateSet)
                     {
                         Rect rect = this.GetBounds(placement);
-                        bool outside = rect.IsEmpty || rect.Top < -0.250001 || rect.Bottom > this.gen.gec.height + 0.250001;
+                        bool outside = rect.IsEmpty || rect.Top < -0.250001 || rect.Bottom > this.run.context.height + 0.250001;
                         if (outside)
                         {
                             problem = placement.Piece.Name + ":outside";
@@ -163,7 +163,7 @@ namespace PriveVia.Services
                         right = Math.Max(right, rect.Right);
                         bottom = Math.Max(bottom, rect.Bottom);
                         List<ExperimentalKernelPlacement> others = Enumerable.ToList<ExperimentalKernelPlacement>(Enumerable.Where<ExperimentalKernelPlacement>(candidateSet, (ExperimentalKernelPlacement p) => !ReferenceEquals(p, placement)));
-                        ExperimentalKernelValidationResult validation = this.gen.gec.options.KernelCandidateValidator(placement, others);
+                        ExperimentalKernelValidationResult validation = this.run.context.options.KernelCandidateValidator(placement, others);
                         if (validation.IsInvalid)
                         {
                             problem = $"{placement.Piece.Name}:{validation.Pair}:{validation.Reason}";

@@ -395,16 +395,16 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         ctx.totalBudgetSeconds = ctx.maxSeconds;
         ctx.schedulerReserveSeconds = Math.Min(ctx.maxSeconds * 0.25, Math.Max(1.0, ctx.maxSeconds * 0.1));
         ctx.normalSearchDeadlineSeconds = Math.Max(0.0, ctx.maxSeconds - ctx.schedulerReserveSeconds);
-        var run = new op
+        var run = new RunBudgetScope
         {
-            gec = ctx,
+            context = ctx,
             mayUseCompletionOvertime = options.AllowCompletionOvertime,
             overtimeLimitSeconds = Math.Max(0, options.CompletionOvertimeMaximumSeconds),
             completionWatch = Stopwatch.StartNew(),
             branchWatch = Stopwatch.StartNew(),
             patch639LiveSink = options.LivePlacementApplied
         };
-        if (run.patch639LiveSink != null) run.patch639LegacyTailLiveCallback = run.gei;
+        if (run.patch639LiveSink != null) run.patch639LegacyTailLiveCallback = run.PublishLegacyTailLivePlacement;
         // Le fasi di ricerca dividono il tempo fino alla scadenza normale; lo straordinario serve solo a completare.
         double Budget(double share) => ctx.maxSeconds > 0.0
             ? Math.Max(0.0, (ctx.normalSearchDeadlineSeconds - ctx.stopwatch.Elapsed.TotalSeconds) * share)
@@ -561,7 +561,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             run.accurateBudgetSeconds = Math.Min(options.CoreV2ControlledPlacementMaximumSeconds, Budget(0.35));
             run.completionWatch.Restart();
             int coreLimit = options.CoreV2ControlledPlacementPieceLimit > 0 ? Math.Min(options.CoreV2ControlledPlacementPieceLimit, pieces.Count) : pieces.Count;
-            var core = NfpPlacementCoreV2.RunControlledPlacement(variants, searchWidth, height, coreLimit, run.geg, validator, boundsProvider, ctx.BuildNfpCoreV2SearchOptions());
+            var core = NfpPlacementCoreV2.RunControlledPlacement(variants, searchWidth, height, coreLimit, run.ShouldStopAccurate, validator, boundsProvider, ctx.BuildNfpCoreV2SearchOptions());
             coreComplete = IsCompleteControlledCandidate654(core, pieces.Count);
             if (coreComplete)
             {
@@ -579,7 +579,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     run.completionWatch.Restart();
                     run.accurateBudgetSeconds = Math.Min(options.CoreV2ControlledPlacementMaximumSeconds, Budget(0.15));
                     var mutated = NfpPlacementCoreV2.RunControlledPlacement(variants, searchWidth, height, pieces.Count,
-                        () => fallback.IsExpired() || run.geg(), validator, boundsProvider, ctx.BuildNfpCoreV2SearchOptions(), seed);
+                        () => fallback.IsExpired() || run.ShouldStopAccurate(), validator, boundsProvider, ctx.BuildNfpCoreV2SearchOptions(), seed);
                     if (!IsCompleteControlledCandidate654(mutated, pieces.Count)) continue;
                     fallbackComplete = true;
                     fallbackLength = Math.Min(fallbackLength, mutated.UsedLengthMm);
@@ -589,17 +589,17 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 if (ctx.fastV3Pilot != null)
                     Log(BuildFastBeamSelectorComparison(ctx.fastV3Pilot, true, true, coreLength, mutationRuns > 0, fallbackComplete, fallbackComplete, fallbackLength));
             }
-            else if (core.Placements.Count > 0 && !run.gee())
+            else if (core.Placements.Count > 0 && !run.IsCompletionTimeUp())
             {
                 // Parziale del Core V2: coda deterministica, poi accodamento sicuro a scadenza.
                 run.bestPartial = core;
                 run.branchWatch.Restart();
-                run.branchCompactBudgetSeconds = ctx.IsNormalSearchTimeUp() ? run.gef() : Budget(0.4);
-                var tail = run.gej(pieces.Count);
+                run.branchCompactBudgetSeconds = ctx.IsNormalSearchTimeUp() ? run.GetCompletionSecondsLeft() : Budget(0.4);
+                var tail = run.ResumeBestPartialWithTail(pieces.Count);
                 if (IsCompleteControlledCandidate654(tail, pieces.Count))
                     Offer("core-v2+tail", tail.Placements);
                 var partialForAppend = IsReliableBestPartialStructuralMode654(tail) && tail.Placements.Count > core.Placements.Count ? tail : core;
-                if (new os { gen = run }.TryCompleteSafeDeadlineAppend(partialForAppend, out var appended, out string appendSummary))
+                if (new SafeDeadlineAppendScope { run = run }.TryCompleteSafeDeadlineAppend(partialForAppend, out var appended, out string appendSummary))
                     Offer("core-v2+safe-append", appended.Placements);
                 Log(appendSummary);
             }
@@ -610,7 +610,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         {
             ctx.controlledStopwatch.Restart();
             ctx.controlledMaxSeconds = Budget(1.0 / 7.0);
-            if (new qo { ghv = ctx }.TryBuildCreaLikeGlobal(ctx.controlledMaxSeconds, out var crea, out _, out string creaSummary))
+            if (new CreaLikeSearchContext { context = ctx }.TryBuildCreaLikeGlobal(ctx.controlledMaxSeconds, out var crea, out _, out string creaSummary))
                 Offer("crea-like-589", crea);
             Log(creaSummary);
         }

@@ -543,46 +543,47 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         }
     }
 
-    // Classi di appoggio del compilatore recuperate dall'output compilato: nz.dqv tiene le lambda
-    // senza cattura, at/au/av/ac/ad/ah/ak sono i tipi anonimi, le struct sono le chiusure locali.
-    private sealed class nz
+    // Classi di appoggio del compilatore recuperate dall'output compilato: StatelessLambdas.Instance tiene le lambda
+    // senza cattura, MacroBlockItem/RecordWithItem/ItemOverlap/VariantWithBounds/IndexedBounds/PieceFootprint/IndexedPlacementBounds
+    // sono i tipi anonimi, le struct sono le chiusure locali.
+    private sealed class StatelessLambdas
     {
-        public static readonly nz dqv = new();
+        public static readonly StatelessLambdas Instance = new();
 
-        internal double ezr(ah<IsoPiece, double, double, double> x) => x.MaxHeight;
-        internal double ezs(ah<IsoPiece, double, double, double> x) => x.MinWidth;
-        internal double ezt(ah<IsoPiece, double, double, double> x) => x.MaxArea;
-        internal IsoPiece ezu(ah<IsoPiece, double, double, double> x) => x.Piece;
-        internal double ezv(PreparedPolygon v) => GetCoreGeometryBounds651(v).Width;
-        internal double ezw(PreparedPolygon v) => Math.Abs(v.RotationDeg);
-        internal double ezx(PreparedPolygon v) => GetCoreGeometryBounds651(v).Width;
-        internal double ezy(PreparedPolygon v) => Math.Abs(v.RotationDeg);
-        internal double fel(ad<int, Rect> t) => t.Bounds.Top;
-        internal int fem(ad<int, Rect> t) => t.Index;
-        internal ac<PreparedPolygon, Rect> fwt(PreparedPolygon v) => new(v, GetPositiveKernelBounds(v));
-        internal bool fwu(ac<PreparedPolygon, Rect> x) => !x.Bounds.IsEmpty && x.Bounds.Width > 0.0 && x.Bounds.Height > 0.0;
-        internal double fwv(ac<PreparedPolygon, Rect> x) => x.Bounds.Width;
-        internal double fww(ac<PreparedPolygon, Rect> x) => Math.Abs(NormalizeAngleForShadow(x.Variant.RotationDeg));
-        internal double fwx(ac<PreparedPolygon, Rect> x) => x.Bounds.Height;
+        internal double FootprintMaxHeight(PieceFootprint<IsoPiece, double, double, double> x) => x.MaxHeight;
+        internal double FootprintMinWidth(PieceFootprint<IsoPiece, double, double, double> x) => x.MinWidth;
+        internal double FootprintMaxArea(PieceFootprint<IsoPiece, double, double, double> x) => x.MaxArea;
+        internal IsoPiece FootprintPiece(PieceFootprint<IsoPiece, double, double, double> x) => x.Piece;
+        internal double CoreWidthForFill(PreparedPolygon v) => GetCoreGeometryBounds651(v).Width;
+        internal double AbsRotationForFill(PreparedPolygon v) => Math.Abs(v.RotationDeg);
+        internal double CoreWidthForColumns(PreparedPolygon v) => GetCoreGeometryBounds651(v).Width;
+        internal double AbsRotationForColumns(PreparedPolygon v) => Math.Abs(v.RotationDeg);
+        internal double IndexedBoundsTop(IndexedBounds<int, Rect> t) => t.Bounds.Top;
+        internal int IndexedBoundsIndex(IndexedBounds<int, Rect> t) => t.Index;
+        internal VariantWithBounds<PreparedPolygon, Rect> ToVariantWithBounds(PreparedPolygon v) => new(v, GetPositiveKernelBounds(v));
+        internal bool HasPositiveBounds(VariantWithBounds<PreparedPolygon, Rect> x) => !x.Bounds.IsEmpty && x.Bounds.Width > 0.0 && x.Bounds.Height > 0.0;
+        internal double BoundsWidth(VariantWithBounds<PreparedPolygon, Rect> x) => x.Bounds.Width;
+        internal double AbsShadowAngle(VariantWithBounds<PreparedPolygon, Rect> x) => Math.Abs(NormalizeAngleForShadow(x.Variant.RotationDeg));
+        internal double BoundsHeight(VariantWithBounds<PreparedPolygon, Rect> x) => x.Bounds.Height;
     }
 
-    private sealed class ac<TVariant, TBounds>
+    private sealed class VariantWithBounds<TVariant, TBounds>
     {
-        public ac(TVariant variant, TBounds bounds) { Variant = variant; Bounds = bounds; }
+        public VariantWithBounds(TVariant variant, TBounds bounds) { Variant = variant; Bounds = bounds; }
         public TVariant Variant { get; }
         public TBounds Bounds { get; }
     }
 
-    private sealed class ad<TIndex, TBounds>
+    private sealed class IndexedBounds<TIndex, TBounds>
     {
-        public ad(TIndex index, TBounds bounds) { Index = index; Bounds = bounds; }
+        public IndexedBounds(TIndex index, TBounds bounds) { Index = index; Bounds = bounds; }
         public TIndex Index { get; }
         public TBounds Bounds { get; }
     }
 
-    private sealed class ah<TPiece, TMaxHeight, TMinWidth, TMaxArea>
+    private sealed class PieceFootprint<TPiece, TMaxHeight, TMinWidth, TMaxArea>
     {
-        public ah(TPiece piece, TMaxHeight maxHeight, TMinWidth minWidth, TMaxArea maxArea)
+        public PieceFootprint(TPiece piece, TMaxHeight maxHeight, TMinWidth minWidth, TMaxArea maxArea)
         {
             Piece = piece;
             MaxHeight = maxHeight;
@@ -595,9 +596,9 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public TMaxArea MaxArea { get; }
     }
 
-    private sealed class ak<TPlacement, TIndex, TBounds, TRight>
+    private sealed class IndexedPlacementBounds<TPlacement, TIndex, TBounds, TRight>
     {
-        public ak(TPlacement placement, TIndex index, TBounds bounds, TRight right)
+        public IndexedPlacementBounds(TPlacement placement, TIndex index, TBounds bounds, TRight right)
         {
             Placement = placement;
             Index = index;
@@ -610,9 +611,9 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public TRight Right { get; }
     }
 
-    private sealed class at<TPiece, TBounds, TWidth, THeight, TArea, TBoundsArea, TIsSmall, TIsWide, TExceedsFootprint, TIsLong, TRequiredBlocks>
+    private sealed class MacroBlockItem<TPiece, TBounds, TWidth, THeight, TArea, TBoundsArea, TIsSmall, TIsWide, TExceedsFootprint, TIsLong, TRequiredBlocks>
     {
-        public at(TPiece piece, TBounds bounds, TWidth width, THeight height, TArea area, TBoundsArea boundsArea,
+        public MacroBlockItem(TPiece piece, TBounds bounds, TWidth width, THeight height, TArea area, TBoundsArea boundsArea,
             TIsSmall isSmall, TIsWide isWide, TExceedsFootprint exceedsFootprint, TIsLong isLong, TRequiredBlocks requiredBlocks)
         {
             Piece = piece;
@@ -640,23 +641,23 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public TRequiredBlocks RequiredBlocks { get; }
     }
 
-    private sealed class au<TRecord, TItem, TBounds>
+    private sealed class RecordWithItem<TRecord, TItem, TBounds>
     {
-        public au(TRecord record, TItem item, TBounds bounds) { Record = record; Item = item; Bounds = bounds; }
+        public RecordWithItem(TRecord record, TItem item, TBounds bounds) { Record = record; Item = item; Bounds = bounds; }
         public TRecord Record { get; }
         public TItem Item { get; }
         public TBounds Bounds { get; }
     }
 
-    private sealed class av<TItem, TBounds, TOverlap>
+    private sealed class ItemOverlap<TItem, TBounds, TOverlap>
     {
-        public av(TItem item, TBounds bounds, TOverlap overlap) { Item = item; Bounds = bounds; Overlap = overlap; }
+        public ItemOverlap(TItem item, TBounds bounds, TOverlap overlap) { Item = item; Bounds = bounds; Overlap = overlap; }
         public TItem Item { get; }
         public TBounds Bounds { get; }
         public TOverlap Overlap { get; }
     }
 
-    private struct pe
+    private struct ScaffoldColumnState
     {
         public double targetWidth;
         public List<IsoPiece> order;
@@ -666,7 +667,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public double x;
     }
 
-    private struct od
+    private struct ShortlistSearchState
     {
         public List<(ExperimentalKernelPlacement p, IsoPiece piece, Rect bounds, string kind, double penalty)> orderedRaw;
         public HashSet<string> testedKeys;
@@ -677,19 +678,19 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public IsoPiece bestPiece;
     }
 
-    private struct oe
+    private struct ShortlistCollector
     {
         public List<(ExperimentalKernelPlacement, IsoPiece, Rect, string, double)> result;
         public HashSet<string> seen;
     }
 
-    private struct og
+    private struct ShakeBudget
     {
         public Stopwatch shakeWatch;
         public double shakeBudgetSeconds;
     }
 
-    private struct ot
+    private struct WorldOffsetCandidates
     {
         public SortedSet<long> xCandidates;
         public SortedSet<long> yCandidates;
@@ -699,7 +700,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public double maxWorldTop;
     }
 
-    private struct po
+    private struct LeftGravityBudget
     {
         public Stopwatch watch634;
         public double localBudgetSeconds634;
@@ -707,15 +708,15 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public int tests634;
     }
 
-    private sealed class pq
+    private sealed class LeftGravityPassState
     {
         public int pass;
 
         // Passate alterne: da sinistra verso destra, poi a ritroso.
-        internal double ggd(ad<int, Rect> t) => pass % 2 == 0 ? t.Bounds.Left : -t.Bounds.Left;
+        internal double GetPassOrderKey(IndexedBounds<int, Rect> t) => pass % 2 == 0 ? t.Bounds.Left : -t.Bounds.Left;
     }
 
-    private struct rt
+    private struct SlotBlockSearch
     {
         public ReferenceRecipe656Slot slot;
         public int maxBlock;
@@ -747,43 +748,43 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
     private struct DirectionCollector { public List<Point> result; }
 
-    private sealed partial class px
+    private sealed partial class BoundarySlidePilot
     {
-        public os ggk = null!;
+        public SafeDeadlineAppendScope safeAppend = null!;
         public int tests629;
         public int testLimit629;
         public double minimumGlobalGain;
         public double originalRight;
 
-        internal bool ggl() => ggk.gen.gee();
+        internal bool IsCompletionTimeUp() => safeAppend.run.IsCompletionTimeUp();
     }
 
-    private static void aod(double worldLeft, ref ot candidates)
+    private static void AddWorldLeftCandidate(double worldLeft, ref WorldOffsetCandidates candidates)
     {
         if (!double.IsFinite(worldLeft)) return;
         if (worldLeft < candidates.minWorldLeft - 0.250001 || worldLeft > candidates.maxWorldLeft + 0.250001) return;
         candidates.xCandidates.Add((long)Math.Round(worldLeft / 0.1));
     }
 
-    private static void aoe(double worldTop, ref ot candidates)
+    private static void AddWorldTopCandidate(double worldTop, ref WorldOffsetCandidates candidates)
     {
         if (!double.IsFinite(worldTop)) return;
         if (worldTop < candidates.minWorldTop - 0.250001 || worldTop > candidates.maxWorldTop + 0.250001) return;
         candidates.yCandidates.Add((long)Math.Round(worldTop / 0.1));
     }
 
-    private static bool aoh(ref po budget)
+    private static bool IsLeftGravityBudgetSpent(ref LeftGravityBudget budget)
     {
         return budget.watch634.Elapsed.TotalSeconds >= budget.localBudgetSeconds634 || budget.tests634 >= budget.testLimit634;
     }
 
-    private static void aos(int block, ref rt search)
+    private static void AddSearchBlock(int block, ref SlotBlockSearch search)
     {
         if (block < 0 || block > search.maxBlock || search.blockSequence.Contains(block)) return;
         search.blockSequence.Add(block);
     }
 
-    private static void any((ExperimentalKernelPlacement, IsoPiece, Rect, string, double) entry, ref oe collector)
+    private static void AddUniqueShortlistEntry((ExperimentalKernelPlacement, IsoPiece, Rect, string, double) entry, ref ShortlistCollector collector)
     {
         string key = entry.Item2.Name + "|" + entry.Item1.RotationDeg.ToString("0.###", CultureInfo.InvariantCulture)
             + "|" + entry.Item1.OffsetX.ToString("0.###", CultureInfo.InvariantCulture)

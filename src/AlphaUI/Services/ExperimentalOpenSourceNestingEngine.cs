@@ -6,9 +6,9 @@ namespace PriveVia.Services;
 
 public sealed partial class ExperimentalOpenSourceNestingEngine
 {
-    private sealed partial class rs
+    private sealed partial class ReferenceRecipeBuildScope
     {
-        public bool gnb(FastPhysical653Variant variant, double x, double y, bool fallbackCommit, ref rt slotContext)
+        public bool TryCommitVariant(FastPhysical653Variant variant, double x, double y, bool fallbackCommit, ref SlotBlockSearch slotContext)
         {
             if (isExpired())
             {
@@ -38,20 +38,20 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             return true;
         }
 
-        public bool gnc(ReferenceRecipe656Slot slot)
+        public bool IsSlotPieceUnplaced(ReferenceRecipe656Slot slot)
         {
             return !placedPieces.Contains(slot.Piece);
         }
     }
 
-    private sealed partial class su
+    private sealed partial class ColumnBlockPlanScope
     {
         public double areaHeight;
         public List<ExperimentalOpenSourceNestingEngine.ColumnBlock652Record> records;
         public List<ExperimentalOpenSourceNestingEngine.ColumnBlock652Record> largeQueue;
     }
 
-    private sealed class sj
+    private sealed class SurfaceCavityScope
     {
         public List<Rect> bounds;
         public double borderTol;
@@ -70,7 +70,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public Func<ExperimentalKernelPlacement, IReadOnlyList<ExperimentalKernelPlacement>, ExperimentalKernelValidationResult> kernelValidator;
         public int insideCurrent;
 
-        public double gpf(Rect candidate)
+        public double ScoreContact(Rect candidate)
         {
             double score = 0.0;
             foreach (Rect other in this.bounds)
@@ -108,7 +108,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             return score;
         }
 
-        public List<IsoPiece> gpg(bool broad)
+        public List<IsoPiece> SelectCandidatePieces(bool broad)
         {
             if (remaining.Count <= (broad ? 80 : 28))
             {
@@ -170,7 +170,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 .ToList();
         }
 
-        public bool gpo(bool broad, out IsoPiece selectedPiece, out ExperimentalKernelPlacement selectedPlacement, out Rect selectedBounds)
+        public bool TryPlaceBest(bool broad, out IsoPiece selectedPiece, out ExperimentalKernelPlacement selectedPlacement, out Rect selectedBounds)
         {
             selectedPiece = null;
             selectedPlacement = null;
@@ -178,7 +178,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             double currentRight = ((bounds.Count == 0) ? 0.0 : bounds.Max(b => b.Right));
             double xAnchor = ((bounds.Count == 0) ? 0.0 : currentRight);
             List<(IsoPiece Piece, FastPhysical653Variant Variant, double X, double Y, double Score)> candidates = new List<(IsoPiece, FastPhysical653Variant, double, double, double)>();
-            foreach (IsoPiece piece in gpg(broad))
+            foreach (IsoPiece piece in SelectCandidatePieces(broad))
             {
                 if (isExpired())
                 {
@@ -243,7 +243,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                                 {
                                     Rect rect = new Rect(x, y, variant.Width, variant.Height);
                                     double right = Math.Max(currentRight, rect.Right);
-                                    double contact = gpf(rect);
+                                    double contact = ScoreContact(rect);
                                     double overflowPenalty = Math.Max(0.0, right - preferRightLimit) * 26000.0;
                                     double rankPenalty = (rank.TryGetValue(piece, out var pieceRank) ? ((double)pieceRank * 4.0) : 999.0);
                                     double centerPenalty = Math.Abs((rect.Top + rect.Bottom) * 0.5 - areaHeight * 0.5) * 0.05;
@@ -287,7 +287,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 }
 
                 double right = Math.Max(currentRight, placed.Right);
-                double contact = gpf(placed);
+                double contact = ScoreContact(placed);
                 double overflowPenalty = Math.Max(0.0, right - preferRightLimit) * 26000.0;
                 double rankPenalty = (rank.TryGetValue(candidate.Piece, out var pieceRank) ? ((double)pieceRank * 2.0) : 999.0);
                 double score = right * 10000.0 + placed.Left * 3.0 + overflowPenalty + rankPenalty - contact * 260.0;
@@ -308,12 +308,12 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             return selectedPlacement != null;
         }
 
-        public int gpq(Rect b)
+        public int GetColumnIndex(Rect b)
         {
             return (int)Math.Floor(b.Left / Math.Max(1.0, Math.Min(areaHeight * 0.55, 700.0)));
         }
 
-        public double gpr(Rect b)
+        public double GetColumnFillHeight(Rect b)
         {
             return Math.Min(areaHeight, b.Height);
         }

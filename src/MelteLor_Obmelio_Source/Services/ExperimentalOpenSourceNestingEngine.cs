@@ -10,27 +10,27 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class qo
+        private sealed partial class CreaLikeSearchContext
         {
             internal bool TryAppendRemainingFrontier()
             {
-                if (placed.Count >= ghv.pieces.Count)
+                if (placed.Count >= context.pieces.Count)
                     return true;
-                if (placed.Count < ghv.MinPlacedForResidualTarget())
+                if (placed.Count < context.MinPlacedForResidualTarget())
                     return false;
-                if (ghv.options.KernelCandidateValidator == null || ghv.options.KernelPlacementBoundsProvider == null)
+                if (context.options.KernelCandidateValidator == null || context.options.KernelPlacementBoundsProvider == null)
                     return false;
 
                 partialAppendAttempted = true;
                 var appendWatch = Stopwatch.StartNew();
-                double searchRemaining = Math.Max(0.0, ghv.normalSearchDeadlineSeconds - ghv.stopwatch.Elapsed.TotalSeconds);
+                double searchRemaining = Math.Max(0.0, context.normalSearchDeadlineSeconds - context.stopwatch.Elapsed.TotalSeconds);
                 double localRemaining = Math.Max(0.0, budgetSeconds - localWatch.Elapsed.TotalSeconds);
                 double residualSweepSeconds = Math.Min(localRemaining, Math.Max(0.75, Math.Min(2.5, Math.Min(searchRemaining * 0.2, Math.Max(2.0, budgetSeconds * 0.3)))));
 
                 bool AppendTimeUp() =>
                     appendWatch.Elapsed.TotalSeconds >= residualSweepSeconds
                     || localWatch.Elapsed.TotalSeconds >= budgetSeconds
-                    || ghv.IsNormalSearchTimeUp();
+                    || context.IsNormalSearchTimeUp();
 
                 if (residualSweepSeconds <= 0.05)
                 {
@@ -38,8 +38,8 @@ namespace PriveVia.Services
                     return false;
                 }
 
-                double gap = Math.Max(0.5, ghv.options.MinimumRealDistanceMm);
-                var missing = ghv.pieces.Where(piece => !placedPieces.Contains(piece)).ToList();
+                double gap = Math.Max(0.5, context.options.MinimumRealDistanceMm);
+                var missing = context.pieces.Where(piece => !placedPieces.Contains(piece)).ToList();
                 partialAppendMissing = missing.Count;
                 if (missing.Count == 0)
                     return true;
@@ -49,7 +49,7 @@ namespace PriveVia.Services
                 var columns = new List<(double Left, double Right, double Bottom, int Count)>();
                 double right = GetCurrentRight();
                 partialAppendStartRight = right;
-                double fastCap = ghv.FastIncumbentTargetCap();
+                double fastCap = context.FastIncumbentTargetCap();
                 if (right > fastCap + 0.250001)
                 {
                     partialAppendRightLimit = fastCap;
@@ -62,10 +62,10 @@ namespace PriveVia.Services
                 var trace = new List<string>();
                 var remaining = missing
                     .Select(DescribeFootprint)
-                    .OrderByDescending(nz.dqv.ezr)
-                    .ThenByDescending(nz.dqv.ezs)
-                    .ThenByDescending(nz.dqv.ezt)
-                    .Select(nz.dqv.ezu)
+                    .OrderByDescending(StatelessLambdas.Instance.FootprintMaxHeight)
+                    .ThenByDescending(StatelessLambdas.Instance.FootprintMinWidth)
+                    .ThenByDescending(StatelessLambdas.Instance.FootprintMaxArea)
+                    .Select(StatelessLambdas.Instance.FootprintPiece)
                     .ToList();
 
                 for (int pass = 0; pass < 2 && remaining.Count > 0 && !AppendTimeUp(); pass++)
@@ -83,13 +83,13 @@ namespace PriveVia.Services
                         ExperimentalKernelPlacement best = null;
                         Rect bestBounds = Rect.Empty;
                         double bestScore = double.PositiveInfinity;
-                        foreach (var variant in variantsByPiece[piece].OrderBy(nz.dqv.ezv).ThenBy(nz.dqv.ezw))
+                        foreach (var variant in variantsByPiece[piece].OrderBy(StatelessLambdas.Instance.CoreWidthForFill).ThenBy(StatelessLambdas.Instance.AbsRotationForFill))
                         {
                             if (AppendTimeUp())
                                 break;
 
                             Rect local = GetCoreGeometryBounds651(variant);
-                            if (local.IsEmpty || local.Height > ghv.height + 0.250001)
+                            if (local.IsEmpty || local.Height > context.height + 0.250001)
                                 continue;
 
                             foreach (var (x, y, kind) in GenerateAnchors(variant).Take(96))
@@ -151,7 +151,7 @@ namespace PriveVia.Services
                         int bestColumn = -1;
                         bool bestOpensColumn = false;
                         double bestScore = double.PositiveInfinity;
-                        var variants = variantsByPiece[piece].OrderBy(nz.dqv.ezx).ThenBy(nz.dqv.ezy).ToList();
+                        var variants = variantsByPiece[piece].OrderBy(StatelessLambdas.Instance.CoreWidthForColumns).ThenBy(StatelessLambdas.Instance.AbsRotationForColumns).ToList();
                         foreach (var variant in variants)
                         {
                             if (AppendTimeUp())
@@ -159,7 +159,7 @@ namespace PriveVia.Services
 
                             ShiftYPieceScope localScope = default;
                             localScope.local = GetCoreGeometryBounds651(variant);
-                            if (localScope.local.IsEmpty || localScope.local.Height > ghv.height + 0.250001)
+                            if (localScope.local.IsEmpty || localScope.local.Height > context.height + 0.250001)
                                 continue;
 
                             for (int columnCount = columns.Count, column = 0; column <= columnCount; column++)
@@ -168,15 +168,15 @@ namespace PriveVia.Services
                                 double left = newColumn ? right + gap : columns[column].Left;
                                 ShiftYCandidateScope yScope = default;
                                 yScope.yCandidates = new SortedSet<long>();
-                                ghv.AddShiftEdgeCandidate(-localScope.local.Top, ref localScope, ref yScope);
-                                ghv.AddShiftEdgeCandidate(ghv.height - localScope.local.Bottom, ref localScope, ref yScope);
-                                ghv.AddShiftEdgeCandidate((ghv.height - localScope.local.Height) * 0.5 - localScope.local.Top, ref localScope, ref yScope);
-                                ghv.AddShiftEdgeCandidate(ghv.height * 0.25 - localScope.local.Height * 0.5 - localScope.local.Top, ref localScope, ref yScope);
-                                ghv.AddShiftEdgeCandidate(ghv.height * 0.75 - localScope.local.Height * 0.5 - localScope.local.Top, ref localScope, ref yScope);
+                                context.AddShiftEdgeCandidate(-localScope.local.Top, ref localScope, ref yScope);
+                                context.AddShiftEdgeCandidate(context.height - localScope.local.Bottom, ref localScope, ref yScope);
+                                context.AddShiftEdgeCandidate((context.height - localScope.local.Height) * 0.5 - localScope.local.Top, ref localScope, ref yScope);
+                                context.AddShiftEdgeCandidate(context.height * 0.25 - localScope.local.Height * 0.5 - localScope.local.Top, ref localScope, ref yScope);
+                                context.AddShiftEdgeCandidate(context.height * 0.75 - localScope.local.Height * 0.5 - localScope.local.Top, ref localScope, ref yScope);
                                 if (!newColumn)
                                 {
-                                    ghv.AddShiftEdgeCandidate(columns[column].Bottom - localScope.local.Top, ref localScope, ref yScope);
-                                    ghv.AddShiftEdgeCandidate(columns[column].Bottom + gap - localScope.local.Top, ref localScope, ref yScope);
+                                    context.AddShiftEdgeCandidate(columns[column].Bottom - localScope.local.Top, ref localScope, ref yScope);
+                                    context.AddShiftEdgeCandidate(columns[column].Bottom + gap - localScope.local.Top, ref localScope, ref yScope);
                                 }
 
                                 foreach (long yKey in yScope.yCandidates)
@@ -214,16 +214,16 @@ namespace PriveVia.Services
                                     break;
 
                                 fallbackScope.local = GetCoreGeometryBounds651(variant);
-                                if (fallbackScope.local.IsEmpty || fallbackScope.local.Height > ghv.height + 0.250001)
+                                if (fallbackScope.local.IsEmpty || fallbackScope.local.Height > context.height + 0.250001)
                                     continue;
 
                                 double left = right + step;
                                 fallbackScope.yCandidates = new SortedSet<long>();
-                                ghv.AddFirstCompactionShiftEdgeCandidate(-fallbackScope.local.Top, ref fallbackScope);
-                                ghv.AddFirstCompactionShiftEdgeCandidate(ghv.height - fallbackScope.local.Bottom, ref fallbackScope);
-                                ghv.AddFirstCompactionShiftEdgeCandidate((ghv.height - fallbackScope.local.Height) * 0.5 - fallbackScope.local.Top, ref fallbackScope);
-                                ghv.AddFirstCompactionShiftEdgeCandidate(ghv.height * 0.25 - fallbackScope.local.Height * 0.5 - fallbackScope.local.Top, ref fallbackScope);
-                                ghv.AddFirstCompactionShiftEdgeCandidate(ghv.height * 0.75 - fallbackScope.local.Height * 0.5 - fallbackScope.local.Top, ref fallbackScope);
+                                context.AddFirstCompactionShiftEdgeCandidate(-fallbackScope.local.Top, ref fallbackScope);
+                                context.AddFirstCompactionShiftEdgeCandidate(context.height - fallbackScope.local.Bottom, ref fallbackScope);
+                                context.AddFirstCompactionShiftEdgeCandidate((context.height - fallbackScope.local.Height) * 0.5 - fallbackScope.local.Top, ref fallbackScope);
+                                context.AddFirstCompactionShiftEdgeCandidate(context.height * 0.25 - fallbackScope.local.Height * 0.5 - fallbackScope.local.Top, ref fallbackScope);
+                                context.AddFirstCompactionShiftEdgeCandidate(context.height * 0.75 - fallbackScope.local.Height * 0.5 - fallbackScope.local.Top, ref fallbackScope);
                                 foreach (long yKey in fallbackScope.yCandidates)
                                 {
                                     if (AppendTimeUp())
@@ -282,7 +282,7 @@ namespace PriveVia.Services
                 partialAppendColumns = columns.Count;
                 partialAppendTrace = trace.Count == 0 ? "-" : string.Join(">", trace);
                 partialAppendFinalRight = right;
-                partialAppendComplete = placed.Count == ghv.pieces.Count;
+                partialAppendComplete = placed.Count == context.pieces.Count;
                 return partialAppendComplete;
             }
 
@@ -291,24 +291,24 @@ namespace PriveVia.Services
                 if (placed.Count == 0)
                     return 0.0;
                 return placed
-                    .Select(ghv.PlacementBounds)
+                    .Select(context.PlacementBounds)
                     .Where(b => !b.IsEmpty)
                     .Select(b => b.Right)
                     .DefaultIfEmpty(0.0)
                     .Max();
             }
 
-            internal ah<IsoPiece, double, double, double> DescribeFootprint(IsoPiece piece)
+            internal PieceFootprint<IsoPiece, double, double, double> DescribeFootprint(IsoPiece piece)
             {
                 var footprints = variantsByPiece[piece].Select(GetCoreGeometryBounds651).Where(b => !b.IsEmpty).ToList();
                 double maxHeight = footprints.Select(b => b.Height).DefaultIfEmpty(0.0).Max();
                 double minWidth = footprints.Select(b => b.Width).DefaultIfEmpty(0.0).Min();
                 double maxArea = footprints.Select(b => b.Width * b.Height).DefaultIfEmpty(0.0).Max();
-                return new ah<IsoPiece, double, double, double>(piece, maxHeight, minWidth, maxArea);
+                return new PieceFootprint<IsoPiece, double, double, double>(piece, maxHeight, minWidth, maxArea);
             }
         }
 
-        private sealed class qp
+        private sealed class AnchorGenerationScope
         {
             public double localHeight;
             public Rect local;
@@ -316,14 +316,14 @@ namespace PriveVia.Services
             public bool macroBlockPhase;
             public double macroStart;
             public double macroEnd;
-            public qo owner;
+            public CreaLikeSearchContext owner;
 
             internal void AddAnchor(double targetLeft, double targetTop, string kind)
             {
                 if (!double.IsFinite(targetLeft) || !double.IsFinite(targetTop))
                     return;
 
-                double maxTop = owner.ghv.height - localHeight;
+                double maxTop = owner.context.height - localHeight;
                 targetTop = Math.Max(0.0, Math.Min(maxTop, targetTop));
                 double offsetX = targetLeft - local.Left;
                 double offsetY = targetTop - local.Top;
@@ -337,27 +337,27 @@ namespace PriveVia.Services
             internal double ScoreRight(Rect bounds)
             {
                 return macroBlockPhase
-                    ? ComputeHorizontalOverlap654(bounds, new Rect(macroStart, 0.0, macroEnd - macroStart, owner.ghv.height))
+                    ? ComputeHorizontalOverlap654(bounds, new Rect(macroStart, 0.0, macroEnd - macroStart, owner.context.height))
                     : bounds.Right;
             }
         }
 
-        private sealed class rh
+        private sealed class BlockShadowItemFactory
         {
             public double materialHeight;
 
             internal Patch648BlockShadowItem CreateShadowItem(IGrouping<IsoPiece, PreparedPolygon> group)
             {
-                var candidates = group.Select(nz.dqv.fwt).Where(nz.dqv.fwu).ToList();
+                var candidates = group.Select(StatelessLambdas.Instance.ToVariantWithBounds).Where(StatelessLambdas.Instance.HasPositiveBounds).ToList();
                 if (candidates.Count == 0)
                     return null;
 
                 var best = candidates
                     .OrderBy(x => x.Bounds.Height > materialHeight + 0.250001 ? 1 : 0)
                     .ThenBy(x => Math.Max(0.0, x.Bounds.Height - materialHeight))
-                    .ThenBy(nz.dqv.fwv)
-                    .ThenBy(nz.dqv.fww)
-                    .ThenBy(nz.dqv.fwx)
+                    .ThenBy(StatelessLambdas.Instance.BoundsWidth)
+                    .ThenBy(StatelessLambdas.Instance.AbsShadowAngle)
+                    .ThenBy(StatelessLambdas.Instance.BoundsHeight)
                     .First();
                 double width = Math.Max(0.0, best.Bounds.Width);
                 double height = Math.Max(0.0, best.Bounds.Height);
@@ -378,7 +378,7 @@ namespace PriveVia.Services
             }
         }
 
-        private sealed partial class ri
+        private sealed partial class BlockShadowAssignmentScope
         {
             public double blockWidth;
             public List<Patch648BlockShadowBin> blocks;
@@ -391,7 +391,7 @@ namespace PriveVia.Services
             public int overflowNewBlocks;
             public double lowFillRisk;
             public double lowDensityRisk;
-            public rh shadowScope;
+            public BlockShadowItemFactory shadowScope;
         }
     }
 }

@@ -163,8 +163,8 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         internal bool TryBuildScaffoldFirstSurface(double budgetSeconds, out List<ExperimentalKernelPlacement> candidatePlacements, out double candidateLengthMm, out string candidateSummary)
         {
-            ob context = new ob();
-            context.gdl = this;
+            ScaffoldWidthSearch context = new ScaffoldWidthSearch();
+            context.context = this;
             context.budgetSeconds = budgetSeconds;
             candidatePlacements = new List<ExperimentalKernelPlacement>();
             candidateLengthMm = double.PositiveInfinity;
@@ -223,13 +223,13 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 }
                 targetCount++;
                 double targetWidth = Math.Max(context.widestPiece + 2.0, targetBase * factor);
-                if (!context.gdt(targetWidth, out List<ExperimentalKernelPlacement> scaffoldPlacements, out int columns, out double scaffoldRight))
+                if (!context.TryBuildScaffold(targetWidth, out List<ExperimentalKernelPlacement> scaffoldPlacements, out int columns, out double scaffoldRight))
                 {
                     continue;
                 }
                 scaffoldCompleteCount++;
                 double replayWidth = Math.Max(targetWidth, scaffoldRight + 0.250001);
-                if (context.gdw(scaffoldPlacements, replayWidth, out List<ExperimentalKernelPlacement> replayPlacements))
+                if (context.TryReplayOnKernel(scaffoldPlacements, replayWidth, out List<ExperimentalKernelPlacement> replayPlacements))
                 {
                     double length = GetLayoutLength(replayPlacements);
                     if (length + 0.05 < bestLength)

@@ -37,7 +37,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         double borderTol = 0.25;
         double preferRightLimit = Math.Max(areaWidth + 1800.0, areaWidth * 1.23);
         double softRightLimit = Math.Max(areaWidth + 4200.0, areaWidth * 1.60);
-        var scope = new sj
+        var scope = new SurfaceCavityScope
         {
             bounds = bounds,
             borderTol = borderTol,
@@ -53,9 +53,9 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             kernelValidator = kernelValidator
         };
         bool TryPlaceBest(bool broad, out IsoPiece piece, out ExperimentalKernelPlacement placement, out Rect candidate) =>
-            scope.gpo(broad, out piece, out placement, out candidate);
-        int Columns(Rect b) => scope.gpq(b);
-        double ColumnFillHeight(Rect b) => scope.gpr(b);
+            scope.TryPlaceBest(broad, out piece, out placement, out candidate);
+        int Columns(Rect b) => scope.GetColumnIndex(b);
+        double ColumnFillHeight(Rect b) => scope.GetColumnFillHeight(b);
 
         while (remaining.Count > 0 && !isExpired())
         {

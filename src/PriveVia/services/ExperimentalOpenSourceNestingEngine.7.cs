@@ -11,7 +11,7 @@ namespace PriveVia.Services;
 
 public sealed partial class ExperimentalOpenSourceNestingEngine
 {
-    private sealed partial class ob
+    private sealed partial class ScaffoldWidthSearch
     {
         public Stopwatch scaffoldWatch = null!;
         public double budgetSeconds;
@@ -33,9 +33,9 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public int replayKernelTests;
         public int replayKernelValid;
         public int replayPlacedBest;
-        public NestingRunContext gdl = null!;
+        public NestingRunContext context = null!;
         public bool IsTimeLimitReached()
-            => scaffoldWatch.Elapsed.TotalSeconds >= budgetSeconds || gdl.IsTimeUp();
+            => scaffoldWatch.Elapsed.TotalSeconds >= budgetSeconds || context.IsTimeUp();
         public bool NeedsVariants(IsoPiece piece)
             => !variantsByPiece.ContainsKey(piece);
         public (
@@ -47,11 +47,11 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             double Area) ComputeMetrics(IsoPiece piece)
         {
             List<Rect> bounds = variantsByPiece[piece]
-                .Select(gdl.GetVariantBounds)
+                .Select(context.GetVariantBounds)
                 .Where(rect => !rect.IsEmpty)
                 .ToList();
             double pieceMinimumDimension = variantsByPiece[piece]
-                .Select(gdl.GetMinimumRotatedDimension)
+                .Select(context.GetMinimumRotatedDimension)
                 .DefaultIfEmpty(1)
                 .Min();
             double pieceWidestDimension = bounds.Select(rect => rect.Width).DefaultIfEmpty(0).Max();
@@ -68,7 +68,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 proportionality,
                 pieceMinimumDimension + (Math.Max(pieceWidestDimension, pieceHeightDimension) * 360.0)
                     + (proportionality * 2600.0),
-                variantsByPiece[piece].Select(gdl.GetVariantArea).DefaultIfEmpty(1).Max());
+                variantsByPiece[piece].Select(context.GetVariantArea).DefaultIfEmpty(1).Max());
         }
         public PreparedPolygon GetWideBottomLeftRepresentative(IsoPiece piece, double targetWidth)
         {
@@ -76,10 +76,10 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 .Select(variant => new
                 {
                     Variant = variant,
-                    Bounds = gdl.GetVariantBounds(variant)
+                    Bounds = context.GetVariantBounds(variant)
                 })
                 .Where(x => !x.Bounds.IsEmpty && x.Bounds.Width <= targetWidth + 0.001)
-                .OrderByDescending(x => gdl.GetMinimumRotatedDimension(x.Variant))
+                .OrderByDescending(x => context.GetMinimumRotatedDimension(x.Variant))
                 .ThenBy(x => x.Bounds.Height)
                 .ThenBy(x => x.Bounds.Width)
                 .Select(x => x.Variant)

@@ -12,12 +12,12 @@ namespace PriveVia.Services;
 
 public sealed partial class ExperimentalOpenSourceNestingEngine
 {
-    private sealed partial class ob
+    private sealed partial class ScaffoldWidthSearch
     {
-        internal List<IsoPiece> gdq()
+        internal List<IsoPiece> BuildDifficultyInterleavedOrder()
         {
-            var high = gdl.pieces.OrderByDescending(piece => pieceMetrics[piece].Difficulty).ThenBy(piece => piece.Name, StringComparer.OrdinalIgnoreCase).ToList();
-            var low = gdl.pieces.OrderBy(piece => pieceMetrics[piece].Area).ThenBy(piece => piece.Name, StringComparer.OrdinalIgnoreCase).ToList();
+            var high = context.pieces.OrderByDescending(piece => pieceMetrics[piece].Difficulty).ThenBy(piece => piece.Name, StringComparer.OrdinalIgnoreCase).ToList();
+            var low = context.pieces.OrderBy(piece => pieceMetrics[piece].Area).ThenBy(piece => piece.Name, StringComparer.OrdinalIgnoreCase).ToList();
             var ordered = new List<IsoPiece>();
             var emitted = new HashSet<IsoPiece>();
             var lowIndex = 0;
@@ -36,70 +36,70 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             return ordered;
         }
 
-        internal bool gdt(
+        internal bool TryBuildScaffold(
             double targetWidth,
             out List<ExperimentalKernelPlacement> scaffold,
             out int scaffoldColumns,
             out double scaffoldRight)
         {
-            ExperimentalOpenSourceNestingEngine.pe a = default;
-            a.targetWidth = targetWidth;
+            ExperimentalOpenSourceNestingEngine.ScaffoldColumnState columnState = default;
+            columnState.targetWidth = targetWidth;
             scaffold = new List<ExperimentalKernelPlacement>();
             scaffoldColumns = 0;
             scaffoldRight = 0;
             var strip = new List<ExperimentalKernelPlacement>();
-            a.order = gdq();
-            a.remaining = new HashSet<IsoPiece>(a.order);
+            columnState.order = BuildDifficultyInterleavedOrder();
+            columnState.remaining = new HashSet<IsoPiece>(columnState.order);
             var columnCount = 0;
-            a.estimatedColumnWidth = Math.Max(360.0, Math.Min(gdl.height * 0.58, gdl.height * 0.44));
-            if (a.targetWidth > 1.0)
+            columnState.estimatedColumnWidth = Math.Max(360.0, Math.Min(context.height * 0.58, context.height * 0.44));
+            if (columnState.targetWidth > 1.0)
             {
-                var targetColumns = Math.Max(2, (int)Math.Round(a.targetWidth / a.estimatedColumnWidth));
-                a.estimatedColumnWidth = Math.Max(320.0, Math.Min(gdl.height * 0.62, a.targetWidth / Math.Max(1, targetColumns)));
+                var targetColumns = Math.Max(2, (int)Math.Round(columnState.targetWidth / columnState.estimatedColumnWidth));
+                columnState.estimatedColumnWidth = Math.Max(320.0, Math.Min(context.height * 0.62, columnState.targetWidth / Math.Max(1, targetColumns)));
             }
-            a.softOverflowLimit = Math.Max(
-                a.targetWidth * 1.75,
-                a.targetWidth + (widestPiece * Math.Max(3.0, Math.Sqrt(Math.Max(1.0, gdl.pieces.Count)) * 0.65)));
-            a.x = 0;
+            columnState.softOverflowLimit = Math.Max(
+                columnState.targetWidth * 1.75,
+                columnState.targetWidth + (widestPiece * Math.Max(3.0, Math.Sqrt(Math.Max(1.0, context.pieces.Count)) * 0.65)));
+            columnState.x = 0;
 
-            while (a.remaining.Count > 0 && !IsTimeLimitReached())
+            while (columnState.remaining.Count > 0 && !IsTimeLimitReached())
             {
                 double bottomY = 0;
-                double topY = gdl.height;
+                double topY = context.height;
                 var preferBottom = columnCount % 2 == 0;
                 var placedInColumn = false;
-                var localColumnWidth = a.estimatedColumnWidth;
+                var localColumnWidth = columnState.estimatedColumnWidth;
 
-                while (a.remaining.Count > 0 && !IsTimeLimitReached())
+                while (columnState.remaining.Count > 0 && !IsTimeLimitReached())
                 {
                     double columnHeight = Math.Max(0, topY - bottomY);
                     if (columnHeight <= 0.25) break;
 
-                    if (!gdu(columnHeight, localColumnWidth, !placedInColumn,
+                    if (!TrySelectColumnPiece(columnHeight, localColumnWidth, !placedInColumn,
                             out var selectedPiece,
                             out var selectedVariant,
                             out var selectedLocal,
-                            ref a))
+                            ref columnState))
                         break;
 
                     if (!placedInColumn)
-                        localColumnWidth = Math.Max(a.estimatedColumnWidth, selectedLocal.Width);
+                        localColumnWidth = Math.Max(columnState.estimatedColumnWidth, selectedLocal.Width);
 
                     bool placedExtreme;
                     double top;
-                    placedExtreme = gdv(selectedLocal, ref bottomY, ref topY, ref preferBottom, out top);
+                    placedExtreme = TryPlaceAtColumnExtreme(selectedLocal, ref bottomY, ref topY, ref preferBottom, out top);
                     if (!placedExtreme)
                         break;
 
                     var placement = new ExperimentalKernelPlacement
                     {
                         Piece = selectedPiece,
-                        OffsetX = a.x - selectedLocal.Left,
+                        OffsetX = columnState.x - selectedLocal.Left,
                         OffsetY = top - selectedLocal.Top,
                         RotationDeg = selectedVariant.RotationDeg
                     };
                     strip.Add(placement);
-                    a.remaining.Remove(selectedPiece!);
+                    columnState.remaining.Remove(selectedPiece!);
                     generated++;
                     placedInColumn = true;
                 }
@@ -107,48 +107,48 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 if (!placedInColumn) break;
 
                 columnCount++;
-                a.x += localColumnWidth + gap;
-                if (a.x > a.softOverflowLimit + 0.250001 && a.remaining.Count > 0)
+                columnState.x += localColumnWidth + gap;
+                if (columnState.x > columnState.softOverflowLimit + 0.250001 && columnState.remaining.Count > 0)
                     break;
             }
 
             scaffoldPlacedBest = Math.Max(scaffoldPlacedBest, strip.Count);
             scaffoldColumns = columnCount;
             scaffoldColumnsBest = Math.Max(scaffoldColumnsBest, scaffoldColumns);
-            scaffoldRight = gdl.GetLayoutLength(strip);
+            scaffoldRight = context.GetLayoutLength(strip);
             scaffoldRightBest = Math.Max(scaffoldRightBest, scaffoldRight);
-            if (strip.Count == gdl.pieces.Count && scaffoldRight > a.targetWidth + 0.250001)
+            if (strip.Count == context.pieces.Count && scaffoldRight > columnState.targetWidth + 0.250001)
                 scaffoldSoftOverflowTargets++;
             scaffold = strip;
-            return strip.Count == gdl.pieces.Count;
+            return strip.Count == context.pieces.Count;
         }
 
-        internal bool gdu(
+        internal bool TrySelectColumnPiece(
             double availableHeight,
             double columnWidth,
             bool firstInColumn,
             out IsoPiece? selectedPiece,
             out PreparedPolygon selectedVariant,
             out WpfRect selectedLocal,
-            ref ExperimentalOpenSourceNestingEngine.pe a)
+            ref ExperimentalOpenSourceNestingEngine.ScaffoldColumnState columnState)
         {
             selectedPiece = null;
             selectedVariant = null!;
             selectedLocal = WpfRect.Empty;
             var selectedScore = double.NegativeInfinity;
-            foreach (var candidate in a.order)
+            foreach (var candidate in columnState.order)
             {
-                if (!a.remaining.Contains(candidate)) continue;
+                if (!columnState.remaining.Contains(candidate)) continue;
 
-                var variant = GetWideBottomLeftRepresentative(candidate, a.targetWidth);
-                var local = gdl.GetVariantBounds(variant);
+                var variant = GetWideBottomLeftRepresentative(candidate, columnState.targetWidth);
+                var local = context.GetVariantBounds(variant);
                 if (local.IsEmpty || local.Height <= 0 || local.Width <= 0 || local.Height > availableHeight + 0.0001 ||
-                    local.Height > gdl.height + 0.250001)
+                    local.Height > context.height + 0.250001)
                     continue;
 
-                var requiredWidth = firstInColumn ? Math.Max(a.estimatedColumnWidth, local.Width) : columnWidth;
+                var requiredWidth = firstInColumn ? Math.Max(columnState.estimatedColumnWidth, local.Width) : columnWidth;
                 if (!firstInColumn && local.Width > requiredWidth + 0.250001) continue;
-                if (a.x + requiredWidth > a.softOverflowLimit + 0.250001) continue;
+                if (columnState.x + requiredWidth > columnState.softOverflowLimit + 0.250001) continue;
 
                 var heightRatio = local.Height / Math.Max(1, availableHeight);
                 var widthRatio = local.Width / Math.Max(1, requiredWidth);
@@ -165,7 +165,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             return selectedPiece is not null;
         }
 
-        internal bool gdv(WpfRect local, ref double bottomY, ref double topY, ref bool preferBottom, out double top)
+        internal bool TryPlaceAtColumnExtreme(WpfRect local, ref double bottomY, ref double topY, ref bool preferBottom, out double top)
         {
             top = 0;
             var bottomFits = bottomY + local.Height <= topY + 0.0001;
@@ -201,7 +201,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             return false;
         }
 
-        internal bool gdw(
+        internal bool TryReplayOnKernel(
             IReadOnlyList<ExperimentalKernelPlacement> scaffold,
             double targetWidth,
             out List<ExperimentalKernelPlacement> hardPlacements)
@@ -211,7 +211,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             {
                 if (IsTimeLimitReached()) break;
 
-                var targetBounds = gdl.GetPlacementBounds(candidate);
+                var targetBounds = context.GetPlacementBounds(candidate);
                 (ExperimentalKernelPlacement Placement, WpfRect Bounds, double Score)? best = null;
                 foreach (var xOffset in EnumerateCenteredSearchSteps653(3.0))
                 foreach (var yOffset in EnumerateCenteredSearchSteps653(3.0))
@@ -225,13 +225,13 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                         OffsetY = candidate.OffsetY + yOffset,
                         RotationDeg = candidate.RotationDeg
                     };
-                    var bounds = gdl.GetPlacementBounds(moved);
-                    if (bounds.IsEmpty || bounds.Left < -0.250001 || bounds.Top < -0.250001 || bounds.Bottom > gdl.height + 0.250001 ||
+                    var bounds = context.GetPlacementBounds(moved);
+                    if (bounds.IsEmpty || bounds.Left < -0.250001 || bounds.Top < -0.250001 || bounds.Bottom > context.height + 0.250001 ||
                         bounds.Right > targetWidth + 0.250001)
                         continue;
 
                     replayKernelTests++;
-                    if (gdl.options.KernelCandidateValidator(moved, hardPlacements).IsInvalid) continue;
+                    if (context.options.KernelCandidateValidator(moved, hardPlacements).IsInvalid) continue;
 
                     replayKernelValid++;
                     var score = Math.Abs(xOffset) * 0.25 + Math.Abs(yOffset) * 0.12 + bounds.Right * 0.001;
@@ -246,25 +246,25 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 hardPlacements.Add(best.Value.Placement);
                 replayPlacedBest = Math.Max(replayPlacedBest, hardPlacements.Count);
             }
-            return hardPlacements.Count == gdl.pieces.Count;
+            return hardPlacements.Count == context.pieces.Count;
         }
     }
 
-    private sealed class oo
+    private sealed class ScaffoldVariantFilter
     {
         public double targetWidth;
 
-        public ob gea = default!;
+        public ScaffoldWidthSearch scaffoldSearch = default!;
 
-        internal bool geb(ac<PreparedPolygon, WpfRect> x)
+        internal bool FitsTargetWidth(VariantWithBounds<PreparedPolygon, WpfRect> x)
         {
             return !x.Bounds.IsEmpty &&
                    x.Bounds.Width <= targetWidth + 0.250001 &&
-                   x.Bounds.Height <= gea.gdl.height + 0.250001;
+                   x.Bounds.Height <= scaffoldSearch.context.height + 0.250001;
         }
     }
 
-    private sealed partial class op
+    private sealed partial class RunBudgetScope
     {
         public bool mayUseCompletionOvertime;
 
@@ -302,51 +302,51 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         public double patch618DeadlineAppendTotalSeconds;
 
-        public ExperimentalOpenSourceNestingEngine.NestingRunContext gec = default!;
+        public ExperimentalOpenSourceNestingEngine.NestingRunContext context = default!;
 
-        internal void ged()
+        internal void NotifyOvertimeStarted()
         {
-            if (!mayUseCompletionOvertime || overtimeUiNotified || gec.maxSeconds <= 0 ||
-                gec.stopwatch.Elapsed.TotalSeconds < gec.maxSeconds)
+            if (!mayUseCompletionOvertime || overtimeUiNotified || context.maxSeconds <= 0 ||
+                context.stopwatch.Elapsed.TotalSeconds < context.maxSeconds)
                 return;
             overtimeUiNotified = true;
-            gec.completionOvertimeUsed = true;
-            try { gec.options.OvertimeStarted?.Invoke(overtimeLimitSeconds); } catch { }
+            context.completionOvertimeUsed = true;
+            try { context.options.OvertimeStarted?.Invoke(overtimeLimitSeconds); } catch { }
         }
-        internal bool gee()
+        internal bool IsCompletionTimeUp()
         {
-            if (gec.IsStopRequested()) return true;
-            if (gec.maxSeconds <= 0) return false;
-            var elapsed = gec.stopwatch.Elapsed.TotalSeconds;
-            if (elapsed < gec.normalSearchDeadlineSeconds) return false;
+            if (context.IsStopRequested()) return true;
+            if (context.maxSeconds <= 0) return false;
+            var elapsed = context.stopwatch.Elapsed.TotalSeconds;
+            if (elapsed < context.normalSearchDeadlineSeconds) return false;
             if (!mayUseCompletionOvertime) return true;
-            if (elapsed < gec.maxSeconds) return false;
-            ged();
-            return overtimeLimitSeconds > 0 && elapsed >= gec.maxSeconds + overtimeLimitSeconds;
+            if (elapsed < context.maxSeconds) return false;
+            NotifyOvertimeStarted();
+            return overtimeLimitSeconds > 0 && elapsed >= context.maxSeconds + overtimeLimitSeconds;
         }
-        internal double gef()
+        internal double GetCompletionSecondsLeft()
         {
-            if (gec.maxSeconds <= 0) return double.PositiveInfinity;
+            if (context.maxSeconds <= 0) return double.PositiveInfinity;
             var allowedAt = mayUseCompletionOvertime && overtimeLimitSeconds > 0
-                ? gec.maxSeconds + overtimeLimitSeconds
+                ? context.maxSeconds + overtimeLimitSeconds
                 : mayUseCompletionOvertime
                     ? double.PositiveInfinity
-                    : gec.normalSearchDeadlineSeconds;
-            return Math.Max(0, allowedAt - gec.stopwatch.Elapsed.TotalSeconds);
+                    : context.normalSearchDeadlineSeconds;
+            return Math.Max(0, allowedAt - context.stopwatch.Elapsed.TotalSeconds);
         }
-        internal bool geg()
+        internal bool ShouldStopAccurate()
         {
-            ged();
-            return completionWatch.Elapsed.TotalSeconds >= accurateBudgetSeconds || gee();
+            NotifyOvertimeStarted();
+            return completionWatch.Elapsed.TotalSeconds >= accurateBudgetSeconds || IsCompletionTimeUp();
         }
-        internal bool geh()
+        internal bool ShouldStopBranchTail()
         {
-            ged();
-            var stop = branchWatch.Elapsed.TotalSeconds >= branchCompactBudgetSeconds || gee();
-            if (stop && gee()) gec.tailStoppedByDeadline = true;
+            NotifyOvertimeStarted();
+            var stop = branchWatch.Elapsed.TotalSeconds >= branchCompactBudgetSeconds || IsCompletionTimeUp();
+            if (stop && IsCompletionTimeUp()) context.tailStoppedByDeadline = true;
             return stop;
         }
-        internal void gei(ExperimentalKernelPlacement placement, int placedCount, int totalCount)
+        internal void PublishLegacyTailLivePlacement(ExperimentalKernelPlacement placement, int placedCount, int totalCount)
         {
             if (placement is null || placement.Piece is null) return;
             try
@@ -364,17 +364,17 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             }
             catch { patch639LegacyTailLiveErrors++; }
         }
-        internal NfpCoreV2ControlledPlacementSummary gej(int maximumMissingPieces)
+        internal NfpCoreV2ControlledPlacementSummary ResumeBestPartialWithTail(int maximumMissingPieces)
         {
             return NfpPlacementCoreV2.ResumeBestPartialWithDeterministicTail(
-                gec.preparation.Variants,
-                gec.height,
+                context.preparation.Variants,
+                context.height,
                 bestPartial!,
-                geh,
-                gec.options.KernelCandidateValidator,
-                gec.options.KernelPlacementBoundsProvider,
+                ShouldStopBranchTail,
+                context.options.KernelCandidateValidator,
+                context.options.KernelPlacementBoundsProvider,
                 0.5,
-                gec.pieces.Count >= 120 ? 48 : 80,
+                context.pieces.Count >= 120 ? 48 : 80,
                 null,
                 null,
                 maximumMissingPieces,

@@ -9,7 +9,7 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class os
+        private sealed partial class SafeDeadlineAppendScope
         {
             internal bool TrySimulateOrder(IReadOnlyList<IsoPiece> order, int maxTests, out double resultRight, out int resultPlaced, out int resultColumns, out int resultTests, out string resultTrace)
             {
@@ -53,7 +53,7 @@ namespace PriveVia.Services
                     {
                         if (resultTests >= maxTests) break;
                         var local = variant.KernelBounds.IsEmpty ? variant.Bounds : variant.KernelBounds;
-                        if (local.IsEmpty || local.Height > this.gen.gec.height + 0.250001) continue;
+                        if (local.IsEmpty || local.Height > this.run.context.height + 0.250001) continue;
 
                         int targetCount = columnsLocal.Count;
                         for (int targetColumn = 0; targetColumn <= targetCount; targetColumn++)
@@ -64,12 +64,12 @@ namespace PriveVia.Services
                                 ? rightLocal + this.safeGap
                                 : columnsLocal[targetColumn].Left;
                             var yCandidates = new SortedSet<long>();
-                            this.gen.gec.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
-                            this.gen.gec.AddOrderYCandidate(this.gen.gec.height - local.Bottom, ref local, ref yCandidates);
-                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate(this.run.context.height - local.Bottom, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate((this.run.context.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
                             if (!newColumn)
                             {
-                                this.gen.gec.AddOrderYCandidate(columnsLocal[targetColumn].Bottom - local.Top, ref local, ref yCandidates);
+                                this.run.context.AddOrderYCandidate(columnsLocal[targetColumn].Bottom - local.Top, ref local, ref yCandidates);
                             }
 
                             foreach (long targetYKey in yCandidates)
@@ -130,7 +130,7 @@ namespace PriveVia.Services
                 resultPlaced = placementsLocal.Count;
                 resultColumns = columnsLocal.Count;
                 resultTrace = string.Join(">", traceLocal);
-                return placementsLocal.Count >= this.gen.gec.pieces.Count;
+                return placementsLocal.Count >= this.run.context.pieces.Count;
             }
             internal string BuildOrderRepairShadowDiagnostic(double baselineRight)
             {
@@ -182,9 +182,9 @@ namespace PriveVia.Services
 
                     attempted += t;
                     double delta = r - baselineRight;
-                    lines.Add($"{item.Name}:{(ok ? "complete" : "partial")}={placed}/{this.gen.gec.pieces.Count},L={r:0.#},d={delta:+0.#;-0.#;0},cols={cols},normal={normal},repair={repair},tests={t},trace={trace}");
+                    lines.Add($"{item.Name}:{(ok ? "complete" : "partial")}={placed}/{this.run.context.pieces.Count},L={r:0.#},d={delta:+0.#;-0.#;0},cols={cols},normal={normal},repair={repair},tests={t},trace={trace}");
 
-                    if (ok && (r < bestRight || bestPlaced < this.gen.gec.pieces.Count))
+                    if (ok && (r < bestRight || bestPlaced < this.run.context.pieces.Count))
                     {
                         bestRight = r;
                         bestColumns = cols;
@@ -202,12 +202,12 @@ namespace PriveVia.Services
                 }
 
                 string best = double.IsFinite(bestRight)
-                    ? $"{bestName}:L={bestRight:0.#},delta={bestRight - baselineRight:+0.#;-0.#;0},columns={bestColumns},placed={bestPlaced}/{this.gen.gec.pieces.Count}"
+                    ? $"{bestName}:L={bestRight:0.#},delta={bestRight - baselineRight:+0.#;-0.#;0},columns={bestColumns},placed={bestPlaced}/{this.run.context.pieces.Count}"
                     : "-";
 
                 string decision = double.IsFinite(bestRight)
                     && bestRight + 0.000001 < baselineRight
-                    && bestPlaced >= this.gen.gec.pieces.Count
+                    && bestPlaced >= this.run.context.pieces.Count
                         ? "PATCH610-promote-repaired-order-guarded"
                         : "no-promotion-repaired-orders-not-better";
 
@@ -299,7 +299,7 @@ namespace PriveVia.Services
                     {
                         if (attempted >= maxTests) break;
                         var local = variant.KernelBounds.IsEmpty ? variant.Bounds : variant.KernelBounds;
-                        if (local.IsEmpty || local.Height > this.gen.gec.height + 0.250001) continue;
+                        if (local.IsEmpty || local.Height > this.run.context.height + 0.250001) continue;
 
                         int targetCount = columnsLocal.Count;
                         for (int targetColumn = 0; targetColumn <= targetCount; targetColumn++)
@@ -311,12 +311,12 @@ namespace PriveVia.Services
                                 : columnsLocal[targetColumn].Left;
 
                             var yCandidates = new SortedSet<long>();
-                            this.gen.gec.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
-                            this.gen.gec.AddOrderYCandidate(this.gen.gec.height - local.Bottom, ref local, ref yCandidates);
-                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate(this.run.context.height - local.Bottom, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate((this.run.context.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
                             if (!newColumn)
                             {
-                                this.gen.gec.AddOrderYCandidate(columnsLocal[targetColumn].Bottom - local.Top, ref local, ref yCandidates);
+                                this.run.context.AddOrderYCandidate(columnsLocal[targetColumn].Bottom - local.Top, ref local, ref yCandidates);
                             }
 
                             foreach (long targetYKey in yCandidates)
@@ -358,15 +358,15 @@ namespace PriveVia.Services
                         {
                             if (attempted >= maxTests) break;
                             var local = variant.KernelBounds.IsEmpty ? variant.Bounds : variant.KernelBounds;
-                            if (local.IsEmpty || local.Height > this.gen.gec.height + 0.250001) continue;
+                            if (local.IsEmpty || local.Height > this.run.context.height + 0.250001) continue;
 
                             double targetLeft = rightLocal + this.safeGap;
                             var yCandidates = new SortedSet<long>();
-                            this.gen.gec.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
-                            this.gen.gec.AddOrderYCandidate(this.gen.gec.height - local.Bottom, ref local, ref yCandidates);
-                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
-                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height * 0.25 - local.Height * 0.5) - local.Top, ref local, ref yCandidates);
-                            this.gen.gec.AddOrderYCandidate((this.gen.gec.height * 0.75 - local.Height * 0.5) - local.Top, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate(-local.Top, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate(this.run.context.height - local.Bottom, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate((this.run.context.height - local.Height) * 0.5 - local.Top, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate((this.run.context.height * 0.25 - local.Height * 0.5) - local.Top, ref local, ref yCandidates);
+                            this.run.context.AddOrderYCandidate((this.run.context.height * 0.75 - local.Height * 0.5) - local.Top, ref local, ref yCandidates);
 
                             foreach (long targetYKey in yCandidates)
                             {
@@ -440,7 +440,7 @@ namespace PriveVia.Services
                 resultRepair = repairInserted;
                 resultTrace = traceLocal.Count == 0 ? "-" : string.Join(">", traceLocal);
 
-                return placementsLocal.Count >= this.gen.gec.pieces.Count;
+                return placementsLocal.Count >= this.run.context.pieces.Count;
             }
         }
     }

@@ -9,18 +9,18 @@ namespace PriveVia.Services;
 
 public sealed partial class ExperimentalOpenSourceNestingEngine
 {
-    private sealed partial class qo
+    private sealed partial class CreaLikeSearchContext
     {
         // Blocchi macro da 650 mm nella fase intermedia: dopo lo scheletro iniziale e prima della coda residua.
         internal bool UseMacroBlocks(int stepIndex)
         {
-            return !ghv.IsEarlyStep(stepIndex) && ghv.pieces.Count - stepIndex > ghv.ResidualGreedyResearchLimit();
+            return !context.IsEarlyStep(stepIndex) && context.pieces.Count - stepIndex > context.ResidualGreedyResearchLimit();
         }
 
         internal double MacroUsedArea(Rect bounds)
         {
             double start = GetMacroBlockStart();
-            return ComputeHorizontalOverlap654(bounds, new Rect(start, 0, GetMacroBlockEnd() - start, ghv.height)) * Math.Max(0, bounds.Height);
+            return ComputeHorizontalOverlap654(bounds, new Rect(start, 0, GetMacroBlockEnd() - start, context.height)) * Math.Max(0, bounds.Height);
         }
 
         internal bool UseCavityFill(int stepIndex)
@@ -32,27 +32,27 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         {
             return metrics[piece].Area
                 <= metrics.Values.Select(m => m.Area).DefaultIfEmpty(0).Average() * 0.85 ||
-                metrics[piece].Height < ghv.height * 0.35;
+                metrics[piece].Height < context.height * 0.35;
         }
 
         internal bool TryCreateCandidateBounds(
             ExperimentalKernelPlacement candidate,
             out Rect candidateBounds)
         {
-            candidateBounds = ghv.PlacementBounds(candidate);
+            candidateBounds = context.PlacementBounds(candidate);
             if (candidateBounds.IsEmpty ||
                 candidateBounds.Top < -0.250001 ||
-                candidateBounds.Bottom > ghv.height + 0.250001)
+                candidateBounds.Bottom > context.height + 0.250001)
                 return false;
             kernelTests++;
-            return !ghv.options.KernelCandidateValidator(
+            return !context.options.KernelCandidateValidator(
                 candidate, placed).IsInvalid;
         }
 
         internal IEnumerable<IsoPiece> OrderRemainingPieces()
         {
-            var unplaced = ghv.pieces.Where(piece => !placedPieces.Contains(piece)).ToList();
-            bool earlyPhase = ghv.IsEarlyStep(placed.Count);
+            var unplaced = context.pieces.Where(piece => !placedPieces.Contains(piece)).ToList();
+            bool earlyPhase = context.IsEarlyStep(placed.Count);
             bool macroBlockPhase = UseMacroBlocks(placed.Count);
             bool cavityMode = UseCavityFill(placed.Count);
 
@@ -68,7 +68,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 ordered.AddRange(unplaced.Where(IncludeSmallPatchWindow).OrderBy(piece =>
                     metrics[piece].Area).Take(smallPatchCount));
                 ordered.AddRange(unplaced.OrderBy(piece =>
-                    Math.Abs(metrics[piece].Height - ghv.height * 0.48))
+                    Math.Abs(metrics[piece].Height - context.height * 0.48))
                     .ThenByDescending(piece => metrics[piece].Area)
                     .Take(frontierCount));
                 ordered.AddRange(unplaced.OrderByDescending(piece =>
@@ -145,15 +145,15 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         internal List<(double X, double Y, string Kind)> GenerateAnchors(
             PolygonNesting.PreparedPolygon variant)
         {
-            double gap = ghv.MinimumRealNormRequirement();
+            double gap = context.MinimumRealNormRequirement();
             var local = GetCoreGeometryBounds651(variant);
             double frontier = GetPlacedRight();
             double localHeight = local.Height;
-            bool useSkeletonFrontier = ghv.IsEarlyStep(placed.Count);
+            bool useSkeletonFrontier = context.IsEarlyStep(placed.Count);
             var anchors = new List<(double X, double Y, string Kind)>();
-            var anchorScope = new qp { localHeight = localHeight, local = local, anchors = anchors, owner = this };
+            var anchorScope = new AnchorGenerationScope { localHeight = localHeight, local = local, anchors = anchors, owner = this };
             double y = 0;
-            double bottom = Math.Max(0, ghv.height - localHeight);
+            double bottom = Math.Max(0, context.height - localHeight);
 
             if (placed.Count == 0)
             {
@@ -182,7 +182,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 }
 
                 var frontierPlacements = placed
-                    .Select(ghv.PlacementBounds)
+                    .Select(context.PlacementBounds)
                     .Where(b => !b.IsEmpty)
                     .OrderByDescending(b => b.Right)
                     .Take(4)
@@ -198,11 +198,11 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 }
 
                 int minimumPlacedForCavity = Math.Max(
-                    6, (int)Math.Ceiling(ghv.pieces.Count * 0.07));
+                    6, (int)Math.Ceiling(context.pieces.Count * 0.07));
                 if (placed.Count >= minimumPlacedForCavity)
                 {
                     var cavityPlacements = placed
-                        .Select(ghv.PlacementBounds)
+                        .Select(context.PlacementBounds)
                         .Where(b => !b.IsEmpty)
                         .OrderByDescending(b => b.Right)
                         .Take(8)
@@ -261,9 +261,9 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 {
                     y,
                     bottom,
-                    Math.Max(0, ghv.height * 0.25 - localHeight * 0.5),
-                    Math.Max(0, ghv.height * 0.50 - localHeight * 0.5),
-                    Math.Max(0, ghv.height * 0.75 - localHeight * 0.5)
+                    Math.Max(0, context.height * 0.25 - localHeight * 0.5),
+                    Math.Max(0, context.height * 0.50 - localHeight * 0.5),
+                    Math.Max(0, context.height * 0.75 - localHeight * 0.5)
                 };
                 foreach (double x in macroX)
                 {
@@ -287,7 +287,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 AddAnchor(x, bottom, x > frontier ? "new-bottom" : "edge-bottom");
             }
 
-            var boundsList = placed.Select(ghv.PlacementBounds)
+            var boundsList = placed.Select(context.PlacementBounds)
                 .Where(b => !b.IsEmpty).ToList();
             foreach (var bounds in boundsList
                 .OrderByDescending(MacroUsedArea)
@@ -325,7 +325,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
             return anchors;
 
-            // L'ancora e' l'angolo in alto a sinistra del pezzo: qp la porta nel materasso e la rende offset.
+            // L'ancora e' l'angolo in alto a sinistra del pezzo: AnchorGenerationScope la porta nel materasso e la rende offset.
             void AddAnchor(double x, double yy, string kind) => anchorScope.AddAnchor(x, yy, kind);
         }
 
@@ -335,7 +335,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             overlapPotential = 0;
             foreach (var anotherPlacement in placed)
             {
-                var fixedBounds = ghv.PlacementBounds(anotherPlacement);
+                var fixedBounds = context.PlacementBounds(anotherPlacement);
                 if (fixedBounds.IsEmpty) continue;
 
                 double overlapY = ComputeVerticalOverlap654(candidateBounds, fixedBounds);
@@ -368,9 +368,9 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             double frontierWaste = Math.Max(0, candidateBounds.Right - frontier);
             double artificialGap = Math.Max(0, candidateBounds.Left - frontier);
             bool top = candidateBounds.Top <= 0.75;
-            bool bottom = candidateBounds.Bottom >= ghv.height - 0.75;
+            bool bottom = candidateBounds.Bottom >= context.height - 0.75;
             bool withinFrontier = candidateBounds.Right <= frontier + 1;
-            bool earlyPhase = ghv.IsEarlyStep(stepIndex);
+            bool earlyPhase = context.IsEarlyStep(stepIndex);
             bool macroBlockPhase = UseMacroBlocks(stepIndex);
             double macroStart = GetMacroBlockStart();
             double macroEnd = GetMacroBlockEnd();
@@ -407,13 +407,13 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 int desiredCavity = Math.Max(
                     1,
                     (int)Math.Ceiling(Math.Max(1, stepIndex + 1) *
-                        (stepIndex < Math.Max(16, ghv.pieces.Count * 0.22) ? 0.18 : 0.28)));
+                        (stepIndex < Math.Max(16, context.pieces.Count * 0.22) ? 0.18 : 0.28)));
                 bool cavityQuotaReached = isCavity && cavitySelected >= desiredCavity;
                 bool isCavityCandidate = isCavity && contactRich && !cavityQuotaReached;
                 bool isSmallWindow = IncludeSmallPatchWindow(piece);
                 bool smallWindowFrontier = isSmallWindow &&
                     placed.Count >= Math.Max(4, (int)Math.Ceiling(
-                        ghv.pieces.Count * 0.045)) &&
+                        context.pieces.Count * 0.045)) &&
                     candidateBounds.Right <= Math.Max(
                         frontier + 1,
                         Math.Min(2800, frontier + 900)) &&
@@ -479,7 +479,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             if (macroBlockPhase)
             {
                 var macroWindow = new Rect(
-                    macroStart, 0, macroEnd - macroStart, ghv.height);
+                    macroStart, 0, macroEnd - macroStart, context.height);
                 double overWidth = ComputeHorizontalOverlap654(candidateBounds, macroWindow);
                 double macroContainedRatio = candidateBounds.Width <= 0.001
                     ? 0

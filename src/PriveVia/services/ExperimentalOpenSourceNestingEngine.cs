@@ -31,7 +31,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         var placedPieces = new HashSet<IsoPiece>();
         double blockWidth = Math.Max(360d, plan.TargetBlockWidth);
         double borderTol = 0.25;
-        var scope = new rs
+        var scope = new ReferenceRecipeBuildScope
         {
             areaHeight = areaHeight,
             builtBounds = builtBounds,
@@ -46,7 +46,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             placedPieces = placedPieces
         };
         bool GenerateForSlotMulti(ReferenceRecipe656Slot slot, int extraBlockSpan, bool fallbackMode) =>
-            scope.gna(slot, extraBlockSpan, fallbackMode);
+            scope.GenerateForSlotMulti(slot, extraBlockSpan, fallbackMode);
 
         foreach (var slot in plan.Slots)
         {

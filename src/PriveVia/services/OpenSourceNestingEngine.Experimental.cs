@@ -9,13 +9,13 @@ namespace PriveVia.Services
 {
 public sealed partial class ExperimentalOpenSourceNestingEngine
 {
-private sealed partial class os
+private sealed partial class SafeDeadlineAppendScope
 {
 internal bool TryCompleteSafeDeadlineAppend(PolygonNesting.NfpCoreV2ControlledPlacementSummary @partial, out PolygonNesting.NfpCoreV2ControlledPlacementSummary completed, out string appendSummary)
 {
 completed = new PolygonNesting.NfpCoreV2ControlledPlacementSummary
 {
-RequestedPieces=gen.gec.pieces.Count,
+RequestedPieces=run.context.pieces.Count,
 StructuralOrderMode="resume-best-partial+safe-safe-deadline-append-completion",
 DeterministicTailOrderMode="safe-deadline-append-548",
 TimedOut=false,
@@ -23,12 +23,12 @@ Problem="deadline append non eseguito"
 };
 appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=no.";
 this.@partial=@partial;
-if(@partial.Placements.Count>=gen.gec.pieces.Count)
+if(@partial.Placements.Count>=run.context.pieces.Count)
 {
 appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=no, motivo=parziale gia completo.";
 return false;
 }
-if(gen.gec.options.KernelCandidateValidator==null || gen.gec.options.KernelPlacementBoundsProvider==null)
+if(run.context.options.KernelCandidateValidator==null || run.context.options.KernelPlacementBoundsProvider==null)
 {
 appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=no, motivo=kernel non disponibile.";
 return false;
@@ -42,13 +42,13 @@ placed=@partial.Placements
 .Select(p=>new ExperimentalKernelPlacement{Piece=p.Piece,OffsetX=p.OffsetX,OffsetY=p.OffsetY,RotationDeg=p.RotationDeg})
 .ToList();
 placedPieces=new HashSet<IsoPiece>(placed.Select(p=>p.Piece));
-missing=gen.gec.pieces.Where(piece=>placedPieces.Contains(piece)==false).ToList();
+missing=run.context.pieces.Where(piece=>placedPieces.Contains(piece)==false).ToList();
 if(missing.Count==0)
 {
 appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=no, motivo=nessun residuo.";
 return false;
 }
-variantsByPiece=gen.gec.preparation.Variants
+variantsByPiece=run.context.preparation.Variants
 .Where(v=>v.IsValid)
 .GroupBy(v=>v.Piece)
 .ToDictionary(g=>g.Key,g=>g.ToList());
@@ -59,7 +59,7 @@ appendSummary="PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=si, complete
 return false;
 }
 const double appendWorkingSafetyFloorMm=0.5;
-safeGap=Math.Max(appendWorkingSafetyFloorMm,gen.gec.options.MinimumRealDistanceMm);
+safeGap=Math.Max(appendWorkingSafetyFloorMm,run.context.options.MinimumRealDistanceMm);
 patch620BroadInflateMm=Math.Max(1.0,safeGap+1.0);
 patch620ValidationCalls=0;
 patch620BroadPairsBefore=0;
@@ -83,7 +83,7 @@ var patch638GapFirstTrace=new List<string>();
 patch637LiveFinalPreseed=0;
 patch637LiveFinalAppended=0;
 patch637LiveFinalErrors=0;
-patch637LiveFinalEnabled=gen.gec.options.LivePlacementApplied!=null;
+patch637LiveFinalEnabled=run.context.options.LivePlacementApplied!=null;
 if(patch637LiveFinalEnabled)
 {
 foreach(var placement in placed.ToList())
@@ -136,7 +136,7 @@ Cross=variantsByPiece[piece].Min(v=>v.KernelBounds.IsEmpty||v.KernelBounds.Width
 .ToList();
 for(int internalFillIteration=0;internalFillIteration<internalFillIterationLimit
 &&internalMissing.Count>0
-&&gen.gee()==false
+&&run.IsCompletionTimeUp()==false
 &&internalFillTests<internalFillTestLimit;internalFillIteration++)
 {
 IsoPiece bestPiece=null;
@@ -146,7 +146,7 @@ double bestInternalScore=double.PositiveInfinity;
 double bestInternalGap=0;
 foreach(var pieceForFill in internalMissing.ToList())
 {
-if(gen.gee())
+if(run.IsCompletionTimeUp())
 break;
 if(internalFillTests>=internalFillTestLimit)
 break;
@@ -199,7 +199,7 @@ var candidates=variantsByPiece[piece]
 foreach(var variant in candidates)
 {
 var localBounds=variant.KernelBounds.IsEmpty?variant.Bounds:variant.KernelBounds;
-if(localBounds.IsEmpty||localBounds.Height>gen.gec.height+0.000001+0.25)
+if(localBounds.IsEmpty||localBounds.Height>run.context.height+0.000001+0.25)
 continue;
 // Prima prova le colonne aperte, poi una nuova colonna vicino alla
 // frontiera.
@@ -209,11 +209,11 @@ for(int columnIndex=0;columnIndex<=columnCount;columnIndex++)
 bool newColumn=columnIndex==columnCount;
 double gap=newColumn?appendRight+safeGap:columns[columnIndex].Left;
 var yCandidates=new SortedSet<long>();
-gen.gec.AddOrderYCandidate(-localBounds.Top,ref localBounds,ref yCandidates);
-gen.gec.AddOrderYCandidate(gen.gec.height-localBounds.Bottom,ref localBounds,ref yCandidates);
-gen.gec.AddOrderYCandidate((gen.gec.height-localBounds.Height)/2.0-localBounds.Top,ref localBounds,ref yCandidates);
+run.context.AddOrderYCandidate(-localBounds.Top,ref localBounds,ref yCandidates);
+run.context.AddOrderYCandidate(run.context.height-localBounds.Bottom,ref localBounds,ref yCandidates);
+run.context.AddOrderYCandidate((run.context.height-localBounds.Height)/2.0-localBounds.Top,ref localBounds,ref yCandidates);
 if(newColumn==false)
-gen.gec.AddOrderYCandidate(columns[columnIndex].Top-localBounds.Top,ref localBounds,ref yCandidates);
+run.context.AddOrderYCandidate(columns[columnIndex].Top-localBounds.Top,ref localBounds,ref yCandidates);
 foreach(var keyY in yCandidates)
 {
 var test=new ExperimentalKernelPlacement
@@ -248,15 +248,15 @@ double hardGapCap=Math.Max(20.0,safeGap*8.0);
 foreach(var variant in candidates)
 {
 var localBounds=variant.KernelBounds.IsEmpty?variant.Bounds:variant.KernelBounds;
-if(localBounds.IsEmpty||localBounds.Height>gen.gec.height+0.000001+0.25)
+if(localBounds.IsEmpty||localBounds.Height>run.context.height+0.000001+0.25)
 continue;
 double gap=appendRight+hardGapCap;
 var yCandidates=new SortedSet<long>();
-gen.gec.AddOrderYCandidate(-localBounds.Top,ref localBounds,ref yCandidates);
-gen.gec.AddOrderYCandidate(gen.gec.height-localBounds.Bottom,ref localBounds,ref yCandidates);
-gen.gec.AddOrderYCandidate((gen.gec.height-localBounds.Height)/2.0-localBounds.Top,ref localBounds,ref yCandidates);
-gen.gec.AddOrderYCandidate(gen.gec.height*0.25-localBounds.Height*0.5-localBounds.Top,ref localBounds,ref yCandidates);
-gen.gec.AddOrderYCandidate(gen.gec.height*0.75-localBounds.Height*0.5-localBounds.Top,ref localBounds,ref yCandidates);
+run.context.AddOrderYCandidate(-localBounds.Top,ref localBounds,ref yCandidates);
+run.context.AddOrderYCandidate(run.context.height-localBounds.Bottom,ref localBounds,ref yCandidates);
+run.context.AddOrderYCandidate((run.context.height-localBounds.Height)/2.0-localBounds.Top,ref localBounds,ref yCandidates);
+run.context.AddOrderYCandidate(run.context.height*0.25-localBounds.Height*0.5-localBounds.Top,ref localBounds,ref yCandidates);
+run.context.AddOrderYCandidate(run.context.height*0.75-localBounds.Height*0.5-localBounds.Top,ref localBounds,ref yCandidates);
 foreach(var keyY in yCandidates)
 {
 var test=new ExperimentalKernelPlacement
@@ -318,11 +318,11 @@ patch638GapFirstTrace.Add($"{bestInternal.Piece.Name}@{bestInternalRect.Left:0.#
 // Tail polish: prova a spostare a sinistra i pezzi accodati; ogni mossa e
 // validata e, se non valida, il pezzo resta al suo posto.
 polishLBefore=GetMaxRight(placed);
-if(orderPlacementIndices.Count>0&&gen.gec.options.KernelCandidateValidator!=null)
+if(orderPlacementIndices.Count>0&&run.context.options.KernelCandidateValidator!=null)
 {
 double[] polishStepCandidates={64.0,32.0,16.0,8.0,4.0,2.0,1.0,0.5,0.2,0.1};
 const int maxPolishRounds=3;
-for(int round=0;round<maxPolishRounds&&gen.gee()==false;round++)
+for(int round=0;round<maxPolishRounds&&run.IsCompletionTimeUp()==false;round++)
 {
 bool polishedAny=false;
 var polishOrder=orderPlacementIndices
@@ -331,11 +331,11 @@ var polishOrder=orderPlacementIndices
 .ToList();
 foreach(int placementIndex in polishOrder)
 {
-if(gen.gee())
+if(run.IsCompletionTimeUp())
 break;
 // Greedy per singolo pezzo: se un passo riesce, riprova dalla nuova posizione.
 bool improvedThisPiece=true;
-while(improvedThisPiece&&gen.gee()==false)
+while(improvedThisPiece&&run.IsCompletionTimeUp()==false)
 {
 improvedThisPiece=false;
 var current=placed[placementIndex];
@@ -344,7 +344,7 @@ if(currentRect.IsEmpty)
 break;
 foreach(double step in polishStepCandidates)
 {
-if(gen.gee())
+if(run.IsCompletionTimeUp())
 break;
 double newOffsetX=SnapToTenthMm654(current.OffsetX-step);
 if(newOffsetX>=current.OffsetX-1e-6)
@@ -379,7 +379,7 @@ break;
 }
 }
 polishLAfter=GetMaxRight(placed);
-gen.patch618DeadlineAppendBuildSeconds=buildSw.Elapsed.TotalSeconds;
+run.patch618DeadlineAppendBuildSeconds=buildSw.Elapsed.TotalSeconds;
 buildSw.Restart();
 int invalid=0;
 string firstProblem="-";
@@ -390,7 +390,7 @@ string patch625BaselineDeferredText="PATCH 625 DEFER BASELINE VALIDATION: attemp
 foreach(var placement in placed)
 {
 var rect=GetBounds(placement);
-if(rect.IsEmpty||rect.Top<-0.25-1e-6||rect.Bottom>gen.gec.height+0.25+1e-6)
+if(rect.IsEmpty||rect.Top<-0.25-1e-6||rect.Bottom>run.context.height+0.25+1e-6)
 {
 invalid++;
 firstProblem=placement.Piece.Name+":outside";
@@ -400,14 +400,14 @@ break;
 usedL=Math.Max(usedL,rect.Right);
 usedH=Math.Max(usedH,rect.Bottom);
 }
-gen.patch618DeadlineAppendBaselineValidationSeconds=buildSw.Elapsed.TotalSeconds;
+run.patch618DeadlineAppendBaselineValidationSeconds=buildSw.Elapsed.TotalSeconds;
 
 void validateFinalLayout()
 {
 foreach(var placement in placed)
 {
 var rect=GetBounds(placement);
-if(rect.IsEmpty||rect.Top<-0.25-1e-6||rect.Bottom>gen.gec.height+0.25+1e-6)
+if(rect.IsEmpty||rect.Top<-0.25-1e-6||rect.Bottom>run.context.height+0.25+1e-6)
 {
 invalid++;
 firstProblem=placement.Piece.Name+":outside";
@@ -416,7 +416,7 @@ return;
 usedL=Math.Max(usedL,rect.Right);
 usedH=Math.Max(usedH,rect.Bottom);
 var others=placed.Where(p=>ReferenceEquals(p,placement)==false).ToList();
-var validation=gen.gec.options.KernelCandidateValidator(placement,others);
+var validation=run.context.options.KernelCandidateValidator(placement,others);
 if(validation.IsInvalid)
 {
 invalid++;
@@ -445,7 +445,7 @@ bool appendPromotionEnabled=false;
 var placedBeforePromotion=placed.Select(p=>new ExperimentalKernelPlacement{Piece=p.Piece,OffsetX=p.OffsetX,OffsetY=p.OffsetY,RotationDeg=p.RotationDeg}).ToList();
 var columnsBeforePromotion=columns.ToList();
 var traceBeforePromotion=trace.ToList();
-if(invalid==0&&placed.Count==gen.gec.pieces.Count&&TryTryGreedyPromotion610FromTailImpactDiagnostics(usedL,out var promotedPlaced,out var promotedColumns,out var promotedTrace,out var promotedRight,out promotionText,out promotionAdaptiveText))
+if(invalid==0&&placed.Count==run.context.pieces.Count&&TryTryGreedyPromotion610FromTailImpactDiagnostics(usedL,out var promotedPlaced,out var promotedColumns,out var promotedTrace,out var promotedRight,out promotionText,out promotionAdaptiveText))
 {
 placed=promotedPlaced;
 columns=promotedColumns;
@@ -455,11 +455,11 @@ appendPromotionEnabled=true;
 var promotionValidationSw=Stopwatch.StartNew();
 resetFinalValidation();
 validateFinalLayout();
-gen.patch618Promotion610FinalValidationSeconds=promotionValidationSw.Elapsed.TotalSeconds;
-if(invalid!=0||placed.Count!=gen.gec.pieces.Count)
+run.patch618Promotion610FinalValidationSeconds=promotionValidationSw.Elapsed.TotalSeconds;
+if(invalid!=0||placed.Count!=run.context.pieces.Count)
 {
-var rollbackReason=invalid==0&&placed.Count!=gen.gec.pieces.Count
-? $"incomplete={placed.Count}/{gen.gec.pieces.Count}"
+var rollbackReason=invalid==0&&placed.Count!=run.context.pieces.Count
+? $"incomplete={placed.Count}/{run.context.pieces.Count}"
 : firstProblem;
 placed=placedBeforePromotion;
 columns=columnsBeforePromotion;
@@ -473,17 +473,17 @@ validateFinalLayout();
 else
 promotionText=promotionText.TrimEnd('.')+", final-validation=OK, rollback=no.";
 }
-else if(invalid!=0||placed.Count!=gen.gec.pieces.Count)
+else if(invalid!=0||placed.Count!=run.context.pieces.Count)
 {
-promotionText=$"PATCH 610 CORE ORDER PROMOTION GUARD: attempted=no, motivo=baseline-non-valida, invalid={invalid}, placed={placed.Count}/{gen.gec.pieces.Count}.";
-promotionAdaptiveText=$"PATCH 624 PROMOTION610 ADAPTIVE PLAN SELECTOR: attempted=no, motivo=baseline-non-valida, invalid={invalid}, placed={placed.Count}/{gen.gec.pieces.Count}.";
+promotionText=$"PATCH 610 CORE ORDER PROMOTION GUARD: attempted=no, motivo=baseline-non-valida, invalid={invalid}, placed={placed.Count}/{run.context.pieces.Count}.";
+promotionAdaptiveText=$"PATCH 624 PROMOTION610 ADAPTIVE PLAN SELECTOR: attempted=no, motivo=baseline-non-valida, invalid={invalid}, placed={placed.Count}/{run.context.pieces.Count}.";
 }
-if(appendPromotionEnabled==false&&baselineBoundsOk&&invalid==0&&placed.Count==gen.gec.pieces.Count)
+if(appendPromotionEnabled==false&&baselineBoundsOk&&invalid==0&&placed.Count==run.context.pieces.Count)
 {
 var baselineValidationSw=Stopwatch.StartNew();
 validateFinalLayout();
 baselineValidationSw.Stop();
-gen.patch618Promotion610FinalValidationSeconds+=baselineValidationSw.Elapsed.TotalSeconds;
+run.patch618Promotion610FinalValidationSeconds+=baselineValidationSw.Elapsed.TotalSeconds;
 patch625BaselineDeferredText+=$", baseline-final-validation={(invalid==0?"OK":"KO")}, baseline-final-time={baselineValidationSw.Elapsed.TotalSeconds:0.###}s.";
 }
 else if(appendPromotionEnabled&&baselineBoundsOk)
@@ -492,25 +492,25 @@ else if(baselineBoundsOk==false)
 patch625BaselineDeferredText=patch625BaselineDeferredText+", baseline-kernel=not-deferred, reason="+firstProblem+".";
 patch634LeftGravityText="PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: skipped=PATCH635; motivo=mosse interne senza gain envelope; priorita=anteprima costruzione live.";
 var totalElapsed=totalSw.Elapsed;
-gen.patch618DeadlineAppendTotalSeconds=totalElapsed.TotalSeconds;
-var deadlineElapsedApprox=gen.patch618DeadlineAppendBuildSeconds
-+gen.patch618DeadlineAppendBaselineValidationSeconds
-+gen.patch618Promotion610SearchSeconds
-+gen.patch618Promotion610FinalValidationSeconds;
-var patch618ResidualSeconds=Math.Max(0,gen.patch618DeadlineAppendTotalSeconds-deadlineElapsedApprox);
+run.patch618DeadlineAppendTotalSeconds=totalElapsed.TotalSeconds;
+var deadlineElapsedApprox=run.patch618DeadlineAppendBuildSeconds
++run.patch618DeadlineAppendBaselineValidationSeconds
++run.patch618Promotion610SearchSeconds
++run.patch618Promotion610FinalValidationSeconds;
+var patch618ResidualSeconds=Math.Max(0,run.patch618DeadlineAppendTotalSeconds-deadlineElapsedApprox);
 var patch618Dominant = "build";
-var patch618DominantSeconds = gen.patch618DeadlineAppendBuildSeconds;
-if(gen.patch618DeadlineAppendBaselineValidationSeconds>patch618DominantSeconds) {
+var patch618DominantSeconds = run.patch618DeadlineAppendBuildSeconds;
+if(run.patch618DeadlineAppendBaselineValidationSeconds>patch618DominantSeconds) {
 patch618Dominant = "baseline-validation";
-patch618DominantSeconds = gen.patch618DeadlineAppendBaselineValidationSeconds;
+patch618DominantSeconds = run.patch618DeadlineAppendBaselineValidationSeconds;
 }
-if(gen.patch618Promotion610SearchSeconds>patch618DominantSeconds) {
+if(run.patch618Promotion610SearchSeconds>patch618DominantSeconds) {
 patch618Dominant = "promotion610-search";
-patch618DominantSeconds = gen.patch618Promotion610SearchSeconds;
+patch618DominantSeconds = run.patch618Promotion610SearchSeconds;
 }
-if(gen.patch618Promotion610FinalValidationSeconds>patch618DominantSeconds) {
+if(run.patch618Promotion610FinalValidationSeconds>patch618DominantSeconds) {
 patch618Dominant = "promotion610-final-validation";
-patch618DominantSeconds = gen.patch618Promotion610FinalValidationSeconds;
+patch618DominantSeconds = run.patch618Promotion610FinalValidationSeconds;
 }
 if(patch618ResidualSeconds>patch618DominantSeconds) {
 patch618Dominant = "residual-summary-or-wait";
@@ -522,10 +522,10 @@ var patch618NextOptimization = patch618Dominant=="promotion610-search"
 ? "optimize-safe-append-build"
 : "inspect-dominant-phase-before-speedup";
 var patch618Diag=$"PATCH 618 DEADLINE APPEND INTERNAL TIMING DIAG: attempted=si, "+
-$"total={gen.patch618DeadlineAppendTotalSeconds:0.###}s, build={gen.patch618DeadlineAppendBuildSeconds:0.###}s, "+
-$"baseline-validation={gen.patch618DeadlineAppendBaselineValidationSeconds:0.###}s, "+
-$"promotion610-search={gen.patch618Promotion610SearchSeconds:0.###}s, "+
-$"promotion610-final-validation={gen.patch618Promotion610FinalValidationSeconds:0.###}s, "+
+$"total={run.patch618DeadlineAppendTotalSeconds:0.###}s, build={run.patch618DeadlineAppendBuildSeconds:0.###}s, "+
+$"baseline-validation={run.patch618DeadlineAppendBaselineValidationSeconds:0.###}s, "+
+$"promotion610-search={run.patch618Promotion610SearchSeconds:0.###}s, "+
+$"promotion610-final-validation={run.patch618Promotion610FinalValidationSeconds:0.###}s, "+
 $"residual={patch618ResidualSeconds:0.###}s, dominant={patch618Dominant}, next={patch618NextOptimization}.";
 var patch638TraceText = patch638GapFirstTrace.Count==0 ? "-" : string.Join(">",patch638GapFirstTrace);
 var patch638Diag = patch638GapFirstEnabled
@@ -536,7 +536,7 @@ $"trace={patch638TraceText}."
 : "PATCH 638 SAFE APPEND GAP-FIRST: attempted=no, skipped=PATCH639; motivo=0 commit e build troppo alto nel collaudo 638.";
 var summary=new PolygonNesting.NfpCoreV2ControlledPlacementSummary
 {
-RequestedPieces=gen.gec.pieces.Count,
+RequestedPieces=run.context.pieces.Count,
 PlacedPieces=placed.Count,
 InvalidPairs=invalid,
 UsedLengthMm=usedL,
@@ -560,7 +560,7 @@ $"validation-625={patch625BaselineDeferredText.Replace("PATCH 625 DEFER BASELINE
 $"manual-like-630={patch630StagedText.Replace("PATCH 630 STAGED RIGHT-SUFFIX BLOCK REBUILD: ",string.Empty).Replace("PATCH 629 RIGHT-SUFFIX BLOCK REBUILD: ",string.Empty).Replace("PATCH 628 MANUAL-LIKE RIGHT TAIL REINSERT: ",string.Empty)};"+
 $"left-gravity-634={patch634LeftGravityText.Replace("PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: ",string.Empty)};"+
 $"final-live-637=enabled={(patch637LiveFinalEnabled?"si":"no")},preseed={patch637LiveFinalPreseed},append={patch637LiveFinalAppended},errors={patch637LiveFinalErrors};"+
-$"legacy-tail-live-639=updates={gen.patch639LegacyTailLiveUpdates},errors={gen.patch639LegacyTailLiveErrors};"+
+$"legacy-tail-live-639=updates={run.patch639LegacyTailLiveUpdates},errors={run.patch639LegacyTailLiveErrors};"+
 $"gap-first-638={patch638Diag.Replace("PATCH 638 SAFE APPEND GAP-FIRST: ",string.Empty)}",
 DeterministicTailOrderMode="safe-deadline-append-548+tail-polish-572",
 DeterministicTailAcceptedPieces=appended,
@@ -575,7 +575,7 @@ completed=summary;
 completed.Placements.AddRange(placed);
 completed.RemainingPieces="-";
 completed.PlacementOrder=string.Join(">",placed.Select(p=>p.Piece.Name));
-bool patch583Complete=placed.Count==gen.gec.pieces.Count&&invalid==0;
+bool patch583Complete=placed.Count==run.context.pieces.Count&&invalid==0;
 double patch620ReductionPercent=patch620BroadPairsBefore>0
 ? Math.Max(0,100.0*(1.0-(double)patch620BroadPairsAfter/(double)patch620BroadPairsBefore))
 : 0;
@@ -585,7 +585,7 @@ $"pairs={patch620BroadPairsBefore}->{patch620BroadPairsAfter}, reduction={patch6
 $"no-neighbor={patch620NoNeighborAccepts}, inflate={patch620BroadInflateMm:0.###}mm, "+
 $"final-validation={(invalid==0?"OK":"KO")}, next=check-timing-and-quality.";
 appendSummary=$"PATCH 583 SAFE DEADLINE APPEND COMPLETION: attempted=si, "+
-$"from={@partial.PlacedPieces}/{gen.gec.pieces.Count}, missing={missing.Count}, "+
+$"from={@partial.PlacedPieces}/{run.context.pieces.Count}, missing={missing.Count}, "+
 $"internal-mode={internalFillMode}, internal-fill={internalFilled}/{internalFillTests}, appended={appended}, columns={columns.Count}, tests={tests}, "+
 $"tail-polish={polishMoves}/{polishTests}, polish-L={polishLBefore:0.#}->{polishLAfter:0.#}, "+
 $"complete={(patch583Complete?"si":"no")}, hard-valid={(invalid==0?"si":"no")}, "+

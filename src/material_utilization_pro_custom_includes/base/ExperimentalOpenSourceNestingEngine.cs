@@ -9,9 +9,9 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class ri
+        private sealed partial class BlockShadowAssignmentScope
         {
-            internal Patch648BlockShadowBin gll(Patch648BlockShadowItem item)
+            internal Patch648BlockShadowBin OpenBlock(Patch648BlockShadowItem item)
             {
                 int span = Math.Max(1, (int)Math.Ceiling(Math.Max(item.Width, 1f) / Math.Max(1.0f, blockWidth)));
                 Patch648BlockShadowBin b = new Patch648BlockShadowBin(blocks.Count + 1, span, blockWidth, shadowScope.materialHeight);
@@ -20,7 +20,7 @@ namespace PriveVia.Services
                 return b;
             }
 
-            internal bool glm(Patch648BlockShadowItem item, bool allowLoose, out Patch648BlockShadowBin selected)
+            internal bool TrySelectBlock(Patch648BlockShadowItem item, bool allowLoose, out Patch648BlockShadowBin selected)
             {
                 selected = default(Patch648BlockShadowBin);
                 if (!item.FitsHeight)
@@ -60,7 +60,7 @@ namespace PriveVia.Services
                 return selected != null;
             }
 
-            internal void gln(Patch648BlockShadowItem item, bool preferExisting)
+            internal void AssignToBlock(Patch648BlockShadowItem item, bool preferExisting)
             {
                 if (assigned.Contains(item.Piece))
                 {
@@ -69,7 +69,7 @@ namespace PriveVia.Services
 
                 bool isLooseTarget = item.IsSmall || !item.IsLarge;
                 Patch648BlockShadowBin selected = null;
-                if (preferExisting && glm(item, isLooseTarget, out selected) && selected != null)
+                if (preferExisting && TrySelectBlock(item, isLooseTarget, out selected) && selected != null)
                 {
                     reusedBlocks++;
                 }
@@ -81,7 +81,7 @@ namespace PriveVia.Services
                         return;
                     }
 
-                    selected = gll(item);
+                    selected = OpenBlock(item);
                     overflowNewBlocks++;
                 }
 
@@ -89,64 +89,64 @@ namespace PriveVia.Services
                 assigned.Add(item.Piece);
             }
 
-            internal bool glo(Patch648BlockShadowItem r)
+            internal bool IsUnassignedNonSmall(Patch648BlockShadowItem r)
             {
                 return !assigned.Contains(r.Piece) && !r.IsSmall;
             }
 
-            internal bool glp(Patch648BlockShadowItem r)
+            internal bool IsUnassigned(Patch648BlockShadowItem r)
             {
                 return !assigned.Contains(r.Piece);
             }
 
-            internal bool glq(Patch648BlockShadowItem r)
+            internal bool IsNotAssigned(Patch648BlockShadowItem r)
             {
                 return !assigned.Contains(r.Piece);
             }
 
-            internal bool glr(Patch648BlockShadowBin b)
+            internal bool ReachesTargetFill(Patch648BlockShadowBin b)
             {
                 return b.FillY >= targetFillY;
             }
 
-            internal bool gls(Patch648BlockShadowBin b)
+            internal bool HasLowFill(Patch648BlockShadowBin b)
             {
                 return b.FillY < lowFillRisk;
             }
 
-            internal bool glt(Patch648BlockShadowBin b)
+            internal bool HasLowDensity(Patch648BlockShadowBin b)
             {
                 return b.Density < lowDensityRisk;
             }
 
-            internal bool glu(Patch648BlockShadowBin b)
+            internal bool IsFillRisk(Patch648BlockShadowBin b)
             {
                 return b.FillY < lowFillRisk || b.Density < lowDensityRisk || b.FillY > 1.04;
             }
 
-            internal bool glv(Patch648BlockShadowBin b)
+            internal bool IsSingleLowFill(Patch648BlockShadowBin b)
             {
                 return b.PieceCount <= 1 && b.FillY < lowFillRisk;
             }
         }
 
-        private sealed class rl
+        private sealed class MacroBlockDiagnosticScope
         {
             public Dictionary<IsoPiece, PolygonNesting.PreparedPolygon> bestVariantByPiece;
             public double baseBlockArea;
             public HashSet<IsoPiece> anchorPieces;
             public double height;
             public int smallQuotaPerBlock;
-            public Dictionary<IsoPiece, at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>> itemByPiece;
-            public Func<MacroBlockDiagnosticBin, bool> gly;
-            public Func<av<at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>, Rect, double>, ValueTuple<double, double>> glz;
+            public Dictionary<IsoPiece, MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>> itemByPiece;
+            public Func<MacroBlockDiagnosticBin, bool> blockPredicate;
+            public Func<ItemOverlap<MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>, Rect, double>, ValueTuple<double, double>> verticalSpanSelector;
 
-            internal bool gma(IsoPiece piece)
+            internal bool HasBestVariant(IsoPiece piece)
             {
                 return piece != null && bestVariantByPiece.ContainsKey(piece);
             }
 
-            internal at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int> gmb(IsoPiece piece)
+            internal MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int> CreateItem(IsoPiece piece)
             {
                 PolygonNesting.PreparedPolygon v = bestVariantByPiece[piece];
                 Rect b = v.KernelBounds.IsEmpty ? v.Bounds : v.KernelBounds;
@@ -159,99 +159,99 @@ namespace PriveVia.Services
                 bool exceedsFootprint = w > 669.5;
                 bool isLong = area >= baseBlockArea * 0.07 || Math.Max(w, h) >= 560f;
                 int requiredBlocks = Math.Max(1, (int)Math.Ceiling(w / 650f));
-                return new at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>(piece, b, w, h, area, boundsArea, isSmall, isWide, exceedsFootprint, isLong, requiredBlocks);
+                return new MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>(piece, b, w, h, area, boundsArea, isSmall, isWide, exceedsFootprint, isLong, requiredBlocks);
             }
 
-            internal bool gmc(at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int> item)
+            internal bool IsNotAnchor(MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int> item)
             {
                 return item.Piece != null && !anchorPieces.Contains(item.Piece);
             }
 
-            internal bool gmd(MacroBlockDiagnosticBin b)
+            internal bool HasSmallQuotaRoom(MacroBlockDiagnosticBin b)
             {
                 return b.SmallCount < smallQuotaPerBlock && b.FootprintFill < 0.86;
             }
 
-            internal bool gme(MacroBlockDiagnosticBin b)
+            internal bool IsWideShelfFull(MacroBlockDiagnosticBin b)
             {
                 return b.WideShelfHeight > height * 0.98;
             }
 
-            internal bool gmf(MacroBlockDiagnosticBin b)
+            internal bool IsFilledMultiBlock(MacroBlockDiagnosticBin b)
             {
                 return (((b.Span > 1 || b.CrossBlockCount > 0) && b.FootprintFill >= 0.62) && b.WideShelfHeight <= height * 1.02);
             }
 
-            internal double gmg(MacroBlockDiagnosticBin b)
+            internal double GetSpanFillScore(MacroBlockDiagnosticBin b)
             {
                 return Math.Max(b.FootprintFill, Math.Min(1f, b.WideShelfHeight / Math.Max(1f, height))) * b.Span;
             }
 
-            internal au<CreaReferencePieceRecord, at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>, Rect> gmh(CreaReferencePieceRecord r)
+            internal RecordWithItem<CreaReferencePieceRecord, MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>, Rect> PairWithItem(CreaReferencePieceRecord r)
             {
-                return new au<CreaReferencePieceRecord, at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>, Rect>(r, itemByPiece.TryGetValue(r.Piece, out var v) ? v : null, r.Bounds);
+                return new RecordWithItem<CreaReferencePieceRecord, MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>, Rect>(r, itemByPiece.TryGetValue(r.Piece, out var v) ? v : null, r.Bounds);
             }
 
-            internal ValueTuple<double, double> gmi(av<at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>, Rect, double> x)
+            internal ValueTuple<double, double> GetClampedVerticalSpan(ItemOverlap<MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int>, Rect, double> x)
             {
                 return new ValueTuple<double, double>(Math.Max(0f, x.Bounds.Top), Math.Min(height, x.Bounds.Bottom));
             }
 
-            internal string gmj(MacroBlockDiagnosticBin b)
+            internal string TraceBin(MacroBlockDiagnosticBin b)
             {
                 return b.Trace(height);
             }
         }
 
-        private sealed class rm
+        private sealed class MacroBlockItemScope
         {
-            public at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int> item;
-            public ExperimentalOpenSourceNestingEngine.rl gmk;
+            public MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int> item;
+            public ExperimentalOpenSourceNestingEngine.MacroBlockDiagnosticScope macroScope;
 
-            internal bool gml(MacroBlockDiagnosticBin b)
+            internal bool FitsUnderWideShelf(MacroBlockDiagnosticBin b)
             {
-                return (((b.Span > 1 && b.WideShelfHeight > 0f) && b.FootprintFill < 0.78) && item.Height <= Math.Max(0f, gmk.height - b.WideShelfHeight) * 1.02);
+                return (((b.Span > 1 && b.WideShelfHeight > 0f) && b.FootprintFill < 0.78) && item.Height <= Math.Max(0f, macroScope.height - b.WideShelfHeight) * 1.02);
             }
 
-            internal double gmm(MacroBlockDiagnosticBin b)
+            internal double GetShelfHeightMismatch(MacroBlockDiagnosticBin b)
             {
-                return Math.Abs(gmk.height - b.WideShelfHeight - item.Height);
+                return Math.Abs(macroScope.height - b.WideShelfHeight - item.Height);
             }
         }
 
-        private sealed class rn
+        private sealed class MacroBlockSpanScope
         {
             public int desiredSpan;
-            public ExperimentalOpenSourceNestingEngine.rm gmn;
+            public ExperimentalOpenSourceNestingEngine.MacroBlockItemScope itemScope;
 
-            internal bool gmo(MacroBlockDiagnosticBin b)
+            internal bool FitsSpanLoosely(MacroBlockDiagnosticBin b)
             {
-                return (b.Span >= desiredSpan && b.WideShelfHeight + gmn.item.Height <= gmn.gmk.height * 0.96) && b.FootprintFill < 0.72;
+                return (b.Span >= desiredSpan && b.WideShelfHeight + itemScope.item.Height <= itemScope.macroScope.height * 0.96) && b.FootprintFill < 0.72;
             }
 
-            internal bool gmp(MacroBlockDiagnosticBin b)
+            internal bool FitsExactSpan(MacroBlockDiagnosticBin b)
             {
-                return ((b.Span == desiredSpan && b.FootprintFill < 0.76) && b.WideShelfHeight + gmn.item.Height <= gmn.gmk.height * 1.02);
+                return ((b.Span == desiredSpan && b.FootprintFill < 0.76) && b.WideShelfHeight + itemScope.item.Height <= itemScope.macroScope.height * 1.02);
             }
         }
 
-        private sealed class ro
+        private sealed class MacroBlockFillerScope
         {
-            public at<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int> filler;
-            public ExperimentalOpenSourceNestingEngine.rl gmq;
+            public MacroBlockItem<IsoPiece, Rect, double, double, double, double, bool, bool, bool, bool, int> filler;
+            public ExperimentalOpenSourceNestingEngine.MacroBlockDiagnosticScope macroScope;
 
-            internal bool gmr(MacroBlockDiagnosticBin b)
+            internal bool FillerFitsUnderShelf(MacroBlockDiagnosticBin b)
             {
-                return ((b.Span > 1 && b.WideShelfHeight > 0f) && filler.Height <= Math.Max(0f, gmq.height - b.WideShelfHeight) * 1.02);
+                return ((b.Span > 1 && b.WideShelfHeight > 0f) && filler.Height <= Math.Max(0f, macroScope.height - b.WideShelfHeight) * 1.02);
             }
 
-            internal bool gms(MacroBlockDiagnosticBin b)
+            internal bool FillerFitsUnderSparseShelf(MacroBlockDiagnosticBin b)
             {
-                return (((b.Span > 1 && b.WideShelfHeight > 0f) && b.FootprintFill < 0.78) && filler.Height <= Math.Max(0f, gmq.height - b.WideShelfHeight) * 1.02);
+                return (((b.Span > 1 && b.WideShelfHeight > 0f) && b.FootprintFill < 0.78) && filler.Height <= Math.Max(0f, macroScope.height - b.WideShelfHeight) * 1.02);
             }
         }
 
-        private sealed class rq
+        private sealed class ReferenceRecipeSlotScope
         {
             public List<CreaReferencePieceRecord> records;
             public double left;
@@ -263,7 +263,7 @@ namespace PriveVia.Services
             public double areaHeight;
             public int expected;
 
-            internal List<ReferenceRecipe656Slot> gmv(int blockCount, double blockWidth, string slotMode)
+            internal List<ReferenceRecipe656Slot> BuildSlots(int blockCount, double blockWidth, string slotMode)
             {
                 List<ReferenceRecipe656Slot> slots = new List<ReferenceRecipe656Slot>();
                 foreach (CreaReferencePieceRecord record in records)
@@ -328,13 +328,13 @@ namespace PriveVia.Services
                     .ToList();
             }
 
-            internal bool gmw(ReferenceRecipe656Plan p)
+            internal bool CoversExpectedPieces(ReferenceRecipe656Plan p)
             {
                 return p.Slots.Select(s => s.Piece).Distinct().Count() == expected;
             }
         }
 
-        private sealed partial class rs
+        private sealed partial class ReferenceRecipeBuildScope
         {
             public double areaHeight;
             public List<Rect> builtBounds;
@@ -351,9 +351,9 @@ namespace PriveVia.Services
             public List<ExperimentalKernelPlacement> built;
             public HashSet<IsoPiece> placedPieces;
             public int localFallbackMoves;
-            public Func<ReferenceRecipe656Slot, bool> gmy;
+            public Func<ReferenceRecipe656Slot, bool> unplacedSlotFilter;
 
-            internal double gmz(Rect candidate)
+            internal double MeasureExposedContact(Rect candidate)
             {
                 double exposed = 0f;
                 if (candidate.Top <= 0.5f)
@@ -394,9 +394,9 @@ namespace PriveVia.Services
                 return exposed;
             }
 
-            internal bool gna(ReferenceRecipe656Slot slot, int extraBlockSpan, bool fallbackMode)
+            internal bool GenerateForSlotMulti(ReferenceRecipe656Slot slot, int extraBlockSpan, bool fallbackMode)
             {
-                ExperimentalOpenSourceNestingEngine.rt search = default(ExperimentalOpenSourceNestingEngine.rt);
+                ExperimentalOpenSourceNestingEngine.SlotBlockSearch search = default(ExperimentalOpenSourceNestingEngine.SlotBlockSearch);
                 search.slot = slot;
                 if (!recordsByPiece.TryGetValue(search.slot.Piece, out List<FastPhysical653Variant> records))
                 {
@@ -408,8 +408,8 @@ namespace PriveVia.Services
                 search.blockSequence = new List<int>();
                 for (int span = 0; span <= Math.Max(1, extraBlockSpan); span++)
                 {
-                    ExperimentalOpenSourceNestingEngine.aos(search.slot.BlockIndex + span, ref search);
-                    ExperimentalOpenSourceNestingEngine.aos(search.slot.BlockIndex - span, ref search);
+                    ExperimentalOpenSourceNestingEngine.AddSearchBlock(search.slot.BlockIndex + span, ref search);
+                    ExperimentalOpenSourceNestingEngine.AddSearchBlock(search.slot.BlockIndex - span, ref search);
                 }
 
                 if (fallbackMode)
@@ -417,15 +417,15 @@ namespace PriveVia.Services
                     int builtBlock = (int)Math.Max(0f, Math.Floor(builtMaxX / Math.Max(1f, blockWidth)));
                     for (int span = 0; span <= Math.Max(plan.BlockCount + 8, extraBlockSpan); span++)
                     {
-                        ExperimentalOpenSourceNestingEngine.aos(search.slot.BlockIndex + span, ref search);
-                        ExperimentalOpenSourceNestingEngine.aos(search.slot.BlockIndex - span, ref search);
-                        ExperimentalOpenSourceNestingEngine.aos(builtBlock + span, ref search);
-                        ExperimentalOpenSourceNestingEngine.aos(builtBlock - span, ref search);
+                        ExperimentalOpenSourceNestingEngine.AddSearchBlock(search.slot.BlockIndex + span, ref search);
+                        ExperimentalOpenSourceNestingEngine.AddSearchBlock(search.slot.BlockIndex - span, ref search);
+                        ExperimentalOpenSourceNestingEngine.AddSearchBlock(builtBlock + span, ref search);
+                        ExperimentalOpenSourceNestingEngine.AddSearchBlock(builtBlock - span, ref search);
                     }
 
                     for (int block = 0; block <= search.maxBlock; block++)
                     {
-                        ExperimentalOpenSourceNestingEngine.aos(block, ref search);
+                        ExperimentalOpenSourceNestingEngine.AddSearchBlock(block, ref search);
                     }
                 }
 
@@ -502,7 +502,7 @@ namespace PriveVia.Services
                                 double projectedMaxX = builtBounds.Count == 0 ? candidateBounds.Right : Math.Max(builtBounds.Max(b => b.Right), candidateBounds.Right);
                                 double overshoot = Math.Max(0f, candidateBounds.Right - blockEnd) * (fallbackMode ? 850f : 2200f);
                                 double slotDrift = (Math.Abs(candidateBounds.Left - slotX) * (fallbackMode ? 0.1 : 0.3)) + (Math.Abs(candidateBounds.Top - slotY) * (fallbackMode ? 0.08 : 0.18));
-                                double exposed = gmz(candidateBounds);
+                                double exposed = MeasureExposedContact(candidateBounds);
                                 double blockPenalty = Math.Abs(block - search.slot.BlockIndex) * (fallbackMode ? 1200f : 4200f);
                                 double score = projectedMaxX * 7500f + candidateBounds.Left * 1.5f + slotDrift + overshoot + blockPenalty - (exposed * 160f) - (v.Area * 0.0008);
                                 candidates.Add(new ValueTuple<FastPhysical653Variant, double, double, double>(v, candidateBounds.Left, candidateBounds.Top, score));
@@ -513,7 +513,7 @@ namespace PriveVia.Services
 
                 foreach (ValueTuple<FastPhysical653Variant, double, double, double> c in candidates.OrderBy(c => c.Item4).Take(plan.CandidateLimit))
                 {
-                    if (gnb(c.Item1, c.Item2, c.Item3, fallbackMode, ref search))
+                    if (TryCommitVariant(c.Item1, c.Item2, c.Item3, fallbackMode, ref search))
                     {
                         return true;
                     }
@@ -552,7 +552,7 @@ namespace PriveVia.Services
                         {
                             for (double y = 0f; y <= maxY + 0.001; y += yStep)
                             {
-                                if (gnb(v, x, Math.Min(maxY, y), true, ref search))
+                                if (TryCommitVariant(v, x, Math.Min(maxY, y), true, ref search))
                                 {
                                     return true;
                                 }

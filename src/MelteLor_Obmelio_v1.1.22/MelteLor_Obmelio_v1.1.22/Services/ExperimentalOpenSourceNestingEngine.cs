@@ -161,23 +161,23 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public double left;
         public double bandRight;
 
-        public bool IsCenterInBand(ad<int, Rect> x)
+        public bool IsCenterInBand(IndexedBounds<int, Rect> x)
         {
             double center = x.Bounds.Left + x.Bounds.Width * 0.5;
             return center >= left - 0.001 && center < bandRight + 0.001;
         }
     }
 
-    private sealed partial class qo
+    private sealed partial class CreaLikeSearchContext
     {
         public Stopwatch localWatch = null!;
-        public ExperimentalOpenSourceNestingEngine.NestingRunContext ghv = null!;
+        public ExperimentalOpenSourceNestingEngine.NestingRunContext context = null!;
         public double budgetSeconds;
         public Dictionary<IsoPiece, List<PreparedPolygon>> variantsByPiece = null!;
         public Func<IsoPiece, double> firstPieceScore = null!;
         public Func<IsoPiece, double> secondPieceScore = null!;
         public Dictionary<string, int> creaReferenceRank = null!;
-        public bool IsBudgetExpired() => localWatch.Elapsed.TotalSeconds >= budgetSeconds || ghv.IsNormalSearchTimeUp();
+        public bool IsBudgetExpired() => localWatch.Elapsed.TotalSeconds >= budgetSeconds || context.IsNormalSearchTimeUp();
         public bool LacksVariants(IsoPiece piece) => !variantsByPiece.ContainsKey(piece);
         public bool HasCreaReferenceRank(IsoPiece piece) => piece?.Name != null && creaReferenceRank.ContainsKey(piece.Name);
 
@@ -204,17 +204,17 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public List<ExperimentalKernelPlacement> placed = null!;
         public void PublishLivePreview(ExperimentalKernelPlacement? placement)
         {
-            if (!patch635LivePreviewEnabled || placement is null || ghv.options.LivePlacementApplied is null) return;
+            if (!patch635LivePreviewEnabled || placement is null || context.options.LivePlacementApplied is null) return;
             try
             {
-                ghv.options.LivePlacementApplied(new ExperimentalLivePlacementUpdate
+                context.options.LivePlacementApplied(new ExperimentalLivePlacementUpdate
                 {
                     Piece = placement.Piece,
                     OffsetX = placement.OffsetX,
                     OffsetY = placement.OffsetY,
                     RotationDeg = placement.RotationDeg,
                     PlacedCount = placed.Count,
-                    TotalCount = ghv.pieces.Count
+                    TotalCount = context.pieces.Count
                 });
                 patch635LivePreviewUpdates++;
             }
@@ -229,21 +229,21 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public int patch636EarlySmallWindowPieces;
         public double GetFinishReserveSeconds()
         {
-            if (ghv.pieces.Count <= 0 || placed.Count < ghv.MinPlacedForRatioShaker()) return 0;
-            double ratio = (double)placed.Count / ghv.pieces.Count;
+            if (context.pieces.Count <= 0 || placed.Count < context.MinPlacedForRatioShaker()) return 0;
+            double ratio = (double)placed.Count / context.pieces.Count;
             double budgetRatio = ratio >= 0.70 ? 0.16 : 0.10;
             return System.Math.Max(0.35, System.Math.Min(2.75, budgetSeconds * budgetRatio));
         }
         public double GetPlacementBudgetSeconds()
         {
             double reserve = GetFinishReserveSeconds();
-            if (placed.Count >= ghv.MinPlacedForResidualTarget() && ghv.pieces.Count - placed.Count <= ghv.ResidualGreedyResearchLimit()) reserve += 2.5;
+            if (placed.Count >= context.MinPlacedForResidualTarget() && context.pieces.Count - placed.Count <= context.ResidualGreedyResearchLimit()) reserve += 2.5;
             if (reserve <= 0 || budgetSeconds <= reserve + 0.5) return budgetSeconds;
             return System.Math.Max(0.25, budgetSeconds - reserve);
         }
-        public bool IsPlacementBudgetExpired() => localWatch.Elapsed.TotalSeconds >= GetPlacementBudgetSeconds() || ghv.IsNormalSearchTimeUp();
-        public double GetPlacedRight() => placed.Count == 0 ? 0 : placed.Select(ghv.PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Right).DefaultIfEmpty(0).Max();
-        public double GetPlacedLeft() => placed.Count == 0 ? 0 : placed.Select(ghv.PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Left).DefaultIfEmpty(0).Min();
+        public bool IsPlacementBudgetExpired() => localWatch.Elapsed.TotalSeconds >= GetPlacementBudgetSeconds() || context.IsNormalSearchTimeUp();
+        public double GetPlacedRight() => placed.Count == 0 ? 0 : placed.Select(context.PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Right).DefaultIfEmpty(0).Max();
+        public double GetPlacedLeft() => placed.Count == 0 ? 0 : placed.Select(context.PlacementBounds).Where(b => !b.IsEmpty).Select(b => b.Left).DefaultIfEmpty(0).Min();
         public double GetMacroBlockStart()
         {
             double r = GetPlacedRight();
@@ -257,13 +257,13 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             var intervals = new List<(double A, double B)>();
             foreach (var p in placed)
             {
-                var b = ghv.PlacementBounds(p);
+                var b = context.PlacementBounds(p);
                 if (b.IsEmpty) continue;
-                var intersection = new Rect(bandLeft, 0, bandRight - bandLeft, ghv.height);
+                var intersection = new Rect(bandLeft, 0, bandRight - bandLeft, context.height);
                 double overlap = ComputeHorizontalOverlap654(b, intersection);
                 if (overlap < System.Math.Min(80.0, System.Math.Max(20.0, b.Width * 0.18))) continue;
                 double a = System.Math.Max(0, b.Top);
-                double z = System.Math.Min(ghv.height, b.Bottom);
+                double z = System.Math.Min(context.height, b.Bottom);
                 if (z <= a + 0.1) continue;
                 intervals.Add((a, z));
             }
@@ -285,7 +285,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 curB = i.B;
             }
             occupied += System.Math.Max(0, curB - curA);
-            return ghv.height > 0 ? System.Math.Max(0, System.Math.Min(1, occupied / ghv.height)) : 0;
+            return context.height > 0 ? System.Math.Max(0, System.Math.Min(1, occupied / context.height)) : 0;
         }
         public double MeasureCurrentMacroBlockFill()
         {
@@ -345,7 +345,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         public List<HashSet<int>> recipeIndexSets = null!;
         public double targetRight;
         public double removalBand;
-        public ExperimentalOpenSourceNestingEngine.px pilot = null!;
+        public ExperimentalOpenSourceNestingEngine.BoundarySlidePilot pilot = null!;
 
         public void AddRecipe(IEnumerable<int> indexes)
         {
@@ -355,20 +355,20 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             recipeIndexSets.Add(set);
         }
 
-        public bool IsTailCandidate(ak<ExperimentalKernelPlacement, int, Rect, double> x)
+        public bool IsTailCandidate(IndexedPlacementBounds<ExperimentalKernelPlacement, int, Rect, double> x)
         {
             if (x.Bounds.Right >= targetRight - removalBand) return true;
-            return x.Bounds.Left >= targetRight - pilot.ggk.gen.gec.height * 0.20;
+            return x.Bounds.Left >= targetRight - pilot.safeAppend.run.context.height * 0.20;
         }
 
-        public bool IsTailRecipeCandidate(ak<ExperimentalKernelPlacement, int, Rect, double> x)
+        public bool IsTailRecipeCandidate(IndexedPlacementBounds<ExperimentalKernelPlacement, int, Rect, double> x)
         {
             if (x.Bounds.Right >= targetRight - removalBand) return true;
-            return x.Bounds.Left >= targetRight - pilot.ggk.gen.gec.height * 0.20;
+            return x.Bounds.Left >= targetRight - pilot.safeAppend.run.context.height * 0.20;
         }
     }
 
-    private sealed partial class px
+    private sealed partial class BoundarySlidePilot
     {
         internal bool TryFindBoundarySlidePlacement(ExperimentalKernelPlacement original,
             Rect originalBounds,
@@ -381,17 +381,17 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             bestPlacement = null;
             bestBounds = Rect.Empty;
             if (original is null || original.Piece is null || originalBounds.IsEmpty) return false;
-            if (!ggk.variantsByPiece.TryGetValue(original.Piece, out List<PreparedPolygon>? vars) || vars.Count == 0) return false;
-            var obs = existing.Select(ggk.GetBounds).Where(b => !b.IsEmpty).ToList();
+            if (!safeAppend.variantsByPiece.TryGetValue(original.Piece, out List<PreparedPolygon>? vars) || vars.Count == 0) return false;
+            var obs = existing.Select(safeAppend.GetBounds).Where(b => !b.IsEmpty).ToList();
             double bestScore = double.PositiveInfinity;
             int startTests = tests629;
-            int localLimit = ggk.gen.gec.pieces.Count >= 160 ? 520 : 420;
+            int localLimit = safeAppend.run.context.pieces.Count >= 160 ? 520 : 420;
             foreach (var pv in vars.OrderBy(v => System.Math.Abs(v.RotationDeg - original.RotationDeg)).ThenBy(v => (v.KernelBounds.IsEmpty ? v.Bounds : v.KernelBounds).Width))
             {
-                if (ggl() || tests629 >= testLimit629) break;
+                if (IsCompletionTimeUp() || tests629 >= testLimit629) break;
                 if (tests629 - startTests >= localLimit) break;
                 var l = pv.KernelBounds.IsEmpty ? pv.Bounds : pv.KernelBounds;
-                if (l.IsEmpty || l.Height > ggk.gen.gec.height + 0.250001 || maxAllowedRight - l.Right < -l.Left - 0.250001) continue;
+                if (l.IsEmpty || l.Height > safeAppend.run.context.height + 0.250001 || maxAllowedRight - l.Right < -l.Left - 0.250001) continue;
 
                 var xs = new SortedSet<long>();
                 var ys = new SortedSet<long>();
@@ -405,40 +405,40 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 Action<double> addY = worldTop =>
                 {
                     if (!double.IsFinite(worldTop)) return;
-                    if (worldTop < -l.Top - 0.250001 || worldTop > ggk.gen.gec.height - l.Bottom + 0.250001) return;
+                    if (worldTop < -l.Top - 0.250001 || worldTop > safeAppend.run.context.height - l.Bottom + 0.250001) return;
                     ys.Add((long)System.Math.Round(worldTop / 0.1));
                 };
                 addX(0 - l.Left);
                 addX(targetRight - l.Right);
                 addX(maxAllowedRight - l.Right);
                 addX((targetRight - l.Width) * 0.5 - l.Left);
-                addX(original.OffsetX - ggk.gen.gec.height * 0.75);
-                addX(original.OffsetX - ggk.gen.gec.height * 1.50);
-                addX(original.OffsetX - ggk.gen.gec.height * 2.25);
-                addX(original.OffsetX - ggk.gen.gec.height * 3.00);
+                addX(original.OffsetX - safeAppend.run.context.height * 0.75);
+                addX(original.OffsetX - safeAppend.run.context.height * 1.50);
+                addX(original.OffsetX - safeAppend.run.context.height * 2.25);
+                addX(original.OffsetX - safeAppend.run.context.height * 3.00);
                 // Boundary slide search: never stop at the first valid
                 // position; use a coarse exact-contact grid across the full
                 // forward destination window.
-                double xGrid = System.Math.Max(120.0, System.Math.Min(360.0, ggk.gen.gec.height * 0.16));
+                double xGrid = System.Math.Max(120.0, System.Math.Min(360.0, safeAppend.run.context.height * 0.16));
                 for (double x = 0 - l.Left; x + l.Right <= maxAllowedRight + 0.250001; x += xGrid) addX(x);
                 addY(0 - l.Top);
-                addY(ggk.gen.gec.height - l.Bottom);
-                addY((ggk.gen.gec.height - l.Height) * 0.5 - l.Top);
+                addY(safeAppend.run.context.height - l.Bottom);
+                addY((safeAppend.run.context.height - l.Height) * 0.5 - l.Top);
                 addY(original.OffsetY);
-                addY(original.OffsetY - ggk.gen.gec.height * 0.25);
-                addY(original.OffsetY + ggk.gen.gec.height * 0.25);
-                double yGrid = System.Math.Max(80.0, System.Math.Min(220.0, ggk.gen.gec.height * 0.12));
-                for (double y = 0 - l.Top; y <= ggk.gen.gec.height - l.Bottom + 0.250001; y += yGrid) addY(y);
+                addY(original.OffsetY - safeAppend.run.context.height * 0.25);
+                addY(original.OffsetY + safeAppend.run.context.height * 0.25);
+                double yGrid = System.Math.Max(80.0, System.Math.Min(220.0, safeAppend.run.context.height * 0.12));
+                for (double y = 0 - l.Top; y <= safeAppend.run.context.height - l.Bottom + 0.250001; y += yGrid) addY(y);
                 foreach (var b in obs)
                 {
-                    addX(b.Right + ggk.safeGap - l.Left);
-                    addX(b.Left - ggk.safeGap - l.Right);
+                    addX(b.Right + safeAppend.safeGap - l.Left);
+                    addX(b.Left - safeAppend.safeGap - l.Right);
                     // Exact coincident-boundary candidates.
                     addX(b.Left - l.Left);
                     addX(b.Right - l.Right);
                     addX((b.Left + b.Right - l.Width) * 0.5 - l.Left);
-                    addY(b.Bottom + ggk.safeGap - l.Top);
-                    addY(b.Top - ggk.safeGap - l.Bottom);
+                    addY(b.Bottom + safeAppend.safeGap - l.Top);
+                    addY(b.Top - safeAppend.safeGap - l.Bottom);
                     addY(b.Top - l.Top);
                     addY(b.Bottom - l.Bottom);
                     addY((b.Top + b.Bottom - l.Height) * 0.5 - l.Top);
@@ -447,18 +447,18 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     .OrderBy(k => System.Math.Abs(k + l.Right - targetRight))
                     .ThenBy(k => k + l.Right).Take(84).ToList();
                 var yc = ys.Select(k => k * 0.1)
-                    .OrderBy(y => System.Math.Min(System.Math.Abs(y + l.Top), System.Math.Abs(ggk.gen.gec.height - (y + l.Bottom)))).ThenBy(y => y).Take(48).ToList();
+                    .OrderBy(y => System.Math.Min(System.Math.Abs(y + l.Top), System.Math.Abs(safeAppend.run.context.height - (y + l.Bottom)))).ThenBy(y => y).Take(48).ToList();
                 foreach (double x in xc)
                 {
-                    if (ggl() || tests629 >= testLimit629) break;
+                    if (IsCompletionTimeUp() || tests629 >= testLimit629) break;
                     if (tests629 - startTests >= localLimit) break;
                     foreach (double y in yc)
                     {
-                        if (ggl() || tests629 >= testLimit629) break;
+                        if (IsCompletionTimeUp() || tests629 >= testLimit629) break;
                         if (tests629 - startTests >= localLimit) break;
                         var cand = new ExperimentalKernelPlacement { Piece = pv.Piece, OffsetX = SnapToTenthMm654(x), OffsetY = SnapToTenthMm654(y), RotationDeg = pv.RotationDeg };
                         tests629++;
-                        if (!ggk.IsCandidateValid(cand, existing, out Rect nb)) continue;
+                        if (!safeAppend.IsCandidateValid(cand, existing, out Rect nb)) continue;
                         if (nb.Left < -0.250001 || nb.Right > maxAllowedRight + 0.250001) continue;
                         double clearance = obs.Count == 0 ? 9999 : obs.Select(b => System.Math.Min(System.Math.Abs(nb.Left - b.Right), System.Math.Abs(nb.Right - b.Left)) + 0.35 * System.Math.Min(System.Math.Abs(nb.Top - b.Bottom), System.Math.Abs(nb.Bottom - b.Top))).Min();
                         double score = nb.Right * 1000 + System.Math.Max(0, nb.Right - targetRight) * 120 + clearance * 4 + nb.Top * 0.02;
@@ -472,6 +472,6 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             return bestPlacement is not null;
         }
 
-        internal bool IsGlobalGainAccepted(double g) => g >= minimumGlobalGain && originalRight - g > ggk.gen.gec.height * 2.0;
+        internal bool IsGlobalGainAccepted(double g) => g >= minimumGlobalGain && originalRight - g > safeAppend.run.context.height * 2.0;
     }
 }

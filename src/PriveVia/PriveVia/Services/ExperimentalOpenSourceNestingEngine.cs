@@ -45,7 +45,7 @@ namespace PriveVia.Services
                 var placedPieces = new HashSet<IsoPiece>();
                 int heightRejects = 0, overflowNewBlocks = 0, reusedBlocks = 0, openedBlocks = 0;
                 Patch648BlockShadowItem? Patch648MakeRow(IGrouping<IsoPiece, PreparedPolygon> group) =>
-                    new rh { materialHeight = materialHeight }.CreateShadowItem(group);
+                    new BlockShadowItemFactory { materialHeight = materialHeight }.CreateShadowItem(group);
                 bool TryAdd(Patch648BlockShadowItem item, bool overflowPass)
                 {
                     if (item == null) return false;

@@ -14,16 +14,16 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
     {
         public Stopwatch fastGuidedWatch;
 
-        public ExperimentalOpenSourceNestingEngine.op run;
+        public ExperimentalOpenSourceNestingEngine.RunBudgetScope run;
 
         internal bool ShouldStop()
         {
-            this.run.ged();
-            return this.fastGuidedWatch.Elapsed.TotalSeconds >= this.run.fastGuidedBudgetSeconds || this.run.gee();
+            this.run.NotifyOvertimeStarted();
+            return this.fastGuidedWatch.Elapsed.TotalSeconds >= this.run.fastGuidedBudgetSeconds || this.run.IsCompletionTimeUp();
         }
     }
 
-    private sealed partial class os
+    private sealed partial class SafeDeadlineAppendScope
     {
         public HashSet<IsoPiece> placedPieces;
 
@@ -87,7 +87,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         public List<IsoPiece> orderedMissing;
 
-        public ExperimentalOpenSourceNestingEngine.op gen;
+        public ExperimentalOpenSourceNestingEngine.RunBudgetScope run;
 
         public Func<int, bool> placedIndexFilter;
 
@@ -95,7 +95,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         public Func<ExperimentalKernelPlacement, int, (int, Rect)> placementEvaluator;
 
-        public Func<ExperimentalKernelPlacement, int, ad<int, Rect>> geq;
+        public Func<ExperimentalKernelPlacement, int, IndexedBounds<int, Rect>> indexedBoundsSelector;
 
         internal bool IsNotPlaced(IsoPiece piece)
         {
@@ -123,7 +123,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             {
                 return value;
             }
-            Rect result = this.gen.gec.options.KernelPlacementBoundsProvider(placement);
+            Rect result = this.run.context.options.KernelPlacementBoundsProvider(placement);
             this.patch620BoundsCache[placement] = result;
             return result;
         }
@@ -132,7 +132,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
         {
             this.patch620ValidationCalls++;
             candidateBounds = this.GetBounds(candidate);
-            if (candidateBounds.IsEmpty || candidateBounds.Top < -0.250001 || candidateBounds.Bottom > this.gen.gec.height + 0.250001)
+            if (candidateBounds.IsEmpty || candidateBounds.Top < -0.250001 || candidateBounds.Bottom > this.run.context.height + 0.250001)
             {
                 this.patch620BoundsRejects++;
                 return false;
@@ -163,7 +163,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 this.patch620NoNeighborAccepts++;
                 return true;
             }
-            return !this.gen.gec.options.KernelCandidateValidator(candidate, list).IsInvalid;
+            return !this.run.context.options.KernelCandidateValidator(candidate, list).IsInvalid;
         }
 
         internal double GetMaxRight(IReadOnlyList<ExperimentalKernelPlacement> source)
@@ -179,20 +179,20 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
 
         internal void ReportLivePlacement(ExperimentalKernelPlacement placement, bool appendedPiece)
         {
-            if (!this.patch637LiveFinalEnabled || placement == null || this.gen.gec.options.LivePlacementApplied == null)
+            if (!this.patch637LiveFinalEnabled || placement == null || this.run.context.options.LivePlacementApplied == null)
             {
                 return;
             }
             try
             {
-                this.gen.gec.options.LivePlacementApplied(new ExperimentalLivePlacementUpdate
+                this.run.context.options.LivePlacementApplied(new ExperimentalLivePlacementUpdate
                 {
                     Piece = placement.Piece,
                     OffsetX = placement.OffsetX,
                     OffsetY = placement.OffsetY,
                     RotationDeg = placement.RotationDeg,
                     PlacedCount = this.placed.Count,
-                    TotalCount = this.gen.gec.pieces.Count
+                    TotalCount = this.run.context.pieces.Count
                 });
                 if (appendedPiece)
                 {
@@ -232,12 +232,12 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             acceptedArea = 0.0;
             double num = double.PositiveInfinity;
             int num2 = this.internalFillTests;
-            int num3 = Math.Max(60, Math.Min(220, this.gen.gec.pieces.Count * 2));
+            int num3 = Math.Max(60, Math.Min(220, this.run.context.pieces.Count * 2));
             foreach (PreparedPolygon item in from v in this.variantsByPiece[piece]
                                              orderby (v.KernelBounds.IsEmpty ? v.Bounds : v.KernelBounds).Width * (v.KernelBounds.IsEmpty ? v.Bounds : v.KernelBounds).Height, (v.KernelBounds.IsEmpty ? v.Bounds : v.KernelBounds).Width, Math.Abs(v.RotationDeg)
                                              select v)
             {
-                if (this.gen.gee() || this.internalFillTests >= this.internalFillTestLimit)
+                if (this.run.IsCompletionTimeUp() || this.internalFillTests >= this.internalFillTestLimit)
                 {
                     break;
                 }
@@ -246,38 +246,38 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     break;
                 }
                 Rect rect = item.KernelBounds.IsEmpty ? item.Bounds : item.KernelBounds;
-                if (rect.IsEmpty || rect.Height > this.gen.gec.height + 0.250001 || rect.Width > this.internalFillEnvelopeRight + 0.250001)
+                if (rect.IsEmpty || rect.Height > this.run.context.height + 0.250001 || rect.Width > this.internalFillEnvelopeRight + 0.250001)
                 {
                     continue;
                 }
                 List<Rect> list = this.GetPlacedBounds();
-                ExperimentalOpenSourceNestingEngine.ot candidates = default;
+                ExperimentalOpenSourceNestingEngine.WorldOffsetCandidates candidates = default;
                 candidates.xCandidates = new SortedSet<long>();
                 candidates.yCandidates = new SortedSet<long>();
                 candidates.minWorldLeft = 0.0 - rect.Left;
                 candidates.maxWorldLeft = this.internalFillEnvelopeRight - rect.Right;
                 candidates.minWorldTop = 0.0 - rect.Top;
-                candidates.maxWorldTop = this.gen.gec.height - rect.Bottom;
-                ExperimentalOpenSourceNestingEngine.aod(0.0 - rect.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aod(this.internalFillEnvelopeRight - rect.Right, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aod((this.internalFillEnvelopeRight - rect.Width) * 0.5 - rect.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aoe(0.0 - rect.Top, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aoe(this.gen.gec.height - rect.Bottom, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aoe((this.gen.gec.height - rect.Height) * 0.5 - rect.Top, ref candidates);
+                candidates.maxWorldTop = this.run.context.height - rect.Bottom;
+                ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(0.0 - rect.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(this.internalFillEnvelopeRight - rect.Right, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate((this.internalFillEnvelopeRight - rect.Width) * 0.5 - rect.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(0.0 - rect.Top, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(this.run.context.height - rect.Bottom, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate((this.run.context.height - rect.Height) * 0.5 - rect.Top, ref candidates);
                 foreach (Rect item2 in list)
                 {
-                    ExperimentalOpenSourceNestingEngine.aod(item2.Right + this.safeGap - rect.Left, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aod(item2.Left - this.safeGap - rect.Right, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aod(item2.Left - rect.Left, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aod(item2.Right - rect.Right, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aoe(item2.Bottom + this.safeGap - rect.Top, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aoe(item2.Top - this.safeGap - rect.Bottom, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aoe(item2.Top - rect.Top, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aoe(item2.Bottom - rect.Bottom, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(item2.Right + this.safeGap - rect.Left, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(item2.Left - this.safeGap - rect.Right, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(item2.Left - rect.Left, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(item2.Right - rect.Right, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(item2.Bottom + this.safeGap - rect.Top, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(item2.Top - this.safeGap - rect.Bottom, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(item2.Top - rect.Top, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(item2.Bottom - rect.Bottom, ref candidates);
                 }
                 foreach (long item3 in candidates.xCandidates)
                 {
-                    if (this.gen.gee() || this.internalFillTests >= this.internalFillTestLimit)
+                    if (this.run.IsCompletionTimeUp() || this.internalFillTests >= this.internalFillTestLimit)
                     {
                         break;
                     }
@@ -287,7 +287,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                     }
                     foreach (long item4 in candidates.yCandidates)
                     {
-                        if (this.gen.gee() || this.internalFillTests >= this.internalFillTestLimit)
+                        if (this.run.IsCompletionTimeUp() || this.internalFillTests >= this.internalFillTestLimit)
                         {
                             break;
                         }
@@ -377,7 +377,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                                                                       Rect rect2 = ((!v.KernelBounds.IsEmpty) ? v.KernelBounds : v.Bounds);
                                                                       return (Variant: v, Bounds: rect2);
                                                                   })
-                                                                  where !x.Bounds.IsEmpty && x.Bounds.Height <= this.gen.gec.height + 0.250001
+                                                                  where !x.Bounds.IsEmpty && x.Bounds.Height <= this.run.context.height + 0.250001
                                                                   orderby x.Bounds.Width * x.Bounds.Height, x.Bounds.Width, Math.Abs(x.Variant.RotationDeg)
                                                                   select x).ToList();
             if (list2.Count == 0)
@@ -392,7 +392,7 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
             int num3 = this.patch638GapFirstTests;
             int num4 = Math.Max(90, Math.Min(420, 90 + this.placed.Count * 4));
             double num5 = double.PositiveInfinity;
-            ExperimentalOpenSourceNestingEngine.ot candidates = default;
+            ExperimentalOpenSourceNestingEngine.WorldOffsetCandidates candidates = default;
             foreach (var item in list2)
             {
                 if (this.patch638GapFirstTests - num3 >= num4)
@@ -408,33 +408,33 @@ public sealed partial class ExperimentalOpenSourceNestingEngine
                 candidates.minWorldLeft = 0.0 - bounds.Left;
                 candidates.maxWorldLeft = num - bounds.Right;
                 candidates.minWorldTop = 0.0 - bounds.Top;
-                candidates.maxWorldTop = this.gen.gec.height - bounds.Bottom;
+                candidates.maxWorldTop = this.run.context.height - bounds.Bottom;
                 if (candidates.maxWorldLeft < candidates.minWorldLeft - 0.250001 || candidates.maxWorldTop < candidates.minWorldTop - 0.250001)
                 {
                     continue;
                 }
                 candidates.xCandidates = new SortedSet<long>();
                 candidates.yCandidates = new SortedSet<long>();
-                ExperimentalOpenSourceNestingEngine.aod(0.0 - bounds.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aod(num - bounds.Right, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aod((num - bounds.Width) * 0.25 - bounds.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aod((num - bounds.Width) * 0.5 - bounds.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aod((num - bounds.Width) * 0.75 - bounds.Left, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aoe(0.0 - bounds.Top, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aoe(this.gen.gec.height - bounds.Bottom, ref candidates);
-                ExperimentalOpenSourceNestingEngine.aoe((this.gen.gec.height - bounds.Height) * 0.5 - bounds.Top, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(0.0 - bounds.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(num - bounds.Right, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate((num - bounds.Width) * 0.25 - bounds.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate((num - bounds.Width) * 0.5 - bounds.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate((num - bounds.Width) * 0.75 - bounds.Left, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(0.0 - bounds.Top, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(this.run.context.height - bounds.Bottom, ref candidates);
+                ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate((this.run.context.height - bounds.Height) * 0.5 - bounds.Top, ref candidates);
                 foreach (Rect item2 in list)
                 {
-                    ExperimentalOpenSourceNestingEngine.aod(item2.Right + this.safeGap - bounds.Left, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aod(item2.Left - this.safeGap - bounds.Right, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aod(item2.Left - bounds.Left, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aod(item2.Right - bounds.Right, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aod((item2.Left + item2.Right - bounds.Width) * 0.5 - bounds.Left, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aoe(item2.Bottom + this.safeGap - bounds.Top, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aoe(item2.Top - this.safeGap - bounds.Bottom, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aoe(item2.Top - bounds.Top, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aoe(item2.Bottom - bounds.Bottom, ref candidates);
-                    ExperimentalOpenSourceNestingEngine.aoe((item2.Top + item2.Bottom - bounds.Height) * 0.5 - bounds.Top, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(item2.Right + this.safeGap - bounds.Left, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(item2.Left - this.safeGap - bounds.Right, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(item2.Left - bounds.Left, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate(item2.Right - bounds.Right, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldLeftCandidate((item2.Left + item2.Right - bounds.Width) * 0.5 - bounds.Left, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(item2.Bottom + this.safeGap - bounds.Top, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(item2.Top - this.safeGap - bounds.Bottom, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(item2.Top - bounds.Top, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate(item2.Bottom - bounds.Bottom, ref candidates);
+                    ExperimentalOpenSourceNestingEngine.AddWorldTopCandidate((item2.Top + item2.Bottom - bounds.Height) * 0.5 - bounds.Top, ref candidates);
                 }
                 foreach (long item3 in candidates.xCandidates)
                 {

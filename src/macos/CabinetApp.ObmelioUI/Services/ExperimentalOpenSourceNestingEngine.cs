@@ -10,7 +10,7 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class os
+        private sealed partial class SafeDeadlineAppendScope
         {
             /// <summary>
             /// Rigioca l'ordine Core-Order dei residui sopra il piazzamento parziale
@@ -38,7 +38,7 @@ namespace PriveVia.Services
                 {
                     promotionDiagnostic = "PATCH 610 CORE ORDER PROMOTION GUARD: attempted=no, motivo=nessun residuo diagnostico.";
                     patch619FastAcceptDiagnostic = "PATCH 624 PROMOTION610 ADAPTIVE PLAN SELECTOR: attempted=no, motivo=nessun residuo diagnostico.";
-                    this.gen.patch618Promotion610SearchSeconds = sw.Elapsed.TotalSeconds;
+                    this.run.patch618Promotion610SearchSeconds = sw.Elapsed.TotalSeconds;
                     return false;
                 }
 
@@ -61,15 +61,15 @@ namespace PriveVia.Services
                     .Take(14)
                     .ToList();
 
-                var missingShare = this.gen.gec.pieces.Count <= 0
+                var missingShare = this.run.context.pieces.Count <= 0
                     ? 1.0
-                    : (double)this.missing.Count / this.gen.gec.pieces.Count;
+                    : (double)this.missing.Count / this.run.context.pieces.Count;
 
                 // Ordine adattivo per coda: con una quota di residui alta si parte da impact-first,
                 // altrimenti da impact-reverse.
                 var preferImpactReverse = missingShare < 0.47;
                 var preferredDescription = preferImpactReverse ? "impact-reverse" : "impact-first";
-                var preferenceReason = $"missing-share={this.missing.Count}/{this.gen.gec.pieces.Count} ({missingShare:P1})";
+                var preferenceReason = $"missing-share={this.missing.Count}/{this.run.context.pieces.Count} ({missingShare:P1})";
 
                 var highImpactOrder = this.GetOrderedMissingForPromotionNames(highImpactFirst);
                 var reverseHighImpactOrder = this.GetOrderedMissingForPromotionNames(highImpactFirst.AsEnumerable().Reverse().ToList());
@@ -127,9 +127,9 @@ namespace PriveVia.Services
                     totalTests += candidateTests;
                     var delta = candidateRight - baselineRight;
 
-                    allResults.Add($"{attemptName}:{(ok ? "complete" : "partial")}={candidatePlaced}/{this.gen.gec.pieces.Count},L={candidateRight:0.#},d={delta:+0.#;-0.#;0},cols={candidateColumns.Count},tests={candidateTests}");
+                    allResults.Add($"{attemptName}:{(ok ? "complete" : "partial")}={candidatePlaced}/{this.run.context.pieces.Count},L={candidateRight:0.#},d={delta:+0.#;-0.#;0},cols={candidateColumns.Count},tests={candidateTests}");
 
-                    if (ok && candidatePlaced >= this.gen.gec.pieces.Count && candidateRight < bestRight)
+                    if (ok && candidatePlaced >= this.run.context.pieces.Count && candidateRight < bestRight)
                     {
                         bestRight = candidateRight;
                         bestName = attemptName;
@@ -144,7 +144,7 @@ namespace PriveVia.Services
 
                     // Il primo piano, se completo e migliore della baseline di almeno 1,
                     // viene accettato subito senza provare gli altri ordini.
-                    if (attemptsSucceeded == 1 && ok && candidatePlaced >= this.gen.gec.pieces.Count && (baselineRight - candidateRight) >= 1.0)
+                    if (attemptsSucceeded == 1 && ok && candidatePlaced >= this.run.context.pieces.Count && (baselineRight - candidateRight) >= 1.0)
                     {
                         earlyAccepted = true;
                         earlyAcceptedName = attemptName;
@@ -169,7 +169,7 @@ namespace PriveVia.Services
                 {
                     promotionDiagnostic = $"PATCH 610 CORE ORDER PROMOTION GUARD: attempted=si, promoted=no, reason=no-complete-candidate, " +
                         $"baseline={baselineRight:0.###}, tests={totalTests}, results={string.Join(" | ", allResults)}.";
-                    this.gen.patch618Promotion610SearchSeconds = sw.Elapsed.TotalSeconds;
+                    this.run.patch618Promotion610SearchSeconds = sw.Elapsed.TotalSeconds;
                     return false;
                 }
 
@@ -179,7 +179,7 @@ namespace PriveVia.Services
                     promotionDiagnostic = $"PATCH 610 CORE ORDER PROMOTION GUARD: attempted=si, promoted=no, reason=gain-too-small, " +
                         $"baseline={baselineRight:0.###}, best={bestName}, L={bestRight:0.###}, gain={gain:0.###}, " +
                         $"tests={totalTests}, results={string.Join(" | ", allResults)}.";
-                    this.gen.patch618Promotion610SearchSeconds = sw.Elapsed.TotalSeconds;
+                    this.run.patch618Promotion610SearchSeconds = sw.Elapsed.TotalSeconds;
                     return false;
                 }
 
@@ -192,7 +192,7 @@ namespace PriveVia.Services
                     $"columns={bestColumns}, normal={bestNormal}, repair={bestRepair}, tests={bestTests}/{totalTests}, " +
                     $"trace={(bestTrace.Count == 0 ? "-" : string.Join(">", bestTrace))}, results={string.Join(" | ", allResults)}.";
 
-                this.gen.patch618Promotion610SearchSeconds = sw.Elapsed.TotalSeconds;
+                this.run.patch618Promotion610SearchSeconds = sw.Elapsed.TotalSeconds;
                 return true;
             }
 
@@ -289,7 +289,7 @@ namespace PriveVia.Services
                         var kb0 = variant.KernelBounds;
                         var localBounds = kb0.IsEmpty ? variant.Bounds : variant.KernelBounds;
                         bounds.local = localBounds;
-                        if (localBounds.IsEmpty || localBounds.Height > this.gen.gec.height + 0.250001) continue;
+                        if (localBounds.IsEmpty || localBounds.Height > this.run.context.height + 0.250001) continue;
 
                         for (var ci = 0; ci <= candidateColumns.Count; ci++)
                         {
@@ -297,11 +297,11 @@ namespace PriveVia.Services
                             var openCol = ci == candidateColumns.Count;
                             var colLeft = openCol ? resultRight + this.safeGap : candidateColumns[ci].Left;
                             candidates.yCandidates = new SortedSet<long>();
-                            this.gen.gec.AddShiftEdgeCandidate(-localBounds.Top, ref bounds, ref candidates);
-                            this.gen.gec.AddShiftEdgeCandidate(this.gen.gec.height - localBounds.Bottom, ref bounds, ref candidates);
-                            this.gen.gec.AddShiftEdgeCandidate((this.gen.gec.height - localBounds.Height) * 0.5 - localBounds.Top, ref bounds, ref candidates);
+                            this.run.context.AddShiftEdgeCandidate(-localBounds.Top, ref bounds, ref candidates);
+                            this.run.context.AddShiftEdgeCandidate(this.run.context.height - localBounds.Bottom, ref bounds, ref candidates);
+                            this.run.context.AddShiftEdgeCandidate((this.run.context.height - localBounds.Height) * 0.5 - localBounds.Top, ref bounds, ref candidates);
                             if (!openCol)
-                                this.gen.gec.AddShiftEdgeCandidate(candidateColumns[ci].Bottom - localBounds.Top, ref bounds, ref candidates);
+                                this.run.context.AddShiftEdgeCandidate(candidateColumns[ci].Bottom - localBounds.Top, ref bounds, ref candidates);
 
                             foreach (var yk in candidates.yCandidates)
                             {
@@ -341,15 +341,15 @@ namespace PriveVia.Services
                             var kb0 = variant.KernelBounds;
                             var localBounds = kb0.IsEmpty ? variant.Bounds : variant.KernelBounds;
                             repair.local = localBounds;
-                            if (localBounds.IsEmpty || localBounds.Height > this.gen.gec.height + 0.250001) continue;
+                            if (localBounds.IsEmpty || localBounds.Height > this.run.context.height + 0.250001) continue;
 
                             var colLeft = resultRight + this.safeGap;
                             repair.yCandidates = new SortedSet<long>();
-                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate(-localBounds.Top, ref repair);
-                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate(this.gen.gec.height - localBounds.Bottom, ref repair);
-                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate((this.gen.gec.height - localBounds.Height) * 0.5 - localBounds.Top, ref repair);
-                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate(this.gen.gec.height * 0.25 - localBounds.Height * 0.5 - localBounds.Top, ref repair);
-                            this.gen.gec.AddFirstCompactionShiftEdgeCandidate(this.gen.gec.height * 0.75 - localBounds.Height * 0.5 - localBounds.Top, ref repair);
+                            this.run.context.AddFirstCompactionShiftEdgeCandidate(-localBounds.Top, ref repair);
+                            this.run.context.AddFirstCompactionShiftEdgeCandidate(this.run.context.height - localBounds.Bottom, ref repair);
+                            this.run.context.AddFirstCompactionShiftEdgeCandidate((this.run.context.height - localBounds.Height) * 0.5 - localBounds.Top, ref repair);
+                            this.run.context.AddFirstCompactionShiftEdgeCandidate(this.run.context.height * 0.25 - localBounds.Height * 0.5 - localBounds.Top, ref repair);
+                            this.run.context.AddFirstCompactionShiftEdgeCandidate(this.run.context.height * 0.75 - localBounds.Height * 0.5 - localBounds.Top, ref repair);
 
                             foreach (var yk in repair.yCandidates)
                             {
@@ -402,7 +402,7 @@ namespace PriveVia.Services
 
                 resultRight = GetMaxRight(candidatePlacements);
                 resultPlaced = candidatePlacements.Count;
-                return candidatePlacements.Count >= this.gen.gec.pieces.Count;
+                return candidatePlacements.Count >= this.run.context.pieces.Count;
             }
         }
     }

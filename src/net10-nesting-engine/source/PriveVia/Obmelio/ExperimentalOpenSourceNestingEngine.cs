@@ -10,11 +10,11 @@ namespace PriveVia.Services
 {
     public sealed partial class ExperimentalOpenSourceNestingEngine
     {
-        private sealed partial class qo
+        private sealed partial class CreaLikeSearchContext
         {
-            internal List<ValueTuple<ExperimentalKernelPlacement, IsoPiece, Rect, string, double>> gji(int nominalSize, ref od search)
+            internal List<ValueTuple<ExperimentalKernelPlacement, IsoPiece, Rect, string, double>> BuildTieredShortlist(int nominalSize, ref ShortlistSearchState search)
             {
-                oe collector;
+                ShortlistCollector collector;
                 collector.result = new List<ValueTuple<ExperimentalKernelPlacement, IsoPiece, Rect, string, double>>();
                 collector.seen = new HashSet<string>(StringComparer.Ordinal);
                 foreach (var tier in new[]
@@ -31,7 +31,7 @@ namespace PriveVia.Services
                 {
                     foreach (var entry in tier)
                     {
-                        any(entry, ref collector);
+                        AddUniqueShortlistEntry(entry, ref collector);
                     }
                 }
                 foreach (var entry in search.orderedRaw)
@@ -40,13 +40,13 @@ namespace PriveVia.Services
                     {
                         break;
                     }
-                    any(entry, ref collector);
+                    AddUniqueShortlistEntry(entry, ref collector);
                 }
                 cavityShortlistReserved += collector.result.Count(c => c.Item4.IndexOf("cavity", StringComparison.OrdinalIgnoreCase) >= 0);
                 return collector.result;
             }
 
-            internal bool gjj(List<ValueTuple<ExperimentalKernelPlacement, IsoPiece, Rect, string, double>> shortlist, int perRoundKernelLimit, ref od search)
+            internal bool TryValidateShortlist(List<ValueTuple<ExperimentalKernelPlacement, IsoPiece, Rect, string, double>> shortlist, int perRoundKernelLimit, ref ShortlistSearchState search)
             {
                 int kernelThisRound = 0;
                 foreach (var entry in shortlist)
@@ -87,14 +87,14 @@ namespace PriveVia.Services
                 return false;
             }
 
-            internal ValueTuple<double, double> gjk()
+            internal ValueTuple<double, double> MeasureVerticalFillAndDensity()
             {
                 double right = GetPlacedRight();
-                if (right <= 1d || ghv.height <= 1d || placed.Count == 0)
+                if (right <= 1d || context.height <= 1d || placed.Count == 0)
                 {
                     return new ValueTuple<double, double>(0d, 0d);
                 }
-                double sliceW = Math.Max(120d, Math.Min(900d, ghv.height * 0.44));
+                double sliceW = Math.Max(120d, Math.Min(900d, context.height * 0.44));
                 int slices = Math.Max(1, (int)Math.Ceiling(right / sliceW));
                 double fillSum = 0d;
                 double densitySum = 0d;
@@ -110,18 +110,18 @@ namespace PriveVia.Services
                     double area = 0d;
                     foreach (var placement in placed)
                     {
-                        Rect bounds = ghv.PlacementBounds(placement);
+                        Rect bounds = context.PlacementBounds(placement);
                         if (bounds.IsEmpty)
                         {
                             continue;
                         }
-                        double xOverlap = ComputeHorizontalOverlap654(bounds, new Rect(x0, 0d, x1 - x0, ghv.height));
+                        double xOverlap = ComputeHorizontalOverlap654(bounds, new Rect(x0, 0d, x1 - x0, context.height));
                         if (xOverlap <= 0.25)
                         {
                             continue;
                         }
                         double top = Math.Max(0d, bounds.Top);
-                        double bottom = Math.Min(ghv.height, bounds.Bottom);
+                        double bottom = Math.Min(context.height, bounds.Bottom);
                         if (bottom > top + 0.25)
                         {
                             depthIntervals.Add(new ValueTuple<double, double>(top, bottom));
@@ -149,18 +149,18 @@ namespace PriveVia.Services
                         }
                         depth += Math.Max(0d, end - start);
                     }
-                    fillSum += Math.Max(0d, Math.Min(1d, depth / ghv.height));
-                    densitySum += Math.Max(0d, Math.Min(1d, area / ((x1 - x0) * ghv.height)));
+                    fillSum += Math.Max(0d, Math.Min(1d, depth / context.height));
+                    densitySum += Math.Max(0d, Math.Min(1d, area / ((x1 - x0) * context.height)));
                 }
                 return new ValueTuple<double, double>(fillSum / slices, densitySum / slices);
             }
 
-            internal bool gjl(ExperimentalKernelPlacement candidate, int replaceIndex, out Rect candidateBounds)
+            internal bool TryValidateShakeMove(ExperimentalKernelPlacement candidate, int replaceIndex, out Rect candidateBounds)
             {
-                candidateBounds = ghv.PlacementBounds(candidate);
+                candidateBounds = context.PlacementBounds(candidate);
                 if (candidateBounds.IsEmpty
                     || candidateBounds.Top < -0.250001
-                    || candidateBounds.Bottom > ghv.height + 0.250001
+                    || candidateBounds.Bottom > context.height + 0.250001
                     || candidateBounds.Left < -0.250001)
                 {
                     return false;
@@ -169,11 +169,11 @@ namespace PriveVia.Services
                 int h = shakeTests;
                 shakeTests = h + 1;
                 var others = placed.Where((placement, index) => index != replaceIndex).ToList();
-                var status = ghv.options.KernelCandidateValidator(candidate, others);
+                var status = context.options.KernelCandidateValidator(candidate, others);
                 return !status.IsInvalid;
             }
 
-            internal bool gjm(int index, ExperimentalKernelPlacement candidate, Rect candidateBounds)
+            internal bool ReplacePlacedAt(int index, ExperimentalKernelPlacement candidate, Rect candidateBounds)
             {
                 if (index < 0 || index >= placed.Count)
                 {
@@ -188,24 +188,24 @@ namespace PriveVia.Services
 
             // Bounded shake repack: nudges committed placements left, then
             // vertically, keeping only moves the kernel's validator accepts.
-            internal void gjn()
+            internal void RunShakeRepack()
             {
-                og shakeState = default;
+                ShakeBudget shakeState = default;
                 if (placed.Count <= 1
-                    || ghv.options.KernelCandidateValidator == null
-                    || ghv.options.KernelPlacementBoundsProvider == null
+                    || context.options.KernelCandidateValidator == null
+                    || context.options.KernelPlacementBoundsProvider == null
                     || budgetSeconds <= 0.25)
                 {
                     return;
                 }
-                double placedRatio = ghv.pieces.Count <= 0 ? 0.0 : (double)placed.Count / ghv.pieces.Count;
+                double placedRatio = context.pieces.Count <= 0 ? 0.0 : (double)placed.Count / context.pieces.Count;
                 if (placedRatio < 0.35)
                 {
                     return;
                 }
 
                 double remaining = Math.Max(0d, budgetSeconds - localWatch.Elapsed.TotalSeconds);
-                double globalRemaining = Math.Max(0d, ghv.normalSearchDeadlineSeconds - ghv.stopwatch.Elapsed.TotalSeconds);
+                double globalRemaining = Math.Max(0d, context.normalSearchDeadlineSeconds - context.stopwatch.Elapsed.TotalSeconds);
                 shakeState.shakeBudgetSeconds = Math.Min(remaining, Math.Min(globalRemaining * 0.12, Math.Max(0.30, budgetSeconds * 0.16)));
                 if (shakeState.shakeBudgetSeconds <= 0.08)
                 {
@@ -217,24 +217,24 @@ namespace PriveVia.Services
                 double nominalLength = depths.Count == 0 ? 100.0 : depths[depths.Count / 2];
                 double unitStep = Math.Max(8.0, Math.Min(180.0, nominalLength * 0.30));
                 var xSteps = new[] { unitStep, Math.Max(4.0, unitStep * 0.5), Math.Max(2.0, unitStep * 0.25), 1.0, 0.5 };
-                var ySteps = new[] { Math.Max(5.0, Math.Min(80.0, ghv.height * 0.06)), Math.Max(2.0, Math.Min(40.0, ghv.height * 0.03)), 1.0 };
+                var ySteps = new[] { Math.Max(5.0, Math.Min(80.0, context.height * 0.06)), Math.Max(2.0, Math.Min(40.0, context.height * 0.03)), 1.0 };
 
                 double rightBefore = GetPlacedRight();
-                var squeezeBefore = gjk();
+                var squeezeBefore = MeasureVerticalFillAndDensity();
                 shakeRightBefore = rightBefore;
                 shakeFillBefore = squeezeBefore.Item1;
                 shakeDensityBefore = squeezeBefore.Item2;
                 int passes = placedRatio >= 0.7 ? 2 : 1;
                 for (int passIndex = 0; passIndex < passes; passIndex++)
                 {
-                    if (gjo(ref shakeState))
+                    if (IsShakeTimeUp(ref shakeState))
                     {
                         break;
                     }
                     int movedThisPass = 0;
                     // Rightmost placements first.
                     var ordered = placed
-                        .Select((pl, i) => new { Placement = pl, Index = i, Bounds = ghv.PlacementBounds(pl) })
+                        .Select((pl, i) => new { Placement = pl, Index = i, Bounds = context.PlacementBounds(pl) })
                         .Where(x => x.Bounds.IsEmpty == false)
                         .OrderByDescending(x => x.Bounds.Left)
                         .ThenByDescending(x => x.Bounds.Right)
@@ -242,7 +242,7 @@ namespace PriveVia.Services
 
                     foreach (var current in ordered)
                     {
-                        if (gjo(ref shakeState))
+                        if (IsShakeTimeUp(ref shakeState))
                         {
                             break;
                         }
@@ -252,7 +252,7 @@ namespace PriveVia.Services
                             continue;
                         }
                         var placement = placed[idx];
-                        Rect beforeBounds = ghv.PlacementBounds(placement);
+                        Rect beforeBounds = context.PlacementBounds(placement);
                         if (beforeBounds.IsEmpty)
                         {
                             continue;
@@ -262,7 +262,7 @@ namespace PriveVia.Services
                         // accepted step wins.
                         foreach (double dx in xSteps)
                         {
-                            if (gjo(ref shakeState))
+                            if (IsShakeTimeUp(ref shakeState))
                             {
                                 break;
                             }
@@ -274,7 +274,7 @@ namespace PriveVia.Services
                                 RotationDeg = placement.RotationDeg
                             };
                             Rect candidateBounds;
-                            if (!gjl(candidate, idx, out candidateBounds))
+                            if (!TryValidateShakeMove(candidate, idx, out candidateBounds))
                             {
                                 continue;
                             }
@@ -282,7 +282,7 @@ namespace PriveVia.Services
                             {
                                 continue;
                             }
-                            if (gjm(idx, candidate, candidateBounds))
+                            if (ReplacePlacedAt(idx, candidate, candidateBounds))
                             {
                                 int h2 = shakeMoves;
                                 shakeMoves = h2 + 1;
@@ -291,20 +291,20 @@ namespace PriveVia.Services
                             break;
                         }
 
-                        if (gjo(ref shakeState))
+                        if (IsShakeTimeUp(ref shakeState))
                         {
                             break;
                         }
 
                         // Y-only shake toward the nearer sheet edge.
                         placement = placed[idx];
-                        beforeBounds = ghv.PlacementBounds(placement);
+                        beforeBounds = context.PlacementBounds(placement);
                         double topGap = Math.Max(0d, beforeBounds.Top);
-                        double bottomGap = Math.Max(0d, ghv.height - beforeBounds.Bottom);
+                        double bottomGap = Math.Max(0d, context.height - beforeBounds.Bottom);
                         int yDirection = topGap <= bottomGap ? -1 : 1;
                         foreach (double rawStep in ySteps)
                         {
-                            if (gjo(ref shakeState))
+                            if (IsShakeTimeUp(ref shakeState))
                             {
                                 break;
                             }
@@ -317,7 +317,7 @@ namespace PriveVia.Services
                                 RotationDeg = placement.RotationDeg
                             };
                             Rect candidateBounds;
-                            if (!gjl(candidate, idx, out candidateBounds))
+                            if (!TryValidateShakeMove(candidate, idx, out candidateBounds))
                             {
                                 continue;
                             }
@@ -325,7 +325,7 @@ namespace PriveVia.Services
                             {
                                 continue;
                             }
-                            if (gjm(idx, candidate, candidateBounds))
+                            if (ReplacePlacedAt(idx, candidate, candidateBounds))
                             {
                                 int h2 = shakeMoves;
                                 shakeMoves = h2 + 1;
@@ -346,17 +346,17 @@ namespace PriveVia.Services
                 }
 
                 shakeRightAfter = GetPlacedRight();
-                var squeezeAfter = gjk();
+                var squeezeAfter = MeasureVerticalFillAndDensity();
                 shakeFillAfter = squeezeAfter.Item1;
                 shakeDensityAfter = squeezeAfter.Item2;
                 shakeGain = Math.Max(0d, shakeRightBefore - shakeRightAfter);
             }
 
-            internal bool gjo(ref og shake)
+            internal bool IsShakeTimeUp(ref ShakeBudget shake)
             {
                 return shake.shakeWatch.Elapsed.TotalSeconds >= shake.shakeBudgetSeconds
                     || localWatch.Elapsed.TotalSeconds >= budgetSeconds
-                    || ghv.IsNormalSearchTimeUp();
+                    || context.IsNormalSearchTimeUp();
             }
         }
     }
