@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
-using System.Text.Json;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Shapes;
+using System.Windows.Threading;
+using PriveVia.Core;
 using PriveVia.Models;
 using PriveVia.Services;
 
@@ -14,679 +16,1041 @@ namespace PriveVia
 {
     public partial class MainWindow : Window
     {
-        private void Canvas_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        private const double DuplicatePieceOffsetMm = 20.0;
+        private const double KeyboardSlideMaxMm = 2000.0;
+        private const int MaxUndoStates = 50;
+        private const int MaxCollisionDebugOverlayItems = 40;
+        private const int DebugCollisionMaxLogsTotal = 200;
+
+        // Documento, impostazioni, parser/exporter.
+        private IsoDocument? _doc;
+        private AppSettings _settings;
+        private MelteLorParser _parser;
+        private MelteLorExporter _exporter;
+        private double _importScale;
+        private double _exportScale;
+
+        // Vista: zoom, pan, ridisegno.
+        private double _scale;
+        private double _targetScale;
+        private double _panX;
+        private double _panY;
+        private bool _pan;
+        private Point _lastMouse;
+        private DispatcherTimer _zoomAnimTimer;
+        private DispatcherTimer _interactiveRedrawTimer;
+        private bool _interactiveRedrawPending;
+        private bool _interactiveRedrawNeedsRulers;
+        private bool _zoomWindowMode;
+        private Point _zoomWindowStart;
+        private Point _zoomWindowEnd;
+        private System.Windows.Shapes.Rectangle? _zoomWindowVisual;
+        private DispatcherTimer _logScrollTimer;
+        private bool _logScrollPending;
+        private BrushConverter _renderBrushConverter;
+        private Dictionary<string, Brush> _renderBrushCache;
+        private Dictionary<IsoPiece, Rect> _pieceRenderBoundsFrameCache;
+        private List<TextBlock> _pieceNameVisualPool;
+        private int _pieceNameVisualPoolIndex;
+        private List<TextBlock> _m31LabelVisualPool;
+        private int _m31LabelVisualPoolIndex;
+        private SolidColorBrush _placementFillBrush;
+        private SolidColorBrush _placementStrokeBrush;
+        private System.Windows.Shapes.Rectangle? _placementAreaVisual;
+        private TextBlock? _placementAreaLabelVisual;
+        private double _placementAreaLabelWidth;
+        private double _placementAreaLabelHeight;
+        private TextBlock? _demoWatermarkVisual;
+        private bool _rulerVisualCacheValid;
+        private double _rulerVisualCacheScale;
+        private double _rulerVisualCachePanX;
+        private double _rulerVisualCachePanY;
+        private double _rulerVisualCacheTopWidth;
+        private double _rulerVisualCacheLeftHeight;
+        private bool _documentSizeStatusCacheValid;
+        private bool _documentSizeStatusHasBounds;
+        private Rect _documentSizeStatusBounds;
+        private double _documentSizeStatusScale;
+        private string _documentSizeStatusLanguage;
+        private bool _syncingLayerCheckBoxes;
+        private bool _syncingSnapPanel;
+        private string _activeInterfaceLayout;
+        private bool _interfaceLeftPanelOpen;
+        private bool _interfaceRightPanelOpen;
+
+        // Selezione, undo/redo.
+        private IsoPiece? _selectedPiece;
+        private HashSet<IsoPiece> _selectedPieces;
+        private object? _selectedEntity;
+        private IsoNotch? _selectedNotch;
+        private Stack<IsoDocument> _undoStack;
+        private Stack<IsoDocument> _redoStack;
+
+        // Modalita' di modifica attivate dai comandi e completate dai click sul canvas.
+        private EditorMode _currentMode;
+        private bool _addNotchMode;
+        private bool _markExistingVVertexMode;
+        private bool _measureMode;
+        private Point? _measureStart;
+        private Point? _measureEnd;
+        private System.Windows.Shapes.Line? _measureLineVisual;
+        private System.Windows.Shapes.Ellipse? _measureStartDotVisual;
+        private System.Windows.Shapes.Ellipse? _measureEndDotVisual;
+        private TextBlock? _measureLabelVisual;
+        private bool _splitPieceMode;
+        private int? _splitStartIndex;
+        private bool _disableSegmentMode;
+        private bool _enableSegmentMode;
+        private bool _disableSegmentRangeMode;
+        private int? _rangeStartIndex;
+        private bool _disableSegmentGuidedMode;
+        private int? _guidedStartIndex;
+        private int? _guidedEndIndex;
+        private bool _reverseSegmentGuidedMode;
+        private int? _reverseStartIndex;
+        private int? _reverseEndIndex;
+        private int _pendingReverseStartSeg;
+        private int _pendingReverseEndSeg;
+        private bool _waitingStartPoint;
+        private bool _waitingHoleBasePoint;
+        private Point? _holeBasePoint;
+        private bool _loadingNotchPanel;
+        private bool _hasPendingNotchValues;
+        private NotchType _pendingNotchType;
+        private double _pendingNotchSize;
+        private double _pendingNotchWidth;
+        private double _pendingNotchAngle;
+        private bool _pendingNotchInternal;
+        private bool _hpglSmartDisableInternalLineMode1016D;
+        private bool _hpglMarkGrainlineMode1016D;
+        private bool _hpglUnmarkGrainlineMode1016D;
+        private bool _hpglExportIsoSimilarInternalLineMode1016E;
+        private bool _hpglInternalLineToolsUiInstalled1016H;
+
+        // Trascinamento, lancio col tasto destro, tastiera.
+        private bool _dragPiece;
+        private bool _pieceWasDragged;
+        private bool _dragStartedInvalid;
+        private double _dragStartOffsetX;
+        private double _dragStartOffsetY;
+        private double _dragLastGoodOffsetX;
+        private double _dragLastGoodOffsetY;
+        private bool _isRightMouseThrowing;
+        private IsoPiece? _throwPiece;
+        private Point _throwStartScreen;
+        private Point _throwCurrentScreen;
+        private bool _throwWillCollideSoon;
+        private System.Windows.Shapes.Line? _throwDirectionLineVisual;
+        private System.Windows.Shapes.Polygon? _throwDirectionArrowVisual;
+        private bool _keyboardSlideInProgress;
+        private int _manualMoveCandidateScopeDepth852;
+        private HashSet<IsoPiece>? _manualMoveCandidateSet852;
+
+        // Collisioni: overlay, cache dei bounds, diagnostica.
+        private HashSet<IsoPiece> _collisionVisualAuthorityPieces855;
+        private List<(IsoPiece A, IsoPiece B)> _collisionVisualAuthorityPairs859;
+        private Dictionary<string, string> _collisionVisualAuthorityPairReasons873;
+        private Dictionary<IsoPiece, (int Version, Rect Bounds)>? _collisionBoundsOperationCache893;
+        private int _collisionBoundsOperationCacheDepth893;
+        private Dictionary<IsoPiece, (int, Rect)> _collisionBoundsPersistentCache898;
+        private object? _collisionBoundsPersistentDocument898;
+        private long _collisionBoundsCacheHits897;
+        private long _collisionBoundsCacheMisses897;
+        private int _collisionPerformanceDiagnosticDepth897;
+        private int _collisionProbeDiagnosticsSuppressDepth850;
+        private object _collisionDebugLock;
+        private List<CollisionDebugInfo> _collisionDebugInfos;
+        private Dictionary<string, int> _collisionDiagCounts;
+        private int _collisionDiagTotal;
+
+        // Appoggio materasso (pezzi non piazzati).
+        private List<IsoPiece> _parkingShelfPieces;
+        private HashSet<IsoPiece> _parkingShelfFrameIndex;
+
+        // Nesting automatico.
+        private bool _isAutoNesting;
+        private bool _autoNestStopRequested;
+        private bool _autoNestStoppedBecauseNoMoves;
+        private bool _autoNestUiCallbacksEnabled;
+        private bool _autoNestUiRefreshQueued;
+        private bool _autoNestProgressRefreshQueued;
+        private bool _autoNestUsePreseedPlacedPieces;
+        private bool _autoNestExploreRandomVariants;
+        private bool _finalMicroCompactDone;
+        private bool _showNestingDebugPoints;
+        private List<IsoPiece> _autoNestPlacedPieces;
+        private List<IsoPiece> _autoNestUnplacedPieces;
+        private List<IsoPiece> _autoNestPreseedPlacedPieces;
+        private Dictionary<IsoPiece, PieceNestSnapshot>? _autoNestBaseSnapshot;
+        private Dictionary<IsoPiece, PieceNestSnapshot>? _autoNestBestSnapshot;
+        private int _autoNestBasePieceCount;
+        private int _autoNestBestPieceCount;
+        private double _autoNestBasePlacementWidth;
+        private double _autoNestBasePlacementHeight;
+        private double _autoNestBestUsedLength;
+        private int _autoNestProgressAttempt;
+        private double _autoNestProgressConsumption;
+        private DateTime _autoNestEndTime;
+        private DateTime _autoNestAttemptEndTime;
+        private DateTime _lastAutoNestUiRefresh;
+        private DateTime _lastAutoNestProgressRefresh;
+        private int _lastAutoNestPlaced;
+        private int _lastAutoNestUnplaced;
+        private double _originalPlacementWidth;
+        private double _originalPlacementHeight;
+        private int _deterministicNestSeed;
+        private int _nestingAttemptMode;
+        private int _nestingAttemptSerial;
+        private List<NestingDebugPoint> _nestingDebugPoints;
+        private NestingProgressWindow? _nestingProgressWindow;
+
+        // Nesting con pezzi bloccati (patch 909-943): fasi, tempi e log emessi una volta.
+        private int _lockedOccupiedGateGenerated909;
+        private int _lockedOccupiedGateInsidePruned909;
+        private int _lockedOccupiedGateHardTested909;
+        private int _lockedOccupiedGateChosen909;
+        private bool _lockedLocalRepackNoCompactLogged910;
+        private bool _lockedSkipHeavyRepairLogged912;
+        private bool _lockedSuppressTrialUiRefresh912;
+        private DateTime _lockedPostBestPhaseStart914;
+        private bool _lockedPostBestTimeboxLogged914;
+        private bool _lockedLargeFirstCompletionLogged915;
+        private bool _lockedScalableFirstCompletionLogged916;
+        private bool _lockedLargeTailCompletionLogged917;
+        private bool _lockedLargeTailFullScanLogged918;
+        private bool _lockedLargeDirectBuilderLogged919;
+        private bool _lockedFirstCompleteOvertimeActive920;
+        private bool _lockedFirstCompleteOvertimeLogged920;
+        private bool _lockedFirstCompleteNoRestartLogged920;
+        private bool _lockedSafetySeedFirstLogged921;
+        private Dictionary<IsoPiece, PieceNestSnapshot> _lockedOriginalSeedSnapshots922;
+        private bool _lockedOriginalSeedLogged922;
+        private bool _lockedOriginalSeedFailedLogged922;
+        private bool _lockedLargeAppendCompleteLogged923;
+        private bool _lockedLargeAppendSuppressedLogged924;
+        private bool _lockedLargeQualityContinuationLogged924;
+        private bool _lockedLargeFreeSpaceContinuationLogged925;
+        private bool _lockedLargeFreeSpaceNoSlotLogged925;
+        private bool _lockedLargePassStallLogged926;
+        private bool _lockedLargeWatchdogLogged926;
+        private bool _lockedLargeColumnCompleteLogged927;
+        private bool _lockedLargeColumnCompleteFailedLogged927;
+        private bool _lockedLargeFastColumnFlushLogged928;
+        private bool _lockedLargeFastColumnFlushFailedLogged928;
+        private bool _lockedLargeApplyFirstCompleteLogged929;
+        private bool _lockedLargeStopBestLogged929;
+        private bool _lockedLargeContinueUntilTimeLogged930;
+        private bool _lockedLargeTimeExpiredBestLogged930;
+        private double _lockedLargeBestLengthForHardAbort931;
+        private bool _lockedLargePostBestHardAbortActive931;
+        private bool _lockedLargePostBestHardAbortLogged931;
+        private bool _lockedTimingTraceActive932;
+        private int _lockedTimingTraceAttempt932;
+        private bool _lockedLargeNoLateAttemptLogged933;
+        private bool _lockedLargeUseGlobalTimeLogged933;
+        private bool _lockedLargeFinalReserveLogged934;
+        private bool _lockedLargeSafeCloseLogged935;
+        private bool _lockedLargeInvalidPlateauLogged936;
+        private bool _lockedSuppressLatePostBestLogs938;
+        private bool _lockedCloseReasonLogged939;
+        private int _lockedLargeInvalidPostBestStreak940;
+        private int _lockedLargePlateauRecoveryGeneration940;
+        private bool _lockedLargePlateauRecoveryLogged940;
+        private bool _lockedLargePlateauRecoveryWindowLogged940;
+        private bool _lockedSmallResidualCompletionLogged941;
+        private bool _lockedSmallResidualCompletionSuccessLogged941;
+        private bool _lockedResidualRelaxedFinishLogged942;
+        private bool _lockedResidualRelaxedFinishSuccessLogged942;
+        private bool _lockedUniversalFirstCompleteLogged943;
+        private bool _lockedUniversalAppendFallbackLogged943;
+
+        public MainWindow()
         {
-            var currentScreen = e.GetPosition(CutCanvas);
+            _collisionDiagCounts = new Dictionary<string, int>();
+            _collisionVisualAuthorityPieces855 = new HashSet<IsoPiece>();
+            _collisionVisualAuthorityPairs859 = new List<(IsoPiece, IsoPiece)>();
+            _collisionVisualAuthorityPairReasons873 = new Dictionary<string, string>();
+            _collisionBoundsPersistentCache898 = new Dictionary<IsoPiece, (int, Rect)>();
+            _activeInterfaceLayout = "Original";
+            _interfaceLeftPanelOpen = true;
+            _interfaceRightPanelOpen = true;
+            _placementFillBrush = new SolidColorBrush(Color.FromArgb(22, 255, 215, 0));
+            _placementStrokeBrush = Brushes.Gold;
+            _pieceNameVisualPool = new List<TextBlock>();
+            _m31LabelVisualPool = new List<TextBlock>();
+            _placementAreaLabelWidth = double.NaN;
+            _placementAreaLabelHeight = double.NaN;
+            _rulerVisualCacheScale = double.NaN;
+            _rulerVisualCachePanX = double.NaN;
+            _rulerVisualCachePanY = double.NaN;
+            _rulerVisualCacheTopWidth = double.NaN;
+            _rulerVisualCacheLeftHeight = double.NaN;
+            _documentSizeStatusLanguage = string.Empty;
+            _parser = new MelteLorParser();
+            _exporter = new MelteLorExporter();
+            _renderBrushConverter = new BrushConverter();
+            _renderBrushCache = new Dictionary<string, Brush>(StringComparer.OrdinalIgnoreCase);
+            _selectedPieces = new HashSet<IsoPiece>();
+            _scale = 1.0;
+            _panX = 60.0;
+            _panY = 500.0;
+            _undoStack = new Stack<IsoDocument>();
+            _redoStack = new Stack<IsoDocument>();
+            _nestingDebugPoints = new List<NestingDebugPoint>();
+            _collisionDebugLock = new object();
+            _collisionDebugInfos = new List<CollisionDebugInfo>();
+            _importScale = 1.0;
+            _exportScale = 1.0;
+            _settings = AppSettings.Load();
+            _autoNestPlacedPieces = new List<IsoPiece>();
+            _autoNestUnplacedPieces = new List<IsoPiece>();
+            _parkingShelfPieces = new List<IsoPiece>();
+            _parkingShelfFrameIndex = new HashSet<IsoPiece>();
+            _pieceRenderBoundsFrameCache = new Dictionary<IsoPiece, Rect>();
+            _autoNestBestUsedLength = double.MaxValue;
+            _autoNestPreseedPlacedPieces = new List<IsoPiece>();
+            _lastAutoNestUiRefresh = DateTime.MinValue;
+            _lastAutoNestProgressRefresh = DateTime.MinValue;
+            _autoNestAttemptEndTime = DateTime.MaxValue;
+            _lockedPostBestPhaseStart914 = DateTime.MinValue;
+            _lockedOriginalSeedSnapshots922 = new Dictionary<IsoPiece, PieceNestSnapshot>();
+            _lockedLargeBestLengthForHardAbort931 = double.MaxValue;
 
-            if (_zoomWindowMode && e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
+            InitializeComponent();
+
+            _logScrollTimer = new DispatcherTimer(DispatcherPriority.Background);
+            _logScrollTimer.Interval = TimeSpan.FromMilliseconds(75);
+            _logScrollTimer.Tick += LogScrollTimer_Tick;
+
+            LocalizationService.ApplyCulture(_settings.Language);
+            LocalizationService.ApplyToWindow(this);
+
+            LicenseState license = LicenseService.Load();
+            ActivationButton.Visibility = license.IsDemo ? Visibility.Visible : Visibility.Collapsed;
+
+            if (license.IsDemo)
             {
-                _zoomWindowEnd = currentScreen;
-                RequestInteractiveRedraw();
-                return;
-            }
-
-            if (_isRightMouseThrowing && e.RightButton == System.Windows.Input.MouseButtonState.Pressed)
-            {
-                _throwCurrentScreen = currentScreen;
-                _throwWillCollideSoon = PredictThrowCollision();
-                RequestInteractiveRedraw();
-                return;
-            }
-
-            if (_dragPiece && _selectedPiece != null && e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
-            {
-                var oldWorld = ScreenToWorld(_lastMouse);
-                var newWorld = ScreenToWorld(currentScreen);
-                MovePieceWithButterflyPair(_selectedPiece, newWorld.X - oldWorld.X, newWorld.Y - oldWorld.Y);
-                _pieceWasDragged = true;
-                _lastMouse = currentScreen;
-                RequestInteractiveRedraw();
-                return;
-            }
-
-            if (_pan && e.RightButton == System.Windows.Input.MouseButtonState.Pressed)
-            {
-                _panX += currentScreen.X - _lastMouse.X;
-                _panY += currentScreen.Y - _lastMouse.Y;
-                _lastMouse = currentScreen;
-                RequestInteractiveRedraw(redrawRulers: true);
-            }
-        }
-        private void Canvas_RightDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
-        {
-            var screenPos = e.GetPosition(CutCanvas);
-            var worldPt = ScreenToWorld(screenPos);
-            if (_settings.EnableRightMouseThrow)
-            {
-                // Scegliamo il pezzo prima del drag.
-                var hitPiece = HitTest(worldPt).Item1;
-                if (hitPiece != null && !hitPiece.Locked)
-                {
-                    SaveUndoState(keepAutoNestBase: true);
-                    _pan = false;
-                    _throwPiece = hitPiece;
-                    PiecesList.UnselectAll();
-                    _selectedPiece = hitPiece;
-                    PiecesList.SelectedItem = hitPiece;
-                    _selectedEntity = hitPiece;
-                    _selectedNotch = null;
-                    _isRightMouseThrowing = true;
-                    _throwStartScreen = screenPos;
-                    _throwCurrentScreen = screenPos;
-                    CutCanvas.CaptureMouse();
-                    e.Handled = true;
-                    Redraw();
-                    return;
-                }
-            }
-
-            _pan = true;
-            _lastMouse = screenPos;
-            CutCanvas.CaptureMouse();
-            e.Handled = true;
-        }
-        private void Canvas_RightUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
-        {
-            if (_isRightMouseThrowing)
-            {
-                _isRightMouseThrowing = false;
-                CutCanvas.ReleaseMouseCapture();
-                var endScreen = e.GetPosition(CutCanvas);
-                var startWorld = ScreenToWorld(_throwStartScreen);
-                var endWorld = ScreenToWorld(endScreen);
-                var dx = endWorld.X - startWorld.X;
-                var dy = endWorld.Y - startWorld.Y;
-                var len = Math.Sqrt(dx * dx + dy * dy);
-
-                if (len >= 5 && _throwPiece != null)
-                {
-                    dx /= len;
-                    dy /= len;
-                    ThrowPieceUntilCollision(_throwPiece, dx, dy);
-                }
-
-                _throwPiece = null;
-                Redraw();
-                e.Handled = true;
-                return;
-            }
-
-            _pan = false;
-            CutCanvas.ReleaseMouseCapture();
-            e.Handled = true;
-        }
-        private void DrawHoleBaseOverlay1073()
-        {
-            if (!_holeBasePoint.HasValue)
-                return;
-
-            var p = WorldToScreen(_holeBasePoint.Value);
-            var magenta = Brushes.DeepSkyBlue;
-
-            var ring = new Ellipse
-            {
-                Width = 18,
-                Height = 18,
-                Stroke = magenta,
-                StrokeThickness = 2.5,
-                Fill = Brushes.Transparent,
-                IsHitTestVisible = false
-            };
-            Canvas.SetLeft(ring, p.X - 9);
-            Canvas.SetTop(ring, p.Y - 9);
-            CutCanvas.Children.Add(ring);
-
-            var h = new Line
-            {
-                X1 = p.X - 9 - 5,
-                Y1 = p.Y,
-                X2 = p.X + 9 + 5,
-                Y2 = p.Y,
-                Stroke = magenta,
-                StrokeThickness = 2.0,
-                IsHitTestVisible = false
-            };
-            CutCanvas.Children.Add(h);
-
-            var v = new Line
-            {
-                X1 = p.X,
-                Y1 = p.Y - 9 - 5,
-                X2 = p.X,
-                Y2 = p.Y + 9 + 5,
-                Stroke = magenta,
-                StrokeThickness = 2.0,
-                IsHitTestVisible = false
-            };
-            CutCanvas.Children.Add(v);
-
-            var label = new System.Windows.Controls.TextBlock
-            {
-                Text = LocalizationService.T("Punto base foro"),
-                Foreground = Brushes.Black,
-                Background = magenta,
-                FontWeight = FontWeights.Bold,
-                Padding = new Thickness(4, 2, 4, 2),
-                IsHitTestVisible = false
-            };
-            Canvas.SetLeft(label, p.X + 9 + 7);
-            Canvas.SetTop(label, p.Y - 12);
-            CutCanvas.Children.Add(label);
-        }
-        private void DrawMeasureOverlay()
-        {
-            if (!_measureMode || _measureStart == null)
-                return;
-
-            var sp = WorldToScreen(_measureStart.Value);
-
-            _measureStartDotVisual ??= new Ellipse
-            {
-                Width = 12,
-                Height = 12,
-                Fill = Brushes.Yellow,
-                Stroke = Brushes.Black,
-                StrokeThickness = 1.5
-            };
-            Canvas.SetLeft(_measureStartDotVisual, sp.X - 6);
-            Canvas.SetTop(_measureStartDotVisual, sp.Y - 6);
-            CutCanvas.Children.Add(_measureStartDotVisual);
-
-            if (_measureEnd == null)
-            {
-                return;
-            }
-
-            var ep = WorldToScreen(_measureEnd.Value);
-            _measureLineVisual ??= new Line
-            {
-                Stroke = Brushes.Yellow,
-                StrokeThickness = 2.5,
-                StrokeDashArray = Dash6By4
-            };
-            _measureLineVisual.X1 = sp.X;
-            _measureLineVisual.Y1 = sp.Y;
-            _measureLineVisual.X2 = ep.X;
-            _measureLineVisual.Y2 = ep.Y;
-            CutCanvas.Children.Add(_measureLineVisual);
-
-            _measureEndDotVisual ??= new Ellipse
-            {
-                Width = 12,
-                Height = 12,
-                Fill = Brushes.Orange,
-                Stroke = Brushes.Black,
-                StrokeThickness = 1.5
-            };
-            Canvas.SetLeft(_measureEndDotVisual, ep.X - 6);
-            Canvas.SetTop(_measureEndDotVisual, ep.Y - 6);
-            CutCanvas.Children.Add(_measureEndDotVisual);
-
-            var dx = _measureEnd.Value.X - _measureStart.Value.X;
-            var dy = _measureEnd.Value.Y - _measureStart.Value.Y;
-            var dist = System.Math.Sqrt(dx * dx + dy * dy);
-            var labelPos = new Point((sp.X + ep.X) / 2, (sp.Y + ep.Y) / 2);
-
-            _measureLabelVisual ??= new System.Windows.Controls.TextBlock
-            {
-                Foreground = Brushes.Black,
-                Background = Brushes.Yellow,
-                FontWeight = FontWeights.Bold,
-                Padding = new Thickness(4)
-            };
-            _measureLabelVisual.Text = $"{dist:0.###} mm";
-            Canvas.SetLeft(_measureLabelVisual, labelPos.X + 8);
-            Canvas.SetTop(_measureLabelVisual, labelPos.Y - DuplicatePieceOffsetMm);
-            CutCanvas.Children.Add(_measureLabelVisual);
-        }
-        private Stopwatch StartCollisionPerformanceDiagnostic897(out long boundsHitsBefore, out long boundsMissesBefore)
-        {
-            boundsHitsBefore = _collisionBoundsCacheHits897;
-            boundsMissesBefore = _collisionBoundsCacheMisses897;
-            if (!IsCollisionTextDiagnosticsEnabled())
-                return null;
-
-            _collisionPerformanceDiagnosticDepth897++;
-            return Stopwatch.StartNew();
-        }
-        private void LogCollisionPerformance897(
-            string operation,
-            Stopwatch stopwatch,
-            long boundsHitsBefore,
-            long boundsMissesBefore,
-            int broadCandidates,
-            int exactChecks)
-        {
-            if (stopwatch == null)
-                return;
-
-            stopwatch.Stop();
-            var boundsHits = Math.Max(0, _collisionBoundsCacheHits897 - boundsHitsBefore);
-            var boundsMisses = Math.Max(0, _collisionBoundsCacheMisses897 - boundsMissesBefore);
-            var pieceCount = _doc?.Pieces?.Count ?? 0;
-
-            _collisionPerformanceDiagnosticDepth897 = Math.Max(0, _collisionPerformanceDiagnosticDepth897 - 1);
-            Log($"COLL-PERF 897: op={operation}; ms={stopwatch.Elapsed.TotalMilliseconds:0.###}; pezzi={pieceCount}; broad-coppie={broadCandidates}; exact-check={exactChecks}; bounds-hit={boundsHits}; bounds-miss={boundsMisses}.");
-        }
-        private IDisposable UseCollisionBoundsOperationCache893()
-        {
-            if (_collisionBoundsOperationCacheDepth893 == 0)
-            {
-                _collisionBoundsOperationCache893 =
-                    new Dictionary<IsoPiece, (int Version, Rect Bounds)>();
-            }
-
-            _collisionBoundsOperationCacheDepth893++;
-            return new CollisionBoundsOperationCacheScope893(this);
-        }
-        private void ClearCollisionVisualAuthority855()
-        {
-            _collisionVisualAuthorityPieces855.Clear();
-            _collisionVisualAuthorityPairs859.Clear();
-            _collisionVisualAuthorityPairReasons873.Clear();
-        }
-        private void MarkCollisionVisualAuthorityPair855(IsoPiece a, IsoPiece b)
-        {
-            if (a == null && b == null)
-                return;
-
-            if (a != null)
-                _collisionVisualAuthorityPieces855.Add(a);
-            if (b != null)
-                _collisionVisualAuthorityPieces855.Add(b);
-
-            // Fase 859:
-            // salviamo anche la coppia reale.
-            if (a != null && b != null && !ReferenceEquals(a, b))
-            {
-                var exists = _collisionVisualAuthorityPairs859.Any(p =>
-                    (ReferenceEquals(p.A, a) && ReferenceEquals(p.B, b)) ||
-                    (ReferenceEquals(p.A, b) && ReferenceEquals(p.B, a)));
-
-                if (!exists)
-                    _collisionVisualAuthorityPairs859.Add((a, b));
-            }
-        }
-
-        private void MarkCollisionVisualAuthorityPair873(IsoPiece a, IsoPiece b, string reason)
-        {
-            MarkCollisionVisualAuthorityPair855(a, b);
-            if (a == null || b == null || ReferenceEquals(a, b))
-                return;
-            var key = GetCollisionPairDiagnosticKey(a, b);
-            if (string.IsNullOrWhiteSpace(reason))
-                reason = "visual";
-            if (_collisionVisualAuthorityPairReasons873.TryGetValue(key, out var existing) && !string.IsNullOrWhiteSpace(existing))
-            {
-                if (!existing.Split('+').Any(x => string.Equals(x, reason, StringComparison.OrdinalIgnoreCase)))
-                    _collisionVisualAuthorityPairReasons873[key] = existing + "+" + reason;
+                Title = "PriveVia - DEMO";
+                Log(LocalizationService.T("Licenza") + ": DEMO - " + LocalizationService.T("Export ISO disabilitato."));
             }
             else
             {
-                _collisionVisualAuthorityPairReasons873[key] = reason;
-            }
-        }
+                Title = $"PriveVia - {LocalizationService.T("Licenza attiva")} ({license.Customer})";
 
-        private string GetCollisionVisualAuthorityPairReason873(IsoPiece a, IsoPiece b)
-        {
-            if (a == null || b == null)
-                return string.Empty;
-            var key = GetCollisionPairDiagnosticKey(a, b);
-            return _collisionVisualAuthorityPairReasons873.TryGetValue(key, out var reason) ? reason ?? string.Empty : string.Empty;
-        }
-        private void PruneCollisionVisualAuthorityPairReasons873()
-        {
-            if (_collisionVisualAuthorityPairReasons873.Count == 0)
-                return;
-            var valid = new HashSet<string>(
-                _collisionVisualAuthorityPairs859
-                    .Where(p => p.A != null && p.B != null)
-                    .Select(p => GetCollisionPairDiagnosticKey(p.A, p.B)));
-            foreach (var key in _collisionVisualAuthorityPairReasons873.Keys.ToList())
-                if (!valid.Contains(key))
-                    _collisionVisualAuthorityPairReasons873.Remove(key);
-        }
-        private string BuildCollisionVisualAuthorityPairsLog873(int maxPairs = 14)
-        {
-            if (_collisionVisualAuthorityPairs859 == null || _collisionVisualAuthorityPairs859.Count == 0)
-                return "-";
-
-            var parts = new List<string>();
-            foreach (var pair in _collisionVisualAuthorityPairs859)
-            {
-                if (pair.A == null || pair.B == null)
-                    continue;
-
-                var key = GetCollisionPairDiagnosticKey(pair.A, pair.B);
-                var reason = GetCollisionVisualAuthorityPairReason873(pair.A, pair.B);
-                parts.Add(string.IsNullOrWhiteSpace(reason) ? key : key + ":" + reason);
-
-                if (parts.Count >= maxPairs)
-                    break;
-            }
-
-            if (_collisionVisualAuthorityPairs859.Count > parts.Count)
-                parts.Add($"+{_collisionVisualAuthorityPairs859.Count - parts.Count}");
-
-            return parts.Count == 0
-                ? "-"
-                : string.Join(",", parts);
-        }
-
-        // Fase 880:
-        // diagnostica separata dal rendering: aggiunge al log la modalità che sta producendo il rosso.
-        private string BuildCollisionVisualAuthorityPairsLog880(int maxPairs = 14)
-        {
-            if (_collisionVisualAuthorityPairs859 == null || _collisionVisualAuthorityPairs859.Count == 0)
-                return "-";
-
-            var parts = new List<string>();
-            foreach (var pair in _collisionVisualAuthorityPairs859)
-            {
-                if (pair.A == null || pair.B == null)
-                    continue;
-
-                var key = GetCollisionPairDiagnosticKey(pair.A, pair.B);
-                var reason = GetCollisionVisualAuthorityPairReason873(pair.A, pair.B);
-                var redMode = GetCollisionRedLogMode880(reason);
-                parts.Add(string.IsNullOrWhiteSpace(reason) ? key + "[red=" + redMode + "]" : $"{key}:{reason}[red={redMode}]");
-
-                if (parts.Count >= maxPairs)
-                    break;
-            }
-
-            if (_collisionVisualAuthorityPairs859.Count > parts.Count)
-                parts.Add($"+{_collisionVisualAuthorityPairs859.Count - parts.Count}");
-
-            return parts.Count == 0
-                ? "-"
-                : string.Join(",", parts);
-        }
-
-        // Etichetta diagnostica solo per log.
-        private string GetCollisionRedLogMode880(string reason)
-        {
-            if (string.IsNullOrWhiteSpace(reason))
-                return "badge";
-
-            if (reason.IndexOf("containment-like", StringComparison.OrdinalIgnoreCase) >= 0)
-                return "exact-scanline-intersection";
-
-            if (reason.IndexOf("containment", StringComparison.OrdinalIgnoreCase) >= 0)
-                return "contained-piece";
-
-            if (reason.IndexOf("thin-overlap", StringComparison.OrdinalIgnoreCase) >= 0)
-                return "thin-band";
-
-            if (reason.IndexOf("material-overlap", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                reason.IndexOf("material-scanline", StringComparison.OrdinalIgnoreCase) >= 0)
-                return "exact-scanline-intersection";
-
-            if (reason.IndexOf("bbox-fallback", StringComparison.OrdinalIgnoreCase) >= 0)
-                return "fallback-badge";
-
-            if (reason.IndexOf("visual", StringComparison.OrdinalIgnoreCase) >= 0)
-                return "visual-badge";
-
-            return "badge";
-        }
-        private int RemoveCollisionVisualAuthorityPairsForPieces859(IEnumerable<IsoPiece> pieces)
-        {
-            if (pieces == null)
-                return 0;
-
-            var set = new HashSet<IsoPiece>(
-                pieces.Where(p => p != null));
-
-            if (set.Count == 0)
-                return 0;
-
-            _collisionVisualAuthorityPairs859.RemoveAll(pair =>
-                pair.A == null ||
-                pair.B == null ||
-                set.Contains(pair.A) ||
-                set.Contains(pair.B));
-
-            PruneCollisionVisualAuthorityPairReasons873();
-
-            return RebuildCollisionVisualAuthorityPiecesFromPairs859();
-        }
-        private int RebuildCollisionVisualAuthorityPiecesFromPairs859()
-        {
-            _collisionVisualAuthorityPieces855.Clear();
-
-            foreach (var pair in _collisionVisualAuthorityPairs859)
-            {
-                if (pair.A != null)
-                    _collisionVisualAuthorityPieces855.Add(pair.A);
-
-                if (pair.B != null)
-                    _collisionVisualAuthorityPieces855.Add(pair.B);
-            }
-
-            return RestoreOutsidePlacementVisualAuthority890();
-        }
-        private int RestoreOutsidePlacementVisualAuthority890()
-        {
-            if (_doc == null)
-                return 0;
-
-            var restored = 0;
-
-            foreach (var piece in _doc.Pieces)
-            {
-                if (piece == null || _parkingShelfPieces.Contains(piece))
-                    continue;
-
-                if (!PieceOutsidePlacementAreaManualStrict(piece))
-                    continue;
-
-                _collisionVisualAuthorityPieces855.Add(piece);
-                restored++;
-            }
-
-            return restored;
-        }
-        private bool ShouldDrawCollisionOverlayForPiece855(IsoPiece p)
-        {
-            if (p == null || !p.HasCollision)
-                return false;
-
-            // Se per qualche motivo non ci sono ancora authority,
-            // non bloccare il disegno troppo presto.
-            if (_collisionVisualAuthorityPieces855.Count == 0)
-                return true;
-
-            // Se il pezzo esiste ma non è una authority valida,
-            // NON lo disegniamo rosso.
-            // Questo elimina i falsi positivi dovuti a raw collision residui.
-            return _collisionVisualAuthorityPieces855.Contains(p);
-        }
-        private bool IsCollisionProbeDiagnosticsSuppressed850()
-        {
-            return _collisionProbeDiagnosticsSuppressDepth850 > 0;
-        }
-        private IDisposable SuppressCollisionProbeDiagnostics850()
-        {
-            _collisionProbeDiagnosticsSuppressDepth850++;
-            return new CollisionProbeDiagnosticsScope850(this);
-        }
-        private IDisposable UseManualMoveCandidateScope852(IEnumerable<IsoPiece> candidates)
-        {
-            var oldSet = _manualMoveCandidateSet852;
-            var newSet = candidates == null
-                ? null
-                : new HashSet<IsoPiece>(
-                    candidates
-                        .Where(p => p != null)
-                        .Distinct());
-
-            _manualMoveCandidateSet852 = newSet;
-            _manualMoveCandidateScopeDepth852++;
-
-            return new ManualMoveCandidateScope852(this, oldSet);
-        }
-        private bool IsCollisionTextDiagnosticsEnabled()
-        {
-            return IsCollisionDebugTextEnabled831();
-        }
-        private static string GetCollisionPairDiagnosticKey(IsoPiece a, IsoPiece b)
-        {
-            var na = GetCollisionPieceDiagnosticName(a, "A");
-            var nb = GetCollisionPieceDiagnosticName(b, "B");
-            return string.CompareOrdinal(na, nb) <= 0 ? na + "-" + nb : nb + "-" + na;
-        }
-        private static string GetCollisionPieceDiagnosticName(IsoPiece piece, string fallback)
-        {
-            return !string.IsNullOrWhiteSpace(piece?.Name) ? piece.Name.Trim() : fallback;
-        }
-        private void ResetCollisionDiagnostics(bool clearOverlay = true, bool clearTextCounters = true)
-        {
-            if (clearOverlay)
-                ResetCollisionDebugOverlay();
-
-            if (clearTextCounters)
-                ResetCollisionTextCounters();
-        }
-        private void ResetCollisionDebugOverlay()
-        {
-            lock (_collisionDebugLock)
-            {
-                _collisionDebugInfos.Clear();
-            }
-        }
-        private void ResetCollisionTextCounters()
-        {
-            _collisionDiagCounts.Clear();
-            _collisionDiagTotal = 0;
-        }
-        private void ResetCollisionStateForRefresh(string reason, bool clearTextCounters = true)
-        {
-            ClearCollisionVisualAuthority855();
-            ResetCollisionDiagnostics(clearOverlay: true, clearTextCounters: clearTextCounters);
-        }
-        private double GetCollisionTolerance(double minimumMm = 0.05, double fallbackMm = 0.50)
-        {
-            return Math.Max(minimumMm, _settings?.CollisionToleranceMm ?? fallbackMm);
-        }
-        private double GetCollisionSegmentTolerance(double fallbackMm = 0.28)
-        {
-            return Math.Max(0.01, _settings?.CollisionSegmentToleranceMm ?? fallbackMm);
-        }
-        private static double GetStrictInteriorCrossTolerance(double tol)
-        {
-            // Supporto corto/contiguo: non chiudiamo un pezzo normale dentro un foro
-            // che lo avvolge lateralmente, ma se il pezzo attraversa davvero la corda
-            // del foro la intersezione restera' ben oltre questa soglia.
-            return Math.Max(0.01, tol * 0.35);
-        }
-        private static double GetManualEndpointContactTolerance(double tol)
-        {
-            // Fase 295:
-            // soglia condivisa per endpoint touch manuale.
-            // Se due endpoint sono a meno di questa distanza, per la collisione
-            // manuale sono considerati coincidenti.
-            return Math.Max(0.05, Math.Min(0.35, tol * 0.45));
-        }
-        private static double GetTrueEndpointTouchTolerance(double tol)
-        {
-            // Soglia comune per riconoscere due ELEMENTI che passano davvero
-            // dalla stessa linea: es. endpoint di un segmento che incide
-            // esattamente un ARC/endpoint.
-            return Math.Max(0.08, Math.Min(0.35, tol * 0.45));
-        }
-        private static double GetEndpointTouchGuard(double tol, double endpointContactMm, double multiplier = 0.55)
-        {
-            return Math.Max(endpointContactMm, tol * multiplier);
-        }
-        private static double GetManualEdgeProtectionTolerance(double tol, double segTol)
-        {
-            return Math.Max(0.22, Math.Min(0.55, Math.Max(segTol * 1.65, tol * 0.50)));
-        }
-        private static double GetProtectedEndpointDistance(double tol)
-        {
-            return Math.Max(1.0, Math.Min(6.0, tol * 3.0));
-        }
-        private static double GetEndpointNearTolerance(double tol)
-        {
-            return Math.Max(0.03, Math.Min(0.2, tol * 0.35));
-        }
-        private static double GetDirectionalContactTolerance(double tol)
-        {
-            return Math.Max(0.15, tol * 0.35);
-        }
-        private void ResetManualCollisionStateAfterAutomaticNesting()
-        {
-            if (_doc != null)
-            {
-                foreach (var p in _doc.Pieces)
+                if (license.Expires.HasValue)
                 {
-                    if (p != null)
-                        p.HasCollision = false;
+                    Title += $" - {LocalizationService.T("Scade il")} {license.Expires.Value:dd/MM/yyyy}";
                 }
+
+                Log(LocalizationService.T("Licenza") + ": " + LicenseService.GetLicenseStatusText());
             }
 
-            _dragStartedInvalid = false;
-            _dragPiece = false;
-            _pieceWasDragged = false;
+            _importScale = _settings.DefaultImportScale;
+            _exportScale = _settings.DefaultExportScale;
+            ImportScaleBox.Text = _importScale.ToString("0.###", CultureInfo.InvariantCulture);
+            ExportScaleBox.Text = GetSameAsImportExportText945();
 
-            if (_selectedPiece != null)
+            _targetScale = _scale;
+            _zoomAnimTimer = new DispatcherTimer();
+            _zoomAnimTimer.Interval = TimeSpan.FromMilliseconds(16);
+            _zoomAnimTimer.Tick += ZoomAnimTick;
+
+            _interactiveRedrawTimer = new DispatcherTimer(DispatcherPriority.Render);
+            _interactiveRedrawTimer.Interval = TimeSpan.FromMilliseconds(16);
+            _interactiveRedrawTimer.Tick += InteractiveRedrawTimer_Tick;
+
+            SyncLayerCheckBoxesFromSettings();
+            SyncSnapPanelFromSettings();
+            SyncNotchPanelFromDefaultSettings();
+            UpdateDebugUiVisibility831();
+            UpdateDirectionLegendVisibility();
+            UpdateUndoRedoUi();
+            ApplyInterfaceLayout();
+
+            Dispatcher.BeginInvoke(new Action(InstallHpglInternalLineToolsUi1016F), DispatcherPriority.Loaded);
+
+            Log(LocalizationService.T("PriveVia pronto. Apri un file .iso/.gbr/.cut/.nc/.txt/.plt/.hpgl/.dxf."));
+        }
+
+        private void Options_Click(object sender, RoutedEventArgs e)
+        {
+            OptionsWindow options = new OptionsWindow(_settings)
             {
-                _dragStartOffsetX = _selectedPiece.OffsetX;
-                _dragStartOffsetY = _selectedPiece.OffsetY;
-                _dragLastGoodOffsetX = _selectedPiece.OffsetX;
-                _dragLastGoodOffsetY = _selectedPiece.OffsetY;
+                Owner = this
+            };
+
+            if (options.ShowDialog() != true)
+            {
+                return;
             }
 
-            Log("PATCH 431 MANUAL DRAG TRANSIT: stato automatico rimosso; attraversamento libero durante il drag, controllo HARD al rilascio.");
+            ImportScaleBox.Text = _settings.DefaultImportScale.ToString("0.###");
+            ExportScaleBox.Text = GetSameAsImportExportText945();
+            ShrinkXBox.Text = _settings.DefaultShrinkXPercent.ToString("0.###");
+            ShrinkYBox.Text = _settings.DefaultShrinkYPercent.ToString("0.###");
+
+            SyncLayerCheckBoxesFromSettings();
+            SyncSnapPanelFromSettings();
+            UpdateDebugUiVisibility831();
+
+            if (_selectedNotch == null)
+            {
+                SyncNotchPanelFromDefaultSettings();
+            }
+
+            ApplyInterfaceLayout();
+            Redraw();
+            UpdateDirectionLegendVisibility();
+            Log("Opzioni aggiornate.");
+
+            Keyboard.Focus(CutCanvas);
+            CutCanvas.Focus();
+        }
+
+        private void SyncLayerCheckBoxesFromSettings()
+        {
+            if (LayerProfilePointsBox == null)
+            {
+                return;
+            }
+
+            _syncingLayerCheckBoxes = true;
+
+            try
+            {
+                LayerProfilePointsBox.IsChecked = _settings.ShowProfilePoints;
+                LayerNotchesBox.IsChecked = _settings.ShowNotches;
+                LayerHolesBox.IsChecked = _settings.ShowHoles;
+                LayerPieceNamesBox.IsChecked = _settings.ShowPieceNames;
+                LayerLabelsM31Box.IsChecked = _settings.ShowLabelsM31;
+                LayerDisabledSegmentsBox.IsChecked = _settings.ShowDisabledSegments;
+                LayerCutDirectionBox.IsChecked = _settings.ShowCutDirectionArrows;
+                LayerButterflyAxisBox.IsChecked = _settings.ShowButterflyAxis;
+                LayerButterflyIconBox.IsChecked = _settings.ShowButterflyIcon;
+                LayerLockedPieceIconBox.IsChecked = _settings.ShowLockedPieceIcon;
+            }
+            finally
+            {
+                _syncingLayerCheckBoxes = false;
+            }
+        }
+
+        private void ApplyLayerCheckBoxesToSettings()
+        {
+            if (_syncingLayerCheckBoxes)
+            {
+                return;
+            }
+
+            if (LayerProfilePointsBox == null)
+            {
+                return;
+            }
+
+            _settings.ShowProfilePoints = LayerProfilePointsBox.IsChecked == true;
+            _settings.ShowNotches = LayerNotchesBox.IsChecked == true;
+            _settings.ShowHoles = LayerHolesBox.IsChecked == true;
+            _settings.ShowPieceNames = LayerPieceNamesBox.IsChecked == true;
+            _settings.ShowLabelsM31 = LayerLabelsM31Box.IsChecked == true;
+            _settings.ShowDisabledSegments = LayerDisabledSegmentsBox.IsChecked == true;
+            _settings.ShowCutDirectionArrows = LayerCutDirectionBox.IsChecked == true;
+            _settings.ShowButterflyAxis = LayerButterflyAxisBox.IsChecked == true;
+            _settings.ShowButterflyIcon = LayerButterflyIconBox.IsChecked == true;
+            _settings.ShowLockedPieceIcon = LayerLockedPieceIconBox.IsChecked == true;
+
+            _settings.Save();
+            UpdateDirectionLegendVisibility();
+            Redraw();
+        }
+
+        private void LayerCheckBox_Changed(object sender, RoutedEventArgs e)
+        {
+            ApplyLayerCheckBoxesToSettings();
+        }
+
+        private void ShowAllLayers_Click(object sender, RoutedEventArgs e)
+        {
+            // Tutto acceso.
+            LayerProfilePointsBox.IsChecked = true;
+            LayerNotchesBox.IsChecked = true;
+            LayerHolesBox.IsChecked = true;
+            LayerPieceNamesBox.IsChecked = true;
+            LayerLabelsM31Box.IsChecked = true;
+            LayerDisabledSegmentsBox.IsChecked = true;
+            LayerCutDirectionBox.IsChecked = true;
+            LayerButterflyAxisBox.IsChecked = true;
+            LayerButterflyIconBox.IsChecked = true;
+            LayerLockedPieceIconBox.IsChecked = true;
+
+            ApplyLayerCheckBoxesToSettings();
+            Log("Layer: visualizzazione completa attiva.");
+        }
+
+        private void HideExtraLayers_Click(object sender, RoutedEventArgs e)
+        {
+            // Vista pulita: restano visibili solo NOTCH, HOLE e nomi pezzo.
+            LayerProfilePointsBox.IsChecked = false;
+            LayerNotchesBox.IsChecked = true;
+            LayerHolesBox.IsChecked = true;
+            LayerPieceNamesBox.IsChecked = true;
+            LayerLabelsM31Box.IsChecked = false;
+            LayerDisabledSegmentsBox.IsChecked = false;
+            LayerCutDirectionBox.IsChecked = false;
+            LayerButterflyAxisBox.IsChecked = false;
+            LayerButterflyIconBox.IsChecked = false;
+            LayerLockedPieceIconBox.IsChecked = false;
+
+            ApplyLayerCheckBoxesToSettings();
+            Log("Layer: vista pulita attiva.");
+        }
+
+        private void CollapseRightPanels()
+        {
+            // Usiamo la Expander list unica disegnata nel MainWindow.xaml.
+            ScaleExpander.IsExpanded = false;
+            LayersExpander.IsExpanded = false;
+            SnapExpander.IsExpanded = false;
+            NotchesExpander.IsExpanded = false;
+            HolesExpander.IsExpanded = false;
+            PieceExpander.IsExpanded = false;
+            SegmentsExpander.IsExpanded = false;
+            ToolsExpander.IsExpanded = false;
+        }
+
+        private void ShowScalePanel_Click(object sender, RoutedEventArgs e)
+        {
+            EnsureInterfacePropertiesPanelVisible();
+            CollapseRightPanels();
+            ScaleExpander.IsExpanded = true;
+        }
+
+        private void ShowLayersPanel_Click(object sender, RoutedEventArgs e)
+        {
+            EnsureInterfacePropertiesPanelVisible();
+            CollapseRightPanels();
+            LayersExpander.IsExpanded = true;
+        }
+
+        private void ShowSnapPanel_Click(object sender, RoutedEventArgs e)
+        {
+            EnsureInterfacePropertiesPanelVisible();
+            CollapseRightPanels();
+            SnapExpander.IsExpanded = true;
+        }
+
+        private void ShowNotchesPanel_Click(object sender, RoutedEventArgs e)
+        {
+            EnsureInterfacePropertiesPanelVisible();
+            CollapseRightPanels();
+            NotchesExpander.IsExpanded = true;
+        }
+
+        private void ShowHolesPanel_Click(object sender, RoutedEventArgs e)
+        {
+            EnsureInterfacePropertiesPanelVisible();
+            CollapseRightPanels();
+            HolesExpander.IsExpanded = true;
+        }
+
+        private void ShowPiecePanel_Click(object sender, RoutedEventArgs e)
+        {
+            EnsureInterfacePropertiesPanelVisible();
+            CollapseRightPanels();
+            PieceExpander.IsExpanded = true;
+        }
+
+        private void ShowSegmentsPanel_Click(object sender, RoutedEventArgs e)
+        {
+            EnsureInterfacePropertiesPanelVisible();
+            CollapseRightPanels();
+            SegmentsExpander.IsExpanded = true;
+        }
+
+        private void ShowToolsPanel_Click(object sender, RoutedEventArgs e)
+        {
+            EnsureInterfacePropertiesPanelVisible();
+            CollapseRightPanels();
+            ToolsExpander.IsExpanded = true;
+        }
+
+        private void ZoomToPiece(IsoPiece piece)
+        {
+            Rect b = piece.Bounds;
+            double margin = 40;
+            double fit = Math.Min(
+                (CutCanvas.ActualWidth - margin * 2) / b.Width,
+                (CutCanvas.ActualHeight - margin * 2) / b.Height
+            );
+
+            _scale = Math.Clamp(fit, 0.02, 50.0);
+
+            double cx = b.Left + b.Width / 2.0;
+            double cy = b.Top + b.Height / 2.0;
+
+            _panX = CutCanvas.ActualWidth / 2 - cx * _scale;
+            _panY = CutCanvas.ActualHeight / 2 + cy * _scale;
 
             Redraw();
         }
-        private bool SelectedPieceHasCollision(IsoPiece selected)
+
+        private void CenterViewOnPiece(IsoPiece piece)
         {
-            if (_doc == null || selected == null)
+            if (piece == null || CutCanvas == null)
+            {
+                return;
+            }
+
+            Rect bounds = piece.Bounds;
+
+            if (bounds.IsEmpty)
+            {
+                return;
+            }
+
+            double viewW = CutCanvas.ActualWidth;
+            double viewH = CutCanvas.ActualHeight;
+
+            if (viewW <= 0 || viewH <= 0)
+            {
+                return;
+            }
+
+            // Solo pan, senza zoom.
+            double cx = bounds.Left + bounds.Width / 2.0;
+            double cy = bounds.Top + bounds.Height / 2.0;
+
+            _panX = viewW / 2.0 - cx * _scale;
+            _panY = viewH / 2.0 + cy * _scale;
+
+            Redraw();
+        }
+
+        private void ZoomToWindow(Point a, Point b)
+        {
+            double left = Math.Min(a.X, b.X);
+            double top = Math.Min(a.Y, b.Y);
+            double right = Math.Max(a.X, b.X);
+            double bottom = Math.Max(a.Y, b.Y);
+
+            double w = right - left;
+            double h = bottom - top;
+
+            if (w < 10 || h < 10)
+            {
+                return;
+            }
+
+            Point p1 = ScreenToWorld(new Point(left, top));
+            Point p2 = ScreenToWorld(new Point(right, bottom));
+
+            double xMin = Math.Min(p1.X, p2.X);
+            double xMax = Math.Max(p1.X, p2.X);
+            double yMin = Math.Min(p1.Y, p2.Y);
+            double yMax = Math.Max(p1.Y, p2.Y);
+
+            double worldW = xMax - xMin;
+            double worldH = yMax - yMin;
+
+            if (worldW <= 0 || worldH <= 0)
+            {
+                return;
+            }
+
+            double margin = 30;
+
+            double fit = Math.Min(
+                (CutCanvas.ActualWidth - margin * 2) / worldW,
+                (CutCanvas.ActualHeight - margin * 2) / worldH
+            );
+
+            _scale = Math.Clamp(fit, 0.02, 50.0);
+
+            double cx = xMin + worldW / 2.0;
+            double cy = yMin + worldH / 2.0;
+
+            _panX = CutCanvas.ActualWidth / 2 - cx * _scale;
+            _panY = CutCanvas.ActualHeight / 2 + cy * _scale;
+
+            Redraw();
+        }
+
+        private void Canvas_MouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            Point relativeToCanvas = e.GetPosition(CutCanvas);
+            double factor = e.Delta > 0 ? 1.12 : 1.0 / 1.12;
+            ZoomAroundScreenPoint(relativeToCanvas, factor);
+            e.Handled = true;
+        }
+
+        // Finestra ridimensionata o pannello mostrato/nascosto: la striscia nuova va disegnata, righelli compresi.
+        private void Canvas_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            RequestInteractiveRedraw(true);
+        }
+
+        private void ZoomIn_Click(object sender, RoutedEventArgs e)
+        {
+            ZoomAroundScreenPoint(
+                new Point(CutCanvas.ActualWidth / 2, CutCanvas.ActualHeight / 2),
+                1.15
+            );
+        }
+
+        private void ZoomOut_Click(object sender, RoutedEventArgs e)
+        {
+            ZoomAroundScreenPoint(
+                new Point(CutCanvas.ActualWidth / 2, CutCanvas.ActualHeight / 2),
+                1.0 / 1.15
+            );
+        }
+
+        private void ZoomFit_Click(object sender, RoutedEventArgs e)
+        {
+            ZoomToFit();
+        }
+
+        private void ZoomWindow_Click(object sender, RoutedEventArgs e)
+        {
+            _zoomWindowMode = true;
+            Log("Zoom finestra attivo: trascina un rettangolo sul canvas.");
+        }
+
+        private void ZoomAroundScreenPoint(Point screenPoint, double factor)
+        {
+            Point before = ScreenToWorld(screenPoint);
+            double newScale = Math.Clamp(_scale * factor, 0.02, 50.0);
+
+            if (Math.Abs(newScale - _scale) < 0.000001)
+            {
+                return;
+            }
+
+            _scale = newScale;
+            _panX = screenPoint.X - before.X * _scale;
+            _panY = screenPoint.Y + before.Y * _scale;
+
+            // Lo zoom interattivo passa dalla coda di ridisegno interattiva.
+            RequestInteractiveRedraw(true);
+        }
+
+        private void ZoomToFit()
+        {
+            TryZoomToFit();
+        }
+
+        private bool TryZoomToFit()
+        {
+            if (_doc == null || _doc.Pieces.Count == 0)
+            {
                 return false;
-
-            selected.HasCollision = false;
-            double tol = GetCollisionTolerance(0.5, 0.5);
-
-            // Fase 839:
-            // broad phase su griglia spaziale durante il drag manuale.
-            var grid = new CollisionSpatialGrid(tol);
-
-            foreach (var p in _doc.Pieces)
-            {
-                if (ReferenceEquals(selected, p)) continue;
-                grid.Insert(p, ComputePieceBoundsWorld(p));
             }
 
-            var selBounds = ComputePieceBoundsWorld(selected);
+            Rect bounds = Rect.Empty;
 
-            foreach (var p in grid.Query(selBounds, tol))
+            foreach (IsoPiece piece in _doc.Pieces)
             {
-                if (ReferenceEquals(selected, p)) continue;
-                if (AreSameButterflyPair(selected, p)) continue;
-                if (PiecesOverlap(selected, p))
-                    return true;
+                Rect pieceRect = piece.Bounds;
+
+                if (!pieceRect.IsEmpty)
+                {
+                    bounds.Union(pieceRect);
+                }
             }
 
-            return false;
-        }
-        private Rect GetPlacementAreaRect()
-        {
-            var area = _doc?.PlacementArea;
-            if (area == null) return Rect.Empty;
+            if (bounds.IsEmpty || bounds.Width <= 0 || bounds.Height <= 0)
+            {
+                return false;
+            }
 
-            var x1 = area.OriginX;
-            var y1 = area.OriginY;
-            var x2 = area.OriginX + area.WidthMm;
-            var y2 = area.OriginY + area.HeightMm;
-            return new Rect(Math.Min(x1, x2), Math.Min(y1, y2), Math.Abs(x2 - x1), Math.Abs(y2 - y1));
+            ZoomToWorldRect(bounds, 40.0);
+            return true;
         }
 
-        private Rect GetPieceWorldBounds(IsoPiece piece)
+        private void ZoomToCurrentPlacementResult()
         {
-            return ComputePieceBoundsWorld(piece);
+            if (_doc == null || CutCanvas == null)
+            {
+                return;
+            }
+
+            Rect bounds = Rect.Empty;
+            Rect placementRect = GetPlacementAreaRect();
+
+            // Il preset "Zoom tutto" deve considerare sempre la PLACEMENT AREA.
+            if (!placementRect.IsEmpty && placementRect.Width > 0 && placementRect.Height > 0)
+            {
+                bounds = placementRect;
+            }
+
+            // Poi includiamo i pezzi che stanno nella placement area.
+            foreach (IsoPiece piece in _doc.Pieces)
+            {
+                if (PieceOutsidePlacementArea(piece))
+                {
+                    continue;
+                }
+
+                Rect r = ComputePieceBoundsWorld(piece);
+
+                if (r.IsEmpty || r.Width <= 0 || r.Height <= 0)
+                {
+                    continue;
+                }
+
+                if (bounds.IsEmpty)
+                {
+                    bounds = r;
+                }
+                else
+                {
+                    bounds.Union(r);
+                }
+            }
+
+            if (bounds.IsEmpty || bounds.Width <= 0 || bounds.Height <= 0)
+            {
+                return;
+            }
+
+            ZoomToWorldRect(bounds, 55.0);
+
+            Log(
+PriveVia.Services.LocalizationService.T("Zoom tutto piazzato eseguito.")
+);
+        }
+
+        private void ZoomToWorldRect(Rect worldRect, double margin)
+        {
+            if (worldRect.IsEmpty || worldRect.Width <= 0 || worldRect.Height <= 0)
+            {
+                return;
+            }
+
+            double available_w = Math.Max(1, CutCanvas.ActualWidth - margin * 2);
+            double available_h = Math.Max(1, CutCanvas.ActualHeight - margin * 2);
+
+            double fitX = available_w / worldRect.Width;
+            double fitY = available_h / worldRect.Height;
+
+            _scale = Math.Clamp(Math.Min(fitX, fitY), 0.02, 50.0);
+            _targetScale = _scale;
+
+            double cx = worldRect.Left + worldRect.Width / 2.0;
+            double cy = worldRect.Top + worldRect.Height / 2.0;
+
+            double viewportCenterX = CutCanvas.ActualWidth / 2.0;
+            double viewportCenterY = CutCanvas.ActualHeight / 2.0;
+
+            // Importante:
+            // il bounds è in coordinate world, non in coordinate schermo.
+            // Pan = differenza fra centro viewport e centro bounds, dopo aver impostato _scale.
+            _panX = viewportCenterX - cx * _scale;
+            _panY = viewportCenterY + cy * _scale;
+
+            Redraw();
+        }
+
+        private void ZoomAnimTick(object? sender, EventArgs e)
+        {
+            double delta = _targetScale - _scale;
+
+            if (Math.Abs(delta) < 0.0001)
+            {
+                _scale = _targetScale;
+                _zoomAnimTimer.Stop();
+                Redraw();
+                return;
+            }
+
+            _scale += delta * 0.22;
+            Redraw();
+        }
+
+        private Point WorldToScreen(Point p)
+        {
+            return new Point(
+                p.X * _scale + _panX,
+                -p.Y * _scale + _panY
+            );
+        }
+
+        private Point ScreenToWorld(Point p)
+        {
+            return new Point(
+                (p.X - _panX) / _scale,
+                -(p.Y - _panY) / _scale
+            );
+        }
+
+        private double Distance(Point a, Point b)
+        {
+            double dx = a.X - b.X;
+            double dy = a.Y - b.Y;
+            return Math.Sqrt(dx * dx + dy * dy);
+        }
+
+        private Rect GetDocumentPiecesBounds(IsoDocument doc)
+        {
+            Rect bounds = Rect.Empty;
+
+            foreach (IsoPiece piece in doc.Pieces)
+            {
+                Rect pieceRect = piece.Bounds;
+
+                if (pieceRect.IsEmpty)
+                {
+                    continue;
+                }
+
+                if (bounds.IsEmpty)
+                {
+                    bounds = pieceRect;
+                }
+                else
+                {
+                    bounds.Union(pieceRect);
+                }
+            }
+
+            return bounds;
+        }
+
+        private void MakeMergedPieceNameUnique(IsoPiece piece, IsoDocument targetDoc)
+        {
+            string baseName = string.IsNullOrWhiteSpace(piece.Name) ? "Piece" : piece.Name.Trim();
+
+            if (!targetDoc.Pieces.Any(p => string.Equals(p.Name, baseName, StringComparison.OrdinalIgnoreCase)))
+            {
+                piece.Name = baseName;
+                return;
+            }
+
+            string candidate;
+            int index = 2;
+
+            do
+            {
+                candidate = $"{baseName}_{index}";
+                index++;
+            }
+            while (targetDoc.Pieces.Any(p => string.Equals(p.Name, candidate, StringComparison.OrdinalIgnoreCase)));
+
+            piece.Name = candidate;
+        }
+
+        private bool CanManualMoveCurrentPosition(IsoPiece piece)
+        {
+            if (piece == null)
+            {
+                return false;
+            }
+
+            if (_manualMoveCandidateScopeDepth852 > 0 && _manualMoveCandidateSet852 != null)
+            {
+                return CanManualMoveCurrentPositionFast852(piece, _manualMoveCandidateSet852);
+            }
+
+            if (MovingButterflyGroupHasManualHardProblem(piece))
+            {
+                return false;
+            }
+
+            double bufferMm = GetManualPlacementBufferMm();
+
+            if (bufferMm > 0.001 && MovingButterflyGroupViolatesExactManualBuffer(piece, bufferMm))
+            {
+                return false;
+            }
+
+            return true;
+        }
+
+        private bool CanManualMoveToPosition(IsoPiece piece, double x, double y)
+        {
+            if (piece == null)
+            {
+                return false;
+            }
+
+            RestoreButterflyMove(piece, x, y);
+            return CanManualMoveCurrentPosition(piece);
+        }
+
+        private bool ValidateManualFinalAfterCollisionRefresh845(IsoPiece piece, double restoreX, double restoreY, string actionLabel)
+        {
+            if (piece == null)
+            {
+                return true;
+            }
+
+            using (UseCollisionBoundsOperationCache893())
+            {
+                bool hardProblem =
+                    !CanManualMoveCurrentPosition(piece)
+                    || MovingPieceInsideCompositePiece(piece)
+                    || MovingButterflyGroupOutsidePlacementAreaManualStrict(piece)
+                    || MovingButterflyGroupViolatesExactManualBuffer(piece, GetManualPlacementBufferMm());
+
+                if (!hardProblem)
+                {
+                    UpdateCollisionsAfterManualMove(piece);
+
+                    bool groupHasCollision = GetButterflyMoveGroup(piece)
+                        .Where(p => p != null)
+                        .Any(p => p.HasCollision);
+
+                    if (!groupHasCollision)
+                    {
+                        return true;
+                    }
+                }
+
+                RestoreButterflyMove(piece, restoreX, restoreY);
+                UpdateCollisionsAfterManualMove(piece);
+                OnPiecePlacementChanged();
+                Log($"PATCH 848 MANUAL FINAL GATE: {actionLabel} ripristinato; piece={piece.Name}; reason=collisione-hard-post-overlay; overlay=authority.");
+                return false;
+            }
+        }
+
+        private void ApplyManualFinalSafetyBackoff(IsoPiece piece, ref double x, ref double y, double badX, double badY, double stepMm)
+        {
+            if (piece == null)
+            {
+                return;
+            }
+
+            double dx = badX - x;
+            double dy = badY - y;
+            double length = Math.Sqrt(dx * dx + dy * dy);
+
+            if (length <= 0.0001)
+            {
+                return;
+            }
+
+            double ux = dx / length;
+            double uy = dy / length;
+            double step = Math.Max(0.001, Math.Min(0.01, stepMm));
+
+            RestoreButterflyMove(piece, x, y);
+
+            if (CanManualMoveCurrentPosition(piece))
+            {
+                return;
+            }
+
+            for (int i = 0; i < 200; i++)
+            {
+                x -= ux * step;
+                y -= uy * step;
+                RestoreButterflyMove(piece, x, y);
+
+                if (CanManualMoveCurrentPosition(piece))
+                {
+                    return;
+                }
+            }
         }
     }
 }
