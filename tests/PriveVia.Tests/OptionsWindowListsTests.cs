@@ -26,7 +26,7 @@ public class OptionsWindowListsTests
     [Fact]
     public void EachListOffersTheValuesItsNormalizeKeeps()
     {
-        XDocument xaml = XDocument.Load(Path.Combine(FindRepositoryRoot(), "src", "PriveVia", "services", "optionswindow.xaml"));
+        XDocument xaml = XDocument.Load(Path.Combine(FindRepositoryRoot(), "src", "OptionsWindow.xaml"));
         XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
         foreach (var (boxName, normalize) in Lists)
         {
