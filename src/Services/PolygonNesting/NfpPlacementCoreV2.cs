@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using PriveVia.Models;
 
@@ -8,298 +5,164 @@ namespace PriveVia.Services.PolygonNesting;
 
 internal static partial class NfpPlacementCoreV2
 {
-    private sealed partial class ControlledPlacementScope
+    private const double QuantizationMm = 0.1;
+    private const int MaximumSamplesPerContour = 28;
+
+    public static NfpCoreV2Summary Analyze(
+        IReadOnlyList<PreparedPolygon> variants,
+        IReadOnlyList<IsoPiece> allPieces,
+        double areaWidth,
+        double areaHeight,
+        int diagnosticPieceLimit,
+        int maximumPairVariants,
+        Func<bool> shouldStop)
     {
-        internal List<(ExperimentalKernelPlacement Placement, Rect Bounds)> CollectShiftCandidates(
-            ExperimentalKernelPlacement original,
-            double maximumRight,
-            int localTestLimit,
-            int keepCount)
+        var summary = new NfpCoreV2Summary
         {
-            var startTests = frontierPairReflowTests;
-            var originalBounds = boundsProvider(original);
-            var candidates = new List<(ExperimentalKernelPlacement Placement, Rect Bounds)>();
-            var seen = new HashSet<(long, long, long)>();
-            var placedBounds = result.Placements.Select(boundsProvider).Where(b => !b.IsEmpty).ToList();
+            TotalPieces = allPieces.Count,
+            DiagnosticPieceLimit = diagnosticPieceLimit
+        };
+        var pieceLimit = diagnosticPieceLimit > 0 ? diagnosticPieceLimit : int.MaxValue;
+        var pairLimit = maximumPairVariants > 0 ? maximumPairVariants : int.MaxValue;
+        var selectedPieces = variants
+            .Where(v => v.IsValid)
+            .GroupBy(v => v.Piece)
+            .OrderByDescending(g => g.Max(v => Math.Abs(v.SignedArea)))
+            .Take(pieceLimit)
+            .Select(g => g.Key)
+            .ToHashSet();
+        var selectedVariants = variants
+            .Where(v => v.IsValid && selectedPieces.Contains(v.Piece))
+            .OrderBy(v => v.Piece.Name, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(v => v.RotationDeg)
+            .ToList();
+        summary.AnalyzedPieces = selectedPieces.Count;
+        summary.AnalyzedVariants = selectedVariants.Count;
 
-            foreach (var rotation in GetRotationCandidates(original.Piece, original.RotationDeg))
+        var innerFits = new Dictionary<PreparedPolygon, Rect>();
+        foreach (var candidate in selectedVariants)
+        {
+            var kernel = candidate.KernelBounds.IsEmpty ? candidate.Bounds : candidate.KernelBounds;
+            var minDx = -kernel.Left;
+            var maxDx = areaWidth - kernel.Right;
+            var minDy = -kernel.Top;
+            var maxDy = areaHeight - kernel.Bottom;
+            if (maxDx + 0.000001 < minDx || maxDy + 0.000001 < minDy)
             {
-                if (frontierPairReflowTests >= 1440 || frontierPairReflowTests - startTests >= localTestLimit)
-                    break;
-                if (CheckTailDeadline())
-                    break;
+                summary.InvalidInnerFitVariants++;
+                summary.Problems.Add($"IFP vuoto {candidate.Piece.Name}@{candidate.RotationDeg:0.#}°");
+                continue;
+            }
+            innerFits[candidate] = new Rect(
+                minDx,
+                minDy,
+                Math.Max(0.0, maxDx - minDx),
+                Math.Max(0.0, maxDy - minDy));
+            summary.ValidInnerFitVariants++;
+        }
 
-                var zeroBounds = boundsProvider(new ExperimentalKernelPlacement
-                {
-                    Piece = original.Piece,
-                    OffsetX = 0d,
-                    OffsetY = 0d,
-                    RotationDeg = rotation
-                });
-                if (zeroBounds.IsEmpty || zeroBounds.Height > areaHeight + 0.250001)
+        var cache = new Dictionary<NfpCoreV2CacheKey, NfpCoreV2CacheEntry>();
+        var pairCount = 0;
+        for (var fixedIndex = 0; fixedIndex < selectedVariants.Count; fixedIndex++)
+        {
+            var fixedCandidate = selectedVariants[fixedIndex];
+            for (var movingIndex = 0; movingIndex < selectedVariants.Count; movingIndex++)
+            {
+                var movingCandidate = selectedVariants[movingIndex];
+                if (ReferenceEquals(fixedCandidate.Piece, movingCandidate.Piece))
                     continue;
-
-                var usableHeight = Math.Max(0d, areaHeight - zeroBounds.Height);
-                var yLevels = new HashSet<long>();
-
-                void AddY(double top)
+                if (pairCount >= pairLimit)
+                    break;
+                if (shouldStop())
                 {
-                    var clamped = Math.Max(0d, Math.Min(usableHeight, top));
-                    yLevels.Add((long)Math.Round(clamped * 10d));
+                    summary.TimedOut = true;
+                    break;
                 }
-
-                AddY(originalBounds.Top);
-                AddY(0d);
-                AddY(usableHeight);
-                AddY(usableHeight * 0.5);
-                for (double y = 0d; y <= usableHeight + 1e-06; y += 50d)
-                    AddY(y);
-                foreach (var placed in placedBounds)
+                pairCount++;
+                summary.PairVariantsRequested++;
+                var key = CreateKey(fixedCandidate, movingCandidate);
+                if (cache.ContainsKey(key))
                 {
-                    AddY(placed.Top);
-                    AddY(placed.Bottom - zeroBounds.Height);
-                    AddY(placed.Bottom + gapMm);
-                    AddY(placed.Top - gapMm - zeroBounds.Height);
-                }
-
-                var sortedY = yLevels.Select(q => q / 10d).OrderBy(y => y).ToList();
-                var selectedY = new HashSet<double>(sortedY.OrderBy(y => Math.Abs(y - originalBounds.Top)).Take(20));
-                if (sortedY.Count > 0)
-                {
-                    for (int sample = 0; sample < MaximumSamplesPerContour; sample++)
-                    {
-                        var index = (int)Math.Round(sample * (sortedY.Count - 1d) / 27d);
-                        selectedY.Add(sortedY[index]);
-                    }
-                }
-
-                foreach (var top in selectedY.OrderBy(y => Math.Abs(y - originalBounds.Top)))
-                {
-                    if (frontierPairReflowTests >= 1440 || frontierPairReflowTests - startTests >= localTestLimit)
-                        break;
-                    if (CheckTailDeadline())
-                        break;
-
-                    var bottom = top + zeroBounds.Height;
-                    var xLevels = new HashSet<long>();
-
-                    void AddX(double left)
-                    {
-                        if (left < -0.250001)
-                            return;
-                        if (left + zeroBounds.Width > maximumRight + 0.250001)
-                            return;
-                        xLevels.Add((long)Math.Round(left * 10d));
-                    }
-
-                    AddX(0d);
-                    AddX(originalBounds.Left);
-                    foreach (var placed in placedBounds)
-                    {
-                        if (placed.Bottom < top - 0.250001 || placed.Top > bottom + 0.250001)
-                            continue;
-                        AddX(placed.Right + gapMm);
-                        AddX(placed.Left - gapMm - zeroBounds.Width);
-                    }
-
-                    var maximumLeft = Math.Max(0d, maximumRight - zeroBounds.Width);
-                    for (int step = 0; step < 12; step++)
-                        AddX(maximumLeft * step / 11d);
-
-                    foreach (var xKey in xLevels.OrderBy(q => q))
-                    {
-                        if (frontierPairReflowTests >= 1440 || frontierPairReflowTests - startTests >= localTestLimit)
-                            break;
-                        if (CheckTailDeadline())
-                            break;
-
-                        var left = xKey / 10d;
-                        var candidate = new ExperimentalKernelPlacement
-                        {
-                            Piece = original.Piece,
-                            OffsetX = left - zeroBounds.Left,
-                            OffsetY = top - zeroBounds.Top,
-                            RotationDeg = rotation
-                        };
-                        var key = (
-                            (long)Math.Round(candidate.OffsetX * 10d),
-                            (long)Math.Round(candidate.OffsetY * 10d),
-                            (long)Math.Round(candidate.RotationDeg * 10d));
-                        if (!seen.Add(key))
-                            continue;
-
-                        frontierPairReflowTests++;
-                        if (!TryGetCandidateBounds(candidate, out var candidateBounds) || candidateBounds.Right > maximumRight + 0.250001)
-                            continue;
-
-                        var rejected = false;
-                        if (kernelValidator != null)
-                        {
-                            var context = new List<ExperimentalKernelPlacement> { candidate };
-                            foreach (var existing in result.Placements)
-                            {
-                                result.KernelChecks++;
-                                if (kernelValidator(existing, context).IsInvalid)
-                                {
-                                    result.KernelRejects++;
-                                    rejected = true;
-                                    break;
-                                }
-                            }
-                        }
-
-                        if (!rejected)
-                            candidates.Add((candidate, candidateBounds));
-                    }
-                }
-            }
-
-            return candidates
-                .OrderBy(c => c.Bounds.Right)
-                .ThenBy(c => c.Bounds.Left)
-                .ThenBy(c => Math.Abs(c.Bounds.Top - originalBounds.Top))
-                .ThenBy(c => Math.Abs(c.Placement.RotationDeg - original.RotationDeg))
-                .Take(Math.Max(1, keepCount))
-                .ToList();
-        }
-
-        internal bool ValidatePair(ExperimentalKernelPlacement first, ExperimentalKernelPlacement second)
-        {
-            if (kernelValidator == null)
-                return true;
-
-            var secondContext = new List<ExperimentalKernelPlacement> { second };
-            result.KernelChecks++;
-            if (kernelValidator(first, secondContext).IsInvalid)
-            {
-                result.KernelRejects++;
-                return false;
-            }
-
-            var firstContext = new List<ExperimentalKernelPlacement> { first };
-            result.KernelChecks++;
-            if (kernelValidator(second, firstContext).IsInvalid)
-            {
-                result.KernelRejects++;
-                return false;
-            }
-
-            return true;
-        }
-
-        internal (ExperimentalKernelPlacement Placement, Rect Bounds) WithBounds(ExperimentalKernelPlacement placement) =>
-            (placement, boundsProvider(placement));
-
-        internal (int Index, double Right) LaneRight(int index) =>
-            (index, laneMembers[index]
-                .Select(boundsProvider)
-                .Where(b => !b.IsEmpty)
-                .DefaultIfEmpty(Rect.Empty)
-                .Max(b => b.IsEmpty ? double.NegativeInfinity : b.Right));
-
-        internal double RightOf(ExperimentalKernelPlacement placement) => boundsProvider(placement).Right;
-
-        internal Rect BoundsOf(ExperimentalKernelPlacement placement) => boundsProvider(placement);
-
-        internal double ScoreLayout(IReadOnlyList<ExperimentalKernelPlacement> placements)
-        {
-            var bounds = placements.Select(boundsProvider).Where(b => !b.IsEmpty).ToList();
-            if (bounds.Count == 0)
-                return double.PositiveInfinity;
-
-            var left = Math.Min(0d, bounds.Min(b => b.Left));
-            var right = bounds.Max(b => b.Right);
-            var length = right - left;
-            var raggedness = 0d;
-            for (int band = 0; band < 8; band++)
-            {
-                var y = areaHeight * (band + 0.5) / 8d;
-                var bandRight = bounds
-                    .Where(b => b.Top <= y && b.Bottom >= y)
-                    .DefaultIfEmpty(Rect.Empty)
-                    .Max(b => b.IsEmpty ? left : b.Right);
-                raggedness += Math.Max(0d, right - bandRight);
-            }
-
-            return length + raggedness / 8d * 0.08;
-        }
-
-        internal bool TryMeasureCompleteLayout(IReadOnlyList<ExperimentalKernelPlacement> placements, out double usedLength)
-        {
-            usedLength = 0d;
-            if (placements.Count != result.RequestedPieces)
-                return false;
-
-            var bounds = placements.Select(boundsProvider).ToList();
-            if (bounds.Any(b => b.IsEmpty || b.Left < -0.250001 || b.Top < -0.250001 || b.Bottom > areaHeight + 0.250001))
-                return false;
-
-            usedLength = bounds.Max(b => b.Right) - Math.Min(0d, bounds.Min(b => b.Left));
-            if (kernelValidator == null)
-                return true;
-
-            for (int i = 0; i < placements.Count; i++)
-            {
-                var others = placements.Where((_, index) => index != i).ToList();
-                result.KernelChecks++;
-                if (kernelValidator(placements[i], others).IsInvalid)
-                {
-                    result.KernelRejects++;
-                    return false;
-                }
-            }
-
-            return true;
-        }
-
-        internal bool TryPlaceCandidate(
-            ExperimentalKernelPlacement candidate,
-            IReadOnlyList<ExperimentalKernelPlacement> existingPlacements,
-            out Rect candidateBounds)
-        {
-            candidateBounds = boundsProvider(candidate);
-            if (candidateBounds.IsEmpty
-                || candidateBounds.Left < -0.250001
-                || candidateBounds.Top < -0.250001
-                || candidateBounds.Bottom > areaHeight + 0.250001)
-                return false;
-
-            if (kernelValidator == null)
-                return true;
-
-            var clearance = Math.Max(0.25, gapMm + 0.25);
-            var nearby = new List<ExperimentalKernelPlacement>();
-            foreach (var existing in existingPlacements)
-            {
-                var existingBounds = boundsProvider(existing);
-                if (existingBounds.IsEmpty
-                    || existingBounds.Right < candidateBounds.Left - clearance
-                    || existingBounds.Left > candidateBounds.Right + clearance
-                    || existingBounds.Bottom < candidateBounds.Top - clearance
-                    || existingBounds.Top > candidateBounds.Bottom + clearance)
+                    summary.CacheHits++;
                     continue;
-                nearby.Add(existing);
-            }
-
-            result.KernelChecks++;
-            if (kernelValidator(candidate, nearby).IsInvalid)
-            {
-                result.KernelRejects++;
-                return false;
-            }
-
-            var candidateContext = new List<ExperimentalKernelPlacement> { candidate };
-            foreach (var neighbour in nearby)
-            {
-                result.KernelChecks++;
-                if (kernelValidator(neighbour, candidateContext).IsInvalid)
+                }
+                summary.CacheMisses++;
+                var entry = BuildEntry(fixedCandidate, movingCandidate, key, shouldStop);
+                cache[key] = entry;
+                summary.PairVariantsCompleted++;
+                summary.TotalBoundaryVertices += entry.Boundary.Count;
+                if (!entry.IsSimple)
                 {
-                    result.KernelRejects++;
-                    return false;
+                    summary.SelfIntersectingBoundaries++;
                 }
             }
-
-            return true;
+            if (pairCount >= pairLimit || summary.TimedOut)
+                break;
         }
+        summary.CacheEntries = cache.Count;
+
+        var placedVariants = selectedVariants
+            .GroupBy(v => v.Piece)
+            .Select(g => g.OrderBy(v => Math.Abs(v.RotationDeg)).First())
+            .Take(Math.Min(6, selectedPieces.Count))
+            .ToList();
+        for (var materialized = 1; materialized < placedVariants.Count; materialized++)
+        {
+            if (shouldStop())
+            {
+                summary.TimedOut = true;
+                break;
+            }
+            var movingCandidate = placedVariants[materialized];
+            if (!innerFits.TryGetValue(movingCandidate, out var innerFit))
+                continue;
+
+            var translatedObstacles = new List<IReadOnlyList<Point>>();
+            for (var fixedIndex = 0; fixedIndex < materialized; fixedIndex++)
+            {
+                var fixedCandidate = placedVariants[fixedIndex];
+                var key = CreateKey(fixedCandidate, movingCandidate);
+                if (!cache.TryGetValue(key, out var entry))
+                    continue;
+                var fixedX = fixedCandidate.Piece.OffsetX;
+                var fixedY = fixedCandidate.Piece.OffsetY;
+                var world = entry.Boundary
+                    .Select(p => new Point(p.X + fixedX, p.Y + fixedY))
+                    .ToList();
+                translatedObstacles.Add(world);
+                summary.TranslatedForbiddenRegions++;
+            }
+
+            var candidates = new HashSet<(long X, long Y)>();
+            AddCandidate(candidates, innerFit.Left, innerFit.Top);
+            AddCandidate(candidates, innerFit.Right, innerFit.Top);
+            AddCandidate(candidates, innerFit.Right, innerFit.Bottom);
+            AddCandidate(candidates, innerFit.Left, innerFit.Bottom);
+            foreach (var ring in translatedObstacles)
+            {
+                foreach (var p in ring)
+                {
+                    AddCandidate(candidates, p.X, p.Y);
+                }
+            }
+            summary.GeometricCandidates += candidates.Count;
+
+            foreach (var encoded in candidates)
+            {
+                var p = new Point(encoded.X * QuantizationMm, encoded.Y * QuantizationMm);
+                if (!Contains(innerFit, p))
+                    continue;
+                summary.CandidatesInsideInnerFit++;
+                var feasible = !translatedObstacles.Any(ring => ring.Count >= 3 && PolygonPreprocessor.PointInPolygon(p, ring, false));
+                if (feasible)
+                    summary.FreeCandidates++;
+            }
+        }
+
+        if (summary.CacheEntries == 0)
+            summary.Problems.Add("cache NFP vuota");
+        if (summary.PairVariantsCompleted < summary.PairVariantsRequested && !summary.TimedOut)
+            summary.Problems.Add("cache NFP incompleta");
+        return summary;
     }
 }
