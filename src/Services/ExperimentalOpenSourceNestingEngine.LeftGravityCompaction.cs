@@ -14,7 +14,7 @@ namespace PriveVia.Services
             internal bool TryCompactLeftGravity(ref List<ExperimentalKernelPlacement> source, double startRight, out double acceptedRight, out double acceptedBottom, out string summary634)
             {
                 acceptedRight = startRight;
-                acceptedBottom = source == null ? 0.0 : Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, new Func<ExperimentalKernelPlacement, Rect>(this.GetBounds)), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
+                acceptedBottom = source == null ? 0.0 : Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, this.GetBounds), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
                 summary634 = "PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: attempted=no.";
                 bool guardFailed = source == null || source.Count != this.run.context.pieces.Count || this.run.context.options.KernelCandidateValidator == null || this.run.context.options.KernelPlacementBoundsProvider == null;
                 bool result;
@@ -43,7 +43,7 @@ namespace PriveVia.Services
                     {
                         passes++;
                         int passMoves = 0;
-                        List<int> order = Enumerable.ToList<int>(Enumerable.Select<IndexedBounds<int, Rect>, int>(Enumerable.ThenBy<IndexedBounds<int, Rect>, double>(Enumerable.OrderBy<IndexedBounds<int, Rect>, double>(Enumerable.Where<IndexedBounds<int, Rect>>(Enumerable.Select<ExperimentalKernelPlacement, IndexedBounds<int, Rect>>(source, this.indexedBoundsSelector ?? (this.indexedBoundsSelector = new Func<ExperimentalKernelPlacement, int, IndexedBounds<int, Rect>>(this.ToIndexedBounds))), (IndexedBounds<int, Rect> t) => !t.Bounds.IsEmpty && t.Bounds.Left > 0.100001), new Func<IndexedBounds<int, Rect>, double>(passState.GetPassOrderKey)), new Func<IndexedBounds<int, Rect>, double>(ExperimentalOpenSourceNestingEngine.StatelessLambdas.Instance.IndexedBoundsTop)), new Func<IndexedBounds<int, Rect>, int>(ExperimentalOpenSourceNestingEngine.StatelessLambdas.Instance.IndexedBoundsIndex)));
+                        List<int> order = Enumerable.ToList<int>(Enumerable.Select<IndexedBounds<int, Rect>, int>(Enumerable.ThenBy<IndexedBounds<int, Rect>, double>(Enumerable.OrderBy<IndexedBounds<int, Rect>, double>(Enumerable.Where<IndexedBounds<int, Rect>>(Enumerable.Select<ExperimentalKernelPlacement, IndexedBounds<int, Rect>>(source, this.indexedBoundsSelector ?? (this.indexedBoundsSelector = this.ToIndexedBounds)), (IndexedBounds<int, Rect> t) => !t.Bounds.IsEmpty && t.Bounds.Left > 0.100001), new Func<IndexedBounds<int, Rect>, double>(passState.GetPassOrderKey)), ExperimentalOpenSourceNestingEngine.StatelessLambdas.Instance.IndexedBoundsTop), ExperimentalOpenSourceNestingEngine.StatelessLambdas.Instance.IndexedBoundsIndex));
                         foreach (int candidateIndex in order)
                         {
                             if (ExperimentalOpenSourceNestingEngine.IsLeftGravityBudgetSpent(ref budget) || candidateIndex < 0)
@@ -110,7 +110,7 @@ namespace PriveVia.Services
                         passState.pass++;
                     }
                     double compactedRight = this.GetMaxRight(source);
-                    double compactedBottom = Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, new Func<ExperimentalKernelPlacement, Rect>(this.GetBounds)), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
+                    double compactedBottom = Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(source, this.GetBounds), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
                     double gain = referenceRight - compactedRight;
                     double requiredGain = Math.Max(5.0, Math.Min(35.0, referenceRight * 0.0012));
                     bool improved = moves > 0 && gain >= requiredGain && compactedRight + 0.001 < referenceRight;
@@ -125,7 +125,7 @@ namespace PriveVia.Services
                     {
                         source = original;
                         acceptedRight = referenceRight;
-                        acceptedBottom = Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(original, new Func<ExperimentalKernelPlacement, Rect>(this.GetBounds)), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
+                        acceptedBottom = Enumerable.Max(Enumerable.DefaultIfEmpty<double>(Enumerable.Select<Rect, double>(Enumerable.Where<Rect>(Enumerable.Select<ExperimentalKernelPlacement, Rect>(original, this.GetBounds), (Rect r) => !r.IsEmpty), (Rect r) => r.Bottom), 0.0));
                         summary634 = $"PATCH 634 WHOLE-LAYOUT LEFT-GRAVITY COMPACTION: attempted=si, applied=no, mode=all-pieces-transacted-left-slide, budget={budget.localBudgetSeconds634:0.#}s, passes={passes}, moves={moves}, tests={budget.tests634}/{budget.testLimit634}, blocked={blocked}, best-L={compactedRight:0.###}, required-gain={requiredGain:0.###} mm, time={budget.watch634.Elapsed.TotalSeconds:0.###}s, rollback=si, trace={((trace.Count == 0) ? "-" : string.Join(">", trace))}.";
                         result = false;
                     }
