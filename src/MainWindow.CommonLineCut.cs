@@ -227,21 +227,7 @@ public partial class MainWindow : Window
         }
 
         piece.DisabledSegmentIndexes = shifted;
-
-        var shiftedReversed = new List<int>();
-
-        foreach (int reversed in piece.ReversedSegmentIndexes)
-        {
-            if (reversed <= insertedAfterSegment)
-                shiftedReversed.Add(reversed);
-            else
-                shiftedReversed.Add(reversed + 1);
-
-            if (reversed == insertedAfterSegment)
-                shiftedReversed.Add(reversed + 1);
-        }
-
-        piece.ReversedSegmentIndexes = shiftedReversed;
+        ShiftSegmentIndexesAfterInsert(piece.ReversedSegmentIndexes, insertedAfterSegment + 1);
 
         if (piece.StartPointIndex > insertedAfterSegment)
             piece.StartPointIndex++;

@@ -24,7 +24,6 @@ namespace PriveVia.Services
     public static class DeepNestInternalShadowPlacementEngine685
     {
         private const double Epsilon = 0.001;
-        private const int MaxCandidateAxisValues = 80;
         private const int MaxDetailedPlacementsInReport = 180;
         private const int MaxDetailedUnplacedInReport = 120;
 
