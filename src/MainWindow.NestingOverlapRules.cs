@@ -169,7 +169,7 @@ namespace PriveVia
 
             if (IsAxisAlignedRectangularPiece(piece) && IsAxisAlignedRectangularPiece(other))
             {
-                return RectInteriorOverlap(a, b, 0.01);
+                return RectInteriorOverlap(a, b, 0.01) || PiecesTooCloseForNestingBuffer(piece, other, bufferMm, trueZeroNestingBuffer);
             }
 
             double buffer = Math.Max(0.0, bufferMm);
@@ -378,7 +378,11 @@ namespace PriveVia
 
             if (IsAxisAlignedRectangularPiece(a) && IsAxisAlignedRectangularPiece(b))
             {
-                return RectInteriorOverlap(a0, b0, 0.01);
+                // Como en las demás piezas: el contacto limpio se permite, una separación respeta el buffer.
+                double gapX = Math.Max(0.0, Math.Max(b0.Left - a0.Right, a0.Left - b0.Right));
+                double gapY = Math.Max(0.0, Math.Max(b0.Top - a0.Bottom, a0.Top - b0.Bottom));
+                double gap = Math.Sqrt(gapX * gapX + gapY * gapY);
+                return RectInteriorOverlap(a0, b0, 0.01) || (gap > 0.05 && gap < bufferMm - 0.0001);
             }
 
             double safety = Math.Max(0, _settings?.AutomaticSafetyGapMm ?? 0.03);

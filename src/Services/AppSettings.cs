@@ -1145,7 +1145,7 @@ $"ExperimentalNestingLabEnabled={ExperimentalNestingLabEnabled}",
         private static double ReadDouble(string[] lines, string key, double defaultValue)
         {
             var raw = ReadString(lines, key, "");
-            if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var value)) return value;
+            if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)) return value;
             if (double.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out value)) return value;
             return defaultValue;
         }
