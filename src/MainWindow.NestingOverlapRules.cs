@@ -169,7 +169,7 @@ namespace PriveVia
 
             if (IsAxisAlignedRectangularPiece(piece) && IsAxisAlignedRectangularPiece(other))
             {
-                return RectInteriorOverlap(a, b, 0.01) || PiecesTooCloseForNestingBuffer(piece, other, bufferMm, trueZeroNestingBuffer);
+                return PiecesTooCloseForNestingBuffer(piece, other, bufferMm, trueZeroNestingBuffer);
             }
 
             double buffer = Math.Max(0.0, bufferMm);
